@@ -1,0 +1,2 @@
+using System;
+namespace ALRALOR.UI.Menu{public static class ProjectsShortcut{public const string ActionName="Contracts",TargetTab="PROJECTS",ContractsTab="CONTRACTS";public static event Action<string> Requested;public static bool IsConnected=>Requested!=null;public static bool Request()=>Raise(TargetTab);public static bool RequestContracts()=>Raise(ContractsTab);static bool Raise(string tab){var s=Requested;if(s==null)return false;s(tab);return true;}}}

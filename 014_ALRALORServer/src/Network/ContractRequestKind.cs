@@ -1,0 +1,12 @@
+namespace ALRALOR.Server.Network;
+
+/// <summary>
+/// Contract actions a client can request.
+/// </summary>
+public enum ContractRequestKind
+{
+    Accept,
+    Abandon,
+    Deliver,
+    Close
+}

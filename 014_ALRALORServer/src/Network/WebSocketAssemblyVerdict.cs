@@ -1,0 +1,12 @@
+namespace ALRALOR.Server.Network;
+
+/// <summary>
+/// Only MessageReady yields a complete message; the last two verdicts end assembly.
+/// </summary>
+internal enum WebSocketAssemblyVerdict
+{
+    Continue,
+    MessageReady,
+    MessageTooBig,
+    TooManyChunks
+}
