@@ -4,6 +4,7 @@ using ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.Config
 {
+    using Math = System.Math;
     /// <summary>
     /// F2 station/service/repair catalog: tariffs for fuel, charging and repair, purchase policy, the
     /// per-station service offers, the hull shipyard-tier table, the module→instance repair basis per

@@ -4,6 +4,7 @@ using ALRALOR.Shared.Config;
 
 namespace ALRALOR.Shared.Fields
 {
+    using Math = System.Math;
     /// <summary>
     /// Evaluates canonical sector data per instance index, rebuilding position, velocity and shape
     /// at a given time instead of using precompiled fields.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 namespace ALRALOR.Shared.Fields
 {
+    using Math = System.Math;
     /// <summary>Read-only canonical sector snapshot; stored arrays never expose mutation.</summary>
     public sealed class EnvironmentDataset
     {

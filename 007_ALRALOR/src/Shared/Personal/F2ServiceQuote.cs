@@ -10,6 +10,7 @@ using ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.Personal
 {
+    using Math = System.Math;
     // Предложение услуги станции: quote — чистая функция от каталога станции,
     // профиля полёта, checkpoint'а корабля и свободных кредитов; пересчёт
     // даёт тот же digest бит в бит. Если денег не хватает, каталог может

@@ -7,6 +7,8 @@ using ALRALOR.Shared.Ships;
 
 namespace ALRALOR.Shared.Personal;
 
+using Math = System.Math;
+
 /// <summary>
 /// PURE one-shot replacement payload for the configured non-starter Pony preset.
 /// Callers must validate the wrecked instance first and commit the returned whole-document state atomically.

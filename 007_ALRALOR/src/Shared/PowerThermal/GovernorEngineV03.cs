@@ -2,6 +2,8 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 
 namespace ALRALOR.Shared.PowerThermal;
+
+using Math = System.Math;
 [ExcludeFromCodeCoverage]
 public sealed class GovernorTickRefusalException : ArgumentException
 { public GovernorRefusalV03[] errors { get; } public GovernorTickRefusalException(IEnumerable<GovernorRefusalV03> errors) : base("Governor tick input refused") { this.errors = GovernorSchemaV03.Copy(errors.ToArray()); } }

@@ -6,6 +6,7 @@ using ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.PowerThermal
 {
+    using Math = System.Math;
     public static class GovernorKernelV03
     {
         /// <summary>

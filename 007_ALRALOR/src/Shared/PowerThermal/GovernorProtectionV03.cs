@@ -3,6 +3,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 namespace ALRALOR.Shared.PowerThermal;
+
+using Math = System.Math;
 public sealed class GovernorProfileElectricalLoadsV03 { public string id { get; set; } public string moduleId { get; set; } public SiValueV03 standbyW { get; set; } public SiValueV03 maxInputW { get; set; } }
 public sealed class GovernorProfileResourcesV03 { public string id { get; set; } public string species { get; set; } public SiValueV03 capacityKg { get; set; } public SiValueV03 maxFlowKgPerS { get; set; } }
 public sealed class GovernorProfileThermoinvertersV03 { public string id { get; set; } public string moduleId { get; set; } public string[] surfaceIds { get; set; } public SiValueV03 cop { get; set; } public SiValueV03 maxColdSideW { get; set; } public SiValueV03 maxHotTemperatureK { get; set; } public SiValueV03 auxHostHeatFraction { get; set; } }

@@ -5,6 +5,8 @@ using System.Security.Cryptography;
 using System.Text;
 namespace ALRALOR.Shared.PowerThermal;
 
+using Math = System.Math;
+
 /// <summary>Budget-v4 canonical v0.3 projection. Not a wire-envelope fingerprint.</summary>
 public static class GovernorCanonicalV03
 {

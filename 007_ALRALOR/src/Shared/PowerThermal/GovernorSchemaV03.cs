@@ -8,6 +8,7 @@ using System.Text.RegularExpressions;
 
 namespace ALRALOR.Shared.PowerThermal
 {
+    using Math = System.Math;
     public static class GovernorSchemaV03
     {
         private delegate void Rule(List<GovernorRefusalV03> c, object v, string p);

@@ -5,6 +5,7 @@ using System.Linq;
 
 namespace ALRALOR.Shared.PowerThermal
 {
+    using Math = System.Math;
     public static class GovernorWaterTankV03
     {
         private sealed class Parameters { public double mass, heat, freeze, latent, melted, lower, upper; }

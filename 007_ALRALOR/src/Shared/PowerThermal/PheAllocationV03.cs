@@ -4,6 +4,8 @@ using System.Linq;
 
 namespace ALRALOR.Shared.PowerThermal;
 
+using Math = System.Math;
+
 public sealed class AllocationConsumerV03
 {
     public string id { get; set; } = null!;

@@ -2,6 +2,8 @@ using System;
 
 namespace ALRALOR.Shared.PowerThermal;
 
+using Math = System.Math;
+
 public sealed class BufferTransactionV03
 {
     public BufferBankProfileV03? profile { get; set; }

@@ -6,6 +6,8 @@ using ALRALOR.Shared.Fields;
 
 namespace ALRALOR.Shared.Proto;
 
+using Math = System.Math;
+
 public static class FieldCheckpointWire
 {
     /// <summary>

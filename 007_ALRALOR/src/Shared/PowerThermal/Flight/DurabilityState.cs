@@ -2,6 +2,8 @@ using ALRALOR.Shared.PowerThermal;
 
 namespace ALRALOR.Shared.PowerThermal.Flight;
 
+using Math = System.Math;
+
 /// <summary>Состояние модуля в панели индикации: цвета и диагностика раздельны.</summary>
 public sealed class F2ModuleMiniPanelState
 {

@@ -3,6 +3,7 @@ using ALRALOR.Shared.Physics;
 
 namespace ALRALOR.Shared.PowerThermal.Flight
 {
+    using Math = System.Math;
     /// <summary>The closed F2 anchor-check comparison rule (LAYER-MATH M-19):
     /// discrete values compare exactly; floating values must agree within the
     /// given number of float32 ulps, scaled by the anchor and previous magnitudes,

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 namespace ALRALOR.Shared.PowerThermal.Flight
 {
+    using Math = System.Math;
     /// <summary>Одно ядровое объявление с τ-сдвигом.</summary>
     public sealed class F2AnnouncementRing
     {

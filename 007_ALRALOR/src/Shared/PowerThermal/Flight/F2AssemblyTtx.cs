@@ -3,6 +3,7 @@ using ALRALOR.Shared.Ships;
 
 namespace ALRALOR.Shared.PowerThermal.Flight
 {
+    using Math = System.Math;
     public sealed class F2AssemblyTtx
     {
         public string HullId { get; }

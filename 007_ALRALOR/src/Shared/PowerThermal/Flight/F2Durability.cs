@@ -5,6 +5,7 @@ using System.Text;
 
 namespace ALRALOR.Shared.PowerThermal.Flight
 {
+    using Math = System.Math;
     public sealed class F2DurabilityProfile
     {
         /// <summary>

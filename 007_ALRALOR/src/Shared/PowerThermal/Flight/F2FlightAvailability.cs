@@ -3,6 +3,8 @@ using System.Collections.Generic;
 
 namespace ALRALOR.Shared.PowerThermal.Flight;
 
+using Math = System.Math;
+
 /// <summary>Пробный dispatch доступности каналов F2: доля номинальной выдачи тика, которую ядро готово выдать
 /// каждому каналу тяги.</summary>
 public static class F2FlightAvailability

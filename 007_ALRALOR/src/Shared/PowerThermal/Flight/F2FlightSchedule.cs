@@ -3,6 +3,7 @@ using ALRALOR.Shared.PowerThermal;
 
 namespace ALRALOR.Shared.PowerThermal.Flight
 {
+    using Math = System.Math;
     public sealed class F2FlightSchedule
     {
         public const int ChannelCount = 4;

@@ -6,6 +6,7 @@ using ALRALOR.Shared.Physics;
 
 namespace ALRALOR.Shared.PowerThermal.Flight
 {
+    using Math = System.Math;
     /// <summary>Канонический F2-шаг 30 Гц.</summary>
     public static class F2FlightStep
     {

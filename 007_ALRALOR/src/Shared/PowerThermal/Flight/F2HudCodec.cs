@@ -2,6 +2,7 @@ using System;
 
 namespace ALRALOR.Shared.PowerThermal.Flight
 {
+    using Math = System.Math;
     public sealed class F2ModuleObservation
     {
         public ushort Causes;

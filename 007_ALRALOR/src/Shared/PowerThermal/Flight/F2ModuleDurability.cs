@@ -2,6 +2,8 @@ using ALRALOR.Shared.Simulation;
 
 namespace ALRALOR.Shared.PowerThermal.Flight;
 
+using Math = System.Math;
+
 /// <summary>
 /// Здоровье двигательных систем — тик износа: такт до прогноза, после тепла и после прогноза.
 /// Вход-снимок, выход-состояние, без эффектов.

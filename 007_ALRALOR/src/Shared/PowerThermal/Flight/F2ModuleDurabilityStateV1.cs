@@ -3,6 +3,8 @@ using System.Text.Json.Nodes;
 
 namespace ALRALOR.Shared.PowerThermal.Flight;
 
+using Math = System.Math;
+
 /// <summary>Закрытая версия узла износа в снимке: явные модули, состояние RNG и очереди.</summary>
 public sealed class F2ModuleDurabilityStateV1
 {

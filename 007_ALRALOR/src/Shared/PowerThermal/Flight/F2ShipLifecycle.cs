@@ -2,6 +2,8 @@ using System;
 
 namespace ALRALOR.Shared.PowerThermal.Flight;
 
+using Math = System.Math;
+
 // F2 — жизненный цикл боевого экземпляра. Чистое ядро.
 public static class F2ShipLifecycle
 {

@@ -9,6 +9,7 @@ using ALRALOR.Shared.ECS.Components;
 
 namespace ALRALOR.Shared.PowerThermal.Flight
 {
+    using Math = System.Math;
     /// <summary>R-9c-5: каталог неизменяемых ship-профилей, принятый на границе.</summary>
     public sealed class F2ShipProfileCatalog
     {

@@ -6,6 +6,7 @@ using ALRALOR.Shared.PowerThermal.Governor;
 
 namespace ALRALOR.Shared.PowerThermal.Flight
 {
+    using Math = System.Math;
     /// <summary>
     /// П5: пакет данных борт‑профиля, управляемый канал A,
     /// включая внешнюю профильную плату: датчик/привод — внешнее для governor.

@@ -10,6 +10,8 @@ using ALRALOR.Shared.Proto;
 
 namespace ALRALOR.Shared.Tests.ECS;
 
+using Math = System.Math;
+
 /// <summary>
 /// Контракт emission-субсистемы StationProximitySystem'ы. DrainForPlayer — per-player вызов
 /// с КОНКРЕТНЫМ clientId, который await-ит КАЖДЫЙ send последовательно.

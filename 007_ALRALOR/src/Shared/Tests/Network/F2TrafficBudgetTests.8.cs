@@ -23,6 +23,8 @@ using NUnit.Framework;
 
 namespace ALRALOR.Shared.Tests.Network;
 
+using Math = System.Math;
+
 public sealed partial class F2TrafficBudgetTests
 {
     internal static IReadOnlyList<WideSnapshotRow> WideSnapshotRows()

@@ -28,6 +28,8 @@ using ALRALOR.Shared.Proto;
 
 namespace ALRALOR.Shared.Tests.Network;
 
+using Math = System.Math;
+
 [TestFixture]
 [Category("Integration")]
 public sealed partial class F2TrafficBudgetTests

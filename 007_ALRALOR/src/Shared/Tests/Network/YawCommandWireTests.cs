@@ -14,6 +14,7 @@ using ALRALOR.Shared.Tests.Helpers;
 
 namespace ALRALOR.Shared.Tests.Network
 {
+    using Math = System.Math;
     /// <summary>
     /// Провод и дотяжка рыскания (A.1 wire + delta). Командный контракт:
     /// КУРС (<see cref="ControlStateProto.HeadingTargetRad"/>, радианы) или доля момента,

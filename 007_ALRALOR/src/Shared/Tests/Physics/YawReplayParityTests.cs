@@ -4,6 +4,7 @@ using ALRALOR.Shared.Physics;
 
 namespace ALRALOR.Shared.Tests.Physics
 {
+    using Math = System.Math;
     /// <summary>
     /// ADR-0012 W7.4: реплей курса.
     /// Доказывается ФАКТОМ: клиентская траектория ψ_нос/ω/turn_dir эквивалентна серверной

@@ -11,6 +11,8 @@ using static ALRALOR.Shared.Tests.PowerThermal.F2Fixture.F2SyntheticFlightProfil
 
 namespace ALRALOR.Shared.Tests.PowerThermal;
 
+using Math = System.Math;
+
 /// <summary>
 /// Модель износа, отказа и перезапуска корпуса — исполняемая спецификация §5.6 каталога. Каждый метод
 /// фиксирует одно правило нормы: точные числа r и Δr, накопленный FailureAccumulatorS,

@@ -8,6 +8,8 @@ using ALRALOR.Shared.Tests.PowerThermal.Qualification;
 
 namespace ALRALOR.Shared.Tests.PowerThermal;
 
+using Math = System.Math;
+
 [TestFixture]
 [NonParallelizable]
 public sealed class F2GoldenStepStreamTests

@@ -9,6 +9,7 @@ using ALRALOR.Shared.PowerThermal.Flight;
 using static ALRALOR.Shared.Tests.PowerThermal.F2Thermal034PortTests;
 namespace ALRALOR.Shared.Tests.PowerThermal
 {
+    using Math = System.Math;
     public sealed class F2PaidPanelTests
     {
         private static Dictionary<string,object> D(object o){return (Dictionary<string,object>)o;}

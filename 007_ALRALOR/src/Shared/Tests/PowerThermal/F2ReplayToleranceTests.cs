@@ -10,6 +10,7 @@ using ALRALOR.Shared.Tests.Network;
 
 namespace ALRALOR.Shared.Tests.PowerThermal
 {
+    using Math = System.Math;
     /// <summary>
     /// Два правила, проверенных вместе:
     /// <para>— допуск прощает расхождение только в непрерывных полях;

@@ -12,6 +12,7 @@ using ALRALOR.Shared.Ships;
 
 namespace ALRALOR.Shared.Tests.PowerThermal
 {
+    using Math = System.Math;
     public class F2Thermal034PortTests
     {
         internal static string DirectoryPath => Path.Combine(AppContext.BaseDirectory, "configs", "f2-ship-profiles");

@@ -8,6 +8,8 @@ using NUnit.Framework;
 using ALRALOR.Shared.PowerThermal;
 using ALRALOR.Shared.PowerThermal.Flight;
 namespace ALRALOR.Shared.Tests.PowerThermal;
+
+using Math = System.Math;
 /// <summary>Fixture import/export only. Every injected value is recomputed by a separate Lab implementation.</summary>
 public sealed class F2Thermal034ReferenceTests
 {

@@ -14,6 +14,8 @@ using ALRALOR.Shared.Tests.PowerThermal.F2Fixture;
 
 namespace ALRALOR.Shared.Tests.PowerThermal;
 
+using Math = System.Math;
+
 
 
 /// <summary>

@@ -5,6 +5,8 @@ using NUnit.Framework;
 
 namespace ALRALOR.Shared.Tests.PowerThermal;
 
+using Math = System.Math;
+
 /// <summary>
 /// Cold-protection tests: stored bank energy is spent first and never twice, and a warm ship keeps
 /// its normal split.

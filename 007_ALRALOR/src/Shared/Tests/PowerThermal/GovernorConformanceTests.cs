@@ -5,6 +5,8 @@ using System.Text.Json;
 using NUnit.Framework;
 using ALRALOR.Shared.PowerThermal;
 namespace ALRALOR.Shared.Tests.PowerThermal;
+
+using Math = System.Math;
 public class GovernorConformanceTests
 {
     /// <summary>

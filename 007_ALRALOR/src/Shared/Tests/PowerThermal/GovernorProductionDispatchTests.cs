@@ -12,6 +12,7 @@ using TD = ALRALOR.Shared.PowerThermal.ProductionDispatchPolicyV03;
 
 namespace ALRALOR.Shared.Tests.PowerThermal
 {
+    using Math = System.Math;
     /// <summary>Обязательные инварианты авторитетной production-развязки топлива и расхода.</summary>
     public class GovernorProductionDispatchTests
     {

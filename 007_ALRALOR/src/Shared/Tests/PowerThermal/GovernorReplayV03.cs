@@ -1,5 +1,7 @@
 namespace ALRALOR.Shared.Tests.PowerThermal;
 
+using Math = System.Math;
+
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -11,6 +11,8 @@ using NUnit.Framework;
 
 namespace ALRALOR.Shared.Tests.Server;
 
+using Math = System.Math;
+
 [TestFixture]
 public sealed class DynamicFieldFunnelTests
 {

@@ -14,6 +14,8 @@ using ALRALOR.Shared.Tests.Fields;
 
 namespace ALRALOR.Shared.Tests.Server;
 
+using Math = System.Math;
+
 [TestFixture]
 public sealed class DynamicFieldSyncTests
 {

@@ -10,6 +10,7 @@ using ALRALOR.Shared.Proto;
 
 namespace ALRALOR.Shared.Tests.Server
 {
+    using Math = System.Math;
     /// <summary>
     /// Network trace harness. The timestamps are virtual and each server event carries the exact protobuf bytes sent by the server stack.
     /// The convenience overload uses the fixed manoeuvre schedule; other tests supply explicit disruption options.

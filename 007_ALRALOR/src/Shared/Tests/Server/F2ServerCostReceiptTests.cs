@@ -16,6 +16,8 @@ using ALRALOR.Shared.Tests.PowerThermal.Qualification;
 
 namespace ALRALOR.Shared.Tests.Server;
 
+using Math = System.Math;
+
 /// <summary>
 /// Счёт F2 по цене сервера (AC-E′10):
 /// <br/>1) <b>цена сборки пакета доступности</b> — F2FlightSchedule → F2FlightScheduleProto, раз в пять сборок

@@ -17,6 +17,8 @@ using ALRALOR.Shared.Personal;
 using ALRALOR.Shared.Proto;
 using ALRALOR.Shared.Tests.Services;
 namespace ALRALOR.Shared.Tests.Server;
+
+using Math = System.Math;
 public sealed partial class F2ShipServiceHandlerTests
 {
     /// <summary>

@@ -17,6 +17,7 @@ using ALRALOR.Shared.Proto;
 
 namespace ALRALOR.Shared.Tests.Server
 {
+    using Math = System.Math;
     /// <summary>
     /// Сценарии трасс и запись файлов трасс, которые читает EditMode-проигрыватель клиента.
     ///

@@ -16,6 +16,8 @@ using Vector2 = ALRALOR.Shared.Math.Vector2;
 
 namespace ALRALOR.Shared.Tests.Server;
 
+using Math = System.Math;
+
 /// <summary>
 /// Многосекторный сервер — Фаза 2 плана, раздел 3.3: <see cref="GameWorldManager"/> как владелец
 /// всех секторов галактики (<see cref="GameWorld"/> per sector + <see cref="SectorRouter"/>).

@@ -14,6 +14,7 @@ using ALRALOR.Shared.Tests.Server;
 
 namespace ALRALOR.Shared.Tests.Server
 {
+    using Math = System.Math;
     // Общий DoD OutboundQueue (пункт 21 коньюнкция). Потоко-безопасный sender
     // (pump был per-connection expect-based) / класс slow-client — контроль
     // над доставкой без UDP blind spot. Детерминированно: synchronisation через

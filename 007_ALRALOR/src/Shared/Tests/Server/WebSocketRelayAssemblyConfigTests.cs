@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace ALRALOR.Shared.Tests.Server
 {
+    using Math = System.Math;
     /// <summary>
     /// Конфигурация границ сборки WS-фрагментов — примитивы транспортного аудита §14,
     /// строка «Сборка WS-фрагментов (30)».

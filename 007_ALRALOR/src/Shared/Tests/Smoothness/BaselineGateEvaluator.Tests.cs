@@ -6,6 +6,7 @@ using ALRALOR.Shared.Smoothness;
 
 namespace ALRALOR.Shared.Tests.Smoothness
 {
+    using Math = System.Math;
     /// <summary>
     /// Baseline-Gate evaluator и его JSON-loader. Loader-контракт: отсутствующий файл → null без исключения;
     /// битый JSON → JsonException с именем файла в сообщении. Evaluator-контракт:

@@ -7,6 +7,7 @@ using ALRALOR.Shared.Smoothness;
 
 namespace ALRALOR.Shared.Tests.Smoothness
 {
+    using Math = System.Math;
     [TestFixture]
     public class SmoothnessAnalyzerTests
     {

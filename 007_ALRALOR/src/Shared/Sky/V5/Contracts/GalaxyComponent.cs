@@ -2,6 +2,8 @@ using System;
 
 namespace ALRALOR.Shared.Sky.V5.Contracts;
 
+using Math = System.Math;
+
 /// <summary>
 /// MaxPerSector and the range constants are only enforced through IsValid; the constructor accepts
 /// any values.

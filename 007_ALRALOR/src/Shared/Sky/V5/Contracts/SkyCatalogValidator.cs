@@ -5,6 +5,7 @@ using ALRALOR.Shared.Sky.V5.Serialization;
 
 namespace ALRALOR.Shared.Sky.V5.Contracts
 {
+    using Math = System.Math;
     /// <summary>
     /// Validates one bright-star catalog and collects every failure rather than stopping at the
     /// first, so an author sees all problems in one pass.

@@ -1,5 +1,7 @@
 namespace ALRALOR.Shared.Sky.V5.Contracts;
 
+using Math = System.Math;
+
 /// <summary>
 /// A nebula as background-composition data.
 ///

@@ -3,6 +3,8 @@ using System.Linq;
 
 namespace ALRALOR.Shared.Sky.V5.Contracts;
 
+using Math = System.Math;
+
 /// <summary>
 /// Parameters for the shaped stellar disc. Radius-related values are in solar
 /// radii; Brightness is in solar-luminosity-order units. MaxRadiance caps the

@@ -8,6 +8,7 @@ using ALRALOR.Shared.Sky.V5.Runtime;
 
 namespace ALRALOR.Shared.Sky.V5.Generation
 {
+    using Math = System.Math;
     /// <summary>Constants and file naming of the brararo delivery: one data file per sector
     /// and four image planes (gas, dust, floor, stars).</summary>
     public static class BraraRoDelivery

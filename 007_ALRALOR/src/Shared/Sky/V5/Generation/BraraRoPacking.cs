@@ -4,6 +4,8 @@ using ALRALOR.Shared.Sky.V5.Contracts;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// One renderer plane, described once for every consumer (VRAM account, upload, probe dump) — never a raw number typed twice.
 public sealed record BraraRoPlane(
 	string Name, int Channels, int RawBytesPerTexel, int Divisor,

@@ -4,6 +4,8 @@ using ALRALOR.Shared.Sky.V5.Relativity;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Shading of the sky cube texels: the swap rule, the rest colour and the shade of an apparent direction.
 /// </summary>

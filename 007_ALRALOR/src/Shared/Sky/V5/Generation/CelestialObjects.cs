@@ -8,6 +8,8 @@ using ALRALOR.Shared.Sky.V5.Serialization;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 public sealed class StarData
 {
     public double TemperatureKelvin { get; }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using ALRALOR.Shared.Sky.V5.Contracts;
 namespace ALRALOR.Shared.Sky.V5.Generation
 {
+    using Math = System.Math;
     /// <summary>
     /// Brightness field of the galaxies of a sector, evaluated per direction. Each direction accumulates six
     /// generator weights; RestColor turns them into colour and Attenuate scales them by dust transmission.

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using ALRALOR.Shared.Sky.V5.Contracts;
 
 namespace ALRALOR.Shared.Sky.V5.Generation {
+using Math = System.Math;
 /// <summary>Bakes nebula sky cube-map faces on the CPU.</summary>
 public static class NebulaCubeBaker
 {

@@ -6,6 +6,8 @@ using ALRALOR.Shared.Sky.V5.Contracts;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Deterministic derivation of region and sector geometry from recipes. Does all <c>np.random</c> drawing
 /// (reference derive.py).

@@ -3,6 +3,8 @@ using ALRALOR.Shared.Sky.V5.Contracts;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Serpentine veil shape record: the kinked sheet plus along-axis bend and curl
 /// parameters (reference derive.py SerpentShape).

@@ -5,6 +5,8 @@ using ALRALOR.Shared.Sky.V5.Contracts;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 public sealed record V4RegionMorphology(
     SkyVec3 PrimaryAxis,
     SkyVec3 SecondaryAxis,

@@ -2,6 +2,8 @@ using System;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>Value-noise helpers for the V4 nebula texture fields.</summary>
 internal static class NebulaV4Noise
 {

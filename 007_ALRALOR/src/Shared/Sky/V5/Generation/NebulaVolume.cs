@@ -3,6 +3,8 @@ using System;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>Volumetric emission-absorption march through the nebula region.</summary>
 internal sealed class NebulaVolume
 {

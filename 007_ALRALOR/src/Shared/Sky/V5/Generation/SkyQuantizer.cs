@@ -3,6 +3,7 @@ using System.IO;
 
 namespace ALRALOR.Shared.Sky.V5.Generation
 {
+    using Math = System.Math;
     /// <summary>
     /// Turns sRGB-encoded floats into 16-bit or blue-noise-dithered 8-bit samples, and writes them
     /// as PNG.

@@ -2,6 +2,7 @@ using System;
 
 namespace ALRALOR.Shared.Sky.V5.Generation
 {
+    using Math = System.Math;
     public static partial class SkySpectral
     {
         // The basis order (nine bases).

@@ -3,6 +3,7 @@ using ALRALOR.Shared.Sky.V5.Contracts;
 
 namespace ALRALOR.Shared.Sky.V5.Generation
 {
+    using Math = System.Math;
     public static class SkyTonemap
     {
         public const double DefaultBlack = 0.045;

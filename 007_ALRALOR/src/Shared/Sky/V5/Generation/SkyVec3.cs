@@ -2,6 +2,7 @@ using System;
 
 namespace ALRALOR.Shared.Sky.V5.Generation
 {
+    using Math = System.Math;
     public readonly struct SkyVec3 : IEquatable<SkyVec3>
     {
         public double X { get; }

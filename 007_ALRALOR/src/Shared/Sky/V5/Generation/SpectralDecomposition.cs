@@ -7,6 +7,7 @@ using ALRALOR.Shared.Sky.V5.Contracts;
 
 namespace ALRALOR.Shared.Sky.V5.Generation
 {
+    using Math = System.Math;
     /// <summary>Lowest-residual nonnegative fit of a colour against a spectrum basis.
     ///
     /// <para>Every subset of the basis columns is tried. A subset counts only when all of its

@@ -2,6 +2,8 @@ using System;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Temperature-preserving Doppler shift between linear RGB measurements. The source
 /// temperature is recovered from the luminance-weighted log temperature, shifted by

@@ -2,6 +2,8 @@ using System;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;
 
+using Math = System.Math;
+
 internal sealed class V4MorphologyFrame
 {
     public readonly ALRALOR.Shared.Sky.V5.Contracts.NebulaDna Dna;

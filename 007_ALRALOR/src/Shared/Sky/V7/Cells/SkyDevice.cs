@@ -2,6 +2,7 @@ using System;
 
 namespace ALRALOR.Shared.Sky.V7.Cells
 {
+    using Math = System.Math;
     /// <summary>
     /// Наблюдаемые свойства устройства для классификации.
     /// </summary>

@@ -2,6 +2,7 @@ using System;
 
 namespace ALRALOR.Shared.Sky.V7.Cells
 {
+    using Math = System.Math;
     /// <summary>v7: бюджет резидентных ячеек — сколько ячеек неба держать
     /// в памяти.</summary>
     public static class SkyResidentBudget

@@ -4,6 +4,8 @@ using System.Linq;
 using ALRALOR.Shared.Sky.V5.Contracts;
 
 namespace ALRALOR.Shared.Sky.V7.Contracts;
+
+using Math = System.Math;
 public static class SkyV7InputValidator
 {
     public const int MaxGalaxies = 2;

@@ -7,6 +7,7 @@ using ALRALOR.Shared.Sky.V7.Runtime;
 
 namespace ALRALOR.Shared.Sky.V7.Delivery
 {
+    using Math = System.Math;
     // Main-thread ownership: eligible neighbour ordering, current/selected
     // priority, bounded probe, completion marking and replacement.
     public sealed class SkyNeighbourRuntime

@@ -7,6 +7,7 @@ using ALRALOR.Shared.Sky.V7.Identity;
 
 namespace ALRALOR.Shared.Sky.V7.Runtime
 {
+    using Math = System.Math;
     /// <summary>
     /// Keeps sky cells built on the graphics device for the sectors the cell policy asks for.
     /// Engines are opened, warmed and prewarmed one at a time, with at most one opened ahead, and

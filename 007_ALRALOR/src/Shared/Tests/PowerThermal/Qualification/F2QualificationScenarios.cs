@@ -13,6 +13,7 @@ using ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.Tests.PowerThermal.Qualification
 {
+    using Math = System.Math;
     /// <summary>
     /// Scenarios of qualification-plan.md. Every scenario runs through the F2 package entry
     /// seam and leaves its derivation in the machine-readable code-review record.

@@ -24,6 +24,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V7;
 
+using Math = System.Math;
+
 
 
 /// <summary>

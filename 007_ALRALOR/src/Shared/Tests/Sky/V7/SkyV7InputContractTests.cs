@@ -10,6 +10,8 @@ using ALRALOR.Shared.Sky.V7.Serialization;
 
 namespace ALRALOR.Shared.Tests.Sky.V7;
 
+using Math = System.Math;
+
 /// <summary>Контракт исходных данных неба v7 (PR-2.3-code-B).</summary>
 [TestFixture]
 public sealed class SkyV7InputContractTests

@@ -3,6 +3,8 @@ using NUnit.Framework;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake;
 
+using Math = System.Math;
+
 /// <summary> Numeric comparison is confined to test infrastructure. </summary>
 internal static class BraraRoGoldenComparison
 {

@@ -5,6 +5,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake;
 
+using Math = System.Math;
+
 /// <summary>
 /// Шов между кадром покоя и адаптированным кадром в начале движения: при малом
 /// доплеровском множителе заякоренный кадр обязан остаться на запечённом кадре покоя

@@ -11,6 +11,7 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake
 {
+    using Math = System.Math;
     // `NebulaComponent.Illuminator` is an optional light source for the nebula.
     // These tests pin its invariants:
     //

@@ -8,6 +8,8 @@ using ALRALOR.Shared.Sky.V5.Serialization;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake;
 
+using Math = System.Math;
+
 /// <summary>
 /// The nebula's SHAPE: WHERE it sits (<see cref="NebulaShape.AzimuthDegrees"/>/<see cref="NebulaShape.ElevationDegrees"/>,
 /// over <see cref="NebulaShape.Distance"/>) and its edge angle (<see cref="NebulaShape.EdgeAngleDegrees"/>).

@@ -7,6 +7,8 @@ using static ALRALOR.Tools.SkyBake.SkyPlanetPlacement;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake;
 
+using Math = System.Math;
+
 /// <summary>
 /// ADR-0069 — the planet's direction is <see cref="SkyPlanetPlacement"/>'s output, written into the
 /// recipe, and the planet must sit in the camera frame, away from the star and clear of the player's ship.

@@ -6,6 +6,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake;
 
+using Math = System.Math;
+
 /// <summary>V5.5: the speed A/B frame set and the downsampled present data it browses.</summary>
 [TestFixture]
 public sealed class SkySpeedAbFramesTests

@@ -10,6 +10,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake;
 
+using Math = System.Math;
+
 [TestFixture]
 public sealed partial class SkySpeedCheckTests
 {

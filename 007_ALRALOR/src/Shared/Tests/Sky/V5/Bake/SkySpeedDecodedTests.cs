@@ -9,6 +9,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake;
 
+using Math = System.Math;
+
 /// <summary>Checks the decoded-plane commands of the bake tool on a small
 /// <c>nachalo</c> bake of 16 texels: the recovered face order and orientation,
 /// the whole-cube model error of the decoded planes and the byte counts of the

@@ -9,6 +9,7 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake
 {
+    using Math = System.Math;
     // The tool's speed work: ReadRows has to return exactly the rows the whole-file read
     // would have, and the sidecar reader and the PNG reader have to read back what was
     // written to disk in matching pixels.

@@ -11,6 +11,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake;
 
+using Math = System.Math;
+
 /// <summary>
 /// Roster 16.10 in the Sky v5 recipe: the four sector recipes of the start
 /// region. They load and validate, they cover the region manifest, their

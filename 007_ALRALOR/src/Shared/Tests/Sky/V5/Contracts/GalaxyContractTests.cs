@@ -7,6 +7,7 @@ using ALRALOR.Shared.Sky.V5.Serialization;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Contracts
 {
+    using Math = System.Math;
     [TestFixture]
     public sealed class GalaxyContractTests
     {

@@ -7,6 +7,8 @@ using ALRALOR.Shared.Sky.V5.Generation;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// The lookdev becomes the codec's oracle AND the other way round: the SAME recipe and the SAME face is
 /// baked twice - once in .NET by <see cref="SpectralSkyBaker" />, once in JavaScript by the lookdev's own

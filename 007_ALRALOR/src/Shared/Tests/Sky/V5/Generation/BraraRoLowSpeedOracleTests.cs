@@ -5,6 +5,8 @@ using ALRALOR.Shared.Sky.V5.Generation;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// The review's explicit pole-Doppler controls: the front pole receives the Doppler factor and the back
 /// pole its inverse, and each basis's luminance change there is compared with the review's table at low

@@ -8,6 +8,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Проверки упаковки скоростного разложения кубокарты: цвет покоя и свет при
 /// движении должны восстанавливаться из упакованных данных, а испорченные

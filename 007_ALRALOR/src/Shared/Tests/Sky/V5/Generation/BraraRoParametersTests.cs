@@ -9,6 +9,7 @@ using ALRALOR.Shared.Sky.V5.Serialization;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation
 {
+    using Math = System.Math;
     /// <summary>
     /// Проверки скоростных параметров неба: двоичный кодек и ключи идентичности, проверка диапазонов,
     /// влияние на кадр при 0,9 c вперёд и в покое, сияние по профилям качества, масштаб сияния и

@@ -7,6 +7,8 @@ using static ALRALOR.Tools.SkyBake.SkySpeedData;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Checks that packed star planes keep their temperature and speed accuracy under the GPU's
 /// box mip and bilinear filtering.

@@ -2,6 +2,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;

@@ -9,6 +9,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// What the recipe *looks* like: the star's shader parameters, the scene lighting the star produces,
 /// where the rotated sky puts the nebula, the galaxies and the star, and how the presentation travels

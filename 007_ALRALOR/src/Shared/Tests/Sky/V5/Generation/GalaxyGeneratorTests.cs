@@ -6,6 +6,7 @@ using ALRALOR.Shared.Sky.V5.Contracts;
 using ALRALOR.Shared.Sky.V5.Generation;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation {
+    using Math = System.Math;
     [TestFixture]
     public sealed class GalaxyGeneratorTests {
         /// A region and its sector, derived from the recipe alone.

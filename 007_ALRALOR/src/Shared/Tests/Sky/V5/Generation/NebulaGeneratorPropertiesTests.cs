@@ -4,6 +4,8 @@ using static System.FormattableString;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// SHADERS_SKY_SPECS.md §12.3. Свойства генератора: детерминизм на 16 и 8 бит, все грани без чёрных дыр
 /// из синтетического рецепта, соседние объявленные секторы положительно коррелированы, ⊥ другому региону.

@@ -9,6 +9,8 @@ using ALRALOR.Shared.Sky.V5.Generation;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Pins the C# nebula baker to the Python lookdev reference on the
 /// parameters exported for the shipped configs.

@@ -9,6 +9,7 @@ using ALRALOR.Shared.Sky.V5.Serialization;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation
 {
+    using Math = System.Math;
     /// <summary>The v4 archetypes: the planetary forest of rings, and the cloth that falls through the star's light.</summary>
     [TestFixture]
     public sealed class NebulaV4ArchetypeTests

@@ -12,6 +12,8 @@ using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>Б-002: a resolved 27×9 decomposition basis, its Doppler table and CIE via CMF₃₁ — correctness by independent oracles.</summary>
 [TestFixture]
 public sealed class SkySpectralCieTests

@@ -5,6 +5,8 @@ using ALRALOR.Shared.Sky.V5.Generation;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Each test feeds SpectralDecomposition.Decompose one RGB triple of line light and one of
 /// continuum, and reads back six coefficients: three line weights in slots 0-2, then three body

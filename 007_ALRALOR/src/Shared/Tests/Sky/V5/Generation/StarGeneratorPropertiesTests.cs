@@ -3,6 +3,8 @@ using ALRALOR.Shared.Sky.V5.Generation;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 /// <summary>
 /// Properties of the star pass, checked on synthetic catalogues so the inputs are ours. Mip levels
 /// conserve star flux; brighter stars are LARGER sharp disks without a halo; two bakes of one recipe

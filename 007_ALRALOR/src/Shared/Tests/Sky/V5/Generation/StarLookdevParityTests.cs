@@ -1,5 +1,7 @@
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
+using Math = System.Math;
+
 using System.Collections.Concurrent;
 using System.Linq;
 using NUnit.Framework;

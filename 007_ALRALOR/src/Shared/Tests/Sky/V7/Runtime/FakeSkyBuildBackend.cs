@@ -7,6 +7,7 @@ using ALRALOR.Shared.Sky.V7.Runtime;
 
 namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
 {
+    using Math = System.Math;
     /// <summary>Детерминированный бэкенд без GPU и графического API.</summary>
     class FakeSkyBuildBackend :
         ISkyBuildBackend, ISkyResidentBuildBackend

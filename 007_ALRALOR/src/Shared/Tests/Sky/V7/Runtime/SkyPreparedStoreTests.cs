@@ -14,6 +14,8 @@ using ALRALOR.Shared.Tests.Sky.V7.Cells;
 
 namespace ALRALOR.Shared.Tests.Sky.V7.Runtime;
 
+using Math = System.Math;
+
 /// <summary>
 /// SkyPreparedStore — владелец подготовленных небес. Построение идёт через фейковый backend,
 /// входы — через фейковый источник, время — синтетическое.
