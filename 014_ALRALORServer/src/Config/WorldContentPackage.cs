@@ -124,6 +124,53 @@ public sealed class WorldContentPackage
         return passport;
     }
 
+    /// <summary>
+    /// Opens the package at <paramref name="root"/>: reads the passport, captures every file of
+    /// <c>configs/</c> once and checks the captured bytes against the passport digest. The result
+    /// serves the captured bytes only.
+    /// </summary>
+    public static WorldContentPackage Read(WorldContentRoot root)
+    {
+        ArgumentNullException.ThrowIfNull(root);
+        var passportPath = Path.Combine(root.DirectoryPath, PassportFileName);
+        if (!File.Exists(passportPath))
+            throw new WorldContentPackageException("passport", PassportFileName, "паспорт пакета отсутствует.");
+        string revision, sha256;
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllBytes(passportPath));
+            var passportRoot = document.RootElement;
+            if (passportRoot.ValueKind != JsonValueKind.Object
+                || passportRoot.EnumerateObject().Count() != 2
+                || !passportRoot.TryGetProperty("revision", out var revisionNode)
+                || !passportRoot.TryGetProperty("sha256", out var shaNode)
+                || revisionNode.ValueKind != JsonValueKind.String
+                || shaNode.ValueKind != JsonValueKind.String)
+                throw new WorldContentPackageException("passport", PassportFileName, "ожидается объект {revision, sha256}.");
+            revision = revisionNode.GetString()!;
+            sha256 = shaNode.GetString()!;
+        }
+        catch (Exception exception) when (exception is JsonException or IOException)
+        {
+            throw new WorldContentPackageException("passport", PassportFileName, exception.Message, exception);
+        }
+        if (!IsLowerHex(revision, 40))
+            throw new WorldContentPackageException("passport", PassportFileName, "revision должна быть полным 40-символьным lowercase Git SHA.");
+        if (!IsLowerHex(sha256, 64))
+            throw new WorldContentPackageException("passport", PassportFileName, "sha256 должен быть 64 lowercase hex.");
+
+        var files = CaptureConfigs(root);
+        var digest = ComputeDigest(files);
+        if (digest != sha256)
+            throw new WorldContentPackageException("passport", PassportFileName,
+                $"sha256 паспорта {sha256} не совпадает с содержимым configs/ ({digest}).");
+        var snapshot = WorldContentRoot.Snapshot(root.DirectoryPath, files.ToDictionary(
+            file => Path.GetFullPath(Path.Combine(root.DirectoryPath, file.Key.Replace('/', Path.DirectorySeparatorChar))),
+            file => file.Value,
+            StringComparer.Ordinal));
+        return new WorldContentPackage(new WorldContentPassport(revision, sha256), snapshot);
+    }
+
     private static bool IsLowerHex(string value, int length) =>
         value.Length == length && value.All(c => c is (>= '0' and <= '9') or (>= 'a' and <= 'f'));
 

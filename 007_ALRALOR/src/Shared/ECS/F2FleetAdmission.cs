@@ -101,7 +101,7 @@ public static class F2FleetAdmission
             var component = entity.powerThermalRuntime;
             // Only reconciliations that took an action are counted.
             if (component.Store.Reconcile(component.Key, entity, nowUnixMs)
-                != F2Reconciliation.NoAction) captured++;
+                != F2HangarAction.None) captured++;
         }
         return captured;
     }

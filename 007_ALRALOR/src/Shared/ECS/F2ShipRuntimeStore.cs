@@ -82,7 +82,7 @@ namespace ALRALOR.Shared.ECS
                 // This overrides any limiting reason already written for the channel. It applies
                 // only without response delay, with no thermal latch, and when the module is not
                 // Reliable.
-                if (profile.ResponseDelayTicks == 0 && wear.ThermalLatch == F2ThermalLatch.None && wear.Durability != F2LifeClass.Reliable) readout.LimitReasons[c] = "durability-failure";
+                if (profile.ResponseDelayTicks == 0 && wear.ThermalLatch == F2ThermalLatch.None && wear.Durability != F2DurabilityStatus.Running) readout.LimitReasons[c] = "durability-failure";
             }
             var tickIndex = (long)state.tickIndex;
             var modules = entry.Durability.Modules;
@@ -217,7 +217,7 @@ namespace ALRALOR.Shared.ECS
             // Without options, the availability vector from before the replacement is kept.
             // Governor was just assigned, so GovernorVerified is already false when it is passed
             // in here.
-            if (options != null) entry.Availability = F2FlightAvailability.Compute(entry.Profile, entry.Governor, entry.GovernorVerified, entry.Adapter, options.Environment, options.RequestedMode, requirementMultipliers: null);
+            if (options != null) entry.Availability = F2FlightAvailability.Compute(entry.Profile, entry.Governor, entry.GovernorVerified, entry.Adapter, options.Environment, options.RequestedMode, demandJ: null);
             entry.Version++;
         }
         public IReadOnlyList<F2RuntimeKey> Keys(string sessionGeneration) =>
@@ -429,7 +429,7 @@ namespace ALRALOR.Shared.ECS
             var options = world.F2Adapter;
             // Код F2.3e: первая доступность — с окружения мира.
             if (active.Ring != null) { AnnouncedFor(key, options.RequestedMode, options.Environment); return; }
-            active.Availability = F2FlightAvailability.Compute(active.Profile, active.Governor, active.GovernorVerified, active.Adapter, options.Environment, options.RequestedMode, requirementMultipliers: null);
+            active.Availability = F2FlightAvailability.Compute(active.Profile, active.Governor, active.GovernorVerified, active.Adapter, options.Environment, options.RequestedMode, demandJ: null);
         }
         public void EnsureBindable(GameWorld world, F2RuntimeKey key)
         {

@@ -46,7 +46,7 @@ namespace ALRALOR.Shared.ECS
             ship.TurnDirection = entity.hasTurnDir ? entity.turnDir.Value : 1;
             ship.CollisionStunSeconds = entity.hasCollisionStun ? entity.collisionStun.TimeLeft_s : 0f;
             ship.CollisionEnergyJ = entity.hasCollisionStun ? entity.collisionStun.CollisionEnergy_J : 0f;
-            var docked = entity.hasLocationContext && entity.locationContext.State != Components.LocationState.Space;
+            var docked = entity.hasLocationContext && entity.locationContext.State != Components.LocationState.InFlight;
             ship.Pose = new PersonalShipPose(sectorId, entity.transform2D.Position.X, entity.transform2D.Position.Y, entity.transform2D.Rotation, entity.velocity.Linear.X, entity.velocity.Linear.Y, entity.velocity.Angular, docked, docked ? entity.locationContext.StationIdOrZero : 0);
             ship.MapVersion = 2;
             // ControlVersion НЕ оборачивается тут: это флот целиком, а не один борт.

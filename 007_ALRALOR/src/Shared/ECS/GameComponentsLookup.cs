@@ -56,6 +56,13 @@ namespace ALRALOR.Shared.ECS
         public const int TotalComponents = 37;
 
         /// <summary>
+        /// Names the systems use for indices above: Stationary is the stationary tag, Destructible the
+        /// docking lock (a frozen ship is left to the docking system).
+        /// </summary>
+        public const int Stationary = StationaryEntity;
+        public const int Destructible = DockingLock;
+
+        /// <summary>
         /// Names are listed in index order and read by ContextInfo.
         /// </summary>
         public static readonly string[] componentNames = {

@@ -748,12 +748,12 @@ namespace ALRALOR.Shared.ECS
             get { return (LocationContextComponent)GetComponent(22); }
         }
 
-        public void AddLocationContext(LocationState state, int stationIdOrZero, double enteredStateAtMs)
+        public void AddLocationContext(LocationState state, int stationId, double timestamp)
         {
             var comp = CreateComponent<LocationContextComponent>(22);
             comp.State = state;
-            comp.StationIdOrZero = stationIdOrZero;
-            comp.EnteredStateAtMs = enteredStateAtMs;
+            comp.StationIdOrZero = stationId;
+            comp.EnteredStateAtMs = timestamp;
             // ADR-028 §2.1: AddLocationContext всегда ставит undockHeading = null.
             comp.UndockHeading = null;
             AddComponent(22, comp);
@@ -764,7 +764,7 @@ namespace ALRALOR.Shared.ECS
         // вместо Remove+Add.
         public void ReplaceLocationContext(
             LocationState state,
-            int stationIdOrZero,
+            int stationId,
             double enteredStateAtMs,
             NavigationTargetResolution undockHeading = null)
         {
@@ -772,7 +772,7 @@ namespace ALRALOR.Shared.ECS
             // state, station and timestamps change together rather than in several steps.
             var comp = (LocationContextComponent)GetComponent(22);
             comp.State = state;
-            comp.StationIdOrZero = stationIdOrZero;
+            comp.StationIdOrZero = stationId;
             comp.EnteredStateAtMs = enteredStateAtMs;
             // ADR-028 §2.1: undockHeading в контексте → новое значение.
             comp.UndockHeading = undockHeading;

@@ -44,6 +44,9 @@ namespace ALRALOR.Shared.ECS
         private static IMatcher<GameEntity> _stationProximity;
         private static IMatcher<GameEntity> _decoration;
         private static IMatcher<GameEntity> _dockingLock;
+        private static IMatcher<GameEntity> _powerThermalRuntime;
+        private static IMatcher<GameEntity> _exemptFromToroidalWrap;
+        private static IMatcher<GameEntity> _none;
 
         /// <summary>
         /// The matcher's index is 0. If the component list is reordered, every number below must be
@@ -142,6 +145,32 @@ namespace ALRALOR.Shared.ECS
 
         public static IMatcher<GameEntity> DockingLock =>
             _dockingLock ?? (_dockingLock = Matcher<GameEntity>.AllOf(29));
+
+        public static IMatcher<GameEntity> PowerThermalRuntime =>
+            _powerThermalRuntime ?? (_powerThermalRuntime = Matcher<GameEntity>.AllOf(36));
+
+        /// <summary>
+        /// Names the systems use for the matchers above: a ship is an entity with a ShipConfig, player
+        /// presence is PlayerOwned, a docked or docking-locked ship holds the DockingLock, and Destroyed
+        /// stands for the stationary tag (a stationary entity is never respawned).
+        /// </summary>
+        public static IMatcher<GameEntity> Ship => ShipConfig;
+        public static IMatcher<GameEntity> PlayerPresence => PlayerOwned;
+        public static IMatcher<GameEntity> Docked => DockingLock;
+        public static IMatcher<GameEntity> DockingLockFlag => DockingLock;
+        public static IMatcher<GameEntity> Destroyed => StationaryEntity;
+
+        /// <summary>Stationary and docking-locked entities stay where they are.</summary>
+        public static IMatcher<GameEntity> ExemptFromToroidalWrap =>
+            _exemptFromToroidalWrap ?? (_exemptFromToroidalWrap = Matcher<GameEntity>.AnyOf(13, 29));
+
+        /// <summary>
+        /// Projectiles, expiry and death have no component in this game, so these name no index and
+        /// exclude nothing in NoneOf.
+        /// </summary>
+        public static IMatcher<GameEntity> Projectile => _none ?? (_none = Matcher<GameEntity>.AllOf(new int[0]));
+        public static IMatcher<GameEntity> Expired => Projectile;
+        public static IMatcher<GameEntity> Dead => Projectile;
 
         /// <summary>
         /// These helpers build a new matcher on every call, without caching. Callers that run each

@@ -55,6 +55,25 @@ public readonly struct FieldContribution
     public ResistanceContribution? Resistance { get; }
     public DustContribution? Dust { get; }
     public EmStormContribution? EmStorm { get; }
+    /// <summary>
+    /// The family value is scaled by the weight; only the field's own family gets a sub-contribution,
+    /// and none at all when the weight is not positive.
+    /// </summary>
+    internal FieldContribution(in CompiledField field, FieldGeometry geometry, double weight, Math.Vector2 direction)
+    {
+        FieldId = field.Id; Family = field.Family; Geometry = geometry; Weight01 = weight;
+        Thermal = null; Wind = null; Resistance = null; Dust = null; EmStorm = null;
+        if (weight <= 0d) return;
+        double value = field.Value * weight;
+        switch (field.Family)
+        {
+            case FieldFamily.Thermal: Thermal = new ThermalContribution(value); break;
+            case FieldFamily.SolarWind: Wind = new WindContribution(value, direction); break;
+            case FieldFamily.ResistiveMedium: Resistance = new ResistanceContribution(value); break;
+            case FieldFamily.Dust: Dust = new DustContribution(value); break;
+            case FieldFamily.EmStorm: EmStorm = new EmStormContribution(value); break;
+        }
+    }
 }
 
 public static class FieldGeometrySampler

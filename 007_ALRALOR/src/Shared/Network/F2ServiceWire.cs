@@ -39,7 +39,7 @@ public static class F2ServiceWire
 		// below 1 restricts.
 		bool unknown = channels.Length == 0 || channels.All(v => v == 0);
 		bool restricted = channels.Any(v => v < 1);
-		result.State = failed ? FleetShipF2StateProto.Failed : unknown ? FleetShipF2StateProto.Unknown : restricted ? FleetShipF2StateProto.Restricted : FleetShipF2StateProto.Normal;
+		result.State = failed ? FleetShipF2StateProto.FleetShipF2StateNeedsRepair : unknown ? FleetShipF2StateProto.FleetShipF2StateNoPropulsion : restricted ? FleetShipF2StateProto.FleetShipF2StateLimited : FleetShipF2StateProto.FleetShipF2StateOk;
 		// Empty and idle reasons are dropped, and repeats are collapsed in first-seen order.
 		result.Reasons.AddRange(readout.LimitReasons.Where(r => !string.IsNullOrEmpty(r) && r != "idle").Distinct());
 		return result;

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Google.Protobuf;
+using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.PowerThermal;
 using ALRALOR.Shared.PowerThermal.Flight;
 using ALRALOR.Shared.Proto;

@@ -572,7 +572,7 @@ namespace ALRALOR.Shared.PowerThermal
                 foreach (var decision in decisions) if (declaredIds.Contains(decision.moduleId) && decision.reason != "idle") eventDirection[decision.moduleId] = decision.reason;
                 var next = GovernorSchemaV03.Copy(state); next.tickIndex = state.tickIndex + 1d; next.effectiveMode = mode.effectiveMode; next.requestedMode = tick.requestedMode; next.quietEntryTemperatureK = mode.quietEntryTemperatureK; next.quietHoldTemperatureK = mode.quietHoldTemperatureK; next.modeLatches = new GovernorStateModeLatchesV03 { shipColdProtection = mode.shipColdProtection, quietColdCooling = mode.quietColdCooling };
                 var stages = GovernorSchemaV03.Stages; var selected = new List<string>(); var latches = new GovernorStateStageLatchesV03[stages.Length];
-                for (int i = 0; i < stages.Length; i++) { latches[i] = new GovernorStateStageLatchesV03 { id = stages[i], active = activeStages.Contains(stages[i]) }; if (activeStages.Contains(stages[i])) selected.Add(stages[i]); }
+                for (int i = 0; i < stages.Length; i++) { latches[i] = new GovernorStateStageLatchesV03 { id = (string)stages[i], active = activeStages.Contains((string)stages[i]) }; if (activeStages.Contains((string)stages[i])) selected.Add((string)stages[i]); }
                 next.stageLatches = latches;
                 var bankLatches = new GovernorStateBankLatchesV03[bufferEnergy.Length];
                 // A bank latch records "in" over "out". Both cannot be set, because of the
@@ -598,7 +598,7 @@ namespace ALRALOR.Shared.PowerThermal
                 var audit = GovernorConservationV03.Audit(entries, changes);
                 var work = new List<EnergyAmountV03>(); foreach (var p in packages) work.Add(new EnergyAmountV03 { id = p.moduleId, energyJ = p.usefulOutputJ }); foreach (var s in profile.electrical.sources) { actual.TryGetValue(s.id, out var a); work.Add(new EnergyAmountV03 { id = s.moduleId, energyJ = a != null ? a.generatedJ : 0d }); } WorkEvidence = GovernorSeqV03.SortOrdinal(work, x => x.id); execution.Add("stage-9-commit");
                 var orderedOutward = GovernorSeqV03.SortOrdinal(outward, x => x.id); for (int i = 0; i < orderedOutward.Length; i++) orderedOutward[i] = CopyPath(orderedOutward[i]);
-                var orderedStages = new string[stages.Length]; for (int i = 0; i < stages.Length; i++) orderedStages[i] = stages[i];
+                var orderedStages = new string[stages.Length]; for (int i = 0; i < stages.Length; i++) orderedStages[i] = (string)stages[i];
                 return new GovernorTickResultV03 { state = next, packages = GovernorSeqV03.SortOrdinal(packages, x => x.moduleId), ledger = new GovernorLedgerV03 { entries = GovernorSeqV03.SortOrdinal(entries, x => x.id), outward = orderedOutward, energyResidualJ = audit.energyResidualJ, energyThroughputJ = audit.energyThroughputJ, resources = audit.resources }, decisions = GovernorSeqV03.SortOrdinal(decisions, x => x.id), trace = new GovernorTickTraceV03 { tickIndex = state.tickIndex, stages = orderedStages, executionOrder = execution.ToArray(), allocatorCalls = allocatorCalls.ToArray(), compatibilityChecks = Sum(allocatorCalls, x => x.compatibilityChecks), allocationVisits = Sum(allocatorCalls, x => x.allocationVisits), electricalDispatchCount = dispatchCount, actualFailureChecks = protection.actualFailureChecks } };
             }
             public void PreparePlans()

@@ -41,10 +41,10 @@ namespace ALRALOR.Shared.Proto {
     private pb::ByteString descriptorSha256_ = pb::ByteString.Empty;
 
     /// <summary>
-    /// The default is F2ProfileUseShadow because that member has numeric value zero; a binding that
-    /// never sets Use reads back as shadow.
+    /// The default is F2ProfileUseUnspecified because that member has numeric value zero; a binding that
+    /// never sets Use reads back as unspecified.
     /// </summary>
-    private global::ALRALOR.Shared.Proto.F2ProfileUseProto use_ = global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseShadow;
+    private global::ALRALOR.Shared.Proto.F2ProfileUseProto use_ = global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseUnspecified;
 
     private global::ALRALOR.Shared.Proto.F2FlightScheduleProto initialFlight_;
 
@@ -187,7 +187,7 @@ namespace ALRALOR.Shared.Proto {
       if (DescriptorSha256.Length != 0) hash ^= DescriptorSha256.GetHashCode();
       // Fields at their default are left out of the hash, matching the rule that defaults are not
       // serialized.
-      if (Use != global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseShadow) hash ^= Use.GetHashCode();
+      if (Use != global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseUnspecified) hash ^= Use.GetHashCode();
       if (initialFlight_ != null) hash ^= InitialFlight.GetHashCode();
       if (IntentHighWater != 0UL) hash ^= IntentHighWater.GetHashCode();
       if (InitialBaseTick != 0UL) hash ^= InitialBaseTick.GetHashCode();
@@ -222,7 +222,7 @@ namespace ALRALOR.Shared.Proto {
         output.WriteRawTag(26);
         output.WriteBytes(DescriptorSha256);
       }
-      if (Use != global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseShadow) {
+      if (Use != global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseUnspecified) {
         output.WriteRawTag(56);
         output.WriteEnum((int) Use);
       }
@@ -259,7 +259,7 @@ namespace ALRALOR.Shared.Proto {
       if (DescriptorSha256.Length != 0) {
         size += 1 + pb::CodedOutputStream.ComputeBytesSize(DescriptorSha256);
       }
-      if (Use != global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseShadow) {
+      if (Use != global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseUnspecified) {
         size += 1 + pb::CodedOutputStream.ComputeEnumSize((int) Use);
       }
       if (initialFlight_ != null) {
@@ -293,7 +293,7 @@ namespace ALRALOR.Shared.Proto {
       if (other.DescriptorSha256.Length != 0) {
         DescriptorSha256 = other.DescriptorSha256;
       }
-      if (other.Use != global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseShadow) {
+      if (other.Use != global::ALRALOR.Shared.Proto.F2ProfileUseProto.F2ProfileUseUnspecified) {
         Use = other.Use;
       }
       // The nested schedule is merged field by field into the existing one rather than replaced.

@@ -59,7 +59,7 @@ public static class FieldCheckpointWire
             // The layout is an 8-byte header (shape and body length), then a body of 16, 24 or 32
             // bytes. Read depends on these exact lengths.
             writer.Write((int)state.Shape);
-            writer.Write(state.Shape == FieldShapeKind.Disk ? 16 : state.Shape == FieldShapeKind.Annulus ? 24 : 32);
+            writer.Write(state.Shape == FieldShapeKind.Circle ? 16 : state.Shape == FieldShapeKind.Annulus ? 24 : 32);
             if (state.Shape == FieldShapeKind.Strip)
             {
                 writer.Write(state.StripDeltaXM);

@@ -4,10 +4,10 @@ using System.IO;
 namespace ALRALOR.Shared.Tests;
 
 /// <summary>Пути к файлам для тестов: каталог сборки тестов и корень репозитория, найденный
-/// по первому предку от AppContext.BaseDirectory, содержащему U2.sln.</summary>
+/// по первому предку от AppContext.BaseDirectory, содержащему ALRALOR.sln.</summary>
 static class SectorTestPaths
 {
-    private const string RepoRootMarker = "U2.sln";
+    private const string RepoRootMarker = "ALRALOR.sln";
 
     /// <summary>Боевой перекресток: configs/sectors/perekrestok.json.</summary>
     internal static string CommittedPerekrestokJson
@@ -28,7 +28,7 @@ static class SectorTestPaths
             directory = directory.Parent;
         }
 
-        // Null means the root was reached without finding U2.sln.
+        // Null means the root was reached without finding ALRALOR.sln.
         if (directory is null)
         {
             throw new InvalidOperationException($"Не найден корень репозитория (маркер {RepoRootMarker}) при восхождении от {AppContext.BaseDirectory}. Тесты, читающие файлы из дерева репозитория, работать не могут — чини раскладку сборки, а не отключай проверки.");

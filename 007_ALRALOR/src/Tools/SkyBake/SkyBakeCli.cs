@@ -355,8 +355,7 @@ public static class SkyBakeCli
                     // the seam is within tolerance.
                     bool inTolerance = seam.MeanAll <= 1.0 && seam.MaxOutside <= 3;
                     stdout.WriteLine(FormattableString.Invariant(
-                        $"[speed-seam] {sector.SectorKey}: среднее {seam.MeanAll:F3} (вне звёзд {seam.MeanOutside:F3}), " +
-                        $"наибольшее вне звёзд {seam.MaxOutside} (всего {seam.MaxAll}) — {(inTolerance ? "в допуске" : "вне допуска")}"));
+                        $"[speed-seam] {sector.SectorKey}: среднее {seam.MeanAll:F3} (вне звёзд {seam.MeanOutside:F3}), наибольшее вне звёзд {seam.MaxOutside} (всего {seam.MaxAll}) — {(inTolerance ? "в допуске" : "вне допуска")}"));
                     Peak(stdout);
                     return 0;
                 }
@@ -454,8 +453,7 @@ public static class SkyBakeCli
             // 3.00 GiB.
             double peakGib = result.PeakWorkingSetBytes / 1_073_741_824.0;
             stdout.WriteLine(FormattableString.Invariant(
-                $"[skybake] {sector.SectorKey}: готово за {result.TotalSeconds:F1} с (запекание {result.BakeSeconds:F1} с), " +
-                $"пик памяти {peakGib:F2} ГиБ"));
+                $"[skybake] {sector.SectorKey}: готово за {result.TotalSeconds:F1} с (запекание {result.BakeSeconds:F1} с), пик памяти {peakGib:F2} ГиБ"));
             foreach (string file in result.Files)
             {
                 stdout.WriteLine("  " + file);

@@ -518,9 +518,9 @@ namespace ALRALOR.Tools.SkyBake
                 if (Str(root, "format") != DataFormat) errors.Add("format must be '" + DataFormat + "'");
                 // A bakeKey that is present but not an object reads as null through Str and fails
                 // this check.
-                if (!root.TryGetProperty("bakeKey", out var bakeKey) || Str(bakeKey, "generatorVersion") != SkyGenerationInput.CelestialObjectsGeneratorVersion)
+                if (!root.TryGetProperty("bakeKey", out var bakeKey) || Str(bakeKey, "generatorVersion") != SkyCelestialVersions.Generator)
                 {
-                    errors.Add("bakeKey.generatorVersion must be '" + SkyGenerationInput.CelestialObjectsGeneratorVersion + "'");
+                    errors.Add("bakeKey.generatorVersion must be '" + SkyCelestialVersions.Generator + "'");
                 }
 
                 if (root.TryGetProperty("maps", out _)) errors.Add("maps are not part of the data: planets and rings are drawn from shader parameters");

@@ -104,9 +104,7 @@ public static class SkySpeedDeliver
         }
         string suffix = verifyOnly ? " — только проверка, ничего не записано" : "";
         log?.WriteLine(FormattableString.Invariant(
-            $"[speed-deliver] {file.SectorKey}: H1, " +
-            $"плоскостей 4 ({bytes} Б, на месте {keptPlanes}), " +
-            $"данные {dataBytes.Length} Б{suffix}"));
+            $"[speed-deliver] {file.SectorKey}: H1, плоскостей 4 ({bytes} Б, на месте {keptPlanes}), данные {dataBytes.Length} Б{suffix}"));
         return new SkySpeedDeliverResult { Files = files, PlaneBytes = bytes, PlanesKept = keptPlanes };
     }
 

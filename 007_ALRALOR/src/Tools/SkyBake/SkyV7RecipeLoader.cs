@@ -80,7 +80,7 @@ public static class SkyV7RecipeLoader
 
         // The hash is taken over the sector file's own bytes, not the recipe's, and the stored
         // path is absolute even when a relative path was passed in.
-        return new SkyV7SectorFile(recipe, input, System.IO.Path.GetFullPath(path), SkyRecipeJson.TextSha256(bytes));
+        return new SkyV7SectorFile(recipe, input, System.IO.Path.GetFullPath(path), SkyTextContentHash.Sha256(bytes));
     }
 
     /// <summary>

@@ -89,7 +89,7 @@ namespace ALRALOR.Shared.ECS.Systems
 
             // Offers are dropped when the player leaves or spawns, so stale station offers never
             // carry over. Any other state leaves them untouched.
-            if (location.State == LocationState.Undocking || location.State == LocationState.Spawned)
+            if (location.State == LocationState.Undocking || location.State == LocationState.InFlight)
             {
                 if (playerEntity.hasAvailableContracts)
                 {

@@ -15,8 +15,8 @@ namespace ALRALOR.Shared.ECS.Systems
         public RadialSoftWallReturnSystem(
             GameContext context,
             RadialSoftWallConfig config,
-            float speedOfLight_mps,
-            float deltaTime)
+            float maxSpeedOverload_mps,
+            float simulationTickSeconds)
         {
             if (context == null)
             {
@@ -38,8 +38,8 @@ namespace ALRALOR.Shared.ECS.Systems
 
             _context = context;
             _config = config;
-            _speedOfLight_mps = speedOfLight_mps;
-            _deltaTime = deltaTime;
+            _speedOfLight_mps = maxSpeedOverload_mps;
+            _deltaTime = simulationTickSeconds;
         }
 
         public void Execute()

@@ -168,8 +168,8 @@ namespace ALRALOR.Shared.ECS.Systems
             // Mass 1e15 keeps the station effectively immovable when ships collide with it.
             stationEntity.AddMass(1e15f, 1e15f);
             stationEntity.AddShipConfig(Ships.ShipConfig.StationLargePreset(
-                initialSpeedCap: 100f,
-                initialAccelMax: 100f));
+                lengthM: 100f,
+                widthM: 100f));
             stationEntity.AddHealth(1_000_000f, 1_000_000f);
             stationEntity.AddStationary();
             stationEntity.AddStationConfig(
@@ -283,8 +283,8 @@ namespace ALRALOR.Shared.ECS.Systems
             e.AddMomentum(Shared.Math.Vector2.Zero, 0f);
             e.AddMass(1e15f, 1e15f);
             e.AddShipConfig(Ships.ShipConfig.AbandonedPlatformPreset(
-                initialSpeedCap: 1000f,
-                initialAccelMax: 1000f));
+                lengthM: 1000f,
+                widthM: 1000f));
             e.AddHealth(500_000f, 500_000f);
             e.AddStationary();
             e.AddAbandonedPlatform(data.Position, data.Rotation_deg, data.Size_m);
@@ -300,8 +300,8 @@ namespace ALRALOR.Shared.ECS.Systems
             e.AddMomentum(Shared.Math.Vector2.Zero, 0f);
             e.AddMass(1e15f, 1e15f);
             e.AddShipConfig(Ships.ShipConfig.CargoDecorationPreset(
-                initialSpeedCap: 300f,
-                initialAccelMax: 80f));
+                lengthM: 300f,
+                widthM: 80f));
             e.AddHealth(500_000f, 500_000f);
             e.AddStationary();
             e.AddDecoration(data.Id, data.Position, data.Rotation_deg, data.VisualProfile, data.Size_m);

@@ -25,11 +25,11 @@ namespace ALRALOR.Shared.ECS.Systems
 
         public SoftWallReturnSystem(
             GameContext context,
-            float worldWidth_m,
-            float worldHeight_m,
+            float halfExtentX_m,
+            float halfExtentY_m,
             SoftWallConfig config,
-            float deltaTime,
-            float speedOfLight_mps)
+            float simulationTickSeconds,
+            float maxSpeedOverload_mps)
         {
             if (config == null)
                 throw new ArgumentNullException(nameof(config),
@@ -43,11 +43,11 @@ namespace ALRALOR.Shared.ECS.Systems
             _context = context;
             // Extents are halved because positions are measured from the world center: a 10000 m
             // wide world gives ±5000 m.
-            _halfWidth = worldWidth_m / 2f;
-            _halfHeight = worldHeight_m / 2f;
+            _halfWidth = halfExtentX_m / 2f;
+            _halfHeight = halfExtentY_m / 2f;
             _config = config;
-            _deltaTime = deltaTime;
-            _speedOfLight_mps = speedOfLight_mps;
+            _deltaTime = simulationTickSeconds;
+            _speedOfLight_mps = maxSpeedOverload_mps;
         }
 
         public void Execute()

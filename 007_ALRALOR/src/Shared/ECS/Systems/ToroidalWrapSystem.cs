@@ -20,11 +20,11 @@ namespace ALRALOR.Shared.ECS.Systems
         private readonly float _halfWidth;
         private readonly float _halfHeight;
 
-        public ToroidalWrapSystem(GameContext context, float worldWidth_m, float worldHeight_m)
+        public ToroidalWrapSystem(GameContext context, float halfExtentX_m, float halfExtentY_m)
         {
             _context = context;
-            _halfWidth = worldWidth_m / 2f;
-            _halfHeight = worldHeight_m / 2f;
+            _halfWidth = halfExtentX_m / 2f;
+            _halfHeight = halfExtentY_m / 2f;
         }
 
         public void Execute()

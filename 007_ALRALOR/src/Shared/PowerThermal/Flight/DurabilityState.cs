@@ -105,7 +105,7 @@ public static class F2ModuleMiniPanelModel
         else if (m.ThermalLatch != F2ThermalLatch.None)
         {
             result.Diagnostic = F2PanelDiagnostic.Failure;
-            result.Cause = m.ThermalLatch == F2ThermalLatch.Hot ? F2DurabilityCause.TooHot : F2DurabilityCause.TooCold;
+            result.Cause = m.ThermalLatch == F2ThermalLatch.Hot ? F2DurabilityCause.Overheat : F2DurabilityCause.Frozen;
         }
 
         if (available)
@@ -127,7 +127,7 @@ public static class F2ModuleMiniPanelModel
                 // Any out-of-range value that is not above the hot limit is reported as too cold,
                 // with the cold threshold.
                 var hot = t0 > p.RestartHotK;
-                result.Action = hot ? F2PanelAction.TooHot : F2PanelAction.TooCold;
+                result.Action = hot ? F2PanelAction.CoolDown : F2PanelAction.WarmUp;
                 result.ThresholdK = hot ? p.RestartHotK : p.RestartColdK;
                 return result;
             }

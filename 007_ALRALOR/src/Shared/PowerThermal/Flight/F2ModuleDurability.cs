@@ -117,7 +117,7 @@ public static class F2ModuleDurability
                 if (!p.IsVital && m.Durability == F2DurabilityStatus.Running && m.R < 0.0)
                 {
                     m.Durability = F2DurabilityStatus.EmergencyStopped;
-                    m.Cause = hit == F2ThermalLatch.Hot ? F2DurabilityCause.ThermalHot : F2DurabilityCause.ThermalCold;
+                    m.Cause = hit == F2ThermalLatch.Hot ? F2DurabilityCause.Overheat : F2DurabilityCause.Frozen;
                     m.NextAttemptTick = tick + c;
                 }
             }

@@ -92,7 +92,7 @@ public sealed class F2ModuleDurabilityStateV1
                 ModuleId = module.ModuleId,
                 R = restartInoperable ? -module.EmergencyDepthFraction : r,
                 Durability = restartInoperable ? F2DurabilityStatus.Inoperable : F2DurabilityStatus.Running,
-                Cause = restartInoperable ? F2DurabilityCause.RestartMarginExhausted : F2DurabilityCause.None,
+                Cause = restartInoperable ? F2DurabilityCause.Wear : F2DurabilityCause.None,
                 RngState = F2DurabilityRng.ModuleSeed(durabilitySeed, module.ModuleId),
             };
         }).ToArray();

@@ -10,6 +10,8 @@ using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.Fields;
 
 namespace ALRALOR.Shared.Tests.Config;
+using Server = ALRALOR.Server;
+using ECS = ALRALOR.Shared.ECS;
 
 [NUnit.Framework.TestFixture]
 public sealed class AsteroidAreaConfigTests

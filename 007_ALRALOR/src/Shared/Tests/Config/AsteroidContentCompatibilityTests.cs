@@ -8,7 +8,6 @@ using ALRALOR.Server.Config;
 using ALRALOR.Shared.Config;
 using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.ECS.Serialization;
-using ALRALOR.Shared.F2;
 using ALRALOR.Shared.Math;
 using ALRALOR.Shared.Paint;
 
@@ -193,7 +192,7 @@ public sealed class AsteroidContentCompatibilityTests
 
         // Entities are sorted by creationIndex so index i pairs with the i-th asteroid the head
         // factory produced; any reordering in generation fails the per-field checks.
-        var world = new GameWorld(config, 1f / 30f, listenServer: false);
+        var world = new GameWorld(config, 1f / 30f, enableCollisions: false);
         var actual = world.GetAllEntities()
             .Where(e => e.hasAsteroid)
             .OrderBy(e => e.creationIndex)

@@ -86,7 +86,7 @@ public class ContractOfferCatalogTests
         Assert.That(File.Exists(path), Is.False, "Предусловие: файла нет.");
 
         var error = Assert.Throws<ArgumentException>(() =>
-            ContractOfferCatalogLoader.LoadFromFile(path, artPath: null));
+            ContractOfferCatalogLoader.LoadFromFile(path, root: null));
         Assert.Multiple(() =>
         {
             // The message is compared against the full path, so the loader must report the
@@ -111,7 +111,7 @@ public class ContractOfferCatalogTests
             File.WriteAllText(path, "{ \"schemaVersion\": 1, \"cardScu\": ");
 
             var error = Assert.Throws<ArgumentException>(() =>
-                ContractOfferCatalogLoader.LoadFromFile(path, artPath: null));
+                ContractOfferCatalogLoader.LoadFromFile(path, root: null));
             Assert.Multiple(() =>
             {
                 Assert.That(error!.Message, Does.Contain(Path.GetFullPath(path)),

@@ -33,7 +33,7 @@ public class GalaxyConfigLoaderTests
     [Test]
     public void PackageManifestAtAnotherDepthStillResolvesSectorsFromConfigs()
     {
-        using var package = new WorldContentTestPackage(includeNativeA: false);
+        using var package = new WorldContentTestPackage(setEnvironment: false);
         var configs = new WorldContentRoot(package.DirectoryPath);
         Directory.CreateDirectory(configs.Resolve("alternate/region"));
         // The manifest moves two levels deep, so a sector path resolved next to the manifest would
@@ -50,7 +50,7 @@ public class GalaxyConfigLoaderTests
     [Test]
     public void PackageRejectsSectorFileOutsideConfigs()
     {
-        using var package = new WorldContentTestPackage(includeNativeA: false);
+        using var package = new WorldContentTestPackage(setEnvironment: false);
         var configs = new WorldContentRoot(package.DirectoryPath);
         var manifestPath = configs.Resolve("galaxy/nachalo.json");
         // The copy sits in the package directory itself, one level above the content root the

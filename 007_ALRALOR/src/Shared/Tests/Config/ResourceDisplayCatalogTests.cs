@@ -70,7 +70,7 @@ namespace ALRALOR.Shared.Tests.Config
             // Looked up by reflection, so a missing catalog fails at run time rather than at
             // build. It must sit in the assembly holding CargoBayInvariants and expose a public
             // static GetName(string).
-            System.Type type = typeof(CargoBayInvariants).Assembly.GetType("U2.Shared.Config.ResourceDisplayCatalog");
+            System.Type type = typeof(CargoBayInvariants).Assembly.GetType("ALRALOR.Shared.Config.ResourceDisplayCatalog");
             Assert.That(type, Is.Not.Null,
                 "The shared resource display metadata must exist independently of UI consumers.");
             MethodInfo method = type.GetMethod("GetName", BindingFlags.Public | BindingFlags.Static);

@@ -159,7 +159,7 @@ public class AsteroidDampingTests
     /// 5-секундный timeout защитный wrapper от hang.
     /// </summary>
     [Test]
-    [Timeout(5000)]
+    [CancelAfter(5000)]
     public void AsteroidDamping_ExtremeAngularVelocity_DoesNotHang()
     {
         var asteroid = AsteroidFactory.CreateAsteroid(_context,

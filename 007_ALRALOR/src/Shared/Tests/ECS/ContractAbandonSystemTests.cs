@@ -47,7 +47,7 @@ namespace ALRALOR.Shared.Tests.ECS
             List<ContractCard>? availableCards = null)
         {
             var entity = _context.CreateEntity();
-            entity.AddWallet(originSystemId: 0, balance: 0, availableContractsCount: 0);
+            entity.AddWallet(creditsBalance: 0, creditsReservedDeposit: 0, contractsCompletedTotal: 0);
             entity.AddCargoHold(new CargoBay
             {
                 CapacityScu = 6f,
@@ -57,8 +57,8 @@ namespace ALRALOR.Shared.Tests.ECS
             entity.AddAvailableContracts(
                 SectorAddressTestFixture.Perekrestok(StationId),
                 availableCards ?? new List<ContractCard>(),
-                spawnedAtServerMs: ServerNowMs,
-                lastRegeneratedMs: ServerNowMs);
+                generatedAtMs: ServerNowMs,
+                lastRefreshAtMs: ServerNowMs);
             entity.AddPilotIdentity("Test Pilot", Guid.NewGuid());
             if (inFtue) entity.AddIsInFtue();
             entity.AddActiveContract(

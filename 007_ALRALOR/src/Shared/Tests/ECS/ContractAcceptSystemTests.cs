@@ -33,7 +33,7 @@ public class ContractAcceptSystemTests
         bool personal, int currentProjectId, bool known, TargetKind expected)
     {
         var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u, StationAddr, SectorAddressTestFixture.Perekrestok(2), 901.0);
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
         // The target is cleared so the one seen afterwards can only have been chosen by the
         // accept.
         player.ReplaceCurrentTarget(TargetKind.None);
@@ -47,8 +47,8 @@ public class ContractAcceptSystemTests
 
         // A local system is built here because the shared one from Setup is always non-personal
         // and this test varies that flag.
-        var system = new ContractAcceptSystem(_sink, new SectorAddressResolver(_context), personal: personal);
-        system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        var system = new ContractAcceptSystem(_sink, new SectorAddressResolver(_context), isPersonalProfile: personal);
+        system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
 
         system.Execute();
 
@@ -74,15 +74,15 @@ public class ContractAcceptSystemTests
     public void Accept_CurrentProjectCompleted_TargetIsContract_IncompleteKeepsPriority(bool completed, TargetKind expected)
     {
         var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u, StationAddr, SectorAddressTestFixture.Perekrestok(2), 901.0);
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
         player.ReplaceCurrentTarget(TargetKind.None);
         var project = RestorationTestData.PlayerEntry(7, "test_object", RestorationObjectKind.Station, 0, Array.Empty<RestorationRequirementEntry>());
         project.IsCompleted = completed;
         // The second argument makes project 7 current, which the completion flag then gates.
         player.AddRestorationProjects(new List<RestorationProjectEntry> { project }, 7);
 
-        var system = new ContractAcceptSystem(_sink, new SectorAddressResolver(_context), personal: true);
-        system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        var system = new ContractAcceptSystem(_sink, new SectorAddressResolver(_context), isPersonalProfile: true);
+        system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         system.Execute();
 
         Assert.That(player.hasActiveContract, Is.True, "предусловие: заказ принят");
@@ -95,14 +95,14 @@ public class ContractAcceptSystemTests
     public void Accept_WithUnfinishedCurrentProject_TargetStaysProject()
     {
         var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u, StationAddr, SectorAddressTestFixture.Perekrestok(2), 901.0);
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
         // Unlike the cases above, the target is already set to Project 7 before the accept, and it
         // must not be replaced by the contract.
         player.ReplaceCurrentTarget(TargetKind.Project, 7);
         player.AddRestorationProjects(new List<RestorationProjectEntry> { RestorationTestData.PlayerEntry(7, "test_object", RestorationObjectKind.Station, 0, Array.Empty<RestorationRequirementEntry>()) }, 7);
 
-        var system = new ContractAcceptSystem(_sink, new SectorAddressResolver(_context), personal: true);
-        system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        var system = new ContractAcceptSystem(_sink, new SectorAddressResolver(_context), isPersonalProfile: true);
+        system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         system.Execute();
 
         Assert.That(player.hasActiveContract, Is.True, "предусловие: заказ принят");
@@ -115,11 +115,11 @@ public class ContractAcceptSystemTests
     {
         // The empty pool makes the accept fail, so the navigation target set just below must come
         // through untouched.
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard>(), docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard>(), inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
         player.ReplaceCurrentTarget(TargetKind.Project, 7);
 
-        var system = new ContractAcceptSystem(_sink, new SectorAddressResolver(_context), personal: true);
-        system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        var system = new ContractAcceptSystem(_sink, new SectorAddressResolver(_context), isPersonalProfile: true);
+        system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         system.Execute();
 
         Assert.That(player.hasActiveContract, Is.False);
@@ -134,7 +134,7 @@ public class ContractAcceptSystemTests
         _sink = new RecordingClientErrorSink();
         // This resolver knows sector 1 only, which the tests using the shared system depend on for
         // StationId 1 to resolve to StationAddr.
-        _system = new ContractAcceptSystem(_sink, SectorAddressTestFixture.WithSector(_context, 1), personal: false);
+        _system = new ContractAcceptSystem(_sink, SectorAddressTestFixture.WithSector(_context, 1), isPersonalProfile: false);
     }
 
     [TearDown]
@@ -148,11 +148,11 @@ public class ContractAcceptSystemTests
     [Test]
     public void ContractAccept_FtueStarter_HappyPath_AllInvariantsHold()
     {
-        var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u, targetStationAddress: StationAddr, destination: SectorAddressTestFixture.Perekrestok(2), createdAtGameTime: 901.0);
+        var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u, origin: StationAddr, destination: SectorAddressTestFixture.Perekrestok(2), deadlineGameTimeS: 901.0);
 
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
         
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         _system.Execute();
 
         Assert.That(_sink.CountFor(player), Is.EqualTo(0), "No error expected on happy path");
@@ -181,10 +181,10 @@ public class ContractAcceptSystemTests
         // would show as a different id.
         var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u);
 
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
-        player.AddActiveContract(contractId: 99u, type: "cargo", origin: StationAddress.None, destination: StationAddress.None, cargoTypeId: "potable_water", scuTotal: 4f, reward: 100L, availableUntil: 0L, createdAtGameTimeS: 0.0, acceptedAtGameTimeS: 0.0, faction: "E", isFtueStarter: false);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
+        player.AddActiveContract(contractId: 99u, type: "cargo", origin: StationAddress.None, destination: StationAddress.None, cargoTypeId: "potable_water", scuTotal: 4f, reward: 100L, deposit: 0L, deadlineGameTimeS: 0.0, acceptedAtGameTimeS: 0.0, level: "E", isFtueStarter: false);
 
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         _system.Execute();
 
         var err = _sink.LastFor(player);
@@ -201,12 +201,12 @@ public class ContractAcceptSystemTests
     {
         var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u);
 
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
         // The player is created docked and then moved into flight so that only the location state
         // differs from the happy path.
-        DockingTrigger.SetState(player, LocationState.InFlight, dockedStationId: 0, serverNowMinMilliseconds: ServerNowMs);
+        DockingTrigger.SetState(player, LocationState.InFlight, stationIdOrZero: 0, serverNowMs: ServerNowMs);
 
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         _system.Execute();
 
         Assert.That(_sink.LastFor(player)?.Reason, Is.EqualTo(ContractReasonCodes.NotOnStation));
@@ -217,11 +217,11 @@ public class ContractAcceptSystemTests
     {
         var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u);
 
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
         
         // Station 100 is not the docked station, so docking alone is not enough; the request's
         // station id must match.
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: 100, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: 100, serverNowMs: ServerNowMs);
         _system.Execute();
 
         Assert.That(_sink.LastFor(player)?.Reason, Is.EqualTo(ContractReasonCodes.NotOnStation));
@@ -230,9 +230,9 @@ public class ContractAcceptSystemTests
     [Test]
     public void ContractAccept_EmptyPool_EmitsContractNotFound()
     {
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard>(), docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard>(), inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
         
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         _system.Execute();
 
         Assert.That(_sink.LastFor(player)?.Reason, Is.EqualTo(ContractReasonCodes.ContractNotFound));
@@ -252,9 +252,9 @@ public class ContractAcceptSystemTests
         // tested.
         card.IsFtueStarter = false;
 
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
 
-        _system.EnqueueRequest(player, historyId: 99u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 99u, stationId: StationId, serverNowMs: ServerNowMs);
         _system.Execute();
 
         Assert.That(_sink.LastFor(player)?.Reason, Is.EqualTo(ContractReasonCodes.ClassLocked),
@@ -272,9 +272,9 @@ public class ContractAcceptSystemTests
         card.IsFtueStarter = false; // isolate the bay volume path: 4 + 4 = 8 > 6 SCU bay -> "cargo_does_not_fit"
 
         // 4 SCU of water already in the bay plus the 4 SCU card gives 8, over the 6 SCU capacity.
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: new Dictionary<string, float> { ["potable_water"] = 4f });
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: new Dictionary<string, float> { ["potable_water"] = 4f });
 
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         _system.Execute();
 
         Assert.That(_sink.LastFor(player)?.Reason, Is.EqualTo(ContractReasonCodes.CargoDoesNotFit), "4 + 4 = 8 > 6 SCU bay capacity");
@@ -289,9 +289,9 @@ public class ContractAcceptSystemTests
         card.ScuTotal = 2f;
         card.IsFtueStarter = false;
 
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: new Dictionary<string, float> { ["potable_water"] = 4f });
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: new Dictionary<string, float> { ["potable_water"] = 4f });
 
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         _system.Execute();
 
         Assert.That(_sink.CountFor(player), Is.EqualTo(0), "No error expected (4+2=6 ≤ 6)");
@@ -307,9 +307,9 @@ public class ContractAcceptSystemTests
         // on any cargo written before the check rejects the accept.
         card.IsClassLocked = true; // Fails validation, thus transaction rolled back.
         const int initialCardCount = 1;
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: new Dictionary<string, float>());
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: new Dictionary<string, float>());
 
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         _system.Execute();
 
         Assert.That(player.availableContracts.Cards.Count, Is.EqualTo(initialCardCount),
@@ -332,9 +332,9 @@ public class ContractAcceptSystemTests
         // Both values are tested so a hardcoded true cannot pass.
         card.IsFtueStarter = ftueStarter;
 
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
         
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: ServerNowMs);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: ServerNowMs);
         _system.Execute();
 
         Assert.That(player.hasActiveContract, Is.True);
@@ -344,13 +344,13 @@ public class ContractAcceptSystemTests
     [Test]
     public void ContractAccept_AcceptedAtGameTimeS_IsSecondsNotMilliseconds()
     {
-        var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u, targetStationAddress: StationAddr, destination: SectorAddressTestFixture.Perekrestok(2), createdAtGameTime: 1_800_000_900.0);
-        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, docked: true, serverNowMinMilliseconds: ServerNowMs, dockedStationId: 0, bayContents: null);
+        var card = PlayerSessionTestFixture.MakeFtueStarterCard(42u, origin: StationAddr, destination: SectorAddressTestFixture.Perekrestok(2), deadlineGameTimeS: 1_800_000_900.0);
+        var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(_context, StationAddr, new List<ContractCard> { card }, inFtue: true, serverNowMs: ServerNowMs, credits: 0, bayContents: null);
 
         // 1_800_000_000_123 ms is 1_800_000_000.123 s, so a stamp left in milliseconds fails the
         // upper bound and a correct one matches to the microsecond.
         const double nowMsExpectingEpoch = 1800_000_000_123.0;
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: nowMsExpectingEpoch);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: nowMsExpectingEpoch);
         _system.Execute();
 
         Assert.That(player.hasActiveContract, Is.True);
@@ -377,16 +377,16 @@ public class ContractAcceptSystemTests
 
         var card = PlayerSessionTestFixture.MakeFtueStarterCard(
             42u,
-            targetStationAddress: StationAddr,
+            origin: StationAddr,
             destination: SectorAddressTestFixture.Perekrestok(2),
-            createdAtGameTime: 1_800_000_900.0);
+            deadlineGameTimeS: 1_800_000_900.0);
 
         var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
             _context, StationAddr, new List<ContractCard> { card },
-            docked: true, serverNowMinMilliseconds: oldDockMs, dockedStationId: 0, bayContents: null);
+            inFtue: true, serverNowMs: oldDockMs, credits: 0, bayContents: null);
 
         const double nowMsAt30Min = 1_800_000_000_000.0;
-        _system.EnqueueRequest(player, historyId: 42u, targetStationId: StationId, serverNowMinMilliseconds: nowMsAt30Min);
+        _system.EnqueueRequest(player, contractId: 42u, stationId: StationId, serverNowMs: nowMsAt30Min);
         _system.Execute();
 
         Assert.That(player.hasActiveContract, Is.True);

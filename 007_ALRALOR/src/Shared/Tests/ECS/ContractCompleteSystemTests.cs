@@ -123,7 +123,7 @@ public class ContractCompleteSystemTests
             _sink,
             new ContractGenerationSystemStub(addressResolver, ContractOfferCatalogLoader.LoadDefault()),
             addressResolver,
-            onContractCompleted: entity =>
+            durableMoment: entity =>
             {
                 Assert.That(entity.wallet.CreditsBalance, Is.EqualTo(380L));
                 Assert.That(entity.wallet.ContractsCompletedTotal, Is.EqualTo(1));
@@ -150,7 +150,7 @@ public class ContractCompleteSystemTests
             _sink,
             new ContractGenerationSystemStub(addressResolver, ContractOfferCatalogLoader.LoadDefault()),
             addressResolver,
-            onContractCompleted: _ => calls++);
+            durableMoment: _ => calls++);
         var player = CreatePlayerWithActiveContract(contractId: 42u);
 
         // A mismatched id (999 against the active 42) is rejected, so the hook must never be
@@ -234,7 +234,7 @@ public class ContractCompleteSystemTests
         // Moving the player to station 99 makes the docked station differ from the contract
         // destination (station 2). OnDocked therefore runs at the wrong station and must not count
         // as delivery.
-        DockingTrigger.SetState(player, LocationState.Docked, destinationStationId: 99, serverNowMs: ServerNowMs);
+        DockingTrigger.SetState(player, LocationState.Docked, stationIdOrZero: 99, serverNowMs: ServerNowMs);
         _contracts.OnDocked(player, ServerNowMs);
 
         _system.EnqueueRequest(player, 42u, ServerNowMs);

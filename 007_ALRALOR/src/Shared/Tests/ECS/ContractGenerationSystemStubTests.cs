@@ -27,7 +27,7 @@ namespace ALRALOR.Shared.Tests.ECS
         {
             _context = new GameContext();
             // Мост секторной сетки (U2-5bei): станции тестового сидовского сектора 1 — дефолтный якорь.
-            var sectorAddressResolver = SectorAddressTestFixture.WithSector(_context, sectorNumber: 1);
+            var sectorAddressResolver = SectorAddressTestFixture.WithSector(_context, sectorId: 1);
             // The default catalog is loaded from config on every setup, so the rewards expected in
             // these tests follow that catalog.
             _stub = new ContractGenerationSystemStub(
@@ -58,8 +58,8 @@ namespace ALRALOR.Shared.Tests.ECS
                 entity.AddActiveContract(
                     contractId: 42u, type: "cargo", origin: P(1), destination: activeContractDest.Value,
                     cargoTypeId: "potable_water", scuTotal: 4f,
-                    reward: 380, deposit: 0, deadlineGameTimeS: 0.0, timeWarnS: 0.0,
-                    level: "E", isClassLocked: true);
+                    reward: 380, deposit: 0, deadlineGameTimeS: 0.0, acceptedAtGameTimeS: 0.0,
+                    level: "E", isFtueStarter: true);
             }
             return entity;
         }

@@ -74,7 +74,7 @@ public class CrossPrTodoMarkersTests
         lifecycle.OnConnectionAccepted(
             player,
             "Test Pilot",
-            PlayerSessionTestFixture.CreateStrizhConfig(cargoCapacityScu: 6f),
+            PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f),
             serverNowMs: 1000.0);
 
         Assert.That(player.hasStationProximity, Is.True,
@@ -115,11 +115,11 @@ public class CrossPrTodoMarkersTests
             // treats the delivery as reachable.
             player.AddLocationContext(LocationState.Docked, 2, 1000);
             player.AddActiveContract(
-                id: 42, sourceTag: "cargo", fromStation: new StationAddress(1, 1),
-                toStation: new StationAddress(1, 2), cargoTypeId: "potable_water",
-                cargoAmountScu: 4f, rewardCredits: 380L, collateralCredits: 0,
-                deadlineServerMs: 900, acceptedAtServerMs: 0, driftTargetId: "E",
-                playerNameRecorded: true);
+                contractId: 42, type: "cargo", origin: new StationAddress(1, 1),
+                destination: new StationAddress(1, 2), cargoTypeId: "potable_water",
+                scuTotal: 4f, reward: 380L, deposit: 0,
+                deadlineGameTimeS: 900, acceptedAtGameTimeS: 0, level: "E",
+                isFtueStarter: true);
             // OnDocked runs while the player is still docked, before the location is switched for
             // the test case.
             new ContractLifecycleSystem(context, resolver, clientErrorSink).OnDocked(
@@ -131,9 +131,9 @@ public class CrossPrTodoMarkersTests
             var catalog = ContractOfferCatalogLoader.LoadDefault();
 
             var completeSystem = new ContractCompleteSystem(
-                sink: clientErrorSink,
-                offerSystem: new ContractGenerationSystemStub(resolver, catalog),
-                resolver: resolver);
+                errorSink: clientErrorSink,
+                generationStub: new ContractGenerationSystemStub(resolver, catalog),
+                addressResolver: resolver);
             // Cargo of 4 SCU matches cargoAmountScu, and the deadline of 900 is earlier than
             // serverNowMs 1000, yet the full reward of 380 is still expected.
             completeSystem.ProcessSingle(player, contractId: 42, serverNowMs: 1000);

@@ -43,10 +43,10 @@ public class CurrentTargetLifecycleTests
         _sink = new RecordingClientErrorSink();
         var resolver = SectorAddressTestFixture.WithSector(_context, sectorId: 1);
         _complete = new ContractCompleteSystem(
-            sink: _sink,
-            offerSystem: new ContractGenerationSystemStub(resolver, ContractOfferCatalogLoader.LoadDefault()),
-            resolver: resolver);
-        _abandon = new ContractAbandonSystem(sink: _sink);
+            errorSink: _sink,
+            generationStub: new ContractGenerationSystemStub(resolver, ContractOfferCatalogLoader.LoadDefault()),
+            addressResolver: resolver);
+        _abandon = new ContractAbandonSystem(errorSink: _sink);
     }
 
     [TearDown]
@@ -77,24 +77,24 @@ public class CurrentTargetLifecycleTests
         player.AddAvailableContracts(
             SectorAddressTestFixture.Perekrestok(DestinationStationId),
             new List<ContractCard>(),
-            offeredAtServerMs: ServerNowMs,
-            expiresAtServerMs: ServerNowMs);
+            generatedAtMs: ServerNowMs,
+            lastRefreshAtMs: ServerNowMs);
         player.AddPilotIdentity("Test Pilot", Guid.NewGuid());
         // The deadline of 900 is already past at ServerNowMs 1000; the completion cases still
         // expect the contract to be removed.
         player.AddActiveContract(
-            id: HeldContractId,
-            sourceTag: "cargo",
-            fromStation: SectorAddressTestFixture.Perekrestok(1),
-            toStation: SectorAddressTestFixture.Perekrestok(DestinationStationId),
+            contractId: HeldContractId,
+            type: "cargo",
+            origin: SectorAddressTestFixture.Perekrestok(1),
+            destination: SectorAddressTestFixture.Perekrestok(DestinationStationId),
             cargoTypeId: "potable_water",
-            cargoAmountScu: 4f,
-            rewardCredits: 380L,
-            collateralCredits: 0L,
-            deadlineServerMs: 900.0,
-            acceptedAtServerMs: 0.0,
-            driftTargetId: "E",
-            playerNameRecorded: false);
+            scuTotal: 4f,
+            reward: 380L,
+            deposit: 0L,
+            deadlineGameTimeS: 900.0,
+            acceptedAtGameTimeS: 0.0,
+            level: "E",
+            isFtueStarter: false);
         return player;
     }
 

@@ -278,7 +278,7 @@ namespace ALRALOR.Shared.Tests.ECS
         {
             // A 6 m collision radius is passed explicitly so the docking geometry does not depend
             // on catalog defaults.
-            var config = PlayerSessionTestFixture.CreateStrizhConfig(collisionRadius_m: 6f);
+            var config = PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f);
             var player = EntityFactory.CreateShip(_context, config, position, 0f, (int)clientId);
             // T0 как «сейчас»: stale-guard дефолта _proximity.Execute() сравнивает SourceAtMs с T0.
             _session.OnConnectionAccepted(player, "Test Pilot", config, T0);
@@ -328,7 +328,7 @@ namespace ALRALOR.Shared.Tests.ECS
             _session.OnConnectionAccepted(player, "Pony Pilot", pony, authoritativeTimeMs: T0);
             _proximity.Execute();
 
-            new CollisionSystem(_context, stationPush_mps2: 0.5f).Execute();
+            new CollisionSystem(_context, coefficientOfRestitution: 0.5f).Execute();
             Assert.That(player.transform2D.Position.X,
                 Is.EqualTo(position.X).Within(0.001f),
                 "The station must not repel Diesel Pony before the docking request.");
@@ -338,7 +338,7 @@ namespace ALRALOR.Shared.Tests.ECS
             Assert.That(player.locationContext.State,
                 Is.EqualTo(LocationState.Docking));
             Assert.That(player.hasDockingLock, Is.True);
-            new CollisionSystem(_context, stationPush_mps2: 0.5f).Execute();
+            new CollisionSystem(_context, coefficientOfRestitution: 0.5f).Execute();
             Assert.That(player.transform2D.Position.X,
                 Is.EqualTo(position.X).Within(0.001f),
                 "DockingLock must keep Diesel Pony from being displaced at the station.");
@@ -374,7 +374,7 @@ namespace ALRALOR.Shared.Tests.ECS
             // is under test.
             var player = EntityFactory.CreateShip(_context, pony, position, 0f, clientId: 1);
 
-            new CollisionSystem(_context, stationPush_mps2: 0.5f).Execute();
+            new CollisionSystem(_context, coefficientOfRestitution: 0.5f).Execute();
 
             Assert.That(player.transform2D.Position.X, Is.GreaterThan(position.X),
                 "Точка снаружи старого, но внутри нового радиуса должна дать толчок: CollisionSystem обязан читать CollisionRadius_m из конфигурации Pony.");
@@ -398,7 +398,7 @@ namespace ALRALOR.Shared.Tests.ECS
 
             new CollisionSystem(
                 _context,
-                stationPush_mps2: 0.5f).Execute();
+                coefficientOfRestitution: 0.5f).Execute();
             Assert.That(player.transform2D.Position.X,
                 Is.EqualTo(position.X).Within(0.001f),
                 "Нулевой зазор на касании оболочек не должен создавать дрожание или выталкивание.");
@@ -417,7 +417,7 @@ namespace ALRALOR.Shared.Tests.ECS
             var player = CreatePlayerInDockZone(AuroraId);
             // A stored yaw of 2.2 with a non-torque command kind; docking must reset both the kind
             // and the value, not just the number.
-            player.SetLastPilotHeading(0f, 0f, 0f, yaw: 2.2f);
+            player.SetLastPilotHeading(0f, 0f, 0f, headingTargetRad: 2.2f);
 
             _docking.EnqueueDockRequest(1u, player, AuroraId);
             _docking.Tick(T0);
@@ -439,7 +439,7 @@ namespace ALRALOR.Shared.Tests.ECS
             // so only the freeze can zero it.
             player.ReplaceMomentum(new Vector2(3f * player.mass.Mass_kg, 0f), 0.1f);
             player.ReplaceControlState(0.5f, 0f, 0f, 0.2f);
-            player.SetLastPilotInput(thrust: 0.5f, sideStrafe: 0f, rotation: 0f, yaw: 0.2f);
+            player.SetLastPilotInput(thrust: 0.5f, strafe_x: 0f, strafe_y: 0f, yaw_input: 0.2f);
 
             _docking.EnqueueDockRequest(1u, player, AuroraId);
             _docking.Tick(T0);
@@ -702,7 +702,7 @@ namespace ALRALOR.Shared.Tests.ECS
 
             // Повтор OnConnectionAccepted = reconnect.
             _session.OnConnectionAccepted(player, "Test Pilot",
-                PlayerSessionTestFixture.CreateStrizhConfig(6f), authoritativeTimeMs: dockedAt + 5_000.0);
+                PlayerSessionTestFixture.CreateStrizhConfig(6f), serverNowMs: dockedAt + 5_000.0);
 
             Assert.That(player.locationContext.State, Is.EqualTo(LocationState.Docked), "состояние сохранено");
             Assert.That(player.locationContext.StationIdOrZero, Is.EqualTo(AuroraId));
@@ -748,10 +748,10 @@ namespace ALRALOR.Shared.Tests.ECS
             var posBefore = player.transform2D.Position;
 
             // Симулируем залипший ввод: замороженный корабль не двигается даже при ненулевом ControlState/LastPilot.
-            player.SetLastPilotInput(thrust: 1f, sideStrafe: 0f, rotation: 0f, yaw: 0f);
+            player.SetLastPilotInput(thrust: 1f, strafe_x: 0f, strafe_y: 0f, yaw_input: 0f);
             player.ReplaceControlState(1f, 0f, 0f, 0f);
-            var fa = new FlightAssistSystem(_context, maxSpeedOverload_mps: 5000f);
-            var physics = new PhysicsSystem(_context, maxSpeedOverload_mps: 5000f);
+            var fa = new FlightAssistSystem(_context, speedOfLight_mps: 5000f);
+            var physics = new PhysicsSystem(_context, speedOfLight_mps: 5000f);
             // Thirty ticks of flight assist plus physics with full thrust; a frozen ship must not
             // move even by a rounding amount, so exact equality is used.
             for (var i = 0; i < 30; i++)
@@ -916,7 +916,7 @@ namespace ALRALOR.Shared.Tests.ECS
             other.ReplaceVelocity(new Vector2(-10f, 0f), 0f);
             other.ReplaceMomentum(new Vector2(-10f * other.mass.Mass_kg, 0f), 0f);
 
-            new CollisionSystem(_context, stationPush_mps2: 0.5f).Execute();
+            new CollisionSystem(_context, coefficientOfRestitution: 0.5f).Execute();
 
             Assert.That(player.transform2D.Position.X, Is.EqualTo(posBefore.X), "позиция docked не меняется");
             Assert.That(player.transform2D.Position.Y, Is.EqualTo(posBefore.Y));
@@ -944,8 +944,8 @@ namespace ALRALOR.Shared.Tests.ECS
             Assert.That(player.flightAssist.LastPilotThrust, Is.EqualTo(0f), "T4 обнуляет LastPilot* (урок U2-239)");
 
             var posBefore = player.transform2D.Position;
-            var fa = new FlightAssistSystem(_context, maxSpeedOverload_mps: 5000f);
-            var physics = new PhysicsSystem(_context, maxSpeedOverload_mps: 5000f);
+            var fa = new FlightAssistSystem(_context, speedOfLight_mps: 5000f);
+            var physics = new PhysicsSystem(_context, speedOfLight_mps: 5000f);
             for (var i = 0; i < 30; i++) { fa.Execute(); physics.Execute(); }
 
             // A tolerance is used here, unlike the frozen case, because after undock the ship is
@@ -981,7 +981,7 @@ namespace ALRALOR.Shared.Tests.ECS
             // Input is set before the tick to show that the abort zeroes it just like a normal
             // exit does.
             player.ReplaceControlState(1f, 0f, 0f, 0f);
-            player.SetLastPilotInput(thrust: 1f, sideStrafe: 0f, rotation: 0f, yaw: 0f);
+            player.SetLastPilotInput(thrust: 1f, strafe_x: 0f, strafe_y: 0f, yaw_input: 0f);
             Assert.DoesNotThrow(() => _docking.Tick(dockedAt + 100.0),
                 "повреждение данных не должно ронять игровой цикл (общий процесс, ADR-0047)");
 

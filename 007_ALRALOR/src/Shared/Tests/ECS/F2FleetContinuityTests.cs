@@ -17,6 +17,7 @@ using ALRALOR.Shared.Tests.Helpers;
 using ALRALOR.Shared.Tests.PowerThermal.F2Fixture;
 
 namespace ALRALOR.Shared.Tests.ECS;
+using Server = ALRALOR.Server;
 
 /// <summary>Непрерывность F2-флота: экземпляры одного F1 хранят независимые состояния, тикает только активный.</summary>
 [TestFixture, Category("Integration")]
@@ -76,7 +77,7 @@ public sealed class F2FleetContinuityTests
         _pilot.ownedFleet.State.Ship(ShipB).MaxHealth = _pilot.health.Max_HP;
         // A and B get distinct fuel, charge and RNG seeds so any state leak between instances
         // shows in the snapshots.
-        F2GameAdapterTests.Seed(_store, KeyA, new F2SyntheticFlightProfiles.Options { FuelKg = 120.0, RngSeed = 11 }, activeEngines: true);
+        F2GameAdapterTests.Seed(_store, KeyA, new F2SyntheticFlightProfiles.Options { FuelKg = 120.0, RngSeed = 11 }, generatorLatched: true);
         F2GameAdapterTests.Seed(_store, KeyB, new F2SyntheticFlightProfiles.Options { FuelKg = 40.0, ChargeJ = 900_000.0, RngSeed = 22 });
         // Only A is bound at start; B exists in the store purely as data.
         _store.Bind(_a, _pilot, KeyA);
@@ -323,7 +324,7 @@ public sealed class F2FleetContinuityTests
                 // No saved property may use a power-thermal runtime type or the runtime store
                 // itself; save data holds checkpoints only.
                 Assert.That(
-                    (property.PropertyType.Namespace?.StartsWith("U2.Shared.PowerThermal") == true) || property.PropertyType == typeof(F2ShipRuntimeStore),
+                    (property.PropertyType.Namespace?.StartsWith("ALRALOR.Shared.PowerThermal") == true) || property.PropertyType == typeof(F2ShipRuntimeStore),
                     Is.False,
                     $"{type.Name}.{property.Name}: runtime-тип в сохранении");
             }

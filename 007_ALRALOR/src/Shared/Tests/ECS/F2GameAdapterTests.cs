@@ -94,6 +94,8 @@ namespace ALRALOR.Shared.Tests.ECS
         /// Сид: флаг генератора задаётся восстановленным состоянием
         /// (<see cref="F2AdapterStateV1.GeneratorLatched"/>), стартовые запасы — профилем.
         /// </summary>
+        internal static void Seed(F2ShipRuntimeStore store) => Seed(store, KeyA);
+
         internal static void Seed(F2ShipRuntimeStore store, F2RuntimeKey key,
                                   F2SyntheticFlightProfiles.Options o = null,
                                   bool generatorLatched = false)

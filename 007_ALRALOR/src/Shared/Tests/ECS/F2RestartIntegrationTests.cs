@@ -43,7 +43,7 @@ namespace ALRALOR.Shared.Tests.ECS
             double shipTemperatureK = 300.0, Func<F2ModuleDurabilityStateV1, F2ModuleDurabilityStateV1> edit = null)
         {
             var opt = new ProductionOptions { WithCooler = false, ShipTemperatureK = shipTemperatureK, ChargeJ = 2.0e6 };
-            var profile = ProductionFlight(opt, durableOperationSeconds: 0.9, durability: durability);
+            var profile = ProductionFlight(opt, onSoc: 0.9, durability: durability);
             var baseState = ProductionState(profile.Governor, opt);
             baseState.moduleStateById.Single(m => m.id == Fwd).durabilityR = fwdR;
             var node = Durable(profile, ref baseState);
@@ -371,7 +371,7 @@ namespace ALRALOR.Shared.Tests.ECS
         public void SeedRefusesMismatchedProjection()
         {
             var o = new ProductionOptions { WithCooler = false };
-            var profile = F2SyntheticFlightProfiles.ProductionFlight(o, durableOperationSeconds: 0.9);
+            var profile = F2SyntheticFlightProfiles.ProductionFlight(o, onSoc: 0.9);
             var governor = ProductionState(profile.Governor, o);
             var node = Durable(profile, ref governor);
             // узел расходится с проекцией в ядре: мост отвергает несогласованную пару

@@ -29,7 +29,7 @@ public sealed class F2Thermal034RouteTests
     static F2ShipProfileCatalog Catalog() => F2ShipProfileLoader.LoadFromDirectory(F2Thermal034PortTests.DirectoryPath);
     static GameWorld World(F2ShipRuntimeStore store, F2ShipProfileCatalog catalog) => new(
         new() { WorldWidth_m=1_000_000, WorldHeight_m=1_000_000, CPrime_mps=5000 }, 1/30f, false,
-        adapterOptions: F2GameAdapterOptions.FromCatalog(store, catalog, F2ProfileUse.Qualification,
+        completedRestorationObjects: F2GameAdapterOptions.FromCatalog(store, catalog, F2ProfileUse.Qualification,
             new(){ temperatureK=3 }, "Normal", DescriptorSource()));
     static Func<F2FlightProfile, F2ShipDescriptorPackage> DescriptorSource() {
         var cache = new Dictionary<(string, string), F2ShipDescriptorPackage>();
@@ -191,7 +191,7 @@ public sealed class F2Thermal034RouteTests
             Assert.That(state.surfaceDeploymentById.Single(s=>s.id=="paid-panel-surface").deployed, Is.False, "actual package initializer starts new contract closed");
             store.Seed(key,profile,state);
             var w=new GameWorld(new(){WorldWidth_m=1e9f,WorldHeight_m=1e9f,CPrime_mps=5000},1/30f,false,
-                adapterOptions:new(store,new(){ temperatureK=3 },"Normal",null,null,null,F2ProfileUse.Qualification,null));
+                completedRestorationObjects:new(store,new(){ temperatureK=3 },"Normal",null,null,null,F2ProfileUse.Qualification,null));
             try {
                 var a=FixedShipPresets.Resolve("strizh",1,"strizh");
                 var e=EntityFactory.CreateShip(w.Context,a,Vector2.Zero,0,1);

@@ -79,16 +79,16 @@ namespace ALRALOR.Shared.Tests.ECS
 
             entity.AddActiveContract(
                 contractId,
-                contractType: "cargo",
-                @from: SectorAddressTestFixture.Perekrestok(1),
-                to: SectorAddressTestFixture.Perekrestok(destinationStationId),
+                type: "cargo",
+                origin: SectorAddressTestFixture.Perekrestok(1),
+                destination: SectorAddressTestFixture.Perekrestok(destinationStationId),
                 cargoTypeId: cargoTypeId,
                 scuTotal: scuTotal,
-                rewardCredits: reward,
-                acceptedAt: 0,
-                deadline: 900,
-                deliveredSoFarScu: 0,
-                rank: "E",
+                reward: reward,
+                deposit: 0,
+                deadlineGameTimeS: 900,
+                acceptedAtGameTimeS: 0,
+                level: "E",
                 isFtueStarter: isFtueStarter);
 
             // Эмулируем уже выполненный PickUp+Deliver+Dock: груз в трюме, destination == Тяньгун.

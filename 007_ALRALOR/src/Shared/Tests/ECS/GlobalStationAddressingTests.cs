@@ -143,8 +143,8 @@ public class GlobalStationAddressingTests
             _tianya,
             SectorAddressTestFixture.Perekrestok(1),
             new List<ContractCard> { auroraCard },
-            isInFtue: true,
-            nowMs: ServerNowMs);
+            inFtue: true,
+            serverNowMs: ServerNowMs);
         // Docked at station number 1 so that only the sector differs from the pool's address.
         player.ReplaceLocationContext(LocationState.Docked, 1, ServerNowMs);
 
@@ -172,8 +172,8 @@ public class GlobalStationAddressingTests
             _perekrestok,
             SectorAddressTestFixture.Perekrestok(1),
             new List<ContractCard> { card },
-            isInFtue: true,
-            nowMs: ServerNowMs);
+            inFtue: true,
+            serverNowMs: ServerNowMs);
 
         system.EnqueueRequest(player, 42u, stationId: 1, ServerNowMs);
         system.Execute();
@@ -205,13 +205,13 @@ public class GlobalStationAddressingTests
         // The board starts empty so that every card afterwards is one produced by the generation
         // below.
         var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
-            _tianya, SectorAddressTestFixture.Tianya(1), new List<ContractCard>(), isInFtue: false,
-            nowMs: ServerNowMs);
+            _tianya, SectorAddressTestFixture.Tianya(1), new List<ContractCard>(), inFtue: false,
+            serverNowMs: ServerNowMs);
         var generation = new ContractGenerationSystemStub(_tianyaAddresses,
             ContractOfferCatalogLoader.LoadDefault());
         // Station number 1 is resolved to the shipyard (3,1) by the Tianya resolver, so the
         // generated card gets the shipyard's address.
-        generation.GenerateForStation(player, stationId: 1, nowMs: ServerNowMs);
+        generation.GenerateForStation(player, stationId: 1, serverNowMs: ServerNowMs);
 
         // Binding assertion: the board shows the shipyard's OWN static offer — floppy
         // disks from Tianya to Aurora station №1 — and not a foreign sector's pool.
@@ -256,8 +256,8 @@ public class GlobalStationAddressingTests
         var player = _tianya.CreateEntity();
         player.AddIsInFtue();
         var withoutLabel = _tianya.CreateEntity();
-        generation.GenerateForStation(player, stationId: 1, nowMs: ServerNowMs);
-        generation.GenerateForStation(withoutLabel, stationId: 1, nowMs: ServerNowMs);
+        generation.GenerateForStation(player, stationId: 1, serverNowMs: ServerNowMs);
+        generation.GenerateForStation(withoutLabel, stationId: 1, serverNowMs: ServerNowMs);
 
         Assert.That(player.hasAvailableContracts, Is.True);
         Assert.That(player.availableContracts.Station, Is.EqualTo(SectorAddressTestFixture.Tianya(1)),
@@ -286,12 +286,12 @@ public class GlobalStationAddressingTests
         var generation = new ContractGenerationSystemStub(_tianyaAddresses,
             ContractOfferCatalogLoader.LoadDefault());
         var tianyaPlayer = _tianya.CreateEntity();
-        generation.GenerateForStation(tianyaPlayer, stationId: 1, nowMs: ServerNowMs);
+        generation.GenerateForStation(tianyaPlayer, stationId: 1, serverNowMs: ServerNowMs);
 
         var auroraGeneration = new ContractGenerationSystemStub(_perekrestokAddresses,
             ContractOfferCatalogLoader.LoadDefault());
         var perekrestokPlayer = _perekrestok.CreateEntity();
-        auroraGeneration.GenerateForStation(perekrestokPlayer, stationId: 1, nowMs: ServerNowMs);
+        auroraGeneration.GenerateForStation(perekrestokPlayer, stationId: 1, serverNowMs: ServerNowMs);
 
         // Tianya №1 carries its own single static offer (floppy_disks), the Aurora pool
         // must not arrive under the same station number (edge-#1 guard, criteria 4.7–4.8).
@@ -331,7 +331,7 @@ public class GlobalStationAddressingTests
         var generation = new ContractGenerationSystemStub(_tianyaAddresses,
             ContractOfferCatalogLoader.LoadDefault());
         var player = _tianya.CreateEntity();
-        generation.GenerateForStation(player, stationId: 1, nowMs: ServerNowMs);
+        generation.GenerateForStation(player, stationId: 1, serverNowMs: ServerNowMs);
 
         Assert.That(player.hasAvailableContracts, Is.True);
         Assert.That(player.availableContracts.Station, Is.EqualTo(SectorAddressTestFixture.Tianya(1)));
@@ -379,7 +379,7 @@ public class GlobalStationAddressingTests
             var generation = new ContractGenerationSystemStub(SectorAddressTestFixture.WithSector(context, 4),
                 ContractOfferCatalogLoader.LoadDefault());
             var player = context.CreateEntity();
-            generation.GenerateForStation(player, stationId: 1, nowMs: ServerNowMs);
+            generation.GenerateForStation(player, stationId: 1, serverNowMs: ServerNowMs);
 
             // An empty pool still creates the component; a missing component would be a different
             // state from an empty board.
@@ -415,7 +415,7 @@ public class GlobalStationAddressingTests
         // so ownership can only be decided correctly by full address.
         var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
             _tianya, SectorAddressTestFixture.Perekrestok(1), new List<ContractCard> { foreignCard },
-            isInFtue: false, nowMs: ServerNowMs);
+            inFtue: false, serverNowMs: ServerNowMs);
         // Docked at station number 1 so that the stored pool and the player differ only by sector.
         player.ReplaceLocationContext(LocationState.Docked, 1, ServerNowMs);
 
@@ -450,13 +450,13 @@ public class GlobalStationAddressingTests
             deadlineGameTimeS: ServerNowMs / 1000.0 + 900.0);
         var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
             _tianya, SectorAddressTestFixture.Tianya(2), new List<ContractCard> { foreignCard },
-            isInFtue: true, nowMs: ServerNowMs);
+            inFtue: true, serverNowMs: ServerNowMs);
         // The active contract goes to (1,2) while the player docks at (3,2): same station number,
         // other sector, so this must not count as delivery.
         player.AddActiveContract(42u, "cargo", SectorAddressTestFixture.Perekrestok(1),
             SectorAddressTestFixture.Perekrestok(2), "potable_water",
-            cargoAmountScu: 4.0f, rewardCredits: 380L, depositAmount: 0L, depositPaidGameTimeS: 0.0,
-            remainingGameTimeS: 0.0, level: "E", isClassLocked: false);
+            scuTotal: 4.0f, reward: 380L, deposit: 0L, deadlineGameTimeS: 0.0,
+            acceptedAtGameTimeS: 0.0, level: "E", isFtueStarter: false);
 
         lifecycle.OnLocationStateChanged(player, ServerNowMs);
 
@@ -490,11 +490,11 @@ public class GlobalStationAddressingTests
         // early defer when matched by station number only.
         player.AddActiveContract(42u, "cargo", SectorAddressTestFixture.Perekrestok(1),
             SectorAddressTestFixture.Perekrestok(2), "potable_water",
-            cargoAmountScu: 4.0f, rewardCredits: 380L, depositAmount: 0L, depositPaidGameTimeS: 0.0,
-            remainingGameTimeS: 0.0, level: "E", isClassLocked: true);
+            scuTotal: 4.0f, reward: 380L, deposit: 0L, deadlineGameTimeS: 0.0,
+            acceptedAtGameTimeS: 0.0, level: "E", isFtueStarter: true);
 
         // Station number 2 equals the contract destination's number but resolves to sector 3 here.
-        generation.GenerateForStation(player, stationId: 2, nowMs: ServerNowMs);
+        generation.GenerateForStation(player, stationId: 2, serverNowMs: ServerNowMs);
 
         Assert.That(player.hasAvailableContracts, Is.True,
             "ветка (1) early-defer не применяется к станции того же номера в чужом секторе");
@@ -547,17 +547,17 @@ public class GlobalStationAddressingTests
         // decision depends on it alone.
         player.AddActiveContract(
             contractId: 42u,
-            contractType: "cargo",
+            type: "cargo",
             origin: SectorAddressTestFixture.Perekrestok(2),
             destination: destination,
             cargoTypeId: "potable_water",
-            cargoAmountScu: 4.0f,
-            rewardCredits: 380L,
-            depositAmount: 0,
-            depositPaidGameTimeS: 0.0,
-            remainingGameTimeS: 0.0,
+            scuTotal: 4.0f,
+            reward: 380L,
+            deposit: 0,
+            deadlineGameTimeS: 0.0,
+            acceptedAtGameTimeS: 0.0,
             level: "E",
-            isClassLocked: false);
+            isFtueStarter: false);
         return player;
     }
 }

@@ -61,8 +61,8 @@ public class Mvp0SandboxTests
     public void Mvp0Sandbox_PlayerSpawnsInsideSandbox_FAOn_ZeroVelocity()
     {
         var config = WorldContentTestData.LoadLocation("mvp0.json");
-        var world = new GameWorld(config, deltaTimeSeconds: 1f / 30f);
-        var player = world.CreatePlayerEntity(entityId: 1);
+        var world = new GameWorld(config, deltaTime: 1f / 30f);
+        var player = world.CreatePlayerEntity(clientId: 1);
 
         Assert.That(player.hasTransform2D, Is.True);
         Assert.That(player.hasVelocity, Is.True);
@@ -178,7 +178,7 @@ public class Mvp0SandboxTests
     {
         var config = WorldContentTestData.LoadLocation("mvp0.json");
 
-        var world = new GameWorld(config, deltaTimeSeconds: 1f / 30f);
+        var world = new GameWorld(config, deltaTime: 1f / 30f);
 
         Assert.That(world.Context.GetEntities(GameMatcher.StationConfig), Is.Empty);
         Assert.That(world.Context.GetEntities(GameMatcher.InactiveShip), Is.Empty);
@@ -897,9 +897,9 @@ public class Mvp0SandboxTests
             world.Context,
             startPos,
             startVel,
-            radius: 20f,
-            density: 2500f,
-            generationSeed: 0);
+            radius_m: 20f,
+            density_kgm3: 2500f,
+            asteroidType: 0);
 
         // The factory gets the velocity, but momentum is set again from the asteroid's own mass so
         // the two match for that mass.
@@ -1641,9 +1641,9 @@ public class Mvp0SandboxTests
             world.Context,
             startPos,
             startVel,
-            radius: 20f,
-            density: 2500f,
-            generationSeed: 0);
+            radius_m: 20f,
+            density_kgm3: 2500f,
+            asteroidType: 0);
 
         var momentum = RelativisticMath.VelocityToMomentum(
             startVel, asteroid.mass.Mass_kg, cp);

@@ -170,7 +170,7 @@ namespace ALRALOR.Shared.Tests.ECS
                 new NavigationTargetResolution(
                     entity.currentTarget,
                     sourceSectorId: 2,
-                    sourceQLocal: new Vector2(-1000f, 8000f),
+                    position: new Vector2(-1000f, 8000f),
                     viaJumpPointId: viaGate ? 10 : (int?)null));
             // State stays InFlight with station 0 and EnteredStateAtMs 1234.5. The tests compare
             // against this timestamp to check that the exit identity is unchanged.
@@ -203,7 +203,7 @@ namespace ALRALOR.Shared.Tests.ECS
             // Populate wallet: 200 + 180 = 380
             entity.ReplaceWallet(
                 creditsBalance: 380L,
-                totalCreditsEarned: 0L,
+                creditsReservedDeposit: 0L,
                 contractsCompletedTotal: 1);
 
             // Populate cargo
@@ -230,8 +230,8 @@ namespace ALRALOR.Shared.Tests.ECS
             // (Tianya 1) so the card passes the FTUE-grandfather filter and round-trips
             // through PlayerSessionSerializer.
             var card = PlayerSessionTestFixture.MakeFtueStarterCard(
-                42u, originAddress: SectorAddressTestFixture.Tianya(1),
-                issuedAtGameS: 901.0);
+                42u, origin: SectorAddressTestFixture.Tianya(1),
+                deadlineGameTimeS: 901.0);
             // Both timestamps use ServerNowMs, so the card falls inside the current offer window
             // at snapshot time.
             entity.AddAvailableContracts(SectorAddressTestFixture.Perekrestok(1), new List<ContractCard> { card }, ServerNowMs, ServerNowMs);

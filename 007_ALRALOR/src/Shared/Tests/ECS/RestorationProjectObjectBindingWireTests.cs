@@ -26,9 +26,9 @@ public class RestorationProjectObjectBindingWireTests
     public void Setup()
     {
         _world = new GameWorld(
-            location_radius_m: 5000f,
-            fixed_dt: 1f / 60f,
-            syncCombatParamsFromConfig: true);
+            speedOfLight_mps: 5000f,
+            deltaTime: 1f / 60f,
+            enableCollisions: true);
     }
 
     [TearDown]
@@ -170,7 +170,7 @@ public class RestorationProjectObjectBindingWireTests
         // Adding a project directly bypasses the catalog. A record without a binding must
         // serialize as empty and 0, not be filled in from the kind or sector.
         owner.AddRestorationProjects(
-            [RestorationTestData.PlayerEntry(42, "opaque_logical_id", RestorationObjectKind.Gate, 7)], offlineTimestamp: 0);
+            [RestorationTestData.PlayerEntry(42, "opaque_logical_id", RestorationObjectKind.Gate, 7)], currentProjectId: 0);
 
         AssertBinding(RoundTrip(owner).RestorationProjects.Single(), "", 0f);
     }

@@ -57,7 +57,7 @@ namespace ALRALOR.Shared.Tests.ECS
         GameEntity PlayerWith(int currentProjectId, params RestorationProjectEntry[] entries)
         {
             // Each call makes a new player entity, so a test must call this only once.
-            var player = _world.CreatePlayerEntity(thisClientId: 1);
+            var player = _world.CreatePlayerEntity(clientId: 1);
             player.AddRestorationProjects(new List<RestorationProjectEntry>(entries), currentProjectId);
             return player;
         }
@@ -67,7 +67,7 @@ namespace ALRALOR.Shared.Tests.ECS
         {
             // A character that never started a project carries no component: the
             // snapshot is just empty, not an error.
-            var player = _world.CreatePlayerEntity(thisClientId: 1);
+            var player = _world.CreatePlayerEntity(clientId: 1);
 
             PlayerSessionSnapshotProto snapshot =
                 PlayerSessionSerializer.CreatePlayerSessionSnapshot(player);

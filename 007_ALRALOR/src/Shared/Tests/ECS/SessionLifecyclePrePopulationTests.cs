@@ -44,9 +44,9 @@ public class SessionLifecyclePrePopulationTests
 
         lifecycle.OnConnectionAccepted(
             player,
-            playerName: "Test Pilot",
-            shipConfig: PlayerSessionTestFixture.CreateStrizhConfig(),
-            currentTime: 1000.0);
+            pilotName: "Test Pilot",
+            ship: PlayerSessionTestFixture.CreateStrizhConfig(),
+            serverNowMs: 1000.0);
 
         Assert.That(player.hasStationProximity, Is.True);
         var byId = player.stationProximity.ByStationId;
@@ -72,17 +72,17 @@ public class SessionLifecyclePrePopulationTests
 
         lifecycle.OnConnectionAccepted(
             player,
-            playerName: "Test Pilot",
-            shipConfig: PlayerSessionTestFixture.CreateStrizhConfig(),
-            currentTime: 1000.0);
+            pilotName: "Test Pilot",
+            ship: PlayerSessionTestFixture.CreateStrizhConfig(),
+            serverNowMs: 1000.0);
         var firstDict = player.stationProximity.ByStationId;
 
         // §4.2: повторный accept не пересоздаёт стейт.
         lifecycle.OnConnectionAccepted(
             player,
-            playerName: "Test Pilot",
-            shipConfig: PlayerSessionTestFixture.CreateStrizhConfig(),
-            currentTime: 2000.0);
+            pilotName: "Test Pilot",
+            ship: PlayerSessionTestFixture.CreateStrizhConfig(),
+            serverNowMs: 2000.0);
 
         // Is.SameAs checks reference identity, so a second accept that rebuilt the dictionary with
         // the same three entries would still fail this assertion.

@@ -148,7 +148,7 @@ public class SessionLifecycleSystemTests
                 CreditsBalance: 912L,
                 CreditsReservedDeposit: 12L,
                 ContractsCompletedTotal: 7,
-                IsFirstOnline: true));
+                FtueCompleted: true));
 
         personalSystem.OnConnectionAccepted(entity, "Personal Pilot",
             PlayerSessionTestFixture.CreateStrizhConfig(), ServerNowMs);
@@ -170,7 +170,7 @@ public class SessionLifecycleSystemTests
         // конструкции системы: новая entity получает актуальное состояние.
         var seed = new ALRALOR.Shared.Personal.PlayerSessionSeed(
             CreditsBalance: 100L, CreditsReservedDeposit: 0L, ContractsCompletedTotal: 1,
-            IsFirstOnline: false);
+            FtueCompleted: false);
         // The lambda captures the local variable, not its value at this point. Reassigning seed
         // below changes what the next call to the provider returns.
         var system = new SessionLifecycleSystem(_context, seedProvider: () => seed);

@@ -5,6 +5,7 @@ using ALRALOR.Shared.ECS.Systems;
 using ALRALOR.Shared.Config;
 
 namespace ALRALOR.Shared.Tests.ECS;
+using Math = ALRALOR.Shared.Math;
 
 /// <summary>
 /// Each test gets a fresh GameContext, and teardown destroys its entities, so ships and asteroids
@@ -250,11 +251,11 @@ public class SpawnProtectionTests
 
         AsteroidFactory.CreateAsteroid(
             _context,
-            positionMeters: new Math.Vector2(1000f, 1000f),
-            velocityMps: Math.Vector2.Zero,
-            radiusMeters: 10f,
-            densityKgM3: 2500f,
-            variantIndex: 0);
+            position: new Math.Vector2(1000f, 1000f),
+            velocity: Math.Vector2.Zero,
+            radius_m: 10f,
+            density_kgm3: 2500f,
+            asteroidType: 0);
 
         var initialPos = ship.transform2D.Position;
         var initialVel = ship.velocity.Linear;

@@ -102,7 +102,7 @@ public sealed class StationAddressSemanticsTests
     {
         // The fixture sets up a sector singleton with index 1, so InFlight players get that sector
         // index in their address, not 0.
-        var resolver = SectorAddressTestFixture.WithSector(_context, sectorIndex: 1);
+        var resolver = SectorAddressTestFixture.WithSector(_context, sectorId: 1);
         var player = _context.CreateEntity();
         // Station id 0 goes with InFlight; only Docked carries a real station id.
         player.AddLocationContext(
@@ -133,7 +133,7 @@ public sealed class StationAddressSemanticsTests
     [Test]
     public void PlayerAddress_InFlight_EqualsAddressOfStationZero()
     {
-        var resolver = SectorAddressTestFixture.WithSector(_context, sectorIndex: 1);
+        var resolver = SectorAddressTestFixture.WithSector(_context, sectorId: 1);
         var player = _context.CreateEntity();
         player.AddLocationContext(
             LocationState.InFlight, 0, ServerNowMs);
@@ -154,7 +154,7 @@ public sealed class StationAddressSemanticsTests
     [Test]
     public void PlayerAddress_Docked_HasStation()
     {
-        var resolver = SectorAddressTestFixture.WithSector(_context, sectorIndex: 1);
+        var resolver = SectorAddressTestFixture.WithSector(_context, sectorId: 1);
         var player = _context.CreateEntity();
         player.AddLocationContext(
             LocationState.Docked, stationId: 2, ServerNowMs);

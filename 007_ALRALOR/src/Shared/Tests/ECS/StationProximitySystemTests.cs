@@ -45,7 +45,7 @@ public class StationProximitySystemTests
         ALRALOR.Shared.ECS.Systems.SectorInitializationSystem.Initialize(
             _context,
             WorldContentTestData.LoadPerekrestok(),
-            alertService: null);
+            completedRestorationObjects: null);
         _system = new StationProximitySystem(_context);
     }
 

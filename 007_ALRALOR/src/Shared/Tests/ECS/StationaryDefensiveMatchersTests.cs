@@ -5,6 +5,7 @@ using ALRALOR.Shared.Config;
 using ALRALOR.Shared.Ships;
 
 namespace ALRALOR.Shared.Tests.ECS;
+using Math = ALRALOR.Shared.Math;
 
 [TestFixture]
 public class StationaryDefensiveMatchersTests
@@ -117,14 +118,14 @@ public class StationaryDefensiveMatchersTests
         var config = ALRALOR.Shared.Tests.Helpers.TestShipConfigFactory.CreateTestShip(
             "test_ship",
             "Test Ship",
-            dryMass: 55.0f,
-            cargoCapacity: 80.0f,
-            maxLinearForce: 40.0f,
-            maxAngularTorque: 60.0f,
-            maxAngularAccel: 10.0f,
-            maxAngularRate: 200.0f,
-            maxLinearSpeed: 80.0f,
-            angularDamping: 0.5f,
+            dryMass_t: 55.0f,
+            forwardAccel_mps2: 80.0f,
+            reverseAccel_mps2: 40.0f,
+            lateralAccel_mps2: 60.0f,
+            maxCargoMass_t: 10.0f,
+            yawAccel_dps2: 200.0f,
+            yawSpeedMax_dps: 80.0f,
+            angularStopTime_s: 0.5f,
             18.0f,
             13.0f);
 

@@ -50,7 +50,7 @@ namespace ALRALOR.Shared.Tests.ECS
         public void StationaryEntity_NotInPhysicsSystem()
         {
             GameEntity stationary = CreateStationaryShip(new Vector2(10_000f, 60_000f), Vector2.Zero);
-            stationary.ReplaceControlState(thrustInput: 1f, rotateInput: 0f);
+            stationary.ReplaceControlState(thrust: 1f, strafe_x: 0f);
 
             Vector2 initialPos = stationary.transform2D.Position;
 
@@ -111,7 +111,7 @@ namespace ALRALOR.Shared.Tests.ECS
             GameEntity ship = CreateMovingShip(Vector2.Zero, new Vector2(200f, 0f));
             GameEntity stationary = CreateStationaryShip(new Vector2(20f, 0f), Vector2.Zero);
 
-            CollisionSystem collision = new CollisionSystem(_context, thickness: 0.5f);
+            CollisionSystem collision = new CollisionSystem(_context, coefficientOfRestitution: 0.5f);
             collision.Execute();
 
             Assert.That(ship.hasCollisionStun, Is.True, "Ship must receive CollisionStun on contact with stationary entity.");
@@ -248,7 +248,7 @@ namespace ALRALOR.Shared.Tests.ECS
             GameEntity ship = CreateMovingShip(new Vector2(50f, 0f), Vector2.Zero);
             ship.AddSpawnProtection(DeltaTime / 2f);
 
-            SpawnProtectionSystem spawnProtection = new SpawnProtectionSystem(_context, DeltaTime, worldWidth: 100_000f, worldHeight: 100_000f, visualizeUnstuck: false);
+            SpawnProtectionSystem spawnProtection = new SpawnProtectionSystem(_context, DeltaTime, worldWidth: 100_000f, worldHeight: 100_000f, useToroidal: false);
             float shipRadius = ship.shipConfig.Config.Geometry.CollisionRadius_m;
             float minSeparation = asteroid.asteroid.Radius_m + shipRadius;
 
@@ -275,7 +275,7 @@ namespace ALRALOR.Shared.Tests.ECS
             GameEntity movingShipB = CreateMovingShip(new Vector2(5f, 0f), Vector2.Zero);
             movingShipB.AddSpawnProtection(DeltaTime / 2f);
 
-            SpawnProtectionSystem spawnProtection = new SpawnProtectionSystem(_context, DeltaTime, worldWidth: 100_000f, worldHeight: 100_000f, visualizeUnstuck: false);
+            SpawnProtectionSystem spawnProtection = new SpawnProtectionSystem(_context, DeltaTime, worldWidth: 100_000f, worldHeight: 100_000f, useToroidal: false);
             float shipRadius = movingShipB.shipConfig.Config.Geometry.CollisionRadius_m;
             float stationaryShipRadius = stationaryShipA.shipConfig.Config.Geometry.CollisionRadius_m;
             float minSeparation = stationaryShipRadius + shipRadius;
@@ -300,7 +300,7 @@ namespace ALRALOR.Shared.Tests.ECS
 
             PhysicsSystem physics = new PhysicsSystem(_context, TestCPrime, DeltaTime);
             DeathSystem death = new DeathSystem(_context, new LocationConfig());
-            CollisionSystem collision = new CollisionSystem(_context, thickness: 0.5f);
+            CollisionSystem collision = new CollisionSystem(_context, coefficientOfRestitution: 0.5f);
 
             Assert.DoesNotThrow(() =>
             {
@@ -325,14 +325,14 @@ namespace ALRALOR.Shared.Tests.ECS
         {
             GameContext context = useContext ?? _context;
             var shipConfig = TestShipConfigFactory.CreateTestShip(
-                templateId: "test_ship",
-                label: "Test Ship",
-                geometry_m: 55f, massEmpty_t: 80f,
-                accelerationMax_mps2: 40f,
-                linearDragCoeff_s: 60f, rotationDragCoeff_s: 10f,
-                healthMax: 200f, fuelMass_t: 80f,
-                shipThreshold_R: 0.5f,
-                irSignatureMin: 18f, irSignatureMax: 13f);
+                id: "test_ship",
+                name: "Test Ship",
+                dryMass_t: 55f, forwardAccel_mps2: 80f,
+                reverseAccel_mps2: 40f,
+                lateralAccel_mps2: 60f, maxCargoMass_t: 10f,
+                yawAccel_dps2: 200f, yawSpeedMax_dps: 80f,
+                angularStopTime_s: 0.5f,
+                length_m: 18f, width_m: 13f);
 
             var ship = EntityFactory.CreateShip(context, shipConfig, position);
             ship.ReplaceVelocity(velocity, 0f);
@@ -344,14 +344,14 @@ namespace ALRALOR.Shared.Tests.ECS
         private GameEntity CreateMovingShip(Vector2 position, Vector2 velocity)
         {
             var shipConfig = TestShipConfigFactory.CreateTestShip(
-                templateId: "test_ship",
-                label: "Test Ship",
-                geometry_m: 55f, massEmpty_t: 80f,
-                accelerationMax_mps2: 40f,
-                linearDragCoeff_s: 60f, rotationDragCoeff_s: 10f,
-                healthMax: 200f, fuelMass_t: 80f,
-                shipThreshold_R: 0.5f,
-                irSignatureMin: 18f, irSignatureMax: 13f);
+                id: "test_ship",
+                name: "Test Ship",
+                dryMass_t: 55f, forwardAccel_mps2: 80f,
+                reverseAccel_mps2: 40f,
+                lateralAccel_mps2: 60f, maxCargoMass_t: 10f,
+                yawAccel_dps2: 200f, yawSpeedMax_dps: 80f,
+                angularStopTime_s: 0.5f,
+                length_m: 18f, width_m: 13f);
 
             var ship = EntityFactory.CreateShip(_context, shipConfig, position);
             ship.ReplaceVelocity(velocity, 0f);
@@ -370,8 +370,8 @@ namespace ALRALOR.Shared.Tests.ECS
                 position,
                 Vector2.Zero,
                 radius_m,
-                densityMean_kg_m3: 2500f,
-                resourceType: 0,
+                density_kgm3: 2500f,
+                asteroidType: 0,
                 surface: null);
             asteroid.AddStationary();
             return asteroid;

@@ -40,20 +40,20 @@ public sealed class FieldFamiliesA2Tests
             Instances =
             [
                 new FieldInstance("a", "dust", Vector2.Zero, new CircleShape(100),
-                    new StaticDrift(), EdgeStartQ0: .5, Payload: new DustInstancePayload(2)),
+                    new StaticDrift(), edgeStartQ0: .5, payload: new DustInstancePayload(2)),
                 new FieldInstance("b", "dust", Vector2.Zero, new EllipseShape(100, 50, System.Math.PI / 2),
-                    new StaticDrift(), EdgeStartQ0: .5, Payload: new DustInstancePayload(3)),
+                    new StaticDrift(), edgeStartQ0: .5, payload: new DustInstancePayload(3)),
                 new FieldInstance("c", "em", Vector2.Zero, new EllipseShape(100, 50, System.Math.PI / 2),
-                    new StaticDrift(), EdgeStartQ0: .5, Payload: new EmStormInstancePayload(20)),
+                    new StaticDrift(), edgeStartQ0: .5, payload: new EmStormInstancePayload(20)),
                 new FieldInstance("d", "em", Vector2.Zero, new EllipseShape(100, 50, 0),
-                    new StaticDrift(), EdgeStartQ0: .5, Payload: new EmStormInstancePayload(30)),
+                    new StaticDrift(), edgeStartQ0: .5, payload: new EmStormInstancePayload(30)),
                 new FieldInstance("e", "wind",
                     new Vector2(-100, 0), new StripShape(100, 0, 40),
                     moving
                         ? new HarmonicTranslation(8, 8, 0, 0, 1, 0)
-                        : new StaticDrift(), EdgeWidthM: 10),
+                        : new StaticDrift(), windingSign: 10),
                 new FieldInstance("f", "heat", Vector2.Zero, new CircleShape(100),
-                    new StaticDrift(), EdgeStartQ0: .5)
+                    new StaticDrift(), edgeStartQ0 .5)
             ]
         };
         return section;
@@ -692,10 +692,10 @@ public sealed class FieldFamiliesA2Tests
         section.Instances =
         [
             new FieldInstance(new('a', 64), long64, Vector2.Zero,
-                new EllipseShape(100, 50, 0), new StaticDrift(), EdgeStartQ0: .5,
-                Payload: new DustInstancePayload(2)),
+                new EllipseShape(100, 50, 0), new StaticDrift(), edgeStartQ0: .5,
+                payload: new DustInstancePayload(2)),
             new FieldInstance(new('b', 64), wind64, Vector2.Zero, new StripShape(100, 0, 40),
-                new HarmonicTranslation(8, 8, 0, 0, 1, 0), EdgeWidthM: 10)
+                new HarmonicTranslation(8, 8, 0, 0, 1, 0), windingSign: 10)
         ];
         SectorEnvironmentRuntime runtime = SectorEnvironmentRuntime.Create(section, section.Base);
         // Two records with 64-character ids give exactly 692 canonical bytes, within bounds.

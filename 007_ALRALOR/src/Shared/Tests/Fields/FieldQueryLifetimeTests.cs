@@ -8,6 +8,7 @@ using static ALRALOR.Shared.Tests.Fields.FieldModelTests;
 
 namespace ALRALOR.Shared.Tests.Fields
 {
+    using PowerThermal = ALRALOR.Shared.PowerThermal;
     /// <summary>Owns caller buffer lifetime and warmed no-GC sampling for both static and moving fields.</summary>
     public class FieldQueryLifetimeTests
     {

@@ -18,7 +18,7 @@ namespace ALRALOR.Shared.Tests.Fields
             {
                 Base = new GovernorEnvironmentV03 { temperatureK = 300 },
                 Definitions = [new FieldDefinition("hot", FieldFamily.Thermal, new ThermalPayload(40))],
-                Instances = [new FieldInstance("moving", "hot", Vector2.Zero, new CircleShape(10), new HarmonicTranslation(20, 8, 0, 0, 8, 0), Amplitude: .9)]
+                Instances = [new FieldInstance("moving", "hot", Vector2.Zero, new CircleShape(10), new HarmonicTranslation(20, 8, 0, 0, 8, 0), edgeStartQ0: .9)]
             };
             var observer = new FieldReconciliation(SectorEnvironmentRuntime.Create(section, section.Base), new SimulationClock().Binding);
             var adapter = new FieldTickQueryAdapter(observer, observer.Binding);
@@ -44,8 +44,8 @@ namespace ALRALOR.Shared.Tests.Fields
                 Definitions = [new FieldDefinition("hot", FieldFamily.Thermal, new ThermalPayload(40)), new("cold", FieldFamily.Thermal, new ThermalPayload(-20))],
                 Instances =
                 [
-                    new("hot", "hot", Vector2.Zero, new CircleShape(10), new HarmonicTranslation(20, 8, 0, 0, 8, 0), Amplitude: .9),
-                    new("cold", "cold", Vector2.Zero, new CircleShape(10), new StaticDrift(), Amplitude: .9)
+                    new("hot", "hot", Vector2.Zero, new CircleShape(10), new HarmonicTranslation(20, 8, 0, 0, 8, 0), edgeStartQ0: .9),
+                    new("cold", "cold", Vector2.Zero, new CircleShape(10), new StaticDrift(), edgeStartQ0: .9)
                 ]
             };
             var runtime = SectorEnvironmentRuntime.Create(section, section.Base);
@@ -80,7 +80,7 @@ namespace ALRALOR.Shared.Tests.Fields
             {
                 Base = new GovernorEnvironmentV03 { temperatureK = 300, externalHeatingW = 2, externalCoolingW = 3 },
                 Definitions = [new FieldDefinition("hot", FieldFamily.Thermal, new ThermalPayload(40))],
-                Instances = [new FieldInstance("moving", "hot", Vector2.Zero, new CircleShape(10), new HarmonicTranslation(20, 8, 0, 0, 8, 0), Amplitude: .9)]
+                Instances = [new FieldInstance("moving", "hot", Vector2.Zero, new CircleShape(10), new HarmonicTranslation(20, 8, 0, 0, 8, 0), edgeStartQ0: .9)]
             };
             var observer = new FieldReconciliation(SectorEnvironmentRuntime.Create(section, section.Base), new SimulationClock().Binding);
             var adapter = new FieldTickQueryAdapter(observer, observer.Binding);

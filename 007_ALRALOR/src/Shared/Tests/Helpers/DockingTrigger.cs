@@ -9,7 +9,7 @@ namespace ALRALOR.Shared.Tests.Helpers
         /// Entitas rejects adding a component twice, so an existing location context is replaced
         /// rather than added.
         /// </summary>
-        public static void SetState(GameEntity playerEntity, LocationState newState, int stationIdOrZero, double serverNowMs)
+        public static void SetState(GameEntity playerEntity, LocationState newState, int stationIdOrZero = 0, double serverNowMs = 0)
         {
             if (playerEntity.hasLocationContext)
             {

@@ -61,7 +61,7 @@ namespace ALRALOR.Shared.Tests.Helpers
         /// Needs at least one jump point in the loaded sector, because index 0 is overwritten. Only
         /// the id, the name and the first gate's destination differ from Perekrestok.
         /// </summary>
-        internal static LocationConfig TwinSector(int sectorId, int jp1DestSectorId, int jp1DestJumpPointId = 1)
+        internal static LocationConfig TwinSector(int sectorId = 1, int jp1DestSectorId = 2, int jp1DestJumpPointId = 1)
         {
             LocationConfig c = WorldContentTestData.LoadPerekrestok();
             // The asteroid field is dropped so the twin sectors carry only the sector layout.
@@ -97,7 +97,7 @@ namespace ALRALOR.Shared.Tests.Helpers
         /// jpIndex is a zero-based index into JumpPoints, not a jump point id. The gate becomes
         /// both wrecked and inactive.
         /// </summary>
-        internal static void Wreck(LocationConfig config, int jpIndex)
+        internal static void Wreck(LocationConfig config, int jpIndex = 0)
         {
             JumpPointData jp = config.Sector.JumpPoints[jpIndex];
             jp.Condition = GateCondition.wrecked;

@@ -23,16 +23,16 @@ namespace ALRALOR.Shared.Tests.Helpers
             var config = TestShipConfigFactory.CreateTestShip(
                 "strizh",
                 "Strizh",
-                hullHealth: 55f,
-                shieldLayers: 80f,
-                accel: 40f,
-                maxSpeed: 60f,
-                strafeAccel: 10f,
-                restoreRate: 200f,
-                recoveryDelay: 80f,
-                shieldRestoreRate: 0.5f,
-                hitboxRadius: 18f,
-                pickupRadius: 13f);
+                dryMass_t: 55f,
+                forwardAccel_mps2: 80f,
+                reverseAccel_mps2: 40f,
+                lateralAccel_mps2: 60f,
+                maxCargoMass_t: 10f,
+                yawAccel_dps2: 200f,
+                yawSpeedMax_dps: 80f,
+                angularStopTime_s: 0.5f,
+                length_m: 18f,
+                width_m: 13f);
             // Only bay capacity varies per test; the other stats stay fixed so capacity tests
             // differ in one value.
             config.Hull.BayCapacityScu = bayCapacityScu;

@@ -22,7 +22,7 @@ namespace ALRALOR.Shared.Tests.Helpers
         /// Резольвер, готовый к использованию: создаёт тестовый сектор с заданным идентификатором, если
         /// в контексте ещё нет ни одного конфига сектора.
         /// </summary>
-        public static SectorAddressResolver WithSector(GameContext context, int sectorId)
+        public static SectorAddressResolver WithSector(GameContext context, int sectorId = PerekrestokSectorId)
         {
             // A sector is created only when the context has none; an existing sector config is
             // kept and the sectorId argument is then ignored.
@@ -33,11 +33,11 @@ namespace ALRALOR.Shared.Tests.Helpers
                 context.CreateEntity().AddSectorConfig(
                     sectorId,
                     $"TestSector{sectorId}",
-                    collisionRadius: 100000f,
+                    radius_m: 100000f,
                     BoundaryMode.RadialSoft,
-                    fadeStart: 10000f,
-                    hardLimit: 200f,
-                    recoveryDelay: 2.0f);
+                    boundaryActivationDistance_m: 10000f,
+                    boundaryMaxReturnAccel_mps2: 200f,
+                    boundaryCurveExponent: 2.0f);
             }
 
             // The resolver is built after the sector config exists, so it always has at least one

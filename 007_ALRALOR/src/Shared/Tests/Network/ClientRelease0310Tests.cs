@@ -14,16 +14,16 @@ public sealed class ClientRelease0310Tests
     private const string ClientVersion = Version + "-unity-mvp0";
 
     /// <summary>
-    /// Walks up from the test output folder until one holding U2.sln is found, so paths resolve
+    /// Walks up from the test output folder until one holding ALRALOR.sln is found, so paths resolve
     /// from the repository root wherever the tests run.
     /// </summary>
     private static string Read(string relative)
     {
         var directory = new DirectoryInfo(TestContext.CurrentContext.TestDirectory);
-        while (directory != null && !File.Exists(Path.Combine(directory.FullName, "U2.sln")))
+        while (directory != null && !File.Exists(Path.Combine(directory.FullName, "ALRALOR.sln")))
             directory = directory.Parent;
 
-        Assert.That(directory, Is.Not.Null, "Не найден корень U2.sln");
+        Assert.That(directory, Is.Not.Null, "Не найден корень ALRALOR.sln");
         return File.ReadAllText(Path.Combine(directory!.FullName, relative));
     }
 

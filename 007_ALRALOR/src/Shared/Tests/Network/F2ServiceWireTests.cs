@@ -60,7 +60,7 @@ namespace ALRALOR.Shared.Tests.Network
                 var key = new F2RuntimeKey("owner", "pony");
                 F2ShipCheckpointV1 checkpoint = F2ServiceFixture.Checkpoint(
                     f.Pony, key.ShipInstanceId,
-                    fuel: 8000, charge: 4000000);
+                    fuelKg: 8000, chargeJ: 4000000);
                 checkpoint.Lifecycle.HangarAnchorUnixMs = 1000L;
                 var store = new F2ShipRuntimeStore();
                 store.SeedFromCheckpoint(key, f.Pony.Flight, checkpoint);

@@ -2,11 +2,8 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using NUnit.Framework;
 using ALRALOR.Server.Network;
-using ALRALOR.Server.Network.Runtime;
-using ALRALOR.Shared.Catalog;
 using ALRALOR.Shared.Config;
 using ALRALOR.Shared.ECS;
-using ALRALOR.Shared.Host;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Simulation;
 
@@ -74,16 +71,4 @@ public sealed partial class F2TrafficBudgetTests
         int ackBytes,
         bool skyEnabled,
         bool snapshotEmitted);
-
-    internal sealed partial record HullRow(
-        string hull,
-        int modules,
-        int descriptorBytes,
-        int descriptorMessageBytes,
-        int flightBytesUsual,
-        int flightBytesWorst,
-        int readoutBytes,
-        int streamUsualBps,
-        int streamWorstBps,
-        int companionWorstBps);
 }

@@ -2,15 +2,10 @@ using System.Collections.Generic;
 using System.IO.Compression;
 using System.Text.Json;
 using NUnit.Framework;
-using ALRALOR.Shared.Network.Messages;
-using ALRALOR.Shared.Tests.Floors;
 using ALRALOR.Shared.Tests.Server;
-using ALRALOR.Shared.Tests.Support;
 
 namespace ALRALOR.Shared.Tests.Network;
 
-[TestFixture]
-[Category("Integration")]
 public sealed partial class F2TrafficBudgetTests
 {
     /// <summary>

@@ -28,7 +28,7 @@ public sealed partial class F2TrafficBudgetTests
     /// varints and fixed fields take their widest encoding. The reliable copy also carries the
     /// sector config. The payload copy does not, so the two budgets can be measured separately.
     /// </summary>
-    private static (ServerMessageProto reliable, ServerMessageProto payload) WorstWorldMessages(int shipCount)
+    private static (ServerMessageProto BeforeAck, ServerMessageProto AfterAck) WorstWorldMessages(int shipCount)
     {
         var context = new GameContext();
         GameWorldManager? manager = null;
@@ -152,7 +152,7 @@ public sealed partial class F2TrafficBudgetTests
             entity.AddPlayerOwned(int.MaxValue);
             new SessionLifecycleSystem(context).OnConnectionAccepted(
                 entity, new string('P', 64),
-                PlayerSessionTestFixture.CreateStrizhConfig(cargoCapacityScu: 6f), double.MaxValue);
+                PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f), double.MaxValue);
             entity.ReplaceWallet(long.MaxValue, long.MaxValue, int.MaxValue);
             // The bay is cleared and refilled with three one-unit entries so the cargo hold holds
             // a known set, while the capacity matches the Strizh config built above.
@@ -279,13 +279,13 @@ public sealed partial class F2TrafficBudgetTests
                 ulong.MaxValue,
                 Enumerable.Range(0, 64)
                     .Select(index => new CanonicalWearStamp(
-                        coordinateOrBaseVersion: ulong.MaxValue - (uint)index,
-                        position: new QuantizedWearCoordinate(ushort.MaxValue, ushort.MaxValue),
-                        markKind: WearMarkKind.Scratch,
-                        sizeLevel: byte.MaxValue,
-                        surfaceZone: byte.MaxValue,
-                        sessionOrdinal: ushort.MaxValue,
-                        causeSequenceEnd: uint.MaxValue))
+                        sequence: ulong.MaxValue - (uint)index,
+                        coordinate: new QuantizedWearCoordinate(ushort.MaxValue, ushort.MaxValue),
+                        kind: WearMarkKind.Scratch,
+                        angularSize: byte.MaxValue,
+                        severity: byte.MaxValue,
+                        tangent: ushort.MaxValue,
+                        seed: uint.MaxValue))
                     .ToArray());
             var sessionSnapshot = PlayerSessionSerializer.CreatePlayerSessionSnapshot(
                 entity,
@@ -401,7 +401,7 @@ public sealed partial class F2TrafficBudgetTests
     /// Builds the context-environment message for each sector and returns the sector id of the
     /// largest one along with that message.
     /// </summary>
-    private static (int sectorId, ServerMessageProto message) WorstContextConfigMessage(
+    private static (int SectorId, ServerMessageProto Message) WorstContextConfigMessage(
         ControlContextProto fullContext)
     {
         var galaxyPath = Path.Combine(AppContext.BaseDirectory, "configs", "galaxy", "nachalo.json");

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using NUnit.Framework;
 using ALRALOR.Server.Network;
-using ALRALOR.Server.World;
 using ALRALOR.Shared.Config;
 using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.ECS.Components;
@@ -12,7 +11,6 @@ using ALRALOR.Shared.ECS.Serialization;
 using ALRALOR.Shared.Math;
 using ALRALOR.Shared.Proto;
 using ALRALOR.Shared.Ships;
-using ALRALOR.Shared.Weapons;
 
 namespace ALRALOR.Shared.Tests.Network;
 
@@ -50,8 +48,8 @@ public sealed partial class F2TrafficBudgetTests
         }
         finally
         {
-            stack.WebSocketRelay.Dispose();
-            stack.Transport.Dispose();
+            stack.Relay.Dispose();
+            stack.Udp.Dispose();
             // The world is torn down last, after both network endpoints are released.
             stack.World.TearDown();
         }

@@ -8,7 +8,6 @@ using ALRALOR.Shared.Proto;
 
 namespace ALRALOR.Shared.Tests.Network {
 
-[TestFixture, Category("Integration")]
 public sealed partial class F2TrafficBudgetTests {
     [Test]
     public void Row5_EnteredStationaryAsteroidPrecedesMovingAsteroidWhenOneFits() {
@@ -151,7 +150,7 @@ public sealed partial class F2TrafficBudgetTests {
 
     [Test]
     public void P21_ServerRankingHoldsFloorsForTenMinuteFixedSeedTrace() {
-        IReadOnlyList<VisibleSnapshotObject> visible = WorstVisible(departedRocks: 31);
+        IReadOnlyList<VisibleSnapshotObject> visible = WorstVisible(shipCount: 31);
         uint ownerId = visible.First(item => item.Key.Kind == SnapshotObjectKind.Entity).Key.Id;
         // The owner ship is excluded from tracking and from the floor checks. Any other entity or
         // asteroid is tracked, including an asteroid sharing the owner's id.

@@ -12,13 +12,13 @@ namespace ALRALOR.Shared.Tests.Network;
 /// </summary>
 public sealed partial class F2TrafficBudgetTests
 {
-    private static readonly JsonSerializerOptions Json = new() { WriteIndented = true };
+    private static readonly JsonSerializerOptions ReceiptJson = new() { WriteIndented = true };
 
     /// <summary>
     /// The number is zero-padded to three digits, so 7 gives "def007". Values of 1000 or more
     /// produce four digits.
     /// </summary>
-    internal static string DefinitionId(int n) => "def" + n.ToString("D3");
+    internal static string FieldDefinitionId(int n) => "def" + n.ToString("D3");
 
     [Test]
     public async Task OwnerStreamAdditionWithinBudgetReceipt()
@@ -89,7 +89,7 @@ public sealed partial class F2TrafficBudgetTests
         // Line endings are normalised to LF and a single trailing newline is added, so the receipt
         // text is the same on every platform and can be compared byte for byte with the stored
         // copy.
-        var text = JsonSerializer.Serialize(receipt, Json).Replace("\r\n", "\n") + "\n";
+        var text = JsonSerializer.Serialize(receipt, ReceiptJson).Replace("\r\n", "\n") + "\n";
         TestContext.WriteLine(text);
         var path = Path.Combine(SectorTestPaths.RepoRoot(), "docs/baselines/2026-11-15-f3-families-a1", "f2-traffic-budget.json");
         // The stored receipt is overwritten only when the variable is exactly "1". On any other

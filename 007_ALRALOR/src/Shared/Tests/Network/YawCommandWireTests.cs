@@ -247,12 +247,12 @@ namespace ALRALOR.Shared.Tests.Network
             var world = new GameWorld(
                 WorldContentTestData.LoadPerekrestok(),
                 1.0f / 30.0f,
-                headless: false,
-                reservedObjectKeys: null,
-                paintSink: null,
-                gameplayOptions: null,
-                simulationClock: null);
-            GameEntity entity = world.CreatePlayerEntity(entityId: 1u);
+                enableCollisions: false,
+                completedRestorationObjects: null,
+                livingPaintContactSink: null,
+                f2Adapter: null,
+                clock: null);
+            GameEntity entity = world.CreatePlayerEntity(clientId: 1u);
             entity.shipConfig.Config = config;
             // The connection starts at version 1, the value delivered at handshake, so the first
             // update after it must be 2.

@@ -27,7 +27,7 @@ public sealed class LivingPaintPolicyTests
         var direction = LivingPaintCoordinates.FromCollisionNormal(
             new Vector2(normalX, normalY),
             yaw,
-            closing: false);
+            invert: false);
         Assert.Multiple(() =>
         {
             Assert.That(direction.X, Is.EqualTo(expectedX).Within(0.0001f));
@@ -146,7 +146,7 @@ public sealed class LivingPaintPolicyTests
             buffer.Append(new CanonicalWearStamp(sequence,
                 new QuantizedWearCoordinate(checked((ushort)sequence),
                                             checked((ushort)(sequence + 1))),
-                WearMarkKind.Scratch, 7, 8, 9, Crc: unchecked((uint)sequence)));
+                WearMarkKind.Scratch, 7, 8, 9, seed: unchecked((uint)sequence)));
 
         Assert.Multiple(() =>
         {

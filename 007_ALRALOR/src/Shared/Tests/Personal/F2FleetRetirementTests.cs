@@ -21,7 +21,7 @@ public class F2FleetRetirementTests
     {
         var profile = F2SyntheticFlightProfiles.ProductionFlight(new F2SyntheticFlightProfiles.ProductionOptions { WithCooler = false }, 0.90, 1.0, 0.0);
         return F2ShipCheckpointData.From(F2ShipCheckpointInitializer.Create(profile,
-            seed => F2SyntheticFlightProfiles.InitialState(profile.Governor, new F2SyntheticFlightProfiles.Options { RngSeed = seed }), id, initializedByCommissioning: false, Now));
+            seed => F2SyntheticFlightProfiles.InitialState(profile.Governor, new F2SyntheticFlightProfiles.Options { RngSeed = seed }), id, docked: false, Now));
     }
 
     static OwnedShipData Ship(string id, string hull, bool docked, Dictionary<string, float>? cargo = null) => new()

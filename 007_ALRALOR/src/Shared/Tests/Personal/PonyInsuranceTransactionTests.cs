@@ -43,7 +43,7 @@ public sealed class PonyInsuranceTransactionTests
             // rebuild refills it.
             old.F2 = F2ShipCheckpointData.From(F2ServiceFixture.Checkpoint(
                 fixture.Pony, old.ShipInstanceId,
-                fuel: oldFuel, battery: 0, systems: null));
+                fuelKg: oldFuel, chargeJ: 0, moduleR: null));
             old.Cargo["cargo"] = 1; // the loss the insurance pays for
             var pose = new PersonalShipPose(2, 100f, 200f, 0f, 0f, 0f, 0f, true, 7);
 

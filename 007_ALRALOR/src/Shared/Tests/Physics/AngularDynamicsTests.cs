@@ -22,9 +22,9 @@ namespace ALRALOR.Shared.Tests.Physics
 
         static ShipConfig Strizh(float yawAccel_dps2 = StrizhYawAccelDps2) =>
             TestShipConfigFactory.CreateTestShip("test_ship", "Test Ship",
-                linear_accel: 50f, linear_decel: 80f, lateral_accel: 40f, linear_decel_nogas: 60f,
-                strafe_decel_nogas: 10f, yaw_accel: yawAccel_dps2,
-                yawMax_dps: StrizhYawMaxDps, yawStopTime_s: StrizhStopTimeS,
+                dryMass_t: 50f, forwardAccel_mps2: 80f, reverseAccel_mps2: 40f, lateralAccel_mps2: 60f,
+                maxCargoMass_t: 10f, yawAccel_dps2: yawAccel_dps2,
+                yawSpeedMax_dps: StrizhYawMaxDps, angularStopTime_s: StrizhStopTimeS,
                 length_m: 23f, width_m: 16f);
 
         /// <summary>Инерция и номинальный момент — как их строит завод (ADR-0016 v1.2): Iτ = I, Jτ = 1.</summary>

@@ -33,7 +33,7 @@ public class FlightAssistGoldenGenerator
         sb.AppendLine("// *_Bits — BitConverter.SingleToInt32Bits выхода боевой FlightAssistSystem (bit-exact).");
         sb.AppendLine("// </auto-generated>");
         sb.AppendLine();
-        sb.AppendLine("namespace U2.Shared.Tests.Physics;");
+        sb.AppendLine("namespace ALRALOR.Shared.Tests.Physics;");
         sb.AppendLine();
         sb.AppendLine("internal static class FlightAssistGoldenData");
         sb.AppendLine("{");

@@ -237,7 +237,7 @@ namespace ALRALOR.Shared.Tests.Physics
         /// the run.
         /// </summary>
         [Test]
-        [Timeout(5000)]
+        [CancelAfter(5000)]
         public void AngleNormalize_Modulo_HandlesExtremeInputFast()
         {
             foreach (float extreme in new[] { 1e6f, -1e6f, 1e9f, -1e9f, 123456.79f })
@@ -253,7 +253,7 @@ namespace ALRALOR.Shared.Tests.Physics
         }
 
         [Test]
-        [Timeout(5000)]
+        [CancelAfter(5000)]
         public void SharedCanon_NormalizeAngleRad_HandlesExtremeFast()
         {
             foreach (float extreme in new[] { 1e6f, -1e6f, 1e9f, -1e9f, 7.5e8f })
@@ -271,7 +271,7 @@ namespace ALRALOR.Shared.Tests.Physics
         }
 
         [Test]
-        [Timeout(5000)]
+        [CancelAfter(5000)]
         public void SharedCanon_CreateRotationCurve_ExtremeTarget_DoesNotHang()
         {
             // 1e9 is far past the point where subtracting 2π changes a float. The Timeout turns

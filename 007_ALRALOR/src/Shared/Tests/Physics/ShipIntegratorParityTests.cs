@@ -36,9 +36,9 @@ namespace ALRALOR.Shared.Tests.Physics
         /// </summary>
         private static ShipConfig MakeConfig() => TestShipConfigFactory.CreateTestShip(
             "test_ship", "Test Ship",
-            dryMass_t: DryMass_t, maxSpeed: 90f, cargoMass_t: 67.5f, maxThrust_kN: 85f,
-            maxFuelMass_t: DryMass_t, maxTorque_kNm: 200f, fuelFlowRate: 80f,
-            rotVelocity: 0.5f, length: 18f, width: 13f);
+            dryMass_t: DryMass_t, forwardAccel_mps2: 90f, reverseAccel_mps2: 67.5f, lateralAccel_mps2: 85f,
+            maxCargoMass_t: DryMass_t, yawAccel_dps2: 200f, yawSpeedMax_dps: 80f,
+            angularStopTime_s: 0.5f, length_m: 18f, width_m: 13f);
 
         /// <summary>
         /// Converts tonnes to kilograms (10 t gives 10000 kg) and derives inertia from length and

@@ -75,8 +75,8 @@ public class F2DurabilityTests
     {
         // Unless the caller passes options, wear is 1.0 per equivalent second, so full rated work
         // for 1 s takes r down by 1.
-        var flight = ProductionFlight(new ProductionOptions { WithCooler = false }, signal: 0.9, burn: 1d,
-            startT: 0, d: d ?? new DurabilityOptions { WearPerEquivalentS = 1.0 });
+        var flight = ProductionFlight(new ProductionOptions { WithCooler = false }, onSoc: 0.9, offSoc: 1d,
+            coolerW: 0, durability: d ?? new DurabilityOptions { WearPerEquivalentS = 1.0 });
         var st = ProductionState(flight.Governor, new ProductionOptions { WithCooler = false });
         st.moduleStateById.Single(x => x.id == Fwd).durabilityR = fwdR;
         st.moduleStateById.Single(x => x.id == Vital).durabilityR = vitalR;
@@ -996,8 +996,8 @@ public class F2DurabilityTests
     private static System.ValueTuple<F2DurabilityProfile, F2ModuleDurabilityStateV1> Exact(double r,
         double wear, double e = 1.0, double tauFail = 60.0)
     {
-        var flight = ProductionFlight(new ProductionOptions { WithCooler = false }, signal: 0.9, burn: 1d,
-            startT: 0, d: new DurabilityOptions { WearById = { [Fwd] = wear }, EmergencyDepth = e,
+        var flight = ProductionFlight(new ProductionOptions { WithCooler = false }, onSoc: 0.9, offSoc: 1d,
+            coolerW: 0, durability: new DurabilityOptions { WearById = { [Fwd] = wear }, EmergencyDepth = e,
                 TauFailS = tauFail });
         var st = ProductionState(flight.Governor, new ProductionOptions { WithCooler = false });
         st.moduleStateById.Single(x => x.id == Fwd).durabilityR = r;
@@ -1017,7 +1017,7 @@ public class F2DurabilityTests
         // PostTick is called directly at tick 40, without PreTick, to isolate one tick's
         // transition.
         var m = F2ModuleDurability.PostTick(s, d, 300.0, 40, FwdWork(d, 1.0 / 30), 30,
-            underExecution: false).Module(Fwd);
+            deferredStops: false).Module(Fwd);
         Assert.That((m.Durability, m.Cause, m.RngDraws),
             Is.EqualTo((F2DurabilityStatus.EmergencyStopped, F2DurabilityCause.Wear, 0L)),
             "r = 0 → работа: первый отказ без броска");
@@ -1034,7 +1034,7 @@ public class F2DurabilityTests
         // −e.
         var (d, s) = Exact(r: -0.25, wear: 8.0, e: 0.5);
         var wear = F2ModuleDurability.PostTick(s, d, 300.0, 7, FwdWork(d, 1.0 / 32), 30,
-            underExecution: false).Module(Fwd);
+            deferredStops: false).Module(Fwd);
         Assert.That((wear.R, wear.Durability, wear.Cause),
             Is.EqualTo((-0.5, F2DurabilityStatus.Inoperable, F2DurabilityCause.Wear)),
             "износ ровно до −e → Inoperable");
@@ -1042,7 +1042,7 @@ public class F2DurabilityTests
         var (d2, s2) = Exact(r: -0.25, wear: 0, e: 0.5);
         // Damage of 0.25 from −0.25 hits −e exactly, with no work applied.
         var dmg = F2ModuleDurability.PostTick(F2ModuleDurability.QueueDamage(s2, d2, Fwd, 0.25), d2, 300.0, 7,
-            new Dictionary<string, double>(), 30, underExecution: false).Module(Fwd);
+            new Dictionary<string, double>(), 30, deferredStops: false).Module(Fwd);
         Assert.That((dmg.R, dmg.Durability, dmg.Cause),
             Is.EqualTo((-0.5, F2DurabilityStatus.Inoperable, F2DurabilityCause.Damage)),
             "повреждение ровно до −e → Inoperable");
@@ -1068,7 +1068,7 @@ public class F2DurabilityTests
         // One tick short of tauFail, so this tick's 1/30 s triggers the check.
         m.FailureAccumulatorS = d.TauFailS - 1.0 / 30;
         var next = F2ModuleDurability.PostTick(s, d, 300.0, 11, FwdWork(d, 1.0 / 30), 30,
-            underExecution: false).Module(Fwd);
+            deferredStops: false).Module(Fwd);
 
         Assert.That(next.R, Is.EqualTo(-(u - 0.01) - 0.02).Within(1e-12), "Δr = q·w = 0,02");
         Assert.That(next.RngDraws, Is.EqualTo(1), "ровно один бросок на проверке");

@@ -27,9 +27,9 @@ public sealed class F2GoldenStepStreamTests
     internal static string Root()
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        // Walks up from the test binary until it finds the directory holding U2.sln. Reaching the
+        // Walks up from the test binary until it finds the directory holding ALRALOR.sln. Reaching the
         // filesystem root without it throws.
-        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "U2.sln")))
+        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "ALRALOR.sln")))
         {
             directory = directory.Parent;
         }
@@ -51,7 +51,7 @@ public sealed class F2GoldenStepStreamTests
 
     internal static void WriteGz(string name, string text)
     {
-        using var file = File.Create(NumericReferenceEnvironment.Resolve(Root(), Dir + name, createParent: true));
+        using var file = File.Create(NumericReferenceEnvironment.Resolve(Root(), Dir + name, forWrite: true));
         using var gz = new System.IO.Compression.GZipStream(file, System.IO.Compression.CompressionLevel.SmallestSize);
         // UTF-8 without a byte-order mark, so the decompressed text is byte-identical to the
         // string that was hashed.
@@ -105,7 +105,7 @@ public sealed class F2GoldenStepStreamTests
     }
 
     /// Запись корпуса и эталона CoreCLR — разовая команда при U2_F2_WRITE_GOLDEN=coreclr:
-    ///   dotnet test U2.sln --filter F2GoldenStepStreamTests.WriteGolden
+    ///   dotnet test ALRALOR.sln --filter F2GoldenStepStreamTests.WriteGolden
     [Test]
     public void WriteGolden()
     {
@@ -287,7 +287,7 @@ public sealed class F2GoldenStepStreamTests
     private static Recorded World(string name, string hull, int ticks, Action<int, F2QualificationRun> beforeTick)
     {
         var run = F2ReplayReferenceTests.Start(hull);
-        var package = F2ShipProfilePackageTests.Entries().First(e => e.Hull == hull).Key;
+        var package = F2ShipProfilePackageTests.Entries().First(e => e.Hull == hull).Path;
         return new Recorded
         {
             Name = name,

@@ -18,7 +18,7 @@ public sealed class F2KernelPhaseCostTests
         var world = F2KernelPhaseCost.FromCorpus(corpus, "flight_strizh");
         // 200 samples of 1000 inner steps each average out timer resolution; the thread allocation
         // counter gives the kb per phase.
-        var rows = F2KernelPhaseCost.Measure(world, null, samples: 200, innerPerSample: 1000, GC.GetAllocatedBytesForCurrentThread);
+        var rows = F2KernelPhaseCost.Measure(world, null, warmup: 200, n: 1000, GC.GetAllocatedBytesForCurrentThread);
         foreach (var row in rows)
             TestContext.WriteLine(FormattableString.Invariant($"{{\"phase\":\"{row.Name}\",\"us\":{row.MeanUs:0.0},\"kb\":{row.Kb:0.0}}}"));
         var step = rows.Single(r => r.Name == "step").MeanUs;

@@ -6,7 +6,6 @@ using ALRALOR.Server.Config;
 using ALRALOR.Shared.PowerThermal;
 using ALRALOR.Shared.PowerThermal.Flight;
 using ALRALOR.Shared.Ships;
-using ALRALOR.Shared.Tests.IntegrationTests;
 using ALRALOR.Shared.Tests.PowerThermal.F2Fixture;
 using ALRALOR.Shared.Tests.Network;
 using static ALRALOR.Shared.PowerThermal.Flight.F2PanelAction;

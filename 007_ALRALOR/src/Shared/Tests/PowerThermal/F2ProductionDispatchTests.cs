@@ -15,6 +15,7 @@ using ALRALOR.Shared.Tests.PowerThermal.F2Fixture;
 
 namespace ALRALOR.Shared.Tests.PowerThermal
 {
+    using Ships = ALRALOR.Shared.Ships;
     /// <summary>
     /// These tests check the flight step against its production dispatch. Each test builds its
     /// input from a Case, runs F2FlightStep.Step, and checks grants, effort, resources, adapter

@@ -337,12 +337,12 @@ public sealed class F2ReplayReferenceTests
     internal static F2QualificationRun Start(string hullId = "diesel_pony")
     {
         var catalog = F2ShipProfilePackageTests.Catalog();
-        var entry = F2ShipProfilePackageTests.Entries().First(e => e.HullId == hullId);
+        var entry = F2ShipProfilePackageTests.Entries().First(e => e.Hull == hullId);
         string path = Path.Combine(F2ShipProfilePackageTests.ProfilesDir, entry.Path);
         string hash = F2ShipProfileCatalog.Sha256(File.ReadAllBytes(path));
         return F2QualificationRun.Start(catalog,
-            (entry.ProfileId, entry.Revision, entry.HullId, hash),
-            startFuelKg: 300);
+            (entry.PresetId, entry.Revision, entry.Hull, hash),
+            environmentK: 300);
     }
 
     /// <summary>Flight program: full forward with a turn → coast without input → forward +

@@ -39,7 +39,7 @@ public sealed class F2ResponseScheduleTests
     private static (string Package, int Revision, string Hull, string DisplayId) Entry(string hullId)
     {
         var e = F2ShipProfilePackageTests.Entries().Single(x => x.Hull == hullId);
-        return (e.Package, e.Revision, e.Hull, "");
+        return (e.PresetId, e.Revision, e.Hull, "");
     }
 
     internal static IEnumerable<string> Hulls =>

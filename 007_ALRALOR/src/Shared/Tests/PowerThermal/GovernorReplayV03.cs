@@ -21,7 +21,7 @@ internal static class GovernorReplayV03
     return all.EnumerateArray().Single(x => x.GetProperty("id").GetString() == "vector-" + id).GetProperty("input");
   }
 
-  internal static void Events(GovernorTickInputV03 input, string id, int offset, int hz)
+  internal static void Events(GovernorTickInputV03 input, string id, int offset, int hz = 30)
   {
     JsonElement rows = Vector(id);
     rows = rows.GetProperty("events");

@@ -69,9 +69,9 @@ public sealed class AuroraStarterParcelTests
             _worlds.StartWorld,
             _udp,
             worldManager: _worlds,
-            personalProgressionEnabled: true,
-            personalNewGame: personal,
-            playerSessionSeedSource: seed is null ? null : () => seed);
+            gatesAllOpen: true,
+            isPersonalProfile: personal,
+            playerSessionSeedProvider: seed is null ? null : () => seed);
         _loop = new NetworkGameLoop(
             NullLogger<NetworkGameLoop>.Instance,
             _worlds.StartWorld,

@@ -102,7 +102,7 @@ public sealed class ContextConfigDeliveryTests
         // Hz. The processor is rebuilt too, so it refers to the new manager.
         _manager.TearDown();
         var configs = GalaxyTestFixtures.TwinSectorConfigs();
-        configs[1].Sector.Environment = DynamicFieldFixture.Runtime(sampleRateHz: 1).ConfigCopy();
+        configs[1].Sector.Environment = DynamicFieldFixture.Runtime(count: 1).ConfigCopy();
         _manager = new GameWorldManager(
             GalaxyTestFixtures.TwinManifest(1), configs, 1f / 30f, false);
         _processor = new MessageProcessor(

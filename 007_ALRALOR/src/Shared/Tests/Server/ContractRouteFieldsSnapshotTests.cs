@@ -34,7 +34,7 @@ public class ContractRouteFieldsSnapshotTests
             using var udp = new UdpServer(0, NullLogger<UdpServer>.Instance, IPAddress.Loopback);
             var connectionManager = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
             var processor = new MessageProcessor(NullLogger<MessageProcessor>.Instance, connectionManager,
-                worlds.StartWorld, udp, composite: worlds);
+                worlds.StartWorld, udp, worldManager: worlds);
             var nearStation = new StationAddress(2, 1);
             var foreignStation = new StationAddress(1, 2);
 

@@ -107,7 +107,7 @@ public sealed class F1FleetNetworkTests
                 _connections,
                 _world,
                 _udp,
-                sessionSeedProvider: () => new(123, 0, 0, true, new()
+                playerSessionSeedProvider: () => new(123, 0, 0, true, new()
                 {
                     Cargo = new()
                     {
@@ -287,7 +287,7 @@ public sealed class F1FleetNetworkTests
                 manager.StartWorld,
                 _udp,
                 worldManager: manager,
-                enableSemanticSpawnResponses: true);
+                allowRestart: true);
             var connection = await Connect();
             var entity = manager.GetWorld(1).GetEntityById((int)connection.EntityId!.Value - 1)!;
             // The contract and project are set up before the switch. This lets the test check that
@@ -433,8 +433,8 @@ public sealed class F1FleetNetworkTests
             _connections,
             _world,
             _udp,
-            enableSemanticSpawnResponses: true,
-            personalisationStore: new FailedWrite());
+            allowRestart: true,
+            contractProgressStore: new FailedWrite());
         int publishedContexts = 0;
         _processor.ControlContextChanged += _ => publishedContexts++;
 

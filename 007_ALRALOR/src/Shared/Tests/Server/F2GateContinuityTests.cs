@@ -58,7 +58,7 @@ namespace ALRALOR.Shared.Tests.Server
             _cm = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
             _manager = new GameWorldManager(GalaxyTestFixtures.TwinManifest(1),
                 GalaxyTestFixtures.TwinSectorConfigs(), 1f / 30f,
-                f2Options: withF2 ? F2GameAdapterTests.Options(_store) : null);
+                f2Adapter: withF2 ? F2GameAdapterTests.Options(_store) : null);
             _processor = new MessageProcessor(
                 NullLogger<MessageProcessor>.Instance, _cm, _manager.StartWorld, _udp, false, 4096, _manager, false,
                 false, null, null, null, null, null, null, true, null, null, null, null, true, null, null);
@@ -145,7 +145,7 @@ namespace ALRALOR.Shared.Tests.Server
             // должно пережить степень и применить намерение уже в мире назначения.
             F2GameAdapterTests.Seed(
                 _store, key, new F2SyntheticFlightProfiles.Options { FuelKg = 80.0, RngSeed = 5 },
-                sparse: true);
+                generatorLatched: true);
             _store.Bind(_manager.GetWorld(1), ship, key);
             _store.QueueDamage(key, "prop-reverse", 1.5);
             ship.SetLastPilotInput(1f, 0f, 0f, 0.2f);
@@ -225,7 +225,7 @@ namespace ALRALOR.Shared.Tests.Server
             var key = new F2RuntimeKey(connection.SessionGeneration, ship.ownedFleet.State.ActiveShipInstanceId);
             F2GameAdapterTests.Seed(
                 _store, key, new F2SyntheticFlightProfiles.Options { FuelKg = 80.0 },
-                sparse: false);
+                generatorLatched: false);
             _store.Bind(_manager.GetWorld(1), ship, key);
             // Mass here is dry plus cargo plus the seeded 80 kg of fuel; the same figure has to
             // come back after migration, or the rebuilt inertia will differ.
@@ -288,9 +288,9 @@ namespace ALRALOR.Shared.Tests.Server
             GameEntity ship = EntityIn(1, connection);
             (F2RuntimeKey keyA, F2RuntimeKey keyB, string idA, string idB) = PrepareSecondShip(connection, ship);
             F2GameAdapterTests.Seed(_store, keyA, new F2SyntheticFlightProfiles.Options { RngSeed = 31 },
-                sparse: false);
+                generatorLatched: false);
             F2GameAdapterTests.Seed(_store, keyB,
-                new F2SyntheticFlightProfiles.Options { FuelKg = 40.0, RngSeed = 32 }, sparse: false);
+                new F2SyntheticFlightProfiles.Options { FuelKg = 40.0, RngSeed = 32 }, generatorLatched: false);
             _store.Bind(_manager.GetWorld(1), ship, keyA);
             ship.SetLastPilotInput(1f, 0f, 0f, 0.2f);
             for (var step = 0; step < 5; step++)
@@ -349,7 +349,7 @@ namespace ALRALOR.Shared.Tests.Server
             (F2RuntimeKey keyA, F2RuntimeKey keyB, _, string idB) = PrepareSecondShip(connection, ship);
             // Only A is seeded, so B has no prepared state in the store and the switch must be
             // refused before anything is moved.
-            F2GameAdapterTests.Seed(_store, keyA, null, sparse: false);
+            F2GameAdapterTests.Seed(_store, keyA, null, generatorLatched: false);
             _store.Bind(_manager.GetWorld(1), ship, keyA);
 
             await RequestSwitch(connection, 1, idB, 2000);
@@ -379,7 +379,7 @@ namespace ALRALOR.Shared.Tests.Server
             GameEntity ship = EntityIn(1, connection);
             var storeOther = new F2ShipRuntimeStore();
             var key = new F2RuntimeKey(connection.SessionGeneration, ship.ownedFleet.State.ActiveShipInstanceId);
-            F2GameAdapterTests.Seed(storeOther, key, null, sparse: false);
+            F2GameAdapterTests.Seed(storeOther, key, null, generatorLatched: false);
             // The binding points at storeOther, which neither world knows, so the transfer has no
             // matching store at the destination.
             ship.AddPowerThermalRuntime(storeOther, key);

@@ -5,14 +5,10 @@ using Microsoft.Extensions.Logging.Abstractions;
 using NUnit.Framework;
 using ALRALOR.Server;
 using ALRALOR.Server.Network;
-using ALRALOR.Shared.Controls;
 using ALRALOR.Shared.Ships;
 using ALRALOR.Server.Config;
 using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.ECS.Components;
-using ALRALOR.Shared.Galaxy;
-using ALRALOR.Shared.Game;
-using ALRALOR.Shared.Modules;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.PowerThermal.Flight;
 using ALRALOR.Shared.Proto;
@@ -56,8 +52,8 @@ public sealed class F2HandshakeTests
             _cm,
             _manager.StartWorld,
             _udp,
-            allowBotWorkload: false,
-            worldRef: _manager);
+            allowRestart: false,
+            worldManager: _manager);
     }
 
     [TearDown]
@@ -147,12 +143,12 @@ public sealed class F2HandshakeTests
         _manager = new GameWorldManager(
             GalaxyTestFixtures.TwinManifest(),
             GalaxyTestFixtures.TwinSectorConfigs(),
-            f2Options: options);
+            f2Adapter: options);
         // The processor is rebuilt because it holds the start world and UDP server given at
         // construction.
         _processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance, _cm, _manager.StartWorld, _udp,
-            allowBotWorkload: false, worldRef: _manager);
+            allowRestart: false, worldManager: _manager);
         var reason = await HandshakeAsync(ProtocolVersion.Current, 53204, "udp");
         Assert.That(reason, Is.EqualTo("f2_transport_unsupported"));
     }
@@ -171,10 +167,10 @@ public sealed class F2HandshakeTests
         _manager = new GameWorldManager(
             GalaxyTestFixtures.TwinManifest(),
             GalaxyTestFixtures.TwinSectorConfigs(),
-            f2Options: options);
+            f2Adapter: options);
         _processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance, _cm, _manager.StartWorld, _udp,
-            allowBotWorkload: false, worldRef: _manager);
+            allowRestart: false, worldManager: _manager);
         // Port 43205 counts as an actual UDP address here, so a websocket declaration on it must
         // still be refused in an F2 world.
         Assert.That(WebSocketRelay.ShouldApplyMtuCap(new IPEndPoint(IPAddress.Loopback, 43205)), Is.True,

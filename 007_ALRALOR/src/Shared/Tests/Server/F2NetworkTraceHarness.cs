@@ -10,6 +10,7 @@ using ALRALOR.Shared.Proto;
 
 namespace ALRALOR.Shared.Tests.Server
 {
+    using ECS = ALRALOR.Shared.ECS;
     using Math = System.Math;
     /// <summary>
     /// Network trace harness. The timestamps are virtual and each server event carries the exact protobuf bytes sent by the server stack.

@@ -26,6 +26,7 @@ using ALRALOR.Shared.Tests.PowerThermal;
 
 namespace ALRALOR.Shared.Tests.Server
 {
+    using F2Fixture = ALRALOR.Shared.Tests.PowerThermal.F2Fixture;
     // ALRALOR-enpca.6.6–6.8 (ADR-0041): жизненный цикл экземпляра корабля на игровом
     // сервере — засев поколения при входе, маршруты переноса, переключение,
     // отключение, повторный вход. Подключение настоящее (протокол
@@ -145,7 +146,7 @@ namespace ALRALOR.Shared.Tests.Server
             _udp = new UdpServer(0, NullLogger<UdpServer>.Instance, IPAddress.Loopback);
             _cm = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
             _manager = new GameWorldManager(GalaxyTestFixtures.TwinManifest(),
-                GalaxyTestFixtures.TwinSectorConfigs(), fixedDeltaTime: 1f / 30f,
+                GalaxyTestFixtures.TwinSectorConfigs(), deltaTime: 1f / 30f,
                 f2Adapter: adapter);
             _personal = personal ? new MemoryPersonal() : null;
             _processor = new MessageProcessor(NullLogger<MessageProcessor>.Instance, _cm,
@@ -684,7 +685,7 @@ namespace ALRALOR.Shared.Tests.Server
             // Two readiness ticks separated by the warmup period make the gate ready at now.
             _processor!.TickGateReadiness(now - _processor.GateReadinessForTest.WarmupDurationMsForTest);
             _processor.TickGateReadiness(now);                          // готовность Ворот
-            entity.ReplaceVelocity(front * -300f, fwdVelocity: 0f);     // движение к Воротам
+            entity.ReplaceVelocity(front * -300f, angular: 0f);     // движение к Воротам
             _processor.TickSectorMigration(now);
             // The ship first moves toward the gate from 50 units in front of it. It is then placed
             // 25 units past the plane, so the second migration tick detects the crossing and
@@ -734,8 +735,8 @@ namespace ALRALOR.Shared.Tests.Server
             // records and binding exactly as they were.
             Assert.Throws<InvalidOperationException>(() =>
                 F2FleetAdmission.Admit(_manager!.GetWorld(2), ship2!, ship2!.ownedFleet.State,
-                    again.SessionGeneration, activeShipDocked: true,
-                    whenUnixMs: Now()),
+                    again.SessionGeneration, saved: true,
+                    nowUnixMs: Now()),
                 "повторный засев поколения запрещён");
             Assert.Multiple(() =>
             {
@@ -762,7 +763,7 @@ namespace ALRALOR.Shared.Tests.Server
                 // timestamp matters only for the anchor, and the anchor check below is based on
                 // the docked flag.
                 var fresh = F2ShipCheckpointInitializer.Create(Flight, Source.InitialState,
-                    owned.ShipInstanceId, dockedOnEntry: false, whenUnixMs: 0);
+                    owned.ShipInstanceId, docked: false, nowUnixMs: 0);
                 Assert.That(
                     System.Text.Json.JsonSerializer.Serialize(_store.Snapshot(Key(c, owned.ShipInstanceId))),
                     Is.EqualTo(System.Text.Json.JsonSerializer.Serialize(fresh.Governor)),

@@ -44,7 +44,7 @@ internal sealed class F2ProtocolStack : IDisposable
             var profile = Catalog.Resolve(
                 identity.PresetId,
                 identity.Revision,
-                identity.HullId,
+                identity.Hull,
                 F2ProfileUse.Qualification);
             Wire[(profile.ProfileId, profile.Revision)] = F2ShipDescriptorWire.Package(
                 Delayed(profile.Flight),
@@ -59,7 +59,7 @@ internal sealed class F2ProtocolStack : IDisposable
                 F2ProfileUse.Qualification,
                 F2SyntheticFlightProfiles.Environment(),
                 "Normal",
-                packageSource: profile => RefusePackages
+                descriptorSource: profile => RefusePackages
                     ? null
                     : Wire.TryGetValue((profile.ProfileId, profile.Revision), out var package)
                         ? package
@@ -100,12 +100,12 @@ internal sealed class F2ProtocolStack : IDisposable
         Cm = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
         Manager = new GameWorldManager(
             GalaxyTestFixtures.TwinManifest(), GalaxyTestFixtures.TwinSectorConfigs(),
-            fixedTimestep: 1f / 30f, enablePhysicsTrace: false, enableSnapshotTrace: false,
-            f2: options,
+            deltaTime: 1f / 30f, enableCollisions: false, includeDisabledSectors: false,
+            f2Adapter: options,
             clock: new SimulationClock(initialTick));
         Processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance, Cm, Manager.StartWorld, Udp,
-            galaxyManager: Manager);
+            worldManager: Manager);
         Loop = new NetworkGameLoop(
             NullLogger<NetworkGameLoop>.Instance, Manager.StartWorld, Udp, Cm, Processor,
             sendRate: 30f, physicsRate: 30f, Manager);

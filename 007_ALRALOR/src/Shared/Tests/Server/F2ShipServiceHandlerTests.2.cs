@@ -61,7 +61,7 @@ public sealed partial class F2ShipServiceHandlerTests
     [Test]
     public async Task S3b_TenHealthyReplacementsHaveUniqueIdsAndNoWaiting()
     {
-        CreateStack();SeedCarrier(true, false, true, 10000, 1);var (c,ship)=await Connect();Dock(c,ship,Now()+1000);var current=FlyingPony;var ids=new HashSet<string> { FlyingPony };
+        CreateStack();SeedCarrier(true, false, true, 10000, 1);var (c,ship)=await Connect();Dock(c,ship,Now()+1000,Aurora.Id);var current=FlyingPony;var ids=new HashSet<string> { FlyingPony };
         for(var n=1;n<=10;n++)
         {
             var result = await Insure(c, current, n);
@@ -78,7 +78,7 @@ public sealed partial class F2ShipServiceHandlerTests
     [Test]
     public async Task S6_SaveFailuresAndLostRepliesDoNotRepeatTransactions()
     {
-        CreateStack();SaveFleet();var (c,ship)=await Connect();Dock(c,ship,Now()+1000);SetFuel(c,0,Now()+Credits);
+        CreateStack();SaveFleet();var (c,ship)=await Connect();Dock(c,ship,Now()+1000,Aurora.Id);SetFuel(c,0,Now()+Credits);
         // A single failed commit must leave every observed place unchanged, so nothing is charged
         // before a save succeeds.
         var before=FivePlaces(c,ship);_personal.FailCommits=1;Assert.That((await Buy(c,F2ServiceKind.Fuel)).Reason,Is.EqualTo("save_failed"));Assert.That(FivePlaces(c,ship),Is.EqualTo(before));
@@ -97,7 +97,7 @@ public sealed partial class F2ShipServiceHandlerTests
     [Test]
     public async Task S7_PublicOwnersArePrivateAndReconnectIsFresh()
     {
-        CreateStack(players:false,carrier:true,nearbyOwner:true);var (a,first)=await Connect();var (b,second)=await Connect();first.ReplaceWallet(Credits,0,0);Dock(a,first,Now()+1000);SetFuel(a,0,Now()+Credits);
+        CreateStack(personal:false,f2:true,protocol:true);var (a,first)=await Connect();var (b,second)=await Connect();first.ReplaceWallet(Credits,0,0);Dock(a,first,Now()+1000,Aurora.Id);SetFuel(a,0,Now()+Credits);
         _sent.Clear();await Buy(a,F2ServiceKind.Fuel);
         var target=second.ownedFleet.State.Ships.Single(s=>s.PresetId=="f1_pony_fixed").ShipInstanceId;var insured=await Insure(b,target,1);Assert.That(insured.Success,Is.True,insured.Reason);await _loop.FlushFilteredSnapshotsForTest();await _loop.EmitPlayerSessionSnapshotsForTest(Now());
         Assert.That(_sent.Count(x=>x.Message.PlayerSessionSnapshot!=null),Is.EqualTo(2));

@@ -9,9 +9,6 @@ using ALRALOR.Server.Network;
 using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.ECS.Components;
 using ALRALOR.Shared.ECS.Serialization;
-using ALRALOR.Shared.Classes;
-using ALRALOR.Shared.Classes.Ship.Flight;
-using ALRALOR.Shared.Classes.Ship.Flight.F2;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Personal;
 using ALRALOR.Shared.Proto;
@@ -45,7 +42,7 @@ public sealed partial class F2ShipServiceHandlerTests
         // The tick time is set 10 past Now() so the queued insurance work is processed in this
         // tick and its frames are in _sent before the assertions run.
         _processor.TickFleetInsurance(Now()+10);await _loop.FlushFilteredSnapshotsForTest();
-        var frames=_sent.Where(frame=>frame.EndPoint.Equals(connection.Endpoint)).Select(frame=>frame.Message).ToList();
+        var frames=_sent.Where(frame=>frame.Endpoint.Equals(connection.Endpoint)).Select(frame=>frame.Message).ToList();
         var resultIndex=frames.FindIndex(frame=>frame.FleetInsuranceResult!=null);
         Assert.That(resultIndex,Is.GreaterThanOrEqualTo(0));
         Assert.That(frames[resultIndex].FleetInsuranceResult.Success,Is.True,frames[resultIndex].FleetInsuranceResult.Reason);

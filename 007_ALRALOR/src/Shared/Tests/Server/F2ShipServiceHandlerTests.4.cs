@@ -10,7 +10,6 @@ using ALRALOR.Server;
 using ALRALOR.Server.Network;
 using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.ECS.Components;
-using ALRALOR.Shared.ECS.Events;
 using ALRALOR.Shared.ECS.Serialization;
 using ALRALOR.Shared.Config;
 using ALRALOR.Shared.Math;
@@ -27,6 +26,10 @@ namespace ALRALOR.Shared.Tests.Server
     public sealed partial class F2ShipServiceHandlerTests
     {
         private const string WriteTracesEnvironmentName = "U2_WRITE_F2_INTEGRITY_TRACES";
+        // Every server frame the UDP tap sees, in order, with its destination; Connect gives each
+        // client its own port, so frames can be told apart by endpoint.
+        private readonly List<(ServerMessageProto Message, IPEndPoint Endpoint)> _sent = new();
+        private int _port = 55200;
         [SetUp]
         public void SetUp() => _f = new();
 
@@ -43,7 +46,7 @@ namespace ALRALOR.Shared.Tests.Server
         private F2FleetShipSource Source(OwnedShipData ship) => F2FleetShipSource.From(_f.Profiles.Resolve(
             ship.PresetId, ship.PresetRevision, ship.HullId, F2ProfileUse.Qualification));
 
-        private void CreateStack(bool personal, bool f2 = true, bool protocol = false,
+        private void CreateStack(bool personal = true, bool f2 = true, bool protocol = false,
             F2GameAdapterOptions? runtime = null, ulong initialTick = 0)
         {
             _store = new();
@@ -245,7 +248,7 @@ namespace ALRALOR.Shared.Tests.Server
             // Only the forward module's pressure ratio is overridden, so one module carries the
             // module part of the expected integrity.
             pony.F2=F2ShipCheckpointData.From(F2ServiceFixture.Checkpoint(_f.Pony, pony.ShipInstanceId,
-                modulePressureById:new Dictionary<string,double>{{_f.Pony.Flight.Forward.ModuleId,moduleR}}));
+                moduleR:new Dictionary<string,double>{{_f.Pony.Flight.Forward.ModuleId,moduleR}}));
             var (c,_)=await Connect();
             // Snapshots must be flushed before the session snapshot is emitted. Both land in
             // _sent, and the readout needs world snapshots plus the owner companion to reach

@@ -10,7 +10,6 @@ using ALRALOR.Server.Network;
 using ALRALOR.Shared.Config;
 using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.ECS.Components;
-using ALRALOR.Shared.Flight;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Personal;
 using ALRALOR.Shared.PowerThermal.Flight;

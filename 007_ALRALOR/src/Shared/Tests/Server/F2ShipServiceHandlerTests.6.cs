@@ -73,7 +73,7 @@ public sealed partial class F2ShipServiceHandlerTests
         // entity entry for this client.
         _sent.Clear();
         await _loop.FlushFilteredSnapshotsForTest();
-        var entity = _sent.Where(s => s.Destination.Equals(c.Endpoint) && s.Message.WorldSnapshot is not null)
+        var entity = _sent.Where(s => s.Endpoint.Equals(c.Endpoint) && s.Message.WorldSnapshot is not null)
             .SelectMany(s => s.Message.WorldSnapshot!.Entities)
             .Last(e => e.EntityId == c.EntityId);
         Assert.That(entity.Mass.MassKg, Is.EqualTo(ship.mass.Mass_kg).Within(0.01f),
@@ -141,7 +141,7 @@ public sealed partial class F2ShipServiceHandlerTests
     {
         // With no writable store the wallet starts below 1 500, so the quote refuses for lack of
         // funds. After the top-up to 2 000 the balance left should be 500.
-        CreateStack(writableStore: false);
+        CreateStack(personal: false);
         var (c, ship) = await Connect();
         var now = Now() + 1000;
         Tick(now);

@@ -2,11 +2,9 @@ using System.IO;
 using System.Linq;
 using Google.Protobuf;
 using NUnit.Framework;
-using ALRALOR.Shared.Game;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Personal;
 using ALRALOR.Shared.Proto;
-using ALRALOR.Shared.Server;
 
 namespace ALRALOR.Shared.Tests.Server;
 

@@ -44,7 +44,7 @@ public sealed partial class F2ShipServiceHandlerTests
         // The tick time is set ahead of the current time, so the queued insurance operation is
         // processed before its result is read back.
         _processor.TickFleetInsurance(Now() + 100);
-        return _sent.Last(x => x.E.Equals(c.Endpoint) && x.M.FleetInsuranceResult != null).M.FleetInsuranceResult!;
+        return _sent.Last(x => x.Endpoint.Equals(c.Endpoint) && x.Message.FleetInsuranceResult != null).Message.FleetInsuranceResult!;
     }
     private async Task<ShipServiceResultProto> Buy(ClientConnection c, F2ServiceKind kind)
     {
@@ -52,13 +52,13 @@ public sealed partial class F2ShipServiceHandlerTests
         // operation number, digest and kind, so it applies to exactly that quote. An empty reason
         // is asserted first because only a clean quote may be confirmed.
         await Send(c, new ClientMessageProto { ShipServiceQuoteRequest = new ShipServiceQuoteRequestProto { RequestId = 1, Kind = (ShipServiceKindProto)kind } });
-        var quote = _sent.Last(x => x.E.Equals(c.Endpoint) && x.M.ShipServiceQuote != null).M.ShipServiceQuote!;
+        var quote = _sent.Last(x => x.Endpoint.Equals(c.Endpoint) && x.Message.ShipServiceQuote != null).Message.ShipServiceQuote!;
         Assert.That(quote.Reason, Is.Empty);
         await Send(c, new ClientMessageProto { ShipServiceConfirm = new ShipServiceConfirmProto { RequestId = 2, OperationNumber = quote.OperationNumber, QuoteDigest = quote.Digest, Kind = quote.Kind } });
         // Confirmed services take effect only on a service tick. Without this tick no result
         // message would exist for the lookup that follows.
         _processor.TickShipServices(Now() + 200);
-        return _sent.Last(x => x.E.Equals(c.Endpoint) && x.M.ShipServiceResult != null).M.ShipServiceResult!;
+        return _sent.Last(x => x.Endpoint.Equals(c.Endpoint) && x.Message.ShipServiceResult != null).Message.ShipServiceResult!;
     }
     private void SeedCarrier(bool active, bool empty, bool docked, long credits, int station)
     {
@@ -156,7 +156,7 @@ public sealed partial class F2ShipServiceHandlerTests
         Assert.That((ship.velocity.Linear.X, ship.velocity.Linear.Y), Is.EqualTo((velocity.X, velocity.Y)));
         Assert.That(_store.LastEffort(Key(c)).BodyThrustN, Is.Zero);
         await _loop.FlushFilteredSnapshotsForTest();
-        var raw = _sent.Where(x => x.E.Equals(c.Endpoint)).Select(x => x.M).ToArray();
+        var raw = _sent.Where(x => x.Endpoint.Equals(c.Endpoint)).Select(x => x.Message).ToArray();
         var descriptor = F2ShipDescriptorProto.Parser.ParseFrom(raw.First(x => x.F2ShipDescriptor != null).F2ShipDescriptor.Descriptor_);
         // The client path is rebuilt from the sent messages alone, snapshots and owner companions
         // in order. The displayed readout must therefore match what the owner actually receives.

@@ -78,7 +78,7 @@ namespace ALRALOR.Shared.Tests.Server
             // тики 25–214 — ввода нет
             if (seq >= 25 && seq < 215) return (0f, 0f, 0f, 0f, true);
             var m = F2NetworkTraceHarness.Maneuver(seq);
-            return (m.T, m.S, m.Strafe, m.Brake, true);
+            return (m.thrust, m.strafeX, m.strafeY, m.yaw, true);
         }
 
         private static void EditStores(F2ProtocolStack s, ClientConnection c, Action<GovernorStateV03> edit)

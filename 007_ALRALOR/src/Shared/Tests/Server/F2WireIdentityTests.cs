@@ -67,12 +67,12 @@ public sealed class F2WireIdentityTests
         // Overriding CPrime_mps on every sector config gives a non-default light speed, so the
         // later absence checks cannot pass just because the default value is in use.
         if (historicalCPrime.HasValue) foreach (var config in configs.Values) config.CPrime_mps = historicalCPrime.Value;
-        var manager = new GameWorldManager(GalaxyTestFixtures.TwinManifest(), configs, 1f / 30f, singleFidelity: false);
+        var manager = new GameWorldManager(GalaxyTestFixtures.TwinManifest(), configs, 1f / 30f, enableCollisions: false);
         var lines = new List<string>();
         try
         {
             var cm = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
-            var processor = new MessageProcessor(NullLogger<MessageProcessor>.Instance, cm, manager.StartWorld, udp, false, 4096, manager, contractOffers: contractOffers);
+            var processor = new MessageProcessor(NullLogger<MessageProcessor>.Instance, cm, manager.StartWorld, udp, false, 4096, manager, contractOfferCatalog: contractOffers);
             var loop = new NetworkGameLoop(NullLogger<NetworkGameLoop>.Instance, manager.StartWorld, udp, cm, processor, 30f, 30f, manager);
             var endpoint = new IPEndPoint(IPAddress.Loopback, ClientPort);
             // 1. ConnectionRequest turns into a pending connection; 2. the update emits the ConnectionAccepted.

@@ -24,6 +24,7 @@ using ALRALOR.Shared.Tests.Personal;
 using ALRALOR.Shared.Tests.PowerThermal;
 
 namespace ALRALOR.Shared.Tests.Server;
+using F2Fixture = ALRALOR.Shared.Tests.PowerThermal.F2Fixture;
 
 [TestFixture]
 [NonParallelizable]
@@ -271,16 +272,16 @@ public class FieldClockContinuityTests
                 FuelKg = 80,
                 ChargeJ = 1.2e6,
                 RngSeed = 7
-            }, admitted: true);
+            }, generatorLatched: true);
             // A second, unadmitted ship with queued damage stays in the store and must also remain
             // unchanged across the boundary.
             var pending = new F2RuntimeKey("session-a", "pending-ship");
-            F2GameAdapterTests.Seed(Store, pending, new F2Fixture.F2SyntheticFlightProfiles.Options { RngSeed = 13 }, admitted: false);
+            F2GameAdapterTests.Seed(Store, pending, new F2Fixture.F2SyntheticFlightProfiles.Options { RngSeed = 13 }, generatorLatched: false);
             Store.QueueDamage(pending, "prop-yaw", 0.02);
             History.ReconcileVisibleSet(new[] { Tracked });
             World = new GameWorld(new LocationConfig { CPrime_mps = 5000f }, 1f / 30f, false, null, null,
                 F2GameAdapterTests.Options(Store), new SimulationClock(initialTick));
-            Ship = F2GameAdapterTests.Ship(World, new Vector2(100f, 50f), team: 1);
+            Ship = F2GameAdapterTests.Ship(World, new Vector2(100f, 50f), playerId: 1);
             Store.Bind(World, Ship, Key);
             // Damage is queued after the bind, so it is pending on the bound ship when stepping
             // begins.

@@ -12,19 +12,19 @@ namespace ALRALOR.Shared.Tests.Server
             var initial = FieldEnvironmentSyncTests.Initial(1);
             var expected = EnvironmentContextToken.Active(7, initial.ControlContext);
             var prepared = ContextEnvironmentWire.Stage(initial, expected);
-            Assert.That(EnvironmentReadiness.IsReady(expected, prepared, homeResolved: true), Is.True);
+            Assert.That(EnvironmentReadiness.IsReady(expected, prepared, previousConditions: true), Is.True);
             var nextControl = initial.ControlContext.Clone();
             nextControl.Version += 1;
             nextControl.SectorId = 2;
             // Keeping session token 7 but moving to sector 2 with a bumped version must not reuse
             // the staged source, even though the ship profile is unchanged.
-            Assert.That(EnvironmentReadiness.IsReady(EnvironmentContextToken.Active(7, nextControl), prepared, homeResolved: true), Is.False);
+            Assert.That(EnvironmentReadiness.IsReady(EnvironmentContextToken.Active(7, nextControl), prepared, previousConditions: true), Is.False);
             // A different token number with the same control context is also rejected, so
             // readiness depends on both the token and the context.
-            Assert.That(EnvironmentReadiness.IsReady(EnvironmentContextToken.Active(8, initial.ControlContext), prepared, homeResolved: true), Is.False);
+            Assert.That(EnvironmentReadiness.IsReady(EnvironmentContextToken.Active(8, initial.ControlContext), prepared, previousConditions: true), Is.False);
             // Readiness also requires the home context to be resolved; a matching token and staged
             // environment alone are not enough.
-            Assert.That(EnvironmentReadiness.IsReady(expected, prepared, homeResolved: false), Is.False, "Прежние условия кадра не отменяются");
+            Assert.That(EnvironmentReadiness.IsReady(expected, prepared, previousConditions: false), Is.False, "Прежние условия кадра не отменяются");
         }
 
         [Test]
@@ -36,7 +36,7 @@ namespace ALRALOR.Shared.Tests.Server
             var preview = ContextEnvironmentWire.BuildPreview(2, 3, new SectorConfigProto { SectorId = 2 }, binding, runtime);
             var expected = EnvironmentContextToken.Preview(7, initial.ControlContext, 3, 2, 7, 1);
             var prepared = ContextEnvironmentWire.StagePreview(preview, expected);
-            Assert.That(EnvironmentReadiness.IsReady(expected, prepared, homeResolved: true), Is.True);
+            Assert.That(EnvironmentReadiness.IsReady(expected, prepared, previousConditions: true), Is.True);
             Assert.That(prepared.Runtime.CanonicalBytes, Is.EqualTo(initial.ContextConfig.EnvironmentPayload.ToByteArray()));
             Assert.That(preview.Config.EnvironmentRef, Is.EqualTo(initial.ContextConfig.SectorConfig.EnvironmentRef));
             Assert.That(preview.ClockBinding, Is.EqualTo(initial.ContextConfig.ClockBinding));
@@ -47,7 +47,7 @@ namespace ALRALOR.Shared.Tests.Server
             // coordinates yields null rather than another preview's data.
             Assert.That(prepared.ForPreview(EnvironmentContextToken.Preview(7, initial.ControlContext, 4, 3, 8, 2)), Is.Null);
             var otherSource = EnvironmentContextToken.Preview(7, initial.ControlContext, 3, 2, 7, 3);
-            Assert.That(EnvironmentReadiness.IsReady(otherSource, prepared, homeResolved: true), Is.False);
+            Assert.That(EnvironmentReadiness.IsReady(otherSource, prepared, previousConditions: true), Is.False);
         }
 
         [Test]

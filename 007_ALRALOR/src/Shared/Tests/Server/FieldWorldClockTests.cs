@@ -10,7 +10,6 @@ using ALRALOR.Server.Network;
 using ALRALOR.Shared.Config;
 using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.ECS.Serialization;
-using ALRALOR.Shared.ECS.Testing;
 using ALRALOR.Shared.Fields;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Paint;
@@ -21,6 +20,9 @@ using ALRALOR.Shared.Proto;
 
 namespace ALRALOR.Shared.Tests.Server
 {
+	using Config = ALRALOR.Shared.Config;
+	using Math = ALRALOR.Shared.Math;
+	using PowerThermal = ALRALOR.Shared.PowerThermal;
 	[TestFixture]
 	public class FieldWorldClockTests
 	{
@@ -266,7 +268,7 @@ namespace ALRALOR.Shared.Tests.Server
 						{
 							new FieldInstance("moving", "warm", Math.Vector2.Zero,
 								new CircleShape(5d), new HarmonicTranslation(10d, 1d),
-								AttachedTo: null, Intensity: 0.8d)
+								windingSign: null, edgeStartQ0: 0.8d)
 						}
 					}
 				}

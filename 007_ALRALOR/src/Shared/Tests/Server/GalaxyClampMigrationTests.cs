@@ -51,8 +51,8 @@ namespace ALRALOR.Shared.Tests.Server
             _processor = new MessageProcessor(
                 logger: NullLogger<MessageProcessor>.Instance,
                 connectionManager: _cm,
-                world: _manager.StartWorld,
-                udpServer: _udp,
+                gameWorld: _manager.StartWorld,
+                server: _udp,
                 worldManager: _manager);
         }
 

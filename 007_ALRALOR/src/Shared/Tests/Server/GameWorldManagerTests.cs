@@ -87,8 +87,8 @@ public class GameWorldManagerTests
             GalaxyTestFixtures.TwinManifest(),
             GalaxyTestFixtures.TwinSectorConfigs(),
             Dt,
-            disableRespawn: false,
-            monstersEnabled: false);
+            enableCollisions: false,
+            includeDisabledSectors: false);
 
     [Test]
     public void Manager_LoadsAllEnabled_DisabledSectorNotLoaded()
@@ -111,7 +111,7 @@ public class GameWorldManagerTests
             GalaxyConfigLoader.LoadFromFile(Path.Combine(
                 AppContext.BaseDirectory, "configs", "galaxy", "nachalo.json")),
             Dt, false, false, Array.Empty<WorldObjectKey>(),
-            rewardCoordinator: null, persistence: null);
+            livingPaintContactSink: null, f2Adapter: null);
         // Every combat-catalog entry is checked against a fresh sector_config built from its own
         // sector's context, so a missing backing object is reported per project.
         foreach (var entry in RestorationTestData.CombatCatalog().All)
@@ -139,8 +139,8 @@ public class GameWorldManagerTests
         // Passing null completions selects the Shared Online path, which materializes every
         // authored station regardless of restoration progress.
         var manager = GameWorldManager.FromLoadedGalaxy(
-            loaded, Dt, false, false, completedRestorations: null,
-            rewardCoordinator: null, persistence: null);
+            loaded, Dt, false, false, completedRestorationObjects: null,
+            livingPaintContactSink: null, f2Adapter: null);
 
         // Shared Online never reads a Personal ledger: step 4 is an ordinary
         // Sector 2 station, not a map-only pending backing.
@@ -163,7 +163,7 @@ public class GameWorldManagerTests
         var resumed = GameWorldManager.FromLoadedGalaxy(
             GalaxyConfigLoader.LoadFromFile(Path.Combine(
                 AppContext.BaseDirectory, "configs", "galaxy", "nachalo.json")),
-            Dt, false, false, completedProject2, rewardCoordinator: null, persistence: null);
+            Dt, false, false, completedProject2, livingPaintContactSink: null, f2Adapter: null);
 
         Assert.That(StationIds(resumed.GetWorld(2)), Does.Contain(1),
             "завершение переживает перезапуск");
@@ -187,8 +187,8 @@ public class GameWorldManagerTests
         var manager = GameWorldManager.FromLoadedGalaxy(
             GalaxyConfigLoader.LoadFromFile(Path.Combine(
                 AppContext.BaseDirectory, "configs", "galaxy", "nachalo.json")),
-            Dt, false, false, completedRestorations: Array.Empty<WorldObjectKey>(),
-            rewardCoordinator: null, persistence: null);
+            Dt, false, false, completedRestorationObjects: Array.Empty<WorldObjectKey>(),
+            livingPaintContactSink: null, f2Adapter: null);
         var world = manager.GetWorld(sectorId);
         var syncGate = new WorldSnapshotInitialSyncGate();
         var pendingSnapshot = syncGate.BuildSectorConfigSnapshot(world.Context);
@@ -339,8 +339,8 @@ public class GameWorldManagerTests
         var manager = GameWorldManager.FromLoadedGalaxy(
             GalaxyConfigLoader.LoadFromFile(Path.Combine(
                 AppContext.BaseDirectory, "configs", "galaxy", "nachalo.json")),
-            Dt, false, false, completedRestorations: null,
-            rewardCoordinator: null, persistence: null);
+            Dt, false, false, completedRestorationObjects: null,
+            livingPaintContactSink: null, f2Adapter: null);
         // Both the authored config and the live entity are broken on each side of the pair.
         // Activation must repair both layers, not just one.
         SetGateState(manager.GetWorld(1), 2, GateCondition.wrecked, isActive: false);
@@ -444,8 +444,8 @@ public class GameWorldManagerTests
             manifest,
             GalaxyTestFixtures.TwinSectorConfigs(),
             Dt,
-            disableRespawn: false,
-            monstersEnabled: false));
+            enableCollisions: false,
+            includeDisabledSectors: false));
         Assert.That(ex!.Message, Does.Contain("startSectorId=99"));
     }
 
@@ -460,8 +460,8 @@ public class GameWorldManagerTests
             manifest,
             GalaxyTestFixtures.TwinSectorConfigs(),
             Dt,
-            disableRespawn: false,
-            monstersEnabled: false));
+            enableCollisions: false,
+            includeDisabledSectors: false));
         Assert.That(ex!.Message, Does.Contain("enabled=false"));
     }
 
@@ -476,8 +476,8 @@ public class GameWorldManagerTests
             manifest,
             GalaxyTestFixtures.TwinSectorConfigs(),
             Dt,
-            disableRespawn: false,
-            monstersEnabled: false));
+            enableCollisions: false,
+            includeDisabledSectors: false));
         Assert.That(ex!.Message, Does.Contain("дубликат sectorId=1"));
     }
 
@@ -493,8 +493,8 @@ public class GameWorldManagerTests
             manifest,
             GalaxyTestFixtures.TwinSectorConfigs(),
             Dt,
-            disableRespawn: false,
-            monstersEnabled: false));
+            enableCollisions: false,
+            includeDisabledSectors: false));
         Assert.That(ex!.Message, Does.Contain("schemaVersion=2"));
     }
 
@@ -509,8 +509,8 @@ public class GameWorldManagerTests
             GalaxyTestFixtures.TwinManifest(),
             configs,
             Dt,
-            disableRespawn: false,
-            monstersEnabled: false));
+            enableCollisions: false,
+            includeDisabledSectors: false));
         Assert.That(ex!.Message, Does.Contain("sector.sectorId=5"));
     }
 
@@ -520,8 +520,8 @@ public class GameWorldManagerTests
         var manager = GameWorldManager.LoadFromFile(
             GalaxyTestFixtures.FixtureManifestPath,
             Dt,
-            disableRespawn: false,
-            monstersEnabled: false);
+            enableCollisions: false,
+            includeDisabledSectors: false);
 
         // По умолчанию (includeDisabled=false) НЕ-lobby: оба enabled-сектора наполнены
         Assert.That(manager.Worlds.Keys, Is.EquivalentTo(new[] { 1, 2 }),
@@ -582,8 +582,8 @@ public class GameWorldManagerTests
             var ex = Assert.Throws<ArgumentException>(() => GameWorldManager.LoadFromFile(
                 manifestPath,
                 Dt,
-                disableRespawn: false,
-                monstersEnabled: false));
+                enableCollisions: false,
+                includeDisabledSectors: false));
             Assert.That(ex!.Message, Does.Contain("failed validation"),
                 "ошибка приходит из GalaxyValidator через GalaxyConfigLoader");
             Assert.That(ex.Message, Does.Contain("startSectorId=3"),
@@ -633,8 +633,8 @@ public class GameWorldManagerTests
         var ex = Assert.Throws<ArgumentException>(() => GameWorldManager.LoadFromFile(
             missing,
             Dt,
-            disableRespawn: false,
-            monstersEnabled: false));
+            enableCollisions: false,
+            includeDisabledSectors: false));
         Assert.That(ex!.Message, Does.Contain(missing),
             "fail-fast с полным путём манифеста");
     }
@@ -653,8 +653,8 @@ public class GameWorldManagerTests
             var ex = Assert.Throws<ArgumentException>(() => GameWorldManager.LoadFromFile(
                 path,
                 Dt,
-                disableRespawn: false,
-                monstersEnabled: false));
+                enableCollisions: false,
+                includeDisabledSectors: false));
             Assert.That(ex!.Message, Does.Contain(path));
             Assert.That(ex.Message, Does.Contain("parse error"));
         }

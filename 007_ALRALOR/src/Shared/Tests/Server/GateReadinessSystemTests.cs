@@ -107,7 +107,7 @@ namespace ALRALOR.Shared.Tests.Server
                     null,
                     null,
                     null,
-                    requireClientAck: requireClientAck.Value)
+                    gateReadinessRequiresClientAck: requireClientAck.Value)
                 : new MessageProcessor(
                     Microsoft.Extensions.Logging.Abstractions.NullLogger<MessageProcessor>.Instance,
                     _cm,

@@ -17,7 +17,7 @@ internal static class GateSourceReader
 {
     /// <summary>
     /// Корень репозитория, поднимаясь вверх от output-каталога теста до каталога
-    /// с {@code U2.sln}. Источники, которые гейт проверяет, лежат в дереве
+    /// с {@code ALRALOR.sln}. Источники, которые гейт проверяет, лежат в дереве
     /// репозитория, а не в output-каталоге теста: NuGet-зависимости вроде JetBrains
     /// Annotations в output-каталог не копируются, и стабы наподобие
     /// {@code Tests/Stubs/JetBrainsAnnotationsStub.cs} не существуют как файлы в
@@ -25,13 +25,13 @@ internal static class GateSourceReader
     /// репозитория, и гейт честно отказывается от вердикта про пустоту.
     /// </summary>
     /// <returns>Абсолютный путь каталога репозитория.</returns>
-    /// <exception cref="InvalidOperationException">Не найден ни один каталог с `U2.sln` вверх от output-каталога.</exception>
+    /// <exception cref="InvalidOperationException">Не найден ни один каталог с `ALRALOR.sln` вверх от output-каталога.</exception>
     internal static string RepoRoot()
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        // Walks upward one directory at a time; the first ancestor holding U2.sln wins, so a
+        // Walks upward one directory at a time; the first ancestor holding ALRALOR.sln wins, so a
         // nested solution file closer to the output directory would be picked first.
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "U2.sln")))
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "ALRALOR.sln")))
         {
             dir = dir.Parent;
         }
@@ -39,7 +39,7 @@ internal static class GateSourceReader
         if (dir == null)
         {
             throw new InvalidOperationException(
-                "Не найден корень репозитория (U2.sln) вверх от " + AppContext.BaseDirectory);
+                "Не найден корень репозитория (ALRALOR.sln) вверх от " + AppContext.BaseDirectory);
         }
 
         return dir.FullName;

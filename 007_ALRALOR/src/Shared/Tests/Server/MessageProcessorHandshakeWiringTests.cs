@@ -31,11 +31,11 @@ public class MessageProcessorHandshakeWiringTests
             _connectionManager,
             _gameWorld,
             _udpServer,
-            disableAttackingSystem: false,
-            bulletBufferCapacity: 4096,
-            metricsCollector: null,
-            ghostLoggingEnabled: false,
-            disableAIDamage: false);
+            allowRestart: false,
+            inboundQueueCapacity: 4096,
+            worldManager: null,
+            gatesAllOpen: false,
+            isPersonalProfile: false);
     }
 
     [TearDown]
@@ -108,7 +108,7 @@ public class MessageProcessorHandshakeWiringTests
     {
         // Базовый вызов OnConnectionAccepted оснащает сущность только
         // кошельком и пустым cargoHold.
-        var entity = _gameWorld.CreatePlayerEntity(userId: 999, shipShape: null);
+        var entity = _gameWorld.CreatePlayerEntity(clientId: 999, shipConfig: null);
 
         // Calling the lifecycle directly for sector 0 skips the handshake path, which is why no
         // contract or cargo appears here.
@@ -150,7 +150,7 @@ public class MessageProcessorHandshakeWiringTests
         Assert.That(entity!.hasWallet, Is.True, "1st handshake: Wallet created");
 
         // Имитируем домен: игрок заработал кредиты и завершил N контрактов.
-        entity.ReplaceWallet(creditsBalance: 500, creditsReserved: 0, contractsCompletedTotal: 3);
+        entity.ReplaceWallet(creditsBalance: 500, creditsReservedDeposit: 0, contractsCompletedTotal: 3);
         // The dirty flag is cleared first, so its presence after the second handshake proves the
         // reconnect set it again.
         entity.RemoveIsPlayerSessionDirty();

@@ -6,6 +6,8 @@ using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.Network;
 
 namespace ALRALOR.Shared.Tests.Server;
+using ECS = ALRALOR.Shared.ECS;
+using Personal = ALRALOR.Shared.Personal;
 
 /// <summary>
 /// Приватный профиль включает новые механики спринта
@@ -27,7 +29,7 @@ public class MessageProcessorPersonalProfileTests
     {
         _udpServer = new UdpServer(0, NullLogger<UdpServer>.Instance, IPAddress.Loopback);
         _connectionManager = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
-        _gameWorld = new GameWorld(maxSpeed: 5000f, fixedDelta: 1f / 60f);
+        _gameWorld = new GameWorld(speedOfLight_mps: 5000f, deltaTime: 1f / 60f);
     }
 
     [TearDown]
@@ -46,9 +48,9 @@ public class MessageProcessorPersonalProfileTests
             _gameWorld,
             _udpServer,
             allowRestart: false,
-            snapshotIntervalMs: 4096,
-            inputLogger: null,
-            allowCheats: false);
+            inboundQueueCapacity: 4096,
+            worldManager: null,
+            gatesAllOpen: false);
 
     /// <summary>
     /// Passes isPersonalProfile explicitly, so the flag reaches MessageProcessor only through the
@@ -61,9 +63,9 @@ public class MessageProcessorPersonalProfileTests
             _gameWorld,
             _udpServer,
             allowRestart: false,
-            snapshotIntervalMs: 4096,
-            inputLogger: null,
-            allowCheats: false,
+            inboundQueueCapacity: 4096,
+            worldManager: null,
+            gatesAllOpen: false,
             isPersonalProfile: isPersonalProfile);
 
     [Test]
@@ -99,12 +101,12 @@ public class MessageProcessorPersonalProfileTests
             _gameWorld,
             _udpServer,
             allowRestart: false,
-            snapshotIntervalMs: 4096,
-            inputLogger: null,
-            allowCheats: false,
+            inboundQueueCapacity: 4096,
+            worldManager: null,
+            gatesAllOpen: false,
             isPersonalProfile: false,
             playerSessionSeedProvider: seedProvider,
-            durableContractRewardMoment: durableMoment);
+            contractRewardDurableMoment: durableMoment);
 
     /// <summary>
     /// Builds a docked player with exactly the cargo the contract asks for: 4 potable_water in a 6
@@ -150,7 +152,7 @@ public class MessageProcessorPersonalProfileTests
             CreditsBalance: 5000,
             CreditsReservedDeposit: 250,
             ContractsCompletedTotal: 9,
-            ApplyStartAsBareEntity: true));
+            FtueCompleted: true));
         var player = Tests.Helpers.PlayerSessionTestFixture.CreateBarePlayerEntity(_gameWorld.Context);
 
         // Only sector 0's lifecycle system is driven, so this checks that the seed provider is
@@ -158,7 +160,7 @@ public class MessageProcessorPersonalProfileTests
         processor.SystemsForSector(0).Lifecycle.OnConnectionAccepted(
             player,
             "Personal Pilot",
-            Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(cargoCapacityScu: 6f),
+            Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f),
             nowUnixMs: 1000d);
 
         Assert.Multiple(() =>
@@ -184,7 +186,7 @@ public class MessageProcessorPersonalProfileTests
         processor.SystemsForSector(0).Lifecycle.OnConnectionAccepted(
             player,
             "Public Pilot",
-            Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(cargoCapacityScu: 6f),
+            Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f),
             nowUnixMs: 1000d);
 
         Assert.Multiple(() =>
@@ -207,7 +209,7 @@ public class MessageProcessorPersonalProfileTests
             CreditsBalance: 100,
             CreditsReservedDeposit: 0,
             ContractsCompletedTotal: 1,
-            ApplyStartAsBareEntity: false);
+            FtueCompleted: false);
         // The lambda captures the local variable, so reassigning current later changes what the
         // provider returns.
         var processor = CreateSeededProcessor(() => current);
@@ -219,7 +221,7 @@ public class MessageProcessorPersonalProfileTests
         lifecycle.OnConnectionAccepted(
             first,
             "Pilot",
-            Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(cargoCapacityScu: 6f),
+            Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f),
             nowUnixMs: 1000d);
         Assert.That(first.wallet.CreditsBalance, Is.EqualTo(100L));
 
@@ -228,14 +230,14 @@ public class MessageProcessorPersonalProfileTests
             CreditsBalance: 480,
             CreditsReservedDeposit: 0,
             ContractsCompletedTotal: 2,
-            ApplyStartAsBareEntity: true);
+            FtueCompleted: true);
         // The expected values (480, 2, no FTUE) differ from the first seed in every checked field,
         // so a stale read fails on each one.
         var second = Tests.Helpers.PlayerSessionTestFixture.CreateBarePlayerEntity(_gameWorld.Context);
         lifecycle.OnConnectionAccepted(
             second,
             "Pilot",
-            Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(cargoCapacityScu: 6f),
+            Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f),
             nowUnixMs: 2000d);
 
         Assert.Multiple(() =>

@@ -26,7 +26,7 @@ public class MessageProcessorRestartGateTests
     {
         _udpServer = new UdpServer(0, NullLogger<UdpServer>.Instance, IPAddress.Loopback);
         _connectionManager = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
-        _gameWorld = new GameWorld(maxSpeed: 5000f, fixedDelta: 1f / 60f);
+        _gameWorld = new GameWorld(speedOfLight_mps: 5000f, deltaTime: 1f / 60f);
     }
 
     [TearDown]
@@ -47,9 +47,9 @@ public class MessageProcessorRestartGateTests
             _gameWorld,
             _udpServer,
             allowRestart,
-            snapshotIntervalMs: 4096,
-            inputLogger: null,
-            allowCheats: false);
+            inboundQueueCapacity: 4096,
+            worldManager: null,
+            gatesAllOpen: false);
 
     private static byte[] RestartGameBytes()
         => new ClientMessageProto { RestartGame = new RestartGameProto() }.ToByteArray();
@@ -58,7 +58,7 @@ public class MessageProcessorRestartGateTests
     {
         // Each test sets its own far-off position, so a world regeneration shows up as a move to
         // (0,0).
-        var ship = _gameWorld.CreatePlayerEntity(entityId: 1, controlledDockId: null);
+        var ship = _gameWorld.CreatePlayerEntity(clientId: 1, shipConfig: null);
         ship.ReplaceTransform2D(position, 0f);
         return ship;
     }

@@ -102,9 +102,9 @@ public class MessageProcessorRestorationProjectsTests
         => new MessageProcessor(logger ?? NullLogger<MessageProcessor>.Instance, _connectionManager,
             _worldManager?.StartWorld ?? _gameWorld, _udpServer, worldManager: _worldManager,
             isPersonalProfile: isPersonalProfile,
-            restorationCatalog: _catalog, discoveryStore: _store,
-            progressStore: _progressStore,
-            isRegionalSeedingEnabled: true);
+            restorationCatalog: _catalog, objectDiscoveryStore: _store,
+            restorationProgressStore: _progressStore,
+            gateReadinessRequiresClientAck: true);
 
     private GameEntity SetupPlayer(bool withProjects = true)
     {

@@ -29,14 +29,14 @@ namespace ALRALOR.Shared.Tests.Server
         {
             _udpServer = new UdpServer(0, NullLogger<UdpServer>.Instance, IPAddress.Loopback);
             _connectionManager = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
-            _gameWorld = new GameWorld(5000f, 1f / 60f, isServer: true);
+            _gameWorld = new GameWorld(5000f, 1f / 60f, enableCollisions: true);
             _processor = new MessageProcessor(
                 NullLogger<MessageProcessor>.Instance,
                 _connectionManager,
                 _gameWorld,
                 _udpServer,
-                isStatic: false,
-                queueCapacity: 4096);
+                allowRestart: false,
+                inboundQueueCapacity: 4096);
         }
 
         [TearDown]
@@ -58,7 +58,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task MessageProcessor_RoutesContractMessagesToInputQueues(string kind, uint expectedTag)
         {
             var endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 12345);
-            var entity = _gameWorld.CreatePlayerEntity(playerId: 1);
+            var entity = _gameWorld.CreatePlayerEntity(clientId: 1);
             var connection = _connectionManager.UpdateClient(endpoint);
             connection.IsAccepted = true;
             // The connection stores the entity's creationIndex plus one, not the bare index, so
@@ -104,8 +104,8 @@ namespace ALRALOR.Shared.Tests.Server
         [Test]
         public void MessageProcessor_DeliverThenAbandon_DeliverExecutedFirstRewardApplied()
         {
-            var entity = _gameWorld.CreatePlayerEntity(playerId: 1);
-            entity.AddWallet(credits: 100L, bankBalance: 0L, pendingRefund: 0);
+            var entity = _gameWorld.CreatePlayerEntity(clientId: 1);
+            entity.AddWallet(creditsBalance: 100L, creditsReservedDeposit: 0L, contractsCompletedTotal: 0);
             entity.AddCargoHold(new CargoBay
             {
                 CapacityScu = 6f,
@@ -115,16 +115,16 @@ namespace ALRALOR.Shared.Tests.Server
             entity.AddIsInFtue();
             entity.AddActiveContract(
                 contractId: 42u,
-                kind: "cargo",
-                addrA: SandboxAddr(1),
-                addrB: SandboxAddr(2),
+                type: "cargo",
+                origin: SandboxAddr(1),
+                destination: SandboxAddr(2),
                 cargoTypeId: "potable_water",
-                requiredScu: 4f,
+                scuTotal: 4f,
                 reward: 380L,
-                bonusReward: 0L,
-                startedAt: 900.0,
-                strictDeadline: 0.0,
-                cargoClass: "E",
+                deposit: 0L,
+                deadlineGameTimeS: 900.0,
+                acceptedAtGameTimeS: 0.0,
+                level: "E",
                 isFtueStarter: true);
 
             // Pre-condition: hold dock so Deliver isn't rejected at state-check.
@@ -167,13 +167,13 @@ namespace ALRALOR.Shared.Tests.Server
         [Test]
         public void MessageProcessor_AbandonThenAccept_AcceptSucceedsAfterCleanup()
         {
-            var ftueCard = PlayerSessionTestFixture.MakeFtueStarterCard(id: 99u, addrA: SandboxAddr(1), addrB: SandboxAddr(2));
+            var ftueCard = PlayerSessionTestFixture.MakeFtueStarterCard(contractId: 99u, origin: SandboxAddr(1), destination: SandboxAddr(2));
             // The starter card is turned into a regular card so that Accept follows the non-FTUE
             // path.
             ftueCard.IsFtueStarter = false;  // simulate non-FTUE Accept path
 
-            var entity = _gameWorld.CreatePlayerEntity(playerId: 1);
-            entity.AddWallet(credits: 0L, bankBalance: 0L, pendingRefund: 0);
+            var entity = _gameWorld.CreatePlayerEntity(clientId: 1);
+            entity.AddWallet(creditsBalance: 0L, creditsReservedDeposit: 0L, contractsCompletedTotal: 0);
             entity.AddCargoHold(new CargoBay
             {
                 CapacityScu = 6f,
@@ -182,20 +182,20 @@ namespace ALRALOR.Shared.Tests.Server
             entity.AddLocationContext(LocationState.Docked, stationId: 1, timestamp: 1000.0);
             entity.AddAvailableContracts(SandboxAddr(1),
                 cards: new List<ContractCard> { ftueCard },
-                generatedAt: 1000.0, refreshAt: 1000.0);
-            entity.AddPilotIdentity(name: "Test Pilot", guid: System.Guid.NewGuid());
+                generatedAtMs: 1000.0, lastRefreshAtMs: 1000.0);
+            entity.AddPilotIdentity(pilotName: "Test Pilot", sessionGuid: System.Guid.NewGuid());
             entity.AddActiveContract(
                 contractId: 42u,
-                kind: "cargo",
-                addrA: SandboxAddr(1),
-                addrB: SandboxAddr(2),
+                type: "cargo",
+                origin: SandboxAddr(1),
+                destination: SandboxAddr(2),
                 cargoTypeId: "potable_water",
-                requiredScu: 4f,
+                scuTotal: 4f,
                 reward: 380L,
-                bonusReward: 0L,
-                startedAt: 0.0,
-                strictDeadline: 0.0,
-                cargoClass: "E",
+                deposit: 0L,
+                deadlineGameTimeS: 0.0,
+                acceptedAtGameTimeS: 0.0,
+                level: "E",
                 isFtueStarter: false);
 
             // Abandon is queued before Accept on purpose. The test expects Abandon to clear the
@@ -228,7 +228,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task MessageProcessor_RoutesDockingMessagesToDockingQueue(string kind)
         {
             var endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 12345);
-            var entity = _gameWorld.CreatePlayerEntity(playerId: 1);
+            var entity = _gameWorld.CreatePlayerEntity(clientId: 1);
             var connection = _connectionManager.UpdateClient(endpoint);
             connection.IsAccepted = true;
             connection.EntityId = (uint)(entity.creationIndex + 1);
@@ -273,7 +273,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task MessageProcessor_DockRequest_FullPath_TickTransitionsToDocking()
         {
             var endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 12345);
-            var entity = _gameWorld.CreatePlayerEntity(playerId: 1);
+            var entity = _gameWorld.CreatePlayerEntity(clientId: 1);
             var connection = _connectionManager.UpdateClient(endpoint);
             connection.IsAccepted = true;
             connection.EntityId = (uint)(entity.creationIndex + 1);
@@ -310,7 +310,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task HandlePlayerInput_DockingLock_InputIgnored()
         {
             var endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 12345);
-            var entity = _gameWorld.CreatePlayerEntity(playerId: 1);
+            var entity = _gameWorld.CreatePlayerEntity(clientId: 1);
             var connection = _connectionManager.UpdateClient(endpoint);
             connection.IsAccepted = true;
             connection.EntityId = (uint)(entity.creationIndex + 1);
@@ -333,7 +333,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task HandlePlayerInput_NoDockingLock_InputApplied()
         {
             var endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 12345);
-            var entity = _gameWorld.CreatePlayerEntity(playerId: 1);
+            var entity = _gameWorld.CreatePlayerEntity(clientId: 1);
             var connection = _connectionManager.UpdateClient(endpoint);
             connection.IsAccepted = true;
             connection.EntityId = (uint)(entity.creationIndex + 1);
@@ -352,26 +352,26 @@ namespace ALRALOR.Shared.Tests.Server
         private void CreateDockableStation(int id)
         {
             _gameWorld.Context.CreateEntity().AddStationConfig(
-                stationId: id,
-                names: new Dictionary<string, string> { { "ru", "Тест-станция" } },
+                id: id,
+                nameByLocale: new Dictionary<string, string> { { "ru", "Тест-станция" } },
                 position: ALRALOR.Shared.Math.Vector2.Zero,
-                orientation: 0f,
+                rotation_deg: 0f,
                 specialization: StationSpecialization.Trade,
-                availableResources: new List<string>(),
-                resources: 500f,
-                primaryOre: "",
-                primaryOreBonus: 10000f,
-                secondaryOreBonus: 5000f,
-                productionMultiplier: 5f,
-                traderMarkup: 1.2f,
-                autopilotTarget: false,
-                inflationRate: 2f,
-                consumption: 2f,
-                cargoCapacity: 750f,
-                reputationRequirement: 0f,
-                isHighSecurity: false,
-                serviceFlags: 0,
-                grid: "");
+                producedCargoIds: new List<string>(),
+                dockRadius_m: 500f,
+                visualProfile: "",
+                welcomeZoneRadius_m: 10000f,
+                communicationZoneRadius_m: 5000f,
+                dockSpeedThreshold_mps: 5f,
+                leaveHysteresisFactor: 1.2f,
+                suppressWelcomeDuringFtue: false,
+                dockingDuration_s: 2f,
+                undockingDuration_s: 2f,
+                undockExitDistance_m: 750f,
+                undockExitSpeed_mps: 0f,
+                isRestorationPending: false,
+                restorationProjectId: 0,
+                restorationLogicalObjectId: "");
         }
 
         /// <summary>
@@ -416,8 +416,8 @@ namespace ALRALOR.Shared.Tests.Server
             var endpointA = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 12345);
             var endpointB = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 12346);
 
-            var entityA = _gameWorld.CreatePlayerEntity(playerId: 1);
-            var entityB = _gameWorld.CreatePlayerEntity(playerId: 2);
+            var entityA = _gameWorld.CreatePlayerEntity(clientId: 1);
+            var entityB = _gameWorld.CreatePlayerEntity(clientId: 2);
 
             var connectionA = _connectionManager.UpdateClient(endpointA);
             connectionA.IsAccepted = true;
@@ -482,13 +482,13 @@ namespace ALRALOR.Shared.Tests.Server
                 (ctx, sink) =>
                 {
                     var accept = new ContractAcceptSystem(sink, SectorAddressTestFixture.WithSector(ctx, 1));
-                    var ftueCard = PlayerSessionTestFixture.MakeFtueStarterCard(id: 42);
+                    var ftueCard = PlayerSessionTestFixture.MakeFtueStarterCard(contractId: 42);
                     var entity = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
                         ctx, SectorAddressTestFixture.Perekrestok(1), new List<ContractCard> { ftueCard },
-                        csOnboardingCompleted: true);
+                        inFtue: true);
                     entity.AddActiveContract(99, "cargo", StationAddress.None, StationAddress.None,
                         "potable_water", 4f, 100L, 0L, 0.0, 0.0, "E", false);
-                    accept.EnqueueRequest(entity, 42u, currentStationId: 1, 0.0);
+                    accept.EnqueueRequest(entity, 42u, stationId: 1, 0.0);
                     accept.Execute();
                 }));
 
@@ -496,15 +496,15 @@ namespace ALRALOR.Shared.Tests.Server
                 (ctx, sink) =>
                 {
                     var accept = new ContractAcceptSystem(sink, SectorAddressTestFixture.WithSector(ctx, 1));
-                    var ftueCard = PlayerSessionTestFixture.MakeFtueStarterCard(id: 42);
+                    var ftueCard = PlayerSessionTestFixture.MakeFtueStarterCard(contractId: 42);
                     var entity = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
                         ctx, SectorAddressTestFixture.Perekrestok(1), new List<ContractCard> { ftueCard },
-                        csOnboardingCompleted: true);
+                        inFtue: true);
                     // The player is first created docked and then moved to InFlight, so every
                     // other Accept check would pass and only the location check rejects the
                     // request.
                     DockingTrigger.SetState(entity, LocationState.InFlight);
-                    accept.EnqueueRequest(entity, 42u, currentStationId: 1, 0.0);
+                    accept.EnqueueRequest(entity, 42u, stationId: 1, 0.0);
                     accept.Execute();
                 }));
 
@@ -514,8 +514,8 @@ namespace ALRALOR.Shared.Tests.Server
                     var accept = new ContractAcceptSystem(sink, SectorAddressTestFixture.WithSector(ctx, 1));
                     var entity = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
                         ctx, SectorAddressTestFixture.Perekrestok(1), new List<ContractCard>(),
-                        csOnboardingCompleted: true);
-                    accept.EnqueueRequest(entity, 42u, currentStationId: 1, 0.0);
+                        inFtue: true);
+                    accept.EnqueueRequest(entity, 42u, stationId: 1, 0.0);
                     accept.Execute();
                 }));
 
@@ -523,15 +523,15 @@ namespace ALRALOR.Shared.Tests.Server
                 (ctx, sink) =>
                 {
                     var accept = new ContractAcceptSystem(sink, SectorAddressTestFixture.WithSector(ctx, 1));
-                    var lockedCard = PlayerSessionTestFixture.MakeFtueStarterCard(id: 99);
+                    var lockedCard = PlayerSessionTestFixture.MakeFtueStarterCard(contractId: 99);
                     lockedCard.IsClassLocked = true;
                     // A card with 64 SCU is above the class limit, and IsClassLocked is also set,
                     // so the expected rejection is class_locked and not a capacity error.
                     lockedCard.ScuTotal = 64f; // CargoClass F, capacity 64 > max 16
                     var entity = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
                         ctx, SectorAddressTestFixture.Perekrestok(1), new List<ContractCard> { lockedCard },
-                        csOnboardingCompleted: true);
-                    accept.EnqueueRequest(entity, 99u, currentStationId: 1, 0.0);
+                        inFtue: true);
+                    accept.EnqueueRequest(entity, 99u, stationId: 1, 0.0);
                     accept.Execute();
                 }));
 
@@ -539,16 +539,16 @@ namespace ALRALOR.Shared.Tests.Server
                 (ctx, sink) =>
                 {
                     var accept = new ContractAcceptSystem(sink, SectorAddressTestFixture.WithSector(ctx, 1));
-                    var nonFtueCard = PlayerSessionTestFixture.MakeFtueStarterCard(id: 42);
+                    var nonFtueCard = PlayerSessionTestFixture.MakeFtueStarterCard(contractId: 42);
                     // The hold already carries 4 SCU of potable_water in a bay of 6. A card for a
                     // different cargo type then does not fit.
                     nonFtueCard.CargoTypeId = "iron_ore"; // non-delivery type
                     nonFtueCard.IsFtueStarter = false;
                     var entity = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
                         ctx, SectorAddressTestFixture.Perekrestok(1), new List<ContractCard> { nonFtueCard },
-                        csOnboardingCompleted: true,
-                        cargoHold: new Dictionary<string, float> { { "potable_water", 4f } });
-                    accept.EnqueueRequest(entity, 42u, currentStationId: 1, 0.0);
+                        inFtue: true,
+                        bayContents: new Dictionary<string, float> { { "potable_water", 4f } });
+                    accept.EnqueueRequest(entity, 42u, stationId: 1, 0.0);
                     accept.Execute();
                 }));
 
@@ -557,7 +557,7 @@ namespace ALRALOR.Shared.Tests.Server
                 {
                     var resolver = SectorAddressTestFixture.WithSector(ctx, 1);
                     var complete = new ContractCompleteSystem(sink,
-                        new ContractGenerationSystemStub(resolver, ALRALOR.Server.Config.ContractOfferCatalogLoader.LoadDefault(), logger: null), resolver);
+                        new ContractGenerationSystemStub(resolver, ALRALOR.Server.Config.ContractOfferCatalogLoader.LoadDefault(), personal: null), resolver);
                     var entity = ctx.CreateEntity();
                     entity.AddWallet(0L, 0L, 0);
                     entity.AddCargoHold(new CargoBay
@@ -580,7 +580,7 @@ namespace ALRALOR.Shared.Tests.Server
                 {
                     var resolver = SectorAddressTestFixture.WithSector(ctx, 1);
                     var complete = new ContractCompleteSystem(sink,
-                        new ContractGenerationSystemStub(resolver, ALRALOR.Server.Config.ContractOfferCatalogLoader.LoadDefault(), logger: null), resolver);
+                        new ContractGenerationSystemStub(resolver, ALRALOR.Server.Config.ContractOfferCatalogLoader.LoadDefault(), personal: null), resolver);
                     var entity = ctx.CreateEntity();
                     entity.AddWallet(0L, 0L, 0);
                     entity.AddCargoHold(new CargoBay
@@ -601,7 +601,7 @@ namespace ALRALOR.Shared.Tests.Server
                 {
                     var resolver = SectorAddressTestFixture.WithSector(ctx, 1);
                     var complete = new ContractCompleteSystem(sink,
-                        new ContractGenerationSystemStub(resolver, ALRALOR.Server.Config.ContractOfferCatalogLoader.LoadDefault(), logger: null), resolver);
+                        new ContractGenerationSystemStub(resolver, ALRALOR.Server.Config.ContractOfferCatalogLoader.LoadDefault(), personal: null), resolver);
                     var entity = ctx.CreateEntity();
                     entity.AddWallet(0L, 0L, 0);
                     entity.AddCargoHold(new CargoBay { CapacityScu = 6f, Contents = new Dictionary<string, float> { } });

@@ -49,7 +49,7 @@ namespace ALRALOR.Shared.Tests.Server
             _connectionManager = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
             // A fresh world per test keeps entity creation indices, and so the EntityId math in
             // SetupPlayer, the same in every test.
-            _gameWorld = new GameWorld(maxEcefDistance: 5000f, timeStep: 0.016666668f);
+            _gameWorld = new GameWorld(speedOfLight_mps: 5000f, deltaTime: 0.016666668f);
         }
 
         [TearDown]
@@ -65,13 +65,13 @@ namespace ALRALOR.Shared.Tests.Server
         private MessageProcessor CreatePersonalProfileProcessor() => new MessageProcessor(
             NullLogger<MessageProcessor>.Instance, _connectionManager, _gameWorld, _udpServer,
             false,
-            personalWorldProfileEnabled: true);
+            isPersonalProfile: true);
 
         // Общий мир (M8 S2/P1-A): по умолчанию команды прицеливания на сервере не существует.
         private MessageProcessor CreateDefaultProfileProcessor() => new MessageProcessor(
             NullLogger<MessageProcessor>.Instance, _connectionManager, _gameWorld, _udpServer,
             false,
-            personalWorldProfileEnabled: false);
+            isPersonalProfile: false);
 
         // Минимальный игрок: сущность с играбельным проектом и удержанным честным заказом.
         // Удержанный заказ нужен обе проверки принадлежности цели (S3b/S3c): чужой или «местный»,
@@ -234,7 +234,7 @@ namespace ALRALOR.Shared.Tests.Server
             var processor = new MessageProcessor(
                 logger, _connectionManager, _gameWorld, _udpServer,
                 false,
-                personalWorldProfileEnabled: true);
+                isPersonalProfile: true);
             var (entity, _, endpoint) = SetupPlayer();
 
             // TargetKind.None — компонент ЕСТЬ и цель снята явно; TargetKind.Unspecified —
@@ -493,7 +493,7 @@ namespace ALRALOR.Shared.Tests.Server
             var processor = new MessageProcessor(
                 logger, _connectionManager, _gameWorld, _udpServer,
                 false,
-                personalWorldProfileEnabled: false);
+                isPersonalProfile: false);
             var (_, _, endpoint) = SetupPlayer();
 
             var foreign = new SelectTargetRequestProto

@@ -73,7 +73,7 @@ public class MessageProcessorSprint6ProfileGateTests
         // a fixed port.
         _udpServer = new UdpServer(0, new CapturingLogger<UdpServer>(), IPAddress.Loopback);
         _connectionManager = new ConnectionManager(new CapturingLogger<ConnectionManager>(), null, null);
-        _gameWorld = new GameWorld(5000f, 1f / 60f, isServer: true);
+        _gameWorld = new GameWorld(5000f, 1f / 60f, enableCollisions: true);
         _logger = new CapturingLogger<MessageProcessor>();
     }
 
@@ -96,9 +96,9 @@ public class MessageProcessorSprint6ProfileGateTests
     {
         return new MessageProcessor(
             _logger, _connectionManager, _gameWorld, _udpServer,
-            trafficMutationsLogged: false,
-            bulkDataMaxBytes: 4096,
-            localPlayerEntityId: null,
+            allowRestart: false,
+            inboundQueueCapacity: 4096,
+            worldManager: null,
             false, // freeFlyCheatActive
             isPersonalProfile: isPersonalProfile);
     }
@@ -106,7 +106,7 @@ public class MessageProcessorSprint6ProfileGateTests
     private (GameEntity Entity, IPEndPoint Endpoint) SetupPlayer(int port)
     {
         var endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), port);
-        var entity = _gameWorld.CreatePlayerEntity(networkId: 1);
+        var entity = _gameWorld.CreatePlayerEntity(clientId: 1);
         // проект с известным id,
         // чтобы SetCurrentProject и SelectTarget(TargetKindProject) не отсекались на поиске
         // проекта.
@@ -116,7 +116,7 @@ public class MessageProcessorSprint6ProfileGateTests
                 RestorationTestData.PlayerEntry(KnownProjectId, "test_object", RestorationObjectKind.Station, 0,
                     System.Array.Empty<RestorationRequirementEntry>()),
             },
-            protocolVersion: 0);
+            currentProjectId: 0);
         var client = _connectionManager.UpdateClient(endpoint);
         client.IsAccepted = true;
         // Ties the accepted connection to the entity created above. Without it the handlers would
@@ -229,9 +229,9 @@ public class MessageProcessorSprint6ProfileGateTests
         var processor = CreateProcessor(isPersonalProfile: false);
         var (entity, endpoint) = SetupPlayer(13400 + (int)kind);
         // цель нового вида обязана указывать на реальный договор — иначе обработчик отказывает
-        entity.AddActiveContract(contractId: 42, contractType: "cargo",
-            source: new StationAddress(0, 1), destination: new StationAddress(0, 2),
-            commodityId: "potable_water", volumeOrQuantity: 4f, reward: 380, expirationTimestamp: 0,
+        entity.AddActiveContract(contractId: 42, type: "cargo",
+            origin: new StationAddress(0, 1), destination: new StationAddress(0, 2),
+            cargoTypeId: "potable_water", scuTotal: 4f, reward: 380, deposit: 0,
             0d, 0d, "E", false);
 
         await Send(processor, endpoint, new ClientMessageProto

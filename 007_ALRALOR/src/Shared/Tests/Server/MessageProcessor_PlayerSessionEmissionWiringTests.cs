@@ -49,7 +49,7 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
 
         this._connectionManager = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
         // A very long challenge duration keeps the challenge from expiring during a test run.
-        this._gameWorld = new GameWorld(challengeDurationSec: 5000.0f);
+        this._gameWorld = new GameWorld(speedOfLight_mps: 5000.0f);
         this._processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance,
             this._connectionManager,
@@ -152,11 +152,11 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
     public async Task PersonalWearProvider_BindsRuntimeShip_AndRevisionTriggersOwnerSnapshot()
     {
         LivingPaintShipState state = new(
-            PersonalPaintId: "personal:primary",
-            HullDefinitionId: "strizh",
-            PersonalHullRevision: 1UL,
-            WearRevision: 0UL,
-            CanonicalWear: Array.Empty<CanonicalWearStamp>());
+            shipInstanceId: "personal:primary",
+            hullId: "strizh",
+            revision: 1UL,
+            lastSequence: 0UL,
+            stamps: Array.Empty<CanonicalWearStamp>());
         GameWorld? boundWorld = null;
         GameEntity? boundEntity = null;
         // A separate processor is built here because the wear provider and binding sink can only
@@ -167,8 +167,8 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
             this._connectionManager,
             this._gameWorld,
             this._udpServer,
-            personalWearSnapshotProvider: () => state,
-            personalWearRuntimeBindingSink: (world, entity) =>
+            shipWearStateProvider: () => state,
+            livingPaintShipBinder: (world, entity) =>
             {
                 boundWorld = world;
                 boundEntity = entity;
@@ -209,13 +209,13 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
             WearRevision: 1UL,
             CanonicalWear:
             [new CanonicalWearStamp(
-                EventId: 1UL,
-                Coordinate: new QuantizedWearCoordinate(10, 20),
-                Kind: WearMarkKind.Scratch,
-                AverageR: 8,
-                AverageG: 9,
-                AverageB: 10,
-                RadiusMilli: 11U)]);
+                sequence: 1UL,
+                coordinate: new QuantizedWearCoordinate(10, 20),
+                kind: WearMarkKind.Scratch,
+                angularSize: 8,
+                severity: 9,
+                tangent: 10,
+                seed: 11U)]);
 
         // The second call is only 1 ms after the first (10.0 to 11.0), far inside the keepalive
         // interval, so a true result can only come from the changed revisions (hull 1 to 2, wear 0

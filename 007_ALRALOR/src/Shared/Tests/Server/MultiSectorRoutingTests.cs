@@ -44,17 +44,17 @@ public class MultiSectorRoutingTests
             GalaxyTestFixtures.TwinManifest(),
             GalaxyTestFixtures.TwinSectorConfigs(),
             1f / 30f,
-            showMetrics: false,
-            enableShipVisualUpdate: false);
+            enableCollisions: false,
+            includeDisabledSectors: false);
         _processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance,
             _cm,
             _manager.StartWorld,
             _udp,
-            enableVerboseLogging: false,
-            gameStateLogInterval: 4096,
+            allowRestart: false,
+            inboundQueueCapacity: 4096,
             worldManager: _manager,
-            galaxyIntersectionFilterEnabled: false);
+            gatesAllOpen: false);
         _loop = new NetworkGameLoop(
             NullLogger<NetworkGameLoop>.Instance,
             _manager.StartWorld,
@@ -278,9 +278,9 @@ public class MultiSectorRoutingTests
         {
             PlayerSessionTestFixture.MakeFtueStarterCard(
                 contractId: 42u,
-                originStationAddress: stationB,
-                destinationStationAddress: new StationAddress(2, 2),
-                deadlineMs: 901.0),
+                origin: stationB,
+                destination: new StationAddress(2, 2),
+                deadlineGameTimeS: 901.0),
         }, NowMs, NowMs);
 
         var acceptMsg = new ClientMessageProto
@@ -420,7 +420,7 @@ public class MultiSectorRoutingTests
     {
         using var udp = new UdpServer(0, NullLogger<UdpServer>.Instance, IPAddress.Loopback);
         var cm = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
-        var world = new GameWorld(5000f, 1f / 60f, isServerSimulation: true);
+        var world = new GameWorld(5000f, 1f / 60f, enableCollisions: true);
         // With no worldManager argument the processor runs in single-world mode. Resolution then
         // uses the passed world directly, and SectorId is never assigned.
         var processor = new MessageProcessor(
@@ -428,9 +428,9 @@ public class MultiSectorRoutingTests
             cm,
             world,
             udp,
-            enableVerboseLogging: false,
-            gameStateLogInterval: 4096,
-            galaxyIntersectionFilterEnabled: false);  // legacy single-world path, без фильтра интерсекции
+            allowRestart: false,
+            inboundQueueCapacity: 4096,
+            fleetSwitchEnabled: false);  // legacy single-world path, без фильтра интерсекции
         try
         {
             var ep = new IPEndPoint(IPAddress.Loopback, 51013);

@@ -47,7 +47,7 @@ public class NavigationTargetWiringTests
             using var udp = new UdpServer(0, NullLogger<UdpServer>.Instance);
             var connections = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
             var processor = new MessageProcessor(NullLogger<MessageProcessor>.Instance, connections, world,
-                udp, false, 4096, personalWorldPerPlayer: true, restorationCatalog: catalog);
+                udp, false, 4096, isPersonalProfile: true, restorationCatalog: catalog);
 
             var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(world.Context, new StationAddress(1, 1),
                 [PlayerSessionTestFixture.MakeFtueStarterCard()]);
@@ -190,7 +190,7 @@ public class NavigationTargetWiringTests
             using var udp = new UdpServer(0, NullLogger<UdpServer>.Instance);
             var connections = new ConnectionManager(NullLogger<ConnectionManager>.Instance);
             var processor = new MessageProcessor(NullLogger<MessageProcessor>.Instance, connections,
-                manager.StartWorld, udp, worldManager: manager, personalWorldPerPlayer: personal,
+                manager.StartWorld, udp, worldManager: manager, isPersonalProfile: personal,
                 gatesAllOpen: gatesAllOpen);
             var world = manager.Worlds[sectorId];
 
@@ -200,7 +200,7 @@ public class NavigationTargetWiringTests
             var target = new StationAddress(remoteTarget ? 3 - sectorId : sectorId, 2);
             var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
                 world.Context, station,
-                [PlayerSessionTestFixture.MakeFtueStarterCard(targetStation: station, destinationStation: target)]);
+                [PlayerSessionTestFixture.MakeFtueStarterCard(origin: station, destination: target)]);
             player.AddShipConfig(ShipCatalog.ResolveDefault());
             player.AddPlayerOwned(1);
             player.AddTransform2D(Vector2.Zero, 0f);
@@ -354,7 +354,7 @@ public class NavigationTargetWiringTests
             var destination = new StationAddress(2, 2);
             var first = DockedPlayer(world.Context, from, 1,
                 [PlayerSessionTestFixture.MakeFtueStarterCard(
-                    targetStation: from, destinationStation: destination)]);
+                    origin: from, destination: destination)]);
             var second = DockedPlayer(world.Context, from, 2,
                 [PlayerSessionTestFixture.MakeFtueStarterCard(
                     43u, from, destination)]);

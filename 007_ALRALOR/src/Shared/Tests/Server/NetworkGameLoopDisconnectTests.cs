@@ -35,16 +35,16 @@ public class NetworkGameLoopDisconnectTests
         // bind a fixed port.
         _udp = new UdpServer(0, NullLogger<UdpServer>.Instance, IPAddress.Loopback);
         _cm = new ConnectionManager(NullLogger<ConnectionManager>.Instance, null, null);
-        _world = new GameWorld(5000f, 1f / 60f, authoritative: true);
+        _world = new GameWorld(5000f, 1f / 60f, enableCollisions: true);
         _processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance,
             _cm,
             _world,
             _udp,
-            debugLogging: false,
-            snapshotMaxBytes: 4096,
-            statsAccumulator: null,
-            gameplayEventLogging: false);
+            allowRestart: false,
+            inboundQueueCapacity: 4096,
+            worldManager: null,
+            gatesAllOpen: false);
         _loop = new NetworkGameLoop(
             NullLogger<NetworkGameLoop>.Instance,
             _world,

@@ -62,7 +62,7 @@ namespace ALRALOR.Shared.Tests.Server
             var sink = new GatedSink();
             // The overflow callback fails the test, because in this scenario the control lane of
             // capacity 2 is never expected to overflow.
-            var queue = new OutboundQueue(sink.Send, control: 2, snapshot: 16, () => Assert.Fail("Control не переполнен"));
+            var queue = new OutboundQueue(sink.Send, snapshotCapacity: 2, controlCapacity: 16, () => Assert.Fail("Control не переполнен"));
             try
             {
                 queue.Enqueue(InitialCheckpointContext(1), OutboundKind.Control);
@@ -129,7 +129,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task SameContextReplacementAndControlPriorityBeforeNextSend()
         {
             var sink = new GatedSink();
-            var queue = new OutboundQueue(sink.Send, control: 2, snapshot: 16, () => Assert.Fail("Control не переполнен"));
+            var queue = new OutboundQueue(sink.Send, snapshotCapacity: 2, controlCapacity: 16, () => Assert.Fail("Control не переполнен"));
             try
             {
                 queue.Enqueue(InitialCheckpointContext(1), OutboundKind.Control);
@@ -156,7 +156,7 @@ namespace ALRALOR.Shared.Tests.Server
         {
             var sink = new GatedSink();
             var queue = new OutboundQueue(
-                sink.Send, control: 2, snapshot: 16, static () => { });
+                sink.Send, snapshotCapacity: 2, controlCapacity: 16, static () => { });
             queue.Enqueue(InitialCheckpointContext(1), OutboundKind.Control);
             await WaitUntil(() => sink.Entered == 1, "initial в полёте");
 
@@ -183,8 +183,8 @@ namespace ALRALOR.Shared.Tests.Server
             var sink = new GatedSink();
             var queue = new OutboundQueue(
                 sink.Send,
-                control: 2,
-                snapshot: 16,
+                snapshotCapacity: 2,
+                controlCapacity: 16,
                 static () => { });
             try
             {
@@ -223,8 +223,8 @@ namespace ALRALOR.Shared.Tests.Server
             var overflows = 0;
             var queue = new OutboundQueue(
                 sink.Send,
-                control: 1,
-                snapshot: 1,
+                snapshotCapacity: 1,
+                controlCapacity: 1,
                 onControlOverflow: () => overflows++);
             try
             {
@@ -252,8 +252,8 @@ namespace ALRALOR.Shared.Tests.Server
             var sink = new GatedSink();
             var queue = new OutboundQueue(
                 sink.Send,
-                control: 1,
-                snapshot: 1,
+                snapshotCapacity: 1,
+                controlCapacity: 1,
                 onControlOverflow: static () => { });
             await DrainAndComplete(queue, sink);
 
@@ -317,7 +317,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task Enqueue_IsNonBlocking_WhileSenderHung()
         {
             var sink = new GatedSink();
-            var q = new OutboundQueue(sink.Send, control: 4, snapshot: 64, () => { });
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 4, controlCapacity: 64, () => { });
 
             q.Enqueue(new byte[1], OutboundKind.Snapshot);
             await WaitUntil(() => sink.Entered == 1, "sender вошёл в send и висит на gate");
@@ -349,7 +349,7 @@ namespace ALRALOR.Shared.Tests.Server
             var sink = new GatedSink();
             // A snapshot of 64 does not limit this lane to 64 frames here: s2 and s3 are dropped
             // after only four enqueues. The test relies on that observed depth of two.
-            var q = new OutboundQueue(sink.Send, control: 2, snapshot: 64, () => { });
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 2, controlCapacity: 64, () => { });
 
             q.Enqueue(new byte[] { 1 }, OutboundKind.Snapshot); // s1 → sender взял, висит
             await WaitUntil(() => sink.Entered == 1, "sender взял s1");
@@ -381,7 +381,7 @@ namespace ALRALOR.Shared.Tests.Server
             var sink = new GatedSink();
             // Delivery of c2, c3 and c4 is not checked; the test only asserts that the callback
             // fires by the fourth control message, with the first one in flight.
-            var q = new OutboundQueue(sink.Send, control: 64, snapshot: 2,
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 64, controlCapacity: 2,
                 () => Interlocked.Increment(ref overflow));
 
             q.Enqueue(new byte[] { 1 }, OutboundKind.Control); // → sender взял, висит
@@ -403,7 +403,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task Sender_DrainsControl_BeforeSnapshot()
         {
             var sink = new GatedSink();
-            var q = new OutboundQueue(sink.Send, control: 64, snapshot: 64, () => { });
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 64, controlCapacity: 64, () => { });
 
             q.Enqueue(new byte[] { 1 }, OutboundKind.Snapshot); // s1 в send-in-flight
             await WaitUntil(() => sink.Entered == 1, "sender взял первый snapshot");
@@ -432,7 +432,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task SessionSnapshot_NotEvicted_ByWorldSnapshotFlood()
         {
             var sink = new GatedSink();
-            var q = new OutboundQueue(sink.Send, control: 2, snapshot: 64, () => { });
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 2, controlCapacity: 64, () => { });
 
             q.Enqueue(new byte[1], OutboundKind.Snapshot); // s1 → sender взял, висит
             await WaitUntil(() => sink.Entered == 1, "sender взял первый world snapshot");
@@ -459,7 +459,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task SessionSnapshot_LatestWins_InOwnLane()
         {
             var sink = new GatedSink();
-            var q = new OutboundQueue(sink.Send, control: 64, snapshot: 64, () => { });
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 64, controlCapacity: 64, () => { });
 
             // The control message holds the sender so the session snapshots pile up behind it.
             q.Enqueue(new byte[1], OutboundKind.Control); // c1 → sender взял, висит
@@ -489,7 +489,7 @@ namespace ALRALOR.Shared.Tests.Server
         public async Task Sender_Priority_Control_Then_Session_Then_World()
         {
             var sink = new GatedSink();
-            var q = new OutboundQueue(sink.Send, control: 64, snapshot: 64, () => { });
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 64, controlCapacity: 64, () => { });
 
             q.Enqueue(new byte[] { 1 }, OutboundKind.Snapshot); // w1 → sender взял, висит
             await WaitUntil(() => sink.Entered == 1, "sender взял первый world snapshot");
@@ -517,7 +517,7 @@ namespace ALRALOR.Shared.Tests.Server
             // stream through in order.
             sink.Open();
             var overflow = 0;
-            var q = new OutboundQueue(sink.Send, control: 64, snapshot: 64,
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 64, controlCapacity: 64,
                 () => Interlocked.Increment(ref overflow));
 
             for (byte i = 1; i <= 5; i++)
@@ -539,7 +539,7 @@ namespace ALRALOR.Shared.Tests.Server
             var overflow = 0;
             var sink = new GatedSink();
             sink.Open();
-            var q = new OutboundQueue(sink.Send, control: 4, snapshot: 4,
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 4, controlCapacity: 4,
                 () => Interlocked.Increment(ref overflow));
 
             q.Complete();
@@ -563,7 +563,7 @@ namespace ALRALOR.Shared.Tests.Server
         {
             var sink = new GatedSink();
             sink.Open();
-            var q = new OutboundQueue(sink.Send, control: 4, snapshot: 64, () => { });
+            var q = new OutboundQueue(sink.Send, snapshotCapacity: 4, controlCapacity: 64, () => { });
 
             q.Enqueue(new byte[] { 1 }, OutboundKind.Control);
             await WaitUntil(() => sink.Completed >= 1, "первое сообщение доставлено");

@@ -72,10 +72,10 @@ public class PersonalContractRoutesTests
 
         _worlds = GameWorldManager.FromLoadedGalaxy(
             galaxy,
-            tickInterval: 1.0f / 30.0f,
-            enableLocationDynamics: false,
-            enableCombatStoryNpc: false,
-            restoration: restored
+            deltaTime: 1.0f / 30.0f,
+            enableCollisions: false,
+            includeDisabledSectors: false,
+            completedRestorationObjects: restored
                 ? restoration.All.Select(entry => entry.WorldObjectKey).ToArray()
                 : Array.Empty<WorldObjectKey>());
         _udp = new UdpServer(0, NullLogger<UdpServer>.Instance,
@@ -85,9 +85,9 @@ public class PersonalContractRoutesTests
             new ConnectionManager(NullLogger<ConnectionManager>.Instance),
             _worlds.StartWorld,
             _udp,
-            worlds: _worlds,
-            restoration: restoration,
-            personal: personal);
+            worldManager: _worlds,
+            restorationCatalog: restoration,
+            isPersonalProfile: personal);
     }
 
     [TearDown]

@@ -52,14 +52,14 @@ public class SectorNameWiringTests
         _manager = new GameWorldManager(
             manifest,
             GalaxyTestFixtures.TwinSectorConfigs(),
-            tickInterval: 1f / 30f,
-            useWorldThread: false);
+            deltaTime: 1f / 30f,
+            enableCollisions: false);
         _processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance,
             _cm,
             _manager.StartWorld,
             _udp,
-            worldContextFactory: _manager);
+            worldManager: _manager);
         _loop = new NetworkGameLoop(
             NullLogger<NetworkGameLoop>.Instance,
             _manager.StartWorld,
@@ -222,7 +222,7 @@ public class SectorNameWiringTests
             connections,
             manager.StartWorld,
             udp,
-            worldContextFactory: manager);
+            worldManager: manager);
         try
         {
             // Проверяется ИМЕННО бортовой провод, а не готовый доменный контекст.

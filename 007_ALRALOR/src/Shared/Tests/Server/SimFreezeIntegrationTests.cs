@@ -37,13 +37,13 @@ public class SimFreezeIntegrationTests
         // Port 0 lets the OS pick a free UDP port, so parallel runs don't collide.
         var udp = new UdpServer(0, Microsoft.Extensions.Logging.Abstractions.NullLogger<UdpServer>.Instance, System.Net.IPAddress.Loopback);
         var cm = udp.GetConnectionManager();
-        var world = new GameWorld(maxPlayers: 5000, tickInterval: 1f/60f, isServerSide: true);
+        var world = new GameWorld(speedOfLight_mps: 5000, deltaTime: 1f/60f, enableCollisions: true);
         var processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance,
             cm,
             world,
-            transport: udp,
-            disableZstdCompression: false);
+            server: udp,
+            allowRestart: false);
         // Received datagrams go to the real processor, so the handshake below follows the
         // production path.
         udp.MessageReceived += processor.ProcessMessage;

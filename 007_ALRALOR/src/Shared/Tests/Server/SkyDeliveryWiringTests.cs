@@ -82,7 +82,7 @@ namespace ALRALOR.Shared.Tests.Server
                 _manager.StartWorld,
                 _udp,
                 gatesAllOpen: gatesAllOpen,
-                gameWorldManager: _manager,
+                worldManager: _manager,
                 skyCatalog: catalog);
             _skySent.Clear();
             // Captures each sky_inputs message with the client's control context at send time. The
@@ -424,7 +424,7 @@ namespace ALRALOR.Shared.Tests.Server
             Assert.That(replies.Last().Input, Is.Null);
 
             source.ReplaceLocationContext(LocationState.Docking,
-                locationId: 1, timeMs: NowMs, positionData: null);
+                stationId: 1, enteredStateAtMs: NowMs, undockHeading: null);
             await ProcessAsync(endpoint, PrepareRequest(
                 sourceConnection.ControlContext, 3, owned.ShipInstanceId, 1));
             Assert.That(replies.Last().Reason, Is.EqualTo("source_unavailable"));

@@ -181,7 +181,7 @@ namespace ALRALOR.Shared.Tests.Server
                 1u,
                 new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 50001),
                 null,
-                readAcceptedTimestamp: () => 123_456L);
+                timestampProvider: () => 123_456L);
 
             // Before acceptance, the timestamp is null rather than zero.
             Assert.That(
@@ -214,7 +214,7 @@ namespace ALRALOR.Shared.Tests.Server
                 1u,
                 new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 50001),
                 null,
-                readAcceptedTimestamp: () =>
+                timestampProvider: () =>
                 {
                     timestampProviderEntered.Set();
                     releaseTimestampProvider.Wait();
@@ -359,7 +359,7 @@ namespace ALRALOR.Shared.Tests.Server
                 1u,
                 new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 50001),
                 null,
-                readAcceptedTimestamp: () => now) { IsAccepted = true };
+                timestampProvider: () => now) { IsAccepted = true };
 
             // Повторный успех после продолжительной работы — не новый pre-auth факт.
             now = 200L;
@@ -381,7 +381,7 @@ namespace ALRALOR.Shared.Tests.Server
                 1u,
                 new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 50001),
                 null,
-                readAcceptedTimestamp: () => now);
+                timestampProvider: () => now);
             connection.IsAccepted = true;
 
             // Сброс флага — не «приём снова»: иначе последующий успех мог бы получить новую метку
@@ -412,7 +412,7 @@ namespace ALRALOR.Shared.Tests.Server
                 1u,
                 new System.Net.IPEndPoint(System.Net.IPAddress.Loopback, 50001),
                 null,
-                readAcceptedTimestamp: () => timestamp) { IsAccepted = true };
+                timestampProvider: () => timestamp) { IsAccepted = true };
         }
 
         private static long TimeoutTicks(TimeSpan timeout)

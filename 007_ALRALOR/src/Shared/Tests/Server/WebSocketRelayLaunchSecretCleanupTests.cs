@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using ALRALOR.Shared.Server;
 
 namespace ALRALOR.Shared.Tests.Server;
 

@@ -62,7 +62,7 @@ public class WorldDirectorySnapshotTests
                 connections,
                 worlds.StartWorld,
                 udp,
-                worldDirectory: worlds);
+                worldManager: worlds);
             var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
                 worlds.Worlds[playerSector].Context,
                 new StationAddress(playerSector, 1),
@@ -117,7 +117,7 @@ public class WorldDirectorySnapshotTests
                 connections,
                 worlds.StartWorld,
                 udp,
-                worldDirectory: worlds);
+                worldManager: worlds);
             var player = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
                 worlds.StartWorld.Context,
                 new StationAddress(1, 1),
@@ -174,10 +174,10 @@ public class WorldDirectorySnapshotTests
             "remote_logistics_station",
             "station:2:2",
             RestorationObjectKind.Station,
-            unlocked: false,
-            operationalReadDistance: 0,
+            knownFromStart: false,
+            jumpPointIdOrZero: 0,
             position: stationData.Position,
-            operationalActivationDistance: 5000f);
+            interactionRange_m: 5000f);
         configs[2].Sector.RestorationObjects = new[] { remote };
         // The catalog is built from authored config before the worlds start. It is the only source
         // of the logical object ID once the live component clears it.
@@ -189,7 +189,7 @@ public class WorldDirectorySnapshotTests
             GalaxyTestFixtures.TwinManifest(),
             configs,
             1f / 30f,
-            restoredObjectKeys: restored);
+            completedRestorationObjects: restored);
         try
         {
             using var clientA = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
@@ -202,7 +202,7 @@ public class WorldDirectorySnapshotTests
                 worlds.StartWorld,
                 udp,
                 restorationCatalog: catalog,
-                worldDirectory: worlds);
+                worldManager: worlds);
             var playerA = PlayerSessionTestFixture.CreateDockedPlayerWithCards(
                 worlds.StartWorld.Context,
                 new StationAddress(1, 1),
@@ -222,7 +222,7 @@ public class WorldDirectorySnapshotTests
                 2);
             known.IsCompleted = restoredAtBoot;
             // nextDonorProjectIndex is set to the same 901 as the known entry's object ID.
-            playerA.AddRestorationProjects(new List<RestorationProjectEntry> { known }, nextDonorProjectIndex: 901);
+            playerA.AddRestorationProjects(new List<RestorationProjectEntry> { known }, currentProjectId: 901);
             foreach (var (testClient, entity) in new[] { (clientA, playerA), (clientB, playerB) })
             {
                 var connection = connections.UpdateClient((IPEndPoint)testClient.Client.LocalEndPoint!);

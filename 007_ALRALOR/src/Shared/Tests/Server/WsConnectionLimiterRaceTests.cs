@@ -31,7 +31,7 @@ public class WsConnectionLimiterRaceTests
             maxHandshakesPerWindow: 100_000,
             window: TimeSpan.FromTicks(1),
             maxTrackedIps: 100_000,
-            clock: () => DateTime.UtcNow);
+            utcNow: () => DateTime.UtcNow);
 
         var ip = Ip(1);
 
@@ -62,7 +62,7 @@ public class WsConnectionLimiterRaceTests
             maxHandshakesPerWindow: 100_000,
             window: TimeSpan.FromTicks(1),
             maxTrackedIps: 100_000,
-            clock: () => DateTime.UtcNow);
+            utcNow: () => DateTime.UtcNow);
 
         Parallel.For(0, 8, t =>
         {

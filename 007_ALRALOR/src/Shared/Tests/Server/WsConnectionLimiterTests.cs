@@ -38,7 +38,7 @@ public class WsConnectionLimiterTests
             maxHandshakesPerWindow: maxHandshakesPerWindow,
             window: window ?? TimeSpan.FromSeconds(1),
             maxTrackedIps: maxTrackedIps,
-            clock: () => _now);
+            utcNow: () => _now);
     }
 
     /// <summary>

@@ -106,8 +106,8 @@ public sealed class ShipServiceTransactionTests
             pony.Health,
             pony.MaxHealth,
             items,
-            Actor: Pony,
-            ControlVersion: c.Fleet.ControlVersion));
+            instanceId: Pony,
+            controlVersion: c.Fleet.ControlVersion));
         // The helper only returns accepted quotes. Tests that need a refused quote call Build
         // directly.
         Assert.That(quote.Ok, Is.True, quote.Reason);
@@ -145,7 +145,7 @@ public sealed class ShipServiceTransactionTests
         // Пустой бак, нулевой заряд, корпус 450/900 и пустой кошелёк: цена видна,
         // но quote.Ok = false.
         var c = Candidate(
-            F2ServiceFixture.Checkpoint(_f.Pony, Pony, fuelKg: 0, cycleCostGuardJ: 0),
+            F2ServiceFixture.Checkpoint(_f.Pony, Pony, fuelKg: 0, chargeJ: 0),
             credits: 0,
             health: 450f);
         var before = Json(c);
@@ -154,12 +154,12 @@ public sealed class ShipServiceTransactionTests
             F2ServiceFixture.Aurora,
             kind,
             Node(c),
-            budgetCredits: 0,
-            actionNumber: 1,
-            currentHealth: 450f,
+            freeCredits: 0,
+            operationNumber: 1,
+            health: 450f,
             maxHealth: 900f,
-            Actor: Pony,
-            ControlVersion: 3));
+            instanceId: Pony,
+            controlVersion: 3));
         Assert.That(quote.Reason, Is.EqualTo(F2ServiceReason.InsufficientFunds));
         Assert.That(quote.TotalCredits, Is.GreaterThan(0));
         Assert.That(quote.Lines, Is.Not.Empty);
@@ -179,7 +179,7 @@ public sealed class ShipServiceTransactionTests
     public void SingleCandidateAllFields()
     {
         // Бак 11 000 кг, заряд 0; единственное действие — доливка до полного бака.
-        var c = Candidate(F2ServiceFixture.Checkpoint(_f.Pony, Pony, fuelKg: 11_000, cycleCostGuardJ: 0));
+        var c = Candidate(F2ServiceFixture.Checkpoint(_f.Pony, Pony, fuelKg: 11_000, chargeJ: 0));
         var mirBefore = c.Fleet!.Ship(Mir)!.F2!.CanonicalJson();
         var primaryBefore = c.Fleet.Ship(Primary)!.F2!.CanonicalJson();
         var before = Node(c);
@@ -240,7 +240,7 @@ public sealed class ShipServiceTransactionTests
             _f.Pony,
             Pony,
             fuelKg: null,
-            cycleCostGuardJ: null,
+            chargeJ: null,
             new Dictionary<string, double> { ["engine-march"] = 0.7, ["generator"] = -0.2 }),
             health: 450f);
         var quote = Quote(c, F2ServiceKind.Repair);
@@ -284,7 +284,7 @@ public sealed class ShipServiceTransactionTests
             _f.Pony,
             Pony,
             fuelKg: null,
-            cycleCostGuardJ: null,
+            chargeJ: null,
             new Dictionary<string, double> { ["mining-laser"] = 0.7 }));
 
         var quote = Quote(c, F2ServiceKind.Repair);
@@ -318,7 +318,7 @@ public sealed class ShipServiceTransactionTests
             _f.Pony,
             Pony,
             fuelKg: null,
-            cycleCostGuardJ: null,
+            chargeJ: null,
             new Dictionary<string, double> { ["engine-march"] = 0.7 });
         // The latch is set on the durability node and then projected into the governor. Validate
         // confirms the checkpoint is consistent before the repair.
@@ -393,8 +393,8 @@ public sealed class ShipServiceTransactionTests
         // Нулевой бюджет: quote отказной.
         var refused = F2ServiceQuote.Build(_f.Input(
             _f.Pony, F2ServiceFixture.Aurora, F2ServiceKind.Fuel, Node(c),
-            budgetCredits: 0, actionNumber: 1, currentHealth: 900, maxHealth: 900,
-            Actor: Pony, ControlVersion: 3));
+            freeCredits: 0, operationNumber: 1, health: 900, maxHealth: 900,
+            instanceId: Pony, controlVersion: 3));
         Assert.Throws<InvalidOperationException>(
             () => ShipServiceTransaction.Apply(c, refused, _f.Pony.Flight, F2ServiceFixture.Now),
             "отказный quote");
@@ -434,15 +434,15 @@ public sealed class ShipServiceTransactionTests
     public void CumulativeInputsAndSequence()
     {
         // Номер 1 доливает бак, номер 2 дозаряжает, на номере 3 делать уже нечего.
-        var c = Candidate(F2ServiceFixture.Checkpoint(_f.Pony, Pony, fuelKg: 11_000, cycleCostGuardJ: 8.5e9));
+        var c = Candidate(F2ServiceFixture.Checkpoint(_f.Pony, Pony, fuelKg: 11_000, chargeJ: 8.5e9));
         // Action numbers run 1, 2, 3 in order, because the ledger accepts only the next number.
         for (ulong n = 1; n <= 3; n++)
         {
             if (n == 2) Node(c);
             var quote = F2ServiceQuote.Build(_f.Input(
                 _f.Pony, F2ServiceFixture.Aurora, n == 1 ? F2ServiceKind.Fuel : F2ServiceKind.Charge,
-                Node(c), budgetCredits: 10_000, actionNumber: n, currentHealth: 900, maxHealth: 900,
-                Actor: Pony, ControlVersion: 3));
+                Node(c), freeCredits: 10_000, operationNumber: n, health: 900, maxHealth: 900,
+                instanceId: Pony, controlVersion: 3));
             // A NothingToDo quote at number 3 ends the loop without an Apply, so the sequence and
             // high-water mark both stay at 2.
             if (!quote.Ok)

@@ -26,9 +26,9 @@ namespace ALRALOR.Shared.Tests.Ships
         public void ApprovedRealHull_ResolvesExactConfigPresentation(string hull, string expectedName)
         {
             // The test binary runs from a build folder, so the code walks up the parent
-            // directories to the one holding U2.sln to find the config files.
+            // directories to the one holding ALRALOR.sln to find the config files.
             var root = new DirectoryInfo(AppContext.BaseDirectory);
-            while (root != null && !File.Exists(Path.Combine(root.FullName, "U2.sln")))
+            while (root != null && !File.Exists(Path.Combine(root.FullName, "ALRALOR.sln")))
                 root = root.Parent;
             Assert.That(root, Is.Not.Null);
 

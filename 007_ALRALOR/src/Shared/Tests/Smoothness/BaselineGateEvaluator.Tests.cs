@@ -690,7 +690,7 @@ namespace ALRALOR.Shared.Tests.Smoothness
         /// Минимальный SmoothnessReport с переопределяемыми проверяемыми метриками
         /// (скачок, число телепортов, score, direction stability); остальные блоки дефолтные.
         /// </summary>
-        private static SmoothnessReport MakeReport(double maxFrameVisualJumpM, int teleportCount = 0,
+        private static SmoothnessReport MakeReport(double maxFrameVisualJumpM = 0.0, int teleportCount = 0,
                                                    double smoothnessScore = 0.0,
                                                    double directionStabilityScore = 1.0)
         {

@@ -1,12 +1,6 @@
 namespace ALRALOR.Shared.Sky.V5.Contracts;
 
-/// <summary>The remaining speed-world background source kinds.</summary>
-public enum SmoothBackgroundLayerKind
-{
-    NebulaAtmosphere,
-    NebulaInterior,
-    NebulaWisps
-}
+// SmoothBackgroundLayerKind: the built copy is the byte enum in SkyModels.cs.
 
 /// <summary>Linear color in the renderer-independent sky space.</summary>
 public readonly struct SkyColor : IEquatable<SkyColor>

@@ -1,16 +1,6 @@
 namespace ALRALOR.Shared.Sky.V5.Contracts;
 
-/// <summary>Deep-space material expression categories.</summary>
-public enum BackgroundModifierKind
-{
-    NebulaDrift,
-    NebulaEddy,
-    IndigoDust,
-    /// <summary>
-    /// The trailing comma is allowed in C#; adding a member after it changes no existing value.
-    /// </summary>
-    PetrolFilament,
-}
+// BackgroundModifierKind: the built copy is the byte enum in SkyModels.cs.
 
 /// <summary>Shared intent used by a nebula, slot world object, and edge prop.</summary>
 public sealed class BackgroundModifier
@@ -37,18 +27,7 @@ public sealed class BackgroundModifier
     }
 }
 
-/// <summary>Large-scale visual identity, distinct from the graph constellation.</summary>
-public enum BackgroundLandmarkKind
-{
-    /// <summary>
-    /// None is 0, so a default-initialised kind means no landmark.
-    /// </summary>
-    None,
-    GalacticBandCrossing,
-    DustLanes,
-    NebulaCenter,
-    RareStarClusterSmall
-}
+// BackgroundLandmarkKind: the built copy is the byte enum in SkyModels.cs.
 
 public sealed class BackgroundLandmark
 {

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using ALRALOR.Shared.Sky.V3.Contracts;
 
 namespace ALRALOR.Shared.Sky.V5.Contracts;
 
@@ -277,12 +276,12 @@ public static class SectorVisualRecipeValidator
             {
                 Add(errors, "INVALID_CELESTIAL_OBJECT", path, "Planet and moon data must match the celestial archetype.");
             }
-            // Appearance is allowed only on CentralStar, Companion and RunawayStar. Setting it on
+            // Appearance is allowed only on the three star kinds. Setting it on
             // another archetype is an error even in a structural pass, because only the numeric
             // part depends on checkNumbers.
             var hasInvalidAppearance = value.Appearance is not null
                 && ((checkNumbers && !value.Appearance.IsValid())
-                    || value.Archetype is not (CelestialArchetype.CentralStar or CelestialArchetype.Companion or CelestialArchetype.RunawayStar));
+                    || value.Archetype is not (CelestialArchetype.MainSequenceStar or CelestialArchetype.GiantStar or CelestialArchetype.Supergiant));
             if (hasInvalidAppearance)
                 Add(errors, "INVALID_CELESTIAL_OBJECT", path + ".appearance", "Star appearance is invalid or set on a non-star object.");
             // An empty or whitespace parent id is never in the identifier set when all objects

@@ -4,7 +4,6 @@ using System.Text.Json;
 using System.Threading.Tasks;
 using ALRALOR.Shared.Sky.V5.Adapters;
 using ALRALOR.Shared.Sky.V5.Contracts;
-using ALRALOR.Shared.Sky.V5.Runtime;
 
 namespace ALRALOR.Shared.Sky.V5.Generation
 {

@@ -72,7 +72,7 @@ public static class BraraRoPacking {
 	/// <summary>
 	/// The layout form of <see cref="Describe(BraraRoPackingVariant)"/>. Rgb4 splits into four RGB BC6H planes;
 	/// Hybrid keeps three BC6H planes with the stars and Y·lnT in an RGBAHalf companion. Both apply to the two
-	/// BC6H variants only; <see cref="BraraRoPlaneLayout.Default"/> is the existing table.
+	/// BC6H variants only; <see cref="BraraRoPlaneLayout.Rgba"/> is the existing table.
 	/// </summary>
 	public static IReadOnlyList<BraraRoPlane> Describe(BraraRoPackingVariant v, BraraRoPlaneLayout layout) {
 		// Default layout, or a packed variant with Default, falls through to the three- or
@@ -95,7 +95,7 @@ public static class BraraRoPacking {
 	}
 
 	private static bool RequireSplit(BraraRoPackingVariant v, BraraRoPlaneLayout layout) {
-		if (layout == BraraRoPlaneLayout.Default) return false;
+		if (layout == BraraRoPlaneLayout.Rgba) return false;
 		// Unknown layout values throw here rather than being treated as Default.
 		if (layout != BraraRoPlaneLayout.Rgb4 && layout != BraraRoPlaneLayout.Hybrid) throw new ArgumentOutOfRangeException(nameof(layout));
 		if (v != BraraRoPackingVariant.FullChannels && v != BraraRoPackingVariant.HalfResolutionComponents)

@@ -159,7 +159,7 @@ public static class NebulaRecipeDerivation
 
             ifShape = new IonizationFrontShape(ifN, ifU, ifV, ifCurv, ifPhase, sCenter, sources);
         }
-        else if (recipe.Dna is NebulaDna.WhorlBand or NebulaDna.HubSpokes or NebulaDna.ParallelFilamentSwarm)
+        else if (recipe.Dna is NebulaDna.PlanetaryShell or NebulaDna.ReflectionMist or NebulaDna.PeriodicDustShells)
         {
             morphology = NebulaV4Derivation.DeriveRegion(recipe, nWorldAxis);
         }

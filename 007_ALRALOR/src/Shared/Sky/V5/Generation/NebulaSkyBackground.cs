@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ALRALOR.Shared.Sky.Random;
 using ALRALOR.Shared.Sky.V5.Contracts;
 
 namespace ALRALOR.Shared.Sky.V5.Generation;

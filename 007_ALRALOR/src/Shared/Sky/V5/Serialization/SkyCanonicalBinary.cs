@@ -162,10 +162,10 @@ internal static class SkyCanonicalBinary
             WriteComposition(writer, recipe.Composition);
             WriteNebula(writer, recipe);
             // The && binds tighter than the pattern's or, so the version check applies only to the
-            // SerpentineVeil branch. Rift, Chamber and Whirl write the illuminator whatever the
+            // SerpentineVeil branch. PlanetaryShell, ReflectionMist and PeriodicDustShells write the illuminator whatever the
             // component version.
-            if (recipe.Nebula?.Dna is NebulaDna.Rift or NebulaDna.Chamber
-                or NebulaDna.Whirl or NebulaDna.SerpentineVeil && HasNebulaSection(recipe.ComponentVersion))
+            if (recipe.Nebula?.Dna is NebulaDna.PlanetaryShell or NebulaDna.ReflectionMist
+                or NebulaDna.PeriodicDustShells or NebulaDna.SerpentineVeil && HasNebulaSection(recipe.ComponentVersion))
             {
                 WriteIlluminator(writer, recipe);
             }

@@ -299,8 +299,8 @@ public static class SkyV7InputValidator
                         "Wings lobe separation, gain, form scale or tilt are out of range.");
                 // This archetype rule runs even when wings are missing, so one input can get two
                 // look errors.
-                if (dna != NebulaDna.Emission && dna != NebulaDna.Reflection
-                    && dna != NebulaDna.Planetary)
+                if (dna != NebulaDna.PeriodicDustShells && dna != NebulaDna.ReflectionMist
+                    && dna != NebulaDna.PlanetaryShell)
                     Add(errors, "SKY_V7_INVALID_LOOK", "look",
                         "Bipolar wings need an archetype with the v4 form frame.");
                 break;
@@ -327,8 +327,8 @@ public static class SkyV7InputValidator
         var archetype = celestialObjects.FirstOrDefault(o => string.Equals(o.Id, primaryId, StringComparison.Ordinal));
         // The primary must exist and be a star, neutron star or black hole; its temperature must
         // be positive only when numbers are checked.
-        if (archetype == null || archetype.Archetype is not (CelestialArchetype.Star
-            or CelestialArchetype.NeutronStar or CelestialArchetype.BlackHole)
+        if (archetype == null || archetype.Archetype is not (CelestialArchetype.MainSequenceStar or CelestialArchetype.GiantStar
+            or CelestialArchetype.Supergiant or CelestialArchetype.NeutronStar or CelestialArchetype.BlackHole)
             || (checkNumbers && !(archetype.Emission.TemperatureKelvin > 0)))
             Add(errors, "SKY_V7_INVALID_PRIMARY_CELESTIAL", "primaryCelestialObjectId",
                 "Primary celestial object must be a star with a temperature from this input.");

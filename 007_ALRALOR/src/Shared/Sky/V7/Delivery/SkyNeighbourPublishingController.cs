@@ -1,11 +1,7 @@
 using ALRALOR.Shared.Sky.V7.Contracts;
 using ALRALOR.Shared.Sky.V7.Derivation;
 using ALRALOR.Shared.Sky.V7.Identity;
-using ALRALOR.Shared.Sky.V7.Params;
-using ALRALOR.Shared.Sky.V7.Persistence;
-using ALRALOR.Shared.Sky.V7.Residency;
 using ALRALOR.Shared.Sky.V7.Runtime;
-using static ALRALOR.Shared.Sky.V7.Arithmetic.Fx32;
 
 namespace ALRALOR.Shared.Sky.V7.Delivery;
 

@@ -1,4 +1,3 @@
-using ALRALOR.Shared.Sky.V7.Persistence;
 
 namespace ALRALOR.Shared.Sky.V7.Delivery;
 

@@ -1,9 +1,5 @@
 using ALRALOR.Shared.Sky.V7.Derivation;
-using ALRALOR.Shared.Sky.V7.Graphics;
 using ALRALOR.Shared.Sky.V7.Identity;
-using ALRALOR.Shared.Sky.V7.Params;
-using ALRALOR.Shared.Sky.V7.Residency;
-using static ALRALOR.Shared.Sky.V7.Arithmetic.Fx32;
 
 namespace ALRALOR.Shared.Sky.V7.Runtime;
 

@@ -120,7 +120,7 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
                     if (prewarm < 0) return EngineRefusal(work, "small-first-draw-failed");
                     if (prewarm > 0) return new SkyNeighbourStep(work, SkyNeighbourStepKind.AwaitingProgram, "small-first-draw");
                     phase = Phase.Start;
-                    return new SkyNeighbourStep(work, wasWarm ? SkyNeighbourStepKind.WarmHit : SkyNeighbourStepKind.WarmMiss);
+                    return new SkyNeighbourStep(work, wasWarm ? SkyNeighbourStepKind.WarmProgramReady : SkyNeighbourStepKind.ColdProgramReady);
                 case Phase.Start:
                     // Budgets under 12 ms request 2, larger ones 4; for example 4 ms gives 2 and
                     // 16 ms gives 4.

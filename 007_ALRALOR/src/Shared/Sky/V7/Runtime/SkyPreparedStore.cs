@@ -329,7 +329,7 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
         private bool Active => State is SkyStoreState.Enabled or SkyStoreState.ContextLost;
         public SkyStoreState Enable()
         {
-            if (State != SkyStoreState.Created) return State;
+            if (State != SkyStoreState.Disabled) return State;
             if (!_backend.Supported || !_backend.AllocateCells(_settings.Size, _settings.Format)) return State = SkyStoreState.NotSupported;
             // Resident backends set the number of cells, with a minimum of two; other backends
             // always use two.
@@ -342,7 +342,7 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
         }
         public void Disable()
         {
-            if (State == SkyStoreState.Created) return;
+            if (State == SkyStoreState.Disabled) return;
             var active=Active;
             // Jobs are dropped before engines close, so no running job refers to a closed engine.
             DropJobs(); CloseAllEngines(); ClearFleetPreparation(); _policy=null; _topology=null;
@@ -404,8 +404,8 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
         public SkyResourceTally TotalResources()
         {
             var sum=new SkyResourceTally();
-            // Relies on the resource-kind values being contiguous from Cell to Frame.
-            for(var kind=SkyResourceKind.Cell;kind<=SkyResourceKind.Frame;kind++) sum=sum.Add(_backend.Tally(kind));
+            // Relies on the resource-kind values being contiguous from Cell to JobTarget.
+            for(var kind=SkyResourceKind.Cell;kind<=SkyResourceKind.JobTarget;kind++) sum=sum.Add(_backend.Tally(kind));
             return sum;
         }
 
@@ -711,7 +711,7 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
             if(_prewarmLeft<0)
             {
                 var status=_backend.EngineStatus(key);
-                if(status==SkyEngineStatus.Pending) return false;
+                if(status==SkyEngineStatus.Compiling) return false;
                 if(status==SkyEngineStatus.Failed){FailEngine(_compiling);return true;}
                 _backend.WarmEngine(key,_settings.Size,_settings.Tile);
                 // MaxValue only marks prewarm as started; the real remaining count comes from
@@ -858,7 +858,7 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
                 var packets=neighbour.ConfirmedPackets(slot.Job);
                 if(packets>slot.ConfirmedPackets) { DemoProgressVersion++; slot.ConfirmedPackets = packets; }
             }
-            if(state==SkyJobState.Active) return true;
+            if(state==SkyJobState.Running) return true;
             var ready=state==SkyJobState.Ready;
             if(!ready && _policy?.Current.Sector==slot.Sector) _initialPreparationFailed=true;
             var end=_now();

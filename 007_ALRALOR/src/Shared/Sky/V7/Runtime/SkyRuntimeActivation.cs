@@ -30,7 +30,7 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
             // but 384 fails because 384 & 383 = 256. The budget must be positive and finite.
             return value != null &&
                 (value.Size == 1024 || value.Size == 2048) &&
-                (value.Format == SkyCellFormat.R16G16B16A16F ||
+                (value.Format == SkyCellFormat.Rgba16F ||
                     value.Format == SkyCellFormat.R11G11B10F) &&
                 value.Tile > 0 && value.Tile <= value.Size &&
                 (value.Tile & (value.Tile - 1)) == 0 &&

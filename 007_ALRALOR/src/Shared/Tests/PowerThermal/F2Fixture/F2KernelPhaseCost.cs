@@ -22,7 +22,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal.F2Fixture
 
         private static readonly Assembly Shared = typeof(F2FlightStep).Assembly;
 
-        private static readonly Type Kernel = Shared.GetType("U2.Shared.PowerThermal.GovernorKernelV03", true);
+        private static readonly Type Kernel = Shared.GetType("ALRALOR.Shared.PowerThermal.GovernorKernelV03", true);
 
         private static readonly Type Schema = typeof(GovernorSchemaV03);
 
@@ -160,8 +160,8 @@ namespace ALRALOR.Shared.Tests.PowerThermal.F2Fixture
             MethodInfo copy = Schema.GetMethods(Static).Single(m => m.Name == "Copy" && m.IsGenericMethodDefinition);
             MethodInfo typed = copy.MakeGenericMethod(typeof(GovernorStateV03));
             MethodInfo typed1 = copy.MakeGenericMethod(typeof(GovernorTickResultV03));
-            object production = Enum("U2.Shared.PowerThermal.ProductionDispatchPolicyV03", "Production");
-            object policy = Enum("U2.Shared.PowerThermal.GovernorProtectionPolicyV03", "ExternalAvailability");
+            object production = Enum("ALRALOR.Shared.PowerThermal.ProductionDispatchPolicyV03", "Production");
+            object policy = Enum("ALRALOR.Shared.PowerThermal.GovernorProtectionPolicyV03", "ExternalAvailability");
             F2FlightState before = input.State;
             // One real step up front supplies demand, actual energy and the generator latch, which
             // the isolated kernel phases below reuse.

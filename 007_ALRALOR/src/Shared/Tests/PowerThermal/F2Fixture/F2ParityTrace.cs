@@ -184,11 +184,11 @@ public static class F2ParityTrace
     public static F2FlightProfile Profile(F2ParityVectors v) => v.production
         ? F2SyntheticFlightProfiles.ProductionFlight(
             ProductionOptions(v),
-            ttxOverlayS: 0.9,
-            ioMultiplier: 1.0,
-            autonomyMarginMultiplier: 0.0,
+            onSoc: 0.9,
+            offSoc: 1.0,
+            coolerW: 0.0,
             durability: v.wear ? WearOptions(v) : null)
-        : F2SyntheticFlightProfiles.Flight(new F2SyntheticFlightProfiles.Options { WithGenerator = v.withGenerator }, useTtxOverlay: true);
+        : F2SyntheticFlightProfiles.Flight(new F2SyntheticFlightProfiles.Options { WithGenerator = v.withGenerator }, withYaw: true);
 
     public static F2FlightState Anchor(F2ParityVectors v, F2ParityRow row, GovernorStateV03 governor, F2AdapterStateV1 adapter, F2ModuleDurabilityStateV1 durability) => new()
     {
@@ -443,9 +443,9 @@ public static class F2ParityTrace
     {
         return field switch
         {
-            "fuelKg" => ALRALOR.Shared.PowerThermal.GovernorTolerancesV03.Conservation(0, massKg: true),
+            "fuelKg" => ALRALOR.Shared.PowerThermal.GovernorTolerancesV03.Conservation(0, mass: true),
             "chargeJ" or "shipEnergyJ" or "actualForward" or "actualReverse" or "actualLateral" or "actualYaw"
-                => ALRALOR.Shared.PowerThermal.GovernorTolerancesV03.Conservation(0, massKg: false),
+                => ALRALOR.Shared.PowerThermal.GovernorTolerancesV03.Conservation(0, mass: false),
             _ => 0,
         };
     }

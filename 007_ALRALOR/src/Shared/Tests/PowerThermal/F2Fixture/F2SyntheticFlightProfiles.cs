@@ -16,6 +16,8 @@ public static class F2SyntheticFlightProfiles
     public const string SourceRef = "synthetic:f2-game-adapter/fixture";
     public const string ProfileId = "f2-synthetic-flight";
     public const string Revision = "synthetic-1";
+    public const string Normal = "Normal";
+    public const string Combat = "Combat";
     public const string Fuel = "fuel-main";
     public const string Forward = "prop-forward";
     public const string Reverse = "prop-reverse";

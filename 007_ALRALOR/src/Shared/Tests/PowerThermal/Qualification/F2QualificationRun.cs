@@ -54,7 +54,7 @@ internal sealed class F2QualificationRun
     /// One entry per generator latch change: the tick, the new state, and the state of charge
     /// before that tick.
     /// </summary>
-    public readonly List<(int tick, bool latched, double soc)> LatchEvents = new();
+    public readonly List<(int tick, bool on, double soc)> LatchEvents = new();
     public double FuelUsedKg;
     public double PropulsionFuelKg;
     public double GeneratorFuelKg;

@@ -166,7 +166,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal.Qualification
             var r = new F2QualificationReceipt();
             foreach (var mode in new[] { "Quiet", "Combat" })
             {
-                var run = F2QualificationRun.Start(catalog, entry, 3.0, mode: mode);
+                var run = F2QualificationRun.Start(catalog, entry, 3.0, requestedMode: mode);
                 // The receipt is created from the first run only. Later modes add checks to the
                 // same receipt.
                 if (last is null)
@@ -521,7 +521,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal.Qualification
                 Func<F2ModuleDurabilityStateV1, F2ModuleDurabilityStateV1>? node = null,
                 Func<F2AdapterStateV1, F2AdapterStateV1>? adapter = null)
             {
-                var run = F2QualificationRun.Start(catalog, entry, 3.0, edit, node: node, adapter: adapter);
+                var run = F2QualificationRun.Start(catalog, entry, 3.0, edit, editDurability: node, editAdapter: adapter);
                 run.Entity.ReplaceFlightAssist(false);
                 return run;
             }

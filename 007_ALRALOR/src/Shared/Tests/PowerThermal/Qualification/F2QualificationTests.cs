@@ -166,8 +166,8 @@ public sealed class F2QualificationTests
             var (q3, q5a) = F2QualificationScenarios.Q3Q5a(_catalog, ship);
             receipts.Add(q3);
             receipts.Add(q5a);
-            receipts.Add(F2QualificationScenarios.Q6(_catalog, ship, persist: true));
-            receipts.Add(F2QualificationScenarios.Q6(_catalog, ship, persist: false));
+            receipts.Add(F2QualificationScenarios.Q6(_catalog, ship, hot: true));
+            receipts.Add(F2QualificationScenarios.Q6(_catalog, ship, hot: false));
         }
         TestContext.WriteLine($"ticks {receipts.Sum(r => r.Ticks)}");
         Report(receipts, write: true);
@@ -210,9 +210,9 @@ public sealed class F2QualificationTests
             receipts.Add(F2QualificationScenarios.NotRun("Q-5b", "Контакт ангара 300 K, 10 000 Вт/К", ship.Hull,
                 "Контакт ангара исполняет lifecycle-срез (Q3); в срезе B hangarContact только разбирается и хранится."));
             // Q-6 runs twice per ship: at 450 K with persisted state and at 3 K without it.
-            Run("Q-6", ship.Hull, 450.0, () => new[] { F2QualificationScenarios.Q6(_catalog, ship, persist: true) });
+            Run("Q-6", ship.Hull, 450.0, () => new[] { F2QualificationScenarios.Q6(_catalog, ship, hot: true) });
             Run("Q-6", ship.Hull, 3.0,
-                () => new[] { F2QualificationScenarios.Q6(_catalog, ship, persist: false) });
+                () => new[] { F2QualificationScenarios.Q6(_catalog, ship, hot: false) });
             Run("Q-7", ship.Hull, 3.0,
                 () => new[] { F2QualificationScenarios.Q7(_catalog, ship) });
             Run("Q-8", ship.Hull, 3.0,

@@ -43,8 +43,8 @@ internal static class ReferenceSkyRecipeFactory
         const string sectorId = "sector:crossroads";
         // Both star ids carry catalogRevision, so changing that option alters star identity as
         // well as the catalog and constellation graph revisions.
-        var starA = new StarId(catalogSchemaVersion: 1, StarNamespace.Local, profileId, catalogRevision, sectorId, "star:a");
-        var starB = new StarId(catalogSchemaVersion: 1, StarNamespace.Local, profileId, catalogRevision, sectorId, "star:b");
+        var starA = new StarId(schemaVersion: 1, StarNamespace.Local, profileId, catalogRevision, sectorId, "star:a");
+        var starB = new StarId(schemaVersion: 1, StarNamespace.Local, profileId, catalogRevision, sectorId, "star:b");
         var brightStars = new List<BrightStar>
         {
             new BrightStar(starA, new SkyDirection(0.0, 0.0, 1.0), 0.4),
@@ -62,17 +62,17 @@ internal static class ReferenceSkyRecipeFactory
             {
                 new OrientedRingData(
                     "ice",
-                    innerRadiusUnits: 1.2,
-                    outerRadiusUnits: 2.4,
-                    rotationAxisDirection: new SkyDirection(0.0, 1.0, 0.0),
-                    emissiveIntensity: 0.7),
+                    innerRadius: 1.2,
+                    outerRadius: 2.4,
+                    normal: new SkyDirection(0.0, 1.0, 0.0),
+                    opacity: 0.7),
             }
             : new List<OrientedRingData>(planetRings);
         var main = new CelestialEmissionProfile(
             radianceVersion,
-            blackbodyTemperatureKelvin: mainCelestialTemperatureKelvin,
-            mediumColor: new SkyColor(1.0, 0.82, 0.62),
-            radiantIntensityScale: 1.0);
+            temperatureKelvin: mainCelestialTemperatureKelvin,
+            linearColor: new SkyColor(1.0, 0.82, 0.62),
+            relativeLuminosity: 1.0);
         var celestial = new List<CelestialObject>
         {
             new CelestialObject("sun:main", CelestialArchetype.MainSequenceStar, new SkyDirection(0.4, 0.2, System.Math.Sqrt(0.8)), 0.012, 100, main, new CelestialAnimation(animationVersion, 0.125, 120.0)),
@@ -119,7 +119,7 @@ internal static class ReferenceSkyRecipeFactory
         }
 
         var catalog = new BrightStarCatalog(
-            sourceSchemaVersion: 1,
+            schemaVersion: 1,
             profileId,
             catalogRevision,
             sectorId,
@@ -133,17 +133,17 @@ internal static class ReferenceSkyRecipeFactory
             semanticsVersion,
             animationVersion,
             sectorId,
-            sectorDifferentiator: 0x0000_000C_1055_0AD5UL,
-            universeSeed: 1UL,
-            profileTokenId: "recipe-crossroads-v5-1",
+            regionSeed: 0x0000_000C_1055_0AD5UL,
+            sectorSeed: 1UL,
+            recipeRevision: "recipe-crossroads-v5-1",
             backgroundProfile,
             new SmoothBackground(backgroundProfile, seed: 0x49CA_38AB_3166_D837UL, backgroundLayers),
-            new FaintStarField(seed: 0x0000_0000_0000_06C1UL, count: 20_000, minMagnitude: -1.5, maxMagnitude: 8.0),
+            new FaintStarField(seed: 0x0000_0000_0000_06C1UL, populationCount: 20_000, minimumMagnitude: -1.5, maximumMagnitude: 8.0),
             catalog,
             celestial,
             landmarks,
             modifiers,
-            new SceneLightingMetadata("sun:main", ambientIntensity: 2.3, new SkyColor(0.15, 0.09, 0.05), 0.8),
+            new SceneLightingMetadata("sun:main", primaryIntensity: 2.3, new SkyColor(0.15, 0.09, 0.05), 0.8),
             new SkyCompositionMetadata(compositionVersion, compositionExposure, 0.50, 0.20),
             new SkyProvenance(provenance, Enumerable.Repeat(new SkyLicenseRecord(licenseId, licenseNoticePath, licenseUsage), licenseCount)),
             nebula,

@@ -408,7 +408,7 @@ public sealed class SkyV7EngineParamsTests
 
         var near = SkyV7InputAdapter.FromRecipe(source, SkyV7Look.Archetype, wings: null, backgroundProfileKey: "none");
 
-        var remote = SkyV7InputAdapter.FromRecipe(far, SkyV7Look.Archetype, wings: null, backgroundProfileKey: "none");
+        var remote = SkyV7InputAdapter.FromRecipe(far, SkyV7Look.Archetype, wings: null, speedSetId: "none");
 
         Assert.That(SkyV7InputCodec.Serialize(remote), Is.EqualTo(SkyV7InputCodec.Serialize(near)));
 

@@ -99,7 +99,7 @@ public sealed class SkyV7InputContractTests
         new("planet:main", CelestialArchetype.RockyPlanet, new SkyDirection(0.38996010986123692,
             -0.062790519529313371, -0.91868844739348439), 0.05, 50, CelestialEmissionProfile.None,
             CelestialAnimation.Static(),
-            Planet: new PlanetData(profile, seed, atmosphere, rings ?? Array.Empty<OrientedRingData>()));
+            planet: new PlanetData(profile, seed, atmosphere, rings ?? Array.Empty<OrientedRingData>()));
 
     internal static GalaxyComponent Galaxy(GalaxyKind kind = GalaxyKind.Spiral,
         SkyDirection? direction = null, double size = 9.4, double inclination = 25, double positionAngle = 309.1,
@@ -179,7 +179,7 @@ public sealed class SkyV7InputContractTests
     private static CelestialObject Moon(string parent = "planet:main", string profile = "moon:grey") =>
         new("moon:main", CelestialArchetype.Moon, Unit(0.4, 0.1, -0.9), 0.01, 20,
             CelestialEmissionProfile.None, CelestialAnimation.Static(),
-            Moon: new MoonData(parent, profile));
+            moon: new MoonData(parent, profile));
 
     /// <summary>
     /// Edits one appearance field by its position in Values(), so the indices here and in the hash

@@ -4,7 +4,6 @@ using System.IO.Compression;
 using System.Linq;
 using NUnit.Framework;
 using ALRALOR.Shared.Sky.V5.Contracts;
-using ALRALOR.Shared.Sky.V5.Crafting;
 using ALRALOR.Shared.Sky.V5.Generation;
 using ALRALOR.Tools.SkyBake;
 

@@ -231,14 +231,14 @@ public sealed class NebulaComponentContractTests
     public void Codec_RoundTripsConstellationLayout_AndItKeysTheBackground()
     {
         var layout = new ConstellationLayout(
-            GroupCount: 30,
-            MinStars: 5,
-            MaxStars: 8,
-            MagnitudeLimit: 4.5,
-            MinSpacingDegrees: 3,
-            MaxSpacingDegrees: 5.5,
-            MinGroupSeparationDegrees: 12,
-            Figures: ConstellationFigures.Chain | ConstellationFigures.Dipper);
+            groupCount: 30,
+            minStars: 5,
+            maxStars: 8,
+            magnitudeLimit: 4.5,
+            minSpacingDegrees: 3,
+            maxSpacingDegrees: 5.5,
+            minGroupSeparationDegrees: 12,
+            figures: ConstellationFigures.Chain | ConstellationFigures.Dipper);
         var recipe = ReferenceSkyRecipeFactory.Create() with
         {
             ComponentVersion = 2,
@@ -282,7 +282,7 @@ public sealed class NebulaComponentContractTests
         var recipe = WithNebula(Nebula()) with
         {
             Constellations = new ConstellationLayout(
-                groups, min, max, limit, MinSpacingDegrees: 2.5, MaxSpacingDegrees: 6.0, MinGroupSeparationDegrees: 14.0, Figures: figures),
+                groups, min, max, limit, minSpacingDegrees: 2.5, maxSpacingDegrees: 6.0, minGroupSeparationDegrees: 14.0, figures: figures),
         };
 
         var result = SectorVisualRecipeValidator.Validate(recipe);

@@ -103,11 +103,11 @@ public sealed class SectorVisualRecipeValidatorTests
         var recipe = enumClass switch
         {
             0 => ReferenceSkyRecipeFactory.Create(
-                smoothLayerKind: (SmoothBackgroundLayerKind)unknown),
+                backgroundLayerKind: (SmoothBackgroundLayerKind)unknown),
             1 => ReferenceSkyRecipeFactory.Create(
-                modifierKind: (BackgroundModifierKind)unknown),
+                backgroundModifierKind: (BackgroundModifierKind)unknown),
             _ => ReferenceSkyRecipeFactory.Create(
-                landmarkKind: (BackgroundLandmarkKind)unknown),
+                backgroundLandmarkKind: (BackgroundLandmarkKind)unknown),
         };
 
         var result = SectorVisualRecipeValidator.Validate(recipe);
@@ -139,7 +139,7 @@ public sealed class SectorVisualRecipeValidatorTests
         };
 
         var result = SectorVisualRecipeValidator.Validate(
-            ReferenceSkyRecipeFactory.Create(modifiers: duplicateModifiers));
+            ReferenceSkyRecipeFactory.Create(backgroundModifiers: duplicateModifiers));
 
         Assert.That(
             result.Errors.Select(error => error.Code),
@@ -168,7 +168,7 @@ public sealed class SectorVisualRecipeValidatorTests
         };
 
         var result = SectorVisualRecipeValidator.Validate(
-            ReferenceSkyRecipeFactory.Create(landmarks: duplicateLandmarks));
+            ReferenceSkyRecipeFactory.Create(backgroundLandmarks: duplicateLandmarks));
 
         Assert.That(
             result.Errors.Select(error => error.Code),
@@ -193,8 +193,8 @@ public sealed class SectorVisualRecipeValidatorTests
         var result = SectorVisualRecipeValidator.Validate(
             ReferenceSkyRecipeFactory.Create(
                 licenseId: licenseId,
-                noticePath: noticePath,
-                usage: usage));
+                licenseNoticePath: noticePath,
+                licenseUsage: usage));
 
         Assert.That(
             result.Errors.Select(error => error.Code),
@@ -208,8 +208,8 @@ public sealed class SectorVisualRecipeValidatorTests
         // the validator must keep checking after the first failure rather than stop at it.
         var result = SectorVisualRecipeValidator.Validate(
             ReferenceSkyRecipeFactory.Create(
-                radianceScale: double.NaN,
-                animationTimeSeconds: double.PositiveInfinity));
+                mainCelestialTemperatureKelvin: double.NaN,
+                compositionExposure: double.PositiveInfinity));
 
         Assert.That(
             result.Errors.Select(error => error.Code),

@@ -193,7 +193,7 @@ public sealed class SkyAdaptersAndClockTests
         var animation = new CelestialAnimation(
             SkyContractVersions.Animation,
             phaseOffset01: 0.125,
-            orbitPeriodSeconds: 120);
+            periodSeconds: 120);
 
         // Phase is elapsed time over the period plus the offset: 30 / 120 = 0.25, and 0.25 + 0.125
         // = 0.375.

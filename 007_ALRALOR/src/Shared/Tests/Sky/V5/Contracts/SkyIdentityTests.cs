@@ -31,10 +31,10 @@ public sealed class SkyIdentityTests
         var first = new OrientedRingData("ice", 1.2d, 2.4d, new SkyDirection(0d, 1d, 0d), 0.7d);
         var second = new OrientedRingData("ice", 1.2d, 3.1d, new SkyDirection(0d, 1d, 0d), 0.4d);
         var normal = SkyGenerationInput.Create(
-            ReferenceSkyRecipeFactory.Create(rings: [first, second]));
+            ReferenceSkyRecipeFactory.Create(planetRings: [first, second]));
 
         Assert.That(SkyGenerationInput.Create(ReferenceSkyRecipeFactory.Create(
-        rings:
+        planetRings:
         [
             second,
             first
@@ -51,8 +51,8 @@ public sealed class SkyIdentityTests
     {
         var first = new OrientedRingData("ice", 1.2d, 2.4d, new SkyDirection(0d, 1d, -0d), 0d);
         var second = new OrientedRingData("ice", 1.2d, 2.4d, new SkyDirection(-0d, 1d, 0d), -0d);
-        var normal = ReferenceSkyRecipeFactory.Create(rings: [first, second]);
-        var reordered = ReferenceSkyRecipeFactory.Create(rings: [second, first]);
+        var normal = ReferenceSkyRecipeFactory.Create(planetRings: [first, second]);
+        var reordered = ReferenceSkyRecipeFactory.Create(planetRings: [second, first]);
 
         Assert.That(SectorVisualRecipeBinaryCodec.Serialize(reordered), Is.EqualTo(SectorVisualRecipeBinaryCodec.Serialize(normal)));
         Assert.That(
@@ -61,7 +61,7 @@ public sealed class SkyIdentityTests
     }
 
     /// <summary>
-    /// A saturation change must rename the background and the full recipe but keep the star catalog
+    /// A background intensity change must rename the background and the full recipe but keep the star catalog
     /// hash, so star bakes stay reusable.
     /// </summary>
     [Test]
@@ -69,7 +69,7 @@ public sealed class SkyIdentityTests
     {
         var original = SkyGenerationInput.Create(ReferenceSkyRecipeFactory.Create());
         var changed = SkyGenerationInput.Create(
-            ReferenceSkyRecipeFactory.Create(saturation: 0.80d));
+            ReferenceSkyRecipeFactory.Create(backgroundIntensity: 0.80d));
 
         Assert.That(changed.SectorVisualRecipeHash, Is.Not.EqualTo(original.SectorVisualRecipeHash));
         Assert.That(changed.SmoothBackgroundInputHash, Is.Not.EqualTo(original.SmoothBackgroundInputHash));
@@ -299,8 +299,8 @@ public sealed class SkyIdentityTests
         var generationInput = SkyGenerationInput.Create(recipe);
         var invalidProvenance = ReferenceSkyRecipeFactory.Create(
             licenseId: licenseId,
-            noticePath: noticePath,
-            usage: usage).Provenance;
+            licenseNoticePath: noticePath,
+            licenseUsage: usage).Provenance;
         var key = new BakeKey(
             generationInput.SmoothBackgroundInputHash,
             "generator-v1",

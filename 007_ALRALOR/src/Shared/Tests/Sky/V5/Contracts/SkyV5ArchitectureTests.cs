@@ -34,7 +34,7 @@ public sealed class SkyV5ArchitectureTests
             // types end the walk without any namespace check.
             if (!visited.Add(type) || IsSystemLeaf(type)) continue;
 
-            Assert.That(type.Namespace, Is.EqualTo("U2.Shared.Sky.V5.Contracts"), $"Recipe graph leaked non-contract type {type.FullName}.");
+            Assert.That(type.Namespace, Is.EqualTo("ALRALOR.Shared.Sky.V5.Contracts"), $"Recipe graph leaked non-contract type {type.FullName}.");
             Assert.That(ForbiddenRecipeSurfaceNames, Does.Not.Contain(type.Name), $"Recipe graph leaked forbidden type {type.FullName}.");
 
             // Only public instance properties are walked, so fields and non-public members are not
@@ -66,7 +66,7 @@ public sealed class SkyV5ArchitectureTests
         string[] forbiddenTokens =
         {
             "using UnityEngine", "UnityEngine.", "using Google.Protobuf", "Google.Protobuf.", "using System.Text.Json", "System.Text.Json.",
-            "using System.Reflection", "System.Reflection.", "U2.Shared.Physics.Gate", "HLSLPROGRAM", "UnityEngine.Rendering",
+            "using System.Reflection", "System.Reflection.", "ALRALOR.Shared.Physics.Gate", "HLSLPROGRAM", "UnityEngine.Rendering",
             "RenderTexture", "GameObject", "Texture2D", "Shader.Find"
         };
 

@@ -32,9 +32,9 @@ public sealed class BraraRoLookdevParityTests
     {
         var p = Case.GetProperty("params")[index];
         return BraraRoParameters.Default.With(
-            cloudShare: p.GetProperty("cloud_share").GetDouble(),
-            knob: p.GetProperty("knob").GetDouble(),
-            strength: p.GetProperty("A").GetDouble());
+            coldDustShare: p.GetProperty("cloud_share").GetDouble(),
+            floorGlow: p.GetProperty("knob").GetDouble(),
+            floorGlowWarmAddition: p.GetProperty("A").GetDouble());
     }
 
     internal static float[] ReferenceComponents()

@@ -81,7 +81,7 @@ public sealed class BraraRoPhysicsTests
 
     /// <summary>Без пыли и линий поверх — чистая карта.</summary>
     private static BraraRoParameters Plain => BraraRoParameters.Default.With(
-        dustIntensity: 0.0, linesIntensity: 0.0);
+        coldDustShare: 0.0, floorGlow: 0.0);
 
     internal static double[] ObservedPlanck(double temperature, double d)
     {

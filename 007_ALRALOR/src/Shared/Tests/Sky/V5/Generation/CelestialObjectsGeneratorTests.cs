@@ -389,7 +389,7 @@ public sealed class CelestialObjectsGeneratorTests
 
         // The type is looked up by its full name; renaming or moving the namespace would let a map
         // type pass unnoticed.
-        Assert.That(typeof(CelestialObjectsGenerator).Assembly.GetType("U2.Shared.Sky.V5.Generation.CelestialMap"),
+        Assert.That(typeof(CelestialObjectsGenerator).Assembly.GetType("ALRALOR.Shared.Sky.V5.Generation.CelestialMap"),
             Is.Null, "the generator has no map type");
     }
 

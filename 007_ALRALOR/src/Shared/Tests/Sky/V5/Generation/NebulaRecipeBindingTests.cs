@@ -20,12 +20,12 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
         private static SectorVisualRecipe Recipe(string generator = NebulaCubeBaker.GeneratorVersion, NebulaDna dna = NebulaDna.ShockVeil, string family = "IndigoDust")
         {
             return ReferenceSkyRecipeFactory.Create(
-                configSchemaVersion: 1, regionSeed: 2, sectorSeed: 1, sectorIndex: 1,
-                animationVersion: "sky-animation-v1", currentTime: 0.75, solarTemperatureKelvin: 5778, restingExposureStops: 1.1,
-                radianceProfileVersion: "radiance-v1", compositionVersion: "composition-v1", reflectionProbeVersion: "reflection-mist",
-                kind: SmoothBackgroundLayerKind.Nebula, modifierKind: BackgroundModifierKind.StellarWind, landmarkKind: BackgroundLandmarkKind.Cultural,
-                attributionId: "LicenseRef-ALRALOR", noticePath: "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt",
-                visualDataSchemaVersion: 1, visualDataContentHash: "visual-data", backgroundCatalogVersion: "catalog-a",
+                schemaVersion: 1, componentVersion: 2, paletteVersion: 1, semanticsVersion: 1,
+                animationVersion: "sky-animation-v1", backgroundIntensity: 0.75, mainCelestialTemperatureKelvin: 5778, compositionExposure: 1.1,
+                radianceVersion: "radiance-v1", compositionVersion: "composition-v1", backgroundProfile: "reflection-mist",
+                backgroundLayerKind: SmoothBackgroundLayerKind.Nebula, backgroundModifierKind: BackgroundModifierKind.StellarWind, backgroundLandmarkKind: BackgroundLandmarkKind.Cultural,
+                licenseId: "LicenseRef-ALRALOR", licenseNoticePath: "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt",
+                licenseCount: 1, licenseUsage: "visual-data", catalogRevision: "catalog-a",
                 nebula: new NebulaComponent(dna, 1, family, generator));
         }
 
@@ -65,12 +65,12 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
             // [N6a] Without this, the star cube baked from the recipe would differ from the direct bake —
             // the stars would have flickered in the player depending on which path answered.
             SectorVisualRecipe recipe = ReferenceSkyRecipeFactory.Create(
-                configSchemaVersion: 1, regionSeed: 2, sectorSeed: 1, sectorIndex: 1,
-                animationVersion: "sky-animation-v1", currentTime: 0.75, solarTemperatureKelvin: 5778, restingExposureStops: 1.1,
-                radianceProfileVersion: "radiance-v1", compositionVersion: "composition-v1", reflectionProbeVersion: "reflection-mist",
-                kind: SmoothBackgroundLayerKind.Nebula, modifierKind: BackgroundModifierKind.StellarWind, landmarkKind: BackgroundLandmarkKind.Cultural,
-                attributionId: "LicenseRef-ALRALOR", noticePath: "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt",
-                visualDataSchemaVersion: 1, visualDataContentHash: "visual-data", backgroundCatalogVersion: "catalog-a",
+                schemaVersion: 1, componentVersion: 2, paletteVersion: 1, semanticsVersion: 1,
+                animationVersion: "sky-animation-v1", backgroundIntensity: 0.75, mainCelestialTemperatureKelvin: 5778, compositionExposure: 1.1,
+                radianceVersion: "radiance-v1", compositionVersion: "composition-v1", backgroundProfile: "reflection-mist",
+                backgroundLayerKind: SmoothBackgroundLayerKind.Nebula, backgroundModifierKind: BackgroundModifierKind.StellarWind, backgroundLandmarkKind: BackgroundLandmarkKind.Cultural,
+                licenseId: "LicenseRef-ALRALOR", licenseNoticePath: "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt",
+                licenseCount: 1, licenseUsage: "visual-data", catalogRevision: "catalog-a",
                 nebula: new NebulaComponent(NebulaDna.ShockVeil, 1, "IndigoDust", NebulaCubeBaker.GeneratorVersion),
                 constellations: ConstellationLayout.Default);
 
@@ -98,12 +98,12 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
         public void RecipeWithoutNebula_IsRefused()
         {
             SectorVisualRecipe recipe = ReferenceSkyRecipeFactory.Create(
-                configSchemaVersion: 1, regionSeed: 2, sectorSeed: 1, sectorIndex: 1,
-                animationVersion: "sky-animation-v1", currentTime: 0.75, solarTemperatureKelvin: 5778, restingExposureStops: 1.1,
-                radianceProfileVersion: "radiance-v1", compositionVersion: "composition-v1", reflectionProbeVersion: "reflection-mist",
-                kind: SmoothBackgroundLayerKind.Nebula, modifierKind: BackgroundModifierKind.StellarWind, landmarkKind: BackgroundLandmarkKind.Cultural,
-                attributionId: "LicenseRef-ALRALOR", noticePath: "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt",
-                visualDataSchemaVersion: 1, visualDataContentHash: "visual-data", backgroundCatalogVersion: "catalog-a");
+                schemaVersion: 1, componentVersion: 2, paletteVersion: 1, semanticsVersion: 1,
+                animationVersion: "sky-animation-v1", backgroundIntensity: 0.75, mainCelestialTemperatureKelvin: 5778, compositionExposure: 1.1,
+                radianceVersion: "radiance-v1", compositionVersion: "composition-v1", backgroundProfile: "reflection-mist",
+                backgroundLayerKind: SmoothBackgroundLayerKind.Nebula, backgroundModifierKind: BackgroundModifierKind.StellarWind, backgroundLandmarkKind: BackgroundLandmarkKind.Cultural,
+                licenseId: "LicenseRef-ALRALOR", licenseNoticePath: "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt",
+                licenseCount: 1, licenseUsage: "visual-data", catalogRevision: "catalog-a");
 
             // Without a Nebula component there is nothing to bind, so the conversion throws
             // instead of producing a default nebula.
@@ -112,12 +112,12 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
             // [N6a] A recipe naming a family the catalog does not know is not invisible either — the SEALED
             // contract refuses it, so a mismatch that matters is never silent.
             SectorVisualRecipe invalid = ReferenceSkyRecipeFactory.Create(
-                configSchemaVersion: 1, regionSeed: 2, sectorSeed: 1, sectorIndex: 1,
-                animationVersion: "sky-animation-v1", currentTime: 0.75, solarTemperatureKelvin: 5778, restingExposureStops: 1.1,
-                radianceProfileVersion: "radiance-v1", compositionVersion: "composition-v1", reflectionProbeVersion: "reflection-mist",
-                kind: SmoothBackgroundLayerKind.Nebula, modifierKind: BackgroundModifierKind.StellarWind, landmarkKind: BackgroundLandmarkKind.Cultural,
-                attributionId: "LicenseRef-ALRALOR", noticePath: "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt",
-                visualDataSchemaVersion: 1, visualDataContentHash: "visual-data", backgroundCatalogVersion: "catalog-a",
+                schemaVersion: 1, componentVersion: 2, paletteVersion: 1, semanticsVersion: 1,
+                animationVersion: "sky-animation-v1", backgroundIntensity: 0.75, mainCelestialTemperatureKelvin: 5778, compositionExposure: 1.1,
+                radianceVersion: "radiance-v1", compositionVersion: "composition-v1", backgroundProfile: "reflection-mist",
+                backgroundLayerKind: SmoothBackgroundLayerKind.Nebula, backgroundModifierKind: BackgroundModifierKind.StellarWind, backgroundLandmarkKind: BackgroundLandmarkKind.Cultural,
+                licenseId: "LicenseRef-ALRALOR", licenseNoticePath: "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt",
+                licenseCount: 1, licenseUsage: "visual-data", catalogRevision: "catalog-a",
                 nebula: new NebulaComponent(NebulaDna.ShockVeil, 1, "CrimsonDust", NebulaCubeBaker.GeneratorVersion));
             // An unknown family fails contract validation, a different exception type from the
             // missing-nebula case, so callers can tell the two apart.

@@ -210,7 +210,7 @@ public sealed class SpectralDecompositionTests
         var factor = forward ? gamma : 1.0 / gamma;
         // Cloud share and knob are set to zero so that only the decomposed continuum reaches the
         // shading.
-        var p = BraraRoParameters.Default.With(cloudShare: 0.0, knob: 0.0);
+        var p = BraraRoParameters.Default.With(coldDustShare: 0.0, floorGlow: 0.0);
 
         foreach (var continuum in new[] { Continua[1], Continua[2], Continua[4] })
         {

@@ -264,8 +264,8 @@ public sealed class StarGeneratorPropertiesTests
         var recipe = NebulaRecipeDerivation.DeriveRegion(new NebulaRegionRecipe(
             RegionSeed: regionSeed,
             Dna: dna,
-            Palette: NebulaPaletteCatalog.IndigoDust,
-            Layout: layout));
+            Family: NebulaPaletteCatalog.IndigoDust,
+            Constellations: layout));
         return (recipe, NebulaRecipeDerivation.DeriveSector(recipe, sectorSeed));
     }
 }

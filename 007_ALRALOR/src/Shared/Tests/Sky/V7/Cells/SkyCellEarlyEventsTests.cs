@@ -51,7 +51,7 @@ public sealed class SkyCellEarlyEventsTests
 
         // The build is finished with the cell and generation from the selection, so a hold that
         // bumped the generation would make it stale and the view would not be ready.
-        policy.BuildFinished(selected[0].Cell, selected[0].Generation, ready: true);
+        policy.BuildFinished(selected[0].Cell, selected[0].Generation, ok: true);
         Assert.That(policy.GateViewReady(4), Is.True, "ранняя сборка доходит до готовности и под удержанием");
     }
 

@@ -94,7 +94,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Cells
                     // failed. This exercises pending and failed cells.
                     if (c.Kind == SkyCellCommandKind.Build && rnd.Next(10) > 0)
                     {
-                        p.BuildFinished(c.Cell, c.Generation, success: rnd.Next(50) > 0);
+                        p.BuildFinished(c.Cell, c.Generation, ok: rnd.Next(50) > 0);
                     }
                 }
 

@@ -23,7 +23,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             (SkyV7Input input, SkyV7InputHash hash)> Loaded =
             new Dictionary<string, (SkyV7Input, SkyV7InputHash)>();
 
-        public static (SkyV7Input input, SkyV7InputHash hash) Load(
+        public static (SkyV7Input Input, SkyV7InputHash Hash) Load(
             string name)
         {
             // The static cache is shared across tests and may be hit in parallel, so the lock

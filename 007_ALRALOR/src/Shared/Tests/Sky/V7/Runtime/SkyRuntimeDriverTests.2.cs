@@ -66,8 +66,8 @@ public sealed partial class SkyRuntimeDriverTests
         var origin = SkyV7InputSourceTests.Wire(1, "perekrestok");
         var newcomer = SkyV7InputSourceTests.Wire(2, "severny");
         var succeeding = SkyV7InputSourceTests.Wire(3, "tianya");
-        source.AcceptOwnDescription("s", frameId: 1, origin.Binding);
-        source.AcceptInputs("s", frameId: 1, [origin, newcomer]);
+        source.AcceptOwnDescription("s", sectorId: 1, origin.Binding);
+        source.AcceptInputs("s", contextSectorId: 1, [origin, newcomer]);
 
         Assert.That(runtime.Synchronize(Hub, 2), Is.True);
         TickNeighbour(runtime, 8);
@@ -83,7 +83,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(runtime.IsHoldActive(window), Is.True);
         // Sector 3 only becomes verified input at this point. A Window hold still keeps sector 3
         // from using that cell until the hold is released.
-        source.AcceptInputs("s", frameId: 1, [origin, newcomer, succeeding]);
+        source.AcceptInputs("s", contextSectorId: 1, [origin, newcomer, succeeding]);
         Assert.That(runtime.Synchronize(Hub, 3, manualGate: true), Is.True);
         TickNeighbour(runtime, 4);
         Assert.That(runtime.IsHoldActive(window), Is.True);
@@ -105,7 +105,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(runtime.Synchronize(Hub, 2), Is.True);
         // Twelve burst ticks start only one piece of work, the current sector at one generation.
         // Neighbours wait for the burst to end.
-        for (var i = 0; i < 12; i++) runtime.Tick(++frameId, 4.0, true, visible: true, bootstrapEntryBurst: true);
+        for (var i = 0; i < 12; i++) runtime.Tick(++frameId, 4.0, true, currentOnly: true, coveredEntryBurst: true);
         Assert.That(gpu.Started, Has.Count.EqualTo(1));
         var entry = gpu.Started[0];
         Assert.That((entry.Sector, entry.CoveredEntryBurst), Is.EqualTo((1, true)));
@@ -124,18 +124,18 @@ public sealed partial class SkyRuntimeDriverTests
         var runtime = NeighbourRuntime(gpu);
         Inputs(1, "s");
         Assert.That(runtime.Synchronize(Hub), Is.True);
-        runtime.Tick(++frameId, 4.0, true, visible: true, bootstrapEntryBurst: true);
+        runtime.Tick(++frameId, 4.0, true, currentOnly: true, coveredEntryBurst: true);
         var entry = gpu.Started[0];
         // A tick without bootstrapEntryBurst counts as losing cover, so the burst work is retired
         // before any bounded work can start.
-        runtime.Tick(++frameId, 4.0, true, visible: true);
+        runtime.Tick(++frameId, 4.0, true, currentOnly: true);
 
         Assert.That(gpu.Started, Has.Count.EqualTo(1));
         Assert.That(log, Has.Some.Contains("reason=entry-burst-cover-lost"));
         Assert.That(runtime.TryGetReadyWork(1, out _), Is.False);
 
         gpu.RetirementPending = false;
-        runtime.Tick(++frameId, 4.0, true, visible: true);
+        runtime.Tick(++frameId, 4.0, true, currentOnly: true);
         // Retirement has finished, so the same key is started again with a higher generation and
         // without the burst flag.
         Assert.That(gpu.Started, Has.Count.EqualTo(2));
@@ -165,7 +165,7 @@ public sealed partial class SkyRuntimeDriverTests
         var runtime = NeighbourRuntime(gpu);
         Inputs(1, "s");
         var compact = new SectorTopology(1,
-            [new SkyGate(targetSector: 3, stateAngle: 10)]);
+            [new SkyGate(destinationSector: 3, distance: 10)]);
         Assert.That(runtime.Synchronize(compact, 3, manualGate: true), Is.True);
 
         // The set is refused when it is too short, has a duplicate, or holds a sector that cannot
@@ -181,7 +181,7 @@ public sealed partial class SkyRuntimeDriverTests
             // At four ticks per sector, i / 4 gives the ready count, for example 1 when i is 4 to
             // 7.
             Assert.That(runtime.CoveredEntryReadyCount, Is.EqualTo(i / 4));
-            runtime.Tick(++frameId, 12.0, true, visible: true, bootstrapEntryBurst: true);
+            runtime.Tick(++frameId, 12.0, true, currentOnly: true, coveredEntryBurst: true);
         }
         Assert.That(runtime.CoveredEntryReadyCount, Is.EqualTo(4));
         Assert.That(runtime.CanBoostCoveredEntrySet(), Is.False);
@@ -205,7 +205,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That((exact.Cell, exact.Generation), Is.EqualTo((2, 3)));
 
         // A hidden tick with no burst must not start any neighbour work.
-        runtime.Tick(++frameId, 4.0, true, visible: false, bootstrapEntryBurst: false);
+        runtime.Tick(++frameId, 4.0, true, currentOnly: false, coveredEntryBurst: false);
         Assert.That(gpu.Started, Has.Count.EqualTo(4));
     }
 }

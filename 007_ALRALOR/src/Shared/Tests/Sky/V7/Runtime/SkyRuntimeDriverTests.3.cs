@@ -96,7 +96,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             var neighbour = NeighbourRuntime(gpu);
             var entrySet = new[] { 1, 2, 3, 4 };
 
-            Inputs(focus: 1);
+            Inputs(sector: 1);
             Assert.That(neighbour.Synchronize(Hub), Is.True);
             // Configuring the four-entry covered set fails until the executor reports a cell
             // capacity of 4.
@@ -111,7 +111,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             Assert.That((active.Sector, active.Generation), Is.EqualTo((2, 2)));
 
             gpu.RetirementPending = true;
-            Inputs(focus: 1, provenance: "new-session");
+            Inputs(sector: 1, session: "new-session");
             // Zero covered readiness is legal.  A source transition cannot
             // keep the old adjacency set or spend its argumentless boost.
             Assert.That(neighbour.Synchronize(Hub), Is.True);
@@ -136,7 +136,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             var budget = new SkyNeighbourEntryBudget();
             var gpu = new ControlledNeighbourExecutor();
             var runtime = NeighbourRuntime(gpu);
-            Inputs(focus: 1);
+            Inputs(sector: 1);
             Assert.That(runtime.Synchronize(Hub), Is.True);
 
             // No proven current GPU readiness and no active neighbour yet.
@@ -189,25 +189,25 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
         {
             var gpu = new ControlledNeighbourExecutor { RetirementPending = true };
             var runtime = NeighbourRuntime(gpu);
-            Inputs(focus: 1);
+            Inputs(sector: 1);
             Assert.That(runtime.Synchronize(Hub), Is.True);
-            runtime.Tick(++frameId, 4, true, covered: true, true, false);
+            runtime.Tick(++frameId, 4, true, currentOnly: true, true, false);
             var boosted = runtime.ActiveCurrentGeneration;
             // A completion for an older neighbour key cannot expire the active
             // cover or globally stop the distributed neighbour transport.
             runtime.RetireCoveredEntryWork(boosted - 1);
             // The retirement above names boosted - 1, not the active generation. So this tick must
             // not log entry-cover-release, even with covered false.
-            runtime.Tick(++frameId, 4, false, covered: false, true, false);
+            runtime.Tick(++frameId, 4, false, currentOnly: false, true, false);
             Assert.That(log, Has.None.Contains("reason=entry-cover-release"));
 
             runtime.RetireCoveredEntryWork(boosted);
-            runtime.Tick(++frameId, 4, false, covered: false, false, false);
+            runtime.Tick(++frameId, 4, false, currentOnly: false, false, false);
             // Retiring the exact boosted generation still leaves it active while the executor
             // reports retirement pending.
             Assert.That(runtime.ActiveCurrentGeneration, Is.EqualTo(boosted));
             gpu.RetirementPending = false;
-            runtime.Tick(++frameId, 4, false, covered: false, false, false);
+            runtime.Tick(++frameId, 4, false, currentOnly: false, false, false);
             Assert.That(runtime.ActiveCurrentGeneration, Is.EqualTo(-1));
             // The neighbour focus owns 2 and retained home 1 still supplies
             // the four exact adjacent directions.

@@ -20,7 +20,7 @@ public sealed partial class SkyRuntimeDriverTests
         // without a Synchronize must drop readiness for both sectors.
         Inputs(1, "s");
         source.AcceptPreviewDescription("s", 2, Wire(2, "severny").Binding, "");
-        driver.Synchronize(Hub, unconfirmedPolicySector: -1, centerHold: SkyCellHold.None, enteredFrom: -1);
+        driver.Synchronize(Hub, selectedGate: -1, holds: SkyCellHold.None, preparationSector: -1);
         Frames(120);
         Assert.That(driver.Prepared.InitialPreparation, Is.EqualTo(SkyInitialPreparationState.Ready));
         Assert.That(driver.IsConfirmedReady(1));
@@ -82,7 +82,7 @@ public sealed partial class SkyRuntimeDriverTests
         source.AcceptInputs("s", 1, [center, neighbor]);
         source.AcceptOwnDescription("s", 1, center.Binding, "");
         source.AcceptPreviewDescription("s", 2, neighbor.Binding, "");
-        Assert.That(driver.Synchronize(topology, unconfirmedPolicySector: 2));
+        Assert.That(driver.Synchronize(topology, selectedGate: 2));
         Frames(120);
         Assert.That(driver.IsConfirmedReady(1));
         Assert.That(driver.IsConfirmedReady(2));
@@ -102,7 +102,7 @@ public sealed partial class SkyRuntimeDriverTests
         source.AcceptPreviewDescription("new", 2, newNeighbor.Binding, "");
         Assert.That(source.Resolve(2).State, Is.EqualTo(SkyV7RecipeState.Confirmed));
         Assert.That(driver.IsConfirmedReady(2), Is.False);
-        Assert.That(driver.Synchronize(topology, unconfirmedPolicySector: 2));
+        Assert.That(driver.Synchronize(topology, selectedGate: 2));
         // The destination cell is rebuilt in place rather than swapped for another cell, and it
         // reads Building straight after Synchronize.
         Assert.That(policy.Destination, Is.SameAs(destination));
@@ -146,7 +146,7 @@ public sealed partial class SkyRuntimeDriverTests
     public void ReconnectDuringPreparation_ContinuesPinnedWork(int frames)
     {
         Inputs(1, "s");
-        driver.Synchronize(Hub, unconfirmedPolicySector: 2, centerHold: SkyCellHold.None, enteredFrom: -1);
+        driver.Synchronize(Hub, selectedGate: 2, holds: SkyCellHold.None, preparationSector: -1);
         Frames(frames);
 
         source.Reset();
@@ -162,7 +162,7 @@ public sealed partial class SkyRuntimeDriverTests
     public void ChangedCurrentKey_KeepsShownCellUntilReplacement(bool fail)
     {
         Inputs(1, "s");
-        driver.Synchronize(Hub, unconfirmedPolicySector: 2, centerHold: SkyCellHold.None, enteredFrom: -1);
+        driver.Synchronize(Hub, selectedGate: 2, holds: SkyCellHold.None, preparationSector: -1);
         Frames(120);
         var old = driver.Prepared.Policy!.Current;
         var key = driver.Prepared.ContentOf(old.Index);
@@ -185,7 +185,7 @@ public sealed partial class SkyRuntimeDriverTests
 
         // Each Synchronize call here passes enteredFrom: 0, the only non-negative value used in
         // this file.
-        driver.Synchronize(Hub, unconfirmedPolicySector: 2, centerHold: SkyCellHold.None, enteredFrom: 0);
+        driver.Synchronize(Hub, selectedGate: 2, holds: SkyCellHold.None, preparationSector: 0);
         Frames(100);
         Assert.That(driver.Prepared.ContentOf(old.Index), Is.EqualTo(key));
         Assert.That(old.Generation, Is.EqualTo(generation));
@@ -213,7 +213,7 @@ public sealed partial class SkyRuntimeDriverTests
             var changed = Wire(1, version);
             source.AcceptInputs("s", 1, [changed]);
             source.AcceptOwnDescription("s", 1, changed.Binding, "");
-            driver.Synchronize(new SectorTopology(1, []), centerHold: SkyCellHold.None);
+            driver.Synchronize(new SectorTopology(1, []), holds: SkyCellHold.None);
         }
 
         Inputs(1, "s");

@@ -1,15 +1,12 @@
 using System.Threading.Channels;
 using ALRALOR.Shared.Sky.V7.Cells;
 using ALRALOR.Shared.Sky.V7.Delivery;
-using ALRALOR.Shared.Sky.V7.Planner;
 using ALRALOR.Shared.Sky.V7.Runtime;
 using NUnit.Framework;
 
 namespace ALRALOR.Shared.Tests.Sky.V7.Runtime;
 
-[TestFixture]
 public sealed partial class SkyRuntimeDriverTests {
-	private readonly List<string> log = [];
 	private sealed class ControlledNeighbourExecutor : ISkyNeighbourExecutor {
 		private SkyNeighbourWork? active;
 		private int phase;

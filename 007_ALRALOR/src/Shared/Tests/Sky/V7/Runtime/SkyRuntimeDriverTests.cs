@@ -90,7 +90,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             var previous = 0;
             for (var frame = 0; frame < 500 && previous < 4; frame++)
             {
-                driver.Tick(++frameId, 16.7f, vehicleX: 12f, materializations: true);
+                driver.Tick(++frameId, 16.7f, gpuBudgetMs: 12f, initialWorldEntryHeld: true);
                 var ready = driver.Prepared.DemoReadyCount(out _);
                 // Readiness may grow by at most one per tick, and with no more than one running
                 // job, sectors are prepared one at a time.
@@ -127,7 +127,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             // JobsStarted stays at 4, so unchanged content is never rebuilt.
             source.AcceptDemoInputs("s", current, wires);
             driver.Synchronize(topology, prepareDemo: true);
-            driver.Tick(++frameId, 16.7f, vehicleX: 12f, materializations: true);
+            driver.Tick(++frameId, 16.7f, gpuBudgetMs: 12f, initialWorldEntryHeld: true);
             Assert.That(backend.JobsStarted, Is.EqualTo(4));
         }
 
@@ -146,7 +146,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             source.AcceptDemoInputs("s", 3, wires);
             driver.Synchronize(topology, prepareDemo: true);
             for (var i = 0; i < 500; i++)
-                driver.Tick(++frameId, 16.7f, vehicleX: 12f, materializations: true);
+                driver.Tick(++frameId, 16.7f, gpuBudgetMs: 12f, initialWorldEntryHeld: true);
             Assert.That(driver.Prepared.DemoReadyCount(out _), Is.EqualTo(4));
             // Only sector 2's wire changes; the other three keep their content, so exactly one
             // more job runs and JobsStarted goes from 4 to 5.
@@ -158,7 +158,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             Assert.That(driver.Prepared.DemoReadyCount(out var pending), Is.EqualTo(3));
             Assert.That(pending, Is.EqualTo(2));
             for (var i = 0; i < 500; i++)
-                driver.Tick(++frameId, 16.7f, vehicleX: 12f, materializations: true);
+                driver.Tick(++frameId, 16.7f, gpuBudgetMs: 12f, initialWorldEntryHeld: true);
             Assert.That(driver.Prepared.DemoReadyCount(out _), Is.EqualTo(4));
             Assert.That(backend.JobsStarted, Is.EqualTo(5));
         }
@@ -204,7 +204,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
 
             Assert.That(driver.Synchronize(Leaf(3)), Is.True);
             for (var i = 0; i < 100; i++)
-                driver.Tick(++frameId, 16.7f, vehicleX: 12f, initialLoad: true);
+                driver.Tick(++frameId, 16.7f, gpuBudgetMs: 12f, initialWorldEntryHeld: true);
             Assert.That(driver.Prepared.TryGetReady(1, out _), Is.True);
 
             Inputs();

@@ -2,11 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using NUnit.Framework;
-using ALRALOR.Shared.Sky.V7.Assets;
-using ALRALOR.Shared.Sky.V7.Build;
 using ALRALOR.Shared.Sky.V7.Cells;
 using ALRALOR.Shared.Sky.V7.Delivery;
-using ALRALOR.Shared.Sky.V7.Purify;
 using ALRALOR.Shared.Sky.V7.Runtime;
 
 namespace ALRALOR.Shared.Tests.Sky.V7.Runtime;
@@ -273,7 +270,7 @@ public sealed partial class SkyRuntimeDriverTests
         {
             now += 16.666666666666668 / 1000d;
             // A 12 ms budget with demand set gives the entry burst room to compile every engine.
-            driver.Tick(++frameId, 16.7f, 12, demand: true, movement: false, flightFocused: false);
+            driver.Tick(++frameId, 16.7f, 12, initialWorldEntryHeld: true, serialDemoEntry: false, fleetCovered: false);
         }
         Assert.That(driver.Prepared.AllWantedEnginesReady, Is.True);
         Assert.That(driver.Prepared.Policy!.Destination.Sector, Is.EqualTo(2));
@@ -286,7 +283,7 @@ public sealed partial class SkyRuntimeDriverTests
                                            !driver.Prepared.TryGetReady(SkyCellRole.Destination, out _)); guard++)
         {
             now += 16.666666666666668 / 1000d;
-            driver.Tick(++frameId, 16.7f, 4, demand: false, movement: false, flightFocused: false);
+            driver.Tick(++frameId, 16.7f, 4, initialWorldEntryHeld: false, serialDemoEntry: false, fleetCovered: false);
         }
         Assert.That(driver.Prepared.Policy.Destination.Sector, Is.EqualTo(3));
         Assert.That(driver.Prepared.TryGetReady(SkyCellRole.Destination, out _), Is.True,

@@ -1,0 +1,14 @@
+using Entitas;
+
+namespace ALRALOR.Shared.ECS.Components
+{
+    /// <summary>The pilot's chosen navigation target (ADR-032).</summary>
+    public sealed class CurrentTargetComponent : IComponent
+    {
+        public TargetKind Kind;
+        public int ProjectId;
+        public uint ContractId;
+        /// <summary>Station of a TargetKind.Station target.</summary>
+        public StationAddress Station;
+    }
+}
