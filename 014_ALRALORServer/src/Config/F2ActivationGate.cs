@@ -192,7 +192,7 @@ public static class F2ActivationGate
                 // Каталог станционных услуг в рабочем режиме проверяется как Normal,
                 // всё остальное — как Qualification.
                 var use = activation.Enabled && path == "f2-services/station-services.json" && !qualification.qualification
-                    ? F2ProfileUse.Normal : F2ProfileUse.Qualification;
+                    ? F2ProfileUse.Runtime : F2ProfileUse.Qualification;
                 profiles.ValidateServiceDefinitions(parsed, stations, presets, use);
                 // In qualification mode the package check also requires the ack to equal the
                 // catalog commit, just as at start-up.
@@ -253,7 +253,7 @@ public static class F2ActivationGate
         // F2 не включается.
         if (!config.Enabled && !qualification)
             return null;
-        var use = qualification ? F2ProfileUse.Qualification : F2ProfileUse.Normal;
+        var use = qualification ? F2ProfileUse.Qualification : F2ProfileUse.Runtime;
         RequireProtocol(config);
         var manifestPath = Path.Combine(profilesDirectory, F2ShipProfileLoader.ManifestFileName);
         // With a content root, all existence checks and reads go through it. Otherwise they use
@@ -535,7 +535,7 @@ internal static class F2StationServiceCatalogLoader
             closedProfiles,
             // Catalog authorization resolves profiles by exact revision.
             (id, revision) => profiles.ResolveExact(
-                id, revision, F2ProfileUse.CatalogAuthorization),
+                id, revision, F2ProfileUse.Persistence),
             sectorList.Select(s => s.Sector.SectorId));
     }
 }

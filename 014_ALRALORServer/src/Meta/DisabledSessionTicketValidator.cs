@@ -5,12 +5,12 @@ namespace ALRALOR.Server.Meta;
 /// <summary>
 /// The validator for a server that declares no signing keys: it accepts
 /// <b>no</b> session ticket at all and rejects every one with
-/// <see cref="SessionTicketRejectionReason.SignerUnavailable"/>.
+/// <see cref="SessionTicketRejectionReason.ValidatorDisabled"/>.
 /// </summary>
 internal sealed class DisabledSessionTicketValidator : ISessionTicketValidator
 {
     private static readonly SessionTicketValidationResult DisabledResult =
-        SessionTicketValidationResult.Rejected(SessionTicketRejectionReason.SignerUnavailable);
+        SessionTicketValidationResult.Rejected(SessionTicketRejectionReason.ValidatorDisabled);
 
     private DisabledSessionTicketValidator()
     {

@@ -62,7 +62,7 @@ internal sealed class InMemorySessionTicketConsumptionStore : ISessionTicketCons
         // so an insert at or after the bound could only add an entry the sweep deletes here.
         var floorTicks = Math.Max(_timeProvider.GetUtcNow().UtcTicks, Volatile.Read(in _expiryFloorTicks));
         if (retainUntil.UtcTicks <= floorTicks)
-            return ValueTask.FromResult(SessionTicketConsumptionOutcome.Unavailable);
+            return ValueTask.FromResult(SessionTicketConsumptionOutcome.StoreUnavailable);
 
         if (!_consumed.TryAdd(jti, retainUntil))
             return ValueTask.FromResult(SessionTicketConsumptionOutcome.AlreadyConsumed);
@@ -80,7 +80,7 @@ internal sealed class InMemorySessionTicketConsumptionStore : ISessionTicketCons
                 // Removes by key and value, so a replayed jti's original entry is never taken out
                 // by mistake.
                 Withdraw(jti, retainUntil);
-                return ValueTask.FromResult(SessionTicketConsumptionOutcome.Unavailable);
+                return ValueTask.FromResult(SessionTicketConsumptionOutcome.StoreUnavailable);
             }
         }
 
@@ -97,7 +97,7 @@ internal sealed class InMemorySessionTicketConsumptionStore : ISessionTicketCons
         if (retainUntil.UtcTicks <= Volatile.Read(in _expiryFloorTicks))
         {
             Withdraw(jti, retainUntil);
-            return ValueTask.FromResult(SessionTicketConsumptionOutcome.Unavailable);
+            return ValueTask.FromResult(SessionTicketConsumptionOutcome.StoreUnavailable);
         }
 
         return ValueTask.FromResult(SessionTicketConsumptionOutcome.Consumed);

@@ -50,7 +50,7 @@ internal sealed class InMemorySessionTicketValidator : ISessionTicketValidator
         {
             // The length limit is checked before the whitespace scan, so an oversized ticket costs
             // one comparison and is never scanned.
-            return Reject(SessionTicketRejectionReason.MalformedTicket);
+            return Reject(SessionTicketRejectionReason.Malformed);
         }
 
         // 2. Структурный разбор: регистр/хвост/длина поля;
@@ -59,7 +59,7 @@ internal sealed class InMemorySessionTicketValidator : ISessionTicketValidator
                 rawTicket, _options.MaxRawTicketLength, out SessionTicketEnvelope? envelope)
             || envelope == null)
         {
-            return Reject(SessionTicketRejectionReason.MalformedTicket);
+            return Reject(SessionTicketRejectionReason.Malformed);
         }
 
         // 3. issuer — сравнение ДО подписи.
@@ -73,7 +73,7 @@ internal sealed class InMemorySessionTicketValidator : ISessionTicketValidator
         // 4. Подпись — константное время; ложь → BadSignature.
         if (!SessionTicketCodec.VerifySignature(envelope, _signingKey))
         {
-            return Reject(SessionTicketRejectionReason.BadSignature);
+            return Reject(SessionTicketRejectionReason.SignatureInvalid);
         }
 
         // 5–6. Claims читаются только после подписи: тикет от доверенного,
@@ -81,7 +81,7 @@ internal sealed class InMemorySessionTicketValidator : ISessionTicketValidator
         if (!SessionTicketCodec.TryReadClaims(envelope, out SessionTicketPrincipal? principal)
             || principal == null)
         {
-            return Reject(SessionTicketRejectionReason.MalformedTicket);
+            return Reject(SessionTicketRejectionReason.Malformed);
         }
 
         // 5b. Жёсткий потолок lifetime: тикет, чей срок жизни превышает
@@ -91,7 +91,7 @@ internal sealed class InMemorySessionTicketValidator : ISessionTicketValidator
         {
             // Lifetime is measured from the ticket's own claims. With the 60 s default, a ticket
             // issued at 12:00:00 and expiring at 12:01:01 is rejected even if it is still in date.
-            return Reject(SessionTicketRejectionReason.MalformedTicket);
+            return Reject(SessionTicketRejectionReason.Malformed);
         }
 
         // 7. Expired с симметричным clock-skew.
@@ -120,10 +120,10 @@ internal sealed class InMemorySessionTicketValidator : ISessionTicketValidator
             SessionTicketConsumptionOutcome.Consumed =>
                 SessionTicketValidationResult.Success(principal),
             SessionTicketConsumptionOutcome.AlreadyConsumed =>
-                Reject(SessionTicketRejectionReason.AlreadyUsed),
+                Reject(SessionTicketRejectionReason.Replayed),
             _ =>
                 // Любой неизвестный исход — безопасный отказ.
-                Reject(SessionTicketRejectionReason.StoreUnavailable),
+                Reject(SessionTicketRejectionReason.MetaUnavailable),
         };
     }
 

@@ -49,7 +49,7 @@ internal static class PersonalGalaxyState
                 Fail(path, "discoveredObjects содержит null вместо записи");
             if (!WorldObjectKey.TryParse(encoded, out var key))
                 Fail(path, $"неизвестный ключ обнаруженного объекта '{encoded}'");
-            // A Planet key counts as present whenever its sector has a Platform, whatever its
+            // A Platform key counts as present whenever its sector has a Platform, whatever its
             // LocalId; other kinds outside Gate and Station are matched by their full string form
             // against RestorationObjects.
             if (!HasWorldObject(galaxy, key))
@@ -77,7 +77,7 @@ internal static class PersonalGalaxyState
         {
             WorldObjectKind.Gate => sector.JumpPoints.Any(item => item.JumpPointId == key.LocalId),
             WorldObjectKind.Station => sector.Stations.Any(item => item.Id == key.LocalId),
-            WorldObjectKind.Planet => sector.Platform is not null,
+            WorldObjectKind.Platform => sector.Platform is not null,
             _ => sector.RestorationObjects?.Any(item => item.WorldObjectKey == key.ToString()) == true,
         };
     }
@@ -106,14 +106,14 @@ internal static class PersonalGalaxyState
         => TryGetGate(galaxy, key, out _);
 
     /// <summary>
-    /// IsActive is derived from the condition, and only Open makes a gate active.
+    /// IsActive is derived from the condition, and only operational makes a gate active.
     /// </summary>
     internal static void ApplyGate(LoadedGalaxy galaxy, WorldObjectKey key, GateCondition condition)
     {
         if (!TryGetGate(galaxy, key, out var gate))
             throw new InvalidDataException($"Ворота '{key}' отсутствуют в загруженном регионе.");
         gate.Condition = condition;
-        gate.IsActive = condition == GateCondition.Open;
+        gate.IsActive = condition == GateCondition.operational;
     }
 
     /// <summary>

@@ -60,7 +60,7 @@ internal sealed class PersonalNavigationStateConverter : JsonConverter<PersonalN
         // another kind is dropped.
         if (value.Kind == PersonalNavigationKind.Contract)
             writer.WriteNumber("contractId", value.ContractId);
-        if (value.Kind == PersonalNavigationKind.Restoration)
+        if (value.Kind == PersonalNavigationKind.Project)
             writer.WriteString("projectKey", value.ProjectKey);
         writer.WriteEndObject();
     }

@@ -380,7 +380,7 @@ internal static class PersonalStateReader
             {
                 if (fleet.CarrierShip(slot.CarrierShipInstanceId) is null && !generalPartOnly)
                     throw new InvalidDataException("Слот ссылается на неизвестный carrier.");
-                if (slot.State == ContractLifecycleState.Active)
+                if (slot.State == ContractLifecycleState.Accepted)
                     Reserve(slot.CarrierShipInstanceId, slot.CargoTypeId, slot.ScuTotal, generalPartOnly);
             }
             foreach (var reservation in reservations)
@@ -576,7 +576,7 @@ internal static class PersonalStateReader
             // An initial Pickup compartment is already in the ship's general cargo before the
             // contract passes acceptance. Only a fully Active contract owns cargo parked for
             // confiscation.
-            if (slot.State == ContractLifecycleState.Active)
+            if (slot.State == ContractLifecycleState.Accepted)
                 confiscationLoad[slot.CargoTypeId] = confiscationLoad.GetValueOrDefault(slot.CargoTypeId) + slot.ScuTotal;
         }
         // This is only for pre-4 files without a fleet, where contract cargo is checked against

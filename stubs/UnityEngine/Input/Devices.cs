@@ -169,6 +169,7 @@ namespace UnityEngine.InputSystem
         public bool wasUpdatedThisFrame { get; internal set; }
         public double lastUpdateTime { get; internal set; }
         public virtual void MakeCurrent() { }
+        public override object ReadValueAsObject() => null;
     }
 
     public class Keyboard : InputDevice

@@ -96,7 +96,11 @@ namespace UnityEngine.Rendering
         public void Dispose() { }
         public void BeginSample(string name) => Rec();
         public void EndSample(string name) => Rec();
+        public void BeginSample(Profiling.CustomSampler sampler) => Rec();
+        public void EndSample(Profiling.CustomSampler sampler) => Rec();
         public void SetRenderTarget(RenderTargetIdentifier rt) => Rec();
+        public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth) => Rec();
+        public void SetRenderTarget(RenderTargetIdentifier[] colors, RenderTargetIdentifier depth, int mipLevel, CubemapFace cubemapFace, int depthSlice) => Rec();
         public void SetRenderTarget(RenderTargetIdentifier rt, int mipLevel) => Rec();
         public void SetRenderTarget(RenderTargetIdentifier rt, int mipLevel, CubemapFace cubemapFace) => Rec();
         public void SetRenderTarget(RenderTargetIdentifier rt, int mipLevel, CubemapFace cubemapFace, int depthSlice) => Rec();
@@ -116,6 +120,8 @@ namespace UnityEngine.Rendering
         public void CopyTexture(RenderTargetIdentifier src, RenderTargetIdentifier dst) => Rec();
         public void CopyTexture(RenderTargetIdentifier src, int srcElement, RenderTargetIdentifier dst, int dstElement) => Rec();
         public void CopyTexture(RenderTargetIdentifier src, int srcElement, int srcMip, RenderTargetIdentifier dst, int dstElement, int dstMip) => Rec();
+        public void CopyTexture(RenderTargetIdentifier src, int srcElement, int srcMip, int srcX, int srcY, int srcWidth, int srcHeight,
+            RenderTargetIdentifier dst, int dstElement, int dstMip, int dstX, int dstY) => Rec();
         public void GenerateMips(RenderTargetIdentifier rt) => Rec();
         public void GenerateMips(RenderTexture rt) => Rec();
         public void SetGlobalTexture(string name, RenderTargetIdentifier value) => Rec();
@@ -298,6 +304,7 @@ namespace UnityEngine.Rendering
         public static void Destroy(Object obj) { if (obj != null) Object.Destroy(obj); }
         public static void SetRenderTarget(CommandBuffer cmd, RenderTargetIdentifier buffer, ClearFlag clearFlag = ClearFlag.None, int miplevel = 0, CubemapFace cubemapFace = CubemapFace.Unknown, int depthSlice = -1) => cmd.SetRenderTarget(buffer);
         public static void SetRenderTarget(CommandBuffer cmd, RTHandle buffer, ClearFlag clearFlag = ClearFlag.None, int miplevel = 0, CubemapFace cubemapFace = CubemapFace.Unknown, int depthSlice = -1) => cmd.SetRenderTarget(buffer);
+        public static void SetRenderTarget(CommandBuffer cmd, RTHandle colorBuffer, RTHandle depthBuffer, ClearFlag clearFlag = ClearFlag.None, int miplevel = 0, CubemapFace cubemapFace = CubemapFace.Unknown, int depthSlice = -1) => cmd.SetRenderTarget(colorBuffer, depthBuffer);
         public static void SetRenderTarget(CommandBuffer cmd, RTHandle buffer, ClearFlag clearFlag, Color clearColor, int miplevel = 0, CubemapFace cubemapFace = CubemapFace.Unknown, int depthSlice = -1) => cmd.SetRenderTarget(buffer);
     }
 

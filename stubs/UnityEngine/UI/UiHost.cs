@@ -87,14 +87,19 @@ namespace UnityEngine
         static void Write(VisualElement e, StringBuilder sb)
         {
             if (!Shown(e)) return;
-            if (IsClickable(e) && !string.IsNullOrEmpty(e.name) && !(e is DocumentRoot))
+            if (IsClickable(e) && !(e is DocumentRoot))
             {
                 var texts = new List<string>();
                 Collect(e, texts);
-                sb.Append(Marks(e)).Append('[').Append(e.name).Append(']');
-                if (texts.Count > 0) sb.Append(' ').Append(string.Join(" · ", texts));
-                sb.Append('\n');
-                return;
+                // An unnamed control is shown (and found by Click) by its text.
+                if (!string.IsNullOrEmpty(e.name) || texts.Count > 0)
+                {
+                    bool named = !string.IsNullOrEmpty(e.name);
+                    sb.Append(Marks(e)).Append('[').Append(named ? e.name : string.Join(" · ", texts)).Append(']');
+                    if (named && texts.Count > 0) sb.Append(' ').Append(string.Join(" · ", texts));
+                    sb.Append('\n');
+                    return;
+                }
             }
             var own = OwnText(e);
             if (own != null) sb.Append(Marks(e)).Append(own).Append('\n');
@@ -123,9 +128,10 @@ namespace UnityEngine
                 case TextElement t when !string.IsNullOrWhiteSpace(t.text):
                     return Clean(t.enableRichText ? RichText.Strip(t.text) : t.text);
                 case Toggle toggle:
-                    return (toggle.value ? "[x] " : "[ ] ") + Clean(toggle.text ?? "");
+                    return (toggle.value ? "[x]" : "[ ]") + (string.IsNullOrWhiteSpace(toggle.text) ? "" : " " + Clean(toggle.text));
                 case Slider slider:
-                    return $"<{slider.value:0.###} of {slider.lowValue:0.###}..{slider.highValue:0.###}>";
+                    return (string.IsNullOrEmpty(slider.name) ? "" : slider.name + ": ")
+                        + $"{slider.value:0.###} ({slider.lowValue:0.###}..{slider.highValue:0.###})";
                 default:
                     return null;
             }
@@ -201,16 +207,31 @@ namespace UnityEngine
             Object.FindObjectsByType<Canvas>(FindObjectsSortMode.None)
                 .Where(c => c.isActiveAndEnabled && c.isRootCanvas).OrderBy(c => c.sortingOrder).ToList();
 
-        /// <summary>A shown element with this name in the active documents, the top-most document first.</summary>
+        /// <summary>A shown element with this name in the active documents, the top-most document first; else a shown
+        /// unnamed clickable element whose text is this (as ElementText shows it).</summary>
         public static VisualElement FindElement(string name)
         {
-            foreach (var doc in ActiveDocuments().Reverse())
+            var docs = ActiveDocuments().Reverse().ToList();
+            foreach (var doc in docs)
             {
                 (doc.rootVisualElement.panel as Panel)?.Update(force: true);
                 var found = doc.rootVisualElement.Query<VisualElement>(name).ToList().FirstOrDefault(ShownInTree);
                 if (found != null) return found;
             }
+            foreach (var doc in docs)
+            {
+                var found = doc.rootVisualElement.Query<VisualElement>().ToList().FirstOrDefault(e =>
+                    string.IsNullOrEmpty(e.name) && IsClickable(e) && ShownInTree(e) && TextOf(e) == name);
+                if (found != null) return found;
+            }
             return null;
+        }
+
+        static string TextOf(VisualElement e)
+        {
+            var texts = new List<string>();
+            Collect(e, texts);
+            return string.Join(" · ", texts);
         }
 
         static bool ShownInTree(VisualElement e)
@@ -315,8 +336,10 @@ namespace UnityEngine
         {
             if (go == null || !go.activeInHierarchy) return false;
             var rect = go.transform as RectTransform;
-            var data = new PointerEventData(EventSystem.current)
+            // The pointer data the Input System UI module reports for a mouse.
+            var data = new UnityEngine.InputSystem.UI.ExtendedPointerEventData(EventSystem.current)
             {
+                pointerType = UnityEngine.InputSystem.UI.UIPointerType.MouseOrPen, device = UnityEngine.InputSystem.Mouse.current,
                 button = PointerEventData.InputButton.Left, pointerId = -1, clickCount = 1, eligibleForClick = true,
                 position = rect != null ? (Vector2)rect.TransformPoint(rect.rect.center) : Vector2.zero,
                 clickTime = Time.unscaledTime
@@ -334,12 +357,27 @@ namespace UnityEngine
             return true;
         }
 
+        /// <summary>Drags a slider to a value, or sets a toggle (value != 0), as the pointer would: a ChangeEvent follows.</summary>
+        public static bool SetValue(string name, float value)
+        {
+            switch (FindElement(name))
+            {
+                case Slider slider when slider.enabledInHierarchy: slider.value = value; return true;
+                case SliderInt sliderInt when sliderInt.enabledInHierarchy: sliderInt.value = (int)Math.Round(value); return true;
+                case Toggle toggle when toggle.enabledInHierarchy: toggle.value = value != 0f; return true;
+                default: return false;
+            }
+        }
+
         // ---- keyboard ----
 
         /// <summary>A key press or release as the UI sees it: a KeyDown/KeyUp event to the focused element (else the
         /// top document's root), and on press the navigation event the key stands for (arrows move, Tab moves next or
         /// previous, Return submits, Escape cancels), also sent to uGUI's selected object.</summary>
         public static void SendKey(KeyCode key, bool down = true, char character = '\0', EventModifiers modifiers = EventModifiers.None)
+            => SendKey(key, down, character, modifiers, navigate: true);
+
+        internal static void SendKey(KeyCode key, bool down, char character, EventModifiers modifiers, bool navigate)
         {
             var target = KeyTarget();
             if (target != null)
@@ -347,7 +385,7 @@ namespace UnityEngine
                 if (down) { using var e = KeyDownEvent.GetPooled(character, key, modifiers); e.target = target; target.SendEvent(e); }
                 else { using var e = KeyUpEvent.GetPooled(character, key, modifiers); e.target = target; target.SendEvent(e); }
             }
-            if (!down) return;
+            if (!down || !navigate) return;
             switch (key)
             {
                 case KeyCode.UpArrow: Navigate(NavigationMoveEvent.Direction.Up, modifiers); break;

@@ -26,13 +26,23 @@ public static class ConfigJson
     /// <summary>Структурный профиль: среда сектора читается без рантайм-проверки.</summary>
     public static JsonSerializerOptions StructuralOptions { get; } = Create(runtime: false);
 
-    /// <summary>Профиль сборочных файлов кораблей (assemblyProfile): тот же контракт, что <see cref="Options"/>.</summary>
-    public static JsonSerializerOptions ShipAssemblyOptions { get; } = Create(runtime: true);
+    /// <summary>
+    /// Профиль сборочных файлов кораблей (assemblyProfile): масса, тяга и ускорение приходят из
+    /// профиля и в файле отсутствуют.
+    /// </summary>
+    public static JsonSerializerOptions ShipAssemblyOptions { get; } = Create(runtime: true, shipAssembly: true);
 
-    private static JsonSerializerOptions Create(bool runtime)
+    /// <summary>Поля, которые сборочный файл корабля не несёт.</summary>
+    private static readonly HashSet<string> AssemblyAggregates = new(StringComparer.Ordinal)
+    {
+        "dryMass_t", "thrustForce_MN", "accelerationAtDryMass_mps2",
+    };
+
+    private static JsonSerializerOptions Create(bool runtime, bool shipAssembly = false)
     {
         var resolver = new DefaultJsonTypeInfoResolver();
         resolver.Modifiers.Add(DropObsoleteProperties);
+        resolver.Modifiers.Add(info => RequireShipMembers(info, shipAssembly));
         resolver.Modifiers.Add(OmitAbsentEnvironment);
         resolver.Modifiers.Add(AddFieldPolymorphism);
         var options = new JsonSerializerOptions
@@ -74,6 +84,22 @@ public static class ConfigJson
             if (info.Properties[i].AttributeProvider is MemberInfo member
                 && member.IsDefined(typeof(ObsoleteAttribute), inherit: true))
                 info.Properties.RemoveAt(i);
+        }
+    }
+
+    /// <summary>
+    /// Конфиг корабля закрыт: каждое поле обязано присутствовать (кроме необязательного
+    /// assemblyProfile и, в сборочном файле, агрегатов профиля).
+    /// </summary>
+    private static void RequireShipMembers(JsonTypeInfo info, bool shipAssembly)
+    {
+        if (info.Kind != JsonTypeInfoKind.Object || info.Type.Namespace != typeof(ALRALOR.Shared.Ships.ShipConfig).Namespace)
+            return;
+        foreach (var property in info.Properties)
+        {
+            if (property.PropertyType == typeof(ALRALOR.Shared.Ships.ShipAssemblyProfileReference)) continue;
+            if (shipAssembly && AssemblyAggregates.Contains(property.Name)) continue;
+            property.IsRequired = true;
         }
     }
 

@@ -78,7 +78,7 @@ public static class GalaxyConfigLoader
             ? GalaxyValidator.ValidateDeclaredTopology(
                 manifest,
                 loadedSectors,
-                exactClosure: !structureOnly)
+                checkNumbers: !structureOnly)
             : GalaxyValidator.Validate(manifest, loadedSectors);
         if (!result.IsValid)
         {

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
+using Google.Protobuf;
 using Microsoft.Extensions.Logging;
 using ALRALOR.Server.Sky;
 using ALRALOR.Shared.Config;
@@ -122,7 +123,7 @@ namespace ALRALOR.Server.Network
             PreflightContextConfig(connection, world, entity, inheritedSectorId,
                 connection.EntityId.GetValueOrDefault());
             if (_contractProgressStore != null)
-                ContractProgressCommit.Commit(_contractProgressStore, ContractProgressSnapshot.Capture(entity));
+                ContractProgressCommit.Commit(_contractProgressStore, ContractProgressSnapshot.Capture(entity), publish: null);
             BindLivingPaintShip(world, entity);
             PublishControlContext(connection, entity);
         }
@@ -1177,12 +1178,12 @@ namespace ALRALOR.Server.Network
                 _gateReadiness = new GateReadinessSystem(
                     logger, worldManager, connectionManager, gatesAllOpen,
                     _gate, DispatchSectorPreview,
-                    previewTimeoutMs: isPersonalProfile ? 2400 : 2000,
-                    connectionNegotiation: clientId => connectionManager.GetClient(clientId)?.ControlContext);
+                    warmupDurationMs: isPersonalProfile ? 2400 : 2000,
+                    previewContextProvider: clientId => connectionManager.GetClient(clientId)?.ControlContext);
 
                 _migration = new SectorMigrationSystem(
                     logger, worldManager, connectionManager, this, server, _gate, gatesAllOpen,
-                    fieldReady: _gateReadiness.IsReady);
+                    readinessGate: _gateReadiness.IsReady);
             }
             else
             {
@@ -1248,7 +1249,7 @@ namespace ALRALOR.Server.Network
             var position = entity.transform2D.Position;
             var velocity = entity.velocity.Linear;
             var docked = entity.hasLocationContext
-                && entity.locationContext.State != LocationState.Space
+                && entity.locationContext.State != LocationState.InFlight
                 && entity.locationContext.StationIdOrZero != 0;
             return new PersonalShipPose(
                 sectorId,
@@ -2270,7 +2271,7 @@ namespace ALRALOR.Server.Network
             {
                 var previous = projects.CurrentProjectId;
                 projects.CurrentProjectId = 0;
-                if (previous != 0) entity.InvalidateCurrentTarget(TargetKind.Project, previous);
+                if (previous != 0) entity.InvalidateCurrentTarget(TargetKind.Project, previous, 0u);
                 entity.MarkPlayerSessionDirty();
                 _logger.LogTrace("SetCurrentProject: текущий проект снят у clientId={ClientId} (был {ProjectId})",
                     connection.ClientId, previous);
@@ -2285,7 +2286,7 @@ namespace ALRALOR.Server.Network
             }
 
             projects.CurrentProjectId = request.ProjectId;
-            entity.ReplaceCurrentTarget(TargetKind.Project, request.ProjectId);
+            entity.ReplaceCurrentTarget(TargetKind.Project, request.ProjectId, 0u);
             entity.MarkPlayerSessionDirty();
             _logger.LogTrace("SetCurrentProject принят: clientId={ClientId}, projectId={ProjectId}",
                 connection.ClientId, request.ProjectId);
@@ -2432,7 +2433,7 @@ namespace ALRALOR.Server.Network
             if (state.CurrentProjectId != 0 && !state.CanBeTarget(state.CurrentProjectId))
                 state.CurrentProjectId = 0;
 
-            if (entity.InvalidateCurrentTarget(TargetKind.Project, request.ProjectId))
+            if (entity.InvalidateCurrentTarget(TargetKind.Project, request.ProjectId, 0u))
                 DefaultNavigationTarget.Apply(entity, _isPersonalProfile);
 
             entity.MarkPlayerSessionDirty();

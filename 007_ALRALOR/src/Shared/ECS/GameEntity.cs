@@ -946,7 +946,7 @@ namespace ALRALOR.Shared.ECS
             AddComponent(32, comp);
         }
 
-        public void ReplaceCurrentTarget(TargetKind kind, int projectId, uint contractId)
+        public void ReplaceCurrentTarget(TargetKind kind, int projectId = 0, uint contractId = 0u)
         {
             // If the component is missing it is added instead, so callers can set a target without
             // checking hasCurrentTarget first.

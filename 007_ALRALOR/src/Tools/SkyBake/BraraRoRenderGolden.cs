@@ -6,7 +6,7 @@ using ALRALOR.Shared.Sky.V5.Relativity;
 
 namespace ALRALOR.Tools.SkyBake;
 
-public static class BraraRoRenderGolden
+public static partial class BraraRoRenderGolden
 {
     public const string FileName = "brararo-render-golden-v2.csv";
     public const string RepositoryPath = "src/shared/Tests/Fixtures/sky-v5-speed/brararo-render-golden-v2.csv";

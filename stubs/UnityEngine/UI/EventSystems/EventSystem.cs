@@ -138,6 +138,7 @@ namespace UnityEngine.EventSystems
         public virtual void Raycast(PointerEventData eventData, List<RaycastResult> resultAppendList) { }
     }
 
+    [RequireComponent(typeof(EventSystem))]
     public abstract class BaseInputModule : UIBehaviour
     {
         protected EventSystem eventSystem => GetComponent<EventSystem>();
@@ -179,6 +180,16 @@ namespace UnityEngine.EventSystems
         {
             base.OnEnable();
             s_Systems.Add(this);
+        }
+
+        /// <summary>The current event system lets its input module turn this frame's input into UI events.</summary>
+        protected virtual void Update()
+        {
+            if (current != this) return;
+            var module = currentInputModule;
+            if (module == null || !module.isActiveAndEnabled) return;
+            module.Process();
+            if (module is UnityEngine.InputSystem.UI.InputSystemUIInputModule inputModule) UiInput.Forward(inputModule);
         }
 
         protected override void OnDisable()

@@ -390,6 +390,26 @@ namespace UnityEngine.UIElements
             if (focusController != null && focusController.focusedElement == this) focusController.SwitchFocus(null);
         }
 
+        /// <summary>Tab order: Next/Previous navigation moves the focus to the next focusable element of the panel.</summary>
+        protected override void ExecuteDefaultAction(EventBase evt)
+        {
+            base.ExecuteDefaultAction(evt);
+            if (evt is not NavigationMoveEvent move || m_Panel == null) return;
+            if (move.direction != NavigationMoveEvent.Direction.Next && move.direction != NavigationMoveEvent.Direction.Previous) return;
+            var order = new List<VisualElement>();
+            void Walk(VisualElement e)
+            {
+                if (e.resolvedStyle.display == DisplayStyle.None) return;
+                if (e.tabIndex >= 0 && e.canGrabFocus) order.Add(e);
+                foreach (var c in e.m_Children) Walk(c);
+            }
+            Walk(m_Panel.visualTree);
+            if (order.Count == 0) return;
+            int at = order.IndexOf(this);
+            int next = move.direction == NavigationMoveEvent.Direction.Next ? at + 1 : (at < 0 ? order.Count - 1 : at - 1);
+            order[(next % order.Count + order.Count) % order.Count].Focus();
+        }
+
         // Pointer capture
         public void CapturePointer(int pointerId) => PointerCaptureRegistry.Capture(pointerId, this);
         public bool HasPointerCapture(int pointerId) => PointerCaptureRegistry.Get(pointerId) == this;

@@ -181,8 +181,8 @@ namespace UnityEngine.UIElements
                     break;
                 case "style": e.SetUxmlInlineStyle(value); break;
                 case "text":
-                    if (e is TextElement t) t.text = Unescape(value);
-                    else if (e is Toggle tg) tg.text = Unescape(value);
+                    if (e is TextElement t) t.text = value;
+                    else if (e is Toggle tg) tg.text = value;
                     break;
                 case "label":
                     if (e is BaseField<bool> b) b.label = value;
@@ -222,8 +222,6 @@ namespace UnityEngine.UIElements
                     break;
             }
         }
-
-        static string Unescape(string text) => text.Replace("\\n", "\n");
 
         static float ParseFloat(string value) =>
             float.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : 0f;

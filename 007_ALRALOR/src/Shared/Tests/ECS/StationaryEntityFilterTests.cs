@@ -50,7 +50,7 @@ namespace ALRALOR.Shared.Tests.ECS
         public void StationaryEntity_NotInPhysicsSystem()
         {
             GameEntity stationary = CreateStationaryShip(new Vector2(10_000f, 60_000f), Vector2.Zero);
-            stationary.ReplaceControlState(thrust: 1f, strafe_x: 0f);
+            stationary.ReplaceControlState(1f, 0f, 0f, 0f);
 
             Vector2 initialPos = stationary.transform2D.Position;
 

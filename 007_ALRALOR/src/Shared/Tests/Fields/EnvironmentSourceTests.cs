@@ -23,8 +23,8 @@ namespace ALRALOR.Shared.Tests.Fields {
             var fields = new FieldDefinition[] { FieldModelTests.Thermal("hot", 40), FieldModelTests.Thermal("cold", -40), new FieldDefinition("wind", FieldFamily.SolarWind, new SolarWindPayload(4)) };
             // Both winds share an angle and differ only in the sign argument, so the asserted Y
             // directions of -1 and 1 come from that sign alone.
-            var windA = new FieldInstance("wind-a", "wind", Vector2.Zero, new AnnulusShape(100, 200), new StaticDrift(), -1, edgeStartQ0: 10);
-            var windB = new FieldInstance("wind-b", "wind", Vector2.Zero, new AnnulusShape(100, 200), new StaticDrift(), 1, edgeStartQ0: 10);
+            var windA = new FieldInstance("wind-a", "wind", Vector2.Zero, new AnnulusShape(100, 200), new StaticDrift(), -1, edgeWidthM: 10);
+            var windB = new FieldInstance("wind-b", "wind", Vector2.Zero, new AnnulusShape(100, 200), new StaticDrift(), 1, edgeWidthM: 10);
             // Instances are given unsorted. The buffer asserts below expect them ordered by id:
             // cold, hot, wind-a, wind-b.
             var instances = new FieldInstance[] { windB, FieldModelTests.Circle("hot", "hot", 200, 0.95), windA, FieldModelTests.Circle("cold", "cold", 200, 0.95) };

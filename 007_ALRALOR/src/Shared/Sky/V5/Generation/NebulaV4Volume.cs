@@ -112,9 +112,9 @@ internal sealed class NebulaV4Volume
         if (_shell)
         {
             // Oxygen fills the inside of the ring, hydrogen and sulphur its outer edge and halo.
-            float inner = body * (1f - mask.Outer) + mask.Interior * 0.35f * _opacity;
+            float inner = body * (1f - mask.Outer) + mask.Interior * 0.1f * _opacity;
             float outer = body * (mask.Outer + 0.15f) + mask.Halo * 0.5f * _opacity;
-            lines = _oiii * (0.55f * inner) + _emission * (0.55f * outer);
+            lines = _oiii * (0.25f * inner) + _emission * (0.25f * outer);
             cont = _starUnit * (0.02f * body);
         }
         else if (_mist)

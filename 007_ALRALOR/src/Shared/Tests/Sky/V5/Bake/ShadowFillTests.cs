@@ -9,7 +9,6 @@ using ALRALOR.Shared.Sky.V5.Identity;
 using ALRALOR.Shared.Sky.V5.Serialization;
 using ALRALOR.Shared.Tests.Sky.V5.Generation;
 using ALRALOR.Tools.SkyBake;
-using CelestialObjectRole = ALRALOR.Shared.Sky.V5.Contracts.CelestialObjectRole;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake
 {
