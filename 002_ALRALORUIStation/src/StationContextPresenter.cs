@@ -51,7 +51,7 @@ namespace ALRALOR.UI.Station
             var previous2 = onsite.Body.Q<Label>("ServiceAdvice"); previous2?.RemoveFromHierarchy();
 
             // Advice only applies while docked, and only when the ship readout is available.
-            if (model == null || model.State == F2ReadoutState.Unavailable ||
+            if (model == null || model.State == F2ReadoutState.Legacy ||
                 session?.LocationState != LocationState.Station) return;
 
             // Refuel counts as compatible only if the station's fuel species include at least one
@@ -149,14 +149,14 @@ namespace ALRALOR.UI.Station
             // The fuel and repair sections hide all three panels while a ship readout is
             // available. Resetting configuredForProjects makes the next normal section rebuild its
             // contents.
-            if (f2 != null && f2.State != F2ReadoutState.Unavailable && (section == StationSectionKey.FuelCharge || section == StationSectionKey.Repair))
+            if (f2 != null && f2.State != F2ReadoutState.Legacy && (section == StationSectionKey.FuelCharge || section == StationSectionKey.Repair))
             {
                 configuredForProjects = null; current.Body.Clear(); onsite.Body.Clear(); explanation.Body.Clear();
                 current.Slot.style.display = onsite.Slot.style.display = explanation.Slot.style.display = DisplayStyle.None;
                 current.Caption.text = current.Value.text = current.Meta.text = "";
                 return;
             }
-            if (section == StationSectionKey.YourShips)
+            if (section == StationSectionKey.Fleet)
             {
                 // The fleet view writes directly into the bodies, bypassing ConfigureContents. The
                 // reset forces a rebuild when the user leaves this section.
@@ -199,7 +199,7 @@ namespace ALRALOR.UI.Station
                 flightPayment.text = ContractsScreenViewModel.Build(screenInput).ActiveCard?.PaymentText ?? "—";
                 // Only an Accepted contract carries a deadline into the panel. Any other state
                 // clears it.
-                flightDeadlineTime = active?.LifecycleState == ContractLifecycleStateProto.Accepted ? active.DeadlineGameTimeS : default(double?);
+                flightDeadlineTime = active?.LifecycleState == ContractLifecycleStateProto.ContractLifecycleStateAccepted ? active.DeadlineGameTimeS : default(double?);
                 RefreshDeadlines(render);
                 return;
             }

@@ -74,7 +74,7 @@ namespace ALRALOR.UI.Station
         {
             if (contractId == 0 || session is null || !session.HasReceivedSnapshot) return false;
             var contract = session.ActiveContract;
-            if (contract?.ContractId == contractId && contract.LifecycleState == ContractLifecycleStateProto.Active)
+            if (contract?.ContractId == contractId && contract.LifecycleState == ContractLifecycleStateProto.ContractLifecycleStateAccepted)
                 return !IsFlightTarget(session, contractId);
             return false;
         }
@@ -86,7 +86,7 @@ namespace ALRALOR.UI.Station
         public static bool IsFlightTarget(PlayerSessionStore source, uint contractId)
         {
             var target = source is not null && source.HasReceivedSnapshot ? source.CurrentTarget : null;
-            return contractId != 0 && target is not null && target.Kind == TargetKindProto.Contract && target.ContractId == contractId;
+            return contractId != 0 && target is not null && target.Kind == TargetKindProto.TargetKindContract && target.ContractId == contractId;
         }
         /// <summary>
         /// Deliver, abandon and close act only on the contract the session reports as active.
@@ -131,9 +131,9 @@ namespace ALRALOR.UI.Station
             // contract is no longer active or has left the state the command needed: Active to
             // abandon, DeliveryReady to deliver, Completed to close.
             bool completed = AcceptPending ? session?.ActiveContract is not null :
-                (!(session?.ActiveContract?.ContractId == pendingContractId) || (pendingRequestKind == (uint)ClientRequestKind.AbandonContract && session.ActiveContract.LifecycleState != ContractLifecycleStateProto.Active) ||
-                    (pendingRequestKind == (uint)ClientRequestKind.DeliverContract && session.ActiveContract.LifecycleState != ContractLifecycleStateProto.DeliveryReady) ||
-                    (pendingRequestKind == (uint)ClientRequestKind.CloseContract && session.ActiveContract.LifecycleState != ContractLifecycleStateProto.Completed));
+                (!(session?.ActiveContract?.ContractId == pendingContractId) || (pendingRequestKind == (uint)ClientRequestKind.AbandonContract && session.ActiveContract.LifecycleState != ContractLifecycleStateProto.ContractLifecycleStateAccepted) ||
+                    (pendingRequestKind == (uint)ClientRequestKind.DeliverContract && session.ActiveContract.LifecycleState != ContractLifecycleStateProto.ContractLifecycleStateAccepted) ||
+                    (pendingRequestKind == (uint)ClientRequestKind.CloseContract && session.ActiveContract.LifecycleState != ContractLifecycleStateProto.ContractLifecycleStateDelivered));
             // This path does not raise Changed.
             if (inactive || completed) ClearPending();
         }

@@ -32,7 +32,7 @@ namespace ALRALOR.UI.Station
             // Only fuel-charge and repair depend on live state; every other section uses the fixed
             // flag in the list.
             if (key != StationSectionKey.FuelCharge && key != StationSectionKey.Repair) return Definition(key).IsAvailable;
-            if (model is null || model.State == F2ReadoutState.Absent || !docked || services is null) return false;
+            if (model is null || model.State == F2ReadoutState.Legacy || !docked || services is null) return false;
             if (key == StationSectionKey.Repair) return services.RepairGeneration > 0;
             // Fuel is offered if the station charges electrically or sells any resource the ship
             // descriptor lists.

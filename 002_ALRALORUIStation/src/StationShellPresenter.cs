@@ -120,7 +120,7 @@ namespace ALRALOR.UI.Station
         private bool undockInFlight;
         private bool openSpaceMode;
         private bool visiblePlanApplied;
-        private WorldRootKind lastWorld = WorldRootKind.Boot;
+        private WorldRootKind lastWorld = WorldRootKind.None;
         private static readonly InputBinding KeyboardNavigationMask =
             InputBinding.MaskByGroup("Keyboard&Mouse");
 
@@ -193,7 +193,7 @@ namespace ALRALOR.UI.Station
                 return;
             }
 
-            bool nextOpenSpace = plan.World == WorldRootKind.OpenSpace;
+            bool nextOpenSpace = plan.World == WorldRootKind.OpenSpaceShell;
             // Counts as an entry into open space on the first visible plan after enable, or on any
             // switch between docked and open-space mode.
             bool enteredOpenSpace = !visiblePlanApplied || nextOpenSpace != openSpaceMode;
@@ -210,7 +210,7 @@ namespace ALRALOR.UI.Station
                     ? StationSectionKey.Contracts
                     : StationSectionKey.Storage;
             }
-            else if (!nextOpenSpace && previousWorld != WorldRootKind.Station && previousWorld != WorldRootKind.Boot)
+            else if (!nextOpenSpace && previousWorld != WorldRootKind.StationShell && previousWorld != WorldRootKind.None)
             {
                 activeSection = StationSectionCatalog.DefaultSection;
             }
@@ -786,7 +786,7 @@ namespace ALRALOR.UI.Station
 
         private void OnAction(PlayerActionEvent evt)
         {
-            if (evt.Kind != PlayerActionKind.PayoutReceived)
+            if (evt.Kind != PlayerActionKind.ContractPayout)
             {
                 return;
             }
@@ -970,7 +970,7 @@ namespace ALRALOR.UI.Station
                 // The contracts marker always reads "1" and is shown only while the active
                 // contract is in the Active state.
                 contractsMarker.text = "1";
-                contractsMarker.style.display = session?.ActiveContract?.LifecycleState == ContractLifecycleStateProto.Active
+                contractsMarker.style.display = session?.ActiveContract?.LifecycleState == ContractLifecycleStateProto.ContractLifecycleStateAccepted
                     ? DisplayStyle.Flex : DisplayStyle.None;
             }
             boundRoot?.EnableInClassList("station-shell--open-space", openSpaceMode);

@@ -12,7 +12,6 @@ using ALRALOR.Network.Session;
 using ALRALOR.Network.Station;
 using ALRALOR.Network.World;
 using ALRALOR.Shared.Config;
-using ALRALOR.Shared.Helpers;
 using ALRALOR.Shared.PowerThermal.Flight;
 using ALRALOR.Shared.Proto;
 using ALRALOR.Shared.Ships;
@@ -217,7 +216,7 @@ namespace ALRALOR.UI.Station
             // The estimate runs only with an active readout, known coefficients, a known distance,
             // a positive mass and a positive forward speed limit. Otherwise the placeholder text
             // stays.
-            if (readout.State == F2ReadoutState.Active && coefficients != null && distance.HasValue &&
+            if (readout.State == F2ReadoutState.Ready && coefficients != null && distance.HasValue &&
                 f2Source.LocalMassKg > 0 && ttx != null && ttx.FlightAssist?.SpeedLimitForwardMps is > 0)
             {
                 // Fuel is summed over all tanks in kilograms, as a double.
@@ -261,7 +260,7 @@ namespace ALRALOR.UI.Station
             var fuel = "FUEL — · ENERGY — · — K";
             // The active ship uses the live readout. Other ships use their last telemetry, stamped
             // with its UTC time, and a capacity of zero shows as 0%.
-            if (active && readout.State == F2ReadoutState.Active)
+            if (active && readout.State == F2ReadoutState.Ready)
                 fuel = "FUEL " + F2ShipReadoutModel.Percent(readout.FuelFraction) +
                     " · ENERGY " + F2ShipReadoutModel.Percent(readout.EnergyFraction) +
                     " · " + readout.Temperature.Label;
@@ -275,7 +274,7 @@ namespace ALRALOR.UI.Station
                         .ToString("HH:mm:ss 'UTC'", CultureInfo.InvariantCulture);
             // A non-positive health always reads as REQUIRES REPAIR. For the active ship, this
             // status is recomputed below from the live readout.
-            var status = ship.Health <= 0 || telemetry?.State == FleetShipF2StateProto.RequiresRepair
+            var status = ship.Health <= 0 || telemetry?.State == FleetShipF2StateProto.FleetShipF2StateNeedsRepair
                 ? "REQUIRES REPAIR" :
                 telemetry == null ? "—" :
                 telemetry.Reasons.Count != 0
@@ -283,9 +282,9 @@ namespace ALRALOR.UI.Station
                     .ToUpperInvariant() : "OK";
             if (active)
             {
-                status = readout.State == F2ReadoutState.Active
+                status = readout.State == F2ReadoutState.Ready
                     ? (ship.Health > 0 && !readout.Readout.Modules.Any(m =>
-                            m.Action == F2PanelAction.Repair)
+                            m.Action == F2PanelAction.RequiresRepair)
                         ? string.Join(" · ", readout.Readout.Modules.Where(m =>
                                 m.Cause != default).Select(m => m.Cause.ToString()
                                 .ToUpperInvariant()).Concat(readout.Readout.LimitReasons.Where(
@@ -338,7 +337,7 @@ namespace ALRALOR.UI.Station
                 (long)s.SectorId == preview.PlacementSectorId && (long)s.StationId == preview.PlacementStationId);
             var placeName = place != null && place.NameByLocale.TryGetValue("en", out var n) ? n
                 : preview == null ? "—" : "sector " + preview.PlacementSectorId + ", station " + preview.PlacementStationId;
-            var retainedFuel = active && readout.State == F2ReadoutState.Active
+            var retainedFuel = active && readout.State == F2ReadoutState.Ready
                 ? readout.Readout.FuelKg.Sum(x => (double)x)
                 : telemetry?.FuelKg ?? 0d;
             // Capacity comes from the ship's telemetry first, then from the summed capacities of
@@ -349,7 +348,7 @@ namespace ALRALOR.UI.Station
             // kg, the floor is ceil(2000 * 0.25) = 500 kg. If 300 kg remains, the replacement gets
             // max(300, 500) = 500 kg, which is shown as 0.5 t.
             var minimum = (double)(preview?.FuelFloor == null ? 0 : (double)preview.FuelFloor.Num / preview.FuelFloor.Den);
-            var replacementFuel = capacity > 0 && (telemetry != null || readout.State == F2ReadoutState.Active)
+            var replacementFuel = capacity > 0 && (telemetry != null || readout.State == F2ReadoutState.Ready)
                 ? F2ShipReadoutModel.PositiveQuantity(
                     Math.Max(retainedFuel, Math.Ceiling(capacity * minimum)) / 1000, 0.1, "t") : "—";
             // If this ship carries the active contract, replacing it closes the contract, and the
@@ -508,7 +507,7 @@ namespace ALRALOR.UI.Station
             // state.
             if (changedSection ||
                 session?.ActiveContract?.ContractId != confirmingContractId ||
-                session?.ActiveContract?.LifecycleState != ContractLifecycleStateProto.ContractLifecycleAccepted)
+                session?.ActiveContract?.LifecycleState != ContractLifecycleStateProto.ContractLifecycleStateAccepted)
                 confirmingContractId = null;
             // Until the first snapshot arrives, the saved selection and scroll for contracts and
             // projects are dropped, and every card is rebuilt from scratch.
@@ -1003,7 +1002,7 @@ namespace ALRALOR.UI.Station
 
             var cardRoot = card.Q<VisualElement>("ContractCard");
             var accepted = row.IsActive && row.LifecycleState ==
-                ContractLifecycleStateProto.ContractLifecycleAccepted;
+                ContractLifecycleStateProto.ContractLifecycleStateAccepted;
             // Distance is hidden in open space and for contracts that are delivered or failed.
             var distance = (accepted || !row.IsActive) && !openSpaceMode
                 ? ContractDistance.Text(DistanceOf(row.ContractId, row.IsActive))
@@ -1012,9 +1011,9 @@ namespace ALRALOR.UI.Station
             destinationDistance.text = distance.Length == 0 ? string.Empty : $" · {distance}";
             Display(destinationDistance, distance.Length != 0);
             var delivered = row.IsActive && row.LifecycleState ==
-                ContractLifecycleStateProto.ContractLifecycleCompletedPendingReward;
+                ContractLifecycleStateProto.ContractLifecycleStateDelivered;
             var failed = row.IsActive && row.LifecycleState ==
-                ContractLifecycleStateProto.ContractLifecycleFailedPendingCleanup;
+                ContractLifecycleStateProto.ContractLifecycleStateFailed;
             // The confirmation shows only for this card's accepted contract, and only while
             // abandoning is allowed.
             var confirming = accepted && canAbandon && confirmingContractId == row.ContractId;
@@ -1022,11 +1021,11 @@ namespace ALRALOR.UI.Station
             cardRoot.EnableInClassList("contract-card--delivered", delivered);
             cardRoot.EnableInClassList("contract-card--failed", failed);
             var capacityUnavailable = !row.IsActive &&
-                row.AcceptanceBlock == ContractAcceptanceBlock.Capacity;
+                row.AcceptanceBlock == ContractAcceptanceBlock.CargoCapacity;
             var limitUnavailable = !row.IsActive &&
-                row.AcceptanceBlock == ContractAcceptanceBlock.SlotLimit;
+                row.AcceptanceBlock == ContractAcceptanceBlock.ActiveContract;
             var cargoUnavailable = !row.IsActive &&
-                row.AcceptanceBlock == ContractAcceptanceBlock.CargoHoldRegulation &&
+                row.AcceptanceBlock == ContractAcceptanceBlock.CargoOccupied &&
                 row.CargoAvailableScu != null;
             var training = accepted && session?.ActiveContract?.IsFtueStarter == true;
             cardRoot.EnableInClassList("contract-card--unavailable", capacityUnavailable);
@@ -1299,7 +1298,7 @@ namespace ALRALOR.UI.Station
             var card = binding.Container;
             var cardRoot = card.Q<VisualElement>("ProjectCard");
             var setCurrent = card.Q<Button>("ProjectSetCurrent");
-            var completed = row.State == RestorationProjectStateProto.Completed;
+            var completed = row.State == RestorationProjectStateProto.RestorationProjectStateCompleted;
             var canLaunch = ProjectActionPolicy.CanLaunch(session, row.ProjectId);
             setCurrent.text = completed ? "LAUNCH" : "SET AS CURRENT";
             setCurrent.EnableInClassList("station-action--positive", completed);
@@ -1312,7 +1311,7 @@ namespace ALRALOR.UI.Station
             cardRoot.EnableInClassList("project-card--multiple", row.Requirements.Count > 1);
             cardRoot.EnableInClassList("project-card--current", row.IsCurrent);
             cardRoot.EnableInClassList(
-                "project-card--blocked", row.State == RestorationProjectStateProto.Blocked);
+                "project-card--blocked", row.State == RestorationProjectStateProto.RestorationProjectStateBlocked);
             card.Q<Label>("ProjectName").text = row.Name;
             card.Q<Label>("ProjectKind").text = row.KindText;
             card.Q<Label>("ProjectSector").text = row.SectorName;
@@ -1327,9 +1326,9 @@ namespace ALRALOR.UI.Station
             Display(setCurrent, completed || row.CanSetCurrent);
             setCurrent.SetEnabled(completed ? canLaunch : row.CanSetCurrent);
             Display(card.Q("ProjectUnavailableIndicator"),
-                !row.IsCurrent && row.State == RestorationProjectStateProto.Blocked);
+                !row.IsCurrent && row.State == RestorationProjectStateProto.RestorationProjectStateBlocked);
             SetDashedBorder(binding, card.Q("ProjectUnavailableIndicator"),
-                !row.IsCurrent && row.State == RestorationProjectStateProto.Blocked);
+                !row.IsCurrent && row.State == RestorationProjectStateProto.RestorationProjectStateBlocked);
             card.Q<Label>("ProjectRequirementsHeading").text = row.RequirementsHeading;
             card.Q<Label>("ProjectRequirementsLegend").text = row.RequirementsLegend;
             var resources = card.Q<VisualElement>("ProjectRequirements");
@@ -1368,7 +1367,7 @@ namespace ALRALOR.UI.Station
                 if (row.ProjectId != projectId) continue;
                 // A completed project launches only if the policy allows it. Otherwise the project
                 // is set as current only when the row permits that.
-                if (row.State == RestorationProjectStateProto.Completed)
+                if (row.State == RestorationProjectStateProto.RestorationProjectStateCompleted)
                 {
                     if (ProjectActionPolicy.CanLaunch(session, projectId))
                         launchProject(projectId);

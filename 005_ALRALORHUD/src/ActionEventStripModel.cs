@@ -42,7 +42,7 @@ namespace ALRALOR.HUD
             attention.Observe(
                 TextFor(evt, projectName),
                 Hud22AttentionModel.Priority(evt.F2Stage),
-                evt.Kind == PlayerActionKind.F2StageFrame,
+                evt.Kind == PlayerActionKind.F2Transition,
                 nowSec,
                 3d);
         }
@@ -107,7 +107,7 @@ namespace ALRALOR.HUD
         {
             switch (evt.Kind)
             {
-                case PlayerActionKind.F2StageFrame:
+                case PlayerActionKind.F2Transition:
                 case PlayerActionKind.ScanStageFrame:
                 case PlayerActionKind.RemediationStageFrame:
                 case PlayerActionKind.ProjectStallCutoffFrame:
@@ -115,15 +115,15 @@ namespace ALRALOR.HUD
                     // Stage frames show the server reason code verbatim; an empty or null code
                     // passes through unchanged.
                     return evt.ReasonCode;
-                case PlayerActionKind.Collided:
+                case PlayerActionKind.Collision:
                     return CollisionText;
-                case PlayerActionKind.Rejected:
+                case PlayerActionKind.ActionRejected:
                     return ActionRejectionText.ForReason(evt.ReasonCode);
-                case PlayerActionKind.ContractResult:
+                case PlayerActionKind.ContractFailed:
                     return evt.ReasonCode == ExpiredReason
                         ? ContractFailedExpiredText
                         : ContractFailedText;
-                case PlayerActionKind.RestorationContribution:
+                case PlayerActionKind.ProjectContribution:
                     return Contribution(evt, projectName);
                 // Unlisted kinds yield null, which the attention model receives as the text to
                 // observe.

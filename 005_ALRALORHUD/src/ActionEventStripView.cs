@@ -146,11 +146,11 @@ namespace ALRALOR.HUD
                 // Systems are updated before the blocker test so that the primary row reflects
                 // this frame's readout.
                 systems.Update(read, Time.unscaledTimeAsDouble);
-                var blocker = read.State == F2ReadoutState.Field
+                var blocker = read.State == F2ReadoutState.Ready
                     && systems.PrimaryRow is { Priority: <= 1 };
                 // Stages are cleared on the frame a blocker goes away and on every frame outside
                 // Field, so no stage outlives the source it depended on.
-                if ((hadBlocker && !blocker) || read.State != F2ReadoutState.Field)
+                if ((hadBlocker && !blocker) || read.State != F2ReadoutState.Ready)
                 {
                     model.ClearStages();
                 }

@@ -75,7 +75,7 @@ namespace ALRALOR.HUD
         private Color legacyFuelColor;
         private int fuelRevision = -1;
         private bool faTouchMode;
-        private FaDisplayState faDisplay = FaDisplayState.OnDefault;
+        private FaDisplayState faDisplay = FaDisplayState.On;
 
         public void SetPilot(PilotInputController controller)
         {
@@ -153,7 +153,7 @@ namespace ALRALOR.HUD
 
             // The [F] key mark is shown only in manual hint mode, and SetActive is called only
             // when the state actually changes.
-            bool show = mode == InputHintMode.Manual;
+            bool show = mode == InputHintMode.Keys;
             if (faKeyText.gameObject.activeSelf != show)
             {
                 faKeyText.gameObject.SetActive(show);
@@ -351,7 +351,7 @@ namespace ALRALOR.HUD
             }
 
             fuelRevision = model.Revision;
-            bool stream = model.State == F2ReadoutState.Unavailable;
+            bool stream = model.State == F2ReadoutState.Legacy;
             // Hydrogen gets its own green tone. Low fuel turns only the icon, hose and nozzle
             // critical, while the number and the fill bar keep the primary tone.
             Color livePrimaryTone = !stream && model.FuelIdentity == "hydrogen"

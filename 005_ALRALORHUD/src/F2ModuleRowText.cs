@@ -10,16 +10,16 @@ public static class F2ModuleRowText
     /// </summary>
     public static string? Action(F2ModuleMiniPanelState s) => s.Action switch
     {
-        F2PanelAction.Restarting => "RESTART " + Percent(s.RestartPercent) + " · " + Secs(s.SecondsLeft),
-        F2PanelAction.Restart => "RESTART " + Percent(s.RestartPercent),
+        F2PanelAction.RestartCooldown => "RESTART " + Percent(s.RestartPercent) + " · " + Secs(s.SecondsLeft),
+        F2PanelAction.RestartReady => "RESTART " + Percent(s.RestartPercent),
         F2PanelAction.Starting => "STARTING...",
-        F2PanelAction.Started => "STARTING · " + Secs(s.SecondsLeft),
+        F2PanelAction.StartingCountdown => "STARTING · " + Secs(s.SecondsLeft),
         F2PanelAction.FailedToStart => "FAILED TO START",
-        F2PanelAction.Retry => "RETRY " + Percent(s.RestartPercent) + " · " + Secs(s.SecondsLeft),
-        F2PanelAction.Enabled => "RUNNING",
-        F2PanelAction.Cooling => "COOL TO ≤" + Kelvin(s.ThresholdK),
-        F2PanelAction.Warming => "WARM TO ≥" + Kelvin(s.ThresholdK),
-        F2PanelAction.RepairRequired => "REQUIRES REPAIR",
+        F2PanelAction.RetryWait => "RETRY " + Percent(s.RestartPercent) + " · " + Secs(s.SecondsLeft),
+        F2PanelAction.RunningFeedback => "RUNNING",
+        F2PanelAction.CoolDown => "COOL TO ≤" + Kelvin(s.ThresholdK),
+        F2PanelAction.WarmUp => "WARM TO ≥" + Kelvin(s.ThresholdK),
+        F2PanelAction.RequiresRepair => "REQUIRES REPAIR",
         _ => null
     };
 
@@ -30,7 +30,7 @@ public static class F2ModuleRowText
     public static string Right(F2ModuleMiniPanelState s, int frame) =>
         s.Diagnostic == F2PanelDiagnostic.None
             ? s.BarPercent.ToString(CultureInfo.InvariantCulture) + "%"
-            : frame % 2 == 0 ? s.Diagnostic == F2PanelDiagnostic.RepairRequired ? "INOPERABLE" : "FAILURE" : Cause(s.Cause);
+            : frame % 2 == 0 ? s.Diagnostic == F2PanelDiagnostic.Inoperable ? "INOPERABLE" : "FAILURE" : Cause(s.Cause);
     public static string Cause(F2DurabilityCause cause) => cause switch
     {
         F2DurabilityCause.Wear => "WEAR", F2DurabilityCause.Damage => "DAMAGE",

@@ -156,7 +156,7 @@ namespace ALRALOR.HUD
         void Open()
         {
             if (Application.platform == RuntimePlatform.OSXPlayer) {
-                Debug.Log($"[HUD22 DRAWER UNITS] render={Screen.width}x{Screen.height} displayRender={Display.main.renderingWidth}x{Display.main.renderingHeight} contentPoints={HudLogicalPixels.NativeContentPoints()} scale={lastLogicalScale} panel={root?.worldBound} device={TouchInputHub.DeviceMode}");
+                Debug.Log($"[HUD22 DRAWER UNITS] render={Screen.width}x{Screen.height} displayRender={Display.main.renderingWidth}x{Display.main.renderingHeight} contentPoints={WindowLogicalPixels.NativeContentPoints()} scale={lastLogicalScale} panel={root?.worldBound} device={TouchInputHub.DeviceMode}");
             }
             pending = false; opened = true;
             SetDisclosureMode();
@@ -253,7 +253,7 @@ namespace ALRALOR.HUD
             // never appears under a finger still steering.
             if (pending && !TouchInputHub.LeftContactActive) Open();
         }
-        static float LogicalPixelScale() => HudLogicalPixels.Current;
+        static float LogicalPixelScale() => WindowLogicalPixels.Current;
 
         public static Rect DrawerRect(
             Rect safe, Vector2 screen, Rect leftControl, Vector2 canvas,

@@ -67,7 +67,7 @@ namespace ALRALOR.HUD
         /// This always returns null, with a logged error against the context object, when the asset
         /// or either font is missing.
         /// </summary>
-        public static TMP_FontAsset LoadMono(Object context)
+        public static TMP_FontAsset LoadMono(Object context = null)
         {
             HudTypography asset = Resources.Load<HudTypography>(ResourceName);
             TMP_FontAsset font = asset != null ? asset.Mono : null;

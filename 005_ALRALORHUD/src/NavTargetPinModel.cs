@@ -246,7 +246,7 @@ namespace ALRALOR.HUD
             var planeCanvasSize = new Vector2(Screen.width, Screen.height);
             var projected = HudPointerLayout.ProjectWorldPointToHudViewport(
                 camera,
-                ALRALOR.Network.PlaneMapping.PlanePositionToWorld(point.Position),
+                ALRALOR.Network.PlaneMapping.PlanePositionToWorld(point.Position, 0f),
                 planeCanvasSize);
             var margins = config.EdgeRect(canvasSize, ALRALOR.Input.TouchInputHub.DeviceMode == ALRALOR.Input.InputDeviceMode.Touch);
             // Keep the wedge base fully visible on the player's actual screen: clamp the edge rect

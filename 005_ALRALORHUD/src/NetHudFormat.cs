@@ -44,7 +44,7 @@ namespace ALRALOR.HUD
                 case ALRALOR.Network.ConnectionState.Degraded:
                 case ALRALOR.Network.ConnectionState.Connecting:
                     return degraded;
-                case ALRALOR.Network.ConnectionState.Disconnected:
+                case ALRALOR.Network.ConnectionState.Fatal:
                 case ALRALOR.Network.ConnectionState.Failed:       return failed;
                 // States not listed fall to the degraded colour, not to connected.
                 default:                                       return degraded;

@@ -463,7 +463,7 @@ namespace ALRALOR.HUD
                 abandonedGateKeyInspects.Remove(result.LogicalObjectId ?? string.Empty);
                 return;
             }
-            if (result.ObjectKind != RestorationObjectKindProto.Gate) return;
+            if (result.ObjectKind != RestorationObjectKindProto.RestorationObjectKindGate) return;
             if (AttributeGateKeySuccess(result.DiscoveredProjectId,
                 NativeOrEnglish(result.NameByLocale))) Refresh();
         }
@@ -736,7 +736,7 @@ namespace ALRALOR.HUD
 
             // Confirmed visible restoration has no parallel object authority: its card changes only after
             // the corresponding ordered gate snapshot, and cannot instead ask to inspect the same key.
-            if (context.HasProject && context.Project.State == RestorationProjectStateProto.Restored
+            if (context.HasProject && context.Project.State == RestorationProjectStateProto.RestorationProjectStateCompleted
                 && (!gate.IsActive || gate.Condition != GateCondition.Blocked))
                 return AwaitingWorldConfirmation(selected);
 
@@ -788,7 +788,7 @@ namespace ALRALOR.HUD
                 rows.Add(new ObjectInteractionHudRow("Passage", "clear", ObjectInteractionHudTone.Ready));
                 footer = "permanent — the route stays open";
             }
-            else if (context.HasProject && context.Project.State == RestorationProjectStateProto.Blocked)
+            else if (context.HasProject && context.Project.State == RestorationProjectStateProto.RestorationProjectStateBlocked)
             {
                 subtitle = "PROJECT · INDUSTRY — SOON";
                 status = BlockedStatus;
@@ -1215,7 +1215,7 @@ namespace ALRALOR.HUD
             if (!TryResolveInspectTarget(selected, out string request, out _, out float distance, out float envelope))
                 return Unknown(selected);
             RestorationProjectProto linked = FindSelectedProject(selected.WorldObjectKey, request);
-            if (linked != null && linked.State == RestorationProjectStateProto.Restored)
+            if (linked != null && linked.State == RestorationProjectStateProto.RestorationProjectStateCompleted)
                 return AwaitingWorldConfirmation(selected);
             if (linked != null) return KnownProjectState(selected, linked, target.Name, distance);
             return identifiedNames.ContainsKey(request)
@@ -1271,10 +1271,10 @@ namespace ALRALOR.HUD
                 rows.Add(new ObjectInteractionHudRow(requirement.Name, requirement.QuantityText,
                     requirement.Contributed >= requirement.Required ? ObjectInteractionHudTone.Ready : ObjectInteractionHudTone.Work,
                     requirement.Fraction));
-            string status = project.State == RestorationProjectStateProto.Blocked ? BlockedStatus
-                : project.State == RestorationProjectStateProto.Funding ? "FUNDING"
-                : project.State == RestorationProjectStateProto.Ready ? "READY"
-                : project.State == RestorationProjectStateProto.Restored ? "RESTORED" : string.Empty;
+            string status = project.State == RestorationProjectStateProto.RestorationProjectStateBlocked ? BlockedStatus
+                : project.State == RestorationProjectStateProto.RestorationProjectStateAvailable ? "FUNDING"
+                : project.State == RestorationProjectStateProto.RestorationProjectStateReady ? "READY"
+                : project.State == RestorationProjectStateProto.RestorationProjectStateCompleted ? "RESTORED" : string.Empty;
             OnsiteProjectView context = OnsiteProjectContext.Build(session, networkBootstrap.RenderStore,
                 selected.WorldObjectKey, networkBootstrap.LocalShipPlanePosition);
             bool pending = context.HasProject && pendingProjectId == context.ProjectId;
@@ -1289,7 +1289,7 @@ namespace ALRALOR.HUD
                     enabled: !pending);
                 footer = "nothing left to pay";
             }
-            else if (context.HasProject && project.State == RestorationProjectStateProto.Funding)
+            else if (context.HasProject && project.State == RestorationProjectStateProto.RestorationProjectStateAvailable)
             {
                 rows.Add(new ObjectInteractionHudRow("Wallet", Credits(context.AvailableCredits), ObjectInteractionHudTone.Work));
                 action = FundingAction(context, pending, out hint);

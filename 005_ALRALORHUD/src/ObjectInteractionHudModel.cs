@@ -34,8 +34,8 @@ namespace ALRALOR.HUD
     }
 
     /// <summary>
-    /// With no constructor declared, only the default value can be made: Label and Value are null,
-    /// Progress is null, Tone is the enum's zero value and IsHeading is false.
+    /// A default instance skips the constructor: Label and Value are null, Progress is null, Tone is
+    /// the enum's zero value and IsHeading is false.
     /// </summary>
     public readonly struct ObjectInteractionHudRow
     {
@@ -44,6 +44,16 @@ namespace ALRALOR.HUD
         public ObjectInteractionHudTone Tone { get; }
         public float? Progress { get; }
         public bool IsHeading { get; }
+
+        public ObjectInteractionHudRow(string label, string value, ObjectInteractionHudTone tone,
+            float? progress = null, bool isHeading = false)
+        {
+            Label = label ?? string.Empty;
+            Value = value ?? string.Empty;
+            Tone = tone;
+            Progress = progress;
+            IsHeading = isHeading;
+        }
     }
 
     public readonly struct ObjectInteractionHudDockRow
@@ -61,12 +71,12 @@ namespace ALRALOR.HUD
             string rule,
             string current,
             bool met,
-            bool informational = false)
+            bool neutral = false)
         {
             Rule = rule ?? string.Empty;
             Current = current ?? string.Empty;
             Met = met;
-            Informational = informational;
+            Informational = neutral;
         }
     }
 

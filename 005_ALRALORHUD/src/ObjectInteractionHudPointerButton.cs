@@ -15,7 +15,7 @@ internal sealed class ObjectInteractionHudPointerButton : Button {
   public override void OnPointerClick(PointerEventData eventData) {
     // A drag that ends over the button is not a tap and is neither logged nor reported.
     if (eventData.dragging) return;
-    string reason = HudPointerPolicy.RejectReason(eventData, allowGridPassthrough: false);
+    string reason = HudPointerPolicy.RejectReason(eventData, false);
     // An empty reason means the policy accepted the tap; a disabled component is still turned
     // away.
     if (reason.Length == 0 && !IsActive()) reason = "inactive";

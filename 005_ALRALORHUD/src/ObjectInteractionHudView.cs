@@ -513,7 +513,7 @@ namespace ALRALOR.HUD {
             float hudPixelScale = ScreenRectOf(hudRoot, out Rect hudScreen) && hudRoot.rect.width > 0f ? hudScreen.width / hudRoot.rect.width : 1f;
             // A touch controller's action keeps a fixed physical size; otherwise
             // it matches the ship button's zone height.
-            float minimumActionHeight = TouchInputHub.DeviceMode == InputDeviceMode.TouchController ? 64f / Mathf.Max(0.001f, panelScale * hudPixelScale) : HudCanvasScaling.HudZone("ShipButton", safeArea).height / panelScale;
+            float minimumActionHeight = TouchInputHub.DeviceMode == InputDeviceMode.Touch ? 64f / Mathf.Max(0.001f, panelScale * hudPixelScale) : HudCanvasScaling.HudZone("ShipButton", safeArea).height / panelScale;
             // A manual drag on the same target keeps its content position and velocity through the
             // relayout.
             bool sameResolution = scrollTarget == state.TargetKey && contentScroll.ManualInteractionActive;

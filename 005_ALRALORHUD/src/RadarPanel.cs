@@ -118,7 +118,7 @@ namespace ALRALOR.HUD
                 var kind = kv.Value;
                 if (localEntityId.HasValue && entityId == localEntityId.Value) continue; // skip self
                 if (kind == RemoteEntityKind.Unknown) continue;
-                if (!smoother.PeekVisualState(entityId, ref rs)) continue;
+                if (!smoother.PeekVisualState(entityId, out rs)) continue;
                 DrawBlip(rs.Position, observerWorld, observerHeadingDeg, pixelRadius, ColorForKind(kind));
             }
             var renderStore = bootstrap.RenderStore;
@@ -175,7 +175,7 @@ namespace ALRALOR.HUD
             {
                 case RemoteEntityKind.Station: return stationColor;
                 case RemoteEntityKind.InactiveShip: return inactiveShipColor;
-                case RemoteEntityKind.Ship: return otherShipColor;
+                case RemoteEntityKind.OtherShip: return otherShipColor;
                 case RemoteEntityKind.Asteroid: return asteroidColor;
                 default: return otherShipColor;
             }

@@ -205,7 +205,7 @@ namespace ALRALOR.HUD
         {
             // Hover is shown only for a PC device with an active cursor pointer; touch never sets
             // it. The press state is carried over unchanged.
-            Set(ALRALOR.Input.TouchInputHub.DeviceMode == ALRALOR.Input.InputDeviceMode.PersonalComputer && ALRALOR.Input.TouchInputHub.CursorPointerActive,
+            Set(ALRALOR.Input.TouchInputHub.DeviceMode == ALRALOR.Input.InputDeviceMode.Pc && ALRALOR.Input.TouchInputHub.CursorPointerActive,
                 Pressed);
         }
 

@@ -150,7 +150,7 @@ namespace ALRALOR.HUD
             // While a readout is live, redraws happen only when the readout revision, the power
             // revision or the hull fraction changes. The timer and indicator are skipped in that
             // case.
-            if (networkBootstrap != null && networkBootstrap.F2Readout.State != F2ReadoutState.Unknown)
+            if (networkBootstrap != null && networkBootstrap.F2Readout.State != F2ReadoutState.Legacy)
             {
                 F2ShipReadoutModel readout = networkBootstrap.F2Readout;
                 double? fraction = networkBootstrap.F2HullFraction;
@@ -197,7 +197,7 @@ namespace ALRALOR.HUD
             // show without a readout, and the text shows with one.
             if (legacyStatusVisuals.Length > 0)
             {
-                bool f2 = readout != null && readout.State != F2ReadoutState.Unknown;
+                bool f2 = readout != null && readout.State != F2ReadoutState.Legacy;
                 foreach (GameObject visual in legacyStatusVisuals)
                 {
                     if (visual != null) visual.SetActive(!f2);
@@ -209,7 +209,7 @@ namespace ALRALOR.HUD
                     return;
                 }
             }
-            if (readout != null && readout.State != F2ReadoutState.Unknown)
+            if (readout != null && readout.State != F2ReadoutState.Legacy)
             {
                 PlayerSessionStore cargo = networkBootstrap.PlayerSession;
                 double? hull = networkBootstrap.F2HullFraction;

@@ -184,7 +184,7 @@ namespace ALRALOR.HUD
             // The hint only appears for a mouse in cursor-pointer mode; touch has no hover, so
             // enter events from touch never show it.
             enter.callback.AddListener(_ => shipHint.SetActive(
-                TouchInputHub.DeviceMode == InputDeviceMode.Mouse &&
+                TouchInputHub.DeviceMode == InputDeviceMode.Pc &&
                 TouchInputHub.CursorPointerActive));
             var exit = new EventTrigger.Entry { eventID = EventTriggerType.PointerExit };
             exit.callback.AddListener(_ => shipHint.SetActive(false));

@@ -75,8 +75,8 @@ namespace ALRALOR.HUD
             hud22 = true;
             // Blank Off state so RenderInteractive and the first render have a non-null Panel
             // before the channel reports anything.
-            shown = new TunerDisplayState(TunerChannelState.Off, "", "", "", 0f, false, 0f, false, false, "",
-                new TunerPanelContent(TunerPanelContext.Radio, "", "", "", "", "", null, 0f, false, false));
+            shown = new TunerDisplayState(TunerChannelState.Radio, "", "", "", 0f, false, 0f, false, false, "",
+                new TunerPanelContent(TunerPanelContext.Music, "", "", "", "", "", null, 0f, false, false));
             // Touch targets must exist before LayoutHud22, which places them by index.
             Internal_EnsureTouchTargets();
             BuildHeader();

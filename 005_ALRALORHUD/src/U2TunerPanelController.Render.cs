@@ -32,8 +32,8 @@ namespace ALRALOR.HUD
         private void RenderHeader(TunerPanelContent content)
         {
             if (primaryText == null || tagFrame == null || tagText == null || headerGlyph == null) return;
-            headerGlyph.sprite = ArtSprite(content.Context == TunerPanelContext.Station ? RadioArt.StationArrow :
-                content.Context == TunerPanelContext.Comms ? RadioArt.CommsSignal : RadioArt.RadioAntenna);
+            headerGlyph.sprite = ArtSprite(content.Context == TunerPanelContext.Dispatcher ? RadioArt.StationArrow :
+                content.Context == TunerPanelContext.Pilot ? RadioArt.CommsSignal : RadioArt.RadioAntenna);
             primaryText.text = content.ChannelLine;
             primaryText.color = Pal.Amber;
             var tag = content.TagLine;
@@ -80,7 +80,7 @@ namespace ALRALOR.HUD
         {
             if (picture == null) return;
             var hasPicture = content.Picture != null;
-            var art = content.Context == TunerPanelContext.Notice ? RadioArt.Note :
+            var art = content.Context == TunerPanelContext.NoSignal ? RadioArt.Note :
                 content.IsSpeech ? RadioArt.Silhouette : RadioArt.AlbumFallback;
             // A real picture fills the 33.24 square; fallback art is smaller and centred, e.g.
             // 17.95 gives an inset of 7.65.
@@ -122,7 +122,7 @@ namespace ALRALOR.HUD
             var maxRows = content.Ally || hasStatus ? 1 : 2;
             albumText.text = content.NameLine;
             albumText.enabled = hasName;
-            albumText.color = content.Context == TunerPanelContext.Notice ? Pal.InteractionSecondary : Pal.Text;
+            albumText.color = content.Context == TunerPanelContext.NoSignal ? Pal.InteractionSecondary : Pal.Text;
             // Placed at full height first so LineCount measures wrapping at the real width before
             // the final position.
             Place(albumText, 44.547874f, 21.609043f, 80.78458f, maxRows * 7.895612f);
@@ -153,13 +153,13 @@ namespace ALRALOR.HUD
             karaoke = false;
             karaokeTop = 0;
             var textHeight = content.IsSpeech ? FitSpeech(content.BodyLine) :
-                content.Context == TunerPanelContext.Notice ? LayoutNotice(content.BodyLine) : LayoutTrack(content.BodyLine);
+                content.Context == TunerPanelContext.NoSignal ? LayoutNotice(content.BodyLine) : LayoutTrack(content.BodyLine);
             secondaryText.enabled = !string.IsNullOrEmpty(content.BodyLine);
             // Wave sits midway in the space left above the volume row at 90.43, but at least 1.33
             // below the text.
             waveTop = textHeight + Mathf.Max(1.3297873f, (90.42554f - textHeight - 8.643618f) / 2f);
-            wave.gameObject.SetActive(content.Context == TunerPanelContext.Radio);
-            flatLine.gameObject.SetActive(content.Context == TunerPanelContext.Notice);
+            wave.gameObject.SetActive(content.Context == TunerPanelContext.Music);
+            flatLine.gameObject.SetActive(content.Context == TunerPanelContext.NoSignal);
             PlaceWave();
         }
 

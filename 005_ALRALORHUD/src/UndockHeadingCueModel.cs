@@ -39,7 +39,7 @@ namespace ALRALOR.HUD
                     return string.Empty;
                 return GateName(render, (uint)result.ViaJumpPointId);
             }
-            if (target.Kind == TargetKindProto.Objective)
+            if (target.Kind == TargetKindProto.TargetKindProject)
             {
                 var contract = session.ActiveContract;
                 // The active contract must be the one the target points at; otherwise its
@@ -66,7 +66,7 @@ namespace ALRALOR.HUD
                 return string.Empty;
             // A gate project is named by the gate's destination when a gate in the current sector
             // carries the same world object key; otherwise it falls back to the project card name.
-            if (project.ObjectKind == RestorationObjectKindProto.Gate && render != null)
+            if (project.ObjectKind == RestorationObjectKindProto.RestorationObjectKindGate && render != null)
             {
                 foreach (var gate in render.PeekJumpGates())
                 {
@@ -91,7 +91,7 @@ namespace ALRALOR.HUD
         private static string GateName(RenderSnapshotStore render, uint gateId)
         {
             var count = 0;
-            JumpGateSnapshot match = null;
+            JumpGateSnapshot match = default;
             foreach (var gate in render.PeekJumpGates())
             {
                 if (gate.Id != gateId) continue;
@@ -277,8 +277,8 @@ namespace ALRALOR.HUD
             var target = session.CurrentTarget;
             if (result?.Target == null || target == null)
                 return false;
-            if (target.Kind != TargetKindProto.Restoration &&
-                target.Kind != TargetKindProto.Objective)
+            if (target.Kind != TargetKindProto.TargetKindProject &&
+                target.Kind != TargetKindProto.TargetKindProject)
                 return false;
 
             return result.Target.Kind == target.Kind &&

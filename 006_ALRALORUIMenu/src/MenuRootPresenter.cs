@@ -69,7 +69,7 @@ namespace ALRALOR.UI.Menu
         GameLaunchState launchState;
         bool activationPending;
         bool? browserPlatformForTests;
-        MenuScreenKind visibleScreen = MenuScreenKind.Menu;
+        MenuScreenKind visibleScreen = MenuScreenKind.Main;
         int gameMenuSelection, gameMenuOpenedFrame = -1, gameMenuResumeRequestedFrame = -1;
         bool gameMenuCommandInFlight;
         ChildScreenShellController childShellController;
@@ -77,7 +77,7 @@ namespace ALRALOR.UI.Menu
         string controlsRootForTests;
         float connectingSince = -1f;
         Func<float> clock = () => Time.unscaledTime;
-        MenuScreenKind childReturnScreen = MenuScreenKind.Menu;
+        MenuScreenKind childReturnScreen = MenuScreenKind.Main;
         readonly List<IDisposable> childShellParts = new List<IDisposable>();
         public event Action ResumeRequested;
         public event Action KeybindingsRequested, AboutRequested, MotionGridRequested;
@@ -93,7 +93,7 @@ namespace ALRALOR.UI.Menu
         /// </summary>
         bool FullscreenAvailable => IsBrowser ? (fullscreenSupportForTests ?? BrowserFullscreen.Supported) : false;
         public MenuScreenKind VisibleScreen => visibleScreen;
-        public bool ChildScreenOpen => visibleScreen == MenuScreenKind.ChildScreen;
+        public bool ChildScreenOpen => visibleScreen == MenuScreenKind.Child;
         public event Action<bool> ChildScreenOpenChanged;
         public VisualElement MainMenuScreen => mainMenuScreen;
         public VisualElement GameMenuScreen => gameMenuScreen;
@@ -147,16 +147,16 @@ namespace ALRALOR.UI.Menu
         /// <summary>Moving away from the overlay releases the browser's pending fullscreen request.</summary>
         public void ShowScreen(MenuScreenKind screen)
         {
-            var wasChildOpen = visibleScreen == MenuScreenKind.ChildScreen;
+            var wasChildOpen = visibleScreen == MenuScreenKind.Child;
             visibleScreen = screen;
             // Any screen other than the two menus cancels a pending browser fullscreen request
             // that a pointer press armed.
-            if (screen != MenuScreenKind.Menu && screen != MenuScreenKind.GameMenu) BrowserFullscreen.Cancel();
+            if (screen != MenuScreenKind.Main && screen != MenuScreenKind.GameMenu) BrowserFullscreen.Cancel();
             EnsureScreenRoots();
-            SetVisible(mainMenuScreen, screen == MenuScreenKind.Menu);
+            SetVisible(mainMenuScreen, screen == MenuScreenKind.Main);
             SetVisible(gameMenuScreen, screen == MenuScreenKind.GameMenu);
-            SetVisible(childScreenShell, screen == MenuScreenKind.ChildScreen);
-            if (screen == MenuScreenKind.Menu)
+            SetVisible(childScreenShell, screen == MenuScreenKind.Child);
+            if (screen == MenuScreenKind.Main)
             {
                 RefreshBuildStamps();
                 ClearGameMenuSelection();
@@ -187,7 +187,7 @@ namespace ALRALOR.UI.Menu
                 ApplyGameMenuSelection();
                 FocusScreen(gameMenuScreen);
             }
-            else if (screen == MenuScreenKind.ChildScreen)
+            else if (screen == MenuScreenKind.Child)
             {
                 ClearGameMenuSelection();
                 FocusScreen(childScreenShell, childShellController?.BackButton);
@@ -197,8 +197,8 @@ namespace ALRALOR.UI.Menu
                 StopFocusHandoff();
                 ClearGameMenuSelection();
             }
-            if (screen == MenuScreenKind.Menu) ApplySelection();
-            var childOpen = screen == MenuScreenKind.ChildScreen;
+            if (screen == MenuScreenKind.Main) ApplySelection();
+            var childOpen = screen == MenuScreenKind.Child;
             if (childOpen != wasChildOpen) ChildScreenOpenChanged?.Invoke(childOpen);
         }
         /// <summary>A local resume overlay: never contains the command which would end the world.</summary>
@@ -263,10 +263,10 @@ namespace ALRALOR.UI.Menu
             EnsureScreenRoots();
             EnsureChildShell();
             if (childShellController == null) return;
-            if (visibleScreen != MenuScreenKind.ChildScreen)
-                childReturnScreen = visibleScreen == MenuScreenKind.GameMenu ? MenuScreenKind.GameMenu : MenuScreenKind.Menu;
+            if (visibleScreen != MenuScreenKind.Child)
+                childReturnScreen = visibleScreen == MenuScreenKind.GameMenu ? MenuScreenKind.GameMenu : MenuScreenKind.Main;
             childShellController.Show(kind);
-            ShowScreen(MenuScreenKind.ChildScreen);
+            ShowScreen(MenuScreenKind.Child);
         }
 
         void EnsureChildShell()
@@ -682,7 +682,7 @@ namespace ALRALOR.UI.Menu
             if (!fullscreenAvailable && selection == MenuSelection.Fullscreen)
             {
                 selection = FirstAvailableSelection();
-                if (visibleScreen == MenuScreenKind.Menu) ApplySelection();
+                if (visibleScreen == MenuScreenKind.Main) ApplySelection();
             }
             // Desktop menus expose Exit instead of Fullscreen; the browser uses the opposite set.
             if (gameFullscreenItem != null && fullscreenAvailable != gameMenuItems.Contains(gameFullscreenItem)) RebuildGameMenuItems();
@@ -826,7 +826,7 @@ namespace ALRALOR.UI.Menu
                 activeLaunchSelection = MenuSelection.Public;
             // The start time survives the move from Connecting to Synchronizing. Any other state
             // resets it to -1, which the subtitle refresh treats as "not connecting".
-            if (state == GameLaunchState.Connecting || state == GameLaunchState.Synchronizing) { if (connectingSince < 0f) connectingSince = clock(); }
+            if (state == GameLaunchState.ConnectingPublic || state == GameLaunchState.EnteringGame) { if (connectingSince < 0f) connectingSince = clock(); }
             else connectingSince = -1f;
             // Both cards are reset first, and the availability rules come after, so an unavailable
             // row's text overrides the ready subtitle and any earlier failure text.
@@ -835,7 +835,7 @@ namespace ALRALOR.UI.Menu
             cancelHint?.RemoveFromClassList(CancelVisibleClass); mainMenuScreen?.RemoveFromClassList(BusyScreenClass);
             ApplyPublicWorldAvailability();
             ApplyPrivateWorldAvailability();
-            if (state == GameLaunchState.Launching)
+            if (state == GameLaunchState.StartingPersonal)
             {
                 // Launching is only ever the private path, so the selection is forced to it,
                 // whatever row was focused.
@@ -843,13 +843,13 @@ namespace ALRALOR.UI.Menu
                 SetBusy(privateModeItem, privateSubtitle, privateStatus, "Starting your world…", "STARTING…");
                 cancelHint?.AddToClassList(CancelVisibleClass); mainMenuScreen?.AddToClassList(BusyScreenClass); activationPending = true;
             }
-            else if (state == GameLaunchState.Connecting)
+            else if (state == GameLaunchState.ConnectingPublic)
             {
                 activeLaunchSelection = MenuSelection.Public; selection = MenuSelection.Public;
                 SetBusy(publicModeItem, publicSubtitle, publicStatus, ConnectingSubtitle(MenuSelection.Public), "CONNECTING…");
                 cancelHint?.AddToClassList(CancelVisibleClass); mainMenuScreen?.AddToClassList(BusyScreenClass); activationPending = true;
             }
-            else if (state == GameLaunchState.Synchronizing)
+            else if (state == GameLaunchState.EnteringGame)
             {
                 // Synchronizing follows either path, so the card comes from the selection recorded
                 // when the launch began.
@@ -1027,7 +1027,7 @@ namespace ALRALOR.UI.Menu
             publicActionHint?.RemoveFromClassList(RetryClass);
         }
         static bool IsActiveLaunch(GameLaunchState state)
-            => state == GameLaunchState.Launching || state == GameLaunchState.Connecting || state == GameLaunchState.Synchronizing;
+            => state == GameLaunchState.StartingPersonal || state == GameLaunchState.ConnectingPublic || state == GameLaunchState.EnteringGame;
         static bool TrySelection(VisualElement item, out MenuSelection result)
         {
             switch (item.name)

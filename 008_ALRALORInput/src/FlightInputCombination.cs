@@ -25,9 +25,9 @@ namespace ALRALOR.Input
                 brake: keyboardAndMouse.Brake || touch.BrakeHeld,
                 mouseDeltaXPx: keyboardAndMouse.MouseDeltaXPx,
                 keyboardYawAxis: keyboardAndMouse.KeyboardYawAxis,
-                yawInput: ty,
+                touchYawFraction: ty,
                 touchYawHeld: touch.YawHeld,
-                touchBrakeHeld: touch.BrakeHeld);
+                touchBrake: touch.BrakeHeld);
         }
 
         private static float Clamp(float v)

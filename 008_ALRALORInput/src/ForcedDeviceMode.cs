@@ -7,7 +7,7 @@ namespace ALRALOR.Input
     public enum SteeringSource { None, Mouse, Keyboard, Touch }
     public enum SteeringReleaseAction { None, ReleaseToSpring, ResetImmediate }
     public enum TouchOwner { None, MoveStick, YawStrip, Brake, Fa, Action, Interface, Camera, Swap }
-    public enum TouchContactPhase { None, Began, Moved, Stationary, Ended, Canceled }
+    // TouchContactPhase is built from TouchContact.cs (same order as UnityEngine.TouchPhase).
     public enum TouchSide { Left, Right }
     public enum TouchAnchorMode { UnderFinger, Fixed }
     public enum TouchStickShape { Circle, Square }

@@ -1,5 +1,5 @@
 using System;
-using ALRALOR.Settings;
+using U2.Settings;
 using UnityEngine;
 
 namespace ALRALOR.Tuner
@@ -153,7 +153,7 @@ namespace ALRALOR.Tuner
                 case Mode.Tutorial:
                 case Mode.Intro:
                     // Intro lines speak until they have been voiced once at this station; docking closes the visit.
-                    if (stage == DispatcherVoiceStage.DockRequest || stage == DispatcherVoiceStage.DockReady)
+                    if (stage == DispatcherVoiceStage.Approach || stage == DispatcherVoiceStage.DockReady)
                         voiced = !IntroVoiced(owner, station, stage);
                     else if (stage == DispatcherVoiceStage.Docked)
                     {
@@ -227,7 +227,7 @@ namespace ALRALOR.Tuner
         public void RecordIntroVoiced(string owner, int sectorId, uint stationId, DispatcherVoiceStage stage)
         {
             // Only the request and the ready call count as intro lines.
-            if (stage != DispatcherVoiceStage.DockRequest && stage != DispatcherVoiceStage.DockReady) return;
+            if (stage != DispatcherVoiceStage.Approach && stage != DispatcherVoiceStage.DockReady) return;
 
             var key = Key(owner, StationKey(sectorId, stationId), "intro");
             var bits = store.GetInt(key, 0);

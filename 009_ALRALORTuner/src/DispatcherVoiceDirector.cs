@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using ALRALOR.Network;
-using ALRALOR.Settings;
+using U2.Settings;
 using UnityEngine;
 
 namespace ALRALOR.Tuner

@@ -404,7 +404,7 @@ namespace ALRALOR.Tuner
         {
             if (prefetchOp == null) return;
             prefetchOp.Update();
-            if (prefetchOp.Status != RadioLoadStatus.Loading)
+            if (prefetchOp.Status != RadioLoadStatus.Pending)
                 prefetchOp = null; // предзагрузка завершилась (успех или ошибка) — операцию отпускаем
         }
 

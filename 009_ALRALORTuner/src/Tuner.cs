@@ -5,7 +5,7 @@ using UnityEngine;
 using UnityEngine.Networking;
 using ALRALOR.Network;
 using ALRALOR.Physics;
-using ALRALOR.Settings;
+using U2.Settings;
 
 namespace ALRALOR.Tuner
 {

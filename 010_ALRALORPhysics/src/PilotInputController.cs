@@ -162,7 +162,7 @@ namespace ALRALOR.Physics
             new ALRALOR.Input.AttitudeController();
         private readonly ALRALOR.Input.VirtualCursor virtualCursor = new ALRALOR.Input.VirtualCursor();
         private ALRALOR.Input.FaDisplayState lastFaDisplay =
-            ALRALOR.Input.FaDisplayState.DisabledPending;
+            ALRALOR.Input.FaDisplayState.Pending;
         private bool faDisplayPublished;
         /// <summary>The cached prior-frame Q/E state — the true→false Q/E edge releases
         /// the steering wheel to its spring exactly once.</summary>
@@ -174,7 +174,7 @@ namespace ALRALOR.Physics
         private bool touchBrakeHeld;
         private bool touchModeActive;
         /// <summary>How the controller steered on the last ReadPilotInput tick.</summary>
-        private ALRALOR.Shared.Physics.YawCommandKind lastYawKind = ALRALOR.Shared.Physics.YawCommandKind.HeldTorque;
+        private ALRALOR.Shared.Physics.YawCommandKind lastYawKind = ALRALOR.Shared.Physics.YawCommandKind.TorqueFraction;
         private float lastAimYawRad;
         private bool lastMouseYawActive;
         private AttitudeControllerSample lastSteeringSample;
@@ -342,7 +342,7 @@ namespace ALRALOR.Physics
         {
             get
             {
-                if (lastYawKind != ALRALOR.Shared.Physics.YawCommandKind.RateSettle)
+                if (lastYawKind != ALRALOR.Shared.Physics.YawCommandKind.HeadingTarget)
                     return lastRawYaw;
                 float omega = lastSteeringContext.AngularVelocityRadPerSec;
                 float omegaMax = lastSteeringContext.MaxAngularSpeedRadPerSec;
@@ -637,7 +637,7 @@ namespace ALRALOR.Physics
             steeringWheel.Tick(dt);
 
             float yawCommand = 0f;
-            var yawKind = ALRALOR.Shared.Physics.YawCommandKind.HeldTorque;
+            var yawKind = ALRALOR.Shared.Physics.YawCommandKind.TorqueFraction;
             lastMouseYawActive = false;
             if (yawBlocked)
             {
@@ -666,7 +666,7 @@ namespace ALRALOR.Physics
                 lastAimYawRad = attitudeController.Step(
                     mouseDelta, steering.HeadingRad, steering.CameraYawRad,
                     steering.HalfFovRad, steering.MaxAngularSpeedRadPerSec, dt);
-                yawKind = ALRALOR.Shared.Physics.YawCommandKind.RateSettle;
+                yawKind = ALRALOR.Shared.Physics.YawCommandKind.HeadingTarget;
                 lastMouseYawActive = mouseDelta != 0f &&
                                      attitudeController.Params.MouseYawRadPerPx != 0f &&
                                      attitudeController.Params.MouseSensitivityX != 0f;
@@ -677,7 +677,7 @@ namespace ALRALOR.Physics
                 lastSteeringSample = attitudeController.Sample(
                     steering.HeadingRad,
                     steering.AngularVelocityRadPerSec,
-                    yawKind == ALRALOR.Shared.Physics.YawCommandKind.RateSettle ? lastAimYawRad : yawCommand);
+                    yawKind == ALRALOR.Shared.Physics.YawCommandKind.HeadingTarget ? lastAimYawRad : yawCommand);
             }
             lastYawKind = yawKind;
             lastRawYaw = yawCommand;
@@ -759,12 +759,12 @@ namespace ALRALOR.Physics
 
             switch (CursorCapturePolicy.ResolveLockWrite(wanted, engagedNow, playerClickedGameField, relockDue))
             {
-                case CursorLockWrite.WritePreferred:
+                case CursorLockWrite.Request:
                     Cursor.lockState = CursorLockMode.Locked;
                     Internal_CaptureRequestCountForTests++;
                     relockAfterCursorModeDue = false;
                     break;
-                case CursorLockWrite.SafetyRelease:
+                case CursorLockWrite.Release:
                     Cursor.lockState = CursorLockMode.None;
                     break;
             }
@@ -806,7 +806,7 @@ namespace ALRALOR.Physics
                 networkBootstrap.SectorChanged -= OnSectorChanged;
             }
             BindBodyResponseSession(null);
-            ReleaseYawLock(YawLockOwner.LocalCursorMode);
+            ReleaseYawLock(YawLockOwner.CursorMode);
             cursorModeHeld = false;
             if (virtualCursorWasActive)
             {
@@ -815,7 +815,7 @@ namespace ALRALOR.Physics
             }
             ReleaseYawLock(YawLockOwner.CameraOrbit);
             orbitChordWasHeld = false;
-            ReleaseYawLock(YawLockOwner.TouchInput);
+            ReleaseYawLock(YawLockOwner.TouchMode);
             touchModeActive = false;
             steeringWheel.ResetImmediate();
             qeHeldLastFrame = false;
@@ -1103,7 +1103,7 @@ namespace ALRALOR.Physics
             if (!lastSteeringContext.CameraGeometryValid)
                 return false;
 
-            if (lastYawKind == ALRALOR.Shared.Physics.YawCommandKind.RateSettle)
+            if (lastYawKind == ALRALOR.Shared.Physics.YawCommandKind.HeadingTarget)
             {
                 float aim = attitudeController.AimYawRad;
                 if (float.IsNaN(aim) || float.IsInfinity(aim))
@@ -1139,7 +1139,7 @@ namespace ALRALOR.Physics
             if (!geometry.CameraGeometryValid)
                 return false;
 
-            if (lastYawKind == ALRALOR.Shared.Physics.YawCommandKind.RateSettle)
+            if (lastYawKind == ALRALOR.Shared.Physics.YawCommandKind.HeadingTarget)
             {
                 // Mouse steering: the course pointer is the aim cursor.
                 var pointer = AimScreenPosition;
@@ -1268,11 +1268,11 @@ namespace ALRALOR.Physics
 
             if (held)
             {
-                AcquireYawLock(YawLockOwner.LocalCursorMode);
+                AcquireYawLock(YawLockOwner.CursorMode);
             }
             else
             {
-                ReleaseYawLock(YawLockOwner.LocalCursorMode);
+                ReleaseYawLock(YawLockOwner.CursorMode);
                 // Release arms the one-shot relock consumed by SyncCursorCaptureCore.
                 relockAfterCursorModeDue = true;
             }
@@ -1283,7 +1283,7 @@ namespace ALRALOR.Physics
         private void NeutralizeCursorMotion()
         {
             lastRawThrust = lastRawStrafeX = lastRawStrafeY = lastRawYaw = 0f;
-            lastYawKind = ALRALOR.Shared.Physics.YawCommandKind.HeldTorque;
+            lastYawKind = ALRALOR.Shared.Physics.YawCommandKind.TorqueFraction;
             lastMouseYawActive = false;
             if (lastSteeringContext.HasState)
                 attitudeController.SnapToHeading(lastSteeringContext.HeadingRad);
@@ -1300,9 +1300,9 @@ namespace ALRALOR.Physics
 
             touchModeActive = touchMode;
             if (touchMode)
-                AcquireYawLock(YawLockOwner.TouchInput);
+                AcquireYawLock(YawLockOwner.TouchMode);
             else
-                ReleaseYawLock(YawLockOwner.TouchInput);
+                ReleaseYawLock(YawLockOwner.TouchMode);
             PublishFaDisplayIfChanged(true);
         }
 
@@ -1355,7 +1355,7 @@ namespace ALRALOR.Physics
             qeHeldLastFrame = false;
             ResetTouchYawState();
             Debug.Log(
-                $"[PilotInputController] FocusLoss: cursorTok={yawLocks.IsHeldBy(YawLockOwner.LocalCursorMode)} " +
+                $"[PilotInputController] FocusLoss: cursorTok={yawLocks.IsHeldBy(YawLockOwner.CursorMode)} " +
                 $"orbitTok={yawLocks.IsHeldBy(YawLockOwner.CameraOrbit)} " +
                 $"fullLock={yawLocks.YawFullyLocked} flightLock={flightControlsLocked} " +
                 $"stun={(shipBinding != null ? shipBinding.StunTimeLeftS : 0f):F2} " +
@@ -1720,7 +1720,7 @@ namespace ALRALOR.Physics
             };
             // Only one yaw field is set per frame: under rate-settle a heading target, otherwise a
             // torque fraction.
-            if (lastYawKind == ALRALOR.Shared.Physics.YawCommandKind.RateSettle)
+            if (lastYawKind == ALRALOR.Shared.Physics.YawCommandKind.HeadingTarget)
                 controlState.HeadingTargetRad = lastAimYawRad;
             else
                 controlState.TorqueFraction = lastRawYaw;
@@ -1810,9 +1810,9 @@ namespace ALRALOR.Physics
         public void SetYawInputLocked(bool locked)
         {
             if (locked)
-                AcquireYawLock(YawLockOwner.TransitionOverlayHold);
+                AcquireYawLock(YawLockOwner.EmoteRadial);
             else
-                ReleaseYawLock(YawLockOwner.TransitionOverlayHold);
+                ReleaseYawLock(YawLockOwner.EmoteRadial);
         }
 
         /// <summary>Acquire a steering-permission token.</summary>
@@ -1877,7 +1877,7 @@ namespace ALRALOR.Physics
                 // Zero every intent scalar immediately so the ticks
                 // during the open menu emit a CLEAN zero frame.
                 lastRawThrust = lastRawStrafeX = lastRawStrafeY = lastRawYaw = 0f;
-                lastYawKind = ALRALOR.Shared.Physics.YawCommandKind.HeldTorque;
+                lastYawKind = ALRALOR.Shared.Physics.YawCommandKind.TorqueFraction;
                 lastMouseYawActive = false;
                 // Snap to predicted heading — whatever stale yaw the aim
                 // loop was driving evaporates.

@@ -19,7 +19,7 @@ namespace ALRALOR.Physics
         {
             // Rejects a no-op change and any mode outside the three listed, so Revision and
             // Changed move only on a real switch.
-            if (this == Player || mode == Mode || (mode != ShipBodyResponseMode.NeutralGravity
+            if (this == Player || mode == Mode || (mode != ShipBodyResponseMode.Current
                 && mode != ShipBodyResponseMode.Acceleration && mode != ShipBodyResponseMode.Off))
                 return false;
             Mode = mode; ++Revision; Changed?.Invoke(mode); return true;

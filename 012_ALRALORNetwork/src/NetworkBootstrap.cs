@@ -157,7 +157,7 @@ namespace ALRALOR.Network
             }
             else
             {
-                var reason = model.State == ALRALOR.Network.F2.F2ReadoutState.ContextPending ? context == null ? "no-control-context" : "context-without-f2" : model.Descriptor == null ? "descriptor-pending" : "readout-pending-or-invalid";
+                var reason = model.State == ALRALOR.Network.F2.F2ReadoutState.Legacy ? context == null ? "no-control-context" : "context-without-f2" : model.Descriptor == null ? "descriptor-pending" : "readout-pending-or-invalid";
                 Debug.Log($"[NetworkBootstrap] F2 readout {model.State}: reason={reason} {identity}");
             }
         }
@@ -240,7 +240,7 @@ namespace ALRALOR.Network
         { return ALRALOR.Network.F2.F2BrakeAvailability.Acceleration(nominal, F2Flight.Schedule, F2Flight.LastSnapshotTick); }
         public string F2BrakeText => ALRALOR.Network.F2.F2BrakeAvailability.Text(
             F2Flight.Schedule, F2Flight.LastSnapshotTick, F2Readout.LimitReason(1));
-        private readonly ALRALOR.Network.F2.F2TransitionJournal f2Journal = new ALRALOR.Network.F2.F2TransitionJournal(loggingEnabled: true);
+        private readonly ALRALOR.Network.F2.F2TransitionJournal f2Journal = new ALRALOR.Network.F2.F2TransitionJournal(requireReadout: true);
         private readonly ALRALOR.Network.F2.F2LowReserveTransitions lowReserves = new ALRALOR.Network.F2.F2LowReserveTransitions();
         private bool journalWired;
 
@@ -848,7 +848,7 @@ namespace ALRALOR.Network
         {
             // In Initial or Fatal, session state is cleared directly. In other states the state
             // machine is reset instead.
-            if (sm == null || sm.State == ConnectionState.Initial ||
+            if (sm == null || sm.State == ConnectionState.Idle ||
                 sm.State == ConnectionState.Fatal)
             {
                 ResetSessionBoundaryState();
@@ -1951,7 +1951,7 @@ namespace ALRALOR.Network
         }
 
         private static bool IsSessionBoundaryState(ConnectionState state) =>
-            state == ConnectionState.Reconnecting || state == ConnectionState.Initial ||
+            state == ConnectionState.Reconnecting || state == ConnectionState.Idle ||
             state == ConnectionState.Failed || state == ConnectionState.Fatal;
 
         private void OnSmStateChanged(ConnectionState prev, ConnectionState next)

@@ -89,7 +89,7 @@ namespace ALRALOR.Network
         private ConnectWaitExpiry Expire()
         {
             var result = Phase == ConnectWaitPhase.SocketOpen
-                ? ConnectWaitExpiry.SocketOpen : ConnectWaitExpiry.Handshake;
+                ? ConnectWaitExpiry.SocketOpenTimeout : ConnectWaitExpiry.HandshakeTimeout;
             // Stopping resets the counters, and any later tick returns None until a new phase
             // begins.
             Stop();

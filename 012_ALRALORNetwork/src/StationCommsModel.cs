@@ -121,7 +121,7 @@ namespace ALRALOR.Network
         {
             // A null source throws here rather than being ignored.
             if (!source.Equals(context) || !source.Valid || stationId == 0 || !Finite(emissionTimeMs)
-                || emissionTimeMs <= 0 || signal == StationCommsSignal.None
+                || emissionTimeMs <= 0 || signal == StationCommsSignal.Prewarm
                 || !seen.Add((stationId, signal, emissionTimeMs))) {
                 return;
             }

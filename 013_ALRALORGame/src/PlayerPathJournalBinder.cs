@@ -99,7 +99,7 @@ public sealed class PlayerPathJournalBinder : MonoBehaviour
         {
             // While no presenter is known the last screen is Hidden, so finding a presenter
             // already on Menu still writes menu_shown.
-            lastMenuScreen = MenuScreenKind.Hidden;
+            lastMenuScreen = MenuScreenKind.None;
 
             // Same cadence as the bootstrap search.
             if (Time.realtimeSinceStartupAsDouble < nextSearchAt)
@@ -125,7 +125,7 @@ public sealed class PlayerPathJournalBinder : MonoBehaviour
         // Any screen change is remembered, so leaving the menu and coming back writes menu_shown
         // again.
         lastMenuScreen = screen;
-        if (screen == MenuScreenKind.Menu)
+        if (screen == MenuScreenKind.Main)
         {
             PlayerPathJournal.Shared.Record("menu_shown");
         }

@@ -6,3 +6,4 @@ namespace ALRALOR.Shared.Configs { }
 namespace ALRALOR.Shared.Content { }
 namespace ALRALOR.Shared.Simulation { }
 namespace ALRALOR.Shared.PowerThermal.Governor { }
+namespace ALRALOR.Shared.Helpers { }

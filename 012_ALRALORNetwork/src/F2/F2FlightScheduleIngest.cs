@@ -95,7 +95,7 @@ namespace ALRALOR.Network.F2
             if(replace>=0)
             {
                 var old=pending[replace].Message;
-                pending[replace]=new Pending(new F2Companion(message.Tick,old.Flight??message.Flight,old.Readout??message.Readout));
+                pending[replace]=new Pending(new F2Companion{Tick=message.Tick,Flight=old.Flight??message.Flight,Readout=old.Readout??message.Readout});
                 return F2IngestResult.None;
             }
             // At most 4 companions are buffered. The oldest is evicted first.
@@ -125,5 +125,5 @@ namespace ALRALOR.Network.F2
         private bool TryDecode(F2FlightScheduleProto p, ulong baseTick, out F2FlightSchedule schedule)
             => F2FlightScheduleCodec.TryDecode(p.AvailabilityQ8, p.Changes.ToByteArray(), p.Flags, p.LastCoveredOffset, baseTick, MaxOffset, out schedule);
     }
-    [Flags] public enum F2IngestResult { None=0, Flight=1, Readout=2 }
+    // F2IngestResult is built from F2Enums.cs.
 }

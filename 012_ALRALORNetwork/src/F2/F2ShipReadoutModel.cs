@@ -68,14 +68,14 @@ namespace ALRALOR.Network.F2
                 (ulong)Math.Max(0L, flight.LastReadoutTick)) : null;
             // A readout whose fuel array does not match the descriptor's resources one to one, or
             // holds NaN, infinite or negative mass, is dropped and the model falls back to the
-            // First state.
+            // Waiting state.
             if (Readout != null && (Readout.FuelKg.Length != descriptor.Resources.Count ||
                 Readout.FuelKg.Any(x => float.IsNaN(x) || float.IsInfinity(x) || x < 0f)))
                 Readout = null;
             // appliedAt only moves when a readout is accepted, so staleness is measured from the
             // last good readout.
             if (Readout != null) appliedAt = clock();
-            State = !hasF2 ? F2ReadoutState.AbsentByLaw : Readout == null ? F2ReadoutState.First : F2ReadoutState.Ready;
+            State = !hasF2 ? F2ReadoutState.Legacy : Readout == null ? F2ReadoutState.Waiting : F2ReadoutState.Ready;
             // Every derived field is reset before the early return, so a non-Ready state never
             // shows values from an earlier readout.
             FuelText = EnergyText = "—"; FuelLabel = "FUEL"; PowerText = ""; FuelLow = EnergyLow = false; FuelFraction = EnergyFraction = 0;
@@ -125,8 +125,8 @@ namespace ALRALOR.Network.F2
             double ratio = F2HudCodec.Ratio((int)Readout.ElectricSupply & 0x7F);
             PowerText = state == F2ElectricState.Unknown ? "NO DATA"
                 : state == F2ElectricState.NoPower ? "NO POWER"
-                : state == F2ElectricState.Limited ? "POWER LIMITED " + Percent(ratio)
-                : state == F2ElectricState.Generator ? "GENERATOR ONLY"
+                : state == F2ElectricState.PowerLimited ? "POWER LIMITED " + Percent(ratio)
+                : state == F2ElectricState.GeneratorOnly ? "GENERATOR ONLY"
                 : state == F2ElectricState.Idle ? "IDLE" : "";
             // PowerRevision only moves when the visible text changes, unlike Revision.
             if (old != PowerText) PowerRevision++;
@@ -328,9 +328,9 @@ namespace ALRALOR.Network.F2
     public static class StationIntegrityAggregate
     {
         /// <summary>
-        /// A red bar or an off module counts as 0%.
+        /// A red bar or a module that needs repair counts as 0%.
         /// </summary>
-        public static int ModulePercent(F2ModuleMiniPanelState panel) => panel.Bar == F2PanelColor.Red || panel.Action == F2PanelAction.Off ? 0 : Math.Max(0, Math.Min(100, panel.BarPercent));
+        public static int ModulePercent(F2ModuleMiniPanelState panel) => panel.Bar == F2PanelColor.Red || panel.Action == F2PanelAction.RequiresRepair ? 0 : Math.Max(0, Math.Min(100, panel.BarPercent));
         public static int? Compute(double health, double maxHealth, IReadOnlyList<F2ModuleMiniPanelState> modulePanels)
         {
             if (modulePanels == null || modulePanels.Count == 0 || double.IsNaN(health) || double.IsInfinity(health) ||

@@ -67,7 +67,7 @@ namespace ALRALOR.Network.Input
     public readonly struct IntentFrame
     {
         public readonly ulong Sequence; public readonly long TimestampMs; public readonly float Thrust, StrafeX, StrafeY, YawInput; public readonly YawCommandKind YawKind; public readonly float YawHeadingRad; public readonly bool FlightAssist; public readonly float DeltaTime;
-        public IntentFrame(ulong seq, long timestampMs, float thrust, float strafeX, float strafeY, float yawInput, bool flightAssist, float deltaTime) : this(seq, timestampMs, thrust, strafeX, strafeY, yawInput, flightAssist, deltaTime, YawCommandKind.Rate, 0f) { }
+        public IntentFrame(ulong seq, long timestampMs, float thrust, float strafeX, float strafeY, float yawInput, bool flightAssist, float deltaTime) : this(seq, timestampMs, thrust, strafeX, strafeY, yawInput, flightAssist, deltaTime, YawCommandKind.TorqueFraction, 0f) { }
         public IntentFrame(ulong seq, long timestampMs, float thrust, float strafeX, float strafeY, float yawInput, bool flightAssist, float deltaTime, YawCommandKind yawKind, float yawHeadingRad) { Sequence=seq;TimestampMs=timestampMs;Thrust=thrust;StrafeX=strafeX;StrafeY=strafeY;YawInput=yawInput;FlightAssist=flightAssist;DeltaTime=deltaTime;YawKind=yawKind;YawHeadingRad=yawHeadingRad;}
     }
 }

@@ -15,6 +15,7 @@ namespace ALRALOR.Network.Personal
         ConnectingPublic = 2,
         EnteringGame = 3,
         Failed = 4,
+        Connected = 5,
     }
 
     public enum GameWorldMode

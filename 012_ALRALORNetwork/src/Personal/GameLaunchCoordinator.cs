@@ -370,6 +370,10 @@ namespace ALRALOR.Network.Personal
         {
             try
             {
+                // NetworkBootstrap takes the published endpoint in Awake, so it goes out before
+                // the gameplay scene loads.
+                publishedEndpoint = endpoint;
+                operations.PublishEndpoint(endpoint);
                 ChangeState(GameLaunchState.EnteringGame);
                 activeSceneHandoff = operations.BeginGameplaySceneHandoff(
                     gameplaySceneName);
@@ -1127,8 +1131,8 @@ namespace ALRALOR.Network.Personal
                 serverDirectory,
                 Path.Combine(stateDirectory, "world-state.json"),
                 parentProcessId,
-                ReadyTimeout: TimeSpan.FromSeconds(15),
-                HealthTimeout: TimeSpan.FromSeconds(15),
+                readyTimeout: TimeSpan.FromSeconds(15),
+                healthTimeout: TimeSpan.FromSeconds(15),
                 cancellationToken,
                 false);
         }
@@ -1164,6 +1168,9 @@ namespace ALRALOR.Network.Personal
                 throw new PlatformNotSupportedException(
                     $"Personal server has no macOS payload for {processArchitecture}.");
             }
+
+            if (platform == RuntimePlatform.LinuxPlayer || platform == RuntimePlatform.LinuxEditor)
+                return "linux-" + processArchitecture.ToString().ToLowerInvariant();
 
             throw new PlatformNotSupportedException(
                 $"Personal server is unavailable on {platform}.");

@@ -37,9 +37,9 @@ namespace ALRALOR.Network.Personal
                     controlVersion > 0 && sectorId > 0 &&
                     WorldObjectKey.TryParse(selectedKey, out key) &&
                     key.SectorId == sectorId && ((selectedKind == 1 &&
-                    key.Kind == WorldObjectKind.Contract) || (selectedKind == 2 &&
+                    key.Kind == WorldObjectKind.Gate) || (selectedKind == 2 &&
                     key.Kind == WorldObjectKind.Station) || (selectedKind == 3 &&
-                    key.Kind == WorldObjectKind.Wreck)) &&
+                    key.Kind == WorldObjectKind.Platform)) &&
                     !string.IsNullOrEmpty(routeBaseline);
             }
         }

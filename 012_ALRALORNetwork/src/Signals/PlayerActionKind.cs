@@ -33,5 +33,11 @@ namespace ALRALOR.Network.Signals
         /// Added after the other F2 kinds, so it breaks the numbering run.
         /// </summary>
         UndockComplete = 24,
+        /// <summary>Server stage frames of the scan, remediation, project-stall and restoration-decay
+        /// jobs; the action/event strip shows their reason code.</summary>
+        ScanStageFrame = 25,
+        RemediationStageFrame = 26,
+        ProjectStallCutoffFrame = 27,
+        RestorationDecayStageFrame = 28,
     }
 }

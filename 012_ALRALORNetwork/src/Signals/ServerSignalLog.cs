@@ -233,9 +233,9 @@ namespace ALRALOR.Network.Signals {
         static void ResetStatics() => shared = null;
 
         public void Publish(PlayerActionEvent evt) {
-            // Unknown is dropped before any handler runs, so a default-initialised event never
+            // None is dropped before any handler runs, so a default-initialised event never
             // reaches the journal.
-            if (evt.Kind == PlayerActionKind.Unknown) {
+            if (evt.Kind == PlayerActionKind.None) {
                 return;
             }
 

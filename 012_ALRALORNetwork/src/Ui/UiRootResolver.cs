@@ -61,12 +61,12 @@ namespace ALRALOR.Network.Ui
     {
         public static UiRootPlan Resolve(UiRootRequest request)
         {
-            // The Login phase ignores the game menu, the Open Space and Fleet flags; a child
+            // The MainMenu phase ignores the game menu, the Open Space and Fleet flags; a child
             // screen there means the settings modal.
-            if (request.Phase == UiShellPhase.Login)
+            if (request.Phase == UiShellPhase.MainMenu)
             {
                 return new UiRootPlan(
-                    request.ChildScreenOpen ? MenuScreenKind.ModalSettings : MenuScreenKind.Login,
+                    request.ChildScreenOpen ? MenuScreenKind.Child : MenuScreenKind.Main,
                     WorldRootKind.None);
             }
 
@@ -74,7 +74,7 @@ namespace ALRALOR.Network.Ui
             // otherwise the flight HUD is used.
             var world = UiModeResolver.Resolve(request.Location) == UiMode.Station
                 ? WorldRootKind.StationShell
-                : request.OpenSpaceOpen && request.Location == LocationState.Flight
+                : request.OpenSpaceOpen && request.Location == LocationState.InFlight
                     ? WorldRootKind.OpenSpaceShell
                     : WorldRootKind.FlightHud;
             // A held Fleet commit keeps a shell resident: the station shell when docked,
@@ -89,7 +89,7 @@ namespace ALRALOR.Network.Ui
                 return new UiRootPlan(MenuScreenKind.None, world, contracts);
 
             return new UiRootPlan(
-                request.ChildScreenOpen ? MenuScreenKind.ModalSettings : MenuScreenKind.GameMenu,
+                request.ChildScreenOpen ? MenuScreenKind.Child : MenuScreenKind.GameMenu,
                 world, contracts);
         }
     }

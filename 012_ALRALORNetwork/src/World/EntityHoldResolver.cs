@@ -1,4 +1,3 @@
-using ALRALOR.Shared.Transport;
 
 namespace ALRALOR.Network.World
 {

@@ -16,7 +16,7 @@ namespace ALRALOR.Network.World
         {
             // A failed gate without a known destination sector, or one that is active, does not
             // pulse.
-            return condition == GateCondition.Failed
+            return condition == GateCondition.wrecked
                 && !isActive
                 && destinationSectorId > 0;
         }

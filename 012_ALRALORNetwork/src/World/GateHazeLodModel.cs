@@ -59,12 +59,12 @@ namespace ALRALOR.Network.World
         }
 
         /// <summary>
-        /// 0.28.1: эмиссия дымки разрешена только для ворот в состоянии Ready или Warming.
+        /// 0.28.1: эмиссия дымки разрешена только для ворот в состоянии Lit или Warming.
         /// </summary>
         public static bool EmissionAllowed(GateSemaphoreState state)
         {
             // Every other semaphore state blocks emission whatever the LOD.
-            return state == GateSemaphoreState.Ready || state == GateSemaphoreState.Warming;
+            return state == GateSemaphoreState.Lit || state == GateSemaphoreState.Warming;
         }
 
         /// <summary>Множитель интенсивности по режиму LOD.</summary>

@@ -168,7 +168,7 @@ namespace ALRALOR.Network.World
         private static bool Working(JumpGateSnapshot gate)
         {
             return gate.IsActive && gate.Condition ==
-                   ALRALOR.Shared.Config.GateCondition.Working;
+                   ALRALOR.Shared.Config.GateCondition.operational;
         }
 
         private static string ObjectName(PlayerSessionStore session,

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using ALRALOR.Shared;
 using ALRALOR.Shared.Math;
-using ALRALOR.Shared.SectorTypes;
+using Vector2 = UnityEngine.Vector2;
 using UnityEngine;
 
 namespace ALRALOR.Network.World

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 
-using ALRALOR.Shared.Entities;                    // SectorPreviewStore
-using ALRALOR.Shared.SectorTypes;                 // JumpGateSnapshot
 using UnityEngine;
 
 namespace ALRALOR.Network.World
@@ -71,7 +69,7 @@ namespace ALRALOR.Network.World
                 cameraPosition, cameraRotation,
                 context.SrcGatePlanePos, context.SrcGateRotationDeg,
                 context.DstGatePlanePos, context.DstGateRotationDeg,
-                deltaZ: 0f,
+                previewWorldOffsetY: 0f,
                 out newPosition, out newRotation))
             {
                 return false;

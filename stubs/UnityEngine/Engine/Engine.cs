@@ -227,7 +227,7 @@ namespace UnityEngine
                 if (!includeInactive && !go.activeInHierarchy) continue;
                 if (go is T tg) yield return tg;
                 foreach (var c in go.m_Components.ToArray())
-                    if (c is T t && !c.m_Destroyed && (includeInactive || !(c is Behaviour b) || b.enabled)) yield return t;
+                    if (c is T t && !c.m_Destroyed) yield return t;
             }
         }
 

@@ -9,7 +9,9 @@
 //      - TextAsset: any file, its bytes (text = UTF-8);
 //      - Shader: A/B.shader, named by its `Shader "Name"` line;
 //      - InputActionAsset: A/B.inputactions (Unity's JSON form);
-//      - Texture2D: A/B.png (size from the header); AudioClip: A/B.wav/.ogg/.mp3 (WAV length from the header);
+//      - Texture2D/Sprite: A/B.png (size from the header; .jpg/.tga/.exr give 1x1); Cubemap: A/B.exr; Font: A/B.ttf;
+//      - Material: A/B.mat holding {"shader": "Shader/Name"}; ShaderVariantCollection: A/B.shadervariants;
+//      - AudioClip: A/B.wav/.ogg/.mp3 (WAV length from the header);
 //      - types other parts register with Resources.RegisterLoader (e.g. InputActionAsset from .inputactions,
 //        VisualTreeAsset from .uxml).
 // Loaded assets are cached: the same path and type give the same object until UnloadAsset.
@@ -94,15 +96,30 @@ namespace UnityEngine
                 var m = Regex.Match(File.ReadAllText(f), "Shader\\s+\"([^\"]+)\"");
                 return Shader.Find(m.Success ? m.Groups[1].Value : file);
             }
-            if (type == typeof(Texture2D) || type == typeof(Texture))
+            if (type == typeof(Texture2D) || type == typeof(Texture) || type == typeof(Sprite))
             {
-                var f = Find(".png");
+                var f = Find(".png", ".jpg", ".tga", ".exr");
                 if (f == null) return null;
                 var b = File.ReadAllBytes(f);
-                int w = b.Length > 24 ? (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19] : 1;
-                int h = b.Length > 24 ? (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23] : 1;
-                return new Texture2D(w, h) { name = file };
+                bool png = f.EndsWith(".png", StringComparison.OrdinalIgnoreCase) && b.Length > 24;
+                int w = png ? (b[16] << 24) | (b[17] << 16) | (b[18] << 8) | b[19] : 1;
+                int h = png ? (b[20] << 24) | (b[21] << 16) | (b[22] << 8) | b[23] : 1;
+                var tex = new Texture2D(w, h) { name = file };
+                return type == typeof(Sprite) ? Sprite.Create(tex, new Rect(0, 0, w, h), new Vector2(0.5f, 0.5f)) : tex;
             }
+            if (type == typeof(Cubemap))
+                return Find(".exr", ".png", ".cubemap") is string cf ? new Cubemap(1, TextureFormat.RGBAHalf, false) { name = file } : null;
+            if (type == typeof(Material))
+            {
+                var f = Find(".mat");
+                if (f == null) return null;
+                var m = Regex.Match(File.ReadAllText(f), "\"shader\"\\s*:\\s*\"([^\"]+)\"");
+                return new Material(Shader.Find(m.Success ? m.Groups[1].Value : "Universal Render Pipeline/Unlit")) { name = file };
+            }
+            if (type == typeof(Font))
+                return Find(".ttf", ".otf") != null ? new Font(file) : null;
+            if (type == typeof(ShaderVariantCollection))
+                return Find(".shadervariants") is string sv ? new ShaderVariantCollection { name = file, shaderCount = Regex.Matches(File.ReadAllText(sv), "shader:").Count } : null;
             if (type == typeof(AudioClip))
             {
                 var f = Find(".wav", ".ogg", ".mp3");

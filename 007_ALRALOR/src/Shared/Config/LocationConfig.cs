@@ -121,10 +121,12 @@ namespace ALRALOR.Shared.Config
         public float MedianSpeed_mps { get; set; }
         public float MaxSpeed_mps { get; set; } = 5f;
         public List<AsteroidClusterConfig> Clusters { get; set; }
+        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
         public List<AsteroidPopulationConfig> Populations { get; set; }
         /// <summary>
         /// Nullable: null means the content file names no surface.
         /// </summary>
+        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
         public AsteroidSurface? Surface { get; set; }
     }
 

@@ -22,6 +22,7 @@ namespace ALRALOR.Shared.Config
         /// Unlike the arrays above this defaults to null, so readers must allow for a missing
         /// array.
         /// </summary>
+        [System.Text.Json.Serialization.JsonIgnore(Condition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)]
         public ResourceAreaZoneConfig[] ResourceAreaZones { get; set; }
         public AbandonedPlatformData Platform { get; set; }
         public SectorEnvironmentConfig Environment { get; set; }

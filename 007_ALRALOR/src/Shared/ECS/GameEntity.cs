@@ -702,7 +702,7 @@ namespace ALRALOR.Shared.ECS
             double deadlineGameTimeS,
             double acceptedAtGameTimeS,
             string level,
-            bool isFtueStarter)
+            bool isFtueStarter = false)
         {
             var comp = CreateComponent<ActiveContractComponent>(21);
             comp.ContractId = contractId;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Globalization;
 using ALRALOR.Network.F2;
 using ALRALOR.Shared.Proto;
@@ -222,17 +224,17 @@ public static class StationShellViewModel
             stationNote: input.IsOpenSpace && hasData ? "no station in range" : Placeholder,
             shipName: shipName,
             shipNote: shipNote,
-            fuel: input.F2 is { State: not F2ReadoutState.Unavailable }
+            fuel: input.F2 is { State: not F2ReadoutState.Legacy }
                 ? (input.F2.State == F2ReadoutState.Ready
                     ? F2ShipReadoutModel.Percent(input.F2.FuelFraction)
                     : Placeholder)
                 : (hasData ? FuelPlaceholder : Placeholder),
-            charge: input.F2 is { State: not F2ReadoutState.Unavailable }
+            charge: input.F2 is { State: not F2ReadoutState.Legacy }
                 ? (input.F2.State == F2ReadoutState.Ready
                     ? F2ShipReadoutModel.Percent(input.F2.EnergyFraction)
                     : Placeholder)
                 : (hasData ? ChargePlaceholder : Placeholder),
-            integrity: input.F2 is { State: not F2ReadoutState.Unavailable }
+            integrity: input.F2 is { State: not F2ReadoutState.Legacy }
                 ? (input.Integrity.HasValue
                     ? input.Integrity.Value.ToString() + "%"
                     : Placeholder)
@@ -256,7 +258,7 @@ public static class StationShellViewModel
             // Fuel/charge and repair follow the live service availability
             // once the F2 readout is available; other sections use the
             // catalog's static availability.
-            var serviceDriven = input.F2 is { State: not F2ReadoutState.Unavailable }
+            var serviceDriven = input.F2 is { State: not F2ReadoutState.Legacy }
                 && (d.Key == StationSectionKey.FuelCharge || d.Key == StationSectionKey.Repair);
             // The last argument tells the catalog whether the player is docked.
             var available = serviceDriven

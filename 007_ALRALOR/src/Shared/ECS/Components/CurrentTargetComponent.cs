@@ -8,7 +8,5 @@ namespace ALRALOR.Shared.ECS.Components
         public TargetKind Kind;
         public int ProjectId;
         public uint ContractId;
-        /// <summary>Station of a TargetKind.Station target.</summary>
-        public StationAddress Station;
     }
 }

@@ -16,7 +16,6 @@ namespace ALRALOR.Shared.ECS.Components
         None = 1,
         Project = 2,
         Contract = 3,
-        Station = 4,
     }
 
     /// <summary>Specialization of a station (serialized by name).</summary>

@@ -20,7 +20,7 @@ namespace ALRALOR.Shared.ECS.Components
         public RestorationProjectEntry(
             int projectId,
             string logicalObjectId,
-            IReadOnlyDictionary<string, string> nameByLocale,
+            Dictionary<string, string> nameByLocale,
             RestorationObjectKind objectKind,
             int sectorId,
             List<RestorationRequirementEntry> requirements,
@@ -39,7 +39,7 @@ namespace ALRALOR.Shared.ECS.Components
 
         public int ProjectId { get; }
         public string LogicalObjectId { get; }
-        public IReadOnlyDictionary<string, string> NameByLocale { get; }
+        public Dictionary<string, string> NameByLocale { get; }
         public RestorationObjectKind ObjectKind { get; }
         public int SectorId { get; }
         public List<RestorationRequirementEntry> Requirements { get; }
@@ -76,7 +76,14 @@ namespace ALRALOR.Shared.ECS.Components
 
         public string ResourceId { get; }
         public long Required { get; }
-        public long Contributed { get; set; }
+        /// <summary>Stored clamped to [0, Required]: an overpayment or a refund below zero is never kept.</summary>
+        public long Contributed
+        {
+            get => _contributed;
+            set => _contributed = System.Math.Clamp(value, 0L, System.Math.Max(0L, Required));
+        }
+
+        private long _contributed;
         public bool AvailableInDemo { get; }
     }
 }

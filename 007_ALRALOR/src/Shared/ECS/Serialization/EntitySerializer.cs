@@ -1,5 +1,7 @@
 using System;
 using ALRALOR.Shared.Config;
+using ALRALOR.Shared.ECS.Components;
+using ALRALOR.Shared.Paint;
 using ALRALOR.Shared.Physics;
 using ALRALOR.Shared.Proto;
 
@@ -119,7 +121,8 @@ namespace ALRALOR.Shared.ECS.Serialization
                 MaxAsteroidsPerSnapshot = config.MaxAsteroidsPerSnapshot,
                 MtuTargetBytes = config.MtuTargetBytes,
             };
-            if (config.AsteroidField is { } field)
+            // The canonical population profile (populations) is never published to the client.
+            if (config.AsteroidField is { } field && field.Populations == null)
                 wire.AsteroidField = new AsteroidFieldConfigProto
                 {
                     Count = field.Count,
@@ -191,6 +194,147 @@ namespace ALRALOR.Shared.ECS.Serialization
             if (angle <= -MathF.PI) angle += 2f * MathF.PI;
             if (angle > MathF.PI) angle -= 2f * MathF.PI;
             return angle;
+        }
+
+        /// <summary>Фасад <see cref="PlayerSessionSerializer.CreatePlayerSessionSnapshot"/>.</summary>
+        public static PlayerSessionSnapshotProto CreatePlayerSessionSnapshot(
+            GameEntity player,
+            WorldDirectoryProto inventory = null,
+            LivingPaintShipState ship = null,
+            Func<StationAddress, ContractRouteHint?> activeContract = null,
+            F2GameAdapterOptions availableContracts = null,
+            long faultGeneration = 0L,
+            InsurancePreviewProto insurance = null)
+            => PlayerSessionSerializer.CreatePlayerSessionSnapshot(
+                player, inventory, ship, activeContract, availableContracts, faultGeneration, insurance);
+
+        /// <summary>Биты <see cref="EntityDeltaProto.ChangedMask"/>.</summary>
+        public static class ChangeMask
+        {
+            public const uint Position = 1u << 0;
+            public const uint Rotation = 1u << 1;
+            public const uint Velocity = 1u << 2;
+            public const uint AngularVelocity = 1u << 3;
+            public const uint Health = 1u << 4;
+            public const uint ControlState = 1u << 5;
+            public const uint ErrState = 1u << 6;
+            public const uint TurnDir = 1u << 7;
+            public const uint LastProcessedSequence = 1u << 8;
+        }
+
+        /// <summary>
+        /// Delta of one entity between two snapshots; null when nothing changed. The control state is
+        /// compared as a whole message, so a switch of the yaw oneof branch counts even with equal payloads.
+        /// </summary>
+        public static EntityDeltaProto ComputeEntityDelta(EntitySnapshotProto previous, EntitySnapshotProto current)
+        {
+            ArgumentNullException.ThrowIfNull(current);
+            previous ??= new EntitySnapshotProto();
+            var delta = new EntityDeltaProto { EntityId = current.EntityId };
+            uint mask = 0;
+            if (!Equals(previous.Transform?.Position, current.Transform?.Position))
+            { mask |= ChangeMask.Position; delta.Position = current.Transform?.Position?.Clone() ?? new Vector2Proto(); }
+            if ((previous.Transform?.Rotation ?? 0f) != (current.Transform?.Rotation ?? 0f))
+            { mask |= ChangeMask.Rotation; delta.Rotation = current.Transform?.Rotation ?? 0f; }
+            if (!Equals(previous.Velocity?.Linear, current.Velocity?.Linear))
+            { mask |= ChangeMask.Velocity; delta.Velocity = current.Velocity?.Linear?.Clone() ?? new Vector2Proto(); }
+            if ((previous.Velocity?.Angular ?? 0f) != (current.Velocity?.Angular ?? 0f))
+            { mask |= ChangeMask.AngularVelocity; delta.AngularVelocity = current.Velocity?.Angular ?? 0f; }
+            if ((previous.Health?.CurrentHp ?? 0f) != (current.Health?.CurrentHp ?? 0f))
+            { mask |= ChangeMask.Health; delta.Health = current.Health?.CurrentHp ?? 0f; }
+            if (!Equals(previous.ControlState, current.ControlState))
+            { mask |= ChangeMask.ControlState; delta.ControlState = current.ControlState?.Clone() ?? new ControlStateProto(); }
+            if (!Equals(previous.ErrState, current.ErrState))
+            { mask |= ChangeMask.ErrState; delta.ErrState = current.ErrState?.Clone() ?? new CollisionStunProto(); }
+            if (previous.TurnDir != current.TurnDir)
+            { mask |= ChangeMask.TurnDir; delta.TurnDir = current.TurnDir; }
+            if (previous.LastProcessedSequence != current.LastProcessedSequence)
+            { mask |= ChangeMask.LastProcessedSequence; delta.LastProcessedSequence = current.LastProcessedSequence; }
+            if (mask == 0) return null;
+            delta.ChangedMask = mask;
+            return delta;
+        }
+
+        /// <summary>
+        /// Full world snapshot: every entity that can be sent (has a transform, is neither an
+        /// asteroid nor stationary) and every asteroid.
+        /// </summary>
+        public static WorldSnapshotProto CreateWorldSnapshot(GameContext context, ulong tick, ulong lastProcessedCommandSeq, float cPrime)
+        {
+            ArgumentNullException.ThrowIfNull(context);
+            var snapshot = new WorldSnapshotProto { Tick = tick, SpeedOfLightMps = cPrime };
+            foreach (var entity in context.GetEntities())
+            {
+                if (entity.hasAsteroid) snapshot.Asteroids.Add(ToAsteroidProto(entity));
+                else if (CanBeSent(entity)) snapshot.Entities.Add(ToSnapshot(entity, lastProcessedCommandSeq));
+            }
+            return snapshot;
+        }
+
+        public static WorldSnapshotProto CreateWorldSnapshot(GameContext context, ulong tick, ulong lastProcessedCommandSeq, LocationConfig config)
+        {
+            ArgumentNullException.ThrowIfNull(config);
+            return CreateWorldSnapshot(context, tick, lastProcessedCommandSeq, config.CPrime_mps);
+        }
+
+        /// <summary>
+        /// Snapshot for one viewer: every sendable entity, plus the asteroids within the view radius
+        /// of <paramref name="origin"/>, nearest first, at most <paramref name="maxAsteroids"/>
+        /// (negative: the location's cap). Configs are not attached.
+        /// </summary>
+        public static WorldSnapshotProto CreateFilteredSnapshot(GameContext context, ulong clientAck, ulong snapshotTick,
+            LocationConfig location, ALRALOR.Shared.Math.Vector2 origin, Func<int, ulong> lastProcessedSequence = null, int maxAsteroids = -1)
+        {
+            ArgumentNullException.ThrowIfNull(context);
+            ArgumentNullException.ThrowIfNull(location);
+            var snapshot = new WorldSnapshotProto { Tick = snapshotTick, SpeedOfLightMps = location.CPrime_mps };
+            float viewSquared = location.ViewRadius_m * location.ViewRadius_m;
+            var rocks = new System.Collections.Generic.List<(GameEntity Entity, float DistanceSquared)>();
+            foreach (var entity in context.GetEntities())
+            {
+                if (entity.hasAsteroid)
+                {
+                    if (!entity.hasTransform2D) continue;
+                    float d = DistanceSquared(origin, entity.transform2D.Position, location);
+                    if (d <= viewSquared) rocks.Add((entity, d));
+                }
+                else if (CanBeSent(entity))
+                    snapshot.Entities.Add(ToSnapshot(entity, lastProcessedSequence?.Invoke(entity.creationIndex) ?? 0UL));
+            }
+            int cap = maxAsteroids < 0 ? location.MaxAsteroidsPerSnapshot : maxAsteroids;
+            foreach (var rock in System.Linq.Enumerable.Take(System.Linq.Enumerable.OrderBy(rocks, r => r.DistanceSquared), cap))
+                snapshot.Asteroids.Add(ToAsteroidProto(rock.Entity));
+            return snapshot;
+        }
+
+        /// <summary>Клиентское сообщение ввода из одного кадра.</summary>
+        public static ClientMessageProto CreatePlayerInputMessage(uint clientId, ulong sequenceNumber, ulong timestampMs, ControlStateProto control, bool flightAssist)
+        {
+            var input = new PlayerInputProto { ClientId = clientId };
+            input.Inputs.Add(new InputFrameProto
+            {
+                SequenceNumber = sequenceNumber,
+                TimestampMs = timestampMs,
+                ControlState = control ?? new ControlStateProto(),
+                FlightAssist = flightAssist,
+            });
+            return new ClientMessageProto { PlayerInput = input };
+        }
+
+        private static bool CanBeSent(GameEntity entity) => entity.hasTransform2D && !entity.hasAsteroid && !entity.hasStationary;
+
+        private static float DistanceSquared(ALRALOR.Shared.Math.Vector2 from, ALRALOR.Shared.Math.Vector2 to, LocationConfig location)
+        {
+            float dx = to.X - from.X, dy = to.Y - from.Y;
+            if (location.IsToroidal)
+            {
+                // Toroidal sectors wrap: the shorter way round on each axis.
+                float w = location.WorldWidth_m, h = location.WorldHeight_m;
+                dx = MathF.Abs(dx); dy = MathF.Abs(dy);
+                if (w > 0f && dx > w / 2f) dx = w - dx;
+                if (h > 0f && dy > h / 2f) dy = h - dy;
+            }
+            return dx * dx + dy * dy;
         }
 
         private static Vector2Proto ToProto(ALRALOR.Shared.Math.Vector2 value) => new() { X = value.X, Y = value.Y };

@@ -46,7 +46,7 @@ namespace ALRALOR.Shared.ECS.Systems
         }
 
         /// <returns>true, если в этот вызов был реально отправлен PlayerSessionSnapshot.</returns>
-        public bool EmitForPlayer(GameEntity player, double serverNowMs)
+        public bool EmitForPlayer(GameEntity player, double serverNowMs = 0)
         {
             if (player is null) return false;
             if (!player.hasPlayerOwned) return false;

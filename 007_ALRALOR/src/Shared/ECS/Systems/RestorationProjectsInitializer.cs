@@ -87,7 +87,7 @@ namespace ALRALOR.Shared.ECS.Systems
             return new RestorationProjectEntry(
                 projectId: source.ProjectId,
                 logicalObjectId: source.LogicalObjectId,
-                nameByLocale: source.NameByLocale,
+                nameByLocale: new Dictionary<string, string>(source.NameByLocale),
                 objectKind: source.ObjectKind,
                 sectorId: source.SectorId,
                 requirements: requirements,

@@ -32,7 +32,7 @@ namespace ALRALOR.Shared.ECS.Systems
             GameEntity playerEntity,
             string pilotName,
             ShipConfig ship,
-            double serverNowMs)
+            double serverNowMs = 0)
         {
             // A wallet marks an existing session: reconnect keeps balances, cargo and identity and
             // only refreshes zones.

@@ -30,7 +30,7 @@ namespace ALRALOR.Shared.ECS.Systems
         private readonly Dictionary<(int, int), List<GameEntity>> _asteroidGrid = new();
         private readonly Dictionary<(int, int), List<GameEntity>> _shipGrid = new();
 
-        public SpawnProtectionSystem(GameContext context, float deltaTime, float worldWidth, float worldHeight, bool useToroidal)
+        public SpawnProtectionSystem(GameContext context, float deltaTime, float worldWidth, float worldHeight, bool useToroidal = false)
         {
             _context = context;
             _deltaTime = deltaTime;

@@ -325,7 +325,7 @@ namespace ALRALOR.Shared.Tests.ECS
             var position = new Vector2(station.stationConfig.Position.X + distance,
                 station.stationConfig.Position.Y);
             var player = EntityFactory.CreateShip(_context, pony, position, 0f, clientId: 1);
-            _session.OnConnectionAccepted(player, "Pony Pilot", pony, authoritativeTimeMs: T0);
+            _session.OnConnectionAccepted(player, "Pony Pilot", pony, serverNowMs: T0);
             _proximity.Execute();
 
             new CollisionSystem(_context, coefficientOfRestitution: 0.5f).Execute();
@@ -393,7 +393,7 @@ namespace ALRALOR.Shared.Tests.ECS
                 station.stationConfig.Position.Y);
             var player = EntityFactory.CreateShip(_context, pony, position, 0f, clientId: 1);
             _session.OnConnectionAccepted(player, "Tangent Pony Pilot", pony,
-                authoritativeTimeMs: T0);
+                serverNowMs: T0);
             _proximity.Execute();
 
             new CollisionSystem(

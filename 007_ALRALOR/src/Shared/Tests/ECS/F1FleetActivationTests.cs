@@ -140,7 +140,7 @@ public sealed class F1FleetActivationTests
             // Ticking before the switch advances the clock in the departing world; ticking again
             // after it at the same time must add nothing.
             new ContractLifecycleSystem(current == 1 ? _a.Context : _b.Context,
-                errorSink: new SilentErrors()).Tick(now);
+                new SectorAddressResolver(current == 1 ? _a.Context : _b.Context), new SilentErrors()).Tick(now);
             active = switcher.Switch(active,
                 current,
                 step == 0 ? "session:one:18" : primary,
@@ -149,7 +149,7 @@ public sealed class F1FleetActivationTests
             // second switch always returns to sector 1.
             current = step == 0 && crossSector ? 2 : 1;
             new ContractLifecycleSystem(current == 1 ? _a.Context : _b.Context,
-                errorSink: new SilentErrors()).Tick(now);
+                new SectorAddressResolver(current == 1 ? _a.Context : _b.Context), new SilentErrors()).Tick(now);
 
             Assert.Multiple(() =>
             {

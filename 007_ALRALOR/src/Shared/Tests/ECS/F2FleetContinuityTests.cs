@@ -65,8 +65,8 @@ public sealed class F2FleetContinuityTests
         FixedShipPresetLoader.LoadFromFile(System.IO.Path.Combine(AppContext.BaseDirectory, "configs", "ship-presets", "f1.json"));
         _store = new F2ShipRuntimeStore();
         var options = F2GameAdapterTests.Options(_store);
-        _a = new GameWorld(GalaxyTestFixtures.TwinSector(1, 2, 1), options: options);
-        _b = new GameWorld(GalaxyTestFixtures.TwinSector(2, 1, 1), options: options);
+        _a = new GameWorld(GalaxyTestFixtures.TwinSector(1, 2, 1), f2Adapter: options);
+        _b = new GameWorld(GalaxyTestFixtures.TwinSector(2, 1, 1), f2Adapter: options);
         _pilot = _a.CreatePlayerEntity(1);
         new SessionLifecycleSystem(_a.Context).OnConnectionAccepted(_pilot, "Pilot", _pilot.shipConfig.Config, 1000);
         _pilot.AddOwnedFleet(OwnedFleetData.Starter(Session));

@@ -77,7 +77,7 @@ namespace ALRALOR.Shared.Tests.ECS
 
         internal static GameWorld World(F2GameAdapterOptions options, float dt = Dt) =>
             new(new LocationConfig { CPrime_mps = CPrime }, dt,
-                adapterOptions: options);
+                f2Adapter: options);
 
         internal static GameEntity Ship(GameWorld world, Vector2 position,
                                         int playerId = 1, ShipConfig config = null)
@@ -165,7 +165,7 @@ namespace ALRALOR.Shared.Tests.ECS
             LocationConfig location = WorldContentTestData.LoadLocation("mvp0.json");
             location.BoundaryMode = BoundaryMode.Hard;
             location.AsteroidField = null;
-            GameWorld world = new(location, Dt, adapterOptions: Options(store));
+            GameWorld world = new(location, Dt, f2Adapter: Options(store));
             try
             {
                 GameEntity ship = Ship(world, Vector2.Zero);

@@ -228,7 +228,7 @@ internal static class F2RealProfileIssue
         string requestedMode = "Normal",
         float cPrime = CPrime) => new(
         new LocationConfig { CPrime_mps = cPrime, WorldWidth_m = 1_000_000f, WorldHeight_m = 1_000_000f },
-        adapter: new F2GameAdapterOptions(store, environment, requestedMode, profileUse: F2ProfileUse.Qualification));
+        f2Adapter: new F2GameAdapterOptions(store, environment, requestedMode, profileUse: F2ProfileUse.Qualification));
 
     internal static Issued Issue(
         GameWorld world,

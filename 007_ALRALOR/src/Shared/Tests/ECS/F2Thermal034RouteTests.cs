@@ -29,7 +29,7 @@ public sealed class F2Thermal034RouteTests
     static F2ShipProfileCatalog Catalog() => F2ShipProfileLoader.LoadFromDirectory(F2Thermal034PortTests.DirectoryPath);
     static GameWorld World(F2ShipRuntimeStore store, F2ShipProfileCatalog catalog) => new(
         new() { WorldWidth_m=1_000_000, WorldHeight_m=1_000_000, CPrime_mps=5000 }, 1/30f, false,
-        completedRestorationObjects: F2GameAdapterOptions.FromCatalog(store, catalog, F2ProfileUse.Qualification,
+        f2Adapter: F2GameAdapterOptions.FromCatalog(store, catalog, F2ProfileUse.Qualification,
             new(){ temperatureK=3 }, "Normal", DescriptorSource()));
     static Func<F2FlightProfile, F2ShipDescriptorPackage> DescriptorSource() {
         var cache = new Dictionary<(string, string), F2ShipDescriptorPackage>();

@@ -5,6 +5,7 @@ using ALRALOR.Shared.ECS;
 
 namespace ALRALOR.Shared.Tests.ECS
 {
+    using Components = ALRALOR.Shared.ECS.Components;
     [TestFixture]
     public class IsInFtueComponentTests
     {

@@ -5,6 +5,7 @@ using ALRALOR.Shared.ECS.Components;
 
 namespace ALRALOR.Shared.Tests.ECS
 {
+    using Components = ALRALOR.Shared.ECS.Components;
     [TestFixture]
     public class LocationContextComponentTests
     {

@@ -122,11 +122,11 @@ public class SpawnProtectionTests
         // ship, so its 10 m body overlaps the hull at once.
         AsteroidFactory.CreateAsteroid(
             _context,
-            positionMeters: new Math.Vector2(config.Geometry.CollisionRadius_m, 0f),
-            velocityMps: new Math.Vector2(-10f, 0f),
-            radiusMeters: 10f,
-            densityKgM3: 2500f,
-            variantIndex: 0);
+            position: new Math.Vector2(config.Geometry.CollisionRadius_m, 0f),
+            velocity: new Math.Vector2(-10f, 0f),
+            radius_m: 10f,
+            density_kgm3: 2500f,
+            asteroidType: 0);
 
         // A long 0.5 s step makes sure contact is reached within this single Execute.
         float deltaTime = 0.5f;
@@ -188,11 +188,11 @@ public class SpawnProtectionTests
         // by 5 m along +X.
         AsteroidFactory.CreateAsteroid(
             _context,
-            positionMeters: new Math.Vector2(config.Geometry.CollisionRadius_m + asteroidRadius - 5f, 0f),
-            velocityMps: Math.Vector2.Zero,
-            radiusMeters: asteroidRadius,
-            densityKgM3: 2500f,
-            variantIndex: 0);
+            position: new Math.Vector2(config.Geometry.CollisionRadius_m + asteroidRadius - 5f, 0f),
+            velocity: Math.Vector2.Zero,
+            radius_m: asteroidRadius,
+            density_kgm3: 2500f,
+            asteroidType: 0);
 
         var initialPos = ship.transform2D.Position;
 
@@ -221,11 +221,11 @@ public class SpawnProtectionTests
         float asteroidRadius = 20f;
         AsteroidFactory.CreateAsteroid(
             _context,
-            positionMeters: new Math.Vector2(config.Geometry.CollisionRadius_m + asteroidRadius - 5f, 0f),
-            velocityMps: Math.Vector2.Zero,
-            radiusMeters: asteroidRadius,
-            densityKgM3: 2500f,
-            variantIndex: 0);
+            position: new Math.Vector2(config.Geometry.CollisionRadius_m + asteroidRadius - 5f, 0f),
+            velocity: Math.Vector2.Zero,
+            radius_m: asteroidRadius,
+            density_kgm3: 2500f,
+            asteroidType: 0);
 
         var system = new SpawnProtectionSystem(_context, 0.1f, 10000f, 10000f);
         system.Execute();
@@ -286,11 +286,11 @@ public class SpawnProtectionTests
 
         AsteroidFactory.CreateAsteroid(
             _context,
-            positionMeters: new Math.Vector2(config.Geometry.CollisionRadius_m + 5f, 0f),
-            velocityMps: new Math.Vector2(-20f, 0f),
-            radiusMeters: 10f,
-            densityKgM3: 2500f,
-            variantIndex: 0);
+            position: new Math.Vector2(config.Geometry.CollisionRadius_m + 5f, 0f),
+            velocity: new Math.Vector2(-20f, 0f),
+            radius_m: 10f,
+            density_kgm3: 2500f,
+            asteroidType: 0);
 
         var spawnProtection = new SpawnProtectionSystem(_context, 1.0f / 30.0f, 10000f, 10000f);
         var collision = new CollisionSystem(_context, 0.5f);

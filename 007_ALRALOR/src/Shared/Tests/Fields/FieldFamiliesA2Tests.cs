@@ -51,9 +51,9 @@ public sealed class FieldFamiliesA2Tests
                     new Vector2(-100, 0), new StripShape(100, 0, 40),
                     moving
                         ? new HarmonicTranslation(8, 8, 0, 0, 1, 0)
-                        : new StaticDrift(), windingSign: 10),
+                        : new StaticDrift(), edgeWidthM: 10),
                 new FieldInstance("f", "heat", Vector2.Zero, new CircleShape(100),
-                    new StaticDrift(), edgeStartQ0 .5)
+                    new StaticDrift(), edgeStartQ0: .5)
             ]
         };
         return section;

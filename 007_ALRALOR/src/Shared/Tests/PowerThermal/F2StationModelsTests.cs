@@ -253,7 +253,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal
 
             // The journal is built as if the first snapshot already set the baseline, the way it
             // would be after a reconnect.
-            F2TransitionJournal reconnected = new(firstSnapshotEstablishedBaseline: true);
+            F2TransitionJournal reconnected = new(requireReadout: true);
             ControlContextProto context = new() { SessionGeneration = "s", ShipInstanceId = "pony", Version = 1 };
             F2ShipDescriptorProto descriptor = F2HudReadoutTests.Descriptor();
             F2ShipReadout initial = State(1, 1), handback = State(2, .88);
@@ -262,9 +262,9 @@ namespace ALRALOR.Shared.Tests.PowerThermal
             // Only channel 0 maps to a module ordinal. The other three channels have none.
             int?[] ordinals = { 0, null, null, null };
             // The first commit only sets the producer's baseline, so draining yields nothing.
-            producer.Commit(1, initial, initial, new[] { 1.0, 1.0, 1.0, 1.0 }, ordinals, paused: true);
+            producer.Commit(1, initial, initial, new[] { 1.0, 1.0, 1.0, 1.0 }, ordinals, emit: true);
             Assert.That(producer.Drain(), Is.Empty);
-            producer.Commit(2, initial, handback, new[] { 1.0, 1.0, 1.0, 1.0 }, ordinals, paused: true);
+            producer.Commit(2, initial, handback, new[] { 1.0, 1.0, 1.0, 1.0 }, ordinals, emit: true);
             F2TransitionRecord[] producerRecords = producer.Drain();
             Assert.That(producerRecords.Length, Is.EqualTo(1));
             Assert.That(producerRecords[0].Kind, Is.EqualTo(F2TransitionKind.OutputChanged));
@@ -288,8 +288,8 @@ namespace ALRALOR.Shared.Tests.PowerThermal
             // the event publishes nothing.
             if (observed)
             {
-                reconnected.Advance(initial, descriptorPresent: true, descriptor);
-                reconnected.Advance(handback, descriptorPresent: true, descriptor);
+                reconnected.Advance(initial, isFresh: true, descriptor);
+                reconnected.Advance(handback, isFresh: true, descriptor);
             }
             reconnected.Accept(context, outputEvent, descriptor);
             if (observed)

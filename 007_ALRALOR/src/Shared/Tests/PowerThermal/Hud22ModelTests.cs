@@ -279,7 +279,7 @@ public class Hud22ModelTests
     {
         var d = F2HudReadoutTests.Descriptor();
         var ctx = new ControlContextProto { SessionGeneration = "s", ShipInstanceId = "ship", Version = 1 };
-        var journal = new F2TransitionJournal(ownFlight: true);
+        var journal = new F2TransitionJournal(requireReadout: true);
         journal.Bind(ctx);
         var panels = new[] { new F2ModuleMiniPanelState { BarPercent = 100 } };
         var readout = new F2ShipReadout { Tick = 100, Modules = panels,
@@ -317,7 +317,7 @@ public class Hud22ModelTests
     {
         var d = F2HudReadoutTests.Descriptor();
         var ctx = new ControlContextProto { SessionGeneration = "s", ShipInstanceId = "ship", Version = 1 };
-        var journal = new F2TransitionJournal(ownFlight: true);
+        var journal = new F2TransitionJournal(requireReadout: true);
         journal.Bind(ctx);
         var shown = new List<F2JournalEntry>();
         journal.Published += shown.Add;

@@ -78,9 +78,9 @@ public sealed class AuroraStarterParcelTests
             _udp,
             _connections,
             _processor,
-            mainLoopTargetHz: 30f,
-            networkSendRateHz: 30f,
-            worldManager: _worlds);
+            sendRate: 30f,
+            physicsRate: 30f,
+            manager: _worlds);
     }
 
     [TearDown]

@@ -157,7 +157,7 @@ namespace ALRALOR.Shared.Tests.Server
                 null, null, _personal, false, null, null, null,
                 _personal, true, null, null);
             _loop = new NetworkGameLoop(NullLogger<NetworkGameLoop>.Instance, _manager.StartWorld,
-                _udp, _cm, _processor, serverTickRate: 30f, sectorTickRate: 30f, worldManager: _manager);
+                _udp, _cm, _processor, sendRate: 30f, physicsRate: 30f, manager: _manager);
         }
 
         /// <summary>

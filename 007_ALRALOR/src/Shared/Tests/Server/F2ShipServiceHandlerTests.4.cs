@@ -62,8 +62,8 @@ namespace ALRALOR.Shared.Tests.Server
                 ServerMessageProto.Parser.ParseFrom(bytes), endpoint));
             _cm = new(NullLogger<ConnectionManager>.Instance);
             _manager = new(GalaxyTestFixtures.TwinManifest(),
-                GalaxyTestFixtures.TwinSectorConfigs(), 1f / 30f, speedUpMassSpeed: false,
-                initialSimulationClock: new SimulationClock(initialTick), f2Runtime: adapterOptions);
+                GalaxyTestFixtures.TwinSectorConfigs(), 1f / 30f, enableCollisions: false,
+                clock: new SimulationClock(initialTick), f2Adapter: adapterOptions);
             _personal = personal ? new() : null;
             _processor = new(NullLogger<MessageProcessor>.Instance, _cm, _manager.StartWorld, _udp, false, 4096,
                 _manager, false, personal, null, null, personal ? () =>
@@ -117,7 +117,7 @@ namespace ALRALOR.Shared.Tests.Server
             Assert.That(_personal.Fleet.Ship(FlyingPony).Health,
                 Is.EqualTo(ship.health.Max_HP));
             var sessionSnapshot = PlayerSessionSerializer.CreatePlayerSessionSnapshot(
-                ship, runtimeOptions: options);
+                ship, availableContracts: options);
             var fleetShip = sessionSnapshot.Fleet.Single(x => x.ShipInstanceId == FlyingPony);
             // The session snapshot must carry MaxHealth because the UI divides by it to get the
             // hull percent.

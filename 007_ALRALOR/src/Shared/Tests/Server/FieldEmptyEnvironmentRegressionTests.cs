@@ -30,8 +30,8 @@ namespace ALRALOR.Shared.Tests.Server
             // equality checks below would prove nothing.
             Assert.That(visible.Sector!.Environment!.Instances, Has.Length.EqualTo(1));
             hidden.Sector!.Environment = null; // same committed bytes, the runtime-owned exclusion
-            var leftWorld = new ALRALOR.Shared.ECS.GameWorld(hidden, 1f / 30f, false, completedRestorationObjects: F2GameAdapterTests.Options(left));
-            var rightWorld = new ALRALOR.Shared.ECS.GameWorld(visible, 1f / 30f, false, completedRestorationObjects: F2GameAdapterTests.Options(right));
+            var leftWorld = new ALRALOR.Shared.ECS.GameWorld(hidden, 1f / 30f, false, f2Adapter: F2GameAdapterTests.Options(left));
+            var rightWorld = new ALRALOR.Shared.ECS.GameWorld(visible, 1f / 30f, false, f2Adapter: F2GameAdapterTests.Options(right));
             try
             {
                 var leftShip = F2GameAdapterTests.Ship(leftWorld, new ALRALOR.Shared.Math.Vector2(radius, 0), 1);
@@ -94,8 +94,8 @@ namespace ALRALOR.Shared.Tests.Server
             // environment and whose definitions and instances are empty. It must behave exactly
             // like the left side, which has no section at all.
             var rightConfig = new ALRALOR.Shared.Config.LocationConfig { Sector = new ALRALOR.Shared.Config.SectorConfigData { Environment = new ALRALOR.Shared.Config.SectorEnvironmentConfig { Base = rightOptions.Environment, Definitions = System.Array.Empty<RuntimeField.FieldDefinition>(), Instances = System.Array.Empty<RuntimeField.FieldInstance>() } } };
-            var left030 = new ALRALOR.Shared.ECS.GameWorld(leftConfig, 1f / 30f, false, completedRestorationObjects: leftOptions);
-            var right030 = new ALRALOR.Shared.ECS.GameWorld(rightConfig, 1f / 30f, false, completedRestorationObjects: rightOptions);
+            var left030 = new ALRALOR.Shared.ECS.GameWorld(leftConfig, 1f / 30f, false, f2Adapter: leftOptions);
+            var right030 = new ALRALOR.Shared.ECS.GameWorld(rightConfig, 1f / 30f, false, f2Adapter: rightOptions);
             try
             {
                 var leftShip = F2GameAdapterTests.Ship(left030, Vector2.Zero);
@@ -221,7 +221,7 @@ namespace ALRALOR.Shared.Tests.Server
                 F2GameAdapterTests.Seed(store);
                 var before = System.Text.Json.JsonSerializer.Serialize(store.Snapshot(F2GameAdapterTests.KeyA));
                 var error = Assert.Throws<RuntimeField.FieldValidationException>(
-                    () => new ALRALOR.Shared.ECS.GameWorld(config, 1f / 30f, enableCollisions: true, completedRestorationObjects: F2GameAdapterTests.Options(store)));
+                    () => new ALRALOR.Shared.ECS.GameWorld(config, 1f / 30f, enableCollisions: true, f2Adapter: F2GameAdapterTests.Options(store)));
                 // The error path must name the sector id, 42, and the environment section, so the
                 // refusal points to its source.
                 Assert.That(error!.Path, Does.Contain("42").And.Contain("environment"));
@@ -233,7 +233,7 @@ namespace ALRALOR.Shared.Tests.Server
             {
                 // With no profile seeded yet, world creation has nothing to check the limit
                 // against, so it succeeds. The check moves to Bind.
-                var world = new ALRALOR.Shared.ECS.GameWorld(config, 1f / 30f, enableCollisions: true, completedRestorationObjects: F2GameAdapterTests.Options(store));
+                var world = new ALRALOR.Shared.ECS.GameWorld(config, 1f / 30f, enableCollisions: true, f2Adapter: F2GameAdapterTests.Options(store));
                 try
                 {
                     F2GameAdapterTests.Seed(store); // assign succeeds

@@ -53,7 +53,7 @@ namespace ALRALOR.Shared.Tests.Server
             using var udp = new UdpServer(0, NullLogger<UdpServer>.Instance, IPAddress.Loopback);
             // maxPayloadBytes matches the 65,536 limit checked by TryValidate, so the relay and
             // the validator are tested against the same boundary.
-            using var relay = new WebSocketRelay(NullLogger<WebSocketRelay>.Instance, udp, 8080, sendQueueCapacity: 3, maxPayloadBytes: 65_536);
+            using var relay = new WebSocketRelay(NullLogger<WebSocketRelay>.Instance, udp, 8080, snapshotQueueCapacity: 3, maxMessageBytes: 65_536);
             var endpoint = new IPEndPoint(IPAddress.Loopback, 50091);
             udp.AttachWebSocketRelay(relay); relay.RegisterEndpointForTest(endpoint, new ContextConfigDeliveryTests.AcceptingSocket(), true);
             // The tap fires only when the relay actually sends, so delivered counts real sends and

@@ -262,7 +262,7 @@ public class GameWorldManagerTests
         // The station id is forced through the override so the request targets the pending station
         // even though proximity never marked the ship as docked-ready.
         docking.EnqueueDockRequest(
-            connectionId: 41, player, stationIdOverride: pendingStation.Id);
+            clientId: 41, player, stationId: pendingStation.Id);
         // A single tick is enough for the rejection to reach the sink. The player must still be
         // InFlight afterwards, with no docking timer started.
         docking.Tick(1000.0);
@@ -314,7 +314,7 @@ public class GameWorldManagerTests
         // replaces the stale "not inside" state recorded while it was pending.
         new StationProximitySystem(world.Context).Execute();
         docking.EnqueueDockRequest(
-            connectionId: 41, player, stationIdOverride: dockingStation.Id);
+            clientId: 41, player, stationId: dockingStation.Id);
         docking.Tick(1000.0);
         // The second tick advances the clock by exactly DockingDuration_s converted to
         // milliseconds. For example, a 3 s duration moves the clock from 1000.0 to 4000.0, which

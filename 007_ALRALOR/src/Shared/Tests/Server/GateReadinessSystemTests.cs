@@ -79,7 +79,7 @@ namespace ALRALOR.Shared.Tests.Server
             _udp = new UdpServer(
                 port: 0,
                 logger: Microsoft.Extensions.Logging.Abstractions.NullLogger<UdpServer>.Instance,
-                bindAddress: IPAddress.Loopback);
+                listenAddress: IPAddress.Loopback);
             _cm = new ConnectionManager(
                 Microsoft.Extensions.Logging.Abstractions.NullLogger<ConnectionManager>.Instance);
             _manager = new GameWorldManager(

@@ -113,7 +113,7 @@ public class MessageProcessorHandshakeWiringTests
         // Calling the lifecycle directly for sector 0 skips the handshake path, which is why no
         // contract or cargo appears here.
         _processor.SystemsForSector(0).Lifecycle.OnConnectionAccepted(entity, "BasePilot",
-            entity.shipConfig.Config, nowSec: 1000.0);
+            entity.shipConfig.Config, serverNowMs: 1000.0);
 
         Assert.That(entity.hasWallet, Is.True);
         Assert.That(entity.wallet.CreditsBalance, Is.Zero);

@@ -161,7 +161,7 @@ public class MessageProcessorPersonalProfileTests
             player,
             "Personal Pilot",
             Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f),
-            nowUnixMs: 1000d);
+            serverNowMs: 1000d);
 
         Assert.Multiple(() =>
         {
@@ -187,7 +187,7 @@ public class MessageProcessorPersonalProfileTests
             player,
             "Public Pilot",
             Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f),
-            nowUnixMs: 1000d);
+            serverNowMs: 1000d);
 
         Assert.Multiple(() =>
         {
@@ -222,7 +222,7 @@ public class MessageProcessorPersonalProfileTests
             first,
             "Pilot",
             Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f),
-            nowUnixMs: 1000d);
+            serverNowMs: 1000d);
         Assert.That(first.wallet.CreditsBalance, Is.EqualTo(100L));
 
         // Состояние изменилось между двумя fan-out'ами комнаты.
@@ -238,7 +238,7 @@ public class MessageProcessorPersonalProfileTests
             second,
             "Pilot",
             Tests.Helpers.PlayerSessionTestFixture.CreateStrizhConfig(bayCapacityScu: 6f),
-            nowUnixMs: 2000d);
+            serverNowMs: 2000d);
 
         Assert.Multiple(() =>
         {
@@ -267,11 +267,11 @@ public class MessageProcessorPersonalProfileTests
 
         // Док фиксируется ContractLifecycleSystem, завершение — системой
         // завершения контракта комнаты.
-        processor.SystemsForSector(0).ContractLifecycle.OnDocked(player, nowUnixMs: 1000d);
+        processor.SystemsForSector(0).ContractLifecycle.OnDocked(player, serverNowMs: 1000d);
 
         var completeSystem = processor.SystemsForSector(0).Complete;
         // claimId 42 must match the contract id set in CreatePlayerWithActiveContract.
-        completeSystem.ProcessSingle(player, claimId: 42u, nowUnixMs: 1000d);
+        completeSystem.ProcessSingle(player, contractId: 42u, serverNowMs: 1000d);
 
         Assert.Multiple(() =>
         {
@@ -294,11 +294,11 @@ public class MessageProcessorPersonalProfileTests
 
         // Док фиксируется ContractLifecycleSystem, завершение — системой
         // завершения контракта комнаты.
-        processor.SystemsForSector(0).ContractLifecycle.OnDocked(player, nowUnixMs: 1000d);
+        processor.SystemsForSector(0).ContractLifecycle.OnDocked(player, serverNowMs: 1000d);
 
         // A null hook must be skipped, not invoked; completion must still pay the 380 reward.
         Assert.DoesNotThrow(() => processor.SystemsForSector(0).Complete.ProcessSingle(
-            player, claimId: 42u, nowUnixMs: 1000d));
+            player, contractId: 42u, serverNowMs: 1000d));
         Assert.That(player.wallet.CreditsBalance, Is.EqualTo(380L));
     }
 }

@@ -203,11 +203,11 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
         // Reassigning the captured local changes what the provider lambda returns on its next
         // call, simulating a new authoritative wear revision without rebinding.
         state = new(
-            PersonalPaintId: "personal:primary",
-            HullDefinitionId: "strizh",
-            PersonalHullRevision: 2UL,
-            WearRevision: 1UL,
-            CanonicalWear:
+            shipInstanceId: "personal:primary",
+            hullId: "strizh",
+            revision: 2UL,
+            lastSequence: 1UL,
+            stamps:
             [new CanonicalWearStamp(
                 sequence: 1UL,
                 coordinate: new QuantizedWearCoordinate(10, 20),

@@ -61,9 +61,9 @@ public class MultiSectorRoutingTests
             _udp,
             _cm,
             _processor,
-            totalCapacity: 30f,
-            currentRate: 30f,
-            worldManager: _manager);
+            sendRate: 30f,
+            physicsRate: 30f,
+            manager: _manager);
     }
 
     [TearDown]

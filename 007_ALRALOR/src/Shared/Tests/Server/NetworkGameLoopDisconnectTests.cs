@@ -51,9 +51,9 @@ public class NetworkGameLoopDisconnectTests
             _udp,
             _cm,
             _processor,
-            serverUpdateRate: 30f,
-            serverSendRate: 30f,
-            statsAccumulator: null);
+            sendRate: 30f,
+            physicsRate: 30f,
+            manager: null);
     }
 
     [TearDown]

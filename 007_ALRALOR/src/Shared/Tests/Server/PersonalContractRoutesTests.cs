@@ -79,7 +79,7 @@ public class PersonalContractRoutesTests
                 ? restoration.All.Select(entry => entry.WorldObjectKey).ToArray()
                 : Array.Empty<WorldObjectKey>());
         _udp = new UdpServer(0, NullLogger<UdpServer>.Instance,
-            address: System.Net.IPAddress.Loopback);
+            listenAddress: System.Net.IPAddress.Loopback);
         _processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance,
             new ConnectionManager(NullLogger<ConnectionManager>.Instance),
@@ -233,7 +233,7 @@ public class PersonalContractRoutesTests
             gate.jumpPoint.IsActive = false;
 
         _processor!.SystemsForSector(3).Accept.ProcessSingle(
-            player, retained.ContractId, boardStationId: 1, currentGameTimeS: 1001.0);
+            player, retained.ContractId, stationId: 1, serverNowMs: 1001.0);
 
         Assert.That(player.hasActiveContract, Is.False);
         Assert.That(player.cargoHold.Bay.Contents, Is.Empty);
@@ -257,7 +257,7 @@ public class PersonalContractRoutesTests
         origin.stationConfig.IsRestorationPending = true;
 
         _processor!.SystemsForSector(3).Accept.ProcessSingle(
-            player, retained.ContractId, boardStationId: 1, currentGameTimeS: 1001.0);
+            player, retained.ContractId, stationId: 1, serverNowMs: 1001.0);
 
         Assert.That(player.hasActiveContract, Is.False);
         Assert.That(player.cargoHold.Bay.Contents, Is.Empty);
@@ -331,7 +331,7 @@ public class PersonalContractRoutesTests
             _worlds.StartWorld,
             _worlds,
             stations,
-            enableContractDetours: false);
+            gatesAllOpen: false);
         var policy = new PersonalContractOfferPolicy(
             raw,
             stations.CaptureStations,
@@ -587,7 +587,7 @@ public class PersonalContractRoutesTests
         // Accepting one second after docking makes the tutorial the active contract; the tests
         // below depend on this.
         _processor!.SystemsForSector(1).Accept.ProcessSingle(
-            player, tutorial.ContractId, boardStationId: 1, currentGameTimeS: now + 1);
+            player, tutorial.ContractId, stationId: 1, serverNowMs: now + 1);
         Assert.That(player.hasActiveContract && player.activeContract!.IsFtueStarter,
             Is.True, "предусловие: учебный заказ принят");
         return player;
@@ -624,7 +624,7 @@ public class PersonalContractRoutesTests
                 remote.LocationConfig.Sector!.Stations.Single(entry => entry.Id == 1)),
             Is.True);
         _processor!.SystemsForSector(1).ContractsLifecycle
-            .RefreshExpiredOffers(player, now: 2000.0);
+            .RefreshExpiredOffers(player, serverNowMs: 2000.0);
 
         Assert.That(player.availableContracts.Cards.Where(card => card.IsFtueStarter), Is.Empty,
             "сверка учебную карточку не возвращает");
@@ -668,7 +668,7 @@ public class PersonalContractRoutesTests
             AuthorName = string.Empty,
         });
         _processor!.SystemsForSector(1).ContractsLifecycle
-            .RefreshExpiredOffers(player, now: 2000.0);
+            .RefreshExpiredOffers(player, serverNowMs: 2000.0);
         Assert.That(player.availableContracts.Cards, Is.EqualTo(regular));
     }
 

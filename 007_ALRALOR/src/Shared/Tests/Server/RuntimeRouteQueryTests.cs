@@ -92,10 +92,10 @@ public class RuntimeRouteQueryTests
     {
         RuntimeRoute route = _routes.Find(
             _player,
-            startSectorId: 1,
-            startPosition: Vector2.Zero,
-            destinationSectorId: 3,
-            destinationPosition: Destination);
+            originSector: 1,
+            origin: Vector2.Zero,
+            destinationSector: 3,
+            destination: Destination);
 
         Assert.That(route, Is.Not.Null);
         // 5000 from (0,0) to (3000,4000), plus 12000, plus 17000, gives 34000. The sector
@@ -112,10 +112,10 @@ public class RuntimeRouteQueryTests
         // Sector 3 holds only an inactive arrival gate, so no edge leaves it.
         Assert.That(_routes.Find(
             _player,
-            startSectorId: 3,
-            startPosition: Destination,
-            destinationSectorId: 1,
-            destinationPosition: Vector2.Zero), Is.Null);
+            originSector: 3,
+            origin: Destination,
+            destinationSector: 1,
+            destination: Vector2.Zero), Is.Null);
     }
 
     [Test]
@@ -128,10 +128,10 @@ public class RuntimeRouteQueryTests
             .jumpPoint.IsActive = false;
         Assert.That(_routes.Find(
             _player,
-            startSectorId: 1,
-            startPosition: Vector2.Zero,
-            destinationSectorId: 3,
-            destinationPosition: Destination), Is.Null);
+            originSector: 1,
+            origin: Vector2.Zero,
+            destinationSector: 3,
+            destination: Destination), Is.Null);
     }
 
     [Test]
@@ -144,9 +144,9 @@ public class RuntimeRouteQueryTests
             .jumpPoint.Position = new Vector2(float.NaN, 0);
         Assert.That(_routes.Find(
             _player,
-            startSectorId: 1,
-            startPosition: Vector2.Zero,
-            destinationSectorId: 3,
-            destinationPosition: Destination), Is.Null);
+            originSector: 1,
+            origin: Vector2.Zero,
+            destinationSector: 3,
+            destination: Destination), Is.Null);
     }
 }

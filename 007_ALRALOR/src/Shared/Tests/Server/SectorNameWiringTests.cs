@@ -66,9 +66,9 @@ public class SectorNameWiringTests
             _udp,
             _cm,
             _processor,
-            gameTickRate: 30f,
-            snapshotRate: 30f,
-            contextSwitcher: _manager);
+            sendRate: 30f,
+            physicsRate: 30f,
+            manager: _manager);
     }
 
     [TearDown]
@@ -314,8 +314,8 @@ public class SectorNameWiringTests
             _udp,
             _cm,
             _processor,
-            gameTickRate: 30f,
-            snapshotRate: 30f);
+            sendRate: 30f,
+            physicsRate: 30f);
         try
         {
             var config = await ConnectAndCaptureSectorConfig(port: 52405);

@@ -51,7 +51,7 @@ public class SimFreezeIntegrationTests
         // Короткий таймаут отправки (100 ms), чтобы зависший клиент не блокировал рассылку.
         var relay = new WebSocketRelay(
             NullLogger<WebSocketRelay>.Instance,
-            transport: udp,
+            udpServer: udp,
             port: 8080,
             sendTimeout: TimeSpan.FromMilliseconds(100));
         udp.AttachWebSocketRelay(relay);
@@ -59,11 +59,11 @@ public class SimFreezeIntegrationTests
         var loop = new NetworkGameLoop(
             NullLogger<NetworkGameLoop>.Instance,
             world,
-            transport: udp,
+            server: udp,
             connectionManager: cm,
-            messageProcessor: processor,
-            tickRate: 30f,
-            syncRate: 30f);
+            processor: processor,
+            sendRate: 30f,
+            physicsRate: 30f);
 
         // This endpoint is never bound. It is only the key that links the connection, its entity
         // and the hanging socket.
@@ -83,7 +83,7 @@ public class SimFreezeIntegrationTests
             Assert.That(conn.EntityId, Is.Not.Null, "handshake создал player entity");
 
             // Регистрируем stub-WS, чей SendAsync никогда не завершится.
-            relay.RegisterEndpointForTest(loopbackEp, new AlwaysHangingWebSocket(), acceptedHandshake: true);
+            relay.RegisterEndpointForTest(loopbackEp, new AlwaysHangingWebSocket(), isAuthenticated: true);
 
             loop.Start();
             var tick0 = loop.GetCurrentTick();

@@ -18,11 +18,11 @@ public class SimulationWatchdogTests
     private static SimulationWatchdog MakeWatchdog(Func<long> lastTickProvider, int strikes = 3)
         => new(NullLogger.Instance,
             lastTickProvider,
-            tickInterval: TimeSpan.FromSeconds(10),
-            staleAfter: TimeSpan.FromSeconds(20),
-            warmup: TimeSpan.FromSeconds(2),
+            staleThreshold: TimeSpan.FromSeconds(10),
+            warmup: TimeSpan.FromSeconds(20),
+            pollInterval: TimeSpan.FromSeconds(2),
             consecutiveStrikesToFail: strikes,
-            pauseTotalTicksProvider: () => 0);
+            nowProvider: () => 0);
 
     [Test]
     public void IsStale_WithinThreshold_ReturnsFalse()
@@ -30,7 +30,7 @@ public class SimulationWatchdogTests
         var lastTick = Sec(100);
         var wd = MakeWatchdog(() => lastTick);
         // Stale needs the tick to be older than 10 s: 9 s behind is within the threshold, 11 s is
-        // past it. This follows tickInterval rather than staleAfter (20 s).
+        // past it. This is the 10 s stale threshold, not the 20 s warm-up.
         Assert.That(wd.IsStale(lastTick + Sec(9)), Is.False);
     }
 
@@ -108,12 +108,12 @@ public class SimulationWatchdogTests
         var watchdog = new SimulationWatchdog(
             NullLogger.Instance,
             () => lastTick,
-            tickInterval: null,
-            staleAfter: TimeSpan.Zero,
-            warmup: null,
+            staleThreshold: null,
+            warmup: TimeSpan.Zero,
+            pollInterval: null,
             consecutiveStrikesToFail: 1,
-            pauseTotalTicksProvider: () => 0,
-            pausedProvider: () => paused);
+            nowProvider: () => 0,
+            intentionalStopProvider: () => paused);
 
         // Симуляция остановлена: семпл не считается stale и не фейлит.
         Assert.That(watchdog.IsStale(Sec(100)), Is.False);

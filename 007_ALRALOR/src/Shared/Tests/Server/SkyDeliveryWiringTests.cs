@@ -639,7 +639,7 @@ namespace ALRALOR.Shared.Tests.Server
                 _cm,
                 gatesAllOpen: true,
                 _processor.Gate,
-                sendToClient: (_, bytes) => previews.Add(
+                dispatchPreview: (_, bytes) => previews.Add(
                     ServerMessageProto.Parser.ParseFrom(bytes).SectorPreview!),
                 warmupDurationMs: 2000);
             var entity = EntityOf(connection);
@@ -874,7 +874,7 @@ namespace ALRALOR.Shared.Tests.Server
             {
                 var world = _manager.GetWorld(sectorId);
                 var preview = ContextEnvironmentWire.BuildPreview(sectorId,
-                    epoch: 1, _processor.Gate.BuildSectorConfigSnapshot(world.Context),
+                    viaJumpPointId: 1, _processor.Gate.BuildSectorConfigSnapshot(world.Context),
                     world.TimeBinding, world.Environment);
                 var previewWithout = preview.Clone();
                 previewWithout.Config.Sky = null;

@@ -95,11 +95,11 @@ public class WebSocketRelayConnectionIdLoadTests
                 NullLogger<WebSocketRelay>.Instance,
                 _udp!,
                 port,
-                inactivityTimeout: TimeSpan.FromSeconds(10),
+                sendTimeout: TimeSpan.FromSeconds(10),
                 maxConnections: int.MaxValue,
-                maxQueuedBytesPerConnection: 65536,
-                maxSendingBytesPerConnection: 512,
-                connectionTtl: TimeSpan.FromHours(1)); // длиннее всего прогона: не вмешивается
+                maxMessageBytes: 65536,
+                maxFragmentsPerMessage: 512,
+                assemblyTimeout: TimeSpan.FromHours(1)); // длиннее всего прогона: не вмешивается
             // If binding fails, this relay is disposed and another port is tried.
             if (relay.StartLoopbackForTest(port))
             {

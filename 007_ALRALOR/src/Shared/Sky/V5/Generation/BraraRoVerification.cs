@@ -79,8 +79,8 @@ public static class BraraRoVerification
                     BraraRoShading.Shade(decTexel, Dopplers[s], p, b);
                     for (int k = 0; k < 3; k++)
                     {
-                        speedDiff[s] += Math.Abs(b[k] - a[k]) * SkySpectral.Lum[k];
-                        speedWeight[s] += Math.Abs(a[k]) * SkySpectral.Lum[k];
+                        speedDiff[s] += Math.Abs(b[k] - a[k]);
+                        speedWeight[s] += Math.Abs(a[k]);
                     }
                 }
             }

@@ -9,7 +9,7 @@ namespace ALRALOR.Shared.Sky.V5.Identity;
 /// </summary>
 public readonly struct SectorVisualRecipeHash : IEquatable<SectorVisualRecipeHash>
 {
-    private const string Domain = "U2.SKY.V5.SECTOR_VISUAL_RECIPE\0";
+    private const string Domain = "ALRALOR.SKY.V5.SECTOR_VISUAL_RECIPE\0";
     public string Value { get; }
 
     private SectorVisualRecipeHash(string value) { Value = value; }
@@ -33,7 +33,7 @@ public readonly struct SectorVisualRecipeHash : IEquatable<SectorVisualRecipeHas
 
 public readonly struct SmoothBackgroundInputHash : IEquatable<SmoothBackgroundInputHash>
 {
-    private const string Domain = "U2.SKY.V5.SMOOTH_BACKGROUND_INPUT\0";
+    private const string Domain = "ALRALOR.SKY.V5.SMOOTH_BACKGROUND_INPUT\0";
     public string Value { get; }
 
     private SmoothBackgroundInputHash(string value) { Value = value; }
@@ -53,7 +53,7 @@ public readonly struct SmoothBackgroundInputHash : IEquatable<SmoothBackgroundIn
 
 public readonly struct StarCatalogInputHash : IEquatable<StarCatalogInputHash>
 {
-    private const string Domain = "U2.SKY.V5.STAR_CATALOG_INPUT\0";
+    private const string Domain = "ALRALOR.SKY.V5.STAR_CATALOG_INPUT\0";
     public string Value { get; }
 
     private StarCatalogInputHash(string value) { Value = value; }
@@ -73,7 +73,7 @@ public readonly struct StarCatalogInputHash : IEquatable<StarCatalogInputHash>
 
 public readonly struct CelestialObjectsInputHash : IEquatable<CelestialObjectsInputHash>
 {
-    private const string Domain = "U2.SKY.V5.CELESTIAL_OBJECTS_INPUT\0";
+    private const string Domain = "ALRALOR.SKY.V5.CELESTIAL_OBJECTS_INPUT\0";
     public string Value { get; }
 
     private CelestialObjectsInputHash(string value) { Value = value; }

@@ -197,7 +197,7 @@ public static class F2SyntheticFlightProfiles
         return F2DurabilityProfile.Create(governor, "u2-durability/adr0066-production/1", d.TauFailS, d.TauRestartS, d.Basis, governor.modules.Select(m => new F2ModuleDurabilityData
         {
             ModuleId = m.id,
-            Class = vital.Contains(m.id) ? F2DurabilityClass.Vital : F2DurabilityClass.Ordinary,
+            Class = vital.Contains(m.id) ? F2DurabilityClass.Vital : F2DurabilityClass.RepairableActive,
             EmergencyDepthFraction = d.EmergencyDepth,
             WearPerEquivalentS = d.WearById.TryGetValue(m.id, out var wear) ? wear : d.WearPerEquivalentS,
             OverrunWearMultiplierAtCritical = d.OverrunMultiplier

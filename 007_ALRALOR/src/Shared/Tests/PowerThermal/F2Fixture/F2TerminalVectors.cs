@@ -46,7 +46,7 @@ public static class F1TerminalLaw
         // Runs the assist law with thrusting forced on. The ship control sent to the integrator
         // takes Thrust and StrafeX from the law and every other field from the raw input.
         LinearControl command = FlightAssistLaw.Apply(in x.Raw, x.Velocity, x.Rotation, in x.Params, in x.Assist,
-            Dt, isThrusting: true);
+            Dt, faEnabled: true);
         var applied = new ShipControl
         {
             Thrust = command.Thrust,

@@ -406,7 +406,7 @@ public sealed class SkyV7EngineParamsTests
 
 
 
-        var near = SkyV7InputAdapter.FromRecipe(source, SkyV7Look.Archetype, wings: null, backgroundProfileKey: "none");
+        var near = SkyV7InputAdapter.FromRecipe(source, SkyV7Look.Archetype, wings: null, speedSetId: "none");
 
         var remote = SkyV7InputAdapter.FromRecipe(far, SkyV7Look.Archetype, wings: null, speedSetId: "none");
 

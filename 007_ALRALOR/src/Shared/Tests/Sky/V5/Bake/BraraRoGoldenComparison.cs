@@ -1,5 +1,6 @@
 using System.Globalization;
 using NUnit.Framework;
+using ALRALOR.Tools.SkyBake;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Bake;
 

@@ -32,7 +32,7 @@ public sealed partial class SkySpeedCheckTests
         _root = Path.Combine(Path.GetTempPath(), "u2-speedcheck-" + Guid.NewGuid().ToString("N"));
         _bake = Path.Combine(_root, "bake");
         // The bake runs once per fixture at face size N, and every test reads the same output.
-        SkyBakePipeline.Bake(SkyRecipeJson.Load(Recipe), new SkyBakeOptions { FaceSize = N, OutputDirectory = _bake }, progress: null);
+        SkyBakePipeline.Bake(SkyRecipeJson.Load(Recipe), new SkyBakeOptions { FaceSize = N, OutputDirectory = _bake }, log: null);
     }
 
     private string Cube => Path.Combine(_bake, "sky-perekrestok.cube.exr");

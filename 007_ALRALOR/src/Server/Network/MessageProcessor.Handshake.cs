@@ -1,0 +1,107 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Microsoft.Extensions.Logging;
+using ALRALOR.Shared.ECS;
+using ALRALOR.Shared.ECS.Systems;
+using ALRALOR.Shared.Fields;
+using ALRALOR.Shared.Proto;
+using ALRALOR.Shared.Ships;
+
+namespace ALRALOR.Server.Network
+{
+    public partial class MessageProcessor
+    {
+        /// <summary>
+        /// Рукопожатие клиента: проверка протокола и транспорта, сущность игрока (или повтор
+        /// принятия для уже принятого соединения), сессия, стартовая посылка общего мира,
+        /// восстановление позы и навигации, парк и управляющий контекст, ConnectionAccepted.
+        /// </summary>
+        private async Task HandleConnectionRequest(ConnectionRequestProto request, IPEndPoint endpoint)
+        {
+            if (request.ProtocolVersion < PROTOCOL_VERSION)
+            {
+                await SendDisconnectAsync(endpoint, "protocol_too_old");
+                return;
+            }
+            if (request.ProtocolVersion > PROTOCOL_VERSION)
+            {
+                await SendDisconnectAsync(endpoint, "protocol_too_new");
+                return;
+            }
+            // Мир с F2 обслуживает владельца только через WebSocket: UDP-снимок не вмещает его блоки.
+            if (HostsF2Protocol()
+                && (!string.Equals(request.TransportType, "websocket", StringComparison.OrdinalIgnoreCase)
+                    || WebSocketRelay.ShouldApplyMtuCap(endpoint)))
+            {
+                await SendDisconnectAsync(endpoint, "f2_transport_unsupported");
+                return;
+            }
+
+            var serverNowMs = (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            var existing = _connectionManager.GetClient(endpoint);
+            if (existing is { IsAccepted: true, EntityId: { } existingId })
+            {
+                // Повторное рукопожатие того же соединения: сессия сохраняется, клиент получает
+                // принятие и конфиг заново.
+                existing.UpdateLastSeen();
+                var existingEntity = ResolveWorld(existing).GetEntityById(checked((int)existingId) - 1);
+                if (existingEntity != null)
+                {
+                    ResolveSystems(existing).Lifecycle.OnConnectionAccepted(
+                        existingEntity, existing.PlayerName, existingEntity.shipConfig.Config, serverNowMs);
+                    await SendConnectionAcceptedAsync(existing, endpoint, request.RequestDemoSkyInputs, isRetry: true);
+                    return;
+                }
+            }
+
+            var connection = _connectionManager.UpdateClient(endpoint);
+            connection.PlayerName = string.IsNullOrWhiteSpace(request.PlayerName) ? "Pilot" : request.PlayerName.Trim();
+            connection.RequiresGatePreviewAck = GatePreviewAckPolicy.IsAckRequired(_gateReadinessRequiresClientAck, request.Version);
+            connection.FleetSkyPrepareNegotiated = request.FleetSkyPrepare;
+
+            // Сохранённая поза выбирает сектор появления; без неё — стартовый мир.
+            var pose = ResolveRestorePose();
+            var world = pose != null && _worldManager != null ? _worldManager.GetWorld(pose.SectorId) : (_worldManager?.StartWorld ?? _gameWorld);
+            var sectorId = world.LocationConfig.Sector?.SectorId ?? 0;
+            var seedFleet = _playerSessionSeedProvider?.Invoke()?.Fleet;
+            var seedActive = seedFleet?.Ships.FirstOrDefault(ship => ship.ShipInstanceId == seedFleet.ActiveShipInstanceId);
+            ShipConfig? hull = seedActive != null && ShipCatalog.TryGet(seedActive.HullId, out var seededHull) ? seededHull : null;
+
+            var entity = world.CreatePlayerEntity(connection.ClientId, hull);
+            connection.EntityId = checked((uint)(entity.creationIndex + 1));
+            connection.SectorId = sectorId;
+            try
+            {
+                if (pose != null) ApplyRestoredPose(world, entity, pose);
+                var systems = ResolveSystems(connection);
+                systems.Lifecycle.OnConnectionAccepted(entity, connection.PlayerName, entity.shipConfig.Config, serverNowMs);
+                _restorationProjectsInitializer?.OnConnectionAccepted(entity);
+                // Новый пилот общего мира получает стартовую посылку, если слот контракта свободен.
+                if (!_isPersonalProfile && !entity.hasActiveContract && _offerCatalog.StarterParcel is { } parcel
+                    && systems.ContractLifecycle.Accept(entity, MakeStarterParcelCard(parcel, serverNowMs), serverNowMs))
+                    DefaultNavigationTarget.Apply(entity, _isPersonalProfile);
+                RestoreNavigation(entity);
+                InitializeOwnedFleet(connection, world, entity, serverNowMs);
+            }
+            catch (Exception ex) when (ex is F2AdmissionRefusedException or FieldValidationException
+                or InvalidOperationException or IOException or UnauthorizedAccessException)
+            {
+                _logger.LogError(ex, "Handshake refused for {Endpoint}", endpoint);
+                ReleaseF2Generation(connection, world, entity);
+                entity.Destroy();
+                _connectionManager.RemoveConnection(endpoint);
+                OnConnectionCleanup(connection.ClientId);
+                await SendDisconnectAsync(endpoint, "admission_refused");
+                return;
+            }
+
+            connection.IsAccepted = true;
+            entity.MarkPlayerSessionDirty();
+            await SendConnectionAcceptedAsync(connection, endpoint, request.RequestDemoSkyInputs);
+            SendF2Descriptor(connection);
+        }
+    }
+}
