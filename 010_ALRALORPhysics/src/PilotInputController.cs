@@ -1521,7 +1521,7 @@ namespace ALRALOR.Physics
         /// Overlay freeze decision — pure function, testable in isolation; called by
         /// UpdatePredictionFreeze. Prediction is frozen until the first snapshot has
         /// been received, and afterwards while the authoritative location is an overlay
-        /// (station, portal transit, jump transit).
+        /// (docked at a station).
         /// </summary>
         internal static bool ComputePredictionFrozen(
             LocationState? locationState, bool hasReceivedSnapshot)
@@ -1529,9 +1529,7 @@ namespace ALRALOR.Physics
             // Before the first snapshot prediction always stays frozen, whatever location is
             // reported.
             if (!hasReceivedSnapshot) return true;
-            return locationState is LocationState.Station
-                or LocationState.PortalTransit
-                or LocationState.JumpTransit;
+            return locationState is LocationState.Docked;
         }
 
         /// <summary>

@@ -160,7 +160,7 @@ namespace ALRALOR.Physics
                 undockLag.Cancel();
                 undockLagStarted = false;
                 hasNonFlightAnchor = false;
-                prevLocation = LocationState.Unspecified;
+                prevLocation = LocationState.InFlight;
                 visualPivot.localPosition = Vector3.zero;
                 visualPivot.localRotation = Quaternion.identity;
                 return;
@@ -177,11 +177,11 @@ namespace ALRALOR.Physics
             // non-Flight компенсации и undock lerp от non-Flight anchor.
             LocationState currentLocation = bootstrap != null && bootstrap.PlayerSession != null
                 ? bootstrap.PlayerSession.LocationState
-                : LocationState.Unspecified;
+                : LocationState.InFlight;
             // An anchor is captured on entering a non-Flight location or when none is held, such
             // as right after an undock consumed it.
-            if (currentLocation != LocationState.Unspecified
-                && (prevLocation == LocationState.Unspecified || !hasNonFlightAnchor))
+            if (currentLocation != LocationState.InFlight
+                && (prevLocation == LocationState.InFlight || !hasNonFlightAnchor))
             {
                 // Capture non-Flight anchor from the simulated Net_Root pose of this frame.
                 lastNonFlightWorldPos = netRootWorldPos;
@@ -214,7 +214,7 @@ namespace ALRALOR.Physics
                 Quaternion eased = Quaternion.Slerp(undockAnchorWorldRot, netRootWorldRot, u);
                 visualPivot.localRotation = invNetRootRot * eased;
             }
-            else if (currentLocation != LocationState.Unspecified && hasNonFlightAnchor)
+            else if (currentLocation != LocationState.InFlight && hasNonFlightAnchor)
             {
                 // Non-Flight compensation: Visual_Pivot holds the anchor world pose
                 // while Net_Root follows the simulated state.

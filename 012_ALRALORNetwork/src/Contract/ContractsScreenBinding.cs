@@ -56,10 +56,10 @@ namespace ALRALOR.Network.Contract
                 active?.IsFtueStarter ?? false,
                 StationAddressBinding.PlayerAddress(render, session),
                 offers,
-                cargoFreeScu: System.Math.Max(
+                cargoAvailableScu: System.Math.Max(
                     0f, session.CargoHold.CapacityScu - session.CargoHold.UsedScu),
                 cargoCapacityScu: session.CargoHold.CapacityScu,
-                lifecycleState: active?.LifecycleState
+                activeLifecycleState: active?.LifecycleState
                     ?? ContractLifecycleStateProto.ContractLifecycleStateAccepted,
                 serverSnapshotTimeMs: render?.ServerSnapshotTimeMs);
         }

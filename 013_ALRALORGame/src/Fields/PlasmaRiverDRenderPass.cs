@@ -108,9 +108,9 @@ namespace ALRALOR.Game.Fields
             this.properties = properties;
             renderPassEvent = PassEvent;
 
-            // In Off mode no materials are created, so gas stays null and CanDraw is false for the
+            // In Unavailable mode no materials are created, so gas stays null and CanDraw is false for the
             // lifetime of this pass.
-            if (decision.Mode == PlasmaRiverDRenderMode.Off)
+            if (decision.Mode == PlasmaRiverDRenderMode.Unavailable)
             {
                 ReportUnavailable(decision.Reason);
                 return;

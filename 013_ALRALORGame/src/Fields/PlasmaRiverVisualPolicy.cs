@@ -4,38 +4,7 @@ using UnityEngine;
 
 namespace ALRALOR.Game.Fields
 {
-    /// <summary>Contiguous readiness mask so callers need not import Rust's wire type.</summary>
-    [Flags]
-    public enum PlasmaRiverDCapabilities
-    {
-        None = 0,
-        Sampler = 1,
-        Gas = 2,
-        DualSourceBlend = 4,
-        DepthClip = 8,
-        ActiveTargets = 16,
-        UsableDepth = 32,
-        DepthSample = 64,
-        Separable = 128,
-        Exact = 256,
-        Sharp = 512,
-        All = 8191,
-    }
-
-    /// <summary>Diagnostic override; it must not weaken any readiness predicate.</summary>
-    public enum PlasmaRiverDRenderOverride
-    {
-        Auto,
-        FullResolution,
-        HalfDepthComposite,
-    }
-
-    public enum PlasmaRiverDRenderMode
-    {
-        Unavailable,
-        Passthrough,
-        HalfDepthComposite,
-    }
+    // PlasmaRiverDCapabilities, PlasmaRiverDRenderOverride and PlasmaRiverDRenderMode: the copies built are in PlasmaRiverDModes.cs.
 
     public readonly struct PlasmaRiverDRenderDecision
     {
@@ -79,7 +48,7 @@ namespace ALRALOR.Game.Fields
                 return new PlasmaRiverDRenderDecision(PlasmaRiverDRenderMode.Unavailable,
                     "gas-or-active-target-unavailable", width, height);
 
-            var mode = PlasmaRiverDRenderMode.Passthrough;
+            var mode = PlasmaRiverDRenderMode.FullResolution;
             string reason = null;
             // Earlier checks take priority, so only the first failing reason is reported; a
             // non-perspective camera hides a size or capability shortfall.

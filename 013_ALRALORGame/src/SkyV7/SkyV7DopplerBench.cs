@@ -6,14 +6,7 @@ using UnityEngine.Rendering;
 
 namespace ALRALOR.Game.SkyV7
 {
-    internal enum DopplerBenchComponent
-    {
-        All,
-        ClearStars,
-        AtmosphereDensitySpecific,
-        AmbientTargetHorizon,
-        GasColor
-    }
+    // DopplerBenchComponent: the copy built is in SkyV7.cs.
 
     /// <summary>
     /// Test mode that freezes the camera, ship, plane position and velocity until released or the
@@ -38,8 +31,7 @@ namespace ALRALOR.Game.SkyV7
         internal static void NextComponent()
         {
             if (!Holding) return;
-            // Cycles All, ClearStars and back to All; the other components are never reached from
-            // here.
+            // Cycles through every component, from All to ClearStars and back to All.
             Component = Component == DopplerBenchComponent.ClearStars
                 ? DopplerBenchComponent.All : Component + 1;
             Debug.Log($"[SkyDoppler] component={Component} segment={Segment} frame={Time.frameCount}");

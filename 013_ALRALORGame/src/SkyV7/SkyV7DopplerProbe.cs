@@ -208,7 +208,7 @@ namespace ALRALOR.Game.SkyV7
                 Mode = Mode == BraraRoEffectMode.Aberration
                     ? BraraRoEffectMode.StarsOnly : BraraRoEffectMode.Aberration;
             if (Mode != BraraRoEffectMode.Full &&
-                SkyV7DopplerBench.Component != DopplerBenchComponent.Full)
+                SkyV7DopplerBench.Component != DopplerBenchComponent.All)
                 SkyV7DopplerBench.ResetComponent();
             // This reapplies the uncapped settings whenever something else changes them during a
             // benchmark, so every sample runs uncapped.

@@ -42,6 +42,7 @@ public static class ConfigJson
     {
         var resolver = new DefaultJsonTypeInfoResolver();
         resolver.Modifiers.Add(DropObsoleteProperties);
+        resolver.Modifiers.Add(DropComputedProperties);
         resolver.Modifiers.Add(info => RequireShipMembers(info, shipAssembly));
         resolver.Modifiers.Add(OmitAbsentEnvironment);
         resolver.Modifiers.Add(AddFieldPolymorphism);
@@ -83,6 +84,20 @@ public static class ConfigJson
         {
             if (info.Properties[i].AttributeProvider is MemberInfo member
                 && member.IsDefined(typeof(ObsoleteAttribute), inherit: true))
+                info.Properties.RemoveAt(i);
+        }
+    }
+
+    /// <summary>
+    /// Вычисляемые свойства (только get, у типа есть конструктор без параметров) в контракт не
+    /// входят: их нет ни в файле, ни в схеме, выводимой из контракта.
+    /// </summary>
+    private static void DropComputedProperties(JsonTypeInfo info)
+    {
+        if (info.Kind != JsonTypeInfoKind.Object || info.CreateObject == null) return;
+        for (var i = info.Properties.Count - 1; i >= 0; i--)
+        {
+            if (info.Properties[i].Set == null)
                 info.Properties.RemoveAt(i);
         }
     }
