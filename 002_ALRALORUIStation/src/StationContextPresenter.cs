@@ -52,7 +52,7 @@ namespace ALRALOR.UI.Station
 
             // Advice only applies while docked, and only when the ship readout is available.
             if (model == null || model.State == F2ReadoutState.Legacy ||
-                session?.LocationState != LocationState.Station) return;
+                session?.LocationState != LocationState.Docked) return;
 
             // Refuel counts as compatible only if the station's fuel species include at least one
             // resource the ship's descriptor lists. A null services or descriptor counts as no

@@ -249,7 +249,7 @@ namespace ALRALOR.UI.Station
             }
             // Choosing any section dismisses a failed preparation, so its overlay does not keep
             // forcing Fleet.
-            if (Preparation?.Stage == FleetPreparationStage.Failed)
+            if (Preparation?.Stage == FleetPreparationStage.Ready)
             {
                 Preparation.Dismiss(Preparation.OperationId);
             }
@@ -1055,7 +1055,7 @@ namespace ALRALOR.UI.Station
             // the raw message "target_changed" selects between two fixed texts.
             fleetModalStatus!.text = preparation.FleetCancelPending
                 ? "Завершаются отправленные команды подготовки."
-                : preparation.Error == FleetPreparationError.TargetChanged
+                : preparation.Error == FleetPreparationError.Rejected
                     ? (preparation.ErrorMessage == "target_changed" ? "Выбранный борт находится в другом секторе." : "Пересадка отклонена. Управление осталось у прежнего борта.")
                 : preparation.Error != FleetPreparationError.None
                     ? preparation.ErrorMessage
@@ -1070,7 +1070,7 @@ namespace ALRALOR.UI.Station
             fleetModalCancel.style.display = preparation.CanCancel ? DisplayStyle.Flex : DisplayStyle.None;
             // Retry is offered only for a sent request that timed out or was rejected.
             bool retrySource = preparation.RequestId != 0
-                && (preparation.Error == FleetPreparationError.TimedOut
+                && (preparation.Error == FleetPreparationError.UnknownConfirmation
                     || preparation.Error == FleetPreparationError.Rejected);
             fleetModalRetry!.style.display = retrySource ? DisplayStyle.Flex : DisplayStyle.None;
             fleetModal.style.display = DisplayStyle.Flex;
@@ -1358,7 +1358,7 @@ namespace ALRALOR.UI.Station
         private void OnUndockClicked(ClickEvent _)
         {
             if (Preparation?.BlocksFlightExit == true) { return; }
-            if (Preparation?.Stage == FleetPreparationStage.Failed) Preparation.Dismiss(Preparation.OperationId);
+            if (Preparation?.Stage == FleetPreparationStage.Ready) Preparation.Dismiss(Preparation.OperationId);
             if (openSpaceMode)
             {
                 CloseRequested?.Invoke();

@@ -1242,7 +1242,7 @@ namespace ALRALOR.UI.Station
                 // depend on the preparation stage.
                 card.Q<Label>("FleetPreparationStage").text = preparation.IsCommitted &&
                     preparation.RequestId == 0 ? "Preparing replacement ship" :
-                    preparation.Stage == FleetPreparationStage.EnteringEnvironment
+                    preparation.Stage == FleetPreparationStage.PreparingEnvironment
                         ? "Подготовка окружения"
                         : "Подключение к кораблю";
                 card.Q<Label>("FleetPreparationError").text = PreparationError(preparation);
@@ -1276,7 +1276,7 @@ namespace ALRALOR.UI.Station
             // request id 0 and has an error. Every other case maps the error message instead.
             if (!state.IsCommitted || state.RequestId != 0 ||
                 state.Error == FleetPreparationError.None)
-                return state.Error != FleetPreparationError.Failed ? state.ErrorMessage
+                return state.Error != FleetPreparationError.Rejected ? state.ErrorMessage
                     : state.ErrorMessage == "save_failed"
                     ? "Не удалось сохранить прогресс. Управление не изменилось."
                     : state.ErrorMessage == "not_sent"

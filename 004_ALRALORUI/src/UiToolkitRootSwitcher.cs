@@ -63,12 +63,12 @@ namespace ALRALOR.UI
             if (preparation?.BlocksFlightExit == true) return;
             // A close request after a cancelled preparation dismisses it first, so
             // FleetPreparationHeld stops holding the open space.
-            if (!value && preparation?.Stage == FleetPreparationStage.Cancelled)
+            if (!value && preparation?.Stage == FleetPreparationStage.Idle)
                 preparation.Dismiss(preparation.OperationId);
             // Opening is accepted only in the game scene, after the first snapshot, in World
             // location and with the game menu closed.
             if (value && (phase != UiShellPhase.InGame || session?.HasReceivedSnapshot != true ||
-                          session.LocationState != LocationState.World || gameMenuOpen))
+                          session.LocationState != LocationState.InFlight || gameMenuOpen))
                 return;
             if (openSpaceOpen == value) return;
             openSpaceOpen = value;
@@ -310,7 +310,7 @@ namespace ALRALOR.UI
         {
             // Before any session exists the request assumes World; Apply still closes open space
             // until a snapshot has arrived.
-            var location = session?.LocationState ?? LocationState.World;
+            var location = session?.LocationState ?? LocationState.InFlight;
             return new UiRootRequest(phase, location, gameMenuOpen, childScreenOpen, openSpaceOpen,
                 openSpaceOnContracts, FleetPreparationHeld);
         }
@@ -329,7 +329,7 @@ namespace ALRALOR.UI
         {
             // Cancellation clears the route and dismisses the operation before Apply, so Apply
             // sees no held overlay.
-            if (preparation?.Stage == FleetPreparationStage.Cancelled)
+            if (preparation?.Stage == FleetPreparationStage.Idle)
             {
                 // Явная отмена скрывает открытое пространство и замешанный маршрут.
                 // Если локация оказалась не-World, Apply оставит полёт в HUD и меню.
@@ -362,7 +362,7 @@ namespace ALRALOR.UI
             // должна быть известна (Plan 35 шаг 2), иначе ложный World стартовым снепшотом
             // обошёл бы обязательное первое чтение.
             if (!FleetPreparationHeld && openSpaceOpen && (phase != UiShellPhase.InGame || session?.HasReceivedSnapshot != true ||
-                session.LocationState != LocationState.World))
+                session.LocationState != LocationState.InFlight))
             {
                 openSpaceOpen = false;
                 OpenSpaceChanged?.Invoke(false);

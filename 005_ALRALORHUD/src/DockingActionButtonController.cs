@@ -85,7 +85,7 @@ namespace ALRALOR.HUD
         // True while the player is inside a station communication/docking zone (the presented
         // proximity level is Comm or Dock). A pure read of the already-computed lastLevel — it
         // does NOT call ComputeLevel(); safe to call from event callbacks.
-        public bool InDockZone => lastLevel == DockingProximityLevel.Comm || lastLevel == DockingProximityLevel.Dock;
+        public bool InDockZone => lastLevel == DockingProximityLevel.Approach || lastLevel == DockingProximityLevel.SlowDown || lastLevel == DockingProximityLevel.Ready;
 
         // Дистанция (м, плоскость X/Z) от корабля до БЛИЖАЙШЕЙ станции по последнему
         // станционному снапшоту; -1 когда позы корабля или станций нет (нет bootstrap/позы/
@@ -370,7 +370,7 @@ namespace ALRALOR.HUD
             commZoneExit.Reset();
             // lastLevel feeds the hysteresis in DockingProximityModel.Evaluate. Leaving the old
             // level would apply the previous session's zone to the first new evaluation.
-            lastLevel = DockingProximityLevel.None;
+            lastLevel = DockingProximityLevel.Far;
             nearestRestorationLogicalObjectId = string.Empty;
             restorationActionVisible = false;
             // Clearing the pending id also makes a late reply to a request from the old session
@@ -396,23 +396,23 @@ namespace ALRALOR.HUD
                 return;
             }
 
-            LocationState locationState = session?.LocationState ?? LocationState.None;
+            LocationState locationState = session?.LocationState ?? LocationState.InFlight;
             bool hasSnapshot = session?.HasReceivedSnapshot ?? false;
             DockingProximityLevel level = ComputeLevel();
-            // The restoration prompt needs all of these: being in open space (LocationState.None),
+            // The restoration prompt needs all of these: being in open space (LocationState.InFlight),
             // a server snapshot, any proximity level above None, and a nearest station that has a
             // pending restoration object.
             restorationActionVisible =
-                locationState == LocationState.None
+                locationState == LocationState.InFlight
                 && hasSnapshot
-                && level != DockingProximityLevel.None
+                && level != DockingProximityLevel.Far
                 && !string.IsNullOrEmpty(nearestRestorationLogicalObjectId);
 
             if (restorationActionVisible)
             {
                 // A restoration object is inspected, not docked: the server's
                 // InspectObjectRequest decides discovery.
-                currentState = DockingUiState.Far;
+                currentState = DockingUiState.Hidden;
                 Apply(RestorationButtonView(nearestRestorationLogicalObjectId));
                 PublishDockingContextAction();
                 return;
@@ -430,13 +430,13 @@ namespace ALRALOR.HUD
         {
             switch (DockingInteraction.ResolveContextAction(currentState, restorationActionVisible))
             {
-                case DockingContextAction.Dock:
+                case DockingContextAction.RequestDock:
                     PublishContextAction(true, "DOCK");
                     break;
-                case DockingContextAction.Undock:
+                case DockingContextAction.RequestUndock:
                     PublishContextAction(true, "UNDOCK");
                     break;
-                case DockingContextAction.Inspect:
+                case DockingContextAction.RequestRestorationInspect:
                     PublishContextAction(true, "INSPECT");
                     break;
                 default:
@@ -456,7 +456,7 @@ namespace ALRALOR.HUD
         // Station-relative proximity: nearest station to the ship's 2D position (ship X/Z vs
         // station 2D position from RenderSnapshotStore's latest snapshot). This is a UI HINT
         // only — the server validates every dock/undock request. Returns
-        // DockingProximityLevel.None, rather than guessing a station, when there's no local
+        // DockingProximityLevel.Far, rather than guessing a station, when there's no local
         // ship pose yet or no stations in the latest snapshot.
         private DockingProximityLevel ComputeLevel()
         {
@@ -466,8 +466,8 @@ namespace ALRALOR.HUD
                 // survive losing the ship pose.
                 nearestStationId = 0;
                 nearestRestorationLogicalObjectId = string.Empty;
-                lastLevel = DockingProximityLevel.None;
-                return DockingProximityLevel.None;
+                lastLevel = DockingProximityLevel.Far;
+                return DockingProximityLevel.Far;
             }
 
             Vector2 shipPosition = networkBootstrap.LocalShipPlanePosition;
@@ -509,8 +509,8 @@ namespace ALRALOR.HUD
             // 0.
             if (nearestId == 0)
             {
-                lastLevel = DockingProximityLevel.None;
-                return DockingProximityLevel.None;
+                lastLevel = DockingProximityLevel.Far;
+                return DockingProximityLevel.Far;
             }
 
             // Server-authoritative thresholds: comm radius (tag 10) + dock speed (tag 11) from
@@ -567,7 +567,7 @@ namespace ALRALOR.HUD
         private Color ResolveColor(DockingButtonColorKind kind) => kind switch
         {
             DockingButtonColorKind.Green => greenColor,
-            DockingButtonColorKind.Warn => warnColor,
+            DockingButtonColorKind.Red => warnColor,
             _ => amberColor,
         };
 
@@ -582,7 +582,7 @@ namespace ALRALOR.HUD
             var transport = networkBootstrap?.Transport;
             switch (DockingInteraction.ResolveContextAction(currentState, restorationActionVisible))
             {
-                case DockingContextAction.Inspect:
+                case DockingContextAction.RequestRestorationInspect:
                     // A second press for the same object while a request is pending sends nothing.
                     // That limits inspections to one request per object in flight.
                     if (transport != null
@@ -602,7 +602,7 @@ namespace ALRALOR.HUD
                         Render();
                     }
                     break;
-                case DockingContextAction.Dock:
+                case DockingContextAction.RequestDock:
                     // The state machine records the request even when no transport or station is
                     // available, so the UI moves to its requested state either way.
                     sm.RequestDock(NowMs());
@@ -619,7 +619,7 @@ namespace ALRALOR.HUD
                     }
                     Render();
                     break;
-                case DockingContextAction.Undock:
+                case DockingContextAction.RequestUndock:
                     sm.RequestUndock(NowMs());
                     if (transport != null)
                     {
@@ -681,7 +681,7 @@ namespace ALRALOR.HUD
         {
             EnsureWired();
 
-            var level = DockingProximityLevel.None;
+            var level = DockingProximityLevel.Far;
             if (networkBootstrap != null && networkBootstrap.HasLocalShipState && renderStore != null)
             {
                 foreach (var station in renderStore.PeekStationSnapshots())
@@ -696,7 +696,7 @@ namespace ALRALOR.HUD
                     // Switching to a different station drops the old level, so hysteresis from the
                     // previous station cannot widen this one's zones.
                     if (nearestStationId != stationId)
-                        lastLevel = DockingProximityLevel.None;
+                        lastLevel = DockingProximityLevel.Far;
                     nearestStationId = stationId;
                     level = DockingProximityModel.Evaluate(
                         Vector2.Distance(networkBootstrap.LocalShipPlanePosition, station.Position),
@@ -714,7 +714,7 @@ namespace ALRALOR.HUD
             // lastLevel.
             lastLevel = level;
             bool hasSnapshot = session?.HasReceivedSnapshot ?? false;
-            currentState = sm.Evaluate(session?.LocationState ?? LocationState.None, level, NowMs(), hasSnapshot);
+            currentState = sm.Evaluate(session?.LocationState ?? LocationState.InFlight, level, NowMs(), hasSnapshot);
             NoteDockReady(hasSnapshot, stationId);
             return currentState;
         }
@@ -722,7 +722,7 @@ namespace ALRALOR.HUD
         // Publishes DockReady when DockReadyTracker reports entry into the DockReady state.
         private void NoteDockReady(bool hasSnapshot, uint stationId)
         {
-            if (dockReady.Observe(hasSnapshot, currentState == DockingUiState.DockReady, stationId))
+            if (dockReady.Observe(hasSnapshot, currentState == DockingUiState.Ready, stationId))
                 PlayerActionEventHub.Shared.Publish(PlayerActionEvent.DockReady(stationId));
         }
 
@@ -732,7 +732,7 @@ namespace ALRALOR.HUD
             // Re-evaluates the currently selected station before sending, so a dock request goes
             // out only while the state machine says DockReady.
             if (stationId == 0
-                || EvaluateSelectedStation(stationId) != DockingUiState.DockReady
+                || EvaluateSelectedStation(stationId) != DockingUiState.Ready
                 || networkBootstrap?.Transport == null)
                 return false;
 
@@ -831,7 +831,7 @@ namespace ALRALOR.HUD
             if (inspectRejectedLogicalObjectId == logicalObjectId)
                 return new DockingButtonView(
                     true,
-                    DockingButtonColorKind.Warn,
+                    DockingButtonColorKind.Red,
                     true,
                     "Inspection unavailable\n[Enter] — retry");
 
@@ -857,9 +857,9 @@ namespace ALRALOR.HUD
         private string inspectPendingLogicalObjectId = string.Empty;
         private string inspectSucceededLogicalObjectId = string.Empty;
         private string inspectRejectedLogicalObjectId = string.Empty;
-        private DockingProximityLevel lastLevel = DockingProximityLevel.None;
+        private DockingProximityLevel lastLevel = DockingProximityLevel.Far;
         private PlayerActionEventHub actionHub;
-        private DockingUiState currentState = DockingUiState.Far;
+        private DockingUiState currentState = DockingUiState.Hidden;
         private ObjectInteractionHudController objectInteraction;
         private uint       nearestStationId;
         private bool       restorationActionVisible;

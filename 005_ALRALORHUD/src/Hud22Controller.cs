@@ -53,6 +53,8 @@ namespace ALRALOR.HUD
 
         void OnEnable()
         {
+            // The flight HUD brings up the nose reference shown during manual camera look.
+            NoseReferenceView.SpawnIfAbsent();
             // Without all three assets nothing is built or cached, and root stays null, which
             // LateUpdate relies on to do nothing.
             if (layout == null || moduleTemplate == null || panelSettings == null) return;

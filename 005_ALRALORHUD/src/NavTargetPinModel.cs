@@ -229,7 +229,7 @@ namespace ALRALOR.HUD
                 ? ALRALOR.Network.World.NavigationTargetCalculator.Resolve(session, bootstrap.RenderStore,
                     bootstrap.LocalShipPlanePosition)
                 : ALRALOR.Network.World.NavigationTargetPoint.None;
-            bool inFlight = session is { HasReceivedSnapshot: true, LocationState: ALRALOR.Network.Session.LocationState.InSpace };
+            bool inFlight = session is { HasReceivedSnapshot: true, LocationState: ALRALOR.Network.Session.LocationState.InFlight };
             bool flightHudShown = card != null && card.FlightPresentationAllowed;
             var state = card != null ? card.State : ObjectInteractionHudState.Hidden;
             var camera = UnityEngine.Camera.main;

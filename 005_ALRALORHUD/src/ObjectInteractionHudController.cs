@@ -386,9 +386,9 @@ namespace ALRALOR.HUD
                 // The controls timer starts on the first change from docked to free after a
                 // snapshot, and only once.
                 if (firstUndockAt == null
-                    && (previousLocation == LocationState.DockedAtStation
-                        || previousLocation == LocationState.DockedAtGate)
-                    && session.LocationState == LocationState.Free)
+                    && (previousLocation == LocationState.Docked
+                        || previousLocation == LocationState.Docked)
+                    && session.LocationState == LocationState.InFlight)
                     firstUndockAt = Time.unscaledTimeAsDouble;
                 previousLocation = session.LocationState;
 
@@ -731,13 +731,13 @@ namespace ALRALOR.HUD
 
             // A gate with no restoration project, unless it is active in the blocked condition, is an
             // ordinary, unidentified object.
-            if (!context.HasProject && (!gate.IsActive || gate.Condition != GateCondition.Blocked))
+            if (!context.HasProject && (!gate.IsActive || gate.Condition != GateCondition.wrecked))
                 return UnknownGateState(selected);
 
             // Confirmed visible restoration has no parallel object authority: its card changes only after
             // the corresponding ordered gate snapshot, and cannot instead ask to inspect the same key.
             if (context.HasProject && context.Project.State == RestorationProjectStateProto.RestorationProjectStateCompleted
-                && (!gate.IsActive || gate.Condition != GateCondition.Blocked))
+                && (!gate.IsActive || gate.Condition != GateCondition.wrecked))
                 return AwaitingWorldConfirmation(selected);
 
             string title = string.IsNullOrEmpty(gate.DestinationName)
@@ -760,13 +760,13 @@ namespace ALRALOR.HUD
             string shortfallReason = "";
             ObjectInteractionHudPrimaryAction action = default;
             ObjectInteractionHudTone tone = ObjectInteractionHudTone.Work;
-            bool semaphoreApplies = gate.IsActive && gate.Condition == GateCondition.Blocked;
+            bool semaphoreApplies = gate.IsActive && gate.Condition == GateCondition.wrecked;
             string subtitle;
             string status;
             string footer;
             // Only an active blocked gate goes through the passage semaphore; anything short of
             // Ready shows the warming card.
-            if (semaphoreApplies && store.PeekGateSemaphore(ref gate, gateReadiness) != GateSemaphoreState.Ready)
+            if (semaphoreApplies && store.PeekGateSemaphore(ref gate, gateReadiness) != GateSemaphoreState.Lit)
             {
                 // Warming/Unresolved on an actionable restoration: NEVER "READY"/"CONTRIBUTION COMPLETE"/
                 // "LAUNCH" — a truthful passage state, and never an ETA (docs/16_map_world_view.md §4.2).
@@ -859,11 +859,11 @@ namespace ALRALOR.HUD
             if (RestorationStationPresentation.TryGetPendingLogicalObjectId(target.VisualProfile, out _))
                 return WithApproach(selected, RestorationStationState(selected, target), ObjectStopRadiusM);
             float distance = ShownDistance.Between(networkBootstrap.LocalShipPlanePosition, target.Position);
-            DockingUiState dockingState = docking != null ? docking.EvaluateSelectedStation(target.Id) : DockingUiState.Idle;
+            DockingUiState dockingState = docking != null ? docking.EvaluateSelectedStation(target.Id) : DockingUiState.Hidden;
             // This check runs after the docking state has already been evaluated, so
             // EvaluateSelectedStation is called even when docked.
-            if (session.LocationState == LocationState.DockedAtStation || session.LocationState == LocationState.DockedAtGate) return ObjectInteractionHudState.Hidden;
-            if (dockingState == DockingUiState.Idle)
+            if (session.LocationState == LocationState.Docked || session.LocationState == LocationState.Docked) return ObjectInteractionHudState.Hidden;
+            if (dockingState == DockingUiState.Hidden)
             {
                 bool navigation = IsNavigationPoint(selected);
                 // An idle station is only shown when it is the navigation point or was picked by
@@ -874,17 +874,17 @@ namespace ALRALOR.HUD
                         networkBootstrap.LocalShipPlaneVelocity), navigation ? DestinationSubtitle : ManualStationSubtitle,
                     navigation ? DestinationStatus : ManualStationSubtitle);
             }
-            bool cleared = dockingState == DockingUiState.Requested;
-            bool awaiting = dockingState == DockingUiState.Requesting;
-            bool parked = dockingState == DockingUiState.Parked;
-            bool braking = dockingState == DockingUiState.WaitingForZeroSpeed;
+            bool cleared = dockingState == DockingUiState.Ready;
+            bool awaiting = dockingState == DockingUiState.PendingDock;
+            bool parked = dockingState == DockingUiState.Parking;
+            bool braking = dockingState == DockingUiState.NotReady;
 
             string subtitle = cleared ? "STATION · CLEARED" : awaiting ? "STATION · REQUEST"
                 : parked ? "STATION · PARKING" : "STATION · DOCKING";
-            string advisory = dockingState == DockingUiState.InRange ? ApproachAdvice(target, true) : "";
+            string advisory = dockingState == DockingUiState.Approach ? ApproachAdvice(target, true) : "";
 
             // MONOCARD: the numeric dock gate rows are shown while in range, braking or cleared.
-            IReadOnlyList<ObjectInteractionHudDockRow> dockBlock = (dockingState == DockingUiState.InRange
+            IReadOnlyList<ObjectInteractionHudDockRow> dockBlock = (dockingState == DockingUiState.Approach
                     || braking || cleared)
                 ? DockBlock(Vector2.Distance(networkBootstrap.LocalShipPlanePosition, target.Position),
                     distance, networkBootstrap.LocalShipSpeedMps, target.DockRadiusM,
@@ -894,7 +894,7 @@ namespace ALRALOR.HUD
             string footer = cleared ? SendRequestFooter
                 : awaiting ? "no timer shown — the nav lights carry the state"
                 : parked ? "server parking window"
-                : dockingState == DockingUiState.WaitingForZeroSpeed ? "brake with [SPACE]" : "";
+                : dockingState == DockingUiState.NotReady ? "brake with [SPACE]" : "";
             var sendDetails = new List<ObjectInteractionHudRow>
             {
                 new ObjectInteractionHudRow("Specialization", "Civilian", ObjectInteractionHudTone.Work)
@@ -1414,7 +1414,7 @@ namespace ALRALOR.HUD
             {
                 if (session == null || session.RestorationProjects.Count == 0
                     || !TryFindSelectedGate(selected.WorldObjectKey, out JumpGateSnapshot gate)
-                    || gate.IsActive || gate.Condition != GateCondition.Destroyed) return false;
+                    || gate.IsActive || gate.Condition != GateCondition.wrecked) return false;
                 // A gate that already has a project uses the project card and is not offered for
                 // inspection.
                 if (FindSelectedProject(selected.WorldObjectKey, null) != null) return false; // owned card, not anonymity

@@ -153,7 +153,7 @@ namespace ALRALOR.HUD
                 return;
             }
 
-            var undocked = session.LocationState == LocationState.Undocked;
+            var undocked = session.LocationState == LocationState.InFlight;
             // The first known state is only a baseline: being undocked already counts as handled,
             // so loading in while in space never shows a cue. Docking also clears the cue.
             if (!hasBaseline || !undocked)
@@ -198,7 +198,7 @@ namespace ALRALOR.HUD
             // started it.
             if (session == null || !session.HasReceivedSnapshot ||
                 !session.HasKnownLocationState ||
-                session.LocationState != LocationState.Undocked ||
+                session.LocationState != LocationState.InFlight ||
                 session.EnteredStateAtMs != handledExitAtMs)
             {
                 awaitingPlace = false;

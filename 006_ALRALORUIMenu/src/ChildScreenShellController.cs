@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using UnityEngine;
 using UnityEngine.UIElements;
 
 namespace ALRALOR.UI.Menu
@@ -20,6 +21,7 @@ namespace ALRALOR.UI.Menu
         readonly IDisposable backActivation;
         readonly Dictionary<ChildScreenKind, VisualElement> bodies = new Dictionary<ChildScreenKind, VisualElement>();
         bool released;
+        int shownFrame = -1;
 
         public event Action Closed;
 
@@ -48,6 +50,7 @@ namespace ALRALOR.UI.Menu
         public void Show(ChildScreenKind kind)
         {
             Current = kind;
+            shownFrame = Time.frameCount;
             if (title != null) title.text = Title(kind);
             foreach (var pair in bodies)
                 pair.Value.style.display = pair.Key == kind ? DisplayStyle.Flex : DisplayStyle.None;
@@ -66,7 +69,13 @@ namespace ALRALOR.UI.Menu
             evt.StopPropagation();
         }
 
-        void Close() => Closed?.Invoke();
+        /// <summary>The key press that opened the screen (Enter, then its Submit on the newly focused
+        /// back button) must not close it again in the same frame.</summary>
+        void Close()
+        {
+            if (Time.frameCount == shownFrame) return;
+            Closed?.Invoke();
+        }
 
         public void Dispose()
         {

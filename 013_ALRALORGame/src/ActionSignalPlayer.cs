@@ -93,8 +93,8 @@ namespace ALRALOR.Game
         public void OnAction(PlayerActionEvent evt)
         {
             // Новый подход снимает ограничение предупреждения о торможении (§7.11).
-            if (evt.Kind == PlayerActionKind.Undock
-                || (evt.Kind == PlayerActionKind.StationProximity && SameApproach(evt.SectorId, evt.StationId)))
+            if (evt.Kind == PlayerActionKind.Undocked
+                || (evt.Kind == PlayerActionKind.CommZoneLeft && SameApproach(evt.SectorId, evt.StationId)))
                 brakeApproachOpen = false;
 
             if (!AudioUnlocked) return;
@@ -105,18 +105,18 @@ namespace ALRALOR.Game
             // give one sound, even when one of them is the first.
             if (lastByKind.TryGetValue(evt.Kind, out double last) && now - last < tuning.RepeatGuardSeconds)
                 return; // повтор одного и того же события (§7.7)
-            if (evt.Kind == PlayerActionKind.RequestFailed
+            if (evt.Kind == PlayerActionKind.ActionRejected
                 && RefusalTooSoon(evt.RequestKind, now))
                 return; // отказ одного вида запроса — не чаще интервала
-            if (evt.Kind == PlayerActionKind.BrakePrompt
+            if (evt.Kind == PlayerActionKind.DockBrakePrompt
                 && BrakePromptTooSoon(evt.SectorId, evt.StationId, now))
                 return;
 
             // Timestamps are written only once the event passes every throttle, so suppressed
             // events do not extend their own windows.
             lastByKind[evt.Kind] = now;
-            if (evt.Kind == PlayerActionKind.RequestFailed) lastRefusalByRequest[evt.RequestKind] = now;
-            if (evt.Kind == PlayerActionKind.BrakePrompt)
+            if (evt.Kind == PlayerActionKind.ActionRejected) lastRefusalByRequest[evt.RequestKind] = now;
+            if (evt.Kind == PlayerActionKind.DockBrakePrompt)
             {
                 brakeSectorId = evt.SectorId;
                 brakeStationId = evt.StationId;

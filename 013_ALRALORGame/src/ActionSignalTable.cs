@@ -22,29 +22,28 @@ namespace ALRALOR.Game
         {
             switch (kind)
             {
-                case PlayerActionKind.Dock: return ActionSignalCue.DockReady;
-                case PlayerActionKind.DockRequestClick: return ActionSignalCue.DockRequestClick;
-                case PlayerActionKind.DockClampStrikes: return ActionSignalCue.DockClampStrikes;
-                // Undock plays the seal-exhale cue; DockClampRelease has a separate kind of its
+                case PlayerActionKind.DockReady: return ActionSignalCue.DockReady;
+                case PlayerActionKind.DockRequested: return ActionSignalCue.DockRequestClick;
+                case PlayerActionKind.DockingStarted: return ActionSignalCue.DockClampStrikes;
+                // Undocked plays the seal-exhale cue; UndockComplete has a separate kind of its
                 // own.
-                case PlayerActionKind.Undock: return ActionSignalCue.DockSealExhale;
-                case PlayerActionKind.DockClampRelease: return ActionSignalCue.DockClampRelease;
+                case PlayerActionKind.Undocked: return ActionSignalCue.DockSealExhale;
+                case PlayerActionKind.UndockComplete: return ActionSignalCue.DockClampRelease;
                 // Offers and submissions stay silent on purpose; OnAction drops None before any
                 // throttle is updated.
-                case PlayerActionKind.ContractOffer: return ActionSignalCue.None;
                 case PlayerActionKind.ContractAccepted: return ActionSignalCue.ContractAccepted;
-                case PlayerActionKind.ContractSubmitted: return ActionSignalCue.None;
+                case PlayerActionKind.ContractAcceptRequested: return ActionSignalCue.None;
                 case PlayerActionKind.ContractPayout:
                     // §7.5: первая выплата звучит иначе.
                     return contractsCompleted == 1 ? ActionSignalCue.ContractPayoutFirst : ActionSignalCue.ContractPayout;
-                case PlayerActionKind.FtueComplete: return ActionSignalCue.FtueComplete;
+                case PlayerActionKind.FtueDone: return ActionSignalCue.FtueComplete;
                 case PlayerActionKind.ProjectContribution: return ActionSignalCue.ProjectContribution;
                 case PlayerActionKind.ProjectLaunched: return ActionSignalCue.ProjectLaunched;
-                case PlayerActionKind.RequestFailed: return ActionSignalCue.Refused;
+                case PlayerActionKind.ActionRejected: return ActionSignalCue.Refused;
                 // Leaving a station shares the refusal cue but not the per-request refusal
-                // throttle, since only RequestFailed uses that throttle.
-                case PlayerActionKind.StationExit: return ActionSignalCue.Refused; // мягкий отказ §5.5
-                case PlayerActionKind.BrakePrompt: return ActionSignalCue.BrakePrompt;
+                // throttle, since only ActionRejected uses that throttle.
+                case PlayerActionKind.CommZoneLeft: return ActionSignalCue.Refused; // мягкий отказ §5.5
+                case PlayerActionKind.DockBrakePrompt: return ActionSignalCue.BrakePrompt;
                 case PlayerActionKind.Collision: return ActionSignalCue.Collision;
                 default: return ActionSignalCue.None;
             }

@@ -198,8 +198,8 @@ namespace ALRALOR.Game
 
         public static SkyQualityProfile CurrentProfile =>
             Application.platform == RuntimePlatform.WebGLPlayer
-                ? SkyQualityProfile.RenderStressWebGl
-                : SkyQualityProfile.DesktopReference;
+                ? SkyQualityProfile.WebGLLight
+                : SkyQualityProfile.StandaloneFull;
 
         /// <summary>Build the v5 radiance context for one rendered frame.</summary>
         public static RelativisticViewContext Create(

@@ -15,5 +15,7 @@ namespace ALRALOR.Game
         Off,
         Aberration,
         Full,
+        /// <summary>Benchmark mode (F7 in SkyV7DopplerProbe): aberration of the stars alone.</summary>
+        StarsOnly,
     }
 }

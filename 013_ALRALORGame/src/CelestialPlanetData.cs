@@ -191,8 +191,8 @@ namespace ALRALOR.Game {
             // Gaps past MaxGaps are dropped without an error. GapWidths must have at least as many
             // entries as the centres used, or indexing throws.
             if (s == null) throw new ArgumentNullException(nameof(s));
-            ring.DensityProfile = s.DensityProfile;
-            ring.MaterialProfile = s.MaterialProfile;
+            ring.DensityProfile = (float)s.DensityProfile;
+            ring.MaterialProfile = (float)s.MaterialProfile;
             ring.ZoneDensity = (float)s.ZoneDensity;
             ring.Color = ToColor(s.Color, s.ColorAlpha);
             ring.GapCount = Math.Min(MaxGaps, s.GapCenters.Count);

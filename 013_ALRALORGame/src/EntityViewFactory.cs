@@ -86,10 +86,9 @@ namespace ALRALOR.Game
             // Эти виды рендерятся на слое Landmark.
             switch (kind)
             {
-                case RemoteEntityKind.CommercialStation:
-                case RemoteEntityKind.Rider:
-                case RemoteEntityKind.SportShip:
-                case RemoteEntityKind.NavigationBeacon:
+                case RemoteEntityKind.Station:
+                case RemoteEntityKind.InactiveShip:
+                case RemoteEntityKind.JumpGate:
                     // An unknown layer name returns -1, so the layer change is skipped rather than
                     // applying an invalid layer.
                     int landmarkLayer = LayerMask.NameToLayer("Landmark");
@@ -100,17 +99,17 @@ namespace ALRALOR.Game
 
             // The GetComponent checks stop prefabs that already carry these controllers from
             // getting duplicates.
-            if (kind == RemoteEntityKind.CommercialStation && net.gameObject.GetComponent<StationBeaconController>() == null)
+            if (kind == RemoteEntityKind.Station && net.gameObject.GetComponent<StationBeaconController>() == null)
                 net.gameObject.AddComponent<StationBeaconController>();
 
-            if (kind == RemoteEntityKind.NavigationBeacon && net.gameObject.GetComponent<GateSemaphoreController>() == null)
+            if (kind == RemoteEntityKind.JumpGate && net.gameObject.GetComponent<GateSemaphoreController>() == null)
             {
                 var controller = net.gameObject.AddComponent<GateSemaphoreController>();
                 controller.Configure(_prefabTable.GateWreckedPulseProfile);
             }
 
             // Маска исключения speed-tint на кольцах врат; идемпотентно при повторном спавне.
-            if (kind == RemoteEntityKind.NavigationBeacon &&
+            if (kind == RemoteEntityKind.JumpGate &&
                 net.gameObject.GetComponent<SpeedTintExclusionMask>() == null)
             {
                 SpeedTintExclusionMask.AttachToGateRings(
@@ -119,7 +118,7 @@ namespace ALRALOR.Game
             }
 
             // Дымка врат: host-компонент на корне.
-            if (kind == RemoteEntityKind.NavigationBeacon &&
+            if (kind == RemoteEntityKind.JumpGate &&
                 net.gameObject.GetComponent<GateHazeController>() == null)
             {
                 var haze = net.gameObject.AddComponent<GateHazeController>();

@@ -144,7 +144,7 @@ namespace ALRALOR.Game
         {
             // A fence still at None means cancellation stays pending; TickFleetSky calls this
             // again each frame until the fence moves.
-            if (fleetSky != null && fleetSky.FleetSkyFence(operation) == SkyEntryFenceState.None) return;
+            if (fleetSky != null && fleetSky.FleetSkyFence(operation) == SkyEntryFenceState.Pending) return;
             State.Cancel(operation);
         }
 
@@ -155,7 +155,7 @@ namespace ALRALOR.Game
             if (boundBootstrap == null || (State.UsesDedicatedSky && State.RequestId == 0UL)) return;
             // After a confirmation timeout the whole operation is cancelled and restarted for the
             // same ship rather than resending the old request.
-            bool retryAssumption = State.Error == FleetPreparationError.Timeout;
+            bool retryAssumption = State.Error == FleetPreparationError.UnknownConfirmation;
             if (retryAssumption)
             {
                 var shipId = State.TargetShipId;
@@ -178,7 +178,7 @@ namespace ALRALOR.Game
         private void Update()
         {
             Bind();
-            if (boundBootstrap == null || !State.HasOverlay || State.Stage == FleetPreparationStage.Cancelled) return;
+            if (boundBootstrap == null || !State.HasOverlay || State.Stage == FleetPreparationStage.Idle) return;
             if (sectorSky == null) sectorSky = FindFirstObjectByType<SectorSkyboxController>();
             EnsureEnvironment();
 
@@ -195,7 +195,7 @@ namespace ALRALOR.Game
                 {
                     // A sky that became ready after an earlier load error clears that error before
                     // sending.
-                    if (State.Error == FleetPreparationError.EnvironmentFailed) State.Retry(State.OperationId);
+                    if (State.Error == FleetPreparationError.Environment) State.Retry(State.OperationId);
                     if (!sendInProgress) _ = Send(false);
                 }
                 else
@@ -214,7 +214,7 @@ namespace ALRALOR.Game
             var config = boundBootstrap.Config;
             // HandshakeTimeoutMs is in milliseconds while Now is in seconds; with a 5000 ms limit
             // the confirmation fails 5.0 s after waitStarted.
-            if (!State.IsCommitted && State.Error != FleetPreparationError.Timeout && config != null &&
+            if (!State.IsCommitted && State.Error != FleetPreparationError.UnknownConfirmation && config != null &&
                 (Now - waitStarted) * 1000.0 >= config.HandshakeTimeoutMs)
             {
                 State.FailConfirmation(State.OperationId);
@@ -321,7 +321,7 @@ namespace ALRALOR.Game
                 fleetSky.PauseFleetSky(operation);
             }
             var fence = fleetSky.FleetSkyFence(operation);
-            if (fence == SkyEntryFenceState.Closed)
+            if (fence == SkyEntryFenceState.Completed)
                 Send(false);
             else if (fence == SkyEntryFenceState.Failed)
                 FailFleetSky(operation, "gpu-retirement-failed",
@@ -365,7 +365,7 @@ namespace ALRALOR.Game
 
         private void TryCompletePresentation()
         {
-            if (boundBootstrap == null || !State.IsCommitted || State.Stage == FleetPreparationStage.Cancelled) return;
+            if (boundBootstrap == null || !State.IsCommitted || State.Stage == FleetPreparationStage.Idle) return;
 
             var confirmed = State.ConfirmedContext;
             if (confirmed == null || sectorSky == null) return;
@@ -515,9 +515,9 @@ namespace ALRALOR.Game
                 else
                     ReleaseFleetSky();
             }
-            if (State.Error == FleetPreparationError.Timeout)
+            if (State.Error == FleetPreparationError.UnknownConfirmation)
                 ReleaseFleetSky();
-            if (!State.HasOverlay || State.Stage == FleetPreparationStage.Cancelled)
+            if (!State.HasOverlay || State.Stage == FleetPreparationStage.Idle)
                 ReleaseEnvironment();
             else
                 EnsureEnvironment();

@@ -458,7 +458,7 @@ public sealed class GameplayMenuController : MonoBehaviour
 
         public GameWorldMode ActiveMode
             => this.owner.ResolveLaunchCoordinator()?.ActiveMode
-                ?? GameWorldMode.MultiPlayer;
+                ?? GameWorldMode.Public;
 
         public LocationState LocationState
             => this.network.PlayerSession?.LocationState ?? LocationState.Unknown;

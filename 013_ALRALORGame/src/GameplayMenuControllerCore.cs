@@ -125,8 +125,8 @@ internal sealed class GameplayMenuControllerCore
         string stationName,
         bool? motionGrid = null)
     {
-        var title = mode == GameWorldMode.SinglePlayer ? "PRIVATE WORLD" : "PUBLIC WORLD";
-        var persistence = mode == GameWorldMode.SinglePlayer
+        var title = mode == GameWorldMode.Personal ? "PRIVATE WORLD" : "PUBLIC WORLD";
+        var persistence = mode == GameWorldMode.Personal
             ? "progress is saved"
             : "world keeps running";
         string place;

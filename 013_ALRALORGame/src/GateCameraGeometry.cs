@@ -164,7 +164,7 @@ namespace ALRALOR.Game
                 || !TryPlaneTime(sample.Pose.position, sample.Velocity, frame, closingEpsilon, out float planeTime))
                 return null;
             GateSemaphoreState target = GateSemaphoreModel.EvaluateWithLaunch(gate, readiness.Value, launch.Value);
-            if (target != GateSemaphoreState.Ready) return null;
+            if (target != GateSemaphoreState.Lit) return null;
 
             Pose predicted = sample.At(horizon);
             // The body is rejected unless, at the horizon pose, every corner lies below the
@@ -185,7 +185,7 @@ namespace ALRALOR.Game
             Candidate candidate = new Candidate(
                 session, sector, gate.Id.ToString(CultureInfo.InvariantCulture),
                 gate.DestinationSectorId + ":" + gate.DestinationJumpPointId.ToString(CultureInfo.InvariantCulture),
-                generation, target == GateSemaphoreState.Ready, true, planeTime, path);
+                generation, target == GateSemaphoreState.Lit, true, planeTime, path);
             return candidate.Eligible ? candidate : null;
         }
 

@@ -158,7 +158,7 @@ namespace ALRALOR.Game
             // a snapshot arrives.
             if (store == null || gateId == 0)
             {
-                return GateSemaphoreState.Closed;
+                return GateSemaphoreState.Dimmed;
             }
 
             foreach (JumpGateSnapshot gate in store.PeekJumpGates())
@@ -172,7 +172,7 @@ namespace ALRALOR.Game
             }
 
             // A gate missing from the current snapshot is treated as Closed.
-            return GateSemaphoreState.Closed;
+            return GateSemaphoreState.Dimmed;
         }
 
         private bool IsObserverOnParadeSide()

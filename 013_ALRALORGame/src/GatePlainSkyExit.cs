@@ -35,7 +35,7 @@ namespace ALRALOR.Game
             }
             if (fullReady) return state;
 
-            if (preparation.Phase == GatePreparationPhase.FullServices && !plainAdmitted)
+            if (preparation.Phase == GatePreparationPhase.AwaitingSky && !plainAdmitted)
             {
                 // Failure admits at once; otherwise the ship must have arrived and both clocks
                 // must be finite, e.g. yellowSince 10 and now 70 admits.

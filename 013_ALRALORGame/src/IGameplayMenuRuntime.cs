@@ -4,9 +4,7 @@ using ALRALOR.Input;
 using ALRALOR.Network.Personal;
 using ALRALOR.Network.Session;
 using ALRALOR.UI.Menu;
-using ALRALOR.UI.Widgets;
 using UnityEngine;
-using static ALRALOR.UI.Menu.MenuCatalog;
 
 namespace ALRALOR.Game
 {

@@ -182,7 +182,7 @@ namespace ALRALOR.Game
         private void SubmitFlightFrame()
         {
             var motion = default(NetworkBootstrap.RenderedShipMotion);
-            if (!network.TryReadRenderedShipMotion(ref motion)) return;
+            if (!network.TryReadRenderedShipMotion(out motion)) return;
             // The binding lookup is cached per ship root, so GetComponentInChildren runs only when
             // the rendered ship changes.
             if (boundRoot != motion.Root)

@@ -192,7 +192,7 @@ public sealed class PlayerActionDetector
         // A terminal active contract still in the snapshot counts as failed.
         var failed = contract is
         {
-            LifecycleState: ContractLifecycleStateProto.Terminal,
+            LifecycleState: ContractLifecycleStateProto.ContractLifecycleStateFailed,
         };
 
         var balance = store.Wallet.CreditsBalance;
@@ -278,7 +278,7 @@ public sealed class PlayerActionDetector
                 contributed[key] = requirement.Contributed;
             }
 
-            var isCompleted = project.State == RestorationProjectStateProto.Completed;
+            var isCompleted = project.State == RestorationProjectStateProto.RestorationProjectStateCompleted;
             // A project first seen already completed has no previous entry and writes no launch.
             if (emit && isCompleted && projectCompleted.TryGetValue(project.ProjectId, out var wasCompleted) && !wasCompleted)
             {

@@ -64,11 +64,11 @@ public sealed class PlayerActionJournalWriter
         // Any kind not listed here, including new kinds, writes a bare line instead of failing.
         return evt.Kind switch
         {
-            PlayerActionKind.WarpRequested
-                or PlayerActionKind.WarpStarted
-                or PlayerActionKind.WarpCompleted
-                or PlayerActionKind.WarpRejected
-                or PlayerActionKind.ShipPositionReset
+            PlayerActionKind.F2Transition
+                or PlayerActionKind.F2ServiceApplied
+                or PlayerActionKind.F2InsuranceApplied
+                or PlayerActionKind.F2FuelLow
+                or PlayerActionKind.F2EnergyLow
                 => new[]
                 {
                     "ship=" + evt.ResourceId,
@@ -80,9 +80,9 @@ public sealed class PlayerActionJournalWriter
                 or PlayerActionKind.DockingStarted
                 or PlayerActionKind.Docked
                 or PlayerActionKind.Undocked
-                or PlayerActionKind.ContributionRequested
+                or PlayerActionKind.DockRequested
                 or PlayerActionKind.ContractAcceptRequested
-                or PlayerActionKind.LaunchRequested
+                or PlayerActionKind.DockReady
                 => new[] { "station=" + Number(evt.StationId) },
             PlayerActionKind.ContractAccepted
                 or PlayerActionKind.ContractFailed
@@ -99,23 +99,22 @@ public sealed class PlayerActionJournalWriter
                 "delta=" + Number(evt.Amount),
             },
             PlayerActionKind.ProjectLaunched => new[] { "project=" + Number(evt.ProjectId) },
-            PlayerActionKind.FtueSkipped => new[] { "reason=" + OrUnknown(evt.ReasonCode) },
             PlayerActionKind.ActionRejected => new[]
             {
                 "kind=" + ActionRejectionText.KindName(evt.RequestKind),
                 "reason=" + OrUnknown(evt.ReasonCode),
             },
-            PlayerActionKind.Collision => new[]
+            PlayerActionKind.DockBrakePrompt => new[]
             {
                 "dist=" + Decimal(evt.DistanceM),
                 "speed=" + Decimal(evt.SpeedMps),
             },
-            PlayerActionKind.Stunned => new[]
+            PlayerActionKind.Collision => new[]
             {
                 "energy_j=" + Decimal(evt.EnergyJ),
                 "stun_s=" + Decimal(evt.StunS),
             },
-            PlayerActionKind.SectorChanged => new[] { "sector=" + Number(evt.SectorId) },
+            PlayerActionKind.WorldEntered => new[] { "sector=" + Number(evt.SectorId) },
             _ => System.Array.Empty<string>(),
         };
     }

@@ -442,7 +442,7 @@ namespace ALRALOR.Game
             if (prefetchOperation != null)
             {
                 prefetchOperation.Update();
-                if (prefetchOperation.Status == SkyLoadStatus.Running)
+                if (prefetchOperation.Status == SkyLoadStatus.Pending)
                 {
                     prefetchElapsedSec += deltaSec;
                     // Example: with attemptTimeoutSec 10 and 0.5 s frames, the file times out on

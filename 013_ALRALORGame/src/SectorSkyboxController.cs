@@ -182,7 +182,7 @@ namespace ALRALOR.Game
                 for (int i = prepared.Stats.RecordCount - 1; i >= 0; i--)
                 {
                     var record = prepared.Stats.Record(i);
-                    if (record.Sector == sector && record.Outcome == SkyBuildOutcome.Accepted)
+                    if (record.Sector == sector && record.Outcome == SkyBuildOutcome.Ready)
                         return record.CellWaitSec + record.EngineWaitSec + record.BuildSec;
                 }
             }
@@ -671,7 +671,7 @@ namespace ALRALOR.Game
             {
                 if (!IsSectorPresentationApplied(sector))
                     ApplyEstablishedSkybox(
-                        sector, established.Skybox, SectorTransitionMode.None,
+                        sector, established.Skybox, SectorTransitionMode.HardCut,
                         established);
                 else SetWorldSkybox(established.Skybox);
                 return;
@@ -1133,8 +1133,8 @@ namespace ALRALOR.Game
             var status = SkyRecipeStoreHost.Current?.Store.Resolve(entry.Set.SectorId);
             // In the neighbour presentation, the recipe must also be neither Missing nor
             // Superseded. A bound recipe must have the same input hash as the cell.
-            return status != null && status.State != SkyV7RecipeState.Missing &&
-                status.State != SkyV7RecipeState.Superseded &&
+            return status != null && status.State != SkyV7RecipeState.NoSky &&
+                status.State != SkyV7RecipeState.NotConfirmed &&
                 (status.Binding == null || status.Binding.InputHash == entry.Cell.Key.Input);
         }
 
@@ -1191,7 +1191,7 @@ namespace ALRALOR.Game
             if (webGlReportedFrames.TryGetValue(key, out var previous) &&
                 previous == frame) return;
             webGlReportedFrames[key] = frame;
-            Debug.Log(FormattableString.Invariant(
+            Debug.Log(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"[SkyV7] t={Time.unscaledTimeAsDouble:F3} platform=WebGl mode=ON event={name} view={view} " +
                 $"sector={sector} cell={cell.Cell} generation={cell.CellGeneration} " +
                 $"gpuGeneration={cell.GpuGeneration} hash={cell.Key.Input.Value} context={context} gate={gate} " +
@@ -1291,7 +1291,7 @@ namespace ALRALOR.Game
                 int frameSector = networkBootstrap?.RenderStore?.CurrentSectorId ?? 0;
                 var status = recipeStore.Resolve(frameSector);
                 bool noUnresolvedV7Presentation = status.State !=
-                    SkyV7RecipeState.Valid;
+                    SkyV7RecipeState.Confirmed;
                 // Every frame applies one resolved owner: a late full sky
                 // retires the minimal one as soon as it is confirmed.
                 if ((abortedFromHost || initialV7TimedOut ||
@@ -1923,7 +1923,7 @@ namespace ALRALOR.Game
             bool wasHeld = IsEntryHoldActive;
             // A held entry keeps the mode it was waiting with. A late delivery without a hold is
             // applied as Arrival.
-            var mode = wasHeld ? awaitingMode : SectorTransitionMode.Arrival;
+            var mode = wasHeld ? awaitingMode : SectorTransitionMode.Seamless;
             ClearEntryWait();
 
             if (TryGetSkybox(sectorId, out var skybox) && skybox != null)
@@ -2039,7 +2039,7 @@ namespace ALRALOR.Game
                                  "SectorSkyboxMap нет — оставляю текущее.", this);
                 return;
             }
-            ApplyEstablishedSkybox(FallbackSectorId, skybox, SectorTransitionMode.None);
+            ApplyEstablishedSkybox(FallbackSectorId, skybox, SectorTransitionMode.HardCut);
         }
 
         private void ApplyV7EntryTimeoutPresentation()
@@ -2052,12 +2052,12 @@ namespace ALRALOR.Game
             if (!aborted && hasLatchSource) return;
             int active = networkBootstrap?.RenderStore?.CurrentSectorId ?? 0;
             if (!aborted && active > 0 && mode != null &&
-                mode.Store.Resolve(active).State == SkyV7RecipeState.Valid &&
+                mode.Store.Resolve(active).State == SkyV7RecipeState.Confirmed &&
                 TryGetSectorSet(active, out var full) && !full.IsMinimalPresentation)
             {
                 if (!IsSectorPresentationApplied(active))
                     ApplyEstablishedSkybox(
-                        active, full.Skybox, SectorTransitionMode.None, full);
+                        active, full.Skybox, SectorTransitionMode.HardCut, full);
                 return;
             }
             // Never replace a still-available sky of the active sector with the
@@ -2072,7 +2072,7 @@ namespace ALRALOR.Game
                 if (!ReferenceEquals(displayedSet, minimal) ||
                     !ReferenceEquals(RenderSettings.skybox, minimal.Skybox))
                     ApplyEstablishedSkybox(sectorId, minimal.Skybox,
-                        SectorTransitionMode.None, minimal);
+                        SectorTransitionMode.HardCut, minimal);
                 else SetWorldSkybox(minimal.Skybox);
                 return;
             }
@@ -2123,7 +2123,7 @@ namespace ALRALOR.Game
                 if (planetRig != null) planetRig.gameObject.SetActive(false);
             }
             ApplyEstablishedSkybox(sectorId, minimalSet.Skybox,
-                SectorTransitionMode.None, minimalSet);
+                SectorTransitionMode.HardCut, minimalSet);
         }
 
         private void ReleaseMinimalSky()
@@ -2225,7 +2225,7 @@ namespace ALRALOR.Game
         private void OnSessionReset()
         {
             nativePreviewSession?.Flush();
-            pendingTransitionMode = SectorTransitionMode.None;
+            pendingTransitionMode = SectorTransitionMode.HardCut;
             // Release this session's sky state immediately; the next session
             // starts from a clean entry wait.
             RestoreLatchedSkybox();
@@ -2358,7 +2358,7 @@ namespace ALRALOR.Game
             RecordNativePreviewSector(newSectorId);
             // The pending mode applies to one confirmation only and is reset right away.
             var mode = pendingTransitionMode;
-            pendingTransitionMode = SectorTransitionMode.None;
+            pendingTransitionMode = SectorTransitionMode.HardCut;
             ClearEntryWait();
             sectorEstablishedThisSession = true;
 
@@ -2457,7 +2457,7 @@ namespace ALRALOR.Game
             {
                 // On arrival the environment update is deferred by a few frames;
                 // otherwise it runs immediately.
-                if (transitionMode == SectorTransitionMode.Arrival)
+                if (transitionMode == SectorTransitionMode.Seamless)
                     deferredGiUpdate.Schedule(SeamlessGiDelayFrames);
                 else
                 {

@@ -166,7 +166,7 @@ namespace ALRALOR.Game
             {
                 GameObject extra = localHull == "strizh"
                     ? null
-                    : presentation.Resolve(new EntityPrefabKey(RemoteEntityKind.Player, 0f, 0, localHull, null));
+                    : presentation.Resolve(new EntityPrefabKey(RemoteEntityKind.OtherShip, 0f, 0, localHull, null));
                 // If the prefab cannot be resolved, the previous visual stays in place and
                 // currentHull is left unchanged. The swap is then retried on the next frame.
                 if (localHull != "strizh" && extra == null)

@@ -186,15 +186,15 @@ namespace ALRALOR.Game
             // starts again from the outermost level rather than from a stale zone.
             if (bootstrap == null || !bootstrap.HasLocalShipState || stationId == 0)
             {
-                lastLevel = DockingProximityLevel.OutDockZone;
-                return DockingProximityLevel.OutDockZone;
+                lastLevel = DockingProximityLevel.Far;
+                return DockingProximityLevel.Far;
             }
 
             RenderSnapshotStore store = bootstrap.RenderStore;
             if (store == null)
             {
-                lastLevel = DockingProximityLevel.OutDockZone;
-                return DockingProximityLevel.OutDockZone;
+                lastLevel = DockingProximityLevel.Far;
+                return DockingProximityLevel.Far;
             }
 
             Vector2 stationPosition = default;
@@ -222,8 +222,8 @@ namespace ALRALOR.Game
 
             if (!stationFound)
             {
-                lastLevel = DockingProximityLevel.OutDockZone;
-                return DockingProximityLevel.OutDockZone;
+                lastLevel = DockingProximityLevel.Far;
+                return DockingProximityLevel.Far;
             }
 
             // Server-sent thresholds; the dev defaults only when the server sent none.
@@ -251,15 +251,15 @@ namespace ALRALOR.Game
         {
             switch (level)
             {
-                // DockRange and CommZoneNear share amber, and only DockReady turns green. The
+                // SlowDown and Approach share amber, and only Ready turns green. The
                 // beacon therefore tells "close" apart from "ready" but not one near zone from the
                 // other.
-                case DockingProximityLevel.DockReady:
+                case DockingProximityLevel.Ready:
                     return greenColor;
-                case DockingProximityLevel.DockRange:
-                case DockingProximityLevel.CommZoneNear:
+                case DockingProximityLevel.SlowDown:
+                case DockingProximityLevel.Approach:
                     return amberColor;
-                case DockingProximityLevel.OutDockZone:
+                case DockingProximityLevel.Far:
                 default:
                     return idleColor;
             }

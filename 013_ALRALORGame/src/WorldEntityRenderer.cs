@@ -175,7 +175,7 @@ namespace ALRALOR.Game
                 string hullId;
                 switch (action)
                 {
-                    case EntityHoldAction.SampledFresh:
+                    case EntityHoldAction.PresentWithFresh:
                         position = state.Position;
                         rotation = state.Rotation;
                         hullId = state.HullId;
@@ -183,7 +183,7 @@ namespace ALRALOR.Game
                         // back, so a held entity keeps its last sampled state unchanged.
                         _lastEntityState[entityId] = (position, rotation, hullId);
                         break;
-                    case EntityHoldAction.LastKnownCache:
+                    case EntityHoldAction.PresentWithCached:
                         (position, rotation, hullId) = fallback;
                         break;
                     default:
@@ -229,28 +229,28 @@ namespace ALRALOR.Game
                 if (platform.HasValue)
                 {
                     var p = platform.Value;
-                    var prefabKey = new EntityPrefabKey(RemoteEntityKind.Platform);
+                    var prefabKey = new EntityPrefabKey(RemoteEntityKind.AbandonedPlatform);
                     // There is at most one platform, so it always uses the section base itself as
                     // its viewId.
                     var platformViewId = PlatformViewIdBase;
                     var rot = p.RotationDeg * Mathf.Deg2Rad;
-                    _desired.Add(new DesiredEntityView(platformViewId, RemoteEntityKind.Platform, prefabKey, p.Position, rot));
+                    _desired.Add(new DesiredEntityView(platformViewId, RemoteEntityKind.AbandonedPlatform, prefabKey, p.Position, rot));
                 }
                 // Декорации: префаб выбирается по visual_profile, viewId — в собственной секции.
                 foreach (var d in rstore.PeekDecorations())
                 {
-                    var prefabKey = new EntityPrefabKey(RemoteEntityKind.Decoration, VisualProfile: d.VisualProfile);
+                    var prefabKey = new EntityPrefabKey(RemoteEntityKind.CargoDecoration, VisualProfile: d.VisualProfile);
                     var decorationViewId = DecorationViewIdBase + d.Id;
                     var rot = d.RotationDeg * Mathf.Deg2Rad;
-                    _desired.Add(new DesiredEntityView(decorationViewId, RemoteEntityKind.Decoration, prefabKey, d.Position, rot));
+                    _desired.Add(new DesiredEntityView(decorationViewId, RemoteEntityKind.CargoDecoration, prefabKey, d.Position, rot));
                 }
                 // Джамп-гейты: viewId в собственной секции, отдельной от декораций.
                 foreach (var g in rstore.PeekJumpGates())
                 {
-                    var prefabKey = new EntityPrefabKey(RemoteEntityKind.JumpGateV1Stub);
+                    var prefabKey = new EntityPrefabKey(RemoteEntityKind.JumpGate);
                     var jumpGateViewId = JumpGateViewIdBase + g.Id;
                     var rot = g.RotationDeg * Mathf.Deg2Rad;
-                    _desired.Add(new DesiredEntityView(jumpGateViewId, RemoteEntityKind.JumpGateV1Stub, prefabKey, g.Position, rot));
+                    _desired.Add(new DesiredEntityView(jumpGateViewId, RemoteEntityKind.JumpGate, prefabKey, g.Position, rot));
                 }
             }
 

@@ -177,7 +177,7 @@ namespace ALRALOR.Game
             RefreshSelection();
             JournalAutomaticSelection();
             TouchTap tap = default;
-            if (TouchInputHub.TryConsumeTap(ref tap) && InteractionInputAllowed &&
+            if (TouchInputHub.TryConsumeTap(out tap) && InteractionInputAllowed &&
                 TouchInputHub.DeviceMode == InputDeviceMode.Touch &&
                 SelectAtTouchPoint(tap.ScreenPoint, tap.ScreenTolerance))
             {
@@ -792,7 +792,7 @@ namespace ALRALOR.Game
         {
             address = default;
             PlayerSessionStore session = networkBootstrap == null ? null : networkBootstrap.PlayerSession;
-            return observedSector > 0 && NavigationTargetCalculator.TryResolveAddress(session, ref address);
+            return observedSector > 0 && NavigationTargetCalculator.TryResolveAddress(session, out address);
         }
 
         private bool TargetChanged(bool hasTarget, NavigationTargetAddress target)

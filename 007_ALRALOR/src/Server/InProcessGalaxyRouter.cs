@@ -16,6 +16,9 @@ public interface IGalaxyRouter
 
     /// <summary>Все рёбра графа.</summary>
     IReadOnlyList<GalaxyEdge> Edges { get; }
+
+    /// <summary>Стартовый сектор галактики.</summary>
+    int StartSectorId { get; }
 }
 
 /// <summary>

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Text;
 using ALRALOR.Server.Config;
 using ALRALOR.Server.Network;
@@ -34,13 +35,17 @@ public static class Program
 
     public static int Main(string[] args)
     {
+        // stdout несёт только строку готовности личного профиля: всё, что мир и библиотеки пишут
+        // в Console.Out, уходит в stderr.
+        var stdout = Console.Out;
+        Console.SetOut(Console.Error);
         using var loggerFactory = LoggerFactory.Create(builder => builder
             .SetMinimumLevel(LogLevel.Information)
             .AddProvider(new StderrLoggerProvider()));
         var log = loggerFactory.CreateLogger("ALRALOR.Server");
         try
         {
-            return Run(args, loggerFactory, log);
+            return Run(args, loggerFactory, log, stdout);
         }
         catch (StartupAbortedException ex)
         {
@@ -59,15 +64,23 @@ public static class Program
         }
     }
 
-    private static int Run(string[] args, ILoggerFactory loggerFactory, ILogger log)
+    private static int Run(string[] args, ILoggerFactory loggerFactory, ILogger log, TextWriter stdout)
     {
         // 1-2. Профиль и корень пакета контента.
         var mode = ServerProfileResolver.Resolve(args);
+        // Без U2_CONTENT_ROOT пакетом служит каталог сборки сервера: csproj кладёт туда configs/ и
+        // world-content.json.
+        if (string.IsNullOrWhiteSpace(Environment.GetEnvironmentVariable(WorldContentRoot.EnvVar))
+            && Directory.Exists(Path.Combine(AppContext.BaseDirectory, "configs")))
+            Environment.SetEnvironmentVariable(WorldContentRoot.EnvVar, AppContext.BaseDirectory);
         var root = WorldContentRoot.FromEnvironment();
 
         // Личный профиль: секрет приходит первой строкой stdin; закрытие stdin до строки
         // готовности прерывает старт (код 3), после неё — штатная остановка.
         using var lifetime = new CancellationTokenSource();
+        // SIGTERM/SIGINT (docker stop, Ctrl+C) — штатная остановка с сохранением, а не обрыв.
+        using var sigterm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, context => { context.Cancel = true; lifetime.Cancel(); });
+        using var sigint = PosixSignalRegistration.Create(PosixSignal.SIGINT, context => { context.Cancel = true; lifetime.Cancel(); });
         string? launchSecret = null;
         if (mode.IsPersonal)
         {
@@ -75,9 +88,13 @@ public static class Program
             WatchStdinAndParent(mode.ParentProcessId, lifetime, log);
         }
 
-        // 3. Пакет: паспорт, схемы и согласованность всех файлов до загрузки мира.
-        var package = WorldContentPackageValidator.Validate(
-            root, null, args, NonEmpty(Environment.GetEnvironmentVariable(ExpectedRevisionEnv)));
+        // 3. Пакет: паспорт world-content.json и sha256 всех файлов configs/ до загрузки мира
+        // (каждый загрузчик ниже проверяет свой файл сам).
+        var package = WorldContentPackage.Read(root);
+        var expectedRevision = NonEmpty(Environment.GetEnvironmentVariable(ExpectedRevisionEnv));
+        if (expectedRevision != null && expectedRevision != package.Passport.Revision)
+            throw new ArgumentException(
+                $"{ExpectedRevisionEnv}={expectedRevision}, а в паспорте пакета ревизия {package.Passport.Revision}.");
         log.LogInformation("Контент: {Root}, ревизия {Revision}, sha256 {Sha}",
             root.DirectoryPath, package.Passport.Revision, package.Passport.Sha256);
         StartupAbortGuard.ThrowIfAborted(lifetime.Token, "content");
@@ -262,13 +279,8 @@ public static class Program
         if (mode.IsPersonal)
         {
             StartupAbortGuard.ThrowIfAborted(lifetime.Token, "ready");
-            Console.Out.WriteLine($"{{\"u2\":\"ready\",\"wsPort\":{wsPort},\"udpPort\":{udpPort}}}");
-            Console.Out.Flush();
-        }
-        else
-        {
-            Console.CancelKeyPress += (_, e) => { e.Cancel = true; lifetime.Cancel(); };
-            AppDomain.CurrentDomain.ProcessExit += (_, _) => lifetime.Cancel();
+            stdout.WriteLine($"{{\"u2\":\"ready\",\"wsPort\":{wsPort},\"udpPort\":{udpPort}}}");
+            stdout.Flush();
         }
         log.LogInformation("Сервер готов: WebSocket/health :{Ws}, UDP :{Udp}, профиль {Profile}",
             wsPort, udpPort, mode.Profile);

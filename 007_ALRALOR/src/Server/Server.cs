@@ -102,6 +102,9 @@ public sealed class GameWorldManager
     /// <summary>Имя env-переменной, включающей многосекторный режим.</summary>
     public const string MultiSectorEnvVar = "U2_MULTI_SECTOR";
 
+    /// <summary>Шаг тика по умолчанию (30 Гц): единственный шаг, с которым мир принимает адаптер F2.</summary>
+    public const float DefaultDeltaTime = 1f / 30f;
+
     /// <summary>Имя env-переменной, открывающей все ворота.</summary>
     public const string GatesAllOpenEnvVar = "U2_GATES_ALL_OPEN";
 
@@ -136,7 +139,7 @@ public sealed class GameWorldManager
     /// <summary>
     /// Создаёт миры включённых секторов манифеста (при <paramref name="includeDisabledSectors"/> — и выключенных).
     /// </summary>
-    public GameWorldManager(GalaxyConfig manifest, IReadOnlyDictionary<int, LocationConfig> sectorConfigs, float deltaTime, bool enableCollisions = true, bool includeDisabledSectors = false, IReadOnlyCollection<WorldObjectKey>? completedRestorationObjects = null, ILivingPaintContactSink? livingPaintContactSink = null, F2GameAdapterOptions? f2Adapter = null, SimulationClock? clock = null)
+    public GameWorldManager(GalaxyConfig manifest, IReadOnlyDictionary<int, LocationConfig> sectorConfigs, float deltaTime = DefaultDeltaTime, bool enableCollisions = true, bool includeDisabledSectors = false, IReadOnlyCollection<WorldObjectKey>? completedRestorationObjects = null, ILivingPaintContactSink? livingPaintContactSink = null, F2GameAdapterOptions? f2Adapter = null, SimulationClock? clock = null)
     {
         // The clock is set before validation, so one shared instance reaches every sector world
         // even when a caller passes none.
@@ -214,7 +217,7 @@ public sealed class GameWorldManager
     /// </summary>
     public static GameWorldManager LoadFromFile(
         string galaxyFilePath,
-        float deltaTime,
+        float deltaTime = DefaultDeltaTime,
         bool enableCollisions = true,
         bool includeDisabledSectors = false,
         IReadOnlyCollection<WorldObjectKey>? completedRestorationObjects = null,
@@ -235,7 +238,7 @@ public sealed class GameWorldManager
     /// </summary>
     public static GameWorldManager FromLoadedGalaxy(
         LoadedGalaxy galaxy,
-        float deltaTime,
+        float deltaTime = DefaultDeltaTime,
         bool enableCollisions = true,
         bool includeDisabledSectors = false,
         IReadOnlyCollection<WorldObjectKey>? completedRestorationObjects = null,
@@ -544,7 +547,7 @@ public sealed record BootMode(
     /// </summary>
     public GameWorldManager CreateWorldManager(
         LoadedGalaxy galaxy,
-        float deltaTime,
+        float deltaTime = GameWorldManager.DefaultDeltaTime,
         bool enableCollisions = true,
         F2GameAdapterOptions? f2Adapter = null)
     {

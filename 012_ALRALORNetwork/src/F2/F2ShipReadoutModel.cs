@@ -231,7 +231,7 @@ namespace ALRALOR.Network.F2
             waiting.Clear();
         }
 
-        public void Accept(ControlContextProto envelope, F2TransitionEventsProto batch, F2ShipDescriptorProto descriptor)
+        public void Accept(ControlContextProto envelope, F2TransitionEventsProto batch, F2ShipDescriptorProto descriptor = null)
         {
             if (!SameTriple(context, envelope) || batch.ShipInstanceId != context.ShipInstanceId) return;
             // While a readout is required but not fresh, events only advance the last-seen

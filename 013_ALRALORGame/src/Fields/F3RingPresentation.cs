@@ -160,7 +160,7 @@ namespace ALRALOR.Game.Fields
                     new EnvironmentQuery(probe, time));
                 // A field counts as the ring only when its midpoint between inner and outer radius
                 // samples as a plasma river with wind.
-                if (sample.Family == FieldFamily.F3_PLASMA_RIVER && sample.Wind.HasValue)
+                if (sample.Family == FieldFamily.SolarWind && sample.Wind.HasValue)
                     return i;
             }
             return -2;

@@ -118,13 +118,13 @@ using UnityEngine;
              ISkyEntryWorkRetirement retirement=programs as ISkyEntryWorkRetirement;
              // Waits while entry work is still being retired before opening or advancing an
              // engine.
-             if(retirement!=null && retirement.EntryFence!=SkyEntryFenceState.Idle) return true;
+             if(retirement!=null && retirement.EntryFence!=SkyEntryFenceState.Completed) return true;
              // Switching programs closes the previous engine first; the engine name comes from the
              // input hash.
              if(c.Key!=activeProgram){Close(backend);activeProgram=c.Key;engine="warm:"+c.Parameters.InputHash;backend.OpenEngine(engine,c.Parameters.LookKey,c.Parameters);return true;}
              // Stage 0 waits out warming, fails on a failed engine, else starts warming at the
              // given size and tile.
-             if(stage==0){SkyEngineStatus status=backend.EngineStatus(engine);if(status==SkyEngineStatus.Warming)return true;if(status==SkyEngineStatus.Failed){Fail(backend,c);return true;}backend.WarmEngine(engine,size,tile);stage=1;return true;}
+             if(stage==0){SkyEngineStatus status=backend.EngineStatus(engine);if(status==SkyEngineStatus.Compiling)return true;if(status==SkyEngineStatus.Failed){Fail(backend,c);return true;}backend.WarmEngine(engine,size,tile);stage=1;return true;}
              // Cells 0 and 1 are touched only for the first program warmed in this entry.
              if(!cellsTouched&&stage==1){backend.TouchCell(engine,0);backend.TouchCell(engine,1);stage=2;return true;}
              // A negative step fails the candidate; step 0 closes the engine only once the program

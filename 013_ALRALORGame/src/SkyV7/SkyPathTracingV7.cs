@@ -530,7 +530,7 @@ namespace ALRALOR.Game.SkyV7
                     // Comparing start times tells a reused process id apart from the original
                     // owner.
                     return process.StartTime.ToUniversalTime().Ticks == startTicks
-                        ? SkyV7OwnerState.Live : SkyV7OwnerState.Dead;
+                        ? SkyV7OwnerState.Alive : SkyV7OwnerState.Dead;
                 }
                 catch (Exception) { return SkyV7OwnerState.Unknown; }
             }

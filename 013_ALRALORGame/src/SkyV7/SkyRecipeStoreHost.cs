@@ -217,7 +217,7 @@ namespace ALRALOR.Game.SkyV7
         internal SkyEntryFenceState FleetSkyFence(long operation)
         {
             if (operation == 0 || operation != fleetCoveredOperation || fleetBoostedFrame < 0)
-                return SkyEntryFenceState.Ready;
+                return SkyEntryFenceState.Completed;
             if (fleetClosedFrame < 0 || Time.frameCount <= fleetClosedFrame)
                 return SkyEntryFenceState.Pending;
             // WebGL fails if its neighbour resources were lost, and is Ready only when neighbour
@@ -228,7 +228,7 @@ namespace ALRALOR.Game.SkyV7
                     ? SkyEntryFenceState.Failed
                     : neighbourBackend?.NeighbourWorkRetired == true &&
                       neighbourRuntime.IsFleetWorkDrained(operation)
-                        ? SkyEntryFenceState.Ready
+                        ? SkyEntryFenceState.Completed
                         : SkyEntryFenceState.Pending
                 : runtimeBackend is SkyV7NativeBackendAdapter native
                     ? native.FleetPreparationFence
@@ -255,7 +255,7 @@ namespace ALRALOR.Game.SkyV7
                 ? neighbourRuntime.HoldFleetReady(operation)
                 : runtime?.Driver?.Prepared.HoldFleetReady(operation) ??
                     default(SkyCellHoldToken);
-            return hold.Reason == SkyCellHold.FleetFull;
+            return hold.Reason == SkyCellHold.Fleet;
         }
         /// <summary>
         /// Cover loss on this host takes priority over the runtime's own failure text, but only for
@@ -382,7 +382,7 @@ namespace ALRALOR.Game.SkyV7
         {
             var launchRuntime = runtime?.Driver?.Prepared;
             if (launchRuntime == null || !launchRuntime.AllWantedEnginesReady ||
-                launchRuntime.InitialPreparation != SkyInitialPreparationState.RetainingCurrentSky ||
+                launchRuntime.InitialPreparation != SkyInitialPreparationState.Ready ||
                 launchRuntime.PendingNeighborPreparationSector != 0 ||
                 runtimeBackend?.Tally(SkyResourceKind.CapturedProgram).Count != 0 ||
                 nativeProfile != null || SkyV7CalibrationRetirement.Pending)
@@ -559,7 +559,7 @@ namespace ALRALOR.Game.SkyV7
         internal bool IsWaitingNativeNeighbors => NativeNeighborWarmupEnabled &&
             nativeNeighborStartedAt >= 0d && !initialEntryReleased && !initialEntryAborted &&
             runtime?.Driver?.Prepared.InitialPreparation ==
-                SkyInitialPreparationState.RetainingCurrentSky;
+                SkyInitialPreparationState.Ready;
 
         private void ResetNativeNeighborWarmup()
         {
@@ -603,11 +603,11 @@ namespace ALRALOR.Game.SkyV7
                 }
                 return;
             }
-            if (prepared.InitialPreparation != SkyInitialPreparationState.RetainingCurrentSky)
+            if (prepared.InitialPreparation != SkyInitialPreparationState.Ready)
                 return;
             if (nativeNeighborRestoring)
             {
-                if (policy.Destination.State != SkyCellState.Resident)
+                if (policy.Destination.State != SkyCellState.Ready)
                     return;
                 nativeNeighborRestoring = false;
             }
@@ -784,7 +784,7 @@ namespace ALRALOR.Game.SkyV7
             if (expected == null || expected != runtimeBootstrap ||
                 runtimeProfile == null ||
                 runtimeBackend is not SkyV7NativeBackendAdapter native ||
-                cached == null || cached.Prepared.State != SkyStoreState.Active ||
+                cached == null || cached.Prepared.State != SkyStoreState.Enabled ||
                 !RuntimeLaunchIsActive())
                 return false;
             prepared = cached.Prepared;
@@ -797,7 +797,7 @@ namespace ALRALOR.Game.SkyV7
                 nativeViewAccess = new SkyV7NativePreparedViewAccess<RenderTexture>(prepared, native);
             }
             var status = store.Resolve(sector);
-            if (status.State == SkyV7RecipeState.Ready && status.Input != null)
+            if (status.State == SkyV7RecipeState.Confirmed && status.Input != null)
             {
                 saturation = (float)SkyTonemap.DisplaySaturation(
                     NebulaPaletteCatalog.Get(status.Input.PaletteCatalogVersion, status.Input.FamilyId));
@@ -820,7 +820,7 @@ namespace ALRALOR.Game.SkyV7
         {
             var profile = runtimeProfile ?? new SkyStoreSettings();
             neighbourRuntime = SkyNeighbourRuntime.CreateForPlatform(
-                SkyClientPlatform.NativeMetalWindows,
+                SkyClientPlatform.Mac,
                 EnabledNeighbourPlatforms,
                 store.Core,
                 () =>
@@ -912,7 +912,7 @@ namespace ALRALOR.Game.SkyV7
                     if (preparing && neighbourWindowHold.Sector <= 0)
                         neighbourWindowHold = runtime.HoldReady(
                             runtimeWindow.Preparation.DestSectorId,
-                            SkyCellHold.LockedDestination);
+                            SkyCellHold.Confirmation);
                 }
             }
             else if (runtimeOwner != null && !runtimeOwner.ActiveMode.HasValue)
@@ -1033,7 +1033,7 @@ namespace ALRALOR.Game.SkyV7
                 return false;
             if (runtimeBackend is SkyV7NativeBackendAdapter &&
                 SkyV7BackendFactory.NativeProfileStatus(
-                    runtimeBackend, runtimeProfile != null) == SkyEngineStatus.Pending)
+                    runtimeBackend, runtimeProfile != null) == SkyEngineStatus.Compiling)
                 return true;
             var activeRuntime = runtime?.GetDriver();
             if (activeRuntime == null)
@@ -1070,7 +1070,7 @@ namespace ALRALOR.Game.SkyV7
                 return true;
             if (activeRuntime.Prepared.Policy?.Current.Sector != store.SectorId ||
                 activeRuntime.Prepared.InitialPreparation !=
-                    SkyInitialPreparationState.RetainingCurrentSky ||
+                    SkyInitialPreparationState.Ready ||
                 !activeRuntime.IsConfirmedReady(store.SectorId))
                 return true;
             if (nativeDemoSubmitted &&
@@ -1085,7 +1085,7 @@ namespace ALRALOR.Game.SkyV7
                     if (!entryWarmup.Ready(programBackend))
                         return true;
                     if (!nativeDemoFill &&
-                        EntryWorkRetirement is { EntryFence: not SkyEntryFenceState.Ready })
+                        EntryWorkRetirement is { EntryFence: not SkyEntryFenceState.Completed })
                         return true;
                 }
             }
@@ -1143,7 +1143,7 @@ namespace ALRALOR.Game.SkyV7
                 return;
             if (runtimeBackend is SkyV7NativeBackendAdapter &&
                 SkyV7BackendFactory.NativeProfileStatus(
-                    runtimeBackend, runtimeProfile != null) == SkyEngineStatus.Unsupported)
+                    runtimeBackend, runtimeProfile != null) == SkyEngineStatus.Failed)
             {
                 AbortInitialWorldEntry(expectedBootstrap, "native-backend-unsupported");
                 return;
@@ -1526,13 +1526,13 @@ namespace ALRALOR.Game.SkyV7
                 SceneManager.GetSceneByName("MainMenu").isLoaded,
                 programPreparationBlocked, programPreparationStarted,
                 ReferenceEquals(programPreparationOwner, runtimeOwner),
-                runtime?.Driver != null && runtime.Driver.Prepared.State != SkyStoreState.Absent);
+                runtime?.Driver != null && runtime.Driver.Prepared.State != SkyStoreState.Disabled);
 
         private void OnRuntimeActiveSceneChanged(Scene before, Scene after)
         {
             bool nativeCurrentRendered = programPreparationStarted &&
                 ReferenceEquals(programPreparationOwner, runtimeOwner) ||
-                runtime?.Driver?.Prepared.State == SkyStoreState.Active;
+                runtime?.Driver?.Prepared.State == SkyStoreState.Enabled;
             if (isActiveAndEnabled && SkyV7WebGlBackend.CanApplyFrameBudget(
                     runtimeProfile != null, runtimeBackend?.Supported == true,
                     runtimeOwner != null && !programPreparationBlocked && !initialEntryAborted,
@@ -1579,7 +1579,7 @@ namespace ALRALOR.Game.SkyV7
             DisposeWebGlPreview();
             var retiredState = runtime?.Driver?.Prepared.State;
             runtime?.Stop();
-            if (retiredState != SkyStoreState.Active && retiredState != SkyStoreState.Preparing)
+            if (retiredState != SkyStoreState.Enabled && retiredState != SkyStoreState.ContextLost)
                 runtimeBackend?.ReleaseCells();
             if (runtimeBackend != null)
                 SkyV7NativeRetirement.Track(runtimeBackend, null);
@@ -1693,7 +1693,7 @@ namespace ALRALOR.Game.SkyV7
             // below zero means failed.
             if (prepare && !programPreparationReady && !active &&
                 (runtime.Driver == null ||
-                 runtime.Driver.Prepared.State == SkyStoreState.Absent))
+                 runtime.Driver.Prepared.State == SkyStoreState.Disabled))
             {
                 // WebGL uses the shared memoised resource binder and its strict
                 // two-second deadline. Metal cannot load another naturally
@@ -1755,7 +1755,7 @@ namespace ALRALOR.Game.SkyV7
             if (active && entryWarmup != null &&
                 EntryProgramBackend is { } warmProgramBackend &&
                 runtimeProfile != null &&
-                driver.Prepared.State == SkyStoreState.Active)
+                driver.Prepared.State == SkyStoreState.Enabled)
             {
                 // Computed before the warmup tick, so that the warmup knows whether the current
                 // sector still needed it at entry.
@@ -1801,9 +1801,9 @@ namespace ALRALOR.Game.SkyV7
             if (runtimeWindow is { isActiveAndEnabled: true })
             {
                 if (runtimeWindow.Preparation.IsActive && !HideNativeNeighborSets)
-                    holds |= SkyCellHold.ObservationSet;
+                    holds |= SkyCellHold.Window;
                 if (runtimeWindow.HoldsSkyDestination)
-                    holds |= SkyCellHold.LockedDestination;
+                    holds |= SkyCellHold.Confirmation;
             }
             int preparationTarget = runtimeWindow is { Preparation.IsActive: true }
                 ? runtimeWindow.Preparation.DestSectorId
@@ -1990,7 +1990,7 @@ namespace ALRALOR.Game.SkyV7
                 runtimeProfile == null ||
                 runtimeBackend is not SkyV7WebGlBackend webGl ||
                 !webGl.Supported ||
-                cached == null || cached.Prepared.State != SkyStoreState.Active ||
+                cached == null || cached.Prepared.State != SkyStoreState.Enabled ||
                 !RuntimeLaunchIsActive())
                 return false;
             sector = expected.RenderStore.CurrentSectorId;
@@ -2004,7 +2004,7 @@ namespace ALRALOR.Game.SkyV7
                     cached.Prepared, new SkyV7WebGlTextureBridge());
             }
             var status = store.Resolve(sector);
-            if (status.State != SkyV7RecipeState.Ready || status.Input == null)
+            if (status.State != SkyV7RecipeState.Confirmed || status.Input == null)
                 return true;
             saturation = (float)SkyTonemap.DisplaySaturation(
                 NebulaPaletteCatalog.Get(
@@ -2065,7 +2065,7 @@ namespace ALRALOR.Game.SkyV7
                             neighbourRuntime.ActiveCurrentGeneration >= 0)
                 ? neighbourExecutor?.ConfirmedPackets ?? 0 : 0;
             return webGlEntryBudget.RecordProgress(
-                status.State == SkyV7RecipeState.Ready ? status.Binding : null,
+                status.State == SkyV7RecipeState.Confirmed ? status.Binding : null,
                 rendered);
         }
 
@@ -2339,7 +2339,7 @@ namespace ALRALOR.Game.SkyV7
                 return;
             preserveProgramsForAttach = bootstrap == null && CanPreparePrograms() &&
                 (runtime?.Driver == null ||
-                 runtime.Driver.Prepared.State == SkyStoreState.Absent);
+                 runtime.Driver.Prepared.State == SkyStoreState.Disabled);
             try
             {
                 DetachRuntimeInputs();

@@ -52,7 +52,7 @@ namespace ALRALOR.Game.SkyV7
             // used, but only when it routes via a gate.
             string selected = selection.HasSelection
                 && selection.IsManual
-                && selection.Kind == WorldObjectSelectionKind.JumpGate
+                && selection.Kind == WorldObjectSelectionKind.Gate
                 ? selection.WorldObjectKey : string.Empty;
             bool manual = selected.Length > 0;
             if (selected.Length == 0)

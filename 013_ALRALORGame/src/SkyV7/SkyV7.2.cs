@@ -5,7 +5,6 @@ using UnityEngine.Rendering;
 using ALRALOR.Shared.Sky.V7.Runtime;
 using ALRALOR.Shared.Sky.V7.Derivation;
 using ALRALOR.Shared.Sky.V7.Identity;
-using ALRALOR.Shared.Sky.V7.Contract;
 
 namespace ALRALOR.Game.SkyV7
 {
@@ -301,6 +300,8 @@ namespace ALRALOR.Game.SkyV7
         public int RegionY;
         public int RegionEdge;
         public bool Reset;
+        /// <summary>Footprint the march ray trace gives one traced part: one 8-pixel block.</summary>
+        public SkyV8MarchShape Shape => new SkyV8MarchShape(1, 1);
     }
 
     /// <summary>

@@ -1,11 +1,7 @@
 using System;
 using System.Threading.Tasks;
-using ALRALOR.Shared.Binary;
-using ALRALOR.Shared.Nebula;
 using ALRALOR.Shared.Sky.V7;
-using ALRALOR.Shared.Sky.V7.Composition;
 using ALRALOR.Shared.Sky.V7.Runtime;
-using ALRALOR.Shared.Sky.V7.Import;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.RenderGraphModule;

@@ -12,7 +12,7 @@ namespace ALRALOR.Game.SkyV7
                 : SkyV7BackendKind.Disabled;
 
         public static SkyEngineStatus NativeProfileStatus(ISkyBuildBackend backend, bool configured)
-            => backend.Supported ? configured ? SkyEngineStatus.Active : SkyEngineStatus.Configured : SkyEngineStatus.Unsupported;
+            => backend.Supported ? configured ? SkyEngineStatus.Ready : SkyEngineStatus.Compiling : SkyEngineStatus.Failed;
 
         private static readonly SkyV7CacheSession NativeCacheSession = new(null);
 
@@ -38,11 +38,11 @@ namespace ALRALOR.Game.SkyV7
                 {
                     if (!neighbourMode && admission != null && !admission()) return SkyV7WebGlBackend.CreateNotAdmitted();
                     var unity = new SkyV7UnityBackend(
-                        admitNativeField: true,
-                        selectedVariant: SkyV7KernelVariant.Current,
-                        msaaSamples: -1,
-                        retainClassicRenderers: true,
-                        useReusableBuffers: true)
+                        enabled: true,
+                        kernel: SkyV7KernelVariant.Current,
+                        marchQuantum: -1,
+                        bgLow: true,
+                        screenStars: true)
                     {
                         VolumeMode = options.FieldEnabled
                             ? SkyV8NativeFieldPlan.Parse(options.Volume)

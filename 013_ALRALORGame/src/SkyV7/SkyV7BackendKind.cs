@@ -1,7 +1,6 @@
 using ALRALOR.Shared.Sky.V7.Runtime;
 using ALRALOR.Shared.Sky.V7.Derivation;
 using ALRALOR.Shared.Sky.V7.Identity;
-using ALRALOR.Shared.Sky.V7.Contract;
 
 namespace ALRALOR.Game.SkyV7
 {

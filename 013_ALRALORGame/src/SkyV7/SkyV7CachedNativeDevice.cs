@@ -210,16 +210,16 @@ namespace ALRALOR.Game.SkyV7 {
             if(!engines.TryGetValue(key,out engine)){
                 string diskKey=CacheKey(key,parameters);
                 engines.Add(key,engine=new Engine{DiskKey=diskKey,
-                    Read=format==SkyCellFormat.UnityRgbaHalf?disk.ReadAsync(diskKey,StoredSize)
+                    Read=format==SkyCellFormat.Rgba16F?disk.ReadAsync(diskKey,StoredSize)
                         :Task.FromResult<SkyV7DiskReader>(null)});
-                if(attenuationGpu!=null&&format==SkyCellFormat.UnityRgbaHalf){
+                if(attenuationGpu!=null&&format==SkyCellFormat.Rgba16F){
                     engine.AttenuationRead=disk.ReadAsync(AttenuationKey(diskKey),StoredSize);
                 }
             }
             return engine.Read.IsCompleted&&engine.AttenuationRead.IsCompleted;
         }
         public SkyEngineStatus OpenCached(string key,string look,SkyV7EngineParams parameters){
-            if(!PrimeRead(key,parameters)){return SkyEngineStatus.Pending;}
+            if(!PrimeRead(key,parameters)){return SkyEngineStatus.Compiling;}
             Engine engine=engines[key];
             if(!engine.Resolved){engine.Resolved=true;
                 // A hit needs a non-null reader from each read that was started, and the cache
@@ -240,10 +240,10 @@ namespace ALRALOR.Game.SkyV7 {
                 if(diagnostic!=null){diagnostic("native-disk-cache "+(engine.Hit?"hit ":"miss ")+
                     engine.DiskKey+" input="+key);}
             }
-            if(engine.Opened){return SkyEngineStatus.Open;}
+            if(engine.Opened){return SkyEngineStatus.Ready;}
             // The inner engine opens even on a hit, and only once per key.
             engine.Opened=inner.Open(key,look,parameters);
-            return engine.Opened?SkyEngineStatus.Open:SkyEngineStatus.Failed;
+            return engine.Opened?SkyEngineStatus.Ready:SkyEngineStatus.Failed;
         }
         public bool Open(string key,string look,SkyV7EngineParams parameters){
             // Opening has to go through OpenCached, so that hit/miss resolution and the disk reads
@@ -336,7 +336,7 @@ namespace ALRALOR.Game.SkyV7 {
             // layers), when the key has already hit, or when the format is not UnityRgbaHalf.
             Engine engine; if(disk.Session.Disabled||
                 saves.Count>=ResidentCellCapacity*(attenuationGpu==null?1:2)||!engines.TryGetValue(key,out engine)||
-                engine.Hit||format!=SkyCellFormat.UnityRgbaHalf){return;}
+                engine.Hit||format!=SkyCellFormat.Rgba16F){return;}
             saves.Add(new Save{Cell=cell,Work=gpu.Save(cell,StoredSize,
                 disk.BeginWriteAsync(engine.DiskKey,StoredSize))});
             if(attenuationGpu!=null){

@@ -73,14 +73,14 @@ namespace ALRALOR.Game.SkyV7
             input = null;
             hash = default;
             var status = store.Resolve(sector);
-            if (status.State == SkyV7RecipeState.Ready &&
+            if (status.State == SkyV7RecipeState.Confirmed &&
                 status.Input != null &&
                 status.Binding != null) {
                 input = status.Input;
                 hash = status.Binding.InputHash;
                 return true;
             }
-            return status.State == SkyV7RecipeState.Fallback &&
+            return status.State == SkyV7RecipeState.NotConfirmed &&
                    store.TryGetInput(sector, out var staged, out hash) &&
                    staged != null &&
                    (input = staged) == staged;

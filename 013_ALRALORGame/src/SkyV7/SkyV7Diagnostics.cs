@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ALRALOR.Shared.Sky.V7.Evaluation;
 using ALRALOR.Shared.Sky.V7.Runtime;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;
@@ -60,7 +59,7 @@ namespace ALRALOR.Game.SkyV7
                 || covered.Cells.Count != 4
                 || (uint)cell >= (uint)covered.Policy.Cells.Count) return false;
             var owner = covered.Policy.Cells[cell];
-            if (owner.Generation != generation || owner.State != ALRALOR.Shared.Sky.V7.Cells.SkyCellState.Opaque
+            if (owner.Generation != generation || owner.State != ALRALOR.Shared.Sky.V7.Cells.SkyCellState.Building
                 || confirmOpaque?.Invoke() == false) return false;
             for (int index = 0; index < covered.Cells.Count; index++)
                 if (covered.Cells[index] == owner.Sector) return true;

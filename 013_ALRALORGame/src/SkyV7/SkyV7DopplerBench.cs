@@ -38,6 +38,25 @@ namespace ALRALOR.Game.SkyV7
         }
 
         internal static void ResetComponent() => Component = DopplerBenchComponent.All;
+
+        /// <summary>
+        /// While the bench holds, the field clock of the own view (window false) or of the gate
+        /// window stays at its first sample of the environment, so the field stands still with
+        /// the frozen camera. Outside a hold, or for another environment, it starts over.
+        /// </summary>
+        internal static void FieldClock(bool window, ALRALOR.Shared.Proto.PreparedEnvironment environment,
+            ref ulong tick, ref double fraction)
+        {
+            ref Clock clock = ref window ? ref windowField : ref ownField;
+            if (!Holding || environment == null) { clock = default; return; }
+            if (!ReferenceEquals(clock.Environment, environment))
+            {
+                clock = new Clock { Environment = environment, Tick = tick, Fraction = fraction };
+                return;
+            }
+            tick = clock.Tick;
+            fraction = clock.Fraction;
+        }
         struct Clock { internal ALRALOR.Shared.Proto.PreparedEnvironment Environment; internal ulong Tick; internal double Fraction; }
         public static bool Holding => heldCamera != null;
         public static bool WindowClosed { get; private set; }

@@ -83,7 +83,7 @@ namespace ALRALOR.Game.SkyV7
             get
             {
                 Pump(); if (lost || device is ISkyV7NativeProgramDevice { NativeEntryFenceFailed: true }) return SkyEntryFenceState.Failed;
-                return queue.PendingCount == 0 && !device.HasPendingWork && !(CalibrationPending?.Invoke() ?? false) ? SkyEntryFenceState.Complete : SkyEntryFenceState.NotComplete;
+                return queue.PendingCount == 0 && !device.HasPendingWork && !(CalibrationPending?.Invoke() ?? false) ? SkyEntryFenceState.Completed : SkyEntryFenceState.Pending;
             }
         }
         /// <summary>
@@ -102,7 +102,7 @@ namespace ALRALOR.Game.SkyV7
         {
             // Retirement is checked first: the fence stays NotComplete while work is outstanding,
             // even if a failure is already known.
-            get { Pump(); return !DemoGpuRetired ? SkyEntryFenceState.NotComplete : lost || device is ISkyV7NativeProgramDevice { NativeEntryFenceFailed: true } ? SkyEntryFenceState.Failed : SkyEntryFenceState.Complete; }
+            get { Pump(); return !DemoGpuRetired ? SkyEntryFenceState.Pending : lost || device is ISkyV7NativeProgramDevice { NativeEntryFenceFailed: true } ? SkyEntryFenceState.Failed : SkyEntryFenceState.Completed; }
         }
         internal void ConfigureDemoWorkingSet(int sectors) => (device as ISkyV7NativePersistence)?.ConfigureDemoWorkingSet(sectors);
         internal bool DemoCacheReadReady(ALRALOR.Shared.Sky.V7.Runtime.SkyResolvedSky sky) => device is ISkyV7NativePersistence p && p.PrimeRead(sky.EngineKey, sky.Params);
@@ -165,7 +165,7 @@ namespace ALRALOR.Game.SkyV7
                 // A job is ended only once its queue has nothing pending and the device as a whole
                 // is idle. EndJob therefore never runs while any native command could still
                 // reference the job's commands.
-                if (job.Work.State == SkyJobState.Pending || job.Work.Pending != 0 || device.HasPendingWork)
+                if (job.Work.State == SkyJobState.Running || job.Work.Pending != 0 || device.HasPendingWork)
                     continue;
                 if (!job.Ended) { device.EndJob(job.Commands); job.Ended = true; }
                 // Only jobs marked Forget by CancelJob or FinishJob leave the table. Ended jobs
@@ -239,7 +239,7 @@ namespace ALRALOR.Game.SkyV7
             if (lost || releasing || !engines.TryGetValue(key, out var engine) || engine.Closing || !AllowsPreparation(key, engine.ProgramKey)) return SkyEngineStatus.Failed;
             // Opening is deferred until the budget grants a slice. In neighbour mode it also waits
             // until all other work has drained.
-            if (engine.Status != SkyEngineStatus.Pending || (neighbourMode && (queue.PendingCount != 0 || device.HasPendingWork) || !Budget.Reserve(double.NaN, 0.1))) return engine.Status;
+            if (engine.Status != SkyEngineStatus.Compiling || (neighbourMode && (queue.PendingCount != 0 || device.HasPendingWork) || !Budget.Reserve(double.NaN, 0.1))) return engine.Status;
             if (!AdmitLaunchWork()) { engine.GuardRefused = true; return SkyEngineStatus.Failed; }
             engine.GuardRefused = false;
             try
@@ -299,7 +299,7 @@ namespace ALRALOR.Game.SkyV7
             if (engine.DrawSubmitted)
             {
                 var fence = EntryFence;
-                if (fence == SkyEntryFenceState.NotComplete) return 1;
+                if (fence == SkyEntryFenceState.Pending) return 1;
                 if (fence == SkyEntryFenceState.Failed) return -1;
                 engine.Prepared = true; if (warmingPrograms || neighbourMode || IsFleetEngine(key)) drawnPrograms.Add(engine.ProgramKey); return 0;
             }
@@ -327,7 +327,7 @@ namespace ALRALOR.Game.SkyV7
                 {
                     engine.DrawSubmitted = true;
                     var completedFence = EntryFence;
-                    if (completedFence == SkyEntryFenceState.Complete) { engine.Prepared = true; if (warmingPrograms || neighbourMode || IsFleetEngine(key)) drawnPrograms.Add(engine.ProgramKey); return 0; }
+                    if (completedFence == SkyEntryFenceState.Completed) { engine.Prepared = true; if (warmingPrograms || neighbourMode || IsFleetEngine(key)) drawnPrograms.Add(engine.ProgramKey); return 0; }
                     return 1;
                 }
                 if (drawResult < 0) { engine.Status = SkyEngineStatus.Failed; engine.Failure = "Prewarm returned " + drawResult + ": " + (device as ISkyV7NativeFailureDiagnostics)?.EngineFailureReason(key); }
@@ -375,7 +375,7 @@ namespace ALRALOR.Game.SkyV7
             var result = state.Work.Step();
             // Readiness is set only when the completed job's generation is still current for the
             // cell. A superseded job can finish without marking the cell ready.
-            if (result == SkyJobState.Complete && !lost && !releasing && generations[state.Work.Cell] == state.Work.Generation)
+            if (result == SkyJobState.Ready && !lost && !releasing && generations[state.Work.Cell] == state.Work.Generation)
             {
                 bool materialised = !ready[state.Work.Cell];
                 ready[state.Work.Cell] = true;
@@ -422,7 +422,7 @@ namespace ALRALOR.Game.SkyV7
                 foreach (var entry in jobs)
                 {
                     var state = entry.Value;
-                    if (state.Work.State != SkyJobState.Pending) continue;
+                    if (state.Work.State != SkyJobState.Running) continue;
                     text.Append(" job=").Append(entry.Key).Append(" cell=").Append(state.Work.Cell).Append(" generation=").Append(state.Work.Generation)
                         .Append(" input=").Append(state.Key).Append(" queuePending=").Append(state.Work.Pending).Append(" {")
                         .Append((state.Commands as ISkyV7JobProgressDiagnostics)?.Diagnostic ?? "nativeDiagnostic=unavailable")
@@ -443,7 +443,7 @@ namespace ALRALOR.Game.SkyV7
         public void FinishJob(int job)
         {
             // A job that is still pending cannot be finished; it has to be cancelled instead.
-            if (!jobs.TryGetValue(job, out var state) || state.Work.State == SkyJobState.Pending)
+            if (!jobs.TryGetValue(job, out var state) || state.Work.State == SkyJobState.Running)
                 return;
             state.Forget = true;
             state.Work.Finish();
@@ -452,7 +452,7 @@ namespace ALRALOR.Game.SkyV7
         public void GenerateMips(int cell)
         { if (cell < 0 || cell >= ready.Length || !IsReady(cell, generations[cell])) throw new InvalidOperationException("Mip-цепочка ещё не завершена"); }
         public bool IsReady(int cell, int generation) { DetectLoss(); return cell >= 0 && cell < ready.Length && !lost && !releasing && ready[cell] && generations[cell] == generation; }
-        public ALRALOR.Shared.Sky.V7.Runtime.SkyResourceTally Tally(ALRALOR.Shared.Sky.V7.Runtime.SkyResourceKind kind) => kind == ALRALOR.Shared.Sky.V7.Runtime.SkyResourceKind.RuntimeTask ? new ALRALOR.Shared.Sky.V7.Runtime.SkyResourceTally(jobs.Count, 0L) : device.Tally(kind);
+        public ALRALOR.Shared.Sky.V7.Runtime.SkyResourceTally Tally(ALRALOR.Shared.Sky.V7.Runtime.SkyResourceKind kind) => kind == ALRALOR.Shared.Sky.V7.Runtime.SkyResourceKind.Job ? new ALRALOR.Shared.Sky.V7.Runtime.SkyResourceTally(jobs.Count, 0L) : device.Tally(kind);
         public SkyV7GpuPriceCoverage GpuPriceCoverage => (device as ISkyV7NativeGpuCoverage)?.GpuPriceCoverage ?? default;
         public T ReadStarAttenuation<T>(int cell) where T : class => device is ISkyV7NativeStarAttenuation<T> source ? source.ReadStarAttenuation(cell) : null;
         public int RetainedViews { get { int total = 0; foreach (var count in viewPins.Counts) total += count; return total; } }

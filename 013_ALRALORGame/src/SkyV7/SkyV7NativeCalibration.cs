@@ -142,7 +142,7 @@ namespace ALRALOR.Game.SkyV7
                 if (!prepared) { prepared = device.Prepare(budget); return SkyV7ProbeState.Pending; }
                 if (warm < 5)
                 {
-                    device.Submit(budget.FrameId, warm++, owned: false); return SkyV7ProbeState.Pending;
+                    device.Submit(budget.FrameId, warm++, measured: false); return SkyV7ProbeState.Pending;
                 }
                 // Stages whose baseline is not ready get background work instead of a timed
                 // submit.
@@ -152,7 +152,7 @@ namespace ALRALOR.Game.SkyV7
                     // Recorded so the returned sample can be checked against the budget it was
                     // issued with.
                     issuedBudget = budget.Limit;
-                    device.Submit(budget.FrameId, stage, owned: true);
+                    device.Submit(budget.FrameId, stage, measured: true);
                     awaitingSample = true;
                 }
                 return SkyV7ProbeState.Pending;

@@ -124,7 +124,7 @@ namespace ALRALOR.Game.SkyV7 {
                 || recipes.ContextGeneration != request.ContextGeneration
                 || !control.Accepts(request.SessionGeneration, request.ControlVersion, request.ControlledShipId)) return false;
             var resolved = recipes.Resolve(request.Binding.SectorId);
-            if (resolved.State != SkyV7RecipeState.Loaded || resolved.Input == null
+            if (resolved.State != SkyV7RecipeState.Confirmed || resolved.Input == null
                 || !request.Binding.Equals(resolved.Binding)
                 || access.InputHashOf(request.Key) != request.Binding.InputHash
                 || access.GeneratorVersionOf(request.Key) != resolved.Input.GeneratorVersion) return false;

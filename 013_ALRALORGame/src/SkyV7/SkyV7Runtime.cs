@@ -1,6 +1,5 @@
 using System;
 using ALRALOR.Shared.Sky.V5.Generation;
-using ALRALOR.Shared.Sky.V7.Rendering;
 using ALRALOR.Shared.Sky.V7.Runtime;
 
 namespace ALRALOR.Game.SkyV7
@@ -89,7 +88,7 @@ namespace ALRALOR.Game.SkyV7
         /// <summary>
         /// A pending job is not released here; it must be cancelled or reach Ready or Failed first.
         /// </summary>
-        public void Finish() { if (State != SkyJobState.Pending) queue.Release(this); }
+        public void Finish() { if (State != SkyJobState.Running) queue.Release(this); }
     }
 
     public sealed class SkyV7UnityQueue
@@ -118,7 +117,7 @@ namespace ALRALOR.Game.SkyV7
             Pump();
             // A job from an older epoch still has its tickets polled by Pump but never submits
             // again.
-            if (job.State != SkyJobState.Pending || job.Epoch != epoch) return;
+            if (job.State != SkyJobState.Running || job.Epoch != epoch) return;
             try
             {
                 while (job.Commands.HasNext && PendingCount < pending.Length)
@@ -166,7 +165,7 @@ namespace ALRALOR.Game.SkyV7
         /// A cell is freed only when no packets are pending and the recorded owner is still this
         /// job, so a newer job in the same cell is never evicted.
         /// </summary>
-        private void Complete(SkyV7UnityJob job) { if (job.Pending != 0) return; if (job.State == SkyJobState.Pending && !job.Commands.HasNext && job.Epoch == epoch) job.SetReady(); if (job.ReleaseRequested && owners[job.Cell] == job) owners[job.Cell] = null; }
+        private void Complete(SkyV7UnityJob job) { if (job.Pending != 0) return; if (job.State == SkyJobState.Running && !job.Commands.HasNext && job.Epoch == epoch) job.SetReady(); if (job.ReleaseRequested && owners[job.Cell] == job) owners[job.Cell] = null; }
         internal void Release(SkyV7UnityJob job) { job.ReleaseRequested = true; Complete(job); }
         /// <summary>Сменяет эпоху и отменяет все задания. Ячейка освобождается, когда отправленные пакеты задания опрошены.</summary>
         public void Invalidate() { epoch++; foreach (var job in owners) job?.Cancel(); }

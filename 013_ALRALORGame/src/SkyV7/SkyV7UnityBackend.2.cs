@@ -7,13 +7,13 @@ using Google.Protobuf;
 using Newtonsoft.Json.Linq;
 using ALRALOR.Shared;
 using ALRALOR.Shared.Sky.V7.Derivation;
-using ALRALOR.Shared.Sky.V7.Reference;
 using ALRALOR.Shared.Sky.V7.Runtime;
 using Unity.Collections;
 using Unity.Collections.LowLevel.Unsafe;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
+using Debug = UnityEngine.Debug;
 
 namespace ALRALOR.Game.SkyV7 {
 public sealed partial class SkyV7UnityBackend : ISkyV7CalibrationRetiree, ISkyV7NativeDevice, ISkyV7NativeFailureDiagnostics, ISkyV7ResidentNativeDevice, ISkyV7NativeProgramDevice, ISkyV7NativeGpuCoverage, ISkyV7NativeCellResources<RenderTexture>, ISkyV7NativeStarAttenuation<RenderTexture>, ISkyBuildBackend {
@@ -227,7 +227,7 @@ public sealed partial class SkyV7UnityBackend : ISkyV7CalibrationRetiree, ISkyV7
     // A trace is allowed only after a finished job in a development Player, with an empty command
     // buffer and no outstanding GPU wait, because it executes and clears the shared buffer itself.
     if (Application.isEditor || !Debug.isDebugBuild || frameTiming != null || activeJob <= 0 ||
-      state != SkyJobState.Done || awaitingGpu || commands.sizeInBytes != 0)
+      state != SkyJobState.Ready || awaitingGpu || commands.sizeInBytes != 0)
       throw new InvalidOperationException("March trace requires completed diagnostic Player job");
     if (face < 0 || face >= 6 || x < 0 || y < 0 || x >= size || y >= size)
       throw new ArgumentOutOfRangeException("face");
@@ -411,7 +411,7 @@ public sealed partial class SkyV7UnityBackend : ISkyV7CalibrationRetiree, ISkyV7
     int width, int height, int depthSlice, CubemapFace face, MaterialPropertyBlock inputs) {
     // Only the V8 kernel has preparation passes. The pass name is validated before any target
     // checks.
-    if (kernelVariant != SkyV7KernelVariant.V8)
+    if (kernelVariant != SkyV7KernelVariant.Current)
       throw new NotSupportedException("v7 has no preparation passes");
     SkyV7KernelSelection.RequirePreparation(pass);
     if (material == null || targets == null || targets.Length == 0 || width < 1 ||
@@ -626,7 +626,7 @@ public sealed partial class SkyV7UnityBackend : ISkyV7CalibrationRetiree, ISkyV7
       throw new InvalidOperationException("Job ещё занят GPU");
     command.Detach();
     command.engine.commands.Clear();
-    command.engine.state = SkyJobState.Aborted;
+    command.engine.state = SkyJobState.Cancelled;
     command.engine.FinishJob(command.id);
     command.id = 0;
   }

@@ -331,7 +331,7 @@ namespace ALRALOR.Game.SkyV7
         private RenderTexture[] cells = new RenderTexture[2];        private readonly RenderTexture[] tiles = new RenderTexture[4]; private readonly List<Texture> engineTextures = new List<Texture>();
         public string FailureReason { get; private set; } = "";
         public string LastSubmission { get; private set; } = "";        private string submittedStage = "None";
-        public int LastBatchSize { get; private set; } = 1;   public int MaximumBatchSize { get; private set; } = 1;        private SkyJobState state = SkyJobState.Stopped;        private int diagnosticTile = -1;
+        public int LastBatchSize { get; private set; } = 1;   public int MaximumBatchSize { get; private set; } = 1;        private SkyJobState state = SkyJobState.Cancelled;        private int diagnosticTile = -1;
         private readonly List<(int, float)>[] galaxyFloats = { new List<(int, float)>(), new List<(int, float)>() }; private readonly List<(int, int)>[] galaxyInts = { new List<(int, int)>(), new List<(int, int)>() };
         private readonly int orgId = Shader.PropertyToID("uOrg"), faceId = Shader.PropertyToID("uFace"), sizeId = Shader.PropertyToID("uSize");
         /// <summary>

@@ -4,7 +4,6 @@ using System.Diagnostics;
 using Unity.Collections;
 using ALRALOR.Shared.Sky.V7.Cells;
 using ALRALOR.Shared.Sky.V7.Derivation;
-using ALRALOR.Shared.Sky.V7.Quadtree;
 using ALRALOR.Shared.Sky.V7.Runtime;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;
@@ -14,7 +13,7 @@ namespace ALRALOR.Game.SkyV7 {
         public bool AllocateCells(int requestedSize, SkyCellFormat format) {
             // Allocation runs only once per backend (cells[0] must still be empty), and only for
             // 1024 or 2048 cells in Float16.
-            if (!Supported || cells[0] != null || (requestedSize != 1024 && requestedSize != 2048) || format != SkyCellFormat.Float16) return Fail("N1: недоступны Metal/формат/fence либо неверный размер");
+            if (!Supported || cells[0] != null || (requestedSize != 1024 && requestedSize != 2048) || format != SkyCellFormat.Rgba16F) return Fail("N1: недоступны Metal/формат/fence либо неверный размер");
             try {
                 size = requestedSize;
                 // The per-cell byte estimate is 6 faces × 8 bytes per RGBA16F texel × the texels
@@ -187,7 +186,7 @@ namespace ALRALOR.Game.SkyV7 {
             foreach(var value in galaxyFloats[index])properties.SetFloat(value.Item1,value.Item2);
             foreach(var value in galaxyInts[index])properties.SetInteger(value.Item1,value.Item2);
         }
-        public SkyEngineStatus EngineStatus(string engineKey)=>key==engineKey&&material!=null?SkyEngineStatus.Ready:SkyEngineStatus.Missing;
+        public SkyEngineStatus EngineStatus(string engineKey)=>key==engineKey&&material!=null?SkyEngineStatus.Ready:SkyEngineStatus.Failed;
         public void WarmEngine(string engineKey,int requestedSize,int tile) {
             if(key!=engineKey||requestedSize!=size||activeJob!=0) return;
             try {
@@ -265,7 +264,7 @@ namespace ALRALOR.Game.SkyV7 {
             try{
                 // Success is reported only on the step after the mip submission has completed on
                 // the GPU.
-                if(mipsSubmitted){ready=true;CompletedMipCount=cells[cell].mipmapCount;state=SkyJobState.Succeeded;return state;}
+                if(mipsSubmitted){ready=true;CompletedMipCount=cells[cell].mipmapCount;state=SkyJobState.Ready;return state;}
                 // With frame timing active, at most one submission is made per frame.
                 if(frameTiming!=null&&lastSubmitFrame==Time.frameCount)return state;
                 var nextStage=NextStage;
@@ -318,7 +317,7 @@ namespace ALRALOR.Game.SkyV7 {
                 if(!finalReadback.done||finalReadback.hasError)throw new InvalidOperationException("Диагностическое ожидание последнего mip завершилось ошибкой");
                 measurement.TerminalMip=SkyV7N1Capture.ReadVolumeLayers(1,1,6,finalReadback.layerCount,layer=>finalReadback.GetData<float>(layer).ToArray());
                 submissionCount+=batch.Submissions;completionCount+=batch.Completions;LastSubmission=submittedStage="DiagnosticWholeJob";lastSubmitFrame=Time.frameCount;
-                ready=true;CompletedMipCount=cells[cell].mipmapCount;state=SkyJobState.Succeeded;
+                ready=true;CompletedMipCount=cells[cell].mipmapCount;state=SkyJobState.Ready;
                 return measurement;
             }catch(Exception exception){commands.Clear();Fail("DiagnosticWholeJob: "+exception.Message);throw;}
             finally{AsyncGPUReadback.WaitAllRequests();if(markerData.IsCreated)markerData.Dispose();Free(ref marker);}

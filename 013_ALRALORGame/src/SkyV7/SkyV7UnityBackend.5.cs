@@ -5,9 +5,7 @@ using Texture2DArray = UnityEngine.Texture2DArray;
 using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
-using ALRALOR.Shared.Sky.V7.Contract;
 using ALRALOR.Shared.Sky.V7.Runtime;
-using ALRALOR.Shared.Sky.V8;
 
 namespace ALRALOR.Game.SkyV7
 {
@@ -145,7 +143,7 @@ namespace ALRALOR.Game.SkyV7
         public void Pump()
         {
             // Frame timing is not polled while the startup recorder is in use.
-            if (activeJob > 0 && state == SkyJobState.Building && nativeWork?.UsingStartupRecorder != true)
+            if (activeJob > 0 && state == SkyJobState.Running && nativeWork?.UsingStartupRecorder != true)
                 frameTiming?.Poll();
             if (awaitingGpu && PollCompletion())
             {
@@ -180,7 +178,7 @@ namespace ALRALOR.Game.SkyV7
         public void FinishJob(int job)
         {
             // A finish request is accepted only after the job has left the Building state.
-            if (job == activeJob && state != SkyJobState.Building) finishRequested = true;
+            if (job == activeJob && state != SkyJobState.Running) finishRequested = true;
             Pump();
         }
 

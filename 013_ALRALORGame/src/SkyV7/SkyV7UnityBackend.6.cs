@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using ALRALOR.Shared.Engine.Diagnostics;
-using ALRALOR.Shared.Sky.V7.Domain;
 using ALRALOR.Shared.Sky.V7.Runtime;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;

@@ -4,8 +4,6 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Experimental.Rendering;
 using UnityEngine.Rendering;
-using ALRALOR.Shared.Sky.V7.Compiler;
-using ALRALOR.Shared.Sky.V7.Model;
 using ALRALOR.Shared.Sky.V7.Runtime;
 
 namespace ALRALOR.Game.SkyV7

@@ -3,7 +3,6 @@ using Unity.Collections;
 using UnityEngine;
 using UnityEngine.Rendering;
 using ALRALOR.Shared.Sky.V7.Contracts;
-using ALRALOR.Shared.Sky.V7.Quality;
 using ALRALOR.Shared.Sky.V7.Runtime;
 
 namespace ALRALOR.Game.SkyV7

@@ -375,7 +375,7 @@ namespace ALRALOR.Game.SkyV7
             {
                 1 => SkyEngineStatus.Failed,
                 0 => SkyEngineStatus.Ready,
-                _ => SkyEngineStatus.Preparing,
+                _ => SkyEngineStatus.Compiling,
             };
         }
 
@@ -428,7 +428,7 @@ namespace ALRALOR.Game.SkyV7
             // Any value outside 0-2, including the unbridged -1, counts as Failed.
             return state switch
             {
-                2 => SkyJobState.Complete,
+                2 => SkyJobState.Ready,
                 1 => SkyJobState.Ready,
                 0 => SkyJobState.Running,
                 _ => SkyJobState.Failed,

@@ -396,7 +396,7 @@ namespace ALRALOR.Game.SkyV7
 
                 // Existing-cell outcomes are labelled directly; other outcomes take the cache
                 // origin logged for the same input hash, else stay UNKNOWN.
-                if (record.Outcome == SkyBuildOutcome.ExistingCell)
+                if (record.Outcome == SkyBuildOutcome.Reused)
                 {
                     source = "existing-cell";
                 }

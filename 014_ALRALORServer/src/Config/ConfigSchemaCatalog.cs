@@ -325,6 +325,9 @@ public static class ConfigSchemaCatalog
             objectSchema.RequiredProperties.Remove(key);
         }
         var context = new System.Reflection.NullabilityInfoContext();
+        // A contract that marks some members required (the closed ship profile in ConfigJson)
+        // names its required set itself; nullability annotations decide only for the others.
+        var explicitContract = info.Properties.Any(property => property.IsRequired);
         foreach (var property in info.Properties)
         {
             // Properties dropped above, and ones already required, are skipped.
@@ -336,7 +339,8 @@ public static class ConfigSchemaCatalog
             // Обязательным становится свойство, помеченное required, либо ненулевое
             // по аннотациям nullability.
             if (property.IsRequired
-                || (property.AttributeProvider is System.Reflection.PropertyInfo declaration
+                || (!explicitContract
+                    && property.AttributeProvider is System.Reflection.PropertyInfo declaration
                     && IsNonNullable(context, declaration)))
             {
                 objectSchema.RequiredProperties.Add(property.Name);

@@ -31,7 +31,7 @@ internal sealed class WsConnectionLimiter
         _utcNow = utcNow ?? (() => DateTime.UtcNow);
     }
 
-    internal (bool Allowed, int StatusCode) TryAcquire(IPAddress ip)
+    internal (bool Admit, int Status) TryAcquire(IPAddress ip)
     {
         // The global slot is reserved up front, so every rejection path below has to give it back.
         if (Interlocked.Increment(ref _total) > _maxTotal)

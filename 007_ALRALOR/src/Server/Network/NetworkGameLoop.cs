@@ -40,7 +40,7 @@ public sealed class NetworkGameLoop
     private long _lastStaleSweep;
 
     /// <summary>Получает каждый отправленный снимок мира (байты и адресат).</summary>
-    internal Action<byte[], IPEndPoint>? SnapshotSendHookForTest { get; set; }
+    internal Func<byte[], IPEndPoint, Task>? SnapshotSendHookForTest { get; set; }
 
     /// <summary>Причина остановки симуляции; null — симуляция идёт.</summary>
     public string? SimulationStopReason { get; private set; }
@@ -54,8 +54,8 @@ public sealed class NetworkGameLoop
         UdpServer server,
         ConnectionManager connectionManager,
         MessageProcessor processor,
-        float sendRate,
-        float physicsRate,
+        float sendRate = 30f,
+        float physicsRate = 30f,
         GameWorldManager? manager = null)
     {
         _logger = logger;
@@ -270,8 +270,11 @@ public sealed class NetworkGameLoop
                 _logger.LogDebug("Снимок клиента {ClientId} не собран: {Reason}", connection.ClientId, result.Failure);
                 continue;
             }
-            await _server.SendAsync(result.Data!, connection.Endpoint, OutboundKind.Snapshot, reliable: false).ConfigureAwait(false);
-            SnapshotSendHookForTest?.Invoke(result.Data!, connection.Endpoint);
+            // A test hook takes the snapshot instead of the network.
+            if (SnapshotSendHookForTest is { } hook)
+                await hook(result.Data!, connection.Endpoint).ConfigureAwait(false);
+            else
+                await _server.SendAsync(result.Data!, connection.Endpoint, OutboundKind.Snapshot, reliable: false).ConfigureAwait(false);
             if (result.Companion != null)
                 await _server.SendAsync(result.Companion.ToByteArray(), connection.Endpoint).ConfigureAwait(false);
         }

@@ -19,7 +19,7 @@ internal sealed class RuntimeRouteQuery
     private readonly GameWorldManager? _worlds;
     private readonly RuntimeStationDirectory _stations;
     private readonly bool _gatesAllOpen;
-    public RuntimeRouteQuery(GameWorld singleWorld,GameWorldManager? worlds,RuntimeStationDirectory stations,bool gatesAllOpen)
+    public RuntimeRouteQuery(GameWorld singleWorld,GameWorldManager? worlds,RuntimeStationDirectory stations,bool gatesAllOpen=false)
     {
         _singleWorld=singleWorld; _worlds=worlds; _stations=stations; _gatesAllOpen=gatesAllOpen;
     }

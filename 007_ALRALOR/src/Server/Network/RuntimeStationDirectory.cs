@@ -21,7 +21,7 @@ public sealed class RuntimeStationDirectory
     private readonly GameWorldManager? _worlds;
     private readonly IReadOnlyDictionary<StationAddress, string> _projectBindings;
 
-    public RuntimeStationDirectory(GameWorld singleWorld, GameWorldManager? worlds, RestorationCatalog? catalog)
+    public RuntimeStationDirectory(GameWorld singleWorld, GameWorldManager? worlds, RestorationCatalog? catalog = null)
     {
         _singleWorld = singleWorld ?? throw new ArgumentNullException(nameof(singleWorld));
         _worlds = worlds;

@@ -45,7 +45,7 @@ public sealed class UdpServer : IDisposable
     /// <summary>Фактический UDP-порт после <see cref="Start"/> (до старта — заданный).</summary>
     public int Port => (_socket?.LocalEndPoint as IPEndPoint)?.Port ?? _port;
 
-    public UdpServer(int port, ILogger<UdpServer> logger, IPAddress listenAddress)
+    public UdpServer(int port, ILogger<UdpServer> logger, IPAddress? listenAddress = null)
     {
         _port = port;
         _logger = logger;

@@ -60,7 +60,7 @@ namespace UnityEngine.UI
     public interface ICanvasElement { void Rebuild(CanvasUpdate executing); Transform transform { get; } }
     public enum CanvasUpdate { Prelayout = 0, Layout = 1, PostLayout = 2, PreRender = 3, LatePreRender = 4, MaxUpdateValue = 5 }
 
-    [RequireComponent(typeof(RectTransform))]
+    [RequireComponent(typeof(RectTransform), typeof(CanvasRenderer))]
     public abstract class Graphic : UIBehaviour
     {
         Color m_Color = Color.white;

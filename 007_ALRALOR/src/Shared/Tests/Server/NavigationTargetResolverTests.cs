@@ -223,11 +223,11 @@ public class NavigationTargetResolverTests
             "Без загруженного соседа нельзя подставить местный stationId=2.");
     }
 
-    [TestCase(TargetKind.None, 7, 42)]
-    [TestCase(TargetKind.Unspecified, 7, 42)]
-    [TestCase((TargetKind)99, 7, 42)]
-    [TestCase(TargetKind.Project, 999, 0)]
-    [TestCase(TargetKind.Contract, 0, 999)]
+    [TestCase(TargetKind.None, 7, 42u)]
+    [TestCase(TargetKind.Unspecified, 7, 42u)]
+    [TestCase((TargetKind)99, 7, 42u)]
+    [TestCase(TargetKind.Project, 999, 0u)]
+    [TestCase(TargetKind.Contract, 0, 999u)]
     public void InvalidOrClearedTarget_DoesNotChooseFallback(TargetKind kind, int project, uint contract)
     {
         // A current project is set so the test shows that an invalid target never falls back to

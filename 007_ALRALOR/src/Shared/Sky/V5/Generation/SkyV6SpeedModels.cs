@@ -31,7 +31,9 @@ public enum BraraRoPackingVariant
     FullChannels = 1,
     HalfResolutionComponents = 2,
     PackedRgba = 3,
-    PackedRgbaHalfResolution = 4
+    PackedRgbaHalfResolution = 4,
+    // The variant named in the client's BraraRo data files (SectorBraraRoReader).
+    ColdSeparatedSpectralCenterNormalized = 5
 }
 
 /// <summary>

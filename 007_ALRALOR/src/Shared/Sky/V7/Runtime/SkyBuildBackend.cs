@@ -22,7 +22,18 @@ public enum SkyResourceKind
     Engine,
     Program,
     Job,
-    JobTarget
+    JobTarget,
+    // The client's GPU backends (ALRALOR.Game.SkyV7) tally these kinds of their own.
+    RenderTexture,
+    RenderTarget,
+    ColdTarget,
+    TemporaryTarget,
+    Small,
+    Material,
+    Texture,
+    EngineAllocation,
+    PreparedProgram,
+    CapturedProgram
 }
 public enum SkyJobState : byte { Running, Ready, Cancelled, Failed }
 /// <summary>
