@@ -461,7 +461,7 @@ public sealed class GameplayMenuController : MonoBehaviour
                 ?? GameWorldMode.Public;
 
         public LocationState LocationState
-            => this.network.PlayerSession?.LocationState ?? LocationState.Unknown;
+            => this.network.PlayerSession?.LocationState ?? LocationState.InFlight;
 
         public string SectorName
             => this.network.RenderStore?.CurrentSectorName ?? string.Empty;

@@ -123,7 +123,7 @@ namespace ALRALOR.Game
             bool hasPreparationOverlay,
             bool launchInProgress)
         {
-            return location == LocationState.Flight &&
+            return location == LocationState.InFlight &&
                    hasShip &&
                    !hasPreparationOverlay &&
                    !launchInProgress;

@@ -206,7 +206,7 @@ public sealed class PlayerActionDetector
         {
             // Location edges fire only on the server-reported location state, not on
             // input/prediction intent.
-            if (nextLocation == LocationState.Docking && location == LocationState.Undocked)
+            if (nextLocation == LocationState.Docking && location == LocationState.InFlight)
             {
                 Publish(PlayerActionEvent.DockingStarted(nextStationId));
             }
@@ -222,7 +222,7 @@ public sealed class PlayerActionDetector
                 Publish(PlayerActionEvent.Undocked(stationId));
             }
 
-            if (location == LocationState.InTransit && nextLocation == LocationState.Undocked)
+            if (location == LocationState.Undocking && nextLocation == LocationState.InFlight)
             {
                 Publish(PlayerActionEvent.UndockComplete(stationId));
             }

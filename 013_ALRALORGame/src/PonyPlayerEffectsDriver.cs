@@ -117,7 +117,7 @@ namespace ALRALOR.Game
             // dark. The propulsion gate is re-armed so stale thrust is not shown when valid state
             // returns.
             if (session == null || !session.HasReceivedSnapshot
-                || !session.HasKnownLocationState || session.LocationState != LocationState.Space)
+                || !session.HasKnownLocationState || session.LocationState != LocationState.InFlight)
             {
                 RequireFreshPropulsion();
                 ApplyState(PonyEffectState.AllOff);
@@ -242,7 +242,7 @@ namespace ALRALOR.Game
             LocationState location,
             bool stunned)
         {
-            if (location != LocationState.Space || !propulsion.IsValid)
+            if (location != LocationState.InFlight || !propulsion.IsValid)
                 return PonyEffectState.AllOff;
 
             float thrust = stunned ? 0f : propulsion.Thrust;
@@ -275,7 +275,7 @@ namespace ALRALOR.Game
             if (IsBad(intent.Thrust) || IsBad(intent.StrafeX) || IsBad(intent.StrafeY)
                 || IsBad(intent.Yaw) || IsBad(visualYawActivity))
                 return PonyEffectState.AllOff;
-            if (location != LocationState.Space)
+            if (location != LocationState.InFlight)
                 return PonyEffectState.AllOff;
             if (stunned)
                 return new PonyEffectState(0f, 0f, 0f, 0f, 0f, 0f, 0f, 1f, 0f, 0f, true);

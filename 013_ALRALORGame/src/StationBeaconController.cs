@@ -149,7 +149,7 @@ namespace ALRALOR.Game
             // The stationId != 0 check keeps a StationIdOrZero of 0 ("no station") from matching a
             // beacon that never resolved its own id.
             if (session != null
-                && (session.LocationState == LocationState.Docked || session.LocationState == LocationState.BeingTowed)
+                && (session.LocationState == LocationState.Docked || session.LocationState == LocationState.Docking)
                 && session.StationIdOrZero == stationId
                 && stationId != 0)
             {

@@ -65,7 +65,7 @@ namespace ALRALOR.Game
         {
             get
             {
-                return InteractionPresentationAllowed && networkBootstrap.PlayerSession.LocationState == LocationState.Flight;
+                return InteractionPresentationAllowed && networkBootstrap.PlayerSession.LocationState == LocationState.InFlight;
             }
         }
 
@@ -79,7 +79,7 @@ namespace ALRALOR.Game
                     return false;
                 }
                 LocationState state = networkBootstrap.PlayerSession.LocationState;
-                return (state == LocationState.Flight || state == LocationState.Approach) &&
+                return (state == LocationState.InFlight || state == LocationState.Docking) &&
                     uiOwnership != null && uiOwnership.CurrentPlan.FlightHudActive && !uiOwnership.CurrentPlan.UsesUiToolkit;
             }
         }
@@ -424,8 +424,7 @@ namespace ALRALOR.Game
             observedLocation = state;
             observedLocationEnteredAtMs = entered;
             bool enteredDocked = state == LocationState.Docked;
-            bool enteredFlight = state == LocationState.Jumping ||
-                state == LocationState.Flight && before != LocationState.Approach;
+            bool enteredFlight = state == LocationState.InFlight && before != LocationState.Docking;
             return enteredDocked || enteredFlight;
         }
 

@@ -635,8 +635,8 @@ namespace ALRALOR.Game.SkyV7
             value.Quota = Math.Min(value.Quota, quota);
         }
 
-        public string FormatAndReset(bool flight, string timer, long? systemUsedMemory,
-            long? gfxUsedMemory, long? totalReservedMemory)
+        public string FormatAndReset(bool developmentEnabled, string timerFlightSummary, long? systemUsedMemoryBytes,
+            long? gfxUsedMemoryBytes, long? totalReservedMemoryBytes)
         {
             var values = prices.Values.Select(value => value.Sum).OrderBy(value => value).ToArray();
             var sum = values.Sum();
@@ -649,9 +649,9 @@ namespace ALRALOR.Game.SkyV7
             var over = prices.Values.Count(value => value.Sum > value.Quota);
             var line = string.Format(CultureInfo.InvariantCulture,
                 "[SkyBudgetDiag] phase={0} quotaMs={1} frames={2} skyMsSum={3:F3} skyMsMax={4:F3} skyMsP95={5:F3} overQuotaFrames={6} timer={7} systemUsedMemoryBytes={8} gfxUsedMemoryBytes={9} totalReservedMemoryBytes={10}",
-                flight ? "flight" : "outside-flight", flight ? 4 : 12, frames, sum, max, p95, over,
-                string.IsNullOrWhiteSpace(timer) ? "unavailable" : timer,
-                MemoryValue(systemUsedMemory), MemoryValue(gfxUsedMemory), MemoryValue(totalReservedMemory));
+                developmentEnabled ? "flight" : "outside-flight", developmentEnabled ? 4 : 12, frames, sum, max, p95, over,
+                string.IsNullOrWhiteSpace(timerFlightSummary) ? "unavailable" : timerFlightSummary,
+                MemoryValue(systemUsedMemoryBytes), MemoryValue(gfxUsedMemoryBytes), MemoryValue(totalReservedMemoryBytes));
             // Each call reports one window. Counters are cleared so the next line starts empty.
             frames = 0; prices.Clear();
             return line;

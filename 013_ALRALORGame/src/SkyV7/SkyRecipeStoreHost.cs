@@ -498,8 +498,8 @@ namespace ALRALOR.Game.SkyV7
             readyToEnter = false;
             var activeBootstrap = runtimeBootstrap ?? bootstrap;
             if (activeBootstrap?.StateMachine?.State is not
-                    (ConnectionState.Authenticated or ConnectionState.Simulating) ||
-                runtimeOwner is not { State: GameLaunchState.Sandbox } || initialEntryAborted)
+                    (ConnectionState.Connected or ConnectionState.Degraded) ||
+                runtimeOwner is not { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } || initialEntryAborted)
                 return false;
             // Once released, the answer is ready only for the same owner, bootstrap and session
             // generation that were released. A new session therefore reads as not ready.
@@ -553,7 +553,7 @@ namespace ALRALOR.Game.SkyV7
 
         internal bool HideNativeNeighborSets =>
             NativeNeighborWarmupEnabled && RuntimeLaunchIsActive() &&
-            runtimeOwner?.State == GameLaunchState.Sandbox && !initialEntryReleased &&
+            runtimeOwner?.State is GameLaunchState.EnteringGame or GameLaunchState.Connected && !initialEntryReleased &&
             !initialEntryAborted;
 
         internal bool IsWaitingNativeNeighbors => NativeNeighborWarmupEnabled &&
@@ -725,7 +725,7 @@ namespace ALRALOR.Game.SkyV7
             // Play counts as open only in the sandbox scene, with an active mode, after entry was
             // released and not aborted.
             var nativePlayOpen = SceneManager.GetActiveScene().name == "Sandbox_MVP0" &&
-                runtimeOwner is { State: GameLaunchState.Sandbox, ActiveMode: { } } &&
+                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected, ActiveMode: { } } &&
                 initialEntryReleased && !initialEntryAborted;
             int gates = 0, expected = runtimeTopology?.GatesByDistance.Count ?? 0;
             if (runtimeTopology != null)
@@ -1027,7 +1027,7 @@ namespace ALRALOR.Game.SkyV7
                 return expectedBootstrap != null && RuntimeLaunchIsActive() && !initialEntryReleased;
             CheckInitialWorldEntryFailure(expectedBootstrap);
             if (expectedBootstrap == null || !isActiveAndEnabled || !RuntimeLaunchIsActive() ||
-                runtimeOwner is not { State: GameLaunchState.Sandbox } || initialEntryReleased)
+                runtimeOwner is not { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } || initialEntryReleased)
                 return false;
             if (initialEntryBootstrap != null && initialEntryBootstrap != expectedBootstrap)
                 return false;
@@ -1423,26 +1423,27 @@ namespace ALRALOR.Game.SkyV7
             if (!ReferenceEquals(runtimeOwner, value))
             {
                 programPreparationBlocked = value == null;
-                previousLaunchState = value?.State ?? GameLaunchState.Boot;
+                previousLaunchState = value?.State ?? GameLaunchState.Idle;
             }
             if (value == null && runtimeOwner != null) runtimeSuspended = true;
             SetRuntimeOwner(value);
             if (value != null && !ReferenceEquals(initialEntryOwner, value) &&
-                value.State == GameLaunchState.Sandbox)
+                value.State is GameLaunchState.EnteringGame or GameLaunchState.Connected)
                 BeginInitialEntry();
         }
 
         /// <summary>
-        /// 12 ms during Sandbox, Launching, MainMenu, or at boot while the menu scene is loaded. 4
-        /// ms otherwise. The result never exceeds the scene's usual budget.
+        /// 12 ms while entering or in the game, while launching, or idle while the menu scene is
+        /// loaded. 4 ms otherwise. The result never exceeds the scene's usual budget.
         /// </summary>
         private double NativeFrameBudget()
         {
             var usual = FrameGpuBudgetMs();
             return Math.Min(
-                usual, runtimeOwner != null && (runtimeOwner.State is GameLaunchState.Sandbox
-                    or GameLaunchState.Launching or GameLaunchState.MainMenu ||
-                    runtimeOwner.State == GameLaunchState.Boot &&
+                usual, runtimeOwner != null && (runtimeOwner.State is GameLaunchState.EnteringGame
+                    or GameLaunchState.Connected or GameLaunchState.StartingPersonal
+                    or GameLaunchState.ConnectingPublic ||
+                    runtimeOwner.State == GameLaunchState.Idle &&
                         runtimeOwner.ActiveMode == null &&
                         SceneManager.GetSceneByName("MainMenu").isLoaded)
                     ? 12d
@@ -1450,8 +1451,8 @@ namespace ALRALOR.Game.SkyV7
         }
 
         /// <summary>
-        /// Sandbox resumes the runtime and starts a new entry. Any state other than Sandbox or Boot
-        /// suspends it.
+        /// EnteringGame resumes the runtime and starts a new entry. Any state other than that,
+        /// Connected or Idle suspends it.
         /// </summary>
         private void OnRuntimeLaunchState(GameLaunchState state)
         {
@@ -1465,29 +1466,28 @@ namespace ALRALOR.Game.SkyV7
                 host.BeginFrame(Time.frameCount, NativeFrameBudget());
             else if (runtimeBackend is SkyV7WebGlBackend webGl)
                 webGl.BeginFrame(Time.frameCount, FrameGpuBudgetMs());
-            if (state == GameLaunchState.Launching || state == GameLaunchState.Authenticating)
+            if (state == GameLaunchState.StartingPersonal || state == GameLaunchState.ConnectingPublic)
                 programPreparationBlocked = false;
-            else if (state == GameLaunchState.MainMenu ||
-                     (state == GameLaunchState.Boot && (runtimeBackend is SkyV7WebGlBackend ||
-                         runtimeOwner?.ActiveMode == null)))
+            else if (state == GameLaunchState.Idle && (runtimeBackend is SkyV7WebGlBackend ||
+                         runtimeOwner?.ActiveMode == null))
                 programPreparationBlocked = true;
             previousLaunchState = state;
-            if (state == GameLaunchState.Sandbox)
+            if (state == GameLaunchState.EnteringGame)
             {
                 runtimeSuspended = false;
                 BeginInitialEntry();
             }
-            else if (state != GameLaunchState.Boot)
+            else if (state != GameLaunchState.Idle && state != GameLaunchState.Connected)
                 runtimeSuspended = true;
             runtimeDirty = topologyDirty = true;
         }
         /// <summary>
-        /// Active only with an owner, an active mode, and Sandbox or Boot state, while not
+        /// Active only with an owner, an active mode, and an entering, connected or idle state, while not
         /// suspended and not aborted.
         /// </summary>
         private bool RuntimeLaunchIsActive() =>
             !runtimeSuspended && !initialEntryAborted && runtimeOwner != null &&
-            runtimeOwner.ActiveMode != null && runtimeOwner.State is GameLaunchState.Sandbox or GameLaunchState.Boot;
+            runtimeOwner.ActiveMode != null && runtimeOwner.State is GameLaunchState.EnteringGame or GameLaunchState.Connected or GameLaunchState.Idle;
         private void OnRuntimeSessionEnding()
         {
             programPreparationBlocked = true;
@@ -1507,9 +1507,9 @@ namespace ALRALOR.Game.SkyV7
             return runtimeBackend is { Supported: true } && runtimeOwner != null &&
                 !initialEntryAborted && runtimeBackend is ISkyV7HostBackend &&
                 !programPreparationBlocked &&
-                (runtimeOwner.State == GameLaunchState.Launching ||
-                 runtimeOwner.State == GameLaunchState.Sandbox ||
-                 (runtimeOwner.State == GameLaunchState.Boot &&
+                (runtimeOwner.State is GameLaunchState.StartingPersonal or GameLaunchState.ConnectingPublic ||
+                 runtimeOwner.State is GameLaunchState.EnteringGame or GameLaunchState.Connected ||
+                 (runtimeOwner.State == GameLaunchState.Idle &&
                   runtimeOwner.ActiveMode == null &&
                   SceneManager.GetSceneByName("MainMenu").isLoaded));
         }
@@ -1606,7 +1606,7 @@ namespace ALRALOR.Game.SkyV7
             if (initialEntryAborted)
                 return;
             bool nativeEntryHold = !clientEnteredWorld &&
-                runtimeOwner is { State: GameLaunchState.Sandbox } && !initialEntryReleased;
+                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } && !initialEntryReleased;
             EntryProgramBackend?.SetProgramEntryPhase(!clientEnteredWorld, false);
             TickNativeTrial();
             if (runtimeBackend == null || !runtimeBackend.Supported || runtime == null)
@@ -1634,7 +1634,7 @@ namespace ALRALOR.Game.SkyV7
             // probing the GPU.
             if (dependencyBackend != null && nativeProfile == null && runtimeProfile == null &&
                 !programPreparationBlocked &&
-                runtimeOwner is { State: GameLaunchState.Sandbox })
+                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected })
             {
                 if (!AdmitLaunchWork())
                     return;
@@ -1663,8 +1663,8 @@ namespace ALRALOR.Game.SkyV7
             (runtimeBackend as SkyV7WebGlBackend)?.BeginFrame(
                 Time.frameCount, FrameGpuBudgetMs());
             dependencyBackend?.SetEntryPhase(
-                !clientEnteredWorld && runtimeOwner is { State: GameLaunchState.Sandbox },
-                runtimeOwner is { State: GameLaunchState.Sandbox } &&
+                !clientEnteredWorld && runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected },
+                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } &&
                     !initialEntryReleased && !initialEntryAborted);
             // While a profile is being measured, nothing else is ticked on this frame. Once it is
             // ready and calibration has retired, its size becomes the process-wide settings and
@@ -1672,7 +1672,7 @@ namespace ALRALOR.Game.SkyV7
             if (nativeProfile is { } profileRuntime && dependencyBackend is { } profileBackend)
             {
                 if (!profileRuntime.Ready && runtimeOwner is
-                        { State: GameLaunchState.Sandbox })
+                        { State: GameLaunchState.EnteringGame or GameLaunchState.Connected })
                     profileRuntime.Tick(profileBackend.Budget);
                 if (profileRuntime.Ready && !SkyV7CalibrationRetirement.Pending)
                 {
@@ -1729,7 +1729,7 @@ namespace ALRALOR.Game.SkyV7
             }
 
             bool nativePlayLive = SceneManager.GetActiveScene().name == "Sandbox_MVP0" &&
-                runtimeOwner is { State: GameLaunchState.Sandbox, ActiveMode: { } } &&
+                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected, ActiveMode: { } } &&
                 initialEntryReleased && !initialEntryAborted;
             if (Time.unscaledTimeAsDouble >= runtimeNextSearch)
             {
@@ -1853,7 +1853,7 @@ namespace ALRALOR.Game.SkyV7
             bool demoProgramsEntryHold = !clientEnteredWorld &&
                 runtimeBackend is ISkyInitialEntryBurstBackend;
             bool webGlEntryGate = demoProgramsEntryHold &&
-                runtimeOwner is { State: GameLaunchState.Sandbox } &&
+                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } &&
                 !initialEntryReleased;
             bool coveredDemoEntry = webGlEntryGate;
             bool gateCoveredDemoEntry = coveredDemoEntry;
@@ -2030,7 +2030,7 @@ namespace ALRALOR.Game.SkyV7
         {
             if (expected == null || expected != runtimeBootstrap ||
                 !isActiveAndEnabled || !RuntimeLaunchIsActive() ||
-                runtimeOwner is not { State: GameLaunchState.Sandbox })
+                runtimeOwner is not { State: GameLaunchState.EnteringGame or GameLaunchState.Connected })
                 return false;
             if (initialEntryReleased)
                 return !WebGlEntryMayReveal();
@@ -2058,7 +2058,7 @@ namespace ALRALOR.Game.SkyV7
         {
             if (expected == null || webGlEntryBudget == null ||
                 initialEntryReleased || expected != runtimeBootstrap ||
-                runtimeOwner is not { State: GameLaunchState.Sandbox })
+                runtimeOwner is not { State: GameLaunchState.EnteringGame or GameLaunchState.Connected })
                 return false;
             var status = store.Resolve(expected?.RenderStore?.CurrentSectorId ?? 0);
             int rendered = (neighbourRuntime.ActiveCoveredEntryGeneration >= 0 ||
@@ -2088,7 +2088,7 @@ namespace ALRALOR.Game.SkyV7
         {
             var budget = webGlEntryBudget;
             bool entryOpen = RuntimeLaunchIsActive() &&
-                runtimeOwner is { State: GameLaunchState.Sandbox };
+                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected };
             bool timedOut = false;
             bool cancelledConfirm = false;
             if (!entryOpen && !initialEntryReleased)
@@ -2206,7 +2206,7 @@ namespace ALRALOR.Game.SkyV7
 
         private bool WebGlEntryAwaitingReveal() =>
             webGlEntryBudget is { LastBoostedFrame: >= 0 } budget &&
-            runtimeOwner is { State: GameLaunchState.Sandbox } &&
+            runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } &&
             !initialEntryReleased &&
             (!budget.Closed || !WebGlEntryMayReveal()) &&
             !AwaitingWebGlDemoSet && neighbourRuntime.TryGetReadyWork(
@@ -2253,7 +2253,7 @@ namespace ALRALOR.Game.SkyV7
             Action<string> log)
         {
             if (!SkyV7WebGlProfilePolicy.ShouldConfigure(
-                    webGl, development, supported, state == GameLaunchState.Sandbox,
+                    webGl, development, supported, state is GameLaunchState.EnteringGame or GameLaunchState.Connected,
                     runtimeProfile != null))
                 return false;
             var profile = SkyV7WebGlProfilePolicy.CreateR29FixedProfile();

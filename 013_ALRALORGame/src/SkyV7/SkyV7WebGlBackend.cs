@@ -246,10 +246,10 @@ namespace ALRALOR.Game.SkyV7
         public static bool CanPreparePrograms(GameLaunchState state, bool hasWorld,
             bool mainMenuLoaded, bool blocked)
             => !blocked && mainMenuLoaded && (state == GameLaunchState.Idle
-                || state == GameLaunchState.InWorld || (state == GameLaunchState.InLauncher && !hasWorld));
+                || state == GameLaunchState.Connected);
         public static bool CanRetainPrograms(GameLaunchState state, bool mainMenuLoaded,
             bool blocked, bool hasLease, bool sameOwner, bool cellsAllocated)
-            => state == GameLaunchState.Launching && mainMenuLoaded && !blocked
+            => state is GameLaunchState.StartingPersonal or GameLaunchState.ConnectingPublic && mainMenuLoaded && !blocked
                 && hasLease && sameOwner && !cellsAllocated;
 
         public static double FrameGpuBudgetMs(string activeScene)
