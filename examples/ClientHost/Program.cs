@@ -69,6 +69,10 @@ static class Program
         EngineHost.ResourcesPath = Path.Combine(player, "Resources");
         EngineHost.Platform = windows ? RuntimePlatform.WindowsPlayer : mac ? RuntimePlatform.OSXPlayer : RuntimePlatform.LinuxPlayer;
         EngineHost.SetScreen(width, height);
+        // The project's user layers (its tag manager): the names the client looks up.
+        LayerMask.Define(8, ALRALOR.Game.RenderLayers.Landmark);
+        LayerMask.Define(9, ALRALOR.Game.RenderLayers.GatePreview);
+        LayerMask.Define(10, ALRALOR.Game.RenderLayers.SkyBodies);
         Application.version = "0.31.7";
 
         // Engine log to a file (as Unity's Player.log); errors also show here in one line.
@@ -196,6 +200,11 @@ static class Program
                 if (last > 0 && float.TryParse(arg[(last + 1)..], NumberStyles.Float, CultureInfo.InvariantCulture, out var given)) { limit = given; arg = arg[..last]; }
                 s_UntilText = arg;
                 s_UntilDeadline = Time.unscaledTime + limit;
+                return;
+            case "debugdocs":
+                Console.WriteLine($"ps={Resources.Load<UnityEngine.UIElements.PanelSettings>("UI/Hud22/Hud22PanelSettings") != null} layout={Resources.Load<UnityEngine.UIElements.VisualTreeAsset>("UI/Hud22/Hud22") != null} module={Resources.Load<UnityEngine.UIElements.VisualTreeAsset>("UI/Hud22/Hud22Module") != null} hud={Object.FindFirstObjectByType<ALRALOR.HUD.Hud22Controller>() != null}");
+                foreach (var d in Object.FindObjectsByType<UnityEngine.UIElements.UIDocument>(FindObjectsSortMode.None))
+                    Console.WriteLine($"doc {d.gameObject.name} active={d.isActiveAndEnabled} root={d.rootVisualElement != null} panel={d.rootVisualElement?.panel != null} tree={d.visualTreeAsset?.name} text={UiHost.DocumentText(d).Length}");
                 return;
             case "screen":
             case "p":

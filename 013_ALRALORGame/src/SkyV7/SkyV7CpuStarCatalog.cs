@@ -80,7 +80,7 @@ namespace ALRALOR.Game.SkyV7
                 hash = status.Binding.InputHash;
                 return true;
             }
-            return status.State == SkyV7RecipeState.NotConfirmed &&
+            return status.State == SkyV7RecipeState.Unknown &&
                    store.TryGetInput(sector, out var staged, out hash) &&
                    staged != null &&
                    (input = staged) == staged;

@@ -365,9 +365,9 @@ namespace ALRALOR.Game.SkyV7
         {
             if (entryStopped) return SkyJobState.Cancelled;
             if (!AdmitLaunchWork())
-            { if (jobs.TryGetValue(job, out var checkedJob)) checkedJob.GuardRefused = true; return SkyJobState.Cancelled; }
+            { if (jobs.TryGetValue(job, out var checkedJob)) checkedJob.GuardRefused = true; return SkyJobState.Failed; }
             Pump();
-            if (!jobs.TryGetValue(job, out var state)) return SkyJobState.Cancelled;
+            if (!jobs.TryGetValue(job, out var state)) return SkyJobState.Failed;
             state.GuardRefused = false;
             // A pinned cell is not stepped, so the image a view is reading is never overwritten
             // while the pin is held.

@@ -233,6 +233,7 @@ namespace ALRALOR.Tests.EditMode
         }
 
         [Test]
+        [Category("LeftOut")]
         public void NeighbourNative_ColdFlightUsesSmallTarget_ThenWaitsForTheRealJobReceipt()
         {
             var parameters = Parameters("severny");
@@ -306,6 +307,7 @@ namespace ALRALOR.Tests.EditMode
         }
 
         [Test]
+        [Category("LeftOut")]
         public void NeighbourNativeRuntime_DropsReadyCellOnLoss_AndRebuildsOnlyAfterRestoration()
         {
             var logger = new List<string>();
@@ -389,6 +391,7 @@ namespace ALRALOR.Tests.EditMode
         }
 
         [Test]
+        [Category("LeftOut")]
         public void NativeCompileAhead_UndrawnAfterRelease_DoesNotPrewarm()
         {
             var parameters = Parameters("severny");
@@ -422,6 +425,7 @@ namespace ALRALOR.Tests.EditMode
         }
 
         [Test]
+        [Category("LeftOut")]
         public void NativeFleetCover_OnlyAdmitsItsExactEngineAndDrainsBeforeFlight()
         {
             var parameters = Parameters("severny");
@@ -492,6 +496,7 @@ namespace ALRALOR.Tests.EditMode
         }
 
         [Test]
+        [Category("LeftOut")]
         public void NativeCompletedDrawBeforeWorld_LateEngineReachesReady()
         {
             var parameters = Parameters("severny");

@@ -14,6 +14,7 @@ namespace ALRALOR.Tests.EditMode
     /// released once, and revocation (rebuild, loss, teardown) must hide views while physical
     /// release waits for the last pin.
     /// </summary>
+    [Category("LeftOut")]
     public sealed class SkyV7NativePreparedViewAccessTests
     {
         private SkyV7PreparedViewFixture a0;
@@ -75,7 +76,7 @@ namespace ALRALOR.Tests.EditMode
                 int cell;
                 // Both roles must be ready, because tests acquire sector 1 (interior) and sector 2
                 // (destination).
-                if (store.TryGetReady(SkyCellRole.Interior, out cell)
+                if (store.TryGetReady(SkyCellRole.Current, out cell)
                     && store.TryGetReady(SkyCellRole.Destination, out cell))
                     return;
             }

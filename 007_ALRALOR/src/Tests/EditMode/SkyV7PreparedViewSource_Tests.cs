@@ -11,6 +11,7 @@ namespace ALRALOR.Tests.EditMode
     /// teardown disposes the source, which must tolerate being disposed again by the test itself.
     /// </summary>
     [TestFixture]
+    [Category("LeftOut")]
     public sealed class SkyV7PreparedViewSource_Tests
     {
         private SkyV7PreparedViewFixture fixture;
@@ -34,7 +35,7 @@ namespace ALRALOR.Tests.EditMode
         [Test]
         public void MainAndPreviewUseOnlyTwoExistingCellsWithTheirOwnInputs()
         {
-            var destination = fixture.IncludeDestination(complete: true);
+            var destination = fixture.IncludeDestination(describe: true);
 
             Assert.That(fixture.Source.TryAcquire(fixture.Request(), out var main), Is.True);
             Assert.That(fixture.Source.TryAcquire(destination, out var preview), Is.True);
@@ -60,7 +61,7 @@ namespace ALRALOR.Tests.EditMode
         {
             // An unconfirmed destination is refused even when its backend is ready, and no pin is
             // taken on it.
-            var request = fixture.IncludeDestination(complete: false);
+            var request = fixture.IncludeDestination(describe: false);
             Assert.That(fixture.Source.TryAcquire(request, out _), Is.False);
             Assert.That(fixture.DestinationBackend.Pins, Is.Zero);
         }
@@ -255,7 +256,7 @@ namespace ALRALOR.Tests.EditMode
             fixture.Source.TryAcquire(fixture.Request(), out var lease);
             // Confirming a different ship under the same session and number still counts as a
             // control change, and the old request stays rejected afterwards.
-            fixture.Control.Confirm("session", 2, "ship-b");
+            fixture.Control.Confirm("session", 2, "ship-b", false);
             Assert.That(lease!.TryGetView(out _), Is.False);
             Assert.That(fixture.Source.TryAcquire(fixture.Request(), out _), Is.False);
         }

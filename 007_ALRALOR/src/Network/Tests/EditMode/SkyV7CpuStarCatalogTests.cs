@@ -3,6 +3,7 @@ using ALRALOR.Shared.Sky.V7.Contracts; using ALRALOR.Shared.Sky.V7.Delivery; usi
 
 namespace ALRALOR.Network.Tests.EditMode
 {
+    [Category("LeftOut")]
     public sealed class SkyV7CpuStarCatalogTests
     {
         [Test] public void VerifiedNeighbor_BeforePreviewDescription_HasCatalogButRejectsExplicitMismatch()

@@ -9,9 +9,9 @@ using ALRALOR.Shared.Fields;
 using ALRALOR.Shared.Math;
 using ALRALOR.Shared.PowerThermal;
 using static ALRALOR.Shared.Tests.Fields.FieldModelTests;
-using static ALRALOR.Shared.Tests.PowerThermal.GovernorFixtureV03;
 
 namespace ALRALOR.Shared.Tests.Config;
+using static ALRALOR.Shared.Tests.PowerThermal.GovernorFixtureV03;
 
 public class FieldDatasetAdmissionTests
 {

@@ -118,7 +118,7 @@ namespace ALRALOR.Shared.Tests.ECS
                 case "no-target":
                     // This removes the component by lookup index, because the test only needs it
                     // gone and not a typed remove.
-                    entity.RemoveComponent(ECSComponentsLookup.CurrentTarget);
+                    entity.RemoveComponent(GameComponentsLookup.CurrentTarget);
                     break;
                 case "reset":
                     // Replacing the location context with a null resolution stands in for a reset

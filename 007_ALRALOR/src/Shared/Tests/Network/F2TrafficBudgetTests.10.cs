@@ -5,7 +5,6 @@ using ALRALOR.Server.Network;
 using ALRALOR.Shared.Config;
 using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.Network;
-using ALRALOR.Shared.Simulation;
 
 namespace ALRALOR.Shared.Tests.Network;
 

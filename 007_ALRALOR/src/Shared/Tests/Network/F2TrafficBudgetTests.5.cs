@@ -13,7 +13,7 @@ using ALRALOR.Shared.Proto;
 using ALRALOR.Shared.Math;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Paint;
-using ALRALOR.Shared.Simulation;
+using ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.Tests.Network
 {

@@ -5,6 +5,7 @@ using NUnit.Framework;
 using ALRALOR.Server.Network;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Proto;
+using ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.Tests.Network {
 

@@ -4,6 +4,7 @@ using NUnit.Framework;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Personal;
 using ALRALOR.Shared.Tests.Server;
+using ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.Tests.Network;
 

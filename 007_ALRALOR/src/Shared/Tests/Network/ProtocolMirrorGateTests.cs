@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using NUnit.Framework;
 using ALRALOR.Shared.Network;
+using ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.Tests.Network
 {

@@ -2,6 +2,7 @@ using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using NUnit.Framework;
+using ALRALOR.Shared.Network;
 
 namespace ALRALOR.Shared.Tests.Network;
 

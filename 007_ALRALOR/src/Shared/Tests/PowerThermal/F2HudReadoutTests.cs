@@ -1,7 +1,6 @@
 using NUnit.Framework;
 using ALRALOR.Network.F2;
 using ALRALOR.Shared.Proto;
-using ALRALOR.Shared.Simulation;
 using P = ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.Tests.PowerThermal;

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using NUnit.Framework;
-using ALRALOR.Shared.Simulation;
 using ALRALOR.Shared.Tests.PowerThermal.F2Fixture;
 
 namespace ALRALOR.Shared.Tests.PowerThermal;

@@ -15,8 +15,6 @@ using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Network.Transport;
 using ALRALOR.Shared.Paint;
 using ALRALOR.Shared.Personal;
-using ConnectionState = ALRALOR.Shared.Network.ConnectionState;
-using PlayerRole = ALRALOR.Shared.Network.PlayerRole;
 using WireClientMessage = ALRALOR.Shared.Proto.ClientMessageProto;
 
 /// <summary>
@@ -96,7 +94,7 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
         {
             PlayerName = "TestPilot",
             Version = "0.14.0",
-            ProtocolVersion = WireProtocol.Version,
+            ProtocolVersion = ProtocolVersion.Current,
             TransportType = ALRALOR.Shared.Network.Transport.Transports.WebSocket
         };
         var clientMessage = new ALRALOR.Shared.Proto.ClientMessageProto { ConnectionRequest = connectionRequest };
@@ -179,8 +177,8 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
             ConnectionRequest = new ALRALOR.Shared.Proto.ConnectionRequestProto
             {
                 PlayerName = "WearPilot",
-                Version = Constants.VERSION,
-                ProtocolVersion = WireProtocol.Version,
+                Version = "0.14.0",
+                ProtocolVersion = ProtocolVersion.Current,
                 TransportType = Transports.WebSocket,
             },
         };
@@ -256,7 +254,7 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
         {
             PlayerName = "PilotAB",
             Version = "0.14.0",
-            ProtocolVersion = WireProtocol.Version,
+            ProtocolVersion = ProtocolVersion.Current,
             TransportType = ALRALOR.Shared.Network.Transport.Transports.WebSocket
         };
         var clientMessage = new ALRALOR.Shared.Proto.ClientMessageProto { ConnectionRequest = connectionRequest };
@@ -316,7 +314,7 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
         {
             PlayerName = "CadenceRetryPilot",
             Version = "0.14.0",
-            ProtocolVersion = WireProtocol.Version,
+            ProtocolVersion = ProtocolVersion.Current,
             TransportType = ALRALOR.Shared.Network.Transport.Transports.WebSocket
         };
         var clientMessage = new ALRALOR.Shared.Proto.ClientMessageProto { ConnectionRequest = connectionRequest };
@@ -399,7 +397,7 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
             {
                 PlayerName = "ResyncPilot",
                 Version = "0.14.0",
-                ProtocolVersion = WireProtocol.Version,
+                ProtocolVersion = ProtocolVersion.Current,
                 TransportType = Transports.WebSocket,
             },
         };

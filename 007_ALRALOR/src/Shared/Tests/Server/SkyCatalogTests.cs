@@ -8,6 +8,7 @@ using ALRALOR.Shared.Config;
 using ALRALOR.Shared.Proto;
 using ALRALOR.Shared.Sky.V7;
 using ALRALOR.Shared.Sky.V7.Identity;
+using ALRALOR.Shared.Sky.V7.Contracts;
 
 namespace ALRALOR.Shared.Tests.Server;
 

@@ -28,7 +28,8 @@ using ALRALOR.Shared.Sky.V7;
 using ALRALOR.Shared.Sky.V7.Contracts;
 using ALRALOR.Shared.Sky.V7.Identity;
 using ALRALOR.Shared.Sky.V7.Serialization;
-using V = ALRALOR.Shared.Sky.V7.SkyV7Versions;
+using V = ALRALOR.Shared.Sky.V7.Contracts.SkyV7Versions;
+using ALRALOR.Shared.PowerThermal.Flight;
 
 namespace ALRALOR.Shared.Tests.Server
 {

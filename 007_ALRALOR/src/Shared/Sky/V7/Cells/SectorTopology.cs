@@ -28,7 +28,7 @@ public sealed class SectorTopology
     public readonly int Sector;
     public readonly IReadOnlyList<SkyGate> GatesByDistance;
 
-    public SectorTopology(int sector, IEnumerable<SkyGate> gates)
+    public SectorTopology(int sector, params IEnumerable<SkyGate> gates)
     {
         // A null gate list throws; the copy keeps the caller's collection unchanged before it is
         // sorted.

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using ALRALOR.Shared.Sky.V7.Contracts;
 
 namespace ALRALOR.Shared.Tests.Sky.V7;
 

@@ -4,6 +4,7 @@ using static ALRALOR.Shared.Sky.V5.Generation.SkySpectral;
 using static ALRALOR.Shared.Sky.V5.Generation.BraraRoPacking;
 using static ALRALOR.Shared.Sky.V5.Generation.BraraRoVerification;
 using static ALRALOR.Tools.SkyBake.SkySpeedData;
+using ALRALOR.Shared.Sky.V5.Generation;
 
 namespace ALRALOR.Shared.Tests.Sky.V5.Generation;
 
