@@ -55,6 +55,8 @@ namespace ALRALOR.HUD
         {
             // The flight HUD brings up the nose reference shown during manual camera look.
             NoseReferenceView.SpawnIfAbsent();
+            // ... and the touch flight controls, painted while the device mode is Touch.
+            if (GetComponent<TouchFlightHud>() == null) gameObject.AddComponent<TouchFlightHud>();
             // Without all three assets nothing is built or cached, and root stays null, which
             // LateUpdate relies on to do nothing.
             if (layout == null || moduleTemplate == null || panelSettings == null) return;

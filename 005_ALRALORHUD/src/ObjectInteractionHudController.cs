@@ -387,7 +387,7 @@ namespace ALRALOR.HUD
                 // snapshot, and only once.
                 if (firstUndockAt == null
                     && (previousLocation == LocationState.Docked
-                        || previousLocation == LocationState.Docked)
+                        || previousLocation == LocationState.Undocking)
                     && session.LocationState == LocationState.InFlight)
                     firstUndockAt = Time.unscaledTimeAsDouble;
                 previousLocation = session.LocationState;
@@ -862,7 +862,7 @@ namespace ALRALOR.HUD
             DockingUiState dockingState = docking != null ? docking.EvaluateSelectedStation(target.Id) : DockingUiState.Hidden;
             // This check runs after the docking state has already been evaluated, so
             // EvaluateSelectedStation is called even when docked.
-            if (session.LocationState == LocationState.Docked || session.LocationState == LocationState.Docked) return ObjectInteractionHudState.Hidden;
+            if (session.LocationState == LocationState.Docked || session.LocationState == LocationState.Undocking) return ObjectInteractionHudState.Hidden;
             if (dockingState == DockingUiState.Hidden)
             {
                 bool navigation = IsNavigationPoint(selected);

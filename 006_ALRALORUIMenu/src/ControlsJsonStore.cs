@@ -18,12 +18,14 @@ namespace ALRALOR.UI.Menu
     }
 
     /// <summary>
-    /// Хранит <see cref="ControlsOverride"/> в JSON-файле controls.json в каталоге root
-    /// (null — Application.persistentDataPath). Нет файла или он испорчен — поправки нет.
+    /// Хранит <see cref="ControlsOverride"/> в JSON-файле UserSettings/Controls.json в каталоге root
+    /// (null — Application.persistentDataPath; туда же LegacyDataPathMigration переносит старый файл).
+    /// Нет файла или он испорчен — поправки нет.
     /// </summary>
     public sealed class ControlsJsonStore : IControlsSettingsStore
     {
-        public const string FileName = "controls.json";
+        public const string DirectoryName = "UserSettings";
+        public const string FileName = "Controls.json";
 
         [Serializable]
         sealed class Record
@@ -36,7 +38,7 @@ namespace ALRALOR.UI.Menu
 
         public ControlsJsonStore(string root) { this.root = root; }
 
-        string FilePath => Path.Combine(string.IsNullOrEmpty(root) ? Application.persistentDataPath : root, FileName);
+        string FilePath => Path.Combine(string.IsNullOrEmpty(root) ? Application.persistentDataPath : root, DirectoryName, FileName);
 
         public ControlsOverride Load()
         {

@@ -10,7 +10,7 @@ namespace ALRALOR.Input
     /// touchscreen's contacts into the TouchFlightCore of the chosen layout, and publishes the
     /// modes, the flight frame, camera orbit/zoom and table taps on TouchInputHub, where
     /// PilotInputController and the camera read them. The HUD paints the same core (Core, Layout).
-    /// The canvas is the screen in pixels with the origin at the top left.
+    /// The canvas is the HUD canvas: screen pixels over CanvasScale, origin at the bottom left.
     /// </summary>
     [DefaultExecutionOrder(-60)]
     [DisallowMultipleComponent]
@@ -30,6 +30,8 @@ namespace ALRALOR.Input
 
         public TouchLayoutData Layout { get; private set; }
         public TouchFlightCore Core { get; private set; }
+        /// <summary>Screen pixels per canvas unit; the HUD that paints the core sets its canvas scale.</summary>
+        public float CanvasScale { get; set; } = 1f;
         /// <summary>Whether flight controls take new touches (false while a screen covers flight).</summary>
         public bool FlightOrgansEnabled { get; set; } = true;
 
@@ -62,7 +64,8 @@ namespace ALRALOR.Input
             TouchInputHub.PublishCameraOrbit(Vector2.zero, false);
         }
 
-        private static Vector2 ScreenSize => new Vector2(Screen.width, Screen.height);
+        private Vector2 ScreenSize => new Vector2(Screen.width, Screen.height) / Scale;
+        private float Scale => CanvasScale > 0f ? CanvasScale : 1f;
 
         private void Update()
         {
@@ -98,7 +101,7 @@ namespace ALRALOR.Input
             TouchInputHub.PublishFrame(Core.Frame);
             TouchInputHub.PublishCameraOrbit(Core.CameraOrbit.ConsumeLook(), Core.CameraOrbit.Active);
             TouchInputHub.PublishCameraZoom(Core.CameraPinch.ConsumeZoom());
-            if (Core.TryConsumeTap(out Vector2 tap)) TouchInputHub.PublishTap(new TouchTap(tap, 1f, tapTolerancePx));
+            if (Core.TryConsumeTap(out Vector2 tap)) TouchInputHub.PublishTap(new TouchTap(tap, Scale, tapTolerancePx / Scale));
             if (Core.Fa.ConsumeTaps() > 0)
             {
                 var pilot = FindFirstObjectByType<ALRALOR.Physics.PilotInputController>();
@@ -114,7 +117,7 @@ namespace ALRALOR.Input
             return new TouchBeginContext(FlightOrgansEnabled, ActionTapped != null, overUi);
         }
 
-        /// <summary>Touchscreen touches this frame in canvas space (y down).</summary>
+        /// <summary>Touchscreen touches this frame in canvas space.</summary>
         private void ReadContacts(out bool seen, out Vector2 at)
         {
             contacts.Clear();
@@ -122,7 +125,6 @@ namespace ALRALOR.Input
             at = Vector2.zero;
             var screen = Touchscreen.current;
             if (screen == null) return;
-            float height = Screen.height;
             for (int i = 0; i < screen.touches.Count; i++)
             {
                 var touch = screen.touches[i];
@@ -136,7 +138,7 @@ namespace ALRALOR.Input
                     : touch.delta.ReadValue() != Vector2.zero ? TouchContactPhase.Moved : TouchContactPhase.Stationary;
                 int id = (int)touch.touchId.ReadValue();
                 if (id == 0) id = i + 1;
-                contacts.Add(new TouchContact(id, phase, new Vector2(position.x, height - position.y)));
+                contacts.Add(new TouchContact(id, phase, position / Scale));
                 if (!seen) { seen = true; at = position; }
             }
         }

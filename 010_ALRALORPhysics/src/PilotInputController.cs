@@ -372,6 +372,8 @@ namespace ALRALOR.Physics
         private void Awake()
         {
             shipBinding = GetComponent<ShipConfigBinding>();
+            // Touch flight: the driver publishes the device mode and the touch frames read below.
+            if (GetComponent<TouchFlightDriver>() == null) gameObject.AddComponent<TouchFlightDriver>();
             if (networkBootstrap == null)
             {
                 networkBootstrap = FindFirstObjectByType<NetworkBootstrap>();
@@ -409,8 +411,7 @@ namespace ALRALOR.Physics
             }
             breakAction = flight.FindAction("Break", throwIfNotFound: true);
 
-            attitudeController.SetParams(FlightControlsConfigExtensions.ToAttitudeParams(controlsConfig));
-            steeringWheel.SetParams(FlightControlsConfigExtensions.ToSteeringWheelParams(controlsConfig));
+            ApplyControlsSettings();
             inputDriver = new ALRALOR.Input.CompositeFlightInputDriver(
                 new UnityFlightInputDriver(thrustAction, strafeAction, breakAction, keyboardYawAction, mouseYawAction),
                 TouchInputHub.Source);
@@ -1863,6 +1864,25 @@ namespace ALRALOR.Physics
             Internal_PointerLockPlatformOverrideForTests
             ?? Application.platform == RuntimePlatform.WebGLPlayer;
 
+        /// <summary>
+        /// Steering tuning from the config, with the mouse sensitivity the keybindings screen saved
+        /// (ControlsJsonStore) in place of the config's.
+        /// </summary>
+        private void ApplyControlsSettings()
+        {
+            var attitude = FlightControlsConfigExtensions.ToAttitudeParams(controlsConfig);
+            var wheel = FlightControlsConfigExtensions.ToSteeringWheelParams(controlsConfig);
+            var saved = new ALRALOR.UI.Menu.ControlsJsonStore(null).Load();
+            if (saved != null)
+            {
+                attitude = new AttitudeControllerParams(attitude.MouseYawRadPerPx, saved.SensitivityX, attitude.MaxMouseDeltaPx);
+                wheel = new SteeringWheelParams(wheel.WheelReturnRate, wheel.WheelSafetyReturnRate, wheel.KeyboardYawRate,
+                    wheel.MouseDeadzonePx, wheel.MouseMaxDistPx, saved.SensitivityX, wheel.MaxMouseDeltaPx);
+            }
+            attitudeController.SetParams(attitude);
+            steeringWheel.SetParams(wheel);
+        }
+
         /// <summary>Game menu open/close: opening zeroes intent and disables the Flight
         /// action map; closing re-enables it and re-anchors the aim on the next read.</summary>
         public void SetGameMenuOpen(bool open)
@@ -1895,6 +1915,8 @@ namespace ALRALOR.Physics
             else if (wasOpen)
             {
                 resumeAimResyncPending = true;
+                // The keybindings screen may have changed the mouse sensitivity meanwhile.
+                ApplyControlsSettings();
             }
 
             // Enable/disable the Flight action map — single switch for ALL

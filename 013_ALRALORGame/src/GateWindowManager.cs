@@ -12,7 +12,8 @@ namespace ALRALOR.Game
 {
     /// <summary>
     /// The gate window, on the sky object beside SectorSkyboxController and BraraRoController.
-    /// When the own ship comes within range of a working jump gate, an episode of gate
+    /// When the own ship enters a working jump gate's zone (the server warms the gate for it, or
+    /// the ship is within twice the gate's activation range), an episode of gate
     /// preparation starts: the destination sky is requested, a preview camera looks through the
     /// portal into the destination sector (its sky through BraraRo's window frame, its statics and
     /// plasma river on the preview layer), and once the window shows the destination the server is
@@ -25,7 +26,7 @@ namespace ALRALOR.Game
     [DefaultExecutionOrder(30)]
     public sealed class GateWindowManager : MonoBehaviour, ISeamlessEligibilityDiagnosticSource
     {
-        public const string PreviewLayerName = "GatePreview";
+        public const string PreviewLayerName = RenderLayers.GatePreview;
         public const string PlainSkyMessage = "Gate open — the destination sky is not ready, passing with a plain sky";
 
         /// <summary>Raised once per episode when a gate opens on a plain sky (the HUD's event strip shows it).</summary>
@@ -34,8 +35,6 @@ namespace ALRALOR.Game
         [SerializeField] private NetworkBootstrap networkBootstrap;
         [SerializeField] private SectorSkyboxController skyboxController;
         [SerializeField] private BraraRoController braraRo;
-        [Tooltip("The window opens within this distance of a working gate, metres.")]
-        [SerializeField] private float windowRangeM = 3000f;
         [Tooltip("World height of the sector plane (as WorldEntityRenderer.planeY).")]
         [SerializeField] private float planeY;
 
@@ -149,13 +148,16 @@ namespace ALRALOR.Game
         private bool TryChooseGate(RenderSnapshotStore store, Vector2 ship, out JumpGateSnapshot chosen)
         {
             chosen = default;
-            float best = windowRangeM;
+            float best = float.PositiveInfinity;
             bool found = false;
             foreach (JumpGateSnapshot candidate in store.PeekJumpGates())
             {
                 if (!candidate.IsActive || candidate.Condition != ALRALOR.Shared.Config.GateCondition.operational ||
                     candidate.DestinationSectorId <= 0) continue;
                 float distance = (candidate.Position - ship).magnitude;
+                bool warming = networkBootstrap.GateReadiness != null &&
+                               networkBootstrap.GateReadiness.Get((int)candidate.Id) != GateReadinessState.Cold;
+                if (!warming && distance > 2f * candidate.ActivationRangeM) continue;
                 if (distance > best) continue;
                 best = distance;
                 chosen = candidate;

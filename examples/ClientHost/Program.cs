@@ -22,6 +22,7 @@ static class Program
         Commands, one a line:
           press KEY | release KEY | tap KEY   a key down / up / down for one frame (w, s, a, d, q, e, space, esc, enter, tab, f, …)
           hover NAME | click NAME             the pointer onto / a click on a UI element, by the [name] the screen shows
+                                              (or a path of names, Parent/Child, where a name is shared)
           wait N | wait Ns                    let N frames (or N seconds) run
           until TEXT [N]                      wait until the screen shows TEXT (at most N seconds, default 60)
           screen                              print the screen
@@ -29,7 +30,7 @@ static class Program
         """;
 
     static readonly ConcurrentQueue<string> s_Commands = new ConcurrentQueue<string>();
-    static volatile bool s_InputEnded;
+    static volatile bool s_InputEnded, s_Interrupted;
     static readonly MainThreadContext s_Context = new MainThreadContext();
 
     static int Main(string[] args)
@@ -98,14 +99,17 @@ static class Program
             s_PrintAtFrame = Time.frameCount + 10;
             // The own ship's state as the server last sent it, for the screen's heading line.
             var network = Object.FindFirstObjectByType<ALRALOR.Network.NetworkBootstrap>();
-            if (network != null)
-                network.LocalSnapshotForReconcile += (position, velocity, rotation, _, tick, _) =>
-                    s_ServerShip = FormattableString.Invariant($"ship (server tick {tick}): at ({position.x:0.0}, {position.y:0.0}) m, velocity ({velocity.x:0.0}, {velocity.y:0.0}) m/s, heading {rotation * Mathf.Rad2Deg:0} deg");
+            if (network == null || network == s_Network) return;
+            s_ServerShip = null;
+            (s_Network = network).LocalSnapshotForReconcile += (position, velocity, rotation, _, tick, _) =>
+                s_ServerShip = FormattableString.Invariant($"ship (server tick {tick}) at ({position.x:0.0}, {position.y:0.0}) m, velocity ({velocity.x:0.0}, {velocity.y:0.0}) m/s, heading {rotation * Mathf.Rad2Deg:0} deg");
         };
         Console.WriteLine($"ALRALOR client host · data {data} · log {log} · type 'screen', 'click NAME', 'press w', 'quit' (--help)");
         EngineHost.Boot(typeof(ALRALOR.Network.NetworkBootstrap).Assembly);
         SceneManager.LoadScene(Scenes.MainMenu);
 
+        // Ctrl+C quits as the game's Exit does (a second one stops the host at once).
+        Console.CancelKeyPress += (_, e) => { e.Cancel = !s_Interrupted; s_Interrupted = true; };
         var reader = new Thread(() => ReadCommands(script)) { IsBackground = true };
         reader.Start();
         Run(fps, watch);
@@ -128,6 +132,7 @@ static class Program
     static float s_UntilDeadline;
     static readonly List<Key> s_TapRelease = new List<Key>();
     static string s_LastPrinted, s_ServerShip;
+    static ALRALOR.Network.NetworkBootstrap s_Network;
     static float s_LastWatch = -1f;
 
     static void Run(int fps, bool watch)
@@ -141,7 +146,7 @@ static class Program
             while (s_WaitFrames == 0 && s_UntilText == null && s_Commands.TryDequeue(out var line))
                 Execute(line.Trim());
             // End of input quits (after what was asked has run).
-            if (s_InputEnded && s_Commands.IsEmpty && s_WaitFrames == 0 && s_UntilText == null && !EngineHost.QuitRequested)
+            if ((s_Interrupted || (s_InputEnded && s_Commands.IsEmpty && s_WaitFrames == 0 && s_UntilText == null)) && !EngineHost.QuitRequested)
                 Application.Quit();
 
             if (!EngineHost.RunFrame(step)) break;
@@ -186,7 +191,10 @@ static class Program
                 return;
             case "hover":
             case "click":
-                if (!(verb == "click" ? UiHost.Click(arg) : Hover(arg))) Console.WriteLine($"[no '{arg}' on the screen]");
+                var element = Find(arg);
+                bool done = element != null ? (verb == "click" ? UiHost.Click(element) : Hover(element))
+                    : !arg.Contains('/') && (verb == "click" ? UiHost.Click(arg) : Hover(arg));
+                if (!done) Console.WriteLine($"[no '{arg}' on the screen]");
                 return;
             case "wait":
                 bool seconds = arg.EndsWith('s');
@@ -200,11 +208,6 @@ static class Program
                 if (last > 0 && float.TryParse(arg[(last + 1)..], NumberStyles.Float, CultureInfo.InvariantCulture, out var given)) { limit = given; arg = arg[..last]; }
                 s_UntilText = arg;
                 s_UntilDeadline = Time.unscaledTime + limit;
-                return;
-            case "debugdocs":
-                Console.WriteLine($"ps={Resources.Load<UnityEngine.UIElements.PanelSettings>("UI/Hud22/Hud22PanelSettings") != null} layout={Resources.Load<UnityEngine.UIElements.VisualTreeAsset>("UI/Hud22/Hud22") != null} module={Resources.Load<UnityEngine.UIElements.VisualTreeAsset>("UI/Hud22/Hud22Module") != null} hud={Object.FindFirstObjectByType<ALRALOR.HUD.Hud22Controller>() != null}");
-                foreach (var d in Object.FindObjectsByType<UnityEngine.UIElements.UIDocument>(FindObjectsSortMode.None))
-                    Console.WriteLine($"doc {d.gameObject.name} active={d.isActiveAndEnabled} root={d.rootVisualElement != null} panel={d.rootVisualElement?.panel != null} tree={d.visualTreeAsset?.name} text={UiHost.DocumentText(d).Length}");
                 return;
             case "screen":
             case "p":
@@ -220,17 +223,27 @@ static class Program
         }
     }
 
+    /// <summary>A UI Toolkit element by name, or by a path of names ("SectionSlotContracts/SectionTabRoot") where one
+    /// name stands for several elements.</summary>
+    static UnityEngine.UIElements.VisualElement Find(string path)
+    {
+        var names = path.Split('/');
+        var element = UiHost.FindElement(names[0]);
+        for (int i = 1; i < names.Length && element != null; i++) element = UnityEngine.UIElements.UQueryExtensions.Q(element, names[i]);
+        return element;
+    }
+
     /// <summary>The pointer onto a UI element: hover events for UI Toolkit, and the pointer's position at its centre.</summary>
+    static bool Hover(UnityEngine.UIElements.VisualElement element)
+    {
+        UiHost.Hover(element);
+        var c = element.worldBound.center;
+        InputHost.SetPointer(new Vector2(c.x, Screen.height - c.y));
+        return true;
+    }
+
     static bool Hover(string name)
     {
-        var element = UiHost.FindElement(name);
-        if (element != null)
-        {
-            UiHost.Hover(element);
-            var c = element.worldBound.center;
-            InputHost.SetPointer(new Vector2(c.x, Screen.height - c.y));
-            return true;
-        }
         var go = UiHost.FindUiObject(name);
         if (go == null || go.transform is not RectTransform rect) return false;
         InputHost.SetPointer(rect.TransformPoint(rect.rect.center));
@@ -243,7 +256,8 @@ static class Program
         s_LastPrinted = text;
         var scenes = string.Join(", ", Enumerable.Range(0, SceneManager.sceneCount).Select(i => SceneManager.GetSceneAt(i).name));
         Console.WriteLine($"--- {Time.unscaledTime:0.0} s · frame {Time.frameCount} · {scenes} ---");
-        if (s_ServerShip != null && SceneManager.GetSceneByName(Scenes.Gameplay).isLoaded) Console.WriteLine(s_ServerShip);
+        if (s_Network != null)
+            Console.WriteLine($"network {s_Network.StateMachine?.State}" + (s_ServerShip != null ? " · " + s_ServerShip : ""));
         Console.Write(text.Length > 0 ? text : "(nothing shown)\n");
         Console.Out.Flush();
     }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using ALRALOR.Game.SkyV7;
 using ALRALOR.Network;
 using ALRALOR.Shared;
@@ -29,6 +30,10 @@ namespace ALRALOR.Game.Fields
         PreparedEnvironment failed;
         PlasmaRiverVisualRenderer renderer;
         int fieldIndex = -1;
+        // The sector's other solar-wind annuli, drawn by SolarWindVisualRenderer; null = not yet searched.
+        List<int> windIndices;
+        readonly List<SolarWindVisualRenderer> winds = new List<SolarWindVisualRenderer>();
+        SectorSkyboxController sky;
         bool connectionClosed;
         NetworkBootstrap subscribedBootstrap;
         public PlasmaRiverVisualRenderer Renderer => renderer;
@@ -118,6 +123,7 @@ namespace ALRALOR.Game.Fields
                 // -1 means not yet searched; FindRing returns -2 when no ring exists, which also
                 // stops later searches until release.
                 if (fieldIndex == -1) fieldIndex = FindRing(active, time);
+                PresentWinds(time);
                 if (fieldIndex < 0) return;
                 var state = active.Presentation.Sample(fieldIndex, tick, fraction);
                 if (renderer == null)
@@ -145,6 +151,48 @@ namespace ALRALOR.Game.Fields
                 Debug.LogError(
                     $"[F3RingPresentation] Отказ привязки визуала: {error.Message}", this);
             }
+        }
+        /// <summary>
+        /// Every other solar-wind annulus of the environment gets its own depth-layer visual, lit
+        /// by the colour of the sector's star.
+        /// </summary>
+        void PresentWinds(double time)
+        {
+            var dataset = active.Runtime.Dataset;
+            if (windIndices == null)
+            {
+                windIndices = new List<int>();
+                for (int i = 0; i < dataset.Count; i++)
+                    if (i != fieldIndex && IsSolarWindAnnulus(active, i, time)) windIndices.Add(i);
+            }
+            if (windIndices.Count == 0) return;
+            if (sky == null) sky = FindFirstObjectByType<SectorSkyboxController>();
+            var objects = sky != null ? sky.DisplayedSet?.Objects : null;
+            Color source = objects != null ? objects.Light.KeyColorLinear : Color.white;
+            for (int j = 0; j < windIndices.Count; j++)
+            {
+                if (j < winds.Count) { winds[j].Present(time, source); continue; }
+                int layer = LayerMask.NameToLayer("Landmark");
+                if (layer < 0) throw new InvalidOperationException("Не найден слой Landmark");
+                var holder = new GameObject("F3_SolarWind_" + windIndices[j]) { hideFlags = HideFlags.DontSave };
+                holder.transform.SetParent(transform, false);
+                var wind = holder.AddComponent<SolarWindVisualRenderer>();
+                winds.Add(wind);
+                wind.Configure(dataset, windIndices[j], Shader.Find("ALRALOR/Fields/SolarWindRiver"),
+                    fullQuality ? SolarWindQuality.Full : SolarWindQuality.Low, 8127 + windIndices[j], time, source);
+                wind.Present(time, source);
+                RenderLayers.SetRecursively(holder, layer);
+            }
+        }
+        static bool IsSolarWindAnnulus(PreparedEnvironment environment, int index, double time)
+        {
+            var dataset = environment.Runtime.Dataset;
+            var geometry = FieldGeometrySampler.Geometry(dataset, index, time);
+            if (!geometry.IsAnnulus) return false;
+            var probe = new ALRALOR.Shared.Math.Vector2(geometry.Center.X +
+                (float)((geometry.InnerRadiusM + geometry.OuterRadiusM) * .5), geometry.Center.Y);
+            var sample = FieldGeometrySampler.Sample(dataset, index, new EnvironmentQuery(probe, time));
+            return sample.Family == FieldFamily.SolarWind && sample.Wind.HasValue;
         }
         internal static int FindRing(PreparedEnvironment environment, double time)
         {
@@ -213,6 +261,13 @@ namespace ALRALOR.Game.Fields
         void Release()
         {
             ReleaseRenderer(); active = null; fieldIndex = -1;
+            foreach (var wind in winds)
+            {
+                if (wind == null) continue;
+                wind.Dispose();
+                if (Application.isPlaying) Destroy(wind.gameObject); else DestroyImmediate(wind.gameObject);
+            }
+            winds.Clear(); windIndices = null;
         }
         void Unsubscribe()
         {

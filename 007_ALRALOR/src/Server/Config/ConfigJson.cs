@@ -123,8 +123,13 @@ public static class ConfigJson
     {
         if (info.Type != typeof(SectorConfigData)) return;
         foreach (var property in info.Properties)
+        {
             if (property.PropertyType == typeof(SectorEnvironmentConfig))
                 property.ShouldSerialize = static (_, value) => value is not null;
+            // No resource-zone mappings, null or empty, is written as no node at all.
+            else if (property.PropertyType == typeof(ResourceAreaZoneConfig[]))
+                property.ShouldSerialize = static (_, value) => value is ResourceAreaZoneConfig[] { Length: > 0 };
+        }
     }
 
     private static void AddFieldPolymorphism(JsonTypeInfo info)

@@ -47,6 +47,10 @@ namespace ALRALOR.Server.Network
                 // Повторное рукопожатие того же соединения: сессия сохраняется, клиент получает
                 // принятие и конфиг заново.
                 existing.UpdateLastSeen();
+                // The new request may come from another client build, so the per-version policies
+                // are computed again.
+                existing.RequiresGatePreviewAck = GatePreviewAckPolicy.IsAckRequired(_gateReadinessRequiresClientAck, request.Version);
+                existing.FleetSkyPrepareNegotiated = request.FleetSkyPrepare;
                 var existingEntity = ResolveWorld(existing).GetEntityById(checked((int)existingId) - 1);
                 if (existingEntity != null)
                 {
@@ -62,9 +66,13 @@ namespace ALRALOR.Server.Network
             connection.RequiresGatePreviewAck = GatePreviewAckPolicy.IsAckRequired(_gateReadinessRequiresClientAck, request.Version);
             connection.FleetSkyPrepareNegotiated = request.FleetSkyPrepare;
 
-            // Сохранённая поза выбирает сектор появления; без неё — стартовый мир.
-            var pose = ResolveRestorePose();
-            var world = pose != null && _worldManager != null ? _worldManager.GetWorld(pose.SectorId) : (_worldManager?.StartWorld ?? _gameWorld);
+            // Принятое соединение без сущности (grace после её уничтожения) пересоздаётся в своём
+            // секторе. Иначе сохранённая поза выбирает сектор появления; без неё — стартовый мир.
+            var recreateSector = existing is { IsAccepted: true, EntityId: null } && _worldManager != null
+                && _worldManager.Worlds.ContainsKey(existing.SectorId) ? existing.SectorId : (int?)null;
+            var pose = recreateSector == null ? ResolveRestorePose() : null;
+            var world = recreateSector is { } keptSector ? _worldManager!.GetWorld(keptSector)
+                : pose != null && _worldManager != null ? _worldManager.GetWorld(pose.SectorId) : (_worldManager?.StartWorld ?? _gameWorld);
             var sectorId = world.LocationConfig.Sector?.SectorId ?? 0;
             var seedFleet = _playerSessionSeedProvider?.Invoke()?.Fleet;
             var seedActive = seedFleet?.Ships.FirstOrDefault(ship => ship.ShipInstanceId == seedFleet.ActiveShipInstanceId);
@@ -79,8 +87,9 @@ namespace ALRALOR.Server.Network
                 var systems = ResolveSystems(connection);
                 systems.Lifecycle.OnConnectionAccepted(entity, connection.PlayerName, entity.shipConfig.Config, serverNowMs);
                 _restorationProjectsInitializer?.OnConnectionAccepted(entity);
-                // Новый пилот общего мира получает стартовую посылку, если слот контракта свободен.
-                if (!_isPersonalProfile && !entity.hasActiveContract && _offerCatalog.StarterParcel is { } parcel
+                // Новый пилот общего мира получает стартовую посылку, если слот контракта свободен
+                // (кроме отладочного сервера с перезапуском мира: U2_ALLOW_RESTART).
+                if (!_isPersonalProfile && !_allowRestart && !entity.hasActiveContract && _offerCatalog.StarterParcel is { } parcel
                     && systems.ContractLifecycle.Accept(entity, MakeStarterParcelCard(parcel, serverNowMs), serverNowMs))
                     DefaultNavigationTarget.Apply(entity, _isPersonalProfile);
                 RestoreNavigation(entity);

@@ -175,7 +175,9 @@ public sealed class UdpServer : IDisposable
         var relay = _relay;
         if (relay != null && (relay.IsRegistered(endpoint) || WebSocketRelay.IsVirtualEndpoint(endpoint)))
             return relay.EnqueueOutbound(bytes, endpoint, kind);
-        var socket = _socket;
+        // Before Start (or without it) datagrams still leave through a send-only socket that the
+        // OS binds to an ephemeral port on first use.
+        var socket = _socket ?? SendOnlySocket(endpoint.AddressFamily);
         if (socket == null) return true;
         try
         {
@@ -189,6 +191,30 @@ public sealed class UdpServer : IDisposable
         {
         }
         return true;
+    }
+
+    private Socket? _sendOnly;
+
+    private Socket? SendOnlySocket(AddressFamily family)
+    {
+        var existing = Volatile.Read(ref _sendOnly);
+        if (existing != null && existing.AddressFamily == family) return existing;
+        try
+        {
+            var created = new Socket(family, SocketType.Dgram, ProtocolType.Udp);
+            var previous = Interlocked.CompareExchange(ref _sendOnly, created, existing);
+            if (previous != existing)
+            {
+                created.Dispose();
+                return previous;
+            }
+            existing?.Dispose();
+            return created;
+        }
+        catch (SocketException)
+        {
+            return null;
+        }
     }
 
     private async Task ReceiveLoopAsync()
@@ -220,6 +246,7 @@ public sealed class UdpServer : IDisposable
         if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
         _cts.Cancel();
         _socket?.Dispose();
+        Interlocked.Exchange(ref _sendOnly, null)?.Dispose();
         try { _receiveLoop?.Wait(TimeSpan.FromSeconds(2)); } catch (AggregateException) { }
         _cts.Dispose();
     }

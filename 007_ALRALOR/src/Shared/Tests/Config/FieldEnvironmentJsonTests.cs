@@ -12,6 +12,7 @@ using ALRALOR.Shared.ECS.Serialization;
 using ALRALOR.Shared.Fields;
 using ALRALOR.Shared.Math;
 using ALRALOR.Shared.Proto;
+using Google.Protobuf;
 
 namespace ALRALOR.Shared.Tests.Config;
 

@@ -25,7 +25,7 @@ public sealed class F1FleetActivationTests
         FixedShipPresetLoader.LoadFromFile(Path.Combine(AppContext.BaseDirectory, "configs", "ship-presets", "f1.json"));
         _a = new GameWorld(Helpers.GalaxyTestFixtures.TwinSector());
         _b = new GameWorld(Helpers.GalaxyTestFixtures.TwinSector(2, 1));
-        _pilot = _a.CreatePlayerEntity();
+        _pilot = _a.CreatePlayerEntity(1);
         new SessionLifecycleSystem(_a.Context).OnConnectionAccepted(_pilot, "Pilot", _pilot.shipConfig.Config, 1000);
         _pilot.AddOwnedFleet(OwnedFleetData.Starter("session:one"));
         // Captures the live pilot's ship into the fleet as the active entry, which sets the

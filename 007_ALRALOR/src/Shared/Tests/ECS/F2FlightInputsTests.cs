@@ -114,7 +114,7 @@ public sealed class F2FlightInputsTests
         // правила из F2FlightSystem (totalTorque ∞-проверка ПОВЕРХ ControlLost, а не вместо) как есть.
         F2PilotInput torque = F2FlightInputs.Pilot(
             0.5f, -0.25f, 0.75f,
-            YawCommandKind.TorqueFraction, 0.6f, flightAssistEnabled: true, flightAssistEnabled: false);
+            YawCommandKind.TorqueFraction, 0.6f, flightAssistEnabled: true, controlLost: false);
         // For a torque-fraction yaw, the yaw fraction goes to YawInput and the heading target
         // stays 0.
         Assert.That(
@@ -123,7 +123,7 @@ public sealed class F2FlightInputsTests
 
         F2PilotInput heading = F2FlightInputs.Pilot(
             0.5f, -0.25f, 0.75f,
-            YawCommandKind.HeadingTarget, 2.1f, flightAssistEnabled: false, flightAssistEnabled: true);
+            YawCommandKind.HeadingTarget, 2.1f, flightAssistEnabled: false, controlLost: true);
         Assert.Multiple(() =>
         {
             // For a heading-target yaw, the value moves to YawHeadingRad and YawInput becomes 0.

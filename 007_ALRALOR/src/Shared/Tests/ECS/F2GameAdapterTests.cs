@@ -73,7 +73,7 @@ namespace ALRALOR.Shared.Tests.ECS
                 10f, 200f, 80f, 0.5f, 18f, 13f);
 
         internal static F2GameAdapterOptions Options(F2ShipRuntimeStore store) =>
-            new(store, F2SyntheticFlightProfiles.Environment());
+            new(store, F2SyntheticFlightProfiles.Environment(), "Normal");
 
         internal static GameWorld World(F2GameAdapterOptions options, float dt = Dt) =>
             new(new LocationConfig { CPrime_mps = CPrime }, dt,

@@ -191,7 +191,7 @@ public sealed class F2Thermal034RouteTests
             Assert.That(state.surfaceDeploymentById.Single(s=>s.id=="paid-panel-surface").deployed, Is.False, "actual package initializer starts new contract closed");
             store.Seed(key,profile,state);
             var w=new GameWorld(new(){WorldWidth_m=1e9f,WorldHeight_m=1e9f,CPrime_mps=5000},1/30f,false,
-                completedRestorationObjects:new(store,new(){ temperatureK=3 },"Normal",null,null,null,F2ProfileUse.Qualification,null));
+                f2Adapter:new(store,new(){ temperatureK=3 },"Normal",null,null,null,F2ProfileUse.Qualification,null));
             try {
                 var a=FixedShipPresets.Resolve("strizh",1,"strizh");
                 var e=EntityFactory.CreateShip(w.Context,a,Vector2.Zero,0,1);

@@ -41,7 +41,7 @@ namespace ALRALOR.Shared.Tests.Fields
             Instances = new[] {
                 new FieldInstance("a", "heat", Vector2.Zero,
                     new EllipseShape(100, 50, System.Math.PI / 2),
-                    new HarmonicTranslation(8, 8, 0, 0, 1), null, 0.8),
+                    new HarmonicTranslation(8, 8, 0, 0, 1, 0), null, 0.8),
                 new FieldInstance("b", "heat", Vector2.Zero,
                     new CircleShape(100), new StaticDrift(), null, 0.5)
             }
@@ -782,7 +782,7 @@ namespace ALRALOR.Shared.Tests.Fields
         public void ExistingFamiliesRetainIndependentNumericalOracleThroughV2(bool harmonic)
         {
             var drift = harmonic
-                ? new HarmonicTranslation(20, 8, 0, 0, 1) : (FieldDrift)new StaticDrift();
+                ? new HarmonicTranslation(20, 8, 0, 0, 1, 0) : (FieldDrift)new StaticDrift();
             var section = new SectorEnvironmentConfig {
                 Base = new GovernorEnvironmentV03 { temperatureK = 300, externalHeatingW = 2,
                     externalCoolingW = 3 },

@@ -186,8 +186,8 @@ namespace ALRALOR.Shared.Tests.Network
                 await server.SendAsync(
                     payload,
                     clientEndPoint,
-                    skyInputs ? OutboundKind.SkyInputs
-                        : OutboundKind.PlayerSessionSnapshot,
+                    skyInputs ? OutboundKind.Control
+                        : OutboundKind.SessionSnapshot,
                     reliable: true);
 
                 Assert.Multiple(() =>

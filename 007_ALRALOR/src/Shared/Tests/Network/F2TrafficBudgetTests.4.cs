@@ -135,7 +135,7 @@ public sealed partial class F2TrafficBudgetTests
                     };
                     var stagedPreview = ContextEnvironmentWire
                         .StagePreview(ServerMessageProto.Parser.ParseFrom(preview.ToByteArray()).SectorPreview,
-                            EnvironmentContextToken.Preview(7, context, 3, context.SectorId));
+                            EnvironmentContextToken.Preview(7, context, 3, context.SectorId, 1, 1));
                     Assert.That(stagedPreview.Runtime.Sha256, Is.EqualTo(runtime.Sha256));
                     var checkpoint = FieldCheckpointWire.Build(context, runtime, binding, SimulationTickRange.Stop);
                     var evaluator = new CanonicalFieldEvaluator(runtime.CanonicalBytes, runtime.Sha256);

@@ -108,6 +108,8 @@ public sealed partial class F2TrafficBudgetTests {
             .Concat(stationaryIds.Select(id => new SnapshotObjectKey(SnapshotObjectKind.Asteroid, id)))
             .ToArray();
         var sends = asteroidKeys.ToDictionary(key => key, _ => new List<int>());
+        // A stationary rock has no velocity, but its position moves each tick so its state changes.
+        VisibleSnapshotObject Stationary(uint id) => Rock(id, false, id, stationaryPositions[id]);
 
         // The 4 entered rocks get a creation tick offset by their index, so their entries are
         // staggered rather than simultaneous.

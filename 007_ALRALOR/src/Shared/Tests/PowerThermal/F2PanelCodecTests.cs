@@ -164,7 +164,7 @@ public sealed class F2PanelCodecTests
 
             AssertModel(Edv(0.5, EmergencyStopped, next: 1000), 700.0, 1000, "COOL DOWN < T (порог горячий)");
             AssertModel(Edv(0.5, EmergencyStopped, next: 1000), 200.0, 1000, "WARM UP > T (порог холодный)");
-            AssertModel(Edv(0.5, Inoperable), 400.0, 1000, "terminal");
+            AssertModel(Edv(0.5, F2DurabilityStatus.Inoperable), 400.0, 1000, "terminal");
             AssertModel(Edv(0.9, F2DurabilityStatus.Running, lastAttempt: 990, result: F2AttemptResult.Started), 400.0, 1000, "RUNNING после запуска");
         });
     }

@@ -306,7 +306,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal
             {
                 var package = catalog.Resolve(slug, index, revision, F2ProfileUse.Qualification);
                 // The instance id includes the revision, so each package entry gets its own seed.
-                var checkpoint = F2ShipCheckpointInitializer.Create(package, $"personal:primary:{revision}");
+                var checkpoint = F2ShipCheckpointInitializer.Create(package, $"personal:primary:{revision}", false, 0);
                 // значения набора — из данных пакета, не из константы исходника
                 Assert.That(checkpoint.Governor.shipEnergyJ,
                     Is.EqualTo(package.InitialShipEnergyJ), $"{revision}: U из данных");

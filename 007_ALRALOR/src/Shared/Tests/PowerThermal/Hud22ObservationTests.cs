@@ -155,7 +155,7 @@ public class Hud22ObservationTests
         {
             LimitReasons=Enumerable.Repeat(stopped?"critical-hot-stop":ratio<1?"hot-derating":"",4).ToArray(),
             Modules=Enumerable.Range(0,16).Select(i=>new F2ModuleMiniPanelState
-            {ModuleId="m"+i,BarPercent=stopped?0:100,Bar=stopped?F2PanelColor.White:F2PanelColor.Off,Square=stopped?F2PanelColor.White:F2PanelColor.Off,Cause=stopped?F2DurabilityCause.White:F2DurabilityCause.Off}).ToArray(),
+            {ModuleId="m"+i,BarPercent=stopped?0:100,Bar=stopped?F2PanelColor.Red:F2PanelColor.Green,Square=stopped?F2PanelColor.Red:F2PanelColor.Green,Cause=stopped?F2DurabilityCause.Overheat:F2DurabilityCause.None}).ToArray(),
             Diagnostics=Enumerable.Range(0,16).Select(i=>new F2ModuleObservation{HasRequest=true,OutputRatio=ratio,Causes=ratio<1?F2HudCodec.Cause("hot-derating"):(ushort)0,NearHeatK=near?5d:null}).ToArray()
         };
         var normal=Make(1,false,false);var active=Make(1,true,false);var limited=Make(.26,false,false);var stopped=Make(0,false,true);

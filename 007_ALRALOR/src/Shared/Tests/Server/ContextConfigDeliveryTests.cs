@@ -159,7 +159,7 @@ public sealed class ContextConfigDeliveryTests
 
     private static bool IsContextConfig(ServerMessageProto message)
     {
-        var field = message.Descriptor.FindFieldByNumber(ContextConfigTag);
+        var field = ServerMessageProto.Descriptor.FindFieldByNumber(ContextConfigTag);
         return field != null && field.Accessor.HasValue(message);
     }
 
@@ -169,7 +169,7 @@ public sealed class ContextConfigDeliveryTests
     /// </summary>
     private static IMessage ContextConfig(ServerMessageProto message)
     {
-        var field = message.Descriptor.FindFieldByNumber(ContextConfigTag);
+        var field = ServerMessageProto.Descriptor.FindFieldByNumber(ContextConfigTag);
         Assert.That(field, Is.Not.Null, "ServerMessageProto обязан объявлять context_config = 21");
         Assert.That(field!.Accessor.HasValue(message), Is.True);
         return (IMessage)field.Accessor.GetValue(message);

@@ -289,7 +289,7 @@ namespace ALRALOR.Shared.Tests.Server
                     // Cleared before the tick so the oracle records only steps taken during this
                     // tick.
                     applied.Clear(); s.Tick((long)(ServerEpochMs + serverNowMs));
-                    if (c.EntityId is long id && applied.TryGetValue(s.Entity(c), out long actual)) oracle[tick] = actual;
+                    if (c.EntityId is uint id && applied.TryGetValue(s.Entity(c), out long actual)) oracle[tick] = actual;
                     await s.Loop.EmitPlayerSessionSnapshotsForTest(ServerEpochMs + serverNowMs);
                     await s.Flush();
                     o.AfterTick?.Invoke(tick, s, c); FlushDown(c.Endpoint, serverNowMs);

@@ -180,7 +180,7 @@ namespace ALRALOR.Shared.Tests.Server
                 bool activeInFlight = owned.ShipInstanceId == FlyingPony
                     || (!activeDocked && owned.ShipInstanceId == Primary);
                 owned.Pose = activeInFlight
-                    ? new PersonalShipPose(1, aurora.Position.X + 3000f, aurora.Position.Y - 2000f)
+                    ? new PersonalShipPose(1, aurora.Position.X + 3000f, aurora.Position.Y - 2000f, 0f, 0f, 0f, 0f, false, 0)
                     : new PersonalShipPose(1, aurora.Position.X, aurora.Position.Y,
                         0f, 0f, 0f, 0f, true, aurora.Id);
                 // Only a docked primary starts with its anchor at anchorMs. An inactive ship that
@@ -845,7 +845,7 @@ namespace ALRALOR.Shared.Tests.Server
                     break;
                 case "foreign":
                 {
-                    IDictionary<string, object?> tree = node.Tree();
+                    IDictionary<string, object?> tree = (IDictionary<string, object?>)node.Tree();
                     tree["profileRevision"] = "other-revision";
                     fleet.Ship(FlyingPony).F2 = new F2ShipCheckpointData(tree);
                     break;

@@ -267,7 +267,7 @@ namespace ALRALOR.Shared.Tests.Server
 						Instances = new FieldInstance[]
 						{
 							new FieldInstance("moving", "warm", Math.Vector2.Zero,
-								new CircleShape(5d), new HarmonicTranslation(10d, 1d),
+								new CircleShape(5d), new HarmonicTranslation(10d, 1d, 0d, 0d, 1d, 0d),
 								windingSign: null, edgeStartQ0: 0.8d)
 						}
 					}

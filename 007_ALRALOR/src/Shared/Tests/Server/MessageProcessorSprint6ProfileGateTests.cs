@@ -149,7 +149,7 @@ public class MessageProcessorSprint6ProfileGateTests
             },
             ClientMessageProto.MessageOneofCase.GatePreviewAck => new ClientMessageProto
             {
-                GatePreviewAck = new GatePreviewAcknowledgeProto { JumpPointId = 1U, DestinationSectorId = 2 },
+                GatePreviewAck = new GatePreviewAcknowledgeProto { JumpPointId = 1, DestinationSectorId = 2 },
             },
             ClientMessageProto.MessageOneofCase.SelectTarget => new ClientMessageProto
             {

@@ -118,7 +118,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal.Qualification
             var r = F2QualificationReceipt.For("Q-4", "Полный ретро от V_FA " + v00 + " м/с до нуля, полный бак", run);
             var m0 = e.mass.Mass_kg;
             var fuel0 = run.FuelKg;
-            var alpha = run.Ship.Package.ChannelFuel["retro"].alphaKgPerNs;
+            var alpha = run.Ship.Package.ChannelFuel["retro"].Alpha;
             var thrust = run.Ship.Package.RetroForceN;
             run.Run(Ticks(120), _ => { _.SetLastPilotInput(-1f, 0f, 0f, 0f); }, () => run.Entity.velocity.Linear.X <= 0f);
             var seconds = run.Ticks * TickSeconds;

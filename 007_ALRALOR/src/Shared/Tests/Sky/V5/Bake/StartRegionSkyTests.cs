@@ -131,14 +131,14 @@ public sealed class StartRegionSkyTests
             axes.Add(axis);
 
             Assert.That(
-                SkyBakePipeline.AzEl(axis).Elevation,
+                SkyBakePipeline.AzEl(axis).ElevationDeg,
                 Is.InRange(-20.0, 8.0), key + " nebula");
 
             // Single throws unless exactly one celestial object carries the primary id, so a
             // missing or duplicated sun fails here.
             SkyDirection sunDir = recipe.CelestialObjects.Single(o => o.Id == recipe.Lighting.PrimaryCelestialObjectId).Direction;
             Assert.That(
-                SkyBakePipeline.AzEl(new SkyVec3(sunDir.X, sunDir.Y, sunDir.Z)).Elevation,
+                SkyBakePipeline.AzEl(new SkyVec3(sunDir.X, sunDir.Y, sunDir.Z)).ElevationDeg,
                 Is.InRange(3.0, 15.0), key + " sun");
 
             if (key is "severny" or "tianya")
@@ -158,7 +158,7 @@ public sealed class StartRegionSkyTests
             {
                 SkyVec3 cube = NebulaCubeBaker.CubeDirectionOf(region, sector, new SkyVec3(g2.Direction.X, g2.Direction.Y, g2.Direction.Z));
                 Assert.That(
-                    SkyBakePipeline.AzEl(cube).Elevation,
+                    SkyBakePipeline.AzEl(cube).ElevationDeg,
                     Is.InRange(-25.0, 12.0), key + " galaxy");
             }
         }
