@@ -1757,6 +1757,8 @@ namespace ALRALOR.Network
                     local = entity;
                     continue;
                 }
+                // Без Transform у сущности нет позы (сектор, зона, ворота — метаданные из ContextConfig).
+                if (entity.Transform == null) continue;
                 entityKinds?.Set(entity.EntityId, EntityKindClassifier.Classify(entity));
                 var position = new Vector2(entity.Transform?.Position?.X ?? 0f, entity.Transform?.Position?.Y ?? 0f);
                 var velocity = new Vector2(entity.Velocity?.Linear?.X ?? 0f, entity.Velocity?.Linear?.Y ?? 0f);

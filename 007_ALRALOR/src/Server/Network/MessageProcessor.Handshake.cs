@@ -89,7 +89,7 @@ namespace ALRALOR.Server.Network
                 _restorationProjectsInitializer?.OnConnectionAccepted(entity);
                 // Новый пилот общего мира получает стартовую посылку, если слот контракта свободен
                 // (кроме отладочного сервера с перезапуском мира: U2_ALLOW_RESTART).
-                if (!_isPersonalProfile && !_allowRestart && !entity.hasActiveContract && _offerCatalog.StarterParcel is { } parcel
+                if (!_isPersonalProfile && !_allowRestart && existing == null && !entity.hasActiveContract && _offerCatalog.StarterParcel is { } parcel
                     && systems.ContractLifecycle.Accept(entity, MakeStarterParcelCard(parcel, serverNowMs), serverNowMs))
                     DefaultNavigationTarget.Apply(entity, _isPersonalProfile);
                 RestoreNavigation(entity);
@@ -108,6 +108,13 @@ namespace ALRALOR.Server.Network
             }
 
             connection.IsAccepted = true;
+            if (existing != null)
+            {
+                // The connection outlived its entity: the client needs the initial sync and the
+                // context config of the new entity again.
+                _gate.RearmForSectorChange(connection.ClientId);
+                RearmContextConfig(connection.ClientId);
+            }
             entity.MarkPlayerSessionDirty();
             await SendConnectionAcceptedAsync(connection, endpoint, request.RequestDemoSkyInputs);
             SendF2Descriptor(connection);

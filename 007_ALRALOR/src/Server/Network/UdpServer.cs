@@ -86,7 +86,7 @@ public sealed class UdpServer : IDisposable
            || message.FleetInsuranceResult is { Success: true, ControlChanged: true };
 
     /// <summary>
-    /// Отправка клиенту. Управляющие сообщения при <paramref name="reliable"/> получают контекст
+    /// Отправка клиенту. Управляющие сообщения и снимки сессии при <paramref name="reliable"/> получают контекст
     /// соединения: продвигающие — полный, остальные — тройку (сессия, версия, борт). Полосы
     /// снимков и контрольных точек несут байты как есть.
     /// </summary>
@@ -94,7 +94,7 @@ public sealed class UdpServer : IDisposable
     {
         ArgumentNullException.ThrowIfNull(data);
         if (endpoint == null || Volatile.Read(ref _disposed) != 0) return Task.CompletedTask;
-        var bytes = kind == OutboundKind.Control && reliable ? AttachContext(data, endpoint) : data;
+        var bytes = kind is OutboundKind.Control or OutboundKind.SessionSnapshot && reliable ? AttachContext(data, endpoint) : data;
         Deliver(bytes, endpoint, kind);
         return Task.CompletedTask;
     }

@@ -20,7 +20,7 @@ public sealed class SkyV7PreparedViewFixture
         // Searches upward from the path in U2_L5A_REPO, or the working directory if it is unset,
         // until a folder holds the shared project file. If none is found, construction fails.
         var dir = new DirectoryInfo(Environment.GetEnvironmentVariable("U2_L5A_REPO") ?? Environment.CurrentDirectory);
-        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "src/shared/ALRALOR.Shared.csproj"))) dir = dir.Parent;
+        while (dir != null && !File.Exists(Path.Combine(dir.FullName, "ALRALOR.sln"))) dir = dir.Parent;
         if (dir == null) throw new DirectoryNotFoundException("ALRALOR repository root");
         root = dir.FullName;
         // The own-sector bytes are kept because IncludeDestination sends them again in the same

@@ -88,7 +88,7 @@ namespace ALRALOR.Network.Tests.EditMode
             // Walks up from the working directory, then from the base directory, until it finds
             // the shared project file that marks the repository root for the fixture inputs.
             foreach (var start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
-            { var dir = new DirectoryInfo(start); while (dir != null && !File.Exists(Path.Combine(dir.FullName, "src/shared/U2.Shared.csproj"))) dir = dir.Parent; if (dir != null) return SkyV7InputCodec.Deserialize(File.ReadAllBytes(Path.Combine(dir.FullName, "src/shared/Tests/Fixtures/sky-v7/input_" + key + ".bin"))); }
+            { var dir = new DirectoryInfo(start); while (dir != null && !File.Exists(Path.Combine(dir.FullName, "ALRALOR.sln"))) dir = dir.Parent; if (dir != null) return SkyV7InputCodec.Deserialize(File.ReadAllBytes(Path.Combine(dir.FullName, "src/shared/Tests/Fixtures/sky-v7/input_" + key + ".bin"))); }
             throw new DirectoryNotFoundException("Не найден корень U2 для frozen-входов");
         }
     }

@@ -146,7 +146,10 @@ namespace ALRALOR.Shared.ECS.Serialization
 
         private JumpPointProto JumpPoint(JumpPointComponent jp)
         {
-            var projected = ProjectAllRoutesOperational && jp.DestinationSectorIdOrNull != 0;
+            // Only a gate the projection actually changes is rebuilt; an operational gate keeps its
+            // authored signs.
+            var projected = ProjectAllRoutesOperational && jp.DestinationSectorIdOrNull != 0
+                && !(jp.Condition == GateCondition.operational && jp.IsActive);
             var wire = new JumpPointProto
             {
                 JumpPointId = jp.JumpPointId,

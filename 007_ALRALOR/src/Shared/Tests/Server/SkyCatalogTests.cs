@@ -162,7 +162,7 @@ public sealed class SkyCatalogTests
         // Walk up from the output directory until the shared csproj is found; if it is never
         // found, dir becomes null and the dereference below throws.
         while (dir is not null && !File.Exists(Path.Combine(dir.FullName,
-                   "src", "shared", "U2.Shared.csproj")))
+                   "ALRALOR.sln")))
             dir = dir.Parent;
         return Path.Combine(dir!.FullName, "src", "shared", "Tests", "Fixtures", "sky-v7");
     }

@@ -66,7 +66,7 @@ public sealed class SkyV7EngineParamsTests
 
 
     /// <summary>
-    /// Walks upward from the test output directory until it finds the shared project file. Fixtures
+    /// Walks upward from the test output directory until it finds ALRALOR.sln. Fixtures
     /// and source scans are resolved from that point, not from the build output.
     /// </summary>
     private static string RepositoryRoot()
@@ -77,7 +77,7 @@ public sealed class SkyV7EngineParamsTests
 
 
 
-        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "src", "shared", "ALRALOR.Shared.csproj")))
+        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "ALRALOR.sln")))
 
         {
 

@@ -1026,9 +1026,9 @@ public sealed class SkyV7InputContractTests
     {
         var directory = new DirectoryInfo(TestContext.CurrentContext.TestDirectory);
         // Walks up from the test output folder until it finds the directory that contains
-        // src/shared/U2.Shared.csproj.
+        // ALRALOR.sln.
         while (directory is not null &&
-               !File.Exists(Path.Combine(directory.FullName, "src", "shared", "U2.Shared.csproj")))
+               !File.Exists(Path.Combine(directory.FullName, "ALRALOR.sln")))
         {
             directory = directory.Parent;
         }

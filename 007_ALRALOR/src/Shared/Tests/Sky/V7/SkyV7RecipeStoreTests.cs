@@ -19,7 +19,7 @@ public sealed class SkyV7RecipeStoreTests
     static byte[] Bytes(string key)
     {
         var directory = new DirectoryInfo(AppContext.BaseDirectory);
-        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "src", "shared", "ALRALOR.Shared.csproj"))) directory = directory.Parent;
+        while (directory is not null && !File.Exists(Path.Combine(directory.FullName, "ALRALOR.sln"))) directory = directory.Parent;
         return File.ReadAllBytes(Path.Combine(directory!.FullName, "src", "shared", "Tests", "Fixtures", "sky-v7", "input_" + key + ".bin"));
     }
     /// <summary>

@@ -567,7 +567,7 @@ public sealed class SkyObjectsBakeTests
 
 	/// <summary>
 	/// Walks up from the test output directory to the first folder that holds
-	/// src/shared/U2.Shared.csproj. The committed sector tests depend on running inside the
+	/// ALRALOR.sln. The committed sector tests depend on running inside the
 	/// repository tree and fail when they run outside it.
 	/// </summary>
 	private static string RepositoryRoot()
@@ -575,7 +575,7 @@ public sealed class SkyObjectsBakeTests
 		var directory = TestContext.CurrentContext.TestDirectory;
 		for (var current = new DirectoryInfo(directory); current != null; current = current.Parent)
 		{
-			if (File.Exists(Path.Combine(current.FullName, "src", "shared", "U2.Shared.csproj")))
+			if (File.Exists(Path.Combine(current.FullName, "ALRALOR.sln")))
 			{
 				return current.FullName;
 			}

@@ -25,7 +25,7 @@ public sealed class SkyPlanetPlacementTests
         // filesystem root throws.
         for (var d = new DirectoryInfo(TestContext.CurrentContext.TestDirectory); d != null; d = d.Parent)
         {
-            if (File.Exists(Path.Combine(d.FullName, "src", "shared", "U2.Shared.csproj")))
+            if (File.Exists(Path.Combine(d.FullName, "ALRALOR.sln")))
             {
                 return d.FullName;
             }

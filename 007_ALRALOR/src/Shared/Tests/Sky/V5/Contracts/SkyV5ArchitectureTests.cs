@@ -134,12 +134,12 @@ public sealed class SkyV5ArchitectureTests
 
     private static string FindRepositoryRoot()
     {
-        // Climbs from the test output folder until a folder holding the shared project file is
+        // Climbs from the test output folder until a folder holding ALRALOR.sln is
         // found, so the test passes from any build output depth.
         DirectoryInfo? directory = new(TestContext.CurrentContext.TestDirectory);
         while (directory is not null)
         {
-            string candidate = Path.Combine(directory.FullName, "src", "shared", "U2.Shared.csproj");
+            string candidate = Path.Combine(directory.FullName, "ALRALOR.sln");
             if (File.Exists(candidate)) return directory.FullName;
             directory = directory.Parent;
         }
