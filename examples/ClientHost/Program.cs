@@ -209,13 +209,6 @@ static class Program
                 s_UntilText = arg;
                 s_UntilDeadline = Time.unscaledTime + limit;
                 return;
-            case "debugviews":
-                {
-                    var nb = Object.FindFirstObjectByType<ALRALOR.Network.NetworkBootstrap>();
-                    var sel = Object.FindFirstObjectByType<ALRALOR.Game.WorldObjectSelectionController>();
-                    Console.WriteLine($"views={Object.FindObjectsByType<ALRALOR.Game.NetworkEntityView>(FindObjectsSortMode.None).Length} worldChildren={GameObject.Find("WorldViews").transform.childCount} stations={nb.RenderStore.PeekStationSnapshots().Count()} snap={nb.PlayerSession.HasReceivedSnapshot} loc={nb.PlayerSession.LocationState} allowed={sel.InteractionInputAllowed} sel='{sel.Snapshot.WorldObjectKey}'");
-                }
-                return;
             case "screen":
             case "p":
                 PrintScreen();

@@ -217,7 +217,7 @@ public sealed class NetworkGameLoop
 
     internal Task FlushFilteredSnapshotsForTest() => FlushFilteredSnapshotsAsync();
 
-    internal Task EmitPlayerSessionSnapshotsForTest(long serverNowMs) => EmitPlayerSessionSnapshotsAsync(serverNowMs);
+    internal Task EmitPlayerSessionSnapshotsForTest(double serverNowMs) => EmitPlayerSessionSnapshotsAsync(serverNowMs);
 
     internal int ClientViewObjectCount(uint clientId)
         => _clientHistories.TryGetValue(clientId, out var history) ? history.SentObjectCount : 0;
@@ -280,7 +280,7 @@ public sealed class NetworkGameLoop
         }
     }
 
-    private async Task EmitPlayerSessionSnapshotsAsync(long serverNowMs)
+    private async Task EmitPlayerSessionSnapshotsAsync(double serverNowMs)
     {
         foreach (var connection in _connectionManager.GetAllConnections())
         {

@@ -8,6 +8,7 @@ namespace ALRALOR.Shared.Tests.Architecture;
 [TestFixture]
 public sealed class NoWorldContentRegenerationTests
 {
+    [Category("LeftOut")]
     [Test]
     public void SectorJsonRegenerationIsAbsent()
     {

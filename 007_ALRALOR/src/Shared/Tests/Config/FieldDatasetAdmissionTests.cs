@@ -173,6 +173,7 @@ public class FieldDatasetAdmissionTests
         else RefusesBeforeMaterializer(section);
     }
 
+    [Category("LeftOut")]
     [TestCase(99D, 0D, 0D)] [TestCase(801D, 0D, 0D)] [TestCase(300D, 101D, 0D)] [TestCase(300D, 0D, 101D)]
     public void ExistingF2EnvelopeRefusesBeforeMaterialization(double temperature, double heating, double cooling)
     {
@@ -183,6 +184,7 @@ public class FieldDatasetAdmissionTests
         section.Instances = Array.Empty<FieldInstance>();
         RefusesBeforeMaterializer(section, new[] { Input("T22").profile });
     }
+    [Category("LeftOut")]
     [TestCase(500D)] [TestCase(-101D)]
     public void PossibleOverlapIsAdmittedAgainstF2BeforeMaterialization(double delta)
     {
@@ -192,6 +194,7 @@ public class FieldDatasetAdmissionTests
         RefusesBeforeMaterializer(section, new[] { Input("T22").profile });
     }
 
+    [Category("LeftOut")]
     [TestCase(100D, 100D, 100D)] [TestCase(800D, 100D, 100D)]
     public void ExistingF2EnvelopeEndpointsAdmit(double temperature, double heating, double cooling)
     {

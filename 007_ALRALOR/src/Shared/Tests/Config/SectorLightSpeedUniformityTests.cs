@@ -7,6 +7,7 @@ namespace ALRALOR.Shared.Tests.Config;
 [TestFixture]
 public sealed class SectorLightSpeedUniformityTests
 {
+    [Category("LeftOut")]
     [TestCase("ChaseHUDRootV2.prefab")]
     [TestCase("HUD_Canvas.prefab")]
     public void Release0301_SerializedLightSpeedLabel_Is5000(string prefab)

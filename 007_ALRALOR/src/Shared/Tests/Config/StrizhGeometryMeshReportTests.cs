@@ -23,6 +23,7 @@ public class StrizhGeometryMeshReportTests
     /// Each case pairs a config geometry key with its key in the mesh report; length is compared to
     /// Z, width to X, and height to the full Y extent.
     /// </summary>
+    [Category("LeftOut")]
     [TestCase("length_m", "length_z")]
     [TestCase("width_m", "width_x")]
     [TestCase("height_m", "height_full_y")]

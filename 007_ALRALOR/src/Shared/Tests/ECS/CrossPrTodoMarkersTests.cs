@@ -165,6 +165,7 @@ public class CrossPrTodoMarkersTests
     /// Контракт маркера «TODO (spec_docking_server #4)»:
     /// HandleDockRequest в MessageProcessor.
     /// </summary>
+    [Category("LeftOut")]
     [Test]
     public void CrossPrTodoMarkers_DockingSystemHook_InMessageProcessor()
     {

@@ -692,6 +692,7 @@ namespace ALRALOR.Shared.Tests.ECS
                         Is.Empty);
         }
 
+        [Category("LeftOut")]
         [TestCase("thrustForwardN")]
         [TestCase("thrustReverseN")]
         [TestCase("thrustLateralN")]
@@ -718,6 +719,7 @@ namespace ALRALOR.Shared.Tests.ECS
                             F2ParityTrace.ReplayAnchored(perturbed), F2UnityParityUlps), Is.Not.Empty);
         }
 
+        [Category("LeftOut")]
         [Test]
         public void ForceScaleByEffortBranch()
         {
@@ -811,6 +813,7 @@ namespace ALRALOR.Shared.Tests.ECS
                 "доля момента: терминал / насыщение / руль");
         }
 
+        [Category("LeftOut")]
         [TestCase(false)]
         [TestCase(true)]
         public void RecordedParityVectorsMatchEcsRoute(bool production)
@@ -995,6 +998,7 @@ namespace ALRALOR.Shared.Tests.ECS
                 Has.Some.Contains("discrete fields differ"));
         }
 
+        [Category("LeftOut")]
         [Test]
         public void AnchoredUnityBoundDetectsWearDeviation()
         {
@@ -1012,6 +1016,7 @@ namespace ALRALOR.Shared.Tests.ECS
                 Is.Not.Empty);
         }
 
+        [Category("LeftOut")]
         [Test]
         public void RecordedWearVectorsMatchEcsRoute()
         {

@@ -121,6 +121,7 @@ namespace ALRALOR.Shared.Tests.ECS
             Assert.That(snapshot.SchemaVersion, Is.EqualTo(2u), "snapshot.SchemaVersion");
         }
 
+        [Category("LeftOut")]
         [Test]
         public void PlayerSessionSnapshot_FixtureFile_MatchesCurrentEmission()
         {

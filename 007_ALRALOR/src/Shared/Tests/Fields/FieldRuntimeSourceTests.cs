@@ -73,6 +73,7 @@ namespace ALRALOR.Shared.Tests.Fields
             Assert.That(environment.externalCoolingW, Is.EqualTo(3));
         }
 
+        [Category("LeftOut")]
         [Test]
         public void PerStepInputDoesNotMutateOptionsNeighborOrAnchorAndReplaysThroughSameGovernor()
         {

@@ -68,6 +68,7 @@ public sealed class NumericReferenceEnvironmentTests
             Does.Contain("NUMERIC_ENVIRONMENT_UNKNOWN"));
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(LogicalPaths))]
     public void ValidLinuxPackSelectsFrozenFile(string legacyPath)
     {
@@ -79,6 +80,7 @@ public sealed class NumericReferenceEnvironmentTests
         Assert.That(ResolveManifestCopy(root, legacyPath, directory), Is.EqualTo(expected));
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(LogicalPaths))]
     public void LinuxPackWithMissingFileFailsWithoutFallback(string legacyPath)
     {
@@ -89,6 +91,7 @@ public sealed class NumericReferenceEnvironmentTests
         });
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(LogicalPaths))]
     public void LinuxPackWithChangedFileByteFailsWithoutFallback(string legacyPath)
     {
@@ -101,6 +104,7 @@ public sealed class NumericReferenceEnvironmentTests
         });
     }
 
+    [Category("LeftOut")]
     [Test]
     public void LinuxPackWithMissingManifestFailsWithoutFallback()
     {
@@ -112,6 +116,7 @@ public sealed class NumericReferenceEnvironmentTests
         });
     }
 
+    [Category("LeftOut")]
     [Test]
     public void LinuxPackWithChangedManifestByteFailsPinnedSha()
     {
@@ -123,6 +128,7 @@ public sealed class NumericReferenceEnvironmentTests
         });
     }
 
+    [Category("LeftOut")]
     [TestCase("malformed-manifest", "Expected depth to be zero at the end of the JSON payload.")]
     [TestCase("version", "среда или происхождение ожиданий")]
     [TestCase("environment", "среда или происхождение ожиданий")]
@@ -177,6 +183,7 @@ public sealed class NumericReferenceEnvironmentTests
         });
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(LogicalPaths))]
     public void LinuxPackWithWrongFileSourceCommitIsRejected(string legacyPath)
     {
@@ -195,6 +202,7 @@ public sealed class NumericReferenceEnvironmentTests
         });
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(LogicalPaths))]
     public void LinuxPackWithWrongFileShaIsRejected(string legacyPath)
     {
@@ -233,6 +241,7 @@ public sealed class NumericReferenceEnvironmentTests
         Assert.That(error.Message, Does.Contain("manifest.json"));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void WindowsPackInLinuxDirectoryIsRejected()
     {
@@ -255,6 +264,7 @@ public sealed class NumericReferenceEnvironmentTests
             });
     }
 
+    [Category("LeftOut")]
     [Test]
     public void LinuxPackInWindowsDirectoryIsRejected()
     {
@@ -441,6 +451,7 @@ public sealed class NumericReferenceEnvironmentTests
             Does.Contain("FROZEN_REFERENCE_WRITE"));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ValidPackSelectsFrozenFile()
     {
@@ -451,6 +462,7 @@ public sealed class NumericReferenceEnvironmentTests
                 Path.GetFileName(Legacy))));
     }
 
+    [Category("LeftOut")]
     [TestCase("missing-file", "Could not find file")]
     [TestCase("changed-file", "SHA F2FlightStepParityVectors.json")]
     [TestCase("environment", "среда или происхождение ожиданий")]

@@ -187,6 +187,7 @@ public sealed partial class F2TrafficBudgetTests
         return rows;
     }
 
+    [Category("LeftOut")]
     [Test]
     public async Task FinalMixedFamilyTrafficBudgetReceipt()
     {

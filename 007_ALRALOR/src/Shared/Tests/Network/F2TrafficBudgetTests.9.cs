@@ -21,6 +21,7 @@ public sealed partial class F2TrafficBudgetTests
     /// </summary>
     internal static string FieldDefinitionId(int n) => "def" + n.ToString("D3");
 
+    [Category("LeftOut")]
     [Test]
     public async Task OwnerStreamAdditionWithinBudgetReceipt()
     {

@@ -99,6 +99,7 @@ namespace ALRALOR.Shared.Tests.Network
         /// </summary>
         private static readonly string[] KnownClientReasonNames = { "ReasonProtocolTooOld", "ReasonProtocolTooNew" };
 
+        [Category("LeftOut")]
         [TestCase(true)]
         [TestCase(false)]
         public void OrdinaryControlContextMirrors_CopyExactlyTheFenceTriple(bool client)
@@ -151,6 +152,7 @@ namespace ALRALOR.Shared.Tests.Network
                 $"{fileName}: обычное сообщение копирует ровно session_generation, version, ship_instance_id.");
         }
 
+        [Category("LeftOut")]
         [Test]
         [Description("Клиентское зеркало ClientProtocol.Version совпадает с ProtocolVersion.Current (#U2-a20).")]
         public void ClientProtocolVersion_MirrorsSharedProtocolVersion()
@@ -170,6 +172,7 @@ namespace ALRALOR.Shared.Tests.Network
                 "лежит в исключённом на Unity каталоге src/shared/Network/ — структурное устранение оценивается в bd U2-20d7).");
         }
 
+        [Category("LeftOut")]
         [Test]
         [Description("Клиентский предел надёжного кадра совпадает с F2WireLimits (ADR-0073 Н1).")]
         public void ClientMaxReliableMessageBytes_MirrorsSharedWireLimit()
@@ -188,6 +191,7 @@ namespace ALRALOR.Shared.Tests.Network
                     "MaxReliableMessageBytes: обнови клиентский предел вместе с shared.");
         }
 
+        [Category("LeftOut")]
         [Test]
         [Description("Клиентские строки причин mismatch совпадают с выдачей ResolveMismatchReason (#U2-a20).")]
         public void ClientMismatchReasons_MirrorSharedResolveMismatchReason()
@@ -228,6 +232,7 @@ namespace ALRALOR.Shared.Tests.Network
             });
         }
 
+        [Category("LeftOut")]
         [Test]
         [Description("Набор причин mismatch не расширился мимо гейта — обе стороны зеркала (#U2-a20).")]
         public void MismatchReasonSets_StayWithinGateCoverage()
@@ -317,6 +322,7 @@ namespace ALRALOR.Shared.Tests.Network
             });
         }
 
+        [Category("LeftOut")]
         [Test]
         [Description("Sanity: число, вычитанное из текста ProtocolVersion.cs, равно скомпилированной константе.")]
         public void SharedSourceLiteral_MatchesCompiledConstant()

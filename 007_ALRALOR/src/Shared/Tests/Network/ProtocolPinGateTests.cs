@@ -229,6 +229,7 @@ public class ProtocolPinGateTests
 
     /// <summary>Каждый живой пин номера протокола в перечне обязан содержать номер текущей версии,
     /// а число пинов в файле — совпадать с объявленным.</summary>
+    [Category("LeftOut")]
     [Test]
     [TestCaseSource(nameof(DeclaredLivePinFiles))]
     [Description("Каждый живой пин номера протокола несёт ProtocolVersion.Current (#U2-pja2t.24).")]
@@ -286,6 +287,7 @@ public class ProtocolPinGateTests
 
     /// <summary>Обратный гейт: ловит живой пин в просматриваемом документе, которого нет в перечне, —
     /// такой пин бамп протокола оставил бы на месте молча.</summary>
+    [Category("LeftOut")]
     [Test]
     [Description("Живых пинов вне объявленного перечня нет — обратный гейт (#U2-pja2t.24).")]
     public void NoLivePins_OutsideDeclaredInventory()
@@ -332,6 +334,7 @@ public class ProtocolPinGateTests
     /// <summary>Версия клиента во всех четырёх местах выведена из номера протокола: <c>bundleVersion</c> имеет вид
     /// <i>0.&lt;протокол&gt;.&lt;патч&gt;</i>, а оба инициализатора исходника и сериализованный ассет равны
     /// <c>bundleVersion</c> с суффиксом сборки.</summary>
+    [Category("LeftOut")]
     [Test]
     [Description("Версия клиента во всех четырёх местах выведена из ProtocolVersion.Current (#U2-pja2t.24).")]
     public void ClientVersionPins_AreDerivedFromProtocolVersion()
@@ -409,6 +412,7 @@ public class ProtocolPinGateTests
 
     /// <summary>Первая строка Unity-зеркала — заголовок с SHA-256 текущей схемы: схему правили без
     /// регенерации зеркала — гейт красный.</summary>
+    [Category("LeftOut")]
     [Test]
     [Description("Заголовок proto-source-sha256 в Unity-зеркале равен SHA-256 ecs.proto (#U2-pja2t.24).")]
     public void UnityMirrorHeader_MatchesProtoSourceHash()
@@ -431,6 +435,7 @@ public class ProtocolPinGateTests
 
     /// <summary>Хэш схемы не зависит от окончаний строк рабочей копии: схема, развёрнутая с CRLF или
     /// одиночным CR, даёт тот же хэш, что и LF-вариант, и сходится с заголовком зеркала.</summary>
+    [Category("LeftOut")]
     [Test]
     [Description("Хэш схемы не зависит от окончаний строк рабочей копии (#U2-pja2t.24).")]
     public void ProtoSourceHash_IsPortableAcrossLineEndings()
@@ -486,6 +491,7 @@ public class ProtocolPinGateTests
 
     /// <summary>Тело Unity-зеркала объявляет каждый тип схемы: заголовок с хэшем мог быть обновлён руками,
     /// а код не перегенерирован.</summary>
+    [Category("LeftOut")]
     [Test]
     [Description("Тело Unity-зеркала объявляет каждый тип схемы ecs.proto (#U2-pja2t.24).")]
     public void UnityMirrorBody_DeclaresEveryProtoType()

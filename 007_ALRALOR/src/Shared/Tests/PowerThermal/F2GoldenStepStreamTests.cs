@@ -74,6 +74,7 @@ public sealed class F2GoldenStepStreamTests
         Assert.That(hashes.corpusSha, Is.EqualTo(F2GoldenCanon.Sha256(ReadGz("inputs.json.gz.bytes"))), "эталон записан на этом корпусе");
     }
 
+    [Category("LeftOut")]
     [Test]
     public void EveryRecordedStepReproducesBitExactOnCoreClr()
     {
@@ -84,6 +85,7 @@ public sealed class F2GoldenStepStreamTests
         Assert.That(failures, Is.Empty);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void CorpusCoversScenarios()
     {

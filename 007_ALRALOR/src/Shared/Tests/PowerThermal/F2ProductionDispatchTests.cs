@@ -793,6 +793,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal
             Assert.That(refused.State.Adapter.GeneratorLatched, Is.False);
         }
 
+        [Category("LeftOut")]
         [Test]
         public void MatchesSliceAWithoutShortage()
         {

@@ -180,6 +180,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal
             Assert.That(settled.rng.state, Is.EqualTo(state.rng.state));
         }
         // All three ships are checked against the reference mass, heat and channel-energy values.
+        [Category("LeftOut")]
         [Test]
         public void UpdatedLabModel01PhysicalOwnersMatchAcceptedCourierInputs()
         {

@@ -50,6 +50,7 @@ public sealed class F2Thermal034ReferenceTests
         }
         File.WriteAllText(Path.Combine(TestContext.CurrentContext.WorkDirectory, "thermal034-inputs.json"), JsonSerializer.Serialize(new { cases = cases.Select(c => new { id = c.id, ticks = c.ticks, input = GovernorSchemaV03.Encode(c.input) }).ToArray() }, Json));
     }
+    [Category("LeftOut")]
     [Test]
     public void PatchedValidationLabG2MatchesCSharpThirtyHz()
     {

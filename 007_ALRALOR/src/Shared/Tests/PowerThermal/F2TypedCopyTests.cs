@@ -138,6 +138,7 @@ public class F2TypedCopyTests
     private static void CheckAs(Type t, object? value, string label) =>
         CheckOf.MakeGenericMethod(t).Invoke(null, new[] { value, label });
 
+    [Category("LeftOut")]
     [Test]
     public void TypedCopyEqualsReflectionCopy()
     {

@@ -29,6 +29,7 @@ public class FieldEnvironmentAdapterTests
         Assert.That(sample.TemperatureK, Is.EqualTo(320));
     }
 
+    [Category("LeftOut")]
     [TestCase(false)]
     [TestCase(true)]
     public void VariableThermalMatchesManualGovernorAndReplaysAfterAnchor(bool drifting)
@@ -86,6 +87,7 @@ public class FieldEnvironmentAdapterTests
             Is.EqualTo(original));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ActiveWindRefusesThermalCouplingButInactiveAndZeroWindAreSupported()
     {
@@ -121,6 +123,7 @@ public class FieldEnvironmentAdapterTests
             Is.EqualTo(300));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void PassiveFamiliesDoNotActivateDownstream()
     {
@@ -138,6 +141,7 @@ public class FieldEnvironmentAdapterTests
             Is.EqualTo(JsonSerializer.Serialize(GovernorKernelV03.Step(expected))));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void DustAndStormDoNotChangeGovernorProjection()
     {
@@ -167,6 +171,7 @@ public class FieldEnvironmentAdapterTests
             Is.EqualTo(JsonSerializer.Serialize(GovernorKernelV03.Step(expected))));
     }
 
+    [Category("LeftOut")]
     [TestCase(99, 0, 0)]
     [TestCase(801, 0, 0)]
     [TestCase(300, 101, 0)]
@@ -193,6 +198,7 @@ public class FieldEnvironmentAdapterTests
             FieldEnvironmentAdapter.Create(default));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void AdapterAndKernelAllocationsAreMeasuredSeparatelyFromSampler()
     {

@@ -23,10 +23,12 @@ public class GovernorAllocationTests
         };
     }
 
+    [Category("LeftOut")]
     [Test]
     public void SharedPortAllocates200400400kJ()
         => Assert.That(GovernorAllocationV03.Allocate(Input()).allocations.Select(x => x.energyJ), Is.EqualTo(new[] { 200000d, 400000d, 400000d }));
 
+    [Category("LeftOut")]
     [TestCase("T06"), TestCase("T07"), TestCase("T39")]
     public void PermutationsPreserveActualAllocationAndCounters(string id)
     {

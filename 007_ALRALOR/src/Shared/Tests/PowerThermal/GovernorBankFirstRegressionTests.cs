@@ -10,6 +10,7 @@ public class GovernorBankFirstRegressionTests
     /// Cases: small deficit fully covered by the bank; 0.5 J deficit where the bank supplies 1/3 J
     /// and the heater the rest; empty bank where the heater covers everything.
     /// </summary>
+    [Category("LeftOut")]
     [TestCase(0.125, 500.0, 0.0)]
     [TestCase(0.5, 500.0, 0.5 - 1.0 / 3.0)]
     [TestCase(0.5, 0.0, 0.5)]

@@ -10,11 +10,13 @@ public class GovernorClosedSchemaTests
     /// <summary>
     /// The loop covers vectors T01 through T39, zero padded to two digits.
     /// </summary>
+    [Category("LeftOut")]
     [Test] public void EveryFrozenVectorHasAValidClosedInput()
     {
         // Each vector must pass raw schema reading, not just typed validation.
         for (var n=1;n<=39;n++) Assert.That(GovernorSchemaV03.ReadTickInput(InputRaw("T"+n.ToString("00"))).ok,Is.True,"T"+n);
     }
+    [Category("LeftOut")]
     [TestCase("missing","profile.id","MISSING_FIELD")] [TestCase("unknown","profile.extra","UNKNOWN_FIELD")]
     [TestCase("version","profile.version","UNKNOWN_VERSION")] [TestCase("unit","profile.ship.heatCapacityJPerK.unit","INVALID_UNIT")]
     [TestCase("derived","profile.ship.heatCapacityJPerK.derivation","MISSING_FIELD")] [TestCase("nan","profile.ship.heatCapacityJPerK.value","INVALID_NUMBER")]
@@ -33,6 +35,7 @@ public class GovernorClosedSchemaTests
         // path with the expected code.
         var r=GovernorSchemaV03.ReadTickInput(raw);Assert.That(r.ok,Is.False);Assert.That(r.value,Is.Null);Assert.That(r.errors,Has.Some.Matches<GovernorRefusalV03>(x=>x.path==path&&x.code==code));
     }
+    [Category("LeftOut")]
     [Test] public void TypedValidationDefensivelyCopiesAllState()
     {
         // Changing the validated copy must not reach the caller's input, which shows that

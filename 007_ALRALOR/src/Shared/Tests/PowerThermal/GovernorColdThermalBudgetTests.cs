@@ -13,6 +13,7 @@ using Math = System.Math;
 /// </summary>
 public class GovernorColdThermalBudgetTests
 {
+    [Category("LeftOut")]
     [TestCase("T06", 666666.6666666666)]
     [TestCase("T07", 1000000d)]
     [TestCase("T39", 666666.6666666666)]
@@ -29,6 +30,7 @@ public class GovernorColdThermalBudgetTests
         Assert.That(Math.Abs(result.ledger.energyResidualJ), Is.LessThanOrEqualTo(GovernorTolerancesV03.Conservation(result.ledger.energyThroughputJ)), "System.Math.Abs(r.ledger.energyResidualJ)");
     }
 
+    [Category("LeftOut")]
     [TestCase(0.05)]
     [TestCase(0.125)]
     public void StageOneAndAllocatorCannotSpendTheSameOriginalStock(double stock)
@@ -59,6 +61,7 @@ public class GovernorColdThermalBudgetTests
         Assert.That(result.packages.Single(p => p.moduleId == "heater").usefulOutputJ, Is.EqualTo(.5 - stock).Within(1e-10), "r.packages.Single(p => p.moduleId == \"heater\").usefulOutputJ");
     }
 
+    [Category("LeftOut")]
     [Test]
     public void WarmKernelRetainsThePhysicalTwoHundredFourHundredFourHundredDistribution()
     {

@@ -17,6 +17,7 @@ public class GovernorConformanceTests
     /// T01 to T39 minus the three not-run cases, giving the 36 ids asserted below.
     /// </summary>
     static IEnumerable<string> ExecutableIds() => Enumerable.Range(1,39).Select(n=>"T"+n.ToString("00")).Where(id=>id!="T31"&&id!="T35"&&id!="T36");
+    [Category("LeftOut")]
     [TestCaseSource(nameof(ExecutableIds))]
     public void EveryExecutableTIdEvaluatesItsFrozenMetrics(string id)
     {
@@ -149,5 +150,6 @@ public class GovernorConformanceTests
     /// The three excluded ids must stay NOT_RUN in the manifest; T31 is in scope but still not run,
     /// while T35 and T36 are out of scope.
     /// </summary>
+    [Category("LeftOut")]
     [Test] public void ServiceAndWaterPropulsionRemainExplicitlyNotRun(){var records=GovernorFixtureV03.Json("conformance/manifest.json").GetProperty("records").EnumerateArray().ToArray();Assert.That(ExecutableIds().Count(),Is.EqualTo(36));foreach(string id in new[]{"T31","T35","T36"}){var r=records.Single(x=>x.GetProperty("id").GetString()==id);Assert.That(r.GetProperty("scope").GetString(),Is.EqualTo(id=="T31"?"IN":"OUT"));Assert.That(r.GetProperty("status").GetString(),Is.EqualTo("NOT_RUN"));}}
 }

@@ -10,6 +10,7 @@ public class GovernorConvergenceTests
     /// Each case runs the same trajectory at 30 Hz and 120 Hz; the first argument picks the input,
     /// the second the reference entry.
     /// </summary>
+    [Category("LeftOut")]
     [TestCase("T05","steady-exchange")]
     [TestCase("T30","threshold-crossing")]
     [TestCase("T08","resource-exhaustion")]

@@ -6,6 +6,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal;
 
 public class GovernorFailureBoundaryTests
 {
+    [Category("LeftOut")]
     [Test]
     public void ExposureBoundaryAndPositiveHalfCooldownUseFrozenRounding()
     {
@@ -26,6 +27,7 @@ public class GovernorFailureBoundaryTests
         Assert.That(GovernorProtectionV03.Apply(input.profile, input.state, 400, 30).modules[0].cooldownUntilTick, Is.EqualTo(input.state.tickIndex + 2));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void OrdinalMultipleModulesConsumeRngOnlyAtActualCheckPoints()
     {

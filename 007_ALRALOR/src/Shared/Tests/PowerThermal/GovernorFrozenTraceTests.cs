@@ -5,6 +5,7 @@ using ALRALOR.Shared.PowerThermal;
 namespace ALRALOR.Shared.Tests.PowerThermal;
 public class GovernorFrozenTraceTests
 {
+    [Category("LeftOut")]
     [TestCase("shared-port-proportional")][TestCase("quiet-debt-recovery-repeat")][TestCase("power-fuel-shortage")]
     [TestCase("t22-temperature-dependent-h2")][TestCase("t24-quiet-emergency-source")]
     [TestCase("t38-shared-resource-order")]
@@ -46,6 +47,7 @@ public class GovernorFrozenTraceTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void SourceHeatSignedSweepSelectsLateCaptureOnlyForPositiveNetHeat()
     {

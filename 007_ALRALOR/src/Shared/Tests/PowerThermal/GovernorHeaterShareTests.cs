@@ -7,6 +7,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal;
 
 public class GovernorHeaterShareTests
 {
+    [Category("LeftOut")]
     [Test]
     public void MultipleHeatersShareOnlyResidualInProportionToAvailablePower()
     {

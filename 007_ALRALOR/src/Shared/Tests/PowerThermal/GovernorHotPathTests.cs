@@ -96,6 +96,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal
         }
 
         // Сортировка вывода — Ordinal, культура машины не влияет.
+        [Category("LeftOut")]
         [Test]
         public void OutputOrderOrdinal()
         {

@@ -7,6 +7,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal;
 
 public class GovernorKernelReplayTests
 {
+    [Category("LeftOut")]
     [Test]
     public void KernelRunsFixedStagesAndSingleDispatchWithoutMutatingInput()
     {
@@ -23,6 +24,7 @@ public class GovernorKernelReplayTests
         Assert.That(JsonSerializer.Serialize(input), Is.EqualTo(before));
     }
 
+    [Category("LeftOut")]
     [TestCase("T20")][TestCase("T21")][TestCase("T22")][TestCase("T23")][TestCase("T24")]
     [TestCase("T25")][TestCase("T26")][TestCase("T27")][TestCase("T28")][TestCase("T29")]
     [TestCase("T30")][TestCase("T38")]

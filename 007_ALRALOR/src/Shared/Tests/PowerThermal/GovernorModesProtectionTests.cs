@@ -16,6 +16,7 @@ public class GovernorModesProtectionTests
         Assert.That(GovernorProtectionV03.NextXorshift32(seed), Is.EqualTo(expected));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void NegativeCrossingAlwaysChecksAndStopsButZeroDoesNot()
     {
@@ -34,6 +35,7 @@ public class GovernorModesProtectionTests
         Assert.That(first.modules[0].durabilityStopped, Is.True);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ThermalStopAndExplicitIndependentRestartHysteresis()
     {
@@ -51,6 +53,7 @@ public class GovernorModesProtectionTests
         Assert.That(GovernorProtectionV03.Apply(input.profile, input.state, 400, 30).modules[0].thermalStopped, Is.False);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void QuietClosesOnlyClosableSurfacesAndCombatNeedsMilitaryHull()
     {

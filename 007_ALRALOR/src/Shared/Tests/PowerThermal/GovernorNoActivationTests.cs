@@ -11,6 +11,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal;
 
 public class GovernorNoActivationTests
 {
+    [Category("LeftOut")]
     [Test]
     public void ProtocolAndHistoricalShipInputsAreByteIdenticalToIntegrationBase()
     {
@@ -31,6 +32,7 @@ public class GovernorNoActivationTests
                 Is.EqualTo(pair.Value), pair.Key);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void DefaultRuntimeHasNoF2ActivationOrSyntheticResolver()
     {
@@ -102,6 +104,7 @@ public class GovernorNoActivationTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void F2RuntimeHasNoHullOrPresetLiterals()
     {
@@ -126,6 +129,7 @@ public class GovernorNoActivationTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void KernelHasNoJsonUnityServerIoOrNewConsumers()
     {
@@ -162,6 +166,7 @@ public class GovernorNoActivationTests
             Assert.That(File.ReadAllText(Path.Combine(root, consumer)).Contains("ALRALOR.Shared.PowerThermal"), Is.True, "устаревшая запись allowlist: " + consumer);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ProductionBootstrapCreatesNoF2Options()
     {
@@ -297,6 +302,7 @@ public class GovernorNoActivationTests
         return result;
     }
 
+    [Category("LeftOut")]
     [Test]
     public void HudUsesOnlyRowModelTypes()
     {

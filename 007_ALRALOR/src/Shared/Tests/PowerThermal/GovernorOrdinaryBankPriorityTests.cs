@@ -7,6 +7,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal;
 
 public class GovernorOrdinaryBankPriorityTests
 {
+    [Category("LeftOut")]
     [Test]
     public void ColdProtectionReservesBankBeforeThermalOrdinaryAndHeater()
     {

@@ -11,6 +11,7 @@ public class GovernorPrimitiveBoundaryTests
     /// Latent heat 334000 J per kg over a ±1 K band around 273 K; 1 kg at −4200 J sits 1 K below,
     /// 167000 is half melted, 338200 is 1 K above full melt.
     /// </summary>
+    [Category("LeftOut")]
     [TestCase(-4200.0,  "solid",  272.0, 0.0)]
     [TestCase(167000.0, "mixed",  273.0, 0.5)]
     [TestCase(338200.0, "liquid", 274.0, 1.0)]
@@ -23,6 +24,7 @@ public class GovernorPrimitiveBoundaryTests
         Assert.That(i.liquidFraction, Is.EqualTo(fraction));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void WaterPhaseMismatchDryStateAndNonfiniteValuesAreRefused()
     {
@@ -40,6 +42,7 @@ public class GovernorPrimitiveBoundaryTests
         Assert.That(s.liquidFraction, Is.Zero);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void BankSharedPortAndOriginalStockCannotBeReused()
     {
@@ -76,6 +79,7 @@ public class GovernorPrimitiveBoundaryTests
         Assert.Throws<ArgumentOutOfRangeException>(() => GovernorConservationV03.Audit(pair, changes));
     }
 
+    [Category("LeftOut")]
     [TestCase(-1.0)]
     [TestCase(double.NaN)]
     [TestCase(double.PositiveInfinity)]

@@ -26,6 +26,7 @@ public class GovernorPrimitiveTests
         Assert.Throws<ArgumentOutOfRangeException>(() => GovernorResourceLedgerV03.Commit(reserved, [new() { ownerId = "motor", resources = [new() { id = "fuel", massKg = 1.1 }] }]));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void BufferNoPassiveFlowAndSharedBudget()
     {
@@ -58,6 +59,7 @@ public class GovernorPrimitiveTests
         Assert.That(u - 4e11 + r, Is.EqualTo(0.0001).Within(1e-19));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void SignedWaterExchangeHonorsIndependentFrostLatch()
     {

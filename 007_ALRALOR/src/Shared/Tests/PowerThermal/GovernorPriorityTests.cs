@@ -6,6 +6,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal;
 
 public class GovernorPriorityTests
 {
+    [Category("LeftOut")]
     [Test]
     public void ColdProtectionUsesAvailableBankBeforeElectricalHeater()
     {

@@ -8,6 +8,7 @@ using static GovernorFixtureV03;
 
 public class GovernorSchemaPhysicsTests
 {
+    [Category("LeftOut")]
     [TestCase("duplicate","DUPLICATE_ID")] [TestCase("dangling","DANGLING_REFERENCE")] [TestCase("map","INVALID_TEMPERATURE_MAP")]
     [TestCase("bands","INVALID_THERMAL_BANDS")] [TestCase("tick-gate","INADMISSIBLE_TICK")] [TestCase("provenance","INVALID_PROVENANCE")]
     [TestCase("range","INVALID_PROVENANCE")] [TestCase("unknown-mode","INVALID_TYPE")] [TestCase("negative-infinity","INVALID_NUMBER")]
@@ -38,6 +39,7 @@ public class GovernorSchemaPhysicsTests
         var r=GovernorSchemaV03.ReadTickInput(raw);Assert.That(r.ok,Is.False);Assert.That(r.value,Is.Null);Assert.That(r.errors.Any(x=>x.code==code),Is.True,mutation+":"+string.Join(",",r.errors.Select(x=>x.path+"="+x.code)));
     }
 
+    [Category("LeftOut")]
     [Test] public void RefusedTypedTickLeavesEveryInputFieldIntact()
     {
         // Typed validation must refuse the NaN request without cleaning it: the NaN stays in

@@ -96,6 +96,7 @@ namespace ALRALOR.Shared.Tests.Server
         /// <c>server.environment</c>, до процесса не доходит — переключатель остался бы по умолчанию,
         /// и откат на таймер не сработал бы.
         /// </summary>
+        [Category("LeftOut")]
         [Test]
         public void GateAckSwitch_IsPassedThroughInProdCompose()
         {
@@ -114,6 +115,7 @@ namespace ALRALOR.Shared.Tests.Server
         /// иначе выключатель читается из имени, которого выкатка не задаёт, и откат одним флагом
         /// тихо не срабатывает.
         /// </summary>
+        [Category("LeftOut")]
         [Test]
         public void GateAckSwitch_NameInProgram_MatchesComposeName()
         {

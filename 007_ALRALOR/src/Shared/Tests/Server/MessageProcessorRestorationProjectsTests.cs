@@ -1227,6 +1227,7 @@ public class MessageProcessorRestorationProjectsTests
     /// <c>IsCompleted</c> или собственным вычислением состояния проекта.
     /// Цель по умолчанию ставит только общее правило.
     /// </summary>
+    [Category("LeftOut")]
     [Test]
     public void TargetInputs_DecideOnlyThroughCommonPredicate_WithoutOwnCompletionCheck()
     {

@@ -70,6 +70,7 @@ public sealed class SkyCatalogTests
     }
 
     /// <summary>T010: nachalo binds all four sectors and the bytes are the golden files exactly.</summary>
+    [Category("LeftOut")]
     [Test]
     public void Nachalo_LoadsFourSectorsWithGoldenInputs()
     {

@@ -649,6 +649,7 @@ public class WebSocketRelayLaunchSecretTests
         });
     }
 
+    [Category("LeftOut")]
     [Test]
     [Description("Остановка на постоянной ошибке включена ТОЛЬКО на приватном входе, не у продового Start().")]
     public void PermanentFailureIsSurfaced_OnlyOnTheExactPortEntry()

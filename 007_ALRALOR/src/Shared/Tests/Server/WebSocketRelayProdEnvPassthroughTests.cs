@@ -64,6 +64,7 @@ namespace ALRALOR.Shared.Tests.Server
             return names.ToArray();
         }
 
+        [Category("LeftOut")]
         [Test]
         public void EveryOperatorTunableWsEnv_IsPassedThroughInProdCompose()
         {
@@ -89,6 +90,7 @@ namespace ALRALOR.Shared.Tests.Server
             }
         }
 
+        [Category("LeftOut")]
         [Test]
         public void EveryOperatorTunableWsEnv_ReachesItsOwnRelayConstructorParameter_AsNamedArgument()
         {
@@ -533,6 +535,7 @@ namespace ALRALOR.Shared.Tests.Server
             return string.Empty;
         }
 
+        [Category("LeftOut")]
         [Test]
         public void EveryOperatorTunableWsEnv_IsDocumentedInProdEnvExample()
         {

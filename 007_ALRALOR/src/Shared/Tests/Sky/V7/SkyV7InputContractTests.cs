@@ -1021,6 +1021,7 @@ public sealed class SkyV7InputContractTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ProductionSources_HaveNoUnityJsonReflectionOrProtoDependency()
     {

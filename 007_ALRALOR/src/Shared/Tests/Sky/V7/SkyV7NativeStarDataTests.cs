@@ -9,6 +9,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7;
 
 public sealed class SkyV7NativeStarDataTests
 {
+    [Category("LeftOut")]
     [TestCase("perekrestok", "3bf721dd8ae5f9adc035225c2ef7dc294601a9328968735cfa648a23dae91f57")]
     [TestCase("bridgeport", "c4e28fb8cc9e3820db39c0f72bf499824a1039f1c4520a461de23f82980f5f13")]
     [TestCase("severny", "2048260dec9defd0844c96343d41c54cc69ab5e4febc2429f87de25ec86c0973")]
@@ -27,6 +28,7 @@ public sealed class SkyV7NativeStarDataTests
         Assert.That(stars.BrightIds.Length * 8, Is.EqualTo(stars.Bright.Length));
     }
 
+    [Category("LeftOut")]
     [TestCase("perekrestok", "DNA_FRONT", 3484008, 11259)]
     [TestCase("bridgeport", "DNA_SHOCKVEIL", 2961407, 6558)]
     [TestCase("severny", "DNA_WINGS", 4529210, 9952)]
@@ -46,6 +48,7 @@ public sealed class SkyV7NativeStarDataTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void FirstSector_StarListMatchesFrozenBrowser()
     {

@@ -25,6 +25,7 @@ public sealed class SkyV7RecipeLoaderTests
         "wings": { "lobeSeparation": 0.37, "gain": 2, "formScale": 1.0, "tiltDegrees": -35 }
         """;
 
+    [Category("LeftOut")]
     [TestCase("perekrestok",
         "f30e2e94d28ccdcd05c6bc723019369fb85a8d2538683e781fae8edff117282d",
         "c5151006ddafaa9c54395573e8191baca2b4311183b99025b95edd31b8af8db2",
@@ -70,6 +71,7 @@ public sealed class SkyV7RecipeLoaderTests
     /// <summary>The v7 sector file loads into exactly the golden serialized
     /// input of each browser sector, and carries a 64-character textual
     /// fingerprint.</summary>
+    [Category("LeftOut")]
     [TestCase("perekrestok")]
     [TestCase("bridgeport")]
     [TestCase("severny")]

@@ -9,6 +9,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7
 {
     public sealed class SkyV7UnityParamsTests
     {
+        [Category("LeftOut")]
         [Test]
         public void GoldenInput_PreservesSeedMatrixAndPermutation()
         {

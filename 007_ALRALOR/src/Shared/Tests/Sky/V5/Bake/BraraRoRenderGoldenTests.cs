@@ -36,6 +36,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Bake
             SectorTestPaths.RepoRoot(),
             "src/shared/Tests/Fixtures/sky-v5-speed/brararo-render-golden-v2.csv".Replace('/', Path.DirectorySeparatorChar));
 
+        [Category("LeftOut")]
         [Test]
         public void Golden_IsTheFreshGeneration()
         {

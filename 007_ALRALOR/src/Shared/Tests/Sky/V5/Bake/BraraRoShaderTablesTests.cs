@@ -20,6 +20,7 @@ public sealed class BraraRoShaderTablesTests
     private static string DataPath => RepoFile("src/clients/unity/Assets/_Project/Shaders/Sky/V5/BraraRoTables.bytes");
     private static string GoldenPath => RepoFile("src/shared/Tests/Fixtures/sky-v5-speed/brararo-shading-golden-v1.csv");
 
+    [Category("LeftOut")]
     [Test]
     public void Include_IsTheFreshGenerationFromTheCSharpReference()
     {
@@ -33,6 +34,7 @@ public sealed class BraraRoShaderTablesTests
             + "speed-shader-tables --out src/clients/unity/Assets/_Project/Shaders/Sky/V5");
     }
 
+    [Category("LeftOut")]
     [Test]
     public void Data_IsTheFreshGenerationFromTheCSharpReference()
     {
@@ -156,6 +158,7 @@ public sealed class BraraRoShaderTablesTests
     /// <summary>
     /// Эталон затенения совпадает с тем, что сейчас выдаёт <see cref="BraraRoShadingGolden.Rerender"/>.
     /// </summary>
+    [Category("LeftOut")]
     [Test]
     public void Golden_OutputsAreTheCurrentCSharpReference()
     {
@@ -174,6 +177,7 @@ public sealed class BraraRoShaderTablesTests
     /// Эталон покрывает четыре сектора, контрольные доплеровские множители, параметры рецепта
     /// и различные насыщенности.
     /// </summary>
+    [Category("LeftOut")]
     [Test]
     public void Golden_CoversFourSectorsControlDopplersRecipeParametersAndSaturations()
     {

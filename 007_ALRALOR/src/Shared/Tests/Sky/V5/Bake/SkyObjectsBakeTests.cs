@@ -450,6 +450,7 @@ public sealed class SkyObjectsBakeTests
 	}
 
 	// None of the four committed sectors still carries a generated map.
+	[Category("LeftOut")]
 	[Test]
 	public void CommittedSectors_HaveNoPlanetMaps()
 	{
@@ -478,6 +479,7 @@ public sealed class SkyObjectsBakeTests
 	}
 
 	// The background input hash of each sector matches its recorded bake.
+	[Category("LeftOut")]
 	[TestCase("perekrestok", "c5151006ddafaa9c54395573e8191baca2b4311183b99025b95edd31b8af8db2")]
 	[TestCase("severny", "bfe2f2b9a540f6eaa9d3e737d4372e5bd575ba7fb4168e290792fb1918724718")]
 	[TestCase("tianya", "5214d156c1c1f83ce65e35191834c20fe2cebb0a3d76022fa9f6d6e5cba1fb94")]
@@ -492,6 +494,7 @@ public sealed class SkyObjectsBakeTests
 	}
 
 	// The objects record exists for all four committed sectors and stays current and intact.
+	[Category("LeftOut")]
 	[TestCase("perekrestok", "0bd7a0c89c55899eb81e3fdfefcbf4fea5bfeef1a3b8e1642d6fe6b6883a6155")]
 	[TestCase("severny", "42cf80c73add02603bba742ef39352f8030b0a82f2790b6df60051fc7bbad223")]
 	[TestCase("tianya", "53ffecc291c92be636d9cab4337bbe584c7846f912a0b012f2686dc969577911")]

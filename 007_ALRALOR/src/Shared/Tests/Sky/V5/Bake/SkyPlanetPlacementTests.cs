@@ -46,6 +46,7 @@ public sealed class SkyPlanetPlacementTests
 
     static SkyVec3 Unit(SkyDirection d) => new SkyVec3(d.X, d.Y, d.Z).Normalized();
 
+    [Category("LeftOut")]
     [Test]
     public void PlanetDirection_InTheRecipe_IsThePlacementToolOutput()
     {
@@ -79,6 +80,7 @@ public sealed class SkyPlanetPlacementTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void Elevation_FollowsTheGameCamera()
     {

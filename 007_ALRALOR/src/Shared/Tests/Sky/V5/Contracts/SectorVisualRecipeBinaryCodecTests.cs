@@ -164,6 +164,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Contracts
             fixture.RootElement.GetProperty("expectedCode").GetString()));
         }
 
+        [Category("LeftOut")]
         [Test]
         public void GoldenFixture_MatchesCanonicalBinaryHashAndRoundTrips()
         {

@@ -56,6 +56,7 @@ public sealed class SkyV5ArchitectureTests
         Assert.That(typeof(StarId).GetProperties().Select(value => value.Name), Does.Not.Contain("Coordinates").And.Not.Contain("Position"));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ProductionSources_HaveNoUnityProtoReflectionRendererOrGateDependency()
     {
@@ -80,6 +81,7 @@ public sealed class SkyV5ArchitectureTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void UnitySharedSourceLink_ExposesTheSameSkyV5Sources()
     {

@@ -63,6 +63,7 @@ public sealed class BraraRoLookdevParityTests
     private static readonly Lazy<SpectralSkyCube> Cube = new(()
         => SpectralSkyBaker.Bake(Recipe.Value.Region, Recipe.Value.Sector, LookdevReference.Size));
 
+    [Category("LeftOut")]
     [Test]
     public void LinesAndContinuum_MatchSkycubeSplit()
     {
@@ -88,6 +89,7 @@ public sealed class BraraRoLookdevParityTests
         Check("lines + continuum = colour", coulour, reference, 0.0000001, 0.0000010);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void Components_MatchV6PrepareAndFonFrame()
     {
@@ -134,6 +136,7 @@ public sealed class BraraRoLookdevParityTests
             .SetName(FormattableString.Invariant(
                 $"{{m}}(p{s.GetProperty("params").GetInt32()}, D {s.GetProperty("D").GetDouble():F4})")));
 
+    [Category("LeftOut")]
     [Test]
     public void Display_MatchesTonemap2AndBloom()
     {

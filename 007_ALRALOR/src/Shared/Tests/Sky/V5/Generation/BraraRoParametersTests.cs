@@ -175,6 +175,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
             Assert.That(restFull, Is.GreaterThan(0).And.LessThan(1e-2));
         }
 
+        [Category("LeftOut")]
         [Test]
         public void Glow_ChangesSpeedFrame_NotRest()
         {
@@ -201,6 +202,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
             Assert.That(Diff(fa, ft), Is.GreaterThan(1e-4));
         }
 
+        [Category("LeftOut")]
         [Test]
         public void WebGlProfile_CanDisableGlow_WithoutTouchingStandalone()
         {

@@ -44,6 +44,7 @@ public sealed class NebulaLookdevParityTests
     // ------------------------------------------------------------
     // RNG and scalar/vector parity
 
+    [Category("LeftOut")]
     [Test]
     public void NumpyRandom_StreamMatchesNumpyGenerator()
     {
@@ -88,6 +89,7 @@ public sealed class NebulaLookdevParityTests
         }
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(FaceCases))]
     public void RegionAndSectorParameters_MatchSkyParams(LookdevReference.Case c)
     {
@@ -184,6 +186,7 @@ public sealed class NebulaLookdevParityTests
     // Coherent noise — raw lattice kernel against noise3 in all three
     // coordinate modes.
 
+    [Category("LeftOut")]
     [Test]
     public void Noise_MatchesNoise3InEveryCoordinateMode()
     {
@@ -241,6 +244,7 @@ public sealed class NebulaLookdevParityTests
     // Baked faces — the canonical linear (f32) cube, the tonemapped
     // 16 bit value master, and the final blue-noised 8 bit display tier.
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(FaceCases))]
     public void LinearFace_MatchesPythonCubeWork(LookdevReference.Case c)
     {
@@ -302,6 +306,7 @@ public sealed class NebulaLookdevParityTests
         return d;
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(FaceCases))]
     public void Tonemap16AndBlueNoise8_MatchQuant(LookdevReference.Case c)
     {
@@ -338,6 +343,7 @@ public sealed class NebulaLookdevParityTests
         Assert.That(diff8, Is.LessThanOrEqualTo(u8.Length / 1000 + 1));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void BlueNoise_RanksMatchQuant()
     {

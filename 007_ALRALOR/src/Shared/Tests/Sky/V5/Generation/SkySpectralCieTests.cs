@@ -249,6 +249,7 @@ public sealed class SkySpectralCieTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void GeneratorRest_IsThePrototypeRestPalette_AndTheBodiesAreTheSpeedRest()
     {

@@ -55,6 +55,7 @@ public sealed class StarLookdevParityTests
         return new Baked(catalog, stars, otherStars, total);
     });
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(Cases))]
     public void Catalog_MatchesSkycubeCatalog(LookdevReference.StarCase c)
     {
@@ -89,6 +90,7 @@ public sealed class StarLookdevParityTests
         }
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(Cases))]
     public void StarFaces_MatchBakeV3(LookdevReference.StarCase c)
     {

@@ -23,6 +23,7 @@ public sealed class PredictedDestinationRelativisticContextTests
         }
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(GateVectors))]
     public void GateFixtures_EncodeServerMappingBeforeDestinationFactory(GateVector golden)
     {

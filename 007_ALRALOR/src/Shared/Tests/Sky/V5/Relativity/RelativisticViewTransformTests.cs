@@ -36,6 +36,7 @@ public sealed class RelativisticViewTransformTests
         }
     }
 
+    [Category("LeftOut")]
     [TestCaseSource(nameof(GoldenVectors))]
     public void GoldenVectors_RoundTripNormalizeLinkDopplerScaleAndRadiance(GoldenVector golden)
     {

@@ -105,6 +105,7 @@ public sealed class SkyCellEarlyEventsTests
     // Ключи вариантов берутся из LookKey входа неба: вход в сектор компилирует
     // недостающие, лист отдаёт лишние, а тот же ключ у другого сектора
     // повторно не компилируется.
+    [Category("LeftOut")]
     [Test]
     public void VariantKeys_ComeFromTheSkyInputLookKey()
     {

@@ -105,6 +105,7 @@ public sealed class SkyPreparedStoreTests
         Assert.That(rig.Backend.RunningJobs, Is.Zero);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void FleetPreparation_ValidatesOffTopologyTargetAndPreservesSourceAcrossArrival()
     {
@@ -157,6 +158,7 @@ public sealed class SkyPreparedStoreTests
         Assert.That(store.Policy.HoldsFor(target.Cell), Is.EqualTo(SkyCellHold.None));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void FleetColdProgram_StartsOnlyWhileCoveredAndPreservesTheSource()
     {

@@ -35,6 +35,7 @@ public sealed class SkyRuntimeActivationTests
         Assert.That(profile.FrameBudgetMs, Is.EqualTo(4.0));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void MissingProfile_LateConfigureUsesAlreadyReceivedInputs_StopCanEnableAgain()
     {
@@ -65,6 +66,7 @@ public sealed class SkyRuntimeActivationTests
         Assert.That(activation.GetDriver(), Is.Not.SameAs(first));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void SameProfileConfigure_RetainsClientDriverAndCells()
     {

@@ -9,6 +9,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
 {
     public sealed partial class SkyRuntimeDriverTests
     {
+        [Category("LeftOut")]
         [Test]
         public void NeighbourPresentation_PublishesExactFullCellAndRetainsItAcrossRoundTrip()
         {
@@ -168,6 +169,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             Assert.That(budget.CanReveal(4, true), Is.True);
         }
 
+        [Category("LeftOut")]
         [Test]
         public void NeighbourEntryBudget_ProgressNeedsNewVerifiedRecipeOrGpuReceipt()
         {

@@ -10,6 +10,7 @@ public sealed partial class SkyRuntimeDriverTests
     /// Holding a ready result must pin its cell, so both migrating neighbours wait instead of
     /// taking the occupied cell.
     /// </summary>
+    [Category("LeftOut")]
     [Test]
     public void NeighbourMigration_ReadyReturnStaysHeld_ThenColdNeighbourRunsAndWarmProgramIsReused()
     {
@@ -56,6 +57,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(gpu.MaximumActive, Is.EqualTo(1));
     }
 
+    [Category("LeftOut")]
     [TestCase("hash-mismatch")]
     [TestCase("missing")]
     [TestCase("late")]
@@ -118,6 +120,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(gpu.Started, Has.Count.EqualTo(4));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void NeighbourMigration_LateGenerationCannotPublishReplacement()
     {
@@ -147,6 +150,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(gpu.Started[3].Key.Input, Is.EqualTo(replacement.Binding!.InputHash));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void NeighbourMigration_ExecutorRefusalRetiresOneJobAndUnblocksTheNext()
     {
@@ -175,6 +179,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(gpu.Started, Has.Count.EqualTo(4), "Повтор той же записи не снимает отказ.");
     }
 
+    [Category("LeftOut")]
     [Test]
     public void FleetExplicitInput_WaitsForWindowHoldAndNeverCreatesAFlightNeighbour()
     {

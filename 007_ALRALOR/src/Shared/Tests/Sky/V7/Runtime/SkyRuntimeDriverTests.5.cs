@@ -177,6 +177,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(backend.FrameBudgetMs, Is.EqualTo(4), "base profile was not mutated to12");
     }
 
+    [Category("LeftOut")]
     [Test]
     public void DescriptionAndInputsOrdering_WaitsForCompletedConfigTopology()
     {

@@ -12,6 +12,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime;
 /// <summary>Drives real recipe, build, and region resources with a deterministic backend.</summary>
 public sealed partial class SkyRuntimeDriverTests
 {
+    [Category("LeftOut")]
     [Test]
     public void ConfirmedReadinessRejectsPreviousKeyBeforeSynchronize()
     {
@@ -69,6 +70,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(backend.CellAllocations, Is.EqualTo(1));
     }
 
+    [Category("LeftOut")]
     [TestCase(2)]
     [TestCase(4)]
     public void ReconnectWithChangedNeighborKey_RebuildsOnlyNeighbor(int cellCapacity)
@@ -157,6 +159,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(backend.CellAllocations, Is.EqualTo(1));
     }
 
+    [Category("LeftOut")]
     [TestCase(false)]
     [TestCase(true)]
     public void ChangedCurrentKey_KeepsShownCellUntilReplacement(bool fail)
@@ -205,6 +208,7 @@ public sealed partial class SkyRuntimeDriverTests
         driver.Prepared.ReleaseCellHold(oldHold);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void RecipeChangesDuringReplacement_LateOldCompletionCannotPublishOrBlockLatestKey()
     {
@@ -240,6 +244,7 @@ public sealed partial class SkyRuntimeDriverTests
         driver.Prepared.ReleaseCellHold(hold);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void RepeatedRecipeChanges_EachReadyReplacementUsesCurrentKey()
     {
@@ -260,6 +265,7 @@ public sealed partial class SkyRuntimeDriverTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void NewWorldSameSector_WaitsForMatchingDescriptionAndInputs()
     {

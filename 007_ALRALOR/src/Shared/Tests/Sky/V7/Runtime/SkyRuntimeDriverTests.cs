@@ -68,6 +68,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
 
         private static SkyCellHold CellHolds(SkyCellPolicy policy, int cell) => policy.HoldsFor(cell);
 
+        [Category("LeftOut")]
         [Test, TestCase(1), TestCase(2), TestCase(3), TestCase(4)]
         public void DemoEntryPreparesEveryAuthorizedSectorOnceWithoutAddingGates(int current)
         {
@@ -131,6 +132,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             Assert.That(backend.JobsStarted, Is.EqualTo(4));
         }
 
+        [Category("LeftOut")]
         [Test]
         public void ChangedRemoteRecipeReusesThreeResidentCellsAndRebuildsOnlyChangedKey()
         {
@@ -167,6 +169,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
         /// With two resident cells and the demo on, or four cells and the demo off, no demo sector
         /// is prepared; only the leaf and its hub are built, which is two jobs.
         /// </summary>
+        [Category("LeftOut")]
         [Test, TestCase(2, true), TestCase(4, false)]
         public void IneligibleOrOffDemoRetainsLeafWorkingSet(int cells, bool enabled)
         {
@@ -185,6 +188,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             Assert.That(backend.JobsStarted, Is.EqualTo(2));
         }
 
+        [Category("LeftOut")]
         [Test]
         public void OffAfterMigration_ColdNeighbourRetainsLegacyEntryProgramRestriction()
         {

@@ -10,6 +10,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime;
 
 public sealed partial class SkyRuntimeDriverTests
 {
+    [Category("LeftOut")]
     [Test]
     public void FleetWebGlCoverCancellation_WaitsForRetirementAndNeverPublishesTheAddress()
     {

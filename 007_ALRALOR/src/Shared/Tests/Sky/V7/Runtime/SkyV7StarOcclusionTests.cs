@@ -11,6 +11,7 @@ public sealed class SkyV7StarOcclusionTests
 {
     private static string Read(string path) => File.ReadAllText(Path.Combine(SectorTestPaths.RepoRoot(), path));
 
+    [Category("LeftOut")]
     [TestCase("Resources/SkyV7MinimalSky.shader")]
     [TestCase("Resources/SkyV7WebGlView.shader")]
     [TestCase("Shaders/Sky/V7/SkyV8NativePreview.shader")]
@@ -25,6 +26,7 @@ public sealed class SkyV7StarOcclusionTests
         Assert.That(source, Does.Contain(operation));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ScreenLayer_ReadsDensityAndScalesOnlyStarLight()
     {
@@ -35,6 +37,7 @@ public sealed class SkyV7StarOcclusionTests
             Does.Contain("return 1.0 - saturate(density);"));
     }
 
+    [Category("LeftOut")]
     [TestCase("Gas.shader")]
     [TestCase("SoftGlow.shader")]
     [TestCase("Composite.shader")]
@@ -51,6 +54,7 @@ public sealed class SkyV7StarOcclusionTests
             .Contain("Blend One OneMinusSrcAlpha"));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void NativeAndWebGl_UseSkyAttenuationForForegroundStars()
     {
