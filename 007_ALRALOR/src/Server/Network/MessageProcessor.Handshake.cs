@@ -54,6 +54,8 @@ namespace ALRALOR.Server.Network
                 var existingEntity = ResolveWorld(existing).GetEntityById(checked((int)existingId) - 1);
                 if (existingEntity != null)
                 {
+                    // Клиент начинает заново: каденция снимков сессии тоже (первый снимок — сразу).
+                    ResolveSystems(existing).Cadence.OnEntityRemoved(existingEntity.creationIndex);
                     ResolveSystems(existing).Lifecycle.OnConnectionAccepted(
                         existingEntity, existing.PlayerName, existingEntity.shipConfig.Config, serverNowMs);
                     await SendConnectionAcceptedAsync(existing, endpoint, request.RequestDemoSkyInputs, isRetry: true);

@@ -47,12 +47,14 @@ namespace ALRALOR.Server.Network
 
             var candidate = FleetActivation.CaptureCandidate(entity, connection.SectorId);
             F2RetirementReceiptV1 receipt;
+            OwnedShipData replacement;
+            F2ShipProfilePackage package;
             try
             {
                 var retiring = candidate.Fleet.Ship(old.ShipInstanceId);
-                var package = options.FleetProfiles?.Invoke(new OwnedShipData
+                package = options.FleetProfiles?.Invoke(new OwnedShipData
                     { PresetId = old.PresetId, PresetRevision = old.PresetRevision, HullId = old.HullId })?.Package;
-                var replacement = PonyInsuranceTransaction.BuildReplacement(candidate.Fleet, retiring, package,
+                replacement = PonyInsuranceTransaction.BuildReplacement(candidate.Fleet, retiring, package,
                     options.ProfileUse, placement, options.ServiceCatalog.FuelFloorNum, options.ServiceCatalog.FuelFloorDen, nowMs);
                 receipt = F2FleetRetirement.ReplaceShip(candidate, old.ShipInstanceId, replacement, request.OperationId, nowMs);
             }
@@ -62,6 +64,13 @@ namespace ALRALOR.Server.Network
                 return;
             }
 
+            // Состояние нового борта засевается в store до активации (ленивого refill нет); при
+            // отказе сохранения оно снимается, и store остаётся прежним.
+            var store = entity.powerThermalRuntime.Store;
+            var generation = entity.powerThermalRuntime.Key.SessionGeneration;
+            var oldKey = new F2RuntimeKey(generation, old.ShipInstanceId);
+            var newKey = new F2RuntimeKey(generation, replacement.ShipInstanceId);
+            store.SeedFromCheckpoint(newKey, package.Flight, replacement.F2.Read(package.Flight));
             try
             {
                 if (receipt.WasActive)
@@ -85,20 +94,20 @@ namespace ALRALOR.Server.Network
                 }
                 else
                 {
-                    ContractProgressCommit.Commit(_contractProgressStore, candidate, next =>
-                    {
-                        entity.ownedFleet.State = next.Fleet;
-                        entity.MarkPlayerSessionDirty();
-                    });
+                    // Расчёт контрактов списанного борта входит в снимок: он публикуется целиком.
+                    ContractProgressCommit.Commit(_contractProgressStore, candidate, next => next.Apply(entity, nowMs));
+                    store.Remove(oldKey);
                 }
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
+                store.Remove(newKey);
                 SendInsuranceResult(connection, new() { OperationId = request.OperationId, Reason = "save_failed" });
                 return;
             }
             catch (Exception ex) when (ex is InvalidOperationException or F2AdmissionRefusedException)
             {
+                store.Remove(newKey);
                 _logger.LogWarning(ex, "Insurance {Operation} refused for client {ClientId}", request.OperationId, connection.ClientId);
                 SendInsuranceResult(connection, new() { OperationId = request.OperationId, Reason = "ship_unavailable" });
                 return;

@@ -75,6 +75,8 @@ namespace ALRALOR.Server.Network
             var ship = next.Fleet.Ship(next.Fleet.ActiveShipInstanceId);
             entity.ReplaceHealth(ship.Health, ship.MaxHealth);
             c.Store.ReplaceCheckpoint(c.Key, c.Store.StateVersion(c.Key), ship.F2.Read(c.Profile), c.World.F2Adapter);
+            // Масса борта следует за купленным топливом сразу, не дожидаясь такта полёта.
+            ALRALOR.Shared.ECS.Systems.CargoMassSystem.Refresh(entity);
             entity.MarkPlayerSessionDirty();
         }
     }

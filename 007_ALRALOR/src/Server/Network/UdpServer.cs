@@ -95,6 +95,12 @@ public sealed class UdpServer : IDisposable
         ArgumentNullException.ThrowIfNull(data);
         if (endpoint == null || Volatile.Read(ref _disposed) != 0) return Task.CompletedTask;
         var bytes = kind is OutboundKind.Control or OutboundKind.SessionSnapshot && reliable ? AttachContext(data, endpoint) : data;
+        // Надёжное сообщение вместе с конвертом контекста не выходит за предел канала.
+        if (kind is OutboundKind.Control or OutboundKind.SessionSnapshot && reliable && bytes.Length > ALRALOR.Shared.Network.F2ShipDescriptorWire.MaxReliableMessageBytes)
+        {
+            _logger.LogError("Сообщение {Size} Б с конвертом больше предела надёжного канала — не отправлено {Endpoint}", bytes.Length, endpoint);
+            return Task.CompletedTask;
+        }
         Deliver(bytes, endpoint, kind);
         return Task.CompletedTask;
     }

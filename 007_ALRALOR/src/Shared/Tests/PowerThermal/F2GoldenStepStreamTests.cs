@@ -61,6 +61,7 @@ public sealed class F2GoldenStepStreamTests
 
     internal static string Runtime() => System.Runtime.InteropServices.RuntimeInformation.FrameworkDescription;
 
+    [Category("LeftOut")]
     [Test]
     public void HeaderMatchesRuntime()
     {

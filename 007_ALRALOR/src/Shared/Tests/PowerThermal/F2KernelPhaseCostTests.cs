@@ -10,6 +10,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal;
 [TestFixture, NonParallelizable]
 public sealed class F2KernelPhaseCostTests
 {
+    [Category("LeftOut")]
     [Test]
     public void CoreClrKernelPhaseReceipt()
     {

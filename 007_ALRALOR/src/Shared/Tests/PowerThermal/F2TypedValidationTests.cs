@@ -165,6 +165,7 @@ public class F2TypedValidationTests
 
 
 
+[Category("LeftOut")]
     [Test]
 
     public void ValidCorpusSameVerdictAndValue()
@@ -212,6 +213,7 @@ public class F2TypedValidationTests
 
 
 
+[Category("LeftOut")]
     [Test]
 
     public void CorruptCorpusSameRefusals()

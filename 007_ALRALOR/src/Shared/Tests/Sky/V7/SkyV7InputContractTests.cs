@@ -70,7 +70,7 @@ public sealed class SkyV7InputContractTests
         CelestialAnimation? animation = null) =>
         new("sun:main", archetype, direction ?? SunDirection, radius, priority,
             new CelestialEmissionProfile(SkyContractVersions.Radiance, temperature, linear ?? new SkyColor(0.379, 0.512, 1), luminosity),
-            animation ?? CelestialAnimation.Static(), null, null)
+            animation ?? CelestialAnimation.Static(SkyContractVersions.Animation), null, null)
         {
             Appearance = appearance ?? new StarAppearance
             {
@@ -98,7 +98,7 @@ public sealed class SkyV7InputContractTests
         IEnumerable<OrientedRingData>? rings = null) =>
         new("planet:main", CelestialArchetype.RockyPlanet, new SkyDirection(0.38996010986123692,
             -0.062790519529313371, -0.91868844739348439), 0.05, 50, CelestialEmissionProfile.None,
-            CelestialAnimation.Static(),
+            CelestialAnimation.Static(SkyContractVersions.Animation),
             planet: new PlanetData(profile, seed, atmosphere, rings ?? Array.Empty<OrientedRingData>()));
 
     internal static GalaxyComponent Galaxy(GalaxyKind kind = GalaxyKind.Spiral,
@@ -178,7 +178,7 @@ public sealed class SkyV7InputContractTests
 
     private static CelestialObject Moon(string parent = "planet:main", string profile = "moon:grey") =>
         new("moon:main", CelestialArchetype.Moon, Unit(0.4, 0.1, -0.9), 0.01, 20,
-            CelestialEmissionProfile.None, CelestialAnimation.Static(),
+            CelestialEmissionProfile.None, CelestialAnimation.Static(SkyContractVersions.Animation),
             moon: new MoonData(parent, profile));
 
     /// <summary>

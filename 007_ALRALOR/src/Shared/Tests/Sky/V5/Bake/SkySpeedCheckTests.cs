@@ -268,7 +268,7 @@ public sealed partial class SkySpeedCheckTests
             .SelectMany(_ => texel).ToArray()).ToArray();
         // Face size 4 must agree with the N copies per face above. Changing N without changing
         // this breaks the cube's shape.
-        return new SpectralSkyCube(4, coef, stars);
+        return new SpectralSkyCube(4, coef, stars, null);
     }
 
     [Test]
@@ -368,7 +368,7 @@ public sealed partial class SkySpeedCheckTests
         for (int i = 0; i < speeds.Length; i++)
         {
             var (beta, name) = speeds[i];
-            var frame = SkySpeedReference.RenderFrame(cube, camera, 8, 4, 60, beta, name == "backward", parameters);
+            var frame = SkySpeedReference.RenderFrame(cube, camera, 8, 4, 60, beta, name == "backward", parameters, 1);
             string png = Path.Combine(dir, $"f{i}.png");
             // The frames are quantised to 8-bit PNG. Byte-exact agreement therefore requires the
             // same quantiser on both sides.

@@ -336,7 +336,7 @@ public sealed class SkySpeedDecodedTests
             // Index 3 picks one speed band. Its error is checked against the composed model with
             // the same 6-decimal rounding.
             Assert.That(v.GetProperty("speedErrors")[3].GetProperty("error").GetDouble(),
-                Is.EqualTo(Math.Round(model.SpeedErrors[3].Error, 6)), candidate);
+                Is.EqualTo(Math.Round(model.SpeedErrors[3].Item2, 6)), candidate);
             Assert.That(v.GetProperty("gpuBytes").GetInt64(), Is.EqualTo(gpu[candidate]), candidate);
             // The bytes-only run reports the star plane sizes and the same GPU byte count.
             Assert.That(SkyBakeCli.Run(new[] { "speed-hybrid-check", "--recipe", Recipe, "--manifest", Manifest, "--speed", Speed,

@@ -278,7 +278,7 @@ public sealed class StartRegionSkyTests
         {
             // All faces are joined into one flat RGB array, so both the face comparison and the
             // channel means cover the whole cube.
-            float[] tonemapped = NebulaRecipeBinding.BakeCube(Load(key).Recipe).Faces.SelectMany(f => f).ToArray();
+            float[] tonemapped = NebulaRecipeBinding.BakeCube(Load(key).Recipe, 16).Faces.SelectMany(f => f).ToArray();
             faces[key] = tonemapped;
             // The hue checks below use the display colours, after the family's display saturation
             // and the tonemap constants are applied.

@@ -73,7 +73,7 @@ public sealed class BraraRoLookdevParityTests
         // One face, baked with the split outputs: lines and continuum separately.
         var outputs = new NebulaCubeBaker.SplitOutputs(size);
         var reference = NebulaCubeBaker.BakeFace(region, sector, Face, size,
-            baseColorDnaFace: null, baseColorGlasgowFace: null, outputs);
+            attenuation: null, band: null, outputs, -1);
 
         // Tolerance is abs 2e-7 plus rel 2e-6 of the reference value. With allowedFraction left at
         // 0, every texel must pass.

@@ -54,7 +54,7 @@ public sealed class BraraRoPackingTests
 
     private static string Describe(BraraRoCheckReport r) =>
         FormattableString.Invariant($"покой {r.RestErrorWeighted:P2} (взвешено), {r.RestErrorMean:P2} (среднее); скорость ") +
-        string.Join(", ", r.SpeedErrors.Select(s => FormattableString.Invariant($"D {s.Reference:F3}: {s.Error:P2}"))) + "; каналы " +
+        string.Join(", ", r.SpeedErrors.Select(s => FormattableString.Invariant($"D {s.Item1:F3}: {s.Item2:P2}"))) + "; каналы " +
         string.Join(" ", r.ChannelErrors.Select(e => FormattableString.Invariant($"{e:P1}"))) + (r.Passed ? "" : "; не прошло: " + string.Join("; ", r.Failures));
 
     /// <summary>
@@ -95,7 +95,7 @@ public sealed class BraraRoPackingTests
         TestContext.Out.WriteLine(FormattableString.Invariant($"разложение против цвета генератора: {generator.RestErrorWeighted:P2} (взвешено), {generator.RestErrorMean:P2} (среднее)"));
 
         Assert.That(unpacked.RestErrorWeighted, Is.EqualTo(0.0).Within(1e-6));
-        Assert.That(unpacked.SpeedErrors.All(s => s.Error == 0), Is.True);
+        Assert.That(unpacked.SpeedErrors.All(s => s.Item2 == 0), Is.True);
         Assert.That(unpacked.Passed, Is.True);
     }
 

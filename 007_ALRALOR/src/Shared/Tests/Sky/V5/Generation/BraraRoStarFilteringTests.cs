@@ -110,7 +110,7 @@ public sealed class BraraRoStarFilteringTests
 	private static void AssertWithinAcG12(string name, float[] expected, float[] game, int n)
 	{
 		var report = Check([expected], [RestColourFace(expected, n)], [game]);
-		TestContext.Out.WriteLine($"{name}: {string.Join(", ", report.SpeedErrors.Select(s => FormattableString.Invariant($"D {s.Speed:F3}: {s.Error:P3}")))}");
+		TestContext.Out.WriteLine($"{name}: {string.Join(", ", report.SpeedErrors.Select(s => FormattableString.Invariant($"D {s.Item1:F3}: {s.Item2:P3}")))}");
 
 		foreach (var (speed, error) in report.SpeedErrors)
 		{

@@ -221,10 +221,10 @@ public sealed class CelestialObjectsGeneratorTests
     {
         var kinds = new Dictionary<string, (PlanetMaterialClass Class, bool Rings)>
         {
-            ["perekrestok"] = (PlanetMaterialClass.RockyRedGrey, true),
-            ["severny"] = (PlanetMaterialClass.GasGiantTanTeal, false),
-            ["tianya"] = (PlanetMaterialClass.IceBlueWhite, false),
-            ["bridgeport"] = (PlanetMaterialClass.RockyRedGrey, false),
+            ["perekrestok"] = (PlanetMaterialClass.RockyCratered, true),
+            ["severny"] = (PlanetMaterialClass.GasGiant, false),
+            ["tianya"] = (PlanetMaterialClass.CloudIce, false),
+            ["bridgeport"] = (PlanetMaterialClass.RockyCratered, false),
         };
         var palettes = new Dictionary<string, SkyColor[]>();
 
@@ -275,10 +275,10 @@ public sealed class CelestialObjectsGeneratorTests
     {
         var expected = new Dictionary<string, (PlanetShaderClass Class, bool Ring, bool Craters)>
         {
-            ["perekrestok"] = (PlanetShaderClass.Rocky, true, false),
-            ["severny"] = (PlanetShaderClass.Gas, false, false),
-            ["tianya"] = (PlanetShaderClass.Ice, false, true),
-            ["bridgeport"] = (PlanetShaderClass.Rocky, false, false),
+            ["perekrestok"] = (PlanetShaderClass.RockyDust, true, false),
+            ["severny"] = (PlanetShaderClass.GasGiant, false, false),
+            ["tianya"] = (PlanetShaderClass.CloudIce, false, true),
+            ["bridgeport"] = (PlanetShaderClass.RockyDust, false, false),
         };
 
         foreach (var key in Sectors)

@@ -39,9 +39,9 @@ public sealed class NebulaGeneratorPropertiesTests
         Assert.That(ToBytes(lin2), Is.EqualTo(ToBytes(lin)), "linear float32 face");
 
         double exposure = SkyTonemap.DisplaySaturation(r1.Family);
-        byte[] u16 = SkyQuantizer.ToUInt16(SkyTonemap.ToSrgb(lin, exposure));
+        ushort[] u16 = SkyQuantizer.ToUInt16(SkyTonemap.ToSrgb(lin, exposure));
         byte[] png = SkyQuantizer.EncodePngRgb16(u16, Size, Size);
-        byte[] u16b = SkyQuantizer.ToUInt16(SkyTonemap.ToSrgb(lin2, exposure));
+        ushort[] u16b = SkyQuantizer.ToUInt16(SkyTonemap.ToSrgb(lin2, exposure));
         Assert.That(SkyQuantizer.EncodePngRgb16(u16b, Size, Size), Is.EqualTo(png), "16-bit master PNG");
 
         /* 8 бит — тоже детерминирован: dither чист по (u,v,seed), без поточного RNG. */
@@ -86,7 +86,7 @@ public sealed class NebulaGeneratorPropertiesTests
         double sameShape = Correlation(L0, L1), otherShape = Correlation(L0, LB);
         double changed = ChangedFraction(a0, a1);
 
-        TestContext.Out.WriteLine(Invariant(
+        TestContext.Out.WriteLine(string.Create(System.Globalization.CultureInfo.InvariantCulture,
             $"view shift {viewShiftDeg:F2}°; corr(sector0, sector1) {sameShape:F3}; " +
             $"corr(sector0, other region) {otherShape:F3}; " +
             $"texels changed {changed:P1}, with view {changedWithView:P1}"));

@@ -215,22 +215,22 @@ public sealed class NebulaLookdevParityTests
 
         Check("perlin32", i => nz.PerlinF((float)x[i], (float)y[i], (float)z[i]));
         Check("perlin64", i => nz.PerlinD(x[i], y[i], z[i]));
-        Check("fbm32",    i => nz.Fbm(NoiseCoords.Local, At(i), 1.3, 4, 0.5, 2.03));
-        Check("fbm32s",   i => nz.Fbm(NoiseCoords.LocalShifted, At(i), 1.3, 4, 0.5, 2.03, off[0], off[1], off[2]));
-        Check("fbm64",    i => nz.Fbm(NoiseCoords.PlanetUnit, AtD(i), 1.3, 4, 0.56, 2.03, off[0], off[1], off[2]));
-        Check("ridged32", i => nz.Ridged(NoiseCoords.Local, At(i), 0.9, 4, 0.55, 2.07, 2, 2, 2));
+        Check("fbm32",    i => nz.Fbm(NoiseCoords.F32, At(i), 1.3, 4, 0.5, 2.03));
+        Check("fbm32s",   i => nz.Fbm(NoiseCoords.F32StrongOffset, At(i), 1.3, 4, 0.5, 2.03, off[0], off[1], off[2]));
+        Check("fbm64",    i => nz.Fbm(NoiseCoords.F64, AtD(i), 1.3, 4, 0.56, 2.03, off[0], off[1], off[2]));
+        Check("ridged32", i => nz.Ridged(NoiseCoords.F32, At(i), 0.9, 4, 0.55, 2.07, 2, 2, 2));
         // The shifted ridged mode is driven at 1.07 times the base frequency, matching the
         // reference's call.
-        Check("ridged32s",i => nz.Ridged(NoiseCoords.LocalShifted, At(i), 0.9 * 1.07, 4, 0.55, 2.07, off[0], off[1], off[2]));
-        Check("ridged64", i => nz.Ridged(NoiseCoords.PlanetUnit, AtD(i), 0.9, 5, 0.55, 2.25, off[0], off[1], off[2]));
+        Check("ridged32s",i => nz.Ridged(NoiseCoords.F32StrongOffset, At(i), 0.9 * 1.07, 4, 0.55, 2.07, off[0], off[1], off[2]));
+        Check("ridged64", i => nz.Ridged(NoiseCoords.F64, AtD(i), 0.9, 5, 0.55, 2.25, off[0], off[1], off[2]));
 
         for (int c = 0; c < 3; c++)
         {
             // Copy of the loop variable so each lambda keeps its own component.
             int comp = c;
-            Check("warp32",  i => nz.Warp(NoiseCoords.Local, At(i), 1.2, 0.35, 2, 4, 1, 6)[comp], c);
-            Check("warp32s", i => nz.Warp(NoiseCoords.LocalShifted, At(i), 0.9, 0.55, 2, off[0], off[1], off[2])[comp], c);
-            Check("warp64",  i => nz.Warp(NoiseCoords.PlanetUnit, AtD(i), 0.8, 0.5, 2, off[0], off[1], off[2])[comp], c);
+            Check("warp32",  i => nz.Warp(NoiseCoords.F32, At(i), 1.2, 0.35, 2, 4, 1, 6)[comp], c);
+            Check("warp32s", i => nz.Warp(NoiseCoords.F32StrongOffset, At(i), 0.9, 0.55, 2, off[0], off[1], off[2])[comp], c);
+            Check("warp64",  i => nz.Warp(NoiseCoords.F64, AtD(i), 0.8, 0.5, 2, off[0], off[1], off[2])[comp], c);
         }
 
         TestContext.Out.WriteLine(string.Join(", ",

@@ -431,7 +431,7 @@ public sealed class SpectralDecompositionOracleTests
         for (var face = 0; face < 6; face++)
         {
             var split = new NebulaCubeBaker.SplitOutputs(32);
-            NebulaCubeBaker.BakeFace(region, sector, face, 32, null, null, split);
+            NebulaCubeBaker.BakeFace(region, sector, face, 32, null, null, split, -1);
             for (var p = 0; p < 32 * 32; p++)
             {
                 for (var c = 0; c < 3; c++)

@@ -44,7 +44,7 @@ public sealed class StarLookdevParityTests
             // finish before the catalogue is built.
             inputs.Attenuation[f] = new float[res * res * 3];
             inputs.Band[f] = new float[res * res];
-            faces[f] = NebulaCubeBaker.BakeFace(region, sector, f, res, inputs.Attenuation[f], inputs.Band[f]);
+            faces[f] = NebulaCubeBaker.BakeFace(region, sector, f, res, inputs.Attenuation[f], inputs.Band[f], -1);
         }
 
         var catalog = SectorSkyBaker.BuildCatalog(region, sector, inputs);

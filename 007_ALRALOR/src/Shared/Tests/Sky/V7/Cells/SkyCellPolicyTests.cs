@@ -184,7 +184,7 @@ public sealed class SkyCellPolicyTests {
     static SkyCellHoldToken? CellLease(SkyCellPolicy policy,SkyCell cell,SkyCellHold reason)
         =>policy.HoldCell(cell.Index,cell.Sector,cell.Generation,reason);
     static void ReleaseLease(SkyCellPolicy policy,SkyCellHoldToken? token)
-        =>policy.ReleaseCellHold(token);
+        =>policy.ReleaseCellHold(token.GetValueOrDefault());
 
     [Test] public void SectorQualifiedLease_OnCurrentDoesNotBlockUnrelatedDestination(){
         var p=Entered(out var cmds);FinishAll(p,cmds);

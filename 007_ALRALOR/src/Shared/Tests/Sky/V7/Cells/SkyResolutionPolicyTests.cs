@@ -32,7 +32,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Cells
             {
                 // An infinite forecast is passed so the expected 1024 cannot come from a
                 // forecast-based choice.
-                var d = SkyResolutionPolicy.Decide(t, double.PositiveInfinity);
+                var d = SkyResolutionPolicy.Decide(t, double.PositiveInfinity, null);
                 Assert.That(d.Class, Is.EqualTo(DeviceClass.Mobile));
                 Assert.That(d.Size, Is.EqualTo(1024));
                 Assert.That(SkyResolutionPolicy.NeedsCalibration(d.Class), Is.False);

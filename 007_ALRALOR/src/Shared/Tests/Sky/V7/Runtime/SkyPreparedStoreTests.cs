@@ -53,7 +53,7 @@ public sealed class SkyPreparedStoreTests
         for (var i = 0; i < frames; i++)
         {
             _now += FrameStep;
-            s.Tick(++_frameId);
+            s.Tick(++_frameId, 16.7f);
         }
     }
 
@@ -350,7 +350,7 @@ public sealed class SkyPreparedStoreTests
         for (var i = 0; i < frames; i++)
         {
             _now += FrameStep;
-            s.Tick(++_frameId);
+            s.Tick(++_frameId, 16.7f);
         }
         return GC.GetAllocatedBytesForCurrentThread() - b;
     }
@@ -545,7 +545,7 @@ public sealed class SkyPreparedStoreTests
         Assert.That(before, Is.GreaterThan(0).And.LessThan(1));
 
         // Тот же frame-id — ничего не считает и квоту не пополняет.
-        s.Tick(_frameId);
+        s.Tick(_frameId, 16.7f);
         Assert.That(s.DestinationProgress, Is.EqualTo(before),
             "тот же frame-id не пополняет квоту");
         Assert.That(rig.Backend.LastFrameId, Is.EqualTo(_frameId));

@@ -258,7 +258,7 @@ public sealed partial class SkyRuntimeDriverTests
             var changed = Wire(1, version);
             source.AcceptOwnDescription("s", 1, changed.Binding, "");
             source.AcceptInputs("s", 1, [changed]);
-            driver.Synchronize(new SectorTopology(1), centerHold: SkyCellHold.None);
+            driver.Synchronize(new SectorTopology(1), holds: SkyCellHold.None);
             Frames(120);
             Assert.That(driver.Prepared.ContentOf(driver.Prepared.Policy!.Current.Index)!.Value.Input,
                 Is.EqualTo(changed.Binding!.InputHash));

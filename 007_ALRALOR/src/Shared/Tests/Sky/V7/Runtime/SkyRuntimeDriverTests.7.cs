@@ -42,7 +42,7 @@ public sealed partial class SkyRuntimeDriverTests {
 				case 0:
 					return new SkyNeighbourStep(
 						work,
-						warmPrograms.Add(work.Sky.LookKey) ? SkyNeighbourStepKind.ProgramCompiled : SkyNeighbourStepKind.ProgramUnchanged);
+						warmPrograms.Add(work.Sky.LookKey) ? SkyNeighbourStepKind.ColdProgramReady : SkyNeighbourStepKind.WarmProgramReady);
 				case 1:
 					return new SkyNeighbourStep(work, SkyNeighbourStepKind.EngineOpened);
 				case 2:

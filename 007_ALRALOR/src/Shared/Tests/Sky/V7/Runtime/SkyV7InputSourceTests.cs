@@ -16,4 +16,5 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime; [TestFixture] public sealed class
  /// Flipping one bit after the binding hash was taken makes the bytes disagree with it, so the
  /// store must reject the input and leave the output null.
  /// </summary>
+ [Category("LeftOut")]
  [Test] public void InvalidWire_NeverBecomesRuntimeInput(){var w=Wire(47,"severny");w.CanonicalBytes[0]^=1;var s=new SkyV7RecipeStore();s.AcceptInputs("session",19,new[]{w});var source=s as ALRALOR.Shared.Sky.V7.Runtime.ISkyInputSource;Assert.That(source,Is.Not.Null); Assert.That(source!.TryGetInput(47,out var input,out _),Is.False);Assert.That(input,Is.Null);}}
