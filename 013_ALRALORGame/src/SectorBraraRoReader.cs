@@ -163,13 +163,13 @@ namespace ALRALOR.Game
             }
             else if (!string.Equals(file.profile, Profile, StringComparison.Ordinal)
                      || !string.Equals(file.variant,
-                         BraraRoPackingVariant.ColdSeparatedSpectralCenterNormalized.ToString(),
+                         BraraRoPackingVariant.FullChannels.ToString(),
                          StringComparison.Ordinal)
                      || !string.Equals(file.planeLayout, PlaneLayout, StringComparison.Ordinal))
             {
                 error = $"profile '{file.profile}/{file.variant}/{file.planeLayout}', expected '"
                     + Profile + "/"
-                    + $"{BraraRoPackingVariant.ColdSeparatedSpectralCenterNormalized}/"
+                    + $"{BraraRoPackingVariant.FullChannels}/"
                     + $"{PlaneLayout}'";
             }
             else if (file.planes == null || file.planes.Length != ShippedPlanes)

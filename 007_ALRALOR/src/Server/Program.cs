@@ -405,7 +405,7 @@ public static class Program
     private static bool IsStartupError(Exception ex) =>
         ex is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException
             or FormatException or System.Text.Json.JsonException or HttpListenerException
-            or System.Net.Sockets.SocketException or NotSupportedException;
+            or System.Net.Sockets.SocketException or NotSupportedException or SkyCatalogException;
 
     /// <summary>Сообщение ошибки с цепочкой причин, без стека.</summary>
     private static string DescribeFailure(Exception ex)

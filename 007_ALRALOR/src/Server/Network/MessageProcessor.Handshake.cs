@@ -41,6 +41,8 @@ namespace ALRALOR.Server.Network
             }
 
             var serverNowMs = (double)DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+            // Демо-небо идёт только по надёжному каналу (WebSocket), что бы ни заявил клиент.
+            var demoSky = request.RequestDemoSkyInputs && !WebSocketRelay.ShouldApplyMtuCap(endpoint);
             var existing = _connectionManager.GetClient(endpoint);
             if (existing is { IsAccepted: true, EntityId: { } existingId })
             {
@@ -56,9 +58,12 @@ namespace ALRALOR.Server.Network
                 {
                     // Клиент начинает заново: каденция снимков сессии тоже (первый снимок — сразу).
                     ResolveSystems(existing).Cadence.OnEntityRemoved(existingEntity.creationIndex);
+                    // ...и весь начальный обмен: полный контекст и первая синхронизация сектора.
+                    _gate.RearmForSectorChange(existing.ClientId);
+                    RearmContextConfig(existing.ClientId);
                     ResolveSystems(existing).Lifecycle.OnConnectionAccepted(
                         existingEntity, existing.PlayerName, existingEntity.shipConfig.Config, serverNowMs);
-                    await SendConnectionAcceptedAsync(existing, endpoint, request.RequestDemoSkyInputs, isRetry: true);
+                    await SendConnectionAcceptedAsync(existing, endpoint, demoSky, isRetry: true);
                     return;
                 }
             }
@@ -105,7 +110,7 @@ namespace ALRALOR.Server.Network
                 entity.Destroy();
                 _connectionManager.RemoveConnection(endpoint);
                 OnConnectionCleanup(connection.ClientId);
-                await SendDisconnectAsync(endpoint, "admission_refused");
+                await SendDisconnectAsync(endpoint, ex is FieldValidationException ? "environment_invalid" : "admission_refused");
                 return;
             }
 
@@ -118,7 +123,7 @@ namespace ALRALOR.Server.Network
                 RearmContextConfig(connection.ClientId);
             }
             entity.MarkPlayerSessionDirty();
-            await SendConnectionAcceptedAsync(connection, endpoint, request.RequestDemoSkyInputs);
+            await SendConnectionAcceptedAsync(connection, endpoint, demoSky);
             SendF2Descriptor(connection);
         }
     }

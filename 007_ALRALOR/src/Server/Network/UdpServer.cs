@@ -176,11 +176,13 @@ public sealed class UdpServer : IDisposable
 
     private bool Deliver(byte[] bytes, IPEndPoint endpoint, OutboundKind kind)
     {
+        var relay = _relay;
+        var viaRelay = relay != null && (relay.IsRegistered(endpoint) || WebSocketRelay.IsVirtualEndpoint(endpoint));
+        // Отказ очереди WebSocket — сообщение не ушло, и отводы его не видят.
+        if (viaRelay && !relay!.EnqueueOutbound(bytes, endpoint, kind)) return false;
         OutboundTap?.Invoke(bytes, endpoint);
         OutboundKindTap?.Invoke(bytes, endpoint, kind);
-        var relay = _relay;
-        if (relay != null && (relay.IsRegistered(endpoint) || WebSocketRelay.IsVirtualEndpoint(endpoint)))
-            return relay.EnqueueOutbound(bytes, endpoint, kind);
+        if (viaRelay) return true;
         // Before Start (or without it) datagrams still leave through a send-only socket that the
         // OS binds to an ephemeral port on first use.
         var socket = _socket ?? SendOnlySocket(endpoint.AddressFamily);

@@ -277,9 +277,19 @@ public sealed class SkyCatalog
         Func<string, T> read, Func<T, SkySectorRecipeFile> sectorRecipe)
     {
         var ids = new HashSet<int>(galaxySectorIds);
+        string[] files;
+        try
+        {
+            files = root?.ListFiles(directory) ?? Directory.GetFiles(directory);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            // Нет каталога или он не читается — ошибка деплоя, как и плохой файл.
+            throw new SkyCatalogException($"sky v7 catalog: cannot read {directory}: {ex.Message}", ex);
+        }
         // Files are sorted with an ordinal comparison so that the pair named in a duplicate-sector
         // error is always the same, whatever order the file system lists them in.
-        var paths = (root?.ListFiles(directory) ?? Directory.GetFiles(directory))
+        var paths = files
             .Where(file => Path.GetExtension(file) == ".json")
             .Select(root is null ? (Func<string, string>)(path => path) : root.ResolveRelative)
             .OrderBy(path => path, StringComparer.Ordinal);
@@ -288,11 +298,27 @@ public sealed class SkyCatalog
         {
             // Each file is fully read before its sector is checked, so an unreadable file from
             // another galaxy still makes the load fail.
-            var file = read(path);
+            T file;
+            try
+            {
+                file = read(path);
+            }
+            catch (Exception ex) when (ex is SkyRecipeException or IOException or UnauthorizedAccessException)
+            {
+                // Сообщение рецепта уже называет файл и код ошибки.
+                throw new SkyCatalogException($"sky v7 catalog: {ex.Message}", ex);
+            }
             var sectorId = sectorRecipe(file).SectorId;
             // Files belonging to sectors outside this galaxy are skipped and cannot cause a
             // duplicate error.
             if (!ids.Contains(sectorId)) continue;  // не сектор этой галактики
+            // Имя v7-файла — ключ рецепта сектора (sky/<galaxy>/v7/<sectorKey>.json).
+            var recipeKey = sectorRecipe(file).SectorKey;
+            if (Path.GetFileNameWithoutExtension(path) != recipeKey)
+            {
+                throw new SkyCatalogException(
+                    $"sky v7 catalog: {path} holds the recipe of '{recipeKey}', the file must be named {recipeKey}.json");
+            }
             if (!claimed.TryAdd(sectorId, path))
             {
                 throw new SkyCatalogException(

@@ -478,9 +478,23 @@ public static class SkyRecipeJson
         public double? Brightness { get; init; }
         public double? LimbDarkening { get; init; }
         public double? CoronaIntensity { get; init; }
+        public double? CoronaOuterRadius { get; init; }
+        public double? CoronaIrregularity { get; init; }
         public double? HaloIntensity { get; init; }
         public double? HaloRadius { get; init; }
+        public double? MaxRadiance { get; init; }
+        public double? CoreWhite { get; init; }
         public double? SurfaceStrength { get; init; }
+        public double? SurfaceScale { get; init; }
+        public double? SurfaceOctaves { get; init; }
+        public double? GranulationContrast { get; init; }
+        public double? LaneStrength { get; init; }
+        public double? CellScale { get; init; }
+        public double? CellContrast { get; init; }
+        public double? SpotAmount { get; init; }
+        public double? SpotScale { get; init; }
+        public double? FaculaeAmount { get; init; }
+        public double? Seed { get; init; }
         public ColorDto? AuthoredColor { get; init; }
 
         public StarAppearance ToAppearance()
@@ -491,9 +505,23 @@ public static class SkyRecipeJson
                 Brightness = Brightness ?? d.Brightness,
                 LimbDarkening = LimbDarkening ?? d.LimbDarkening,
                 CoronaIntensity = CoronaIntensity ?? d.CoronaIntensity,
+                CoronaOuterRadius = CoronaOuterRadius ?? d.CoronaOuterRadius,
+                CoronaIrregularity = CoronaIrregularity ?? d.CoronaIrregularity,
                 HaloIntensity = HaloIntensity ?? d.HaloIntensity,
                 HaloRadius = HaloRadius ?? d.HaloRadius,
+                MaxRadiance = MaxRadiance ?? d.MaxRadiance,
+                CoreWhite = CoreWhite ?? d.CoreWhite,
                 SurfaceStrength = SurfaceStrength ?? d.SurfaceStrength,
+                SurfaceScale = SurfaceScale ?? d.SurfaceScale,
+                SurfaceOctaves = SurfaceOctaves ?? d.SurfaceOctaves,
+                GranulationContrast = GranulationContrast ?? d.GranulationContrast,
+                LaneStrength = LaneStrength ?? d.LaneStrength,
+                CellScale = CellScale ?? d.CellScale,
+                CellContrast = CellContrast ?? d.CellContrast,
+                SpotAmount = SpotAmount ?? d.SpotAmount,
+                SpotScale = SpotScale ?? d.SpotScale,
+                FaculaeAmount = FaculaeAmount ?? d.FaculaeAmount,
+                Seed = Seed ?? d.Seed,
                 AuthoredColor = AuthoredColor?.ToColor(),
             };
         }

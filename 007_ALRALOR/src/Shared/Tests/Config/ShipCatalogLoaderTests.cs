@@ -89,10 +89,10 @@ public class ShipCatalogLoaderTests
         Assert.That(ShipCatalog.TryGet("strizh", out ShipConfig? strizh), Is.True);
         // The expected record is the canon with the strict F2 catalog's
         // qualification profile applied to it.
-        F2FlightPerformanceProfileCatalog f2Startup = F2ShipProfileLoader.LoadFromDirectory(
+        F2ShipProfileCatalog f2Startup = F2ShipProfileLoader.LoadFromDirectory(
             F2Thermal034PortTests.DirectoryPath);
-        F2ResolvedFlightPerformance startupProfile = f2Startup.Resolve(
-            shipId: "strizh", signedChassisId: 1, flightArchetypeId: "strizh",
+        F2ShipProfilePackage startupProfile = f2Startup.Resolve(
+            presetId: "strizh", presetRevision: 1, hullId: "strizh",
             use: F2ProfileUse.Qualification);
         // The directory load applies the F2 qualification profile, so comparing against bare canon
         // would fail. The expected record must go through the same ApplyTo.

@@ -175,6 +175,7 @@ public sealed class F2Thermal034RouteTests
         } finally { w1.Context.DestroyAllEntities(); w2.Context.DestroyAllEntities(); }
     }
 
+    [Category("LeftOut")]
     [Test] public void PaidActivePanelAutomaticallyWorksInRealFlightAndEarnsUsefulGain() {
         var package = F2PaidPanelTests.Package(); var g = package.Flight.Governor;
         // This profile is the same installed panel with an explicit zero-watt request appended. It

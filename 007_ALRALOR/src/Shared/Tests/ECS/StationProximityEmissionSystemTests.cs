@@ -7,6 +7,7 @@ using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.ECS.Components;
 using ALRALOR.Shared.ECS.Systems;
 using ALRALOR.Shared.Proto;
+using StationProximityEventType = ALRALOR.Shared.ECS.Components.StationProximityEventType;
 
 namespace ALRALOR.Shared.Tests.ECS;
 

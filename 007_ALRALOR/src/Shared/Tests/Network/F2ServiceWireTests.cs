@@ -84,7 +84,7 @@ namespace ALRALOR.Shared.Tests.Network
                 Assert.That(F2ShipCheckpointV1.CanonicalJson(store.Checkpoint(key).ToTree()),
                     Is.EqualTo(fleetBefore));
 
-                ServiceCatalogSnapshot cat = f.Catalog;
+                ALRALOR.Shared.Config.F2StationServiceCatalog cat = f.Catalog;
                 StationServicesProto tiangong = F2ServiceWire.StationServices(cat, F2ServiceFixture.Tiangong);
                 Assert.That((tiangong.RepairSize, tiangong.RepairGeneration,
                         tiangong.ChargeElectric, tiangong.FuelSpecies.Count),

@@ -46,7 +46,7 @@ public sealed partial class F2TrafficBudgetTests
                     ship,
                     new Vector2(float.MaxValue, float.MinValue),
                     float.MaxValue,
-                    null);
+                    0);
                 entity.ReplaceVelocity(new Vector2(float.MaxValue, float.MinValue), float.MaxValue);
                 entity.ReplaceControlState(float.MaxValue, float.MaxValue, float.MinValue, float.MaxValue);
                 entity.ReplaceHealth(float.MaxValue, float.MaxValue);
@@ -70,7 +70,7 @@ public sealed partial class F2TrafficBudgetTests
             var fullData = EntitySerializer.CreateFilteredSnapshot(
                 context,
                 uint.MaxValue,
-                ulong.MaxValue,
+                0xFFFF_FFFF_FFFEUL,
                 perekrestok,
                 Vector2.Zero,
                 _ => uint.MaxValue,
@@ -249,7 +249,7 @@ public sealed partial class F2TrafficBudgetTests
             var restorationProjects = restorationCatalog.All.Select(entry => new RestorationProjectEntry(
                 entry.ProjectId,
                 entry.LogicalObjectId,
-                entry.NameByLocale,
+                new Dictionary<string, string>(entry.NameByLocale),
                 entry.ObjectKind,
                 entry.SectorId,
                 entry.Requirements.Select(requirement => new RestorationRequirementEntry(
@@ -361,7 +361,7 @@ public sealed partial class F2TrafficBudgetTests
         {
             DestinationSectorNamesByLocale = manager.Manifest.Sectors.ToDictionary(
                 entry => entry.SectorId,
-                entry => NativeNameMap.CopyWithNative(entry.NameByLocale, entry.NativeLocale)),
+                entry => (IReadOnlyDictionary<string, string>)NativeNameMap.CopyWithNative(entry.NameByLocale, entry.NativeLocale)),
             RegionNamesByLocale = NativeNameMap.CopyWithNative(
                 manager.Manifest.NameByLocale,
                 manager.Manifest.NativeLocale),
@@ -391,7 +391,7 @@ public sealed partial class F2TrafficBudgetTests
                 StrafeY = float.MinValue,
                 HeadingTargetRad = float.MaxValue,
             },
-            velocityDeadReckoningStepBooked: true);
+            flightAssist: true);
         message.ControlContext = context.Clone();
         message.PlayerInput.LastAppliedTick = 281_474_976_710_654ul;
         return message;

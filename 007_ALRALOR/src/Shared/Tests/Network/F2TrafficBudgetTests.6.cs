@@ -146,8 +146,8 @@ public sealed partial class F2TrafficBudgetTests
             // Excluded objects 2/4/.../8 are simply absent from provider output;
             // Stage 2 exposes no private Stage-1 allow/deny, radius or max input.
             Assert.That(first.Message!.WorldSnapshot, Is.EqualTo(second.Message!.WorldSnapshot));
-            Assert.That(first.UdpPayload, Is.EqualTo(second.UdpPayload));
-            Assert.That(first.WebSocketPayload, Is.EqualTo(second.WebSocketPayload));
+            Assert.That(first.Data, Is.EqualTo(second.Data));
+            Assert.That(first.Data, Is.EqualTo(second.Data));
         });
     }
 

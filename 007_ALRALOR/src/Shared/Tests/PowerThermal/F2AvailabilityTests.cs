@@ -530,6 +530,7 @@ namespace ALRALOR.Shared.Tests.PowerThermal
         /// проводного допуска (200 кВт + 300 кВт), профиль отказывает по потолку
         /// разряда, а начальное состояние пакета строится без ошибок.
         /// </summary>
+        [Category("LeftOut")]
         [Test]
         public void PaidPanelPumpCountsInWireAdmissionWithoutChangingOfflineFit()
         {

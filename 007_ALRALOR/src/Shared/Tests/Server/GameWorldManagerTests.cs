@@ -13,6 +13,7 @@ using ALRALOR.Shared.Restoration;
 using ALRALOR.Shared.Ships;
 using ALRALOR.Shared.Tests.Helpers;
 using Vector2 = ALRALOR.Shared.Math.Vector2;
+using StationProximityEventType = ALRALOR.Shared.ECS.Components.StationProximityEventType;
 
 namespace ALRALOR.Shared.Tests.Server;
 

@@ -31,9 +31,7 @@ public enum BraraRoPackingVariant
     FullChannels = 1,
     HalfResolutionComponents = 2,
     PackedRgba = 3,
-    PackedRgbaHalfResolution = 4,
-    // The variant named in the client's BraraRo data files (SectorBraraRoReader).
-    ColdSeparatedSpectralCenterNormalized = 5
+    PackedRgbaHalfResolution = 4
 }
 
 /// <summary>

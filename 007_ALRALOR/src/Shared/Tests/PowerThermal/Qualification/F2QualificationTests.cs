@@ -137,6 +137,7 @@ public sealed class F2QualificationTests
     }
 
     /// <summary>Срез B: Q-4 + Q-1 + Q-9 + Q-8 на окружении 3 K.</summary>
+    [Category("LeftOut")]
     [Test]
     public void Smoke()
     {

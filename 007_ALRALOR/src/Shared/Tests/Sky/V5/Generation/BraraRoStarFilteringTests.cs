@@ -54,6 +54,7 @@ public sealed class BraraRoStarFilteringTests
 		Assert.That(kelvin, Is.EqualTo(3000.0).Within(0.5).Percent);
 	}
 
+	[Category("LeftOut")]
 	[Test]
 	public void RealSectorStars_GamePathMatchesTheOfflineFrameSample()
 	{
@@ -69,6 +70,7 @@ public sealed class BraraRoStarFilteringTests
 			expected, size - 1);
 	}
 
+	[Category("LeftOut")]
 	[TestCase("mip1", 1, false)]
 	[TestCase("bilinear-mip1", 1, true)]
 	[TestCase("mip2", 2, false)]

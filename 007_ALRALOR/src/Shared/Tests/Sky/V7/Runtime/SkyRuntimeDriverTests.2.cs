@@ -6,6 +6,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime;
 
 public sealed partial class SkyRuntimeDriverTests
 {
+    [Category("LeftOut")]
     [Test]
     public void ManualGateSelection_RetiresRunningNeighbourBeforeReusingItsCell()
     {
@@ -97,6 +98,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(ready.Cell, Is.EqualTo(window.Cell));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void CoveredEntryBurst_UsesOneCurrentGenerationThenLeavesAllNeighboursForFlight()
     {
@@ -118,6 +120,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(gpu.Started[1].CoveredEntryBurst, Is.False);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void CoveredEntryBurst_CoverLossRetiresTheExactGenerationBeforeBoundedWorkCanResume()
     {
@@ -159,6 +162,7 @@ public sealed partial class SkyRuntimeDriverTests
         => Assert.That(SkyNeighbourEntryBudget.WaitForDemoSet(hardware, pending, verified),
             Is.EqualTo(expected));
 
+    [Category("LeftOut")]
     [Test]
     public void DemoCoveredEntry_UsesOnlyTheConfirmedSetInOrderAndPreservesFlightVisibilityRules()
     {

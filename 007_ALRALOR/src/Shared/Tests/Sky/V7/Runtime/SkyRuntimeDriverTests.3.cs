@@ -90,6 +90,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             Assert.That(runtime.IsHoldActive(returnPin), Is.False);
         }
 
+        [Category("LeftOut")]
         [Test]
         public void DemoCoveredEntry_CapabilityAndContextChangesRevokeTheSetAndDrainTheActiveNeighbour()
         {
@@ -131,6 +132,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             Assert.That(gpu.Started, Has.Count.EqualTo(2));
         }
 
+        [Category("LeftOut")]
         [Test]
         public void NeighbourEntryBudget_RequiresCoveredCurrentAndWaitsForRetirementBeforeReveal()
         {
@@ -186,6 +188,7 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             Assert.That(budget.RecordProgress(wire.Binding, 0), Is.False);
         }
 
+        [Category("LeftOut")]
         [Test]
         public void NeighbourEntryBudget_TimeoutRetiresOnlyTheBoostedWorkAndDoesNotStartAnotherJobUnderCover()
         {

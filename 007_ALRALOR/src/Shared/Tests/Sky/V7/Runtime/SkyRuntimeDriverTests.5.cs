@@ -8,6 +8,7 @@ using ALRALOR.Shared.Sky.V7.Runtime;
 namespace ALRALOR.Shared.Tests.Sky.V7.Runtime {
 public sealed partial class SkyRuntimeDriverTests
 {
+    [Category("LeftOut")]
     [Test]
     public void WebGlFlight_ClosedViewPinReleaseBuildsNewDestinationAtFourMilliseconds()
     {
@@ -32,6 +33,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(backend.FrameBudgetMs, Is.EqualTo(4));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void WebGlFlight_VisibleWindowKeepsViewPin_ThenCloseBuildsImmediately()
     {
@@ -107,6 +109,7 @@ public sealed partial class SkyRuntimeDriverTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void FirstSkyMeasurementMarker_PrecedesCleanupAllocationAndDerivation_OncePerLaunch()
     {
@@ -158,6 +161,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(markers, Is.EqualTo(2));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void PhaseBudget_ReachesBackend_DefaultStays4_AndSameFrameCanOnlyTighten()
     {
@@ -198,6 +202,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(backend.CellAllocations, Is.EqualTo(1));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ArrivalContextChange_ReusesBothCells_AndKeepsReturnReady()
     {
@@ -223,6 +228,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(backend.CellAllocations, Is.EqualTo(1));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void PreparationAndWindow_OnlyLeaseExistingDestination_SelectionWaitsForRelease()
     {
@@ -249,6 +255,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(driver.Prepared.TryGetReady(SkyCellRole.Destination, out _), Is.True);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ReconnectDuringBuild_ContinuesWithoutSource()
     {

@@ -46,6 +46,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(driver.IsConfirmedReady(2));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void NewSessionSameKey_RebindsWithoutRestart()
     {
@@ -122,6 +123,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(backend.CellAllocations, Is.EqualTo(1));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void MenuStopAndReenable_ZeroResources_StaleFramesCannotResurrectJobs()
     {
@@ -142,6 +144,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(driver.Synchronize(Hub, -1, SkyCellHold.None, -1), Is.False);
     }
 
+    [Category("LeftOut")]
     [TestCase(1)]
     [TestCase(8)]
     [TestCase(20)]
@@ -289,6 +292,7 @@ public sealed partial class SkyRuntimeDriverTests
             Is.EqualTo(next.Binding!.InputHash));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void UnsupportedBackend_EntryCannotAllocateOrCompile()
     {

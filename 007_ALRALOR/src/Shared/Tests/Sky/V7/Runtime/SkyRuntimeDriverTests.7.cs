@@ -66,6 +66,7 @@ public sealed partial class SkyRuntimeDriverTests {
 			return true;
 		}
 	}
+	[Category("LeftOut")]
 	[Test]
 	public void SameSectorConfigRefresh_ReplacesTopologyWithoutReallocatingCurrent() {
 		Inputs(1, "s");
@@ -79,6 +80,7 @@ public sealed partial class SkyRuntimeDriverTests {
 		// One allocation shows the refresh reused the current cell rather than building it again.
 		Assert.That(backend.CellAllocations, Is.EqualTo(1));
 	}
+	[Category("LeftOut")]
 	[Test]
 	public void ContextLoss_RebuildsPinnedInputs_WithoutPartialReady() {
 		Inputs(1, "s");

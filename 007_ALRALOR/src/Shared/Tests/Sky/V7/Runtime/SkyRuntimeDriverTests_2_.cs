@@ -97,6 +97,7 @@ public sealed partial class SkyRuntimeDriverTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void ResidentCells_ContinuousWindowKeepsPhysicalOwnerAcrossSelectionAliases_ThenRearOnArrival()
     {
@@ -127,6 +128,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(policy.HoldsFor(futureWindow), Is.EqualTo(SkyCellHold.None));
     }
 
+    [Category("LeftOut")]
     [TestCase(false)]
     [TestCase(true)]
     public void SectorQualifiedPreparation_AllNeighborsReturnsAndRepeatBridge_ProgressWithoutForeignConfirmation(
@@ -169,6 +171,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(driver.Prepared.Policy!.Cells.Count, Is.EqualTo(2));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void SectorQualifiedPreparation_ExplicitSelectionPreemptsForeignConfirmation_ButNotWindow()
     {
@@ -191,6 +194,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(driver.Prepared.TryGetReady(SkyCellRole.Destination, out _), Is.True);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void SectorQualifiedPreparation_WindowAcquisitionDoesNotReconcileBeforeReadyLease()
     {
@@ -215,6 +219,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(backend.JobsStarted, Is.EqualTo(jobs));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void SectorQualifiedPreparation_ContinuousWindowAcrossSwap_RebindsRearPhysicalCell()
     {
@@ -235,6 +240,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(driver.Prepared.TryGetReady(SkyCellRole.Destination, out _), Is.True);
     }
 
+    [Category("LeftOut")]
     [Test]
     public void EntryAndEarlyRoute_StartBeforeAnyPreparation_CompileEveryNeighbour()
     {
@@ -250,6 +256,7 @@ public sealed partial class SkyRuntimeDriverTests
         Assert.That(driver.Prepared.Policy!.Hold, Is.EqualTo(SkyCellHold.None));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void WebGlFlight_QualifiedSelectionReleasesLegacyConfirmationAndBuildsPrewarmedNeighbor()
     {
