@@ -88,13 +88,10 @@ public static class Program
             WatchStdinAndParent(mode.ParentProcessId, lifetime, log);
         }
 
-        // 3. Пакет: паспорт world-content.json и sha256 всех файлов configs/ до загрузки мира
-        // (каждый загрузчик ниже проверяет свой файл сам).
-        var package = WorldContentPackage.Read(root);
+        // 3. Пакет: паспорт world-content.json, sha256 всех файлов configs/ и полная проверка пакета
+        // (схемы, секторы, галактики, корабли, пресеты, профили и каталог услуг, небо) до загрузки мира.
         var expectedRevision = NonEmpty(Environment.GetEnvironmentVariable(ExpectedRevisionEnv));
-        if (expectedRevision != null && expectedRevision != package.Passport.Revision)
-            throw new ArgumentException(
-                $"{ExpectedRevisionEnv}={expectedRevision}, а в паспорте пакета ревизия {package.Passport.Revision}.");
+        var package = WorldContentPackageValidator.Validate(root, null, args, expectedRevision);
         log.LogInformation("Контент: {Root}, ревизия {Revision}, sha256 {Sha}",
             root.DirectoryPath, package.Passport.Revision, package.Passport.Sha256);
         StartupAbortGuard.ThrowIfAborted(lifetime.Token, "content");

@@ -221,7 +221,7 @@ public static class WorldContentPackageValidator
             // against sector ids present in all of them.
             var ids = variants.Select(variant => variant.Manifest.Sectors.Select(entry => entry.SectorId)).Aggregate(Enumerable.Intersect).ToArray();
             var owned = Get("schema", directory, () => SkyCatalog.ValidateDirectory(content, id, ids));
-            processed.UnionWith(owned.Select(path => Relative(content, path)));
+            processed.UnionWith(owned.Select(path => content.ResolveRelative(path)));
         }
         // Only recipes not claimed by a v7 catalog directory are checked as loose recipes.
         var unclaimed = recipePaths.Where(path => !processed.Contains(path)).ToArray();

@@ -243,6 +243,8 @@ public sealed class NetworkGameLoop
         {
             var entity = EntityOf(connection);
             if (entity == null || !entity.hasTransform2D) continue;
+            // Снимок без доставленного конфига его контекста клиенту не применить.
+            if (connection.ControlContext != null && !_processor.HasQueuedContextConfig(connection)) continue;
             var world = _processor.ResolveWorld(connection);
             var sectorId = world.LocationConfig.Sector?.SectorId ?? connection.SectorId;
             if (_clientSectors.TryGetValue(connection.ClientId, out var seenSector) && seenSector != sectorId)

@@ -86,21 +86,23 @@ public sealed class UdpServer : IDisposable
            || message.FleetInsuranceResult is { Success: true, ControlChanged: true };
 
     /// <summary>
-    /// Отправка клиенту. Управляющие сообщения и снимки сессии при <paramref name="reliable"/> получают контекст
-    /// соединения: продвигающие — полный, остальные — тройку (сессия, версия, борт). Полосы
-    /// снимков и контрольных точек несут байты как есть.
+    /// Отправка клиенту. При <paramref name="reliable"/> сообщение получает контекст соединения:
+    /// продвигающее — полный, остальные — тройку (сессия, версия, борт); без него байты идут как есть.
+    /// Предел надёжного канала действует на полосы управления и снимков сессии.
     /// </summary>
     public Task SendAsync(byte[] data, IPEndPoint endpoint, OutboundKind kind = OutboundKind.Control, bool reliable = true)
     {
         ArgumentNullException.ThrowIfNull(data);
         if (endpoint == null || Volatile.Read(ref _disposed) != 0) return Task.CompletedTask;
-        var bytes = kind is OutboundKind.Control or OutboundKind.SessionSnapshot && reliable ? AttachContext(data, endpoint) : data;
+        var bytes = reliable ? AttachContext(data, endpoint) : data;
         // Надёжное сообщение вместе с конвертом контекста не выходит за предел канала.
-        if (kind is OutboundKind.Control or OutboundKind.SessionSnapshot && reliable && bytes.Length > ALRALOR.Shared.Network.F2ShipDescriptorWire.MaxReliableMessageBytes)
+        if (kind is OutboundKind.Control or OutboundKind.SessionSnapshot && bytes.Length > ALRALOR.Shared.Network.F2ShipDescriptorWire.MaxReliableMessageBytes)
         {
-            _logger.LogError("Сообщение {Size} Б с конвертом больше предела надёжного канала — не отправлено {Endpoint}", bytes.Length, endpoint);
+            _logger.LogWarning("Сообщение надёжного канала {Type} {Size} Б с конвертом больше предела — не отправлено {Endpoint}",
+                MessageType(bytes), bytes.Length, endpoint);
             return Task.CompletedTask;
         }
+        Tap(bytes, endpoint, kind);
         Deliver(bytes, endpoint, kind);
         return Task.CompletedTask;
     }
@@ -110,7 +112,22 @@ public sealed class UdpServer : IDisposable
     {
         ArgumentNullException.ThrowIfNull(data);
         if (endpoint == null || Volatile.Read(ref _disposed) != 0) return false;
-        return Deliver(data, endpoint, OutboundKind.Control);
+        // Отводы видят только то, что очередь клиента приняла.
+        if (!Deliver(data, endpoint, OutboundKind.Control)) return false;
+        Tap(data, endpoint, OutboundKind.Control);
+        return true;
+    }
+
+    private void Tap(byte[] bytes, IPEndPoint endpoint, OutboundKind kind)
+    {
+        OutboundTap?.Invoke(bytes, endpoint);
+        OutboundKindTap?.Invoke(bytes, endpoint, kind);
+    }
+
+    private static string MessageType(byte[] bytes)
+    {
+        try { return ServerMessageProto.Parser.ParseFrom(bytes).MessageCase.ToString(); }
+        catch (InvalidProtocolBufferException) { return "?"; }
     }
 
     /// <summary>Ставит disconnect клиента в общую очередь обработки (через <see cref="ClientDisconnected"/>).</summary>
@@ -177,12 +194,8 @@ public sealed class UdpServer : IDisposable
     private bool Deliver(byte[] bytes, IPEndPoint endpoint, OutboundKind kind)
     {
         var relay = _relay;
-        var viaRelay = relay != null && (relay.IsRegistered(endpoint) || WebSocketRelay.IsVirtualEndpoint(endpoint));
-        // Отказ очереди WebSocket — сообщение не ушло, и отводы его не видят.
-        if (viaRelay && !relay!.EnqueueOutbound(bytes, endpoint, kind)) return false;
-        OutboundTap?.Invoke(bytes, endpoint);
-        OutboundKindTap?.Invoke(bytes, endpoint, kind);
-        if (viaRelay) return true;
+        if (relay != null && (relay.IsRegistered(endpoint) || WebSocketRelay.IsVirtualEndpoint(endpoint)))
+            return relay.EnqueueOutbound(bytes, endpoint, kind);
         // Before Start (or without it) datagrams still leave through a send-only socket that the
         // OS binds to an ephemeral port on first use.
         var socket = _socket ?? SendOnlySocket(endpoint.AddressFamily);

@@ -137,7 +137,7 @@ public sealed class WebSocketRelay : IDisposable
         int port = 8080,
         TimeSpan? sendTimeout = null,
         int reapAfter = DefaultReapAfter,
-        int maxMessageBytes = DefaultMaxMessageBytes,
+        int? maxMessageBytes = null,
         int maxFragmentsPerMessage = DefaultMaxFragmentsPerMessage,
         TimeSpan? assemblyTimeout = null,
         int maxConsecutiveEmptyMessages = DefaultMaxConsecutiveEmptyMessages,
@@ -178,7 +178,9 @@ public sealed class WebSocketRelay : IDisposable
         _contentSha256 = contentSha256;
         _healthHttpEnabled = healthHttpEnabled;
 
-        EffectiveMaxMessageBytes = ClampCount(maxMessageBytes, DefaultMaxMessageBytes, MaxAllowedMessageBytes, EnvMaxMessageBytes);
+        // Без явного значения предел сообщения берётся из U2_WS_MAX_MESSAGE_BYTES (или дефолт).
+        EffectiveMaxMessageBytes = ClampCount(maxMessageBytes ?? EnvIntPolicy.ResolvePositive(EnvMaxMessageBytes, DefaultMaxMessageBytes),
+            DefaultMaxMessageBytes, MaxAllowedMessageBytes, EnvMaxMessageBytes);
         EffectiveMaxFragmentsPerMessage = ClampCount(maxFragmentsPerMessage, DefaultMaxFragmentsPerMessage, MaxAllowedFragmentsPerMessage, EnvMaxFragmentsPerMessage);
         EffectiveMaxConsecutiveEmptyMessages = ClampCount(maxConsecutiveEmptyMessages, DefaultMaxConsecutiveEmptyMessages, MaxAllowedConsecutiveEmptyMessages, EnvMaxConsecutiveEmptyMessages);
         EffectiveAssemblyTimeout = ClampTimeout(assemblyTimeout, DefaultAssemblyTimeoutMs, MaxAllowedAssemblyTimeoutMs, EnvAssemblyTimeoutMs);
@@ -774,7 +776,8 @@ public sealed class WebSocketRelay : IDisposable
 
     /// <summary>Ставит сообщение в очередь соединения; false — соединения нет или очередь отказала.</summary>
     public bool EnqueueOutbound(byte[] data, IPEndPoint endpoint, OutboundKind kind)
-        => _registrations.TryGetValue(endpoint, out var registration) && registration.Queue.TryEnqueue(data, kind);
+        => data.Length <= EffectiveMaxMessageBytes // больше предела сообщения канал не несёт
+            && _registrations.TryGetValue(endpoint, out var registration) && registration.Queue.TryEnqueue(data, kind);
 
     /// <summary>Прямая отправка одного сообщения с ограничением по времени.</summary>
     public Task SendToWebSocketAsync(byte[] data, IPEndPoint endpoint)
