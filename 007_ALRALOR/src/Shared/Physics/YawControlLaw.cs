@@ -69,9 +69,10 @@ public static class YawControlLaw
         bool lost, bool brake, out bool terminal)
     {
         terminal = false;
-        // Garbage state or figures give no torque, and the latch does not move.
+        // Garbage state or figures give no torque, and the latch does not move. A subnormal α (the
+        // last crumbs of a paid shortage) counts as none: its reciprocal in the damper overflows.
         if (!float.IsFinite(omega) || !float.IsFinite(psiNose) || !float.IsFinite(alphaEff) || !float.IsFinite(dt)
-            || !(alphaEff > 0f) || !(dt > 0f))
+            || !(alphaEff > 0f) || !float.IsNormal(alphaEff) || !(dt > 0f))
             return new YawLawOutput(0f, turnDir);
 
         int side = NormalizeTurnDir(turnDir);

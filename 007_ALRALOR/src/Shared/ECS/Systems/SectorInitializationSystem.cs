@@ -180,7 +180,9 @@ namespace ALRALOR.Shared.ECS.Systems
                         restorationObject.NameByLocale),
                 data.Position, data.Rotation_deg,
                 data.Specialization, data.ProducedCargoIds,
-                data.DockRadius_m, data.VisualProfile,
+                data.DockRadius_m,
+                restorationObject == null ? data.VisualProfile
+                    : Restoration.RestorationStationPresentation.PendingVisualProfile(restorationObject.LogicalObjectId),
                 data.WelcomeZoneRadius_m,
                 data.CommunicationZoneRadius_m,
                 data.DockSpeedThreshold_mps,

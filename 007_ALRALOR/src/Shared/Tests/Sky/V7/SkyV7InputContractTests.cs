@@ -96,7 +96,7 @@ public sealed class SkyV7InputContractTests
 
     internal static CelestialObject Planet(string profile = "ice:azure", ulong seed = 21, double atmosphere = 0.04,
         IEnumerable<OrientedRingData>? rings = null) =>
-        new("planet:main", CelestialArchetype.RockyPlanet, new SkyDirection(0.38996010986123692,
+        new("planet:main", CelestialArchetype.Planet, new SkyDirection(0.38996010986123692,
             -0.062790519529313371, -0.91868844739348439), 0.05, 50, CelestialEmissionProfile.None,
             CelestialAnimation.Static(SkyContractVersions.Animation),
             planet: new PlanetData(profile, seed, atmosphere, rings ?? Array.Empty<OrientedRingData>()));
@@ -492,7 +492,7 @@ public sealed class SkyV7InputContractTests
         yield return HashChanges("StarHotFraction",
             i => i with { Stars = i.Stars with { HotFraction = 0.36 } });
         yield return HashChanges("SunArchetype",
-            i => WithSun(i, Sun(archetype: CelestialArchetype.DwarfStar)));
+            i => WithSun(i, Sun(archetype: CelestialArchetype.MainSequenceStar)));
         yield return HashChanges("SunDirection",
             i => WithSun(i, Sun(direction: Unit(-0.26, 0.09, 0.96))));
         yield return HashChanges("SunRadius",

@@ -60,7 +60,7 @@ public sealed class NebulaShapeContractTests
     [Test]
     public void ShapeSeed_ChangesTheNebula_NotTheConstellations()
     {
-        NebulaRegion baseline = Region(NebulaDna.VoidFold);        // seedless, no shape
+        NebulaRegion baseline = Region(NebulaDna.ShockVeil);        // seedless, no shape
         // Uses a different DNA from the baseline, so the constellation check below shows they
         // ignore both the shape seed and the DNA.
         NebulaRegion shaped = Region(NebulaDna.IonizationFront, 311UL);
@@ -80,7 +80,7 @@ public sealed class NebulaShapeContractTests
     public void Shape_PlacesAndScalesTheNebula_KeepingTheRestOfTheSeed()
     {
         NebulaRegion baseline = Region(NebulaDna.IonizationFront, 311UL);
-        NebulaRegion shaped = Region(NebulaDna.VoidFold, 311UL,
+        NebulaRegion shaped = Region(NebulaDna.IonizationFront, 311UL,
             new NebulaShape { AzimuthDegrees = 100.0, ElevationDegrees = -10.0, Distance = 2.2, EdgeAngleDegrees = 0.0 });
 
         // WHERE: azimuth/elevation, BOTH signs (-10°).
@@ -98,7 +98,7 @@ public sealed class NebulaShapeContractTests
         Assert.That(shaped.Front!.Normal.Dot(up), Is.GreaterThan(0.97));
         // The shape leaves elevation and distance unset, so it tests the edge angle with the other
         // settings left at their defaults.
-        NebulaRegion vertical = Region(NebulaDna.VoidFold, 311UL, new NebulaShape { AzimuthDegrees = 100.0, EdgeAngleDegrees = 90.0 });
+        NebulaRegion vertical = Region(NebulaDna.IonizationFront, 311UL, new NebulaShape { AzimuthDegrees = 100.0, EdgeAngleDegrees = 90.0 });
         Assert.That(Math.Abs(vertical.Front!.Normal.Dot(up)), Is.LessThan(0.2), "90° — vertical edge");
 
         // ── everything else is the SEED's: colour jitter, edge relief ──

@@ -36,12 +36,12 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Contracts
             params GalaxyComponent[] galaxies) =>
             ReferenceSkyRecipeFactory.Create(1, component, 1, 1, "sky-animation-v1", 0.75, 5778.0, 1.1,
                 "radiance-v1", "composition-v1", "reflection-mist",
-                SmoothBackgroundLayerKind.ReflectionMist, BackgroundModifierKind.DeepSpace, BackgroundLandmarkKind.EmissionNebula,
+                SmoothBackgroundLayerKind.Nebula, BackgroundModifierKind.DustVoid, BackgroundLandmarkKind.DistantStructure,
                 "LicenseRef-ALRALOR", "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt", "visual-data", 1, "catalog-a",
                 false,
                 null, null, null,
                 component >= SkyContractVersions.Components
-                    ? new NebulaComponent(NebulaDna.EmissionNebula, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null)
+                    ? new NebulaComponent(NebulaDna.IonizationFront, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null)
                     : null,
                 null, null,
                 galaxies: galaxies);

@@ -50,7 +50,7 @@ public sealed class BraraRoLookdevParityTests
     private static readonly Lazy<(NebulaRegion Region, NebulaSector Sector)> Recipe = new(() =>
     {
         var region = NebulaRecipeDerivation.DeriveRegion(new NebulaRegionRecipe(
-            Case.GetProperty("region").GetUInt64(), NebulaDna.CosmicCurrent,
+            Case.GetProperty("region").GetUInt64(), NebulaDna.SerpentineVeil,
             NebulaPaletteCatalog.Get(1, Case.GetProperty("family").GetString()!)));
         var sector = NebulaRecipeDerivation.DeriveSector(region, Case.GetProperty("sector").GetUInt64())
             with { YawOffset = 0.0, PitchOffset = 0.0 };

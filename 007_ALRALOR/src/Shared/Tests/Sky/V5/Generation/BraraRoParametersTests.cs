@@ -27,7 +27,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
 
         /// <summary>Туманность рецепта: облик IndigoDust.</summary>
         private static NebulaComponent Nebula() =>
-            new(NebulaDna.IndigoDust, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null);
+            new(NebulaDna.ReflectionMist, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null);
 
         private static SectorVisualRecipe Recipe(BraraRoParameters parameters) => ReferenceSkyRecipeFactory.Create(
             1, 2, 1, 1, "sky-animation-v1", 0.75, 5778.0, 1.1, "radiance-v1", "composition-v1", "reflection-mist",

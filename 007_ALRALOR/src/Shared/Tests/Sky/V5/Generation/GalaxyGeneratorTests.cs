@@ -573,8 +573,8 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation {
                 "composition-v1",
                 "reflection-mist",
                 SmoothBackgroundLayerKind.Nebula,
-                BackgroundModifierKind.MicrolensingCaustic,
-                BackgroundLandmarkKind.DistantGalaxy,
+                BackgroundModifierKind.NebulaInfluence,
+                BackgroundLandmarkKind.DistantStructure,
                 "LicenseRef-ALRALOR",
                 "Assets/StreamingAssets/ThirdPartyNotices/ALRALOR.txt",
                 "visual-data",
@@ -584,7 +584,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation {
                 null,
                 null,
                 null,
-                nebula: new NebulaComponent(NebulaDna.NebularRibbon, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null),
+                nebula: new NebulaComponent(NebulaDna.SerpentineVeil, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null),
                 galaxies: new[] { galaxy });
 
             NebulaSectorRecipe input = NebulaRecipeBinding.ToGeneratorInput(recipe);
