@@ -15,6 +15,19 @@ namespace ALRALOR.Server.Network
     public partial class MessageProcessor
     {
         /// <summary>
+        /// Свежий полный контекст клиенту, чей сектор изменился без смены штампа (запуск проекта
+        /// восстановления включил ворота или станцию); цикл сервера зовёт это перед снимками.
+        /// </summary>
+        internal void SendContextConfigIfRearmed(ALRALOR.Shared.Network.ClientConnection connection)
+        {
+            if (_gate.ConsumeRearm(connection.ClientId))
+            {
+                RearmContextConfig(connection.ClientId);
+                SendContextConfig(connection);
+            }
+        }
+
+        /// <summary>
         /// Рукопожатие клиента: проверка протокола и транспорта, сущность игрока (или повтор
         /// принятия для уже принятого соединения), сессия, стартовая посылка общего мира,
         /// восстановление позы и навигации, парк и управляющий контекст, ConnectionAccepted.

@@ -443,6 +443,8 @@ namespace ALRALOR.Server.Network
         {
             var control = connection.ControlContext;
             if (control == null) return false;
+            // Сектор клиента изменился (gate re-arm): конфиг уходит заново, даже при том же штампе.
+            if (_gate.ConsumeRearm(connection.ClientId)) RearmContextConfig(connection.ClientId);
             var stamp = new ContextConfigStamp(control.SessionGeneration, control.Version, control.ShipInstanceId);
             // The same session, version and ship as the last successful send means the config is
             // already there, so nothing is sent.

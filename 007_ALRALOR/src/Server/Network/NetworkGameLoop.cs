@@ -243,6 +243,7 @@ public sealed class NetworkGameLoop
         {
             var entity = EntityOf(connection);
             if (entity == null || !entity.hasTransform2D) continue;
+            _processor.SendContextConfigIfRearmed(connection);
             // Снимок без доставленного конфига его контекста клиенту не применить.
             if (connection.ControlContext != null && !_processor.HasQueuedContextConfig(connection)) continue;
             var world = _processor.ResolveWorld(connection);

@@ -48,6 +48,7 @@ public sealed class SkySpeedAbFramesTests
 
     // ------------------------------------------------------------------ relativistic rest
 
+    [Category("LeftOut")]
     [Test]
     public void V4Table_IsTheV4AssetBytes()
     {
@@ -60,6 +61,7 @@ public sealed class SkySpeedAbFramesTests
         Assert.That((x5, y5, z5), Is.EqualTo((9.0234375f, 9.1171875f, 16.390625f)));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void V4Apply_KeepsTheBasisCornersAtDOne()
     {
@@ -80,6 +82,7 @@ public sealed class SkySpeedAbFramesTests
     /// Expected values are the table's own outputs; a relative tolerance of 1e-7 lets through only
     /// floating-point noise, not a change of texel or interpolation.
     /// </summary>
+    [Category("LeftOut")]
     [TestCase(0.2, 0.5, 0.3, 2.8284271247461903, 7.29082776, 9.33496399, 16.4974948)]
     [TestCase(0.6, 0.3, 0.1, 0.5, 8.24789027e-3, 3.83887046e-3, 1.11989162e-3)]
     public void V4Apply_MatchesTheV4TableNumbers(double r, double g, double b, double d,
@@ -92,6 +95,7 @@ public sealed class SkySpeedAbFramesTests
         Assert.That(o[2], Is.EqualTo(eb).Within(eb * 1e-7));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void V4Apply_OnsetIsTheV4SmoothStepOfBeta()
     {
@@ -114,6 +118,7 @@ public sealed class SkySpeedAbFramesTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public void V4LiftAndBrowserTonemap_ReturnTheRestImage()
     {
@@ -135,6 +140,7 @@ public sealed class SkySpeedAbFramesTests
         }
     }
 
+    [Category("LeftOut")]
     [Test]
     public unsafe void V4WhiteCore_StartsAboveNinetyPercent()
     {

@@ -29,13 +29,9 @@ public sealed class NebulaComponentContractTests
     /// The version is set to 2 even when the nebula is null, so the version 2 layout is tested
     /// without a nebula as well.
     /// </summary>
-    private static SectorVisualRecipe WithNebula(NebulaComponent? nebula) =>
+    private static SectorVisualRecipe WithNebula(NebulaComponent? nebula, ConstellationLayout? constellations = null) =>
         // Sky-nebula-lookdev-v2-cs-5 §3.4: a recipe with a nebula is version 2.
-        ReferenceSkyRecipeFactory.Create() with
-        {
-            Nebula = nebula,
-            ComponentVersion = 2,
-        };
+        ReferenceSkyRecipeFactory.Create(componentVersion: 2, nebula: nebula, constellations: constellations);
 
     [Test]
     public void Codec_RoundTripsNebulaComponent()
@@ -71,11 +67,7 @@ public sealed class NebulaComponentContractTests
     [Test]
     public void Version1Recipe_KeepsPreviousBytesAndRejectsNebula()
     {
-        var version1Recipe = ReferenceSkyRecipeFactory.Create() with
-        {
-            ComponentVersion = 1,
-            Nebula = null,
-        };
+        var version1Recipe = ReferenceSkyRecipeFactory.Create(componentVersion: 1, nebula: null);
 
         var version2Recipe = WithNebula(null);
         var version1Bytes = SectorVisualRecipeBinaryCodec.Serialize(version1Recipe);
@@ -91,11 +83,7 @@ public sealed class NebulaComponentContractTests
         // The same reference recipe at version 1 but carrying a nebula must be reported as an
         // invalid nebula.
         var invalid = SectorVisualRecipeValidator.Validate(
-            ReferenceSkyRecipeFactory.Create() with
-            {
-                ComponentVersion = 1,
-                Nebula = Nebula(),
-            });
+            ReferenceSkyRecipeFactory.Create(componentVersion: 1, nebula: Nebula()));
 
         Assert.That(invalid.Errors.Select(e => e.Code), Does.Contain(SkyValidationCodes.InvalidNebula));
     }
@@ -239,12 +227,7 @@ public sealed class NebulaComponentContractTests
             maxSpacingDegrees: 5.5,
             minGroupSeparationDegrees: 12,
             figures: ConstellationFigures.Chain | ConstellationFigures.Dipper);
-        var recipe = ReferenceSkyRecipeFactory.Create() with
-        {
-            ComponentVersion = 2,
-            Nebula = Nebula(),
-            Constellations = layout,
-        };
+        var recipe = ReferenceSkyRecipeFactory.Create(componentVersion: 2, nebula: Nebula(), constellations: layout);
 
         var bytes = SectorVisualRecipeBinaryCodec.Serialize(recipe);
         var restored = SectorVisualRecipeBinaryCodec.Deserialize(bytes).Constellations;
@@ -279,11 +262,8 @@ public sealed class NebulaComponentContractTests
     public void Validator_RejectsInvalidConstellationLayout(
         int groups, int min, int max, double limit, ConstellationFigures figures)
     {
-        var recipe = WithNebula(Nebula()) with
-        {
-            Constellations = new ConstellationLayout(
-                groups, min, max, limit, minSpacingDegrees: 2.5, maxSpacingDegrees: 6.0, minGroupSeparationDegrees: 14.0, figures: figures),
-        };
+        var recipe = WithNebula(Nebula(), new ConstellationLayout(
+                groups, min, max, limit, minSpacingDegrees: 2.5, maxSpacingDegrees: 6.0, minGroupSeparationDegrees: 14.0, figures: figures));
 
         var result = SectorVisualRecipeValidator.Validate(recipe);
 
@@ -294,10 +274,7 @@ public sealed class NebulaComponentContractTests
     public void Version1Recipe_RejectsConstellations()
     {
         // Sky-nebula-lookdev-v2-cs-5 §8.2: constellations exist only from version 2.
-        var recipe = ReferenceSkyRecipeFactory.Create() with
-        {
-            Constellations = ConstellationLayout.Default,
-        };
+        var recipe = ReferenceSkyRecipeFactory.Create(constellations: ConstellationLayout.Default);
 
         var result = SectorVisualRecipeValidator.Validate(recipe);
 
