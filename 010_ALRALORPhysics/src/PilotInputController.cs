@@ -1530,7 +1530,9 @@ namespace ALRALOR.Physics
             // Before the first snapshot prediction always stays frozen, whatever location is
             // reported.
             if (!hasReceivedSnapshot) return true;
-            return locationState is LocationState.Docked;
+            // Undocking too: the server ignores (and never acks) flight input under its docking
+            // lock, so inputs buffered then would be replayed onto the undock exit pose.
+            return locationState is LocationState.Docked or LocationState.Undocking;
         }
 
         /// <summary>

@@ -30,7 +30,7 @@ public sealed class BraraRoPackingTests
     /// </summary>
     private static readonly Lazy<SpectralSkyCube> Baked = new Lazy<SpectralSkyCube>(() =>
     {
-        NebulaRegion region = NebulaRecipeDerivation.DeriveRegion(new NebulaRegionRecipe(202, NebulaDna.ShockVeil, NebulaPaletteCatalog.IndigoDust, null, null, null));
+        NebulaRegion region = NebulaRecipeDerivation.DeriveRegion(new NebulaRegionRecipe(202, NebulaDna.PlanetaryShell, NebulaPaletteCatalog.IndigoDust, null, null, null));
         NebulaSector sector = NebulaRecipeDerivation.DeriveSector(region, 0);
         return SpectralSkyBaker.Bake(region, sector, 64, -1);
     });
@@ -206,7 +206,7 @@ public sealed class BraraRoPackingTests
     [TestCase(1024)]
     public void Measure_Packings(int size)
     {
-        NebulaRegion region = NebulaRecipeDerivation.DeriveRegion(new NebulaRegionRecipe(202, NebulaDna.ShockVeil, NebulaPaletteCatalog.IndigoDust, null, null, null));
+        NebulaRegion region = NebulaRecipeDerivation.DeriveRegion(new NebulaRegionRecipe(202, NebulaDna.PlanetaryShell, NebulaPaletteCatalog.IndigoDust, null, null, null));
         SpectralSkyCube cube = WithOwnRestColour(SpectralSkyBaker.Bake(region, NebulaRecipeDerivation.DeriveSector(region, 0), size, -1));
         TestContext.Out.WriteLine($"{size}², без упаковки: " + Describe(BraraRoVerification.Check(cube.Components, cube.Colour, cube.Components)));
 
