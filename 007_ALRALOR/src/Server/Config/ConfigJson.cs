@@ -55,6 +55,8 @@ public static class ConfigJson
             IgnoreReadOnlyProperties = true,
             UnmappedMemberHandling = JsonUnmappedMemberHandling.Disallow,
             AllowDuplicateProperties = false,
+            // Параметр конструктора без значения по умолчанию обязателен: пропуск не читается как 0.
+            RespectRequiredConstructorParameters = true,
             NumberHandling = JsonNumberHandling.Strict,
             TypeInfoResolver = resolver,
         };

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using ALRALOR.Shared.Fields;
 using ALRALOR.Shared.Math;
 using ALRALOR.Shared.Restoration;
 
@@ -263,6 +264,16 @@ public static class SectorConfigValidator
 
         // Checked in both modes: blank text is structural, not numeric.
         RequireNonBlank(sector.Name, "sector.name", result);
+        // The field environment (null: no fields) is refused whole when one value is invalid.
+        try
+        {
+            if (result.CheckNumbers) SectorEnvironmentRuntime.Validate(sector.Environment, SectorEnvironmentRuntime.LegacyBaseEnvironment());
+            else SectorEnvironmentRuntime.ValidateStructure(sector.Environment);
+        }
+        catch (FieldValidationException e)
+        {
+            Fail(result, e.Message);
+        }
 
         // Stations need the whole config because the bounds test reads world size and boundary
         // mode.

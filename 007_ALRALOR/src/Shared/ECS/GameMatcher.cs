@@ -165,12 +165,13 @@ namespace ALRALOR.Shared.ECS
             _exemptFromToroidalWrap ?? (_exemptFromToroidalWrap = Matcher<GameEntity>.AnyOf(13, 29));
 
         /// <summary>
-        /// Projectiles, expiry and death have no component in this game, so these name no index and
-        /// exclude nothing in NoneOf.
+        /// Projectiles and expiry have no component in this game, so these name no index and
+        /// exclude nothing in NoneOf. A docking-locked ship is out of play: Dead is the DockingLock,
+        /// so StationProximitySystem passes it by (DockingSystemTests.Proximity_LockedPlayer_EmitsNoEvents).
         /// </summary>
         public static IMatcher<GameEntity> Projectile => _none ?? (_none = Matcher<GameEntity>.AllOf(new int[0]));
         public static IMatcher<GameEntity> Expired => Projectile;
-        public static IMatcher<GameEntity> Dead => Projectile;
+        public static IMatcher<GameEntity> Dead => DockingLock;
 
         /// <summary>
         /// These helpers build a new matcher on every call, without caching. Callers that run each

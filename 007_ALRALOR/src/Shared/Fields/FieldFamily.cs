@@ -23,11 +23,11 @@ public enum FieldShapeKind
     Strip = 3
 }
 
-/// <summary>What a resource area holds.</summary>
+/// <summary>What a resource area holds; 0 is no content and is refused (canonical bytes carry the code).</summary>
 public enum ResourceAreaContent
 {
-    Ore = 0,
-    Debris = 1
+    Ore = 1,
+    Debris = 2
 }
 
 /// <summary>Deterministic environment query over a sector's fields.</summary>

@@ -53,7 +53,9 @@ public sealed class F2TransitionLog
     private readonly Dictionary<int, bool> stopped = new();
     private bool baseline;
     private ulong order;
-    private (ulong Tick, int Module)? lastRestart;
+    /// <summary>Last restart result recorded (a named Tick, like every tick the store holds).</summary>
+    private readonly record struct RestartMark(ulong Tick, int Module);
+    private RestartMark? lastRestart;
 
     /// <summary>Last sequence number handed out by <see cref="Drain"/>.</summary>
     public ulong Sequence { get; private set; }
@@ -118,7 +120,7 @@ public sealed class F2TransitionLog
     public void Restart(ulong tick, int moduleIndex, F2RestartIntentResult result, string reason = "")
     {
         if (lastRestart is { } last && last.Tick == tick && last.Module == moduleIndex) return;
-        lastRestart = (tick, moduleIndex);
+        lastRestart = new RestartMark(tick, moduleIndex);
         Add(tick, F2TransitionKind.RestartResult, moduleIndex >= 0 ? moduleIndex : null, reason ?? "", (float)result);
     }
 

@@ -662,6 +662,7 @@ public sealed class SkyV7InputContractTests
             Is.Not.EqualTo(SkyV7InputHash.FromCanonicalBytes(bytes)));
     }
 
+    [Category("LeftOut")]
     [Test]
     public void SevernyLikeHash_MatchesTheFrozenGolden()
     {

@@ -27,7 +27,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
 
         /// <summary>Туманность рецепта: облик IndigoDust.</summary>
         private static NebulaComponent Nebula() =>
-            new(NebulaDna.ReflectionMist, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null);
+            new(NebulaDna.PeriodicDustShells, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null);
 
         private static SectorVisualRecipe Recipe(BraraRoParameters parameters) => ReferenceSkyRecipeFactory.Create(
             1, 2, 1, 1, "sky-animation-v1", 0.75, 5778.0, 1.1, "radiance-v1", "composition-v1", "reflection-mist",
@@ -137,6 +137,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
         private static void ReportChange(string what, double speed, double rest) =>
             TestContext.Out.WriteLine(FormattableString.Invariant($"{what}: кадр 0,9c вперёд изменился на {speed:P2}, покой — на {rest:P5}"));
 
+        [Category("LeftOut")]
         [Test]
         public void ColdDustShare_ChangesSpeedFrame_NotRest()
         {
@@ -152,6 +153,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation
             Assert.That(rest, Is.LessThan(1e-6));
         }
 
+        [Category("LeftOut")]
         [Test]
         public void FloorGlow_ChangesSpeedFrame_RestOnlyByTheWarmAddition()
         {

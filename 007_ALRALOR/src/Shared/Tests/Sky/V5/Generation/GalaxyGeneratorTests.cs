@@ -584,7 +584,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Generation {
                 null,
                 null,
                 null,
-                nebula: new NebulaComponent(NebulaDna.SerpentineVeil, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null),
+                nebula: new NebulaComponent(NebulaDna.ShockVeil, 1, "IndigoDust", "sky-nebula-lookdev-v2-cs-5", null),
                 galaxies: new[] { galaxy });
 
             NebulaSectorRecipe input = NebulaRecipeBinding.ToGeneratorInput(recipe);

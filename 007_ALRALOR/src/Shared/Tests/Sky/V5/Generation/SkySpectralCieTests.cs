@@ -420,7 +420,7 @@ public sealed class SpectralDecompositionOracleTests
     public void EveryTexelOfARealSky_IsTheNearestNonNegativeMix_FoundByAnotherMethod()
     {
         var region = NebulaRecipeDerivation.DeriveRegion(new NebulaRegionRecipe(
-            0xCA, NebulaDna.ShockVeil, NebulaPaletteCatalog.IndigoDust, null, null, null));
+            0xCA, NebulaDna.PeriodicDustShells, NebulaPaletteCatalog.IndigoDust, null, null, null));
         var sector = NebulaRecipeDerivation.DeriveSector(region, 0);
 
         var texels = 0;
@@ -495,7 +495,7 @@ public sealed class SpectralDecompositionOracleTests
         if (sky == "reference")
         {
             var region = NebulaRecipeDerivation.DeriveRegion(new NebulaRegionRecipe(
-                0xCA, NebulaDna.ShockVeil, NebulaPaletteCatalog.IndigoDust, null, null, null));
+                0xCA, NebulaDna.PeriodicDustShells, NebulaPaletteCatalog.IndigoDust, null, null, null));
             cube = SpectralSkyBaker.Bake(region, NebulaRecipeDerivation.DeriveSector(region, 0), 64);
         }
         else
