@@ -38,7 +38,7 @@ public readonly struct YawLawOutput
 /// the same law. One tick changes ω by u·α_eff·dt.
 /// <list type="bullet">
 /// <item>Torque fraction w: u = w − (1 − |w|)·ω/(τ_stop·α_eff); the damper weight falls as the stick is pushed.</item>
-/// <item>Heading: minimum time without overshoot. The target rate follows the discrete braking
+/// <item>Heading: minimum time without overshoot. The target rate follows the braking
 /// profile of the remaining arc; inside ε_course ω is stopped (the last tick is fractional). The
 /// turn side is recomputed every tick except near the antipode, where it stays latched.</item>
 /// <item>Brake: full counter torque, fractional on the last tick. Lost control (FA:ERR) ignores
@@ -171,23 +171,13 @@ public static class YawControlLaw
     public static int NormalizeTurnDir(int turnDir) => turnDir < 0 ? -1 : 1;
 
     /// <summary>
-    /// Largest rate that, taken this tick and then braked at full torque tick by tick (the last
-    /// tick fractional), still stops within the remaining arc: (n+1)·ω − step·n(n+1)/2 ≤ arc/dt
-    /// with n = ⌊ω/step⌋.
+    /// Largest rate that, held for this tick and then braked at α_eff, still stops within the
+    /// remaining arc: r·dt + r²/(2·α_eff) ≤ arc.
     /// </summary>
     private static float BrakingRate(float arc, float step, float dt)
     {
-        float budget = arc / dt;
-        int n = (int)MathF.Floor((MathF.Sqrt(step * step * 0.25f + 2f * step * budget) - step * 0.5f) / step);
-        if (n < 0) n = 0;
-        for (int i = 0; i < 3; i++)
-        {
-            float rate = budget / (n + 1) + step * n * 0.5f;
-            if (rate < n * step) { n--; continue; }
-            if (rate >= (n + 1) * step) { n++; continue; }
-            return rate;
-        }
-        return budget / (n + 1) + step * n * 0.5f;
+        float alpha = step / dt;
+        return alpha * (MathF.Sqrt(dt * dt + 2f * arc / alpha) - dt);
     }
 
     private static float Clamp(float v, float lo, float hi) => v < lo ? lo : (v > hi ? hi : v);

@@ -76,7 +76,8 @@ public static class F2HudObservation
             var moduleState = state.moduleStateById?.FirstOrDefault(m => m.id == wear.ModuleId);
             if (moduleState != null && moduleState.thermalStopped)
                 causes |= F2HudCodec.Cause(Array.IndexOf(moduleState.stopReasons ?? Array.Empty<string>(), "critical-cold-stop") >= 0 ? "critical-cold-stop" : "critical-hot-stop");
-            if (wear.Durability != F2DurabilityStatus.Running || moduleState?.durabilityStopped == true) causes |= F2HudCodec.Cause("durability-failure");
+            bool failed = wear.Durability != F2DurabilityStatus.Running || moduleState?.durabilityStopped == true;
+            if (failed) causes |= F2HudCodec.Cause("durability-failure");
             double capacity = double.NaN;
             if (dispatch != null)
                 foreach (var entry in dispatch.Modules)
@@ -98,6 +99,8 @@ public static class F2HudObservation
                 double basis = grant != null && grant.requestedJ > 0d ? grant.requestedJ : requested;
                 observation.OutputRatio = System.Math.Clamp(granted / basis, 0d, 1d);
             }
+            // A module failed by this tick delivers nothing from now on, even if the tick granted it.
+            if (failed) observation.OutputRatio = 0d;
         }
         electric = F2HudCodec.Electric(ElectricState(governor, state, dispatch), ChargeRatio(governor, state));
         return observations;

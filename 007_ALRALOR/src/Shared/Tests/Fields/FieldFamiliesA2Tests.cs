@@ -695,7 +695,7 @@ public sealed class FieldFamiliesA2Tests
                 new EllipseShape(100, 50, 0), new StaticDrift(), edgeStartQ0: .5,
                 payload: new DustInstancePayload(2)),
             new FieldInstance(new('b', 64), wind64, Vector2.Zero, new StripShape(100, 0, 40),
-                new HarmonicTranslation(8, 8, 0, 0, 1, 0), windingSign: 10)
+                new HarmonicTranslation(8, 8, 0, 0, 1, 0), edgeWidthM: 10)
         ];
         SectorEnvironmentRuntime runtime = SectorEnvironmentRuntime.Create(section, section.Base);
         // Two records with 64-character ids give exactly 692 canonical bytes, within bounds.

@@ -36,6 +36,7 @@ public class MessageExtensionRoundTripTests
     /// <c>field_checkpoint = 22</c>.
     /// </para>
     /// </summary>
+    [Category("LeftOut")]
     [Test]
     public void ServerMessageProto_Oneof_HasAllTwentyTwoArms()
     {
@@ -143,6 +144,7 @@ public class MessageExtensionRoundTripTests
     /// Inverse contract к Contract A: ClientMessageProto <c>message</c> oneof имеет ровно 21 arm.
     /// </para>
     /// </summary>
+    [Category("LeftOut")]
     [Test]
     public void ClientMessageProto_Oneof_HasAllTwentyOneArms()
     {

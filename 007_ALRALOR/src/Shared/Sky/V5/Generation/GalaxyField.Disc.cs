@@ -27,8 +27,8 @@ namespace ALRALOR.Shared.Sky.V5.Generation
                 double window = Window(Math.Sqrt(r2));
                 if (window > 0.0)
                 {
-                    double density = _bulge * Math.Pow(1.0 + r2 / (_rb * _rb), -1.5) * 0.15
-                        + _nucleus * Math.Pow(1.0 + r2 / (_rn * _rn), -2.0) * 0.15;
+                    double density = _bulge * Math.Pow(1.0 + r2 / (_rb * _rb), -1.5)
+                        + _nucleus * Math.Pow(1.0 + r2 / (_rn * _rn), -2.0);
                     Accumulate(acc, BulgeColour, density * window * T);
                 }
                 March(x, y, 0.0, half, T, acc, em);

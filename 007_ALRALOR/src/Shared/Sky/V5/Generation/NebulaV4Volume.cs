@@ -22,7 +22,7 @@ internal sealed class NebulaV4Volume
     internal readonly float _opacity;
     /// <summary>Unit-luma colours: the OIII and H-alpha line groups and the illuminating star.</summary>
     internal readonly C3 _oiiiUnit, _haUnit, _starUnit;
-    /// <summary>Palette colours: void (ambient), dust, body (haze), emission (H-alpha) and oxygen.</summary>
+    /// <summary>Palette colours: void (ambient), dust, body (haze), emission (hydrogen lines) and oxygen.</summary>
     internal readonly C3 _void, _dust, _body, _emission, _oiii;
     /// <summary>Starlight: reflection colour, light and stellar tints, and the star at the oxygen luma.</summary>
     internal readonly C3 _reflection, _lightTint, _stellarTint, _star;
@@ -64,8 +64,9 @@ internal sealed class NebulaV4Volume
         _void = new C3(pal.Ambient);
         _dust = new C3(pal.Dust);
         _body = new C3(pal.NebulaHaze);
-        _emission = _haUnit * new C3(pal.NebulaHalpha).Luma;
-        _oiii = _oiiiUnit * new C3(pal.NebulaOxygen).Luma;
+        _emission = HydrogenLines(new C3(pal.NebulaHalpha), rest);
+        // Oxygen light as the serpentine veil mixes it: 80% OIII and 20% of the blue group by luma.
+        _oiii = (_oiiiUnit * 0.8f + Unit(new C3((float)rest[6], (float)rest[7], (float)rest[8])) * 0.2f) * new C3(pal.NebulaOxygen).Luma;
         _authoredBodyLuma = _body.Luma;
         _reflection = _starUnit * MathF.Max(_authoredBodyLuma, 0.05f);
         _lightTint = C3.Lerp(new C3(1f, 1f, 1f), _starUnit, 0.5f);
@@ -92,6 +93,18 @@ internal sealed class NebulaV4Volume
     }
 
     private static C3 Unit(C3 c) => c * (1f / MathF.Max(c.Luma, 1e-6f));
+
+    /// <summary>Hydrogen light of the palette colour: its nearest non-negative mix of the red (H-alpha)
+    /// and blue (H-beta, H-gamma) line groups, so the Balmer lines keep the palette's blue.</summary>
+    private static C3 HydrogenLines(C3 palette, double[] rest)
+    {
+        Span<double> w = stackalloc double[3];
+        SpectralDecomposition.Solvers.Value.RestSolver.Solve(palette.R, palette.G, palette.B, w);
+        double red = w[0], blue = w[2];
+        C3 mix = new C3((float)(red * rest[0] + blue * rest[6]), (float)(red * rest[1] + blue * rest[7]),
+            (float)(red * rest[2] + blue * rest[8]));
+        return mix.Luma > 1e-6f ? mix : Unit(new C3((float)rest[0], (float)rest[1], (float)rest[2])) * palette.Luma;
+    }
 
     /// <summary>Linear RGB of a star at temperature T (blackbody, unit luma, no negative channel).</summary>
     public static C3 StarColor(double temperature)
