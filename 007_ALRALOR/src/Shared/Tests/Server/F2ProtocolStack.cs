@@ -105,7 +105,7 @@ internal sealed class F2ProtocolStack : IDisposable
             clock: new SimulationClock(initialTick));
         Processor = new MessageProcessor(
             NullLogger<MessageProcessor>.Instance, Cm, Manager.StartWorld, Udp,
-            worldManager: Manager);
+            worldManager: Manager, gateReadinessRequiresClientAck: false);
         Loop = new NetworkGameLoop(
             NullLogger<NetworkGameLoop>.Instance, Manager.StartWorld, Udp, Cm, Processor,
             sendRate: 30f, physicsRate: 30f, Manager);

@@ -139,7 +139,7 @@ public sealed partial class F2ShipServiceHandlerTests
 
     [Test] public async Task S2_EmptyPonyCoastsAndOwnerReadoutReportsNoFuel()
     {
-        CreateStack(); SeedCarrier(true, true, false, 0, 2);
+        CreateStack(protocol: true); SeedCarrier(true, true, false, 0, 2);
         var (c, ship) = await Connect(); SetFuel(c, 0.01, Now() + 100); ship.ReplaceFlightAssist(false);
         ship.SetLastPilotHeading(1, 0, 0, 0);
         for (int i = 0; i < 300; i++) _manager.Execute();
