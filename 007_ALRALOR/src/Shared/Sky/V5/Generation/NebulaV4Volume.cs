@@ -98,9 +98,18 @@ internal sealed class NebulaV4Volume
     /// and blue (H-beta, H-gamma) line groups, so the Balmer lines keep the palette's blue.</summary>
     private static C3 HydrogenLines(C3 palette, double[] rest)
     {
-        Span<double> w = stackalloc double[3];
-        SpectralDecomposition.Solvers.Value.RestSolver.Solve(palette.R, palette.G, palette.B, w);
-        double red = w[0], blue = w[2];
+        double[] p = { palette.R, palette.G, palette.B };
+        double aa = 0, ab = 0, bb = 0, pa = 0, pb = 0;
+        for (int c = 0; c < 3; c++)
+        {
+            aa += rest[c] * rest[c]; ab += rest[c] * rest[6 + c]; bb += rest[6 + c] * rest[6 + c];
+            pa += p[c] * rest[c]; pb += p[c] * rest[6 + c];
+        }
+        // The two-column least squares; a negative weight falls back to the one group alone.
+        double det = aa * bb - ab * ab;
+        double red = (pa * bb - pb * ab) / det, blue = (pb * aa - pa * ab) / det;
+        if (red < 0) { red = 0; blue = Math.Max(pb / bb, 0); }
+        else if (blue < 0) { blue = 0; red = Math.Max(pa / aa, 0); }
         C3 mix = new C3((float)(red * rest[0] + blue * rest[6]), (float)(red * rest[1] + blue * rest[7]),
             (float)(red * rest[2] + blue * rest[8]));
         return mix.Luma > 1e-6f ? mix : Unit(new C3((float)rest[0], (float)rest[1], (float)rest[2])) * palette.Luma;
