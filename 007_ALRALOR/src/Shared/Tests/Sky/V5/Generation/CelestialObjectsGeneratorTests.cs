@@ -221,10 +221,10 @@ public sealed class CelestialObjectsGeneratorTests
     {
         var kinds = new Dictionary<string, (PlanetMaterialClass Class, bool Rings)>
         {
-            ["perekrestok"] = (PlanetMaterialClass.RockyCratered, true),
-            ["severny"] = (PlanetMaterialClass.GasGiant, false),
-            ["tianya"] = (PlanetMaterialClass.CloudIce, false),
-            ["bridgeport"] = (PlanetMaterialClass.RockyCratered, false),
+            ["perekrestok"] = (PlanetMaterialClass.GasGiant, true),
+            ["severny"] = (PlanetMaterialClass.CloudIce, false),
+            ["tianya"] = (PlanetMaterialClass.RockyCratered, false),
+            ["bridgeport"] = (PlanetMaterialClass.GasGiant, false),
         };
         var palettes = new Dictionary<string, SkyColor[]>();
 
@@ -275,10 +275,10 @@ public sealed class CelestialObjectsGeneratorTests
     {
         var expected = new Dictionary<string, (PlanetShaderClass Class, bool Ring, bool Craters)>
         {
-            ["perekrestok"] = (PlanetShaderClass.RockyDust, true, false),
-            ["severny"] = (PlanetShaderClass.GasGiant, false, false),
-            ["tianya"] = (PlanetShaderClass.CloudIce, false, true),
-            ["bridgeport"] = (PlanetShaderClass.RockyDust, false, false),
+            ["perekrestok"] = (PlanetShaderClass.GasGiant, true, false),
+            ["severny"] = (PlanetShaderClass.CloudIce, false, false),
+            ["tianya"] = (PlanetShaderClass.RockyDust, false, true),
+            ["bridgeport"] = (PlanetShaderClass.GasGiant, false, false),
         };
 
         foreach (var key in Sectors)
