@@ -386,9 +386,7 @@ namespace ALRALOR.HUD
                 // The controls timer starts on the first change from docked to free after a
                 // snapshot, and only once.
                 if (firstUndockAt == null
-                    && (previousLocation == LocationState.Docked
-                        || previousLocation == LocationState.Undocking)
-                    && session.LocationState == LocationState.InFlight)
+                    && DockingSequenceTrigger.ExitsUndockToFlight(previousLocation, session.LocationState))
                     firstUndockAt = Time.unscaledTimeAsDouble;
                 previousLocation = session.LocationState;
 

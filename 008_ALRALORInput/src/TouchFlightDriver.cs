@@ -85,7 +85,7 @@ namespace ALRALOR.Input
             double now = Time.unscaledTimeAsDouble;
             tracker.Step(new DeviceActivityFrame(now, touchSeen, touchAt.x, touchAt.y,
                 mouseSeen, mouseAt.x, mouseAt.y, keyboardSeen));
-            bool synthetic = mouseSeen && tracker.IsSyntheticMouse(now, mouseAt.x, mouseAt.y);
+            bool synthetic = tracker.LastMouseWasSynthetic;
             TouchInputHub.PublishModes(tracker.Mode, tracker.HintMode, synthetic);
             if (Core == null) return;
 

@@ -53,7 +53,9 @@ namespace ALRALOR.Tuner
         private int volumeLevel;
         private bool muted;
         private NetworkBootstrap wired;
-        private string shownKey;
+        private bool displayShown;
+        private TunerDisplayState shown;
+        private int shownPicture;
         private bool songPlaying;
 
         public event Action<TunerDisplayState> DisplayChanged;
@@ -228,17 +230,19 @@ namespace ALRALOR.Tuner
             // The host's next line is chosen and loaded while the song before the break plays.
             string stationId = CurrentStation?.stationId;
             if (upcomingBreak != null || hosts == null || stationId == null || !hostRotation.IsDueAtNextBoundary(stationId)) return;
-            upcomingBreak = RadioHostLinePicker.Pick(hosts.LinesFor(stationId), hostRotation.LastLine(stationId), random);
+            upcomingBreak = PickBreak(stationId);
             if (upcomingBreak != null) hostVoices.Require(new[] { upcomingBreak.Voice });
         }
+
+        private RadioHostLine PickBreak(string stationId)
+            => RadioHostLinePicker.Pick(hosts.LinesFor(stationId), hostRotation.LastLine(stationId), random);
 
         private void OnSongEnded()
         {
             string stationId = CurrentStation?.stationId;
             if (stationId != null && hostRotation.OnSongCompleted(stationId))
             {
-                pendingBreak = upcomingBreak ?? (hosts == null ? null
-                    : RadioHostLinePicker.Pick(hosts.LinesFor(stationId), hostRotation.LastLine(stationId), random));
+                pendingBreak = upcomingBreak ?? (hosts == null ? null : PickBreak(stationId));
                 upcomingBreak = null;
                 if (pendingBreak != null)
                 {
@@ -433,14 +437,27 @@ namespace ALRALOR.Tuner
         {
             var display = BuildDisplay();
             var panel = display.Panel;
-            string key = string.Join("\u001f", (int)display.State, display.PrimaryLine, display.AlbumLine,
-                display.SecondaryLine, display.Frequency, display.IsLiked, display.Volume01, display.Muted,
-                display.CommsStale, display.ContentFailure, (int)panel.Context, panel.ChannelLine, panel.KindLine,
-                panel.NameLine, panel.BodyLine, panel.StatusLine, panel.Picture != null ? panel.Picture.GetInstanceID() : 0,
-                panel.SpeechSeconds, panel.HeartAvailable, panel.Ally);
-            if (!force && key == shownKey) return;
-            shownKey = key;
+            int picture = panel.Picture != null ? panel.Picture.GetInstanceID() : 0;
+            if (!force && displayShown && picture == shownPicture && SameDisplay(display, shown)) return;
+            displayShown = true; shown = display; shownPicture = picture;
             DisplayChanged?.Invoke(display);
         }
+
+        // Field by field as the panel prints them: a null line reads as an empty one.
+        private static bool SameDisplay(in TunerDisplayState a, in TunerDisplayState b)
+            => a.State == b.State && Same(a.PrimaryLine, b.PrimaryLine) && Same(a.AlbumLine, b.AlbumLine) &&
+               Same(a.SecondaryLine, b.SecondaryLine) && Same(a.Frequency, b.Frequency) && a.IsLiked == b.IsLiked &&
+               Same(a.Volume01, b.Volume01) && a.Muted == b.Muted && a.CommsStale == b.CommsStale &&
+               Same(a.ContentFailure, b.ContentFailure) && a.Panel.Context == b.Panel.Context &&
+               Same(a.Panel.ChannelLine, b.Panel.ChannelLine) && Same(a.Panel.KindLine, b.Panel.KindLine) &&
+               Same(a.Panel.NameLine, b.Panel.NameLine) && Same(a.Panel.BodyLine, b.Panel.BodyLine) &&
+               Same(a.Panel.StatusLine, b.Panel.StatusLine) && Same(a.Panel.SpeechSeconds, b.Panel.SpeechSeconds) &&
+               a.Panel.HeartAvailable == b.Panel.HeartAvailable && a.Panel.Ally == b.Panel.Ally;
+
+        private static bool Same(string a, string b) => (a ?? string.Empty) == (b ?? string.Empty);
+
+        // As printed: NaN matches NaN, 0 and -0 differ.
+        private static bool Same(float a, float b)
+            => BitConverter.SingleToInt32Bits(a) == BitConverter.SingleToInt32Bits(b) || float.IsNaN(a) && float.IsNaN(b);
     }
 }

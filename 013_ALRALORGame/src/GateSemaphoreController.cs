@@ -17,9 +17,6 @@ namespace ALRALOR.Game
         public static readonly Color WarmingColor = new Color(2.4f, 1.4f, 0.15f, 1f);
         public static readonly Color DimmedColor = new Color(0.03f, 0.03f, 0.03f, 1f);
 
-        // Gate views carry the ids of the client's static-object section 0xF3000000 + gate id.
-        private const uint ClientStaticBase = 4076863488u;
-
         [SerializeField] private NetworkBootstrap bootstrap;
 
         private GateWreckedPulseProfile pulse;
@@ -45,7 +42,9 @@ namespace ALRALOR.Game
         {
             if (bootstrap == null) bootstrap = FindFirstObjectByType<NetworkBootstrap>();
             var view = GetComponent<NetworkEntityView>();
-            if (view != null && view.EntityId >= ClientStaticBase) gateId = view.EntityId - ClientStaticBase;
+            // Gate views carry the ids WorldEntityRenderer gives jump gates: the base + gate id.
+            if (view != null && view.EntityId >= WorldEntityRenderer.JumpGateViewIdBase)
+                gateId = view.EntityId - WorldEntityRenderer.JumpGateViewIdBase;
             foreach (var renderer in GetComponentsInChildren<Renderer>(true))
                 if (GateRingTint.IsRingRenderer(renderer)) rings.Add(renderer);
         }

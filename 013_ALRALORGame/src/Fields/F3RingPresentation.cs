@@ -162,8 +162,8 @@ namespace ALRALOR.Game.Fields
             if (windIndices == null)
             {
                 windIndices = new List<int>();
-                for (int i = 0; i < dataset.Count; i++)
-                    if (i != fieldIndex && IsSolarWindAnnulus(active, i, time)) windIndices.Add(i);
+                for (int i = FindRing(active, time); i >= 0; i = FindRing(active, time, i + 1))
+                    if (i != fieldIndex) windIndices.Add(i);
             }
             if (windIndices.Count == 0) return;
             if (sky == null) sky = FindFirstObjectByType<SectorSkyboxController>();
@@ -184,20 +184,10 @@ namespace ALRALOR.Game.Fields
                 RenderLayers.SetRecursively(holder, layer);
             }
         }
-        static bool IsSolarWindAnnulus(PreparedEnvironment environment, int index, double time)
+        internal static int FindRing(PreparedEnvironment environment, double time, int from = 0)
         {
             var dataset = environment.Runtime.Dataset;
-            var geometry = FieldGeometrySampler.Geometry(dataset, index, time);
-            if (!geometry.IsAnnulus) return false;
-            var probe = new ALRALOR.Shared.Math.Vector2(geometry.Center.X +
-                (float)((geometry.InnerRadiusM + geometry.OuterRadiusM) * .5), geometry.Center.Y);
-            var sample = FieldGeometrySampler.Sample(dataset, index, new EnvironmentQuery(probe, time));
-            return sample.Family == FieldFamily.SolarWind && sample.Wind.HasValue;
-        }
-        internal static int FindRing(PreparedEnvironment environment, double time)
-        {
-            var dataset = environment.Runtime.Dataset;
-            for (int i = 0; i < dataset.Count; i++)
+            for (int i = from; i < dataset.Count; i++)
             {
                 var geometry = FieldGeometrySampler.Geometry(dataset, i, time);
                 if (!geometry.IsAnnulus) continue;

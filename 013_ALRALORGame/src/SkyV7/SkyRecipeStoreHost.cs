@@ -63,6 +63,7 @@ namespace ALRALOR.Game.SkyV7
         private RenderSnapshotStore runtimeWorld;
         private PlayerSessionStore runtimeSession;
         private GameLaunchCoordinator runtimeOwner;
+        private bool OwnerInGame => runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected };
         private WorldObjectSelectionController runtimeSelection;
         private GateWindowManager runtimeWindow;
         private SectorTopology runtimeTopology;
@@ -499,7 +500,7 @@ namespace ALRALOR.Game.SkyV7
             var activeBootstrap = runtimeBootstrap ?? bootstrap;
             if (activeBootstrap?.StateMachine?.State is not
                     (ConnectionState.Connected or ConnectionState.Degraded) ||
-                runtimeOwner is not { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } || initialEntryAborted)
+                !OwnerInGame || initialEntryAborted)
                 return false;
             // Once released, the answer is ready only for the same owner, bootstrap and session
             // generation that were released. A new session therefore reads as not ready.
@@ -553,7 +554,7 @@ namespace ALRALOR.Game.SkyV7
 
         internal bool HideNativeNeighborSets =>
             NativeNeighborWarmupEnabled && RuntimeLaunchIsActive() &&
-            runtimeOwner?.State is GameLaunchState.EnteringGame or GameLaunchState.Connected && !initialEntryReleased &&
+            OwnerInGame && !initialEntryReleased &&
             !initialEntryAborted;
 
         internal bool IsWaitingNativeNeighbors => NativeNeighborWarmupEnabled &&
@@ -725,7 +726,7 @@ namespace ALRALOR.Game.SkyV7
             // Play counts as open only in the sandbox scene, with an active mode, after entry was
             // released and not aborted.
             var nativePlayOpen = SceneManager.GetActiveScene().name == "Sandbox_MVP0" &&
-                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected, ActiveMode: { } } &&
+                OwnerInGame && runtimeOwner.ActiveMode is { } &&
                 initialEntryReleased && !initialEntryAborted;
             int gates = 0, expected = runtimeTopology?.GatesByDistance.Count ?? 0;
             if (runtimeTopology != null)
@@ -1027,7 +1028,7 @@ namespace ALRALOR.Game.SkyV7
                 return expectedBootstrap != null && RuntimeLaunchIsActive() && !initialEntryReleased;
             CheckInitialWorldEntryFailure(expectedBootstrap);
             if (expectedBootstrap == null || !isActiveAndEnabled || !RuntimeLaunchIsActive() ||
-                runtimeOwner is not { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } || initialEntryReleased)
+                !OwnerInGame || initialEntryReleased)
                 return false;
             if (initialEntryBootstrap != null && initialEntryBootstrap != expectedBootstrap)
                 return false;
@@ -1501,14 +1502,14 @@ namespace ALRALOR.Game.SkyV7
                 return runtimeProfile != null && runtimeBackend is { Supported: true } &&
                     runtimeOwner != null && !initialEntryAborted &&
                     SkyV7WebGlBackend.CanPreparePrograms(
-                        runtimeOwner.State, runtimeOwner.ActiveMode != null,
+                        runtimeOwner.State,
                         SceneManager.GetSceneByName("MainMenu").isLoaded,
                         programPreparationBlocked);
             return runtimeBackend is { Supported: true } && runtimeOwner != null &&
                 !initialEntryAborted && runtimeBackend is ISkyV7HostBackend &&
                 !programPreparationBlocked &&
                 (runtimeOwner.State is GameLaunchState.StartingPersonal or GameLaunchState.ConnectingPublic ||
-                 runtimeOwner.State is GameLaunchState.EnteringGame or GameLaunchState.Connected ||
+                 OwnerInGame ||
                  (runtimeOwner.State == GameLaunchState.Idle &&
                   runtimeOwner.ActiveMode == null &&
                   SceneManager.GetSceneByName("MainMenu").isLoaded));
@@ -1606,7 +1607,7 @@ namespace ALRALOR.Game.SkyV7
             if (initialEntryAborted)
                 return;
             bool nativeEntryHold = !clientEnteredWorld &&
-                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } && !initialEntryReleased;
+                OwnerInGame && !initialEntryReleased;
             EntryProgramBackend?.SetProgramEntryPhase(!clientEnteredWorld, false);
             TickNativeTrial();
             if (runtimeBackend == null || !runtimeBackend.Supported || runtime == null)
@@ -1634,7 +1635,7 @@ namespace ALRALOR.Game.SkyV7
             // probing the GPU.
             if (dependencyBackend != null && nativeProfile == null && runtimeProfile == null &&
                 !programPreparationBlocked &&
-                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected })
+                OwnerInGame)
             {
                 if (!AdmitLaunchWork())
                     return;
@@ -1663,16 +1664,15 @@ namespace ALRALOR.Game.SkyV7
             (runtimeBackend as SkyV7WebGlBackend)?.BeginFrame(
                 Time.frameCount, FrameGpuBudgetMs());
             dependencyBackend?.SetEntryPhase(
-                !clientEnteredWorld && runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected },
-                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } &&
+                !clientEnteredWorld && OwnerInGame,
+                OwnerInGame &&
                     !initialEntryReleased && !initialEntryAborted);
             // While a profile is being measured, nothing else is ticked on this frame. Once it is
             // ready and calibration has retired, its size becomes the process-wide settings and
             // the profile is disposed.
             if (nativeProfile is { } profileRuntime && dependencyBackend is { } profileBackend)
             {
-                if (!profileRuntime.Ready && runtimeOwner is
-                        { State: GameLaunchState.EnteringGame or GameLaunchState.Connected })
+                if (!profileRuntime.Ready && OwnerInGame)
                     profileRuntime.Tick(profileBackend.Budget);
                 if (profileRuntime.Ready && !SkyV7CalibrationRetirement.Pending)
                 {
@@ -1729,7 +1729,7 @@ namespace ALRALOR.Game.SkyV7
             }
 
             bool nativePlayLive = SceneManager.GetActiveScene().name == "Sandbox_MVP0" &&
-                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected, ActiveMode: { } } &&
+                OwnerInGame && runtimeOwner.ActiveMode is { } &&
                 initialEntryReleased && !initialEntryAborted;
             if (Time.unscaledTimeAsDouble >= runtimeNextSearch)
             {
@@ -1853,7 +1853,7 @@ namespace ALRALOR.Game.SkyV7
             bool demoProgramsEntryHold = !clientEnteredWorld &&
                 runtimeBackend is ISkyInitialEntryBurstBackend;
             bool webGlEntryGate = demoProgramsEntryHold &&
-                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } &&
+                OwnerInGame &&
                 !initialEntryReleased;
             bool coveredDemoEntry = webGlEntryGate;
             bool gateCoveredDemoEntry = coveredDemoEntry;
@@ -2030,7 +2030,7 @@ namespace ALRALOR.Game.SkyV7
         {
             if (expected == null || expected != runtimeBootstrap ||
                 !isActiveAndEnabled || !RuntimeLaunchIsActive() ||
-                runtimeOwner is not { State: GameLaunchState.EnteringGame or GameLaunchState.Connected })
+                !OwnerInGame)
                 return false;
             if (initialEntryReleased)
                 return !WebGlEntryMayReveal();
@@ -2058,7 +2058,7 @@ namespace ALRALOR.Game.SkyV7
         {
             if (expected == null || webGlEntryBudget == null ||
                 initialEntryReleased || expected != runtimeBootstrap ||
-                runtimeOwner is not { State: GameLaunchState.EnteringGame or GameLaunchState.Connected })
+                !OwnerInGame)
                 return false;
             var status = store.Resolve(expected?.RenderStore?.CurrentSectorId ?? 0);
             int rendered = (neighbourRuntime.ActiveCoveredEntryGeneration >= 0 ||
@@ -2088,7 +2088,7 @@ namespace ALRALOR.Game.SkyV7
         {
             var budget = webGlEntryBudget;
             bool entryOpen = RuntimeLaunchIsActive() &&
-                runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected };
+                OwnerInGame;
             bool timedOut = false;
             bool cancelledConfirm = false;
             if (!entryOpen && !initialEntryReleased)
@@ -2206,7 +2206,7 @@ namespace ALRALOR.Game.SkyV7
 
         private bool WebGlEntryAwaitingReveal() =>
             webGlEntryBudget is { LastBoostedFrame: >= 0 } budget &&
-            runtimeOwner is { State: GameLaunchState.EnteringGame or GameLaunchState.Connected } &&
+            OwnerInGame &&
             !initialEntryReleased &&
             (!budget.Closed || !WebGlEntryMayReveal()) &&
             !AwaitingWebGlDemoSet && neighbourRuntime.TryGetReadyWork(

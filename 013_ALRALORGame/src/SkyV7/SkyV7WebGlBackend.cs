@@ -243,7 +243,7 @@ namespace ALRALOR.Game.SkyV7
             return true;
         }
 
-        public static bool CanPreparePrograms(GameLaunchState state, bool hasWorld,
+        public static bool CanPreparePrograms(GameLaunchState state,
             bool mainMenuLoaded, bool blocked)
             => !blocked && mainMenuLoaded && (state == GameLaunchState.Idle
                 || state == GameLaunchState.Connected);

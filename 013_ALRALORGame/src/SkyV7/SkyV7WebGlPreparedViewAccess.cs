@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using ALRALOR.Shared.Sky.V7.Cells;
 using ALRALOR.Shared.Sky.V7.Delivery;
 using ALRALOR.Shared.Sky.V7.Identity;
@@ -35,31 +34,17 @@ namespace ALRALOR.Game.SkyV7
     /// </summary>
     internal sealed class SkyV7WebGlTextureBridge : ISkyV7WebGlTextureBridge
     {
-        readonly Dictionary<int, (SkyV7WebGlCellTextures Textures, long Generation)> cells =
-            new Dictionary<int, (SkyV7WebGlCellTextures, long)>();
-        bool disposed;
-
         public bool TryGetReadyCell(int cell, int size, SkyCellFormat format,
             out SkyV7WebGlCellTextures textures, out long generation)
         {
             textures = null;
             generation = 0;
-            if (disposed || Application.platform != RuntimePlatform.WebGLPlayer) return false;
-            if (!cells.TryGetValue(cell, out var entry)) return false;
-            textures = entry.Textures;
-            generation = entry.Generation;
-            return true;
+            return false;
         }
 
-        public bool IsAlive(int cell, SkyV7WebGlCellTextures textures, long generation)
-            => !disposed && cells.TryGetValue(cell, out var entry) &&
-               ReferenceEquals(entry.Textures, textures) && entry.Generation == generation;
+        public bool IsAlive(int cell, SkyV7WebGlCellTextures textures, long generation) => false;
 
-        public void Dispose()
-        {
-            disposed = true;
-            cells.Clear();
-        }
+        public void Dispose() { }
     }
 
     /// <summary>
@@ -73,7 +58,6 @@ namespace ALRALOR.Game.SkyV7
         readonly SkyPreparedStore store;
         readonly SkyNeighbourRuntime neighbours;
         readonly ISkyV7WebGlTextureBridge bridge;
-        readonly Dictionary<int, long> pins = new Dictionary<int, long>();
         bool disposed;
 
         internal SkyV7WebGlPreparedViewAccess(SkyPreparedStore store, ISkyV7WebGlTextureBridge bridge)
@@ -128,9 +112,7 @@ namespace ALRALOR.Game.SkyV7
         {
             pin = null;
             if (!IsResourceAlive(cell)) return false;
-            pins.TryGetValue(cell.Cell, out long count);
-            pins[cell.Cell] = count + 1;
-            pin = new Pin(this, cell.Cell);
+            pin = new Pin();
             return true;
         }
 
@@ -155,27 +137,18 @@ namespace ALRALOR.Game.SkyV7
             return true;
         }
 
-        void Unpin(int cell)
-        {
-            if (!pins.TryGetValue(cell, out long count)) return;
-            if (count <= 1) pins.Remove(cell); else pins[cell] = count - 1;
-        }
-
         public void Dispose()
         {
             if (disposed) return;
             disposed = true;
-            pins.Clear();
             bridge.Dispose();
             Invalidated?.Invoke();
         }
 
+        // The browser keeps the cell's textures; a pin holds nothing on this side.
         sealed class Pin : IDisposable
         {
-            SkyV7WebGlPreparedViewAccess owner;
-            readonly int cell;
-            public Pin(SkyV7WebGlPreparedViewAccess owner, int cell) { this.owner = owner; this.cell = cell; }
-            public void Dispose() { owner?.Unpin(cell); owner = null; }
+            public void Dispose() { }
         }
     }
 

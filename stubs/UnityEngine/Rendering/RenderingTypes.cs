@@ -131,6 +131,7 @@ namespace UnityEngine.Rendering
         public void SetGlobalFloat(int nameID, float value) { Rec(); Shader.SetGlobalFloat(nameID, value); }
         public void SetGlobalFloat(string name, float value) { Rec(); Shader.SetGlobalFloat(name, value); }
         public void SetGlobalInteger(int nameID, int value) { Rec(); Shader.SetGlobalInteger(nameID, value); }
+        public void SetGlobalInteger(string name, int value) { Rec(); Shader.SetGlobalInteger(name, value); }
         public void SetGlobalInt(int nameID, int value) { Rec(); Shader.SetGlobalInt(nameID, value); }
         public void SetGlobalMatrix(int nameID, Matrix4x4 value) { Rec(); Shader.SetGlobalMatrix(nameID, value); }
         public void SetGlobalColor(int nameID, Color value) { Rec(); Shader.SetGlobalColor(nameID, value); }
