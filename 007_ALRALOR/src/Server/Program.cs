@@ -26,7 +26,7 @@ namespace ALRALOR.Server;
 /// </summary>
 public static class Program
 {
-    private const float SimulationStep = 1f / 30f;
+    private const float SimulationStep = ALRALOR.Shared.PowerThermal.Flight.F2FlightStep.CanonicalStep;
     private const float PhysicsRateHz = 30f;
     private const float SnapshotRateHz = 30f;
     private const int DefaultWsPort = 8080;

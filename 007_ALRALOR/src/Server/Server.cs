@@ -103,7 +103,7 @@ public sealed class GameWorldManager
     public const string MultiSectorEnvVar = "U2_MULTI_SECTOR";
 
     /// <summary>Шаг тика по умолчанию (30 Гц): единственный шаг, с которым мир принимает адаптер F2.</summary>
-    public const float DefaultDeltaTime = 1f / 30f;
+    public const float DefaultDeltaTime = ALRALOR.Shared.PowerThermal.Flight.F2FlightStep.CanonicalStep;
 
     /// <summary>Имя env-переменной, открывающей все ворота.</summary>
     public const string GatesAllOpenEnvVar = "U2_GATES_ALL_OPEN";

@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging;
 using ALRALOR.Shared.ECS;
 using ALRALOR.Shared.ECS.Systems;
 using ALRALOR.Shared.Fields;
+using ALRALOR.Shared.Network.Transport;
 using ALRALOR.Shared.Proto;
 using ALRALOR.Shared.Ships;
 
@@ -46,7 +47,7 @@ namespace ALRALOR.Server.Network
             }
             // Мир с F2 обслуживает владельца только через WebSocket: UDP-снимок не вмещает его блоки.
             if (HostsF2Protocol()
-                && (!string.Equals(request.TransportType, "websocket", StringComparison.OrdinalIgnoreCase)
+                && (!string.Equals(request.TransportType, Transports.WebSocket, StringComparison.OrdinalIgnoreCase)
                     || WebSocketRelay.ShouldApplyMtuCap(endpoint)))
             {
                 await SendDisconnectAsync(endpoint, "f2_transport_unsupported");
@@ -73,7 +74,6 @@ namespace ALRALOR.Server.Network
                     ResolveSystems(existing).Cadence.OnEntityRemoved(existingEntity.creationIndex);
                     // ...и весь начальный обмен: полный контекст и первая синхронизация сектора.
                     _gate.RearmForSectorChange(existing.ClientId);
-                    RearmContextConfig(existing.ClientId);
                     ResolveSystems(existing).Lifecycle.OnConnectionAccepted(
                         existingEntity, existing.PlayerName, existingEntity.shipConfig.Config, serverNowMs);
                     await SendConnectionAcceptedAsync(existing, endpoint, demoSky, isRetry: true);
@@ -128,13 +128,9 @@ namespace ALRALOR.Server.Network
             }
 
             connection.IsAccepted = true;
-            if (existing != null)
-            {
-                // The connection outlived its entity: the client needs the initial sync and the
-                // context config of the new entity again.
-                _gate.RearmForSectorChange(connection.ClientId);
-                RearmContextConfig(connection.ClientId);
-            }
+            // The connection outlived its entity: the client needs the initial sync and the
+            // context config of the new entity again.
+            if (existing != null) _gate.RearmForSectorChange(connection.ClientId);
             entity.MarkPlayerSessionDirty();
             await SendConnectionAcceptedAsync(connection, endpoint, demoSky);
             SendF2Descriptor(connection);
