@@ -32,8 +32,8 @@ namespace ALRALOR.HUD
         private void RenderHeader(TunerPanelContent content)
         {
             if (primaryText == null || tagFrame == null || tagText == null || headerGlyph == null) return;
-            headerGlyph.sprite = ArtSprite(content.Context == TunerPanelContext.Dispatcher ? RadioArt.StationArrow :
-                content.Context == TunerPanelContext.Pilot ? RadioArt.CommsSignal : RadioArt.RadioAntenna);
+            headerGlyph.sprite = ArtSprite(content.Context == TunerPanelContext.Dispatcher ? RadioArt.Station :
+                content.Context == TunerPanelContext.Pilot ? RadioArt.Ship : RadioArt.Radio);
             primaryText.text = content.ChannelLine;
             primaryText.color = Pal.Amber;
             var tag = content.TagLine;
@@ -81,7 +81,7 @@ namespace ALRALOR.HUD
             if (picture == null) return;
             var hasPicture = content.Picture != null;
             var art = content.Context == TunerPanelContext.NoSignal ? RadioArt.Note :
-                content.IsSpeech ? RadioArt.Silhouette : RadioArt.AlbumFallback;
+                content.IsSpeech ? RadioArt.Silhouette : RadioArt.NoSignal;
             // A real picture fills the 33.24 square; fallback art is smaller and centred, e.g.
             // 17.95 gives an inset of 7.65.
             var size = hasPicture ? 33.244682f : art == RadioArt.Silhouette ? 17.952127f : art == RadioArt.Note ? 15.292553f : 17.952127f;
@@ -276,7 +276,7 @@ namespace ALRALOR.HUD
             // Zero volume counts as muted, so it reads OFF.
             var muted = state.Muted || volume == 0;
             var communications = state.Panel.IsComms;
-            volumeIcon.sprite = ArtSprite(communications ? muted ? RadioArt.CommsMuted : RadioArt.CommsSound : muted ? RadioArt.Muted : RadioArt.Speaker);
+            volumeIcon.sprite = ArtSprite(communications ? muted ? RadioArt.HeadsetMuted : RadioArt.Headset : muted ? RadioArt.SpeakerMuted : RadioArt.Speaker);
             volumeValue.text = muted ? "OFF" : (volume * 100 / 10) + "%";
             for (var index = 0; index < 10; index++)
             {
@@ -298,7 +298,7 @@ namespace ALRALOR.HUD
                 likeIcon.enabled = shown.Panel.HeartAvailable;
                 var pressed = heartFeedback != null && heartFeedback.Pressed;
                 // A pressed heart shows the reversed outline before the liked state.
-                likeIcon.sprite = ArtSprite(pressed ? RadioArt.HeartOutlineReversed : shown.IsLiked ? RadioArt.HeartOn : RadioArt.HeartOutline);
+                likeIcon.sprite = ArtSprite(pressed ? RadioArt.HeartPressed : shown.IsLiked ? RadioArt.HeartFilled : RadioArt.HeartOutline);
             }
         }
 
