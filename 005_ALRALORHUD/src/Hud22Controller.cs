@@ -488,6 +488,7 @@ namespace ALRALOR.HUD
             Box("secondary", 8, 38, 94, 11, 7);
             Box("more", 103, 38, 23, 11, 6.5f);
             var layout = HudCanvasScaling.RadioLayout(safe);
+            foreach (var tuner in GetComponentsInChildren<U2TunerPanelController>(true)) tuner.LayoutHud22(new HudRadioLayout(safe));
             Rect energyPlacement = layout.Cell(2), fuelPlacement = layout.Cell(1);
             float itemX = fuelPlacement.x;
             // Both toggles keep at least 64 px in each direction. At u = 0.5 they are 64 × 64, not

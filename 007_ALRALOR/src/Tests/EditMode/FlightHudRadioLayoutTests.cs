@@ -1,0 +1,38 @@
+using System.Reflection;
+using ALRALOR.HUD;
+using UnityEngine;
+using UnityEngine.UIElements;
+
+namespace ALRALOR.Tests.EditMode
+{
+    public sealed class FlightHudRadioLayoutTests
+    {
+        [Test]
+        public void FlightHudLayout_PlacesTheRadioPanelTapZones()
+        {
+            EngineHost.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+            EngineHost.SetScreen(1920, 1080);
+            EngineHost.Boot(typeof(EngineHost).Assembly);
+            U2TunerPanelController tuner = null;
+            GameObject hud = null;
+            EngineHost.Build(() =>
+            {
+                hud = new GameObject("FlightHud", typeof(RectTransform), typeof(Canvas));
+                var panel = new GameObject("TunerPanel", typeof(RectTransform));
+                panel.transform.SetParent(hud.transform, false);
+                tuner = panel.AddComponent<U2TunerPanelController>();
+                var controller = hud.AddComponent<Hud22Controller>();
+                void Set(string field, object value) => typeof(Hud22Controller)
+                    .GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(controller, value);
+                Set("layout", Resources.Load<VisualTreeAsset>("UI/Hud22/Hud22"));
+                Set("moduleTemplate", Resources.Load<VisualTreeAsset>("UI/Hud22/Hud22Module"));
+                Set("panelSettings", ScriptableObject.CreateInstance<PanelSettings>());
+            });
+            var previous = ((RectTransform)tuner.Internal_PrevTap.transform).anchoredPosition;
+            var next = ((RectTransform)tuner.Internal_NextTap.transform).anchoredPosition;
+            UnityEngine.Object.DestroyImmediate(hud);
+            // Not laid out, every zone sits at one point; laid out, next is right of previous.
+            Assert.That(next.x, Is.GreaterThan(previous.x));
+        }
+    }
+}
