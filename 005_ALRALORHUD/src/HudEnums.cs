@@ -15,8 +15,7 @@ namespace ALRALOR.HUD
     /// <summary>Картинки радиопанели (рисуются в <see cref="RadioPanelArt"/>).</summary>
     public enum RadioArt
     {
-        AlbumFallback, ChevronLeft, ChevronRight, CommsMuted, CommsSignal, CommsSound, Headset, HeadsetMuted,
-        HeartFilled, HeartOn, HeartOutline, HeartOutlineReversed, HeartPressed, Muted, NoSignal, Note, Radio,
-        RadioAntenna, Ship, Silhouette, Speaker, SpeakerMuted, Station, StationArrow, Wave,
+        ChevronLeft, ChevronRight, Headset, HeadsetMuted, HeartFilled, HeartOutline, HeartPressed, NoSignal, Note, Radio,
+        Ship, Silhouette, Speaker, SpeakerMuted, Station, Wave,
     }
 }

@@ -80,8 +80,8 @@ namespace ALRALOR.HUD
         {
             if (picture == null) return;
             var hasPicture = content.Picture != null;
-            var art = content.Context == TunerPanelContext.NoSignal ? RadioArt.Note :
-                content.IsSpeech ? RadioArt.Silhouette : RadioArt.NoSignal;
+            var art = content.Context == TunerPanelContext.NoSignal ? RadioArt.NoSignal :
+                content.IsSpeech ? RadioArt.Silhouette : RadioArt.Note;
             // A real picture fills the 33.24 square; fallback art is smaller and centred, e.g.
             // 17.95 gives an inset of 7.65.
             var size = hasPicture ? 33.244682f : art == RadioArt.Silhouette ? 17.952127f : art == RadioArt.Note ? 15.292553f : 17.952127f;
