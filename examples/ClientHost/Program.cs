@@ -23,6 +23,10 @@ static class Program
           press KEY | release KEY | tap KEY   a key down / up / down for one frame (w, s, a, d, q, e, space, esc, enter, tab, f, …)
           hover NAME | click NAME             the pointer onto / a click on a UI element, by the [name] the screen shows
                                               (or a path of names, Parent/Child, where a name is shared)
+          set NAME VALUE                      a slider dragged to VALUE (its range shows beside it), or a toggle set to 1 / 0
+          mouse DX [DY]                       the mouse moved by DX, DY pixels (right, up) in one frame
+          touch X Y [N] | drag X Y [N]        finger N (1 or 2, default 1) down at / dragged to screen pixel X, Y (from the
+          lift [N]                            bottom left; the first touch adds the touchscreen) / lifted
           wait N | wait Ns                    let N frames (or N seconds) run
           until TEXT [N]                      wait until the screen shows TEXT (at most N seconds, default 60)
           screen                              print the screen
@@ -131,6 +135,7 @@ static class Program
     static string s_UntilText;
     static float s_UntilDeadline;
     static readonly List<Key> s_TapRelease = new List<Key>();
+    static readonly Vector2[] s_Fingers = new Vector2[2];
     static string s_LastPrinted, s_ServerShip;
     static ALRALOR.Network.NetworkBootstrap s_Network;
     static float s_LastWatch = -1f;
@@ -196,6 +201,36 @@ static class Program
                     : !arg.Contains('/') && (verb == "click" ? UiHost.Click(arg) : Hover(arg));
                 if (!done) Console.WriteLine($"[no '{arg}' on the screen]");
                 return;
+            case "set":
+                int cut = arg.LastIndexOf(' ');
+                if (cut < 0 || !float.TryParse(arg[(cut + 1)..], NumberStyles.Float, CultureInfo.InvariantCulture, out var value))
+                {
+                    Console.WriteLine("[set NAME VALUE]");
+                    return;
+                }
+                if (!UiHost.SetValue(arg[..cut], value)) Console.WriteLine($"[no slider or toggle '{arg[..cut]}' on the screen]");
+                return;
+            case "mouse":
+                var delta = Numbers(arg);
+                if (delta.Length is < 1 or > 2 || delta.Contains(float.NaN)) { Console.WriteLine("[mouse DX [DY]]"); return; }
+                InputHost.MovePointer(new Vector2(delta[0], delta.Length > 1 ? delta[1] : 0f));
+                return;
+            case "touch":
+            case "drag":
+            case "lift":
+                // The finger's number follows the position (lift: alone); finger 1 when there is none.
+                var numbers = Numbers(arg);
+                int count = verb == "lift" ? 0 : 2;
+                int finger = numbers.Length > count ? (int)numbers[count] - 1 : 0;
+                if (numbers.Length < count || numbers.Length > count + 1 || numbers.Contains(float.NaN) || finger is < 0 or > 1)
+                {
+                    Console.WriteLine(verb == "lift" ? "[lift [N]: N is 1 or 2]" : $"[{verb} X Y [N]: N is 1 or 2]");
+                    return;
+                }
+                if (verb != "lift") s_Fingers[finger] = new Vector2(numbers[0], numbers[1]);
+                InputHost.EnableTouchscreen(true);
+                InputHost.SetTouch(verb != "lift", s_Fingers[finger], finger);
+                return;
             case "wait":
                 bool seconds = arg.EndsWith('s');
                 if (!float.TryParse(seconds ? arg[..^1] : arg, NumberStyles.Float, CultureInfo.InvariantCulture, out var amount)) amount = 1;
@@ -222,6 +257,10 @@ static class Program
                 return;
         }
     }
+
+    /// <summary>The numbers of a command's argument (NaN for a word that is none).</summary>
+    static float[] Numbers(string arg) => arg.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+        .Select(n => float.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out var f) ? f : float.NaN).ToArray();
 
     /// <summary>A UI Toolkit element by name, or by a path of names ("SectionSlotContracts/SectionTabRoot") where one
     /// name stands for several elements.</summary>

@@ -357,8 +357,9 @@ namespace UnityEngine.InputSystem
         public Touchscreen()
         {
             name = "Touchscreen"; displayName = "Touchscreen";
+            // Two fingers; the first one's slot is the primary touch (and the pointer's position and press).
             primaryTouch = Add("primaryTouch", new TouchControl(), "Primary Touch");
-            touches = new[] { primaryTouch };
+            touches = new[] { primaryTouch, Add("touch1", new TouchControl(), "Touch #1") };
         }
         public override void MakeCurrent() { current = this; Pointer.current = this; }
     }

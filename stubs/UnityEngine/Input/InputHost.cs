@@ -76,13 +76,17 @@ namespace UnityEngine.InputSystem
             else if (!enabled && Touchscreen.current != null) InputSystem.RemoveDevice(Touchscreen.current);
             Mouse.current?.MakeCurrent();
         }
-        public static void SetTouch(bool pressed, Vector2 position)
+        /// <summary>Puts finger 0 or 1 down (or lifts it) at a screen position; a down finger carries its touch id.</summary>
+        public static void SetTouch(bool pressed, Vector2 position, int finger = 0)
         {
             var t = Touchscreen.current;
             if (t == null) return;
-            t.primaryTouch.delta.Accumulate(position - t.primaryTouch.position.Pending);
-            t.primaryTouch.position.Set(position); t.position.Set(position);
-            t.primaryTouch.press.SetPressed(pressed); t.press.SetPressed(pressed);
+            var touch = t.touches[finger];
+            touch.delta.Accumulate(position - touch.position.Pending);
+            touch.position.Set(position);
+            touch.press.SetPressed(pressed);
+            if (pressed) touch.touchId.Set(finger + 1);
+            if (finger == 0) { t.position.Set(position); t.press.SetPressed(pressed); }
         }
 
         static readonly Dictionary<string, object> s_ActionValues = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
