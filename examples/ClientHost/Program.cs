@@ -18,7 +18,8 @@ static class Program
     const string Usage = """
         ALRALOR client host. Options: --data DIR (player data; default <user data>/ALRALOR), --script FILE (commands
         from a file; default standard input), --fps N (default 60), --screen WxH (default 1920x1080), --watch (print
-        the screen whenever it changes, at most once a second), --log FILE|- (engine log; default <data>/Player.log).
+        the screen whenever it changes, at most once a second), --log FILE|- (engine log; default <data>/Player.log),
+        --telemetry TAG|- (record the own ship's smoothness telemetry into <data>/U2/telemetry/<stamp>_TAG; - for no tag).
         Commands, one a line:
           press KEY | release KEY | tap KEY   a key down / up / down for one frame (w, s, a, d, q, e, space, esc, enter, tab, f, …)
           hover NAME | click NAME             the pointer onto / a click on a UI element, by the [name] the screen shows
@@ -48,6 +49,11 @@ static class Program
                 case "--log": log = Next(); break;
                 case "--fps": fps = int.Parse(Next(), CultureInfo.InvariantCulture); break;
                 case "--watch": watch = true; break;
+                case "--telemetry":
+                    var tag = Next();
+                    Scenes.ExportTelemetry = true;
+                    Scenes.TelemetrySessionTag = tag == "-" ? "" : tag;
+                    break;
                 case "--screen":
                     var size = Next().Split('x');
                     width = int.Parse(size[0], CultureInfo.InvariantCulture);
