@@ -19,7 +19,8 @@ static class Program
         ALRALOR client host. Options: --data DIR (player data; default <user data>/ALRALOR), --script FILE (commands
         from a file; default standard input), --fps N (default 60), --screen WxH (default 1920x1080), --watch (print
         the screen whenever it changes, at most once a second), --log FILE|- (engine log; default <data>/Player.log),
-        --telemetry TAG|- (record the own ship's smoothness telemetry into <data>/U2/telemetry/<stamp>_TAG; - for no tag).
+        --telemetry TAG|- (record the own ship's smoothness telemetry into <data>/U2/telemetry/<stamp>_TAG; - for no tag),
+        --preview (load the ship preview bench, SputnikPreview, instead of the main menu).
         Commands, one a line:
           press KEY | release KEY | tap KEY   a key down / up / down for one frame (w, s, a, d, q, e, space, esc, enter, tab, f, …)
           hover NAME | click NAME             the pointer onto / a click on a UI element, by the [name] the screen shows
@@ -39,6 +40,7 @@ static class Program
         string data = null, script = null, log = null;
         int fps = 60, width = 1920, height = 1080;
         bool watch = false;
+        string firstScene = Scenes.MainMenu;
         for (int i = 0; i < args.Length; i++)
         {
             string Next() => i + 1 < args.Length ? args[++i] : throw new ArgumentException(args[i] + " needs a value");
@@ -54,6 +56,7 @@ static class Program
                     Scenes.ExportTelemetry = true;
                     Scenes.TelemetrySessionTag = tag == "-" ? "" : tag;
                     break;
+                case "--preview": firstScene = Scenes.ShipPreview; break;
                 case "--screen":
                     var size = Next().Split('x');
                     width = int.Parse(size[0], CultureInfo.InvariantCulture);
@@ -112,7 +115,7 @@ static class Program
         };
         Console.WriteLine($"ALRALOR client host · data {data} · log {log} · type 'screen', 'click NAME', 'press w', 'quit' (--help)");
         EngineHost.Boot(typeof(ALRALOR.Network.NetworkBootstrap).Assembly);
-        SceneManager.LoadScene(Scenes.MainMenu);
+        SceneManager.LoadScene(firstScene);
 
         // Ctrl+C quits as the game's Exit does (a second one stops the host at once).
         Console.CancelKeyPress += (_, e) => { e.Cancel = !s_Interrupted; s_Interrupted = true; };
