@@ -238,10 +238,17 @@ namespace UnityEngine.Rendering
         public static RenderPipeline currentPipeline { get; internal set; }
     }
 
+    // The project's pipeline (URP) takes a single-camera request into a render texture; it is accepted and rendered
+    // as every frame here is: nothing is drawn into the texture.
     public abstract class RenderPipeline
     {
-        public static bool SupportsRenderRequest<RequestData>(Camera camera, RequestData data) => false;
-        public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data) { }
+        public static bool SupportsRenderRequest<RequestData>(Camera camera, RequestData data)
+            => camera != null && data is Universal.UniversalRenderPipeline.SingleCameraRequest;
+        public static void SubmitRenderRequest<RequestData>(Camera camera, RequestData data)
+        {
+            if (!SupportsRenderRequest(camera, data) || (data as Universal.UniversalRenderPipeline.SingleCameraRequest).destination == null)
+                Debug.LogError("RenderPipeline.SubmitRenderRequest: the render request is not supported or has no destination");
+        }
     }
     public abstract class RenderPipelineAsset : ScriptableObject
     {
