@@ -244,6 +244,8 @@ namespace ALRALOR.Game
                     ? GatePreparationPhase.Acknowledged : GatePreparationPhase.AwaitingFrame;
                 preparation.ServerReadySeen |= preparation.Phase == GatePreparationPhase.Acknowledged;
                 ack = null;
+                Debug.Log(string.Create(CultureInfo.InvariantCulture,
+                    $"[GateWindow] ack gate={gate.Id} destination={preparation.DestSectorId} phase={preparation.Phase}"), this);
             }
             if (preparation.Phase == GatePreparationPhase.Acknowledged && readiness == GateReadinessState.Ready)
                 preparation.Phase = GatePreparationPhase.Released;
@@ -321,6 +323,8 @@ namespace ALRALOR.Game
             {
                 ack = networkBootstrap.Transport.SendGatePreviewAck((int)gate.Id, preparation.DestSectorId);
                 preparation.Phase = GatePreparationPhase.AckInFlight;
+                Debug.Log(string.Create(CultureInfo.InvariantCulture,
+                    $"[GateWindow] preview gate={gate.Id} destination={preparation.DestSectorId} mode={mode} episode={preparation.Episode}: ack sent"), this);
             }
         }
 
