@@ -3,9 +3,13 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
+using ALRALOR.Game;
 using ALRALOR.Network;
+using ALRALOR.Network.Personal;
+using ALRALOR.Network.World;
 using ALRALOR.Server.Personal;
 using ALRALOR.Shared.Network;
 using ALRALOR.Shared.Proto;
@@ -159,8 +163,9 @@ public class PublicServerJobTests
         await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, null, CancellationToken.None);
     }
 
+    /// <summary>The stand-in engine boots once a process, so the client's jobs share this one run.</summary>
     [Test]
-    public void Client_NetworkBootstrapOnTheStandIn_CompletesTheHandshake()
+    public void Client_PublicLaunchOnTheStandIn_CompletesTheHandshake_AndTheGateWindowsAckReadiesTheWarmedGate()
     {
         var data = ServerProcess.TempDir();
         var player = AppContext.BaseDirectory;
@@ -169,23 +174,41 @@ public class PublicServerJobTests
         EngineHost.ResourcesPath = Path.Combine(player, "Resources");
         EngineHost.Platform = RuntimePlatform.LinuxPlayer;
         EngineHost.MinimumLogLevel = LogType.Warning;
+        Application.version = "0.31.7";
         var previous = SynchronizationContext.Current;
         var mainThread = new MainThreadContext();
         SynchronizationContext.SetSynchronizationContext(mainThread);
         EngineHost.FrameStarting += mainThread.Run;
         try
         {
-            // The gameplay scene's NetworkBootstrap with the player's NetworkConfig pointed at the started server.
+            // The player's NetworkConfig pointed at the started server; the gameplay scene's NetworkBootstrap, flight
+            // camera and sky object with the gate window.
             var config = Resources.Load<NetworkConfig>("NetworkConfig");
             JsonUtility.FromJsonOverwrite($"{{\"serverUrl\":\"ws://127.0.0.1:{_wsPort}\"}}", config);
             NetworkBootstrap network = null;
-            EngineHost.RegisterScene("Sandbox_MVP0", () => network = new GameObject("NetworkBootstrap").AddComponent<NetworkBootstrap>());
+            EngineHost.RegisterScene("Sandbox_MVP0", () =>
+            {
+                network = new GameObject("NetworkBootstrap").AddComponent<NetworkBootstrap>();
+                new GameObject("FlightCamera") { tag = "MainCamera" }.AddComponent<Camera>();
+                var sky = new GameObject("Sky");
+                typeof(SectorSkyboxController).GetField("networkBootstrap", BindingFlags.Instance | BindingFlags.NonPublic)!
+                    .SetValue(sky.AddComponent<SectorSkyboxController>(), network);
+                sky.AddComponent<GateWindowManager>();
+            });
             EngineHost.Boot(typeof(NetworkBootstrap).Assembly);
-            SceneManager.LoadScene("Sandbox_MVP0");
-            for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(20)
-                 && network?.StateMachine.State != ConnectionState.Connected; Thread.Sleep(10))
-                EngineHost.RunFrame(1f / 60f);
-            Assert.That(network?.StateMachine.State, Is.EqualTo(ConnectionState.Connected), "stderr:\n" + _server.Stderr);
+            // As the menu's PUBLIC WORLD: the launch coordinator loads the gameplay scene and connects.
+            _ = new GameObject("GameLaunchCoordinator").AddComponent<GameLaunchCoordinator>().StartPublicAsync();
+            bool Run(Func<bool> done)
+            {
+                for (var clock = Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromSeconds(20); Thread.Sleep(10))
+                    if (done()) return true;
+                    else EngineHost.RunFrame(1f / 60f);
+                return false;
+            }
+            Assert.That(Run(() => network?.StateMachine.State == ConnectionState.Connected), Is.True, "not connected; stderr:\n" + _server.Stderr);
+            // The new ship spawns 12 km off gate 1, inside its warm-up zone; this server readies the gate only once the
+            // gate window has shown its preview and acked it.
+            Assert.That(Run(() => network.GateReadiness.Get(1) == GateReadinessState.Ready), Is.True, "gate 1 not ready; stderr:\n" + _server.Stderr);
         }
         finally
         {
