@@ -20,7 +20,8 @@ static class Program
         from a file; default standard input), --fps N (default 60), --screen WxH (default 1920x1080), --watch (print
         the screen whenever it changes, at most once a second), --log FILE|- (engine log; default <data>/Player.log),
         --telemetry TAG|- (record the own ship's smoothness telemetry into <data>/U2/telemetry/<stamp>_TAG; - for no tag),
-        --preview (load the ship preview bench, SputnikPreview, instead of the main menu).
+        --preview (load the ship preview bench, SputnikPreview, instead of the main menu), --url URL (the page's
+        address, Application.absoluteURL, as a WebGL build's page would give it).
         Commands, one a line:
           press KEY | release KEY | tap KEY   a key down / up / down for one frame (w, s, a, d, q, e, space, esc, enter, tab, f, …)
           hover NAME | click NAME             the pointer onto / a click on a UI element, by the [name] the screen shows
@@ -61,6 +62,7 @@ static class Program
                     Scenes.TelemetrySessionTag = tag == "-" ? "" : tag;
                     break;
                 case "--preview": firstScene = Scenes.ShipPreview; break;
+                case "--url": Application.absoluteURL = Next(); break;
                 case "--screen":
                     var size = Next().Split('x');
                     width = int.Parse(size[0], CultureInfo.InvariantCulture);
