@@ -84,7 +84,10 @@ namespace UnityEngine.Networking
                         : (0, Array.Empty<byte>(), "Cannot connect to destination host", Result.ConnectionError, new Dictionary<string, string>());
                 }
                 using var msg = new HttpRequestMessage(new HttpMethod(method), url);
-                foreach (var kv in headers) msg.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
+                // Content-Type set on the request is the body's header (it overrides the upload handler's, as in Unity)
+                foreach (var kv in headers)
+                    if (kv.Key.Equals("Content-Type", StringComparison.OrdinalIgnoreCase)) contentType = kv.Value;
+                    else msg.Headers.TryAddWithoutValidation(kv.Key, kv.Value);
                 if (body != null)
                 {
                     msg.Content = new ByteArrayContent(body);
