@@ -25,7 +25,8 @@ static class Program
         Commands, one a line:
           press KEY | release KEY | tap KEY   a key down / up / down for one frame (w, s, a, d, q, e, space, esc, enter, tab, f, …)
           hover NAME | click NAME             the pointer onto / a click on a UI element, by the [name] the screen shows
-                                              (or a path of names, Parent/Child, where a name is shared)
+                                              (or a path of names, Parent/Child, where a name is shared; click also
+                                              takes an OnGUI button's caption)
           set NAME VALUE                      a slider dragged to VALUE (its range shows beside it), or a toggle set to 1 / 0
           mouse DX [DY]                       the mouse moved by DX, DY pixels (right, up) in one frame
           touch X Y [N] | drag X Y [N]        finger N (1 or 2, default 1) down at / dragged to screen pixel X, Y (from the
@@ -209,7 +210,7 @@ static class Program
             case "click":
                 var element = Find(arg);
                 bool done = element != null ? (verb == "click" ? UiHost.Click(element) : Hover(element))
-                    : !arg.Contains('/') && (verb == "click" ? UiHost.Click(arg) : Hover(arg));
+                    : verb == "click" ? UiHost.Click(arg) : Hover(arg);
                 if (!done) Console.WriteLine($"[no '{arg}' on the screen]");
                 return;
             case "set":

@@ -23,7 +23,7 @@ namespace UnityEngine
         // ---- message lookup ----
         sealed class Messages
         {
-            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnDisable, OnDestroy;
+            public MethodInfo Awake, OnEnable, Start, Update, LateUpdate, FixedUpdate, OnGUI, OnDisable, OnDestroy;
             public int Order;
         }
         static readonly Dictionary<Type, Messages> s_Messages = new Dictionary<Type, Messages>();
@@ -34,6 +34,7 @@ namespace UnityEngine
             {
                 Awake = FindMethod(t, "Awake"), OnEnable = FindMethod(t, "OnEnable"), Start = FindMethod(t, "Start"),
                 Update = FindMethod(t, "Update"), LateUpdate = FindMethod(t, "LateUpdate"), FixedUpdate = FindMethod(t, "FixedUpdate"),
+                OnGUI = FindMethod(t, "OnGUI"),
                 OnDisable = FindMethod(t, "OnDisable"), OnDestroy = FindMethod(t, "OnDestroy"),
                 Order = t.GetCustomAttribute<DefaultExecutionOrder>(true)?.order ?? 0,
             };
@@ -504,6 +505,10 @@ namespace UnityEngine
             RunMessage(m => m.LateUpdate);
             s_Phase = 2;
             EngineHost.RaiseLateFrame();
+            // OnGUI after rendering: one pass a frame (Unity's Layout/Repaint/input events in one).
+            GUI.BeginPass();
+            RunMessage(m => m.OnGUI);
+            GUI.EndPass();
             RunCoroutines(true);
             FlushDestroys(false);
         }

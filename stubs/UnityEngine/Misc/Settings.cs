@@ -130,9 +130,23 @@ namespace UnityEngine
         public static void LoadOrtho() { }
     }
 
-    // Immediate-mode GUI: nothing is shown (OnGUI is not called by this stand-in); buttons are never pressed.
+    // Immediate-mode GUI: the player loop runs OnGUI once a frame; what a pass draws (label texts, buttons as "[caption]",
+    // in order) is the text view's OnGUI part (UiHost.ScreenText); UiHost.Click(caption) presses a button in the next pass.
+    // The matrix and colours change nothing shown.
     public static class GUI
     {
+        static List<string> s_Drawing = new List<string>();
+        internal static List<string> s_Shown = new List<string>(); // the last pass
+        static string s_Pressed;
+        internal static void BeginPass() => s_Drawing = new List<string>();
+        internal static void EndPass() { s_Shown = s_Drawing; s_Pressed = null; }
+        /// <summary>Presses the button with this caption in the next pass; false if the last pass drew none.</summary>
+        internal static bool Press(string caption)
+        {
+            if (!s_Shown.Contains("[" + caption + "]")) return false;
+            s_Pressed = caption;
+            return true;
+        }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
         public static Color color { get; set; } = Color.white;
         public static Color backgroundColor { get; set; } = Color.white;
@@ -140,13 +154,19 @@ namespace UnityEngine
         public static int depth { get; set; }
         public static bool enabled { get; set; } = true;
         public static GUISkin skin { get; set; } = new GUISkin();
-        public static void Label(Rect position, string text) { }
-        public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static bool Button(Rect position, string text) => false;
-        public static bool Button(Rect position, string text, GUIStyle style) => false;
-        public static bool Button(Rect position, GUIContent content) => false;
+        public static void Label(Rect position, string text) { if (!string.IsNullOrWhiteSpace(text)) s_Drawing.Add(text); }
+        public static void Label(Rect position, string text, GUIStyle style) => Label(position, text);
+        public static void Label(Rect position, GUIContent content) => Label(position, content?.text);
+        public static void Label(Rect position, GUIContent content, GUIStyle style) => Label(position, content?.text);
+        public static bool Button(Rect position, string text)
+        {
+            s_Drawing.Add("[" + text + "]");
+            if (s_Pressed == null || s_Pressed != text) return false;
+            s_Pressed = null;
+            return true;
+        }
+        public static bool Button(Rect position, string text, GUIStyle style) => Button(position, text);
+        public static bool Button(Rect position, GUIContent content) => Button(position, content?.text);
         public static void Box(Rect position, string text) { }
         public static void Box(Rect position, string text, GUIStyle style) { }
         public static void DrawTexture(Rect position, Texture image) { }

@@ -41,7 +41,7 @@ namespace UnityEngine
     {
         // ---- reading ----
 
-        /// <summary>Everything shown: each active UI document (in sorting order) and each active root canvas.</summary>
+        /// <summary>Everything shown: each active UI document (in sorting order), each active root canvas and the OnGUI draws.</summary>
         public static string ScreenText()
         {
             var sb = new StringBuilder();
@@ -57,6 +57,8 @@ namespace UnityEngine
                 if (text.Length == 0) continue;
                 sb.Append("== ").Append(canvas.gameObject.name).Append(" ==\n").Append(text);
             }
+            // What the last OnGUI pass drew, over everything else.
+            if (GUI.s_Shown.Count > 0) sb.Append("== OnGUI ==\n").Append(string.Concat(GUI.s_Shown.Select(l => l + "\n")));
             return sb.ToString();
         }
 
@@ -265,13 +267,14 @@ namespace UnityEngine
 
         // ---- pointer ----
 
-        /// <summary>Clicks the element or GameObject with this name (UI Toolkit documents first); false if none is shown.</summary>
+        /// <summary>Clicks the element or GameObject with this name (UI Toolkit documents first), else presses the OnGUI
+        /// button with this caption (in the next OnGUI pass); false if none is shown.</summary>
         public static bool Click(string name)
         {
             var element = FindElement(name);
             if (element != null) return Click(element);
             var go = FindUiObject(name);
-            return go != null && Click(go);
+            return go != null ? Click(go) : GUI.Press(name);
         }
 
         /// <summary>A left click on an element: pointer down (which focuses it), pointer up, click; sent to the element
