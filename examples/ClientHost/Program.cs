@@ -23,11 +23,13 @@ static class Program
         --preview (load the ship preview bench, SputnikPreview, instead of the main menu), --url URL (the page's
         address, Application.absoluteURL, as a WebGL build's page would give it).
         Commands, one a line:
-          press KEY | release KEY | tap KEY   a key down / up / down for one frame (w, s, a, d, q, e, space, esc, enter, tab, f, …)
+          press KEY | release KEY | tap KEY   a key down / up / down for one frame (w, s, a, d, q, e, space, esc, enter, tab, f, …;
+                                              mouse0 / mouse1 / mouse2: the left / right / middle mouse button)
           hover NAME | click NAME             the pointer onto / a click on a UI element, by the [name] the screen shows
                                               (or a path of names, Parent/Child, where a name is shared)
           set NAME VALUE                      a slider dragged to VALUE (its range shows beside it), or a toggle set to 1 / 0
           mouse DX [DY]                       the mouse moved by DX, DY pixels (right, up) in one frame
+          scroll DY                           the mouse wheel turned by DY in one frame (up, away from the user: zoom in)
           touch X Y [N] | drag X Y [N]        finger N (1 or 2, default 1) down at / dragged to screen pixel X, Y (from the
           lift [N]                            bottom left; the first touch adds the touchscreen) / lifted
           wait N | wait Ns                    let N frames (or N seconds) run
@@ -145,7 +147,7 @@ static class Program
     static int s_Fps, s_WaitFrames, s_PrintAtFrame = -1;
     static string s_UntilText;
     static float s_UntilDeadline;
-    static readonly List<Key> s_TapRelease = new List<Key>();
+    static readonly List<Action> s_TapRelease = new List<Action>();
     static readonly Vector2[] s_Fingers = new Vector2[2];
     static string s_LastPrinted, s_ServerShip;
     static ALRALOR.Network.NetworkBootstrap s_Network;
@@ -168,7 +170,7 @@ static class Program
             if (!EngineHost.RunFrame(step)) break;
             frames++;
 
-            foreach (var key in s_TapRelease) InputHost.Release(key);
+            foreach (var release in s_TapRelease) release();
             s_TapRelease.Clear();
             if (s_WaitFrames > 0) s_WaitFrames--;
             if (s_UntilText != null && Time.frameCount % 10 == 0)
@@ -201,9 +203,17 @@ static class Program
             case "press":
             case "release":
             case "tap":
+                // mouse0 / mouse1 / mouse2: the left / right / middle button.
+                if (arg is "mouse0" or "mouse1" or "mouse2")
+                {
+                    int button = arg[5] - '0';
+                    InputHost.SetMouseButton(button, verb != "release");
+                    if (verb == "tap") s_TapRelease.Add(() => InputHost.SetMouseButton(button, false));
+                    return;
+                }
                 if (!InputHost.TryParseKey(arg, out var key)) { Console.WriteLine($"[no key '{arg}']"); return; }
                 InputHost.SetKey(key, verb != "release");
-                if (verb == "tap") s_TapRelease.Add(key);
+                if (verb == "tap") s_TapRelease.Add(() => InputHost.Release(key));
                 return;
             case "hover":
             case "click":
@@ -225,6 +235,11 @@ static class Program
                 var delta = Numbers(arg);
                 if (delta.Length is < 1 or > 2 || delta.Contains(float.NaN)) { Console.WriteLine("[mouse DX [DY]]"); return; }
                 InputHost.MovePointer(new Vector2(delta[0], delta.Length > 1 ? delta[1] : 0f));
+                return;
+            case "scroll":
+                var wheel = Numbers(arg);
+                if (wheel.Length != 1 || float.IsNaN(wheel[0])) { Console.WriteLine("[scroll DY]"); return; }
+                InputHost.Scroll(new Vector2(0f, wheel[0]));
                 return;
             case "touch":
             case "drag":
