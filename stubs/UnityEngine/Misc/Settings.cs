@@ -137,14 +137,14 @@ namespace UnityEngine
     {
         static List<string> s_Drawing = new List<string>();
         internal static List<string> s_Shown = new List<string>(); // the last pass
-        static string s_Pressed;
+        static readonly List<string> s_Pressed = new List<string>();
         internal static void BeginPass() => s_Drawing = new List<string>();
-        internal static void EndPass() { s_Shown = s_Drawing; s_Pressed = null; }
+        internal static void EndPass() { s_Shown = s_Drawing; s_Pressed.Clear(); }
         /// <summary>Presses the button with this caption in the next pass; false if the last pass drew none.</summary>
         internal static bool Press(string caption)
         {
             if (!s_Shown.Contains("[" + caption + "]")) return false;
-            s_Pressed = caption;
+            s_Pressed.Add(caption);
             return true;
         }
         public static Matrix4x4 matrix { get; set; } = Matrix4x4.identity;
@@ -161,9 +161,7 @@ namespace UnityEngine
         public static bool Button(Rect position, string text)
         {
             s_Drawing.Add("[" + text + "]");
-            if (s_Pressed == null || s_Pressed != text) return false;
-            s_Pressed = null;
-            return true;
+            return s_Pressed.Remove(text);
         }
         public static bool Button(Rect position, string text, GUIStyle style) => Button(position, text);
         public static bool Button(Rect position, GUIContent content) => Button(position, content?.text);
