@@ -25,9 +25,9 @@ namespace ALRALOR.UI.Station
 
         private void OnEnable()
         {
-            // ReferenceEquals skips Unity's overloaded null check, so only a field that was never
-            // assigned is filled from the sibling component.
-            if (ReferenceEquals(presenter, null))
+            // Unity's overloaded null check also treats the editor's fake-null placeholder as null,
+            // so a field that was never assigned is filled from the sibling component.
+            if (presenter == null)
             {
                 presenter = GetComponent<StationShellPresenter>();
             }
