@@ -381,7 +381,7 @@ namespace ALRALOR.HUD
 
         private static void SkipSeparators(string path, ref int index)
         {
-            while (index < path.Length && (path[index] == ' ' || path[index] == ',')) index++;
+            while (index < path.Length && (char.IsWhiteSpace(path[index]) || path[index] == ',')) index++;
         }
     }
 }

@@ -34,5 +34,14 @@ namespace ALRALOR.Tests.EditMode
             // Not laid out, every zone sits at one point; laid out, next is right of previous.
             Assert.That(next.x, Is.GreaterThan(previous.x));
         }
+
+        // Multi-line SVG path data: a newline follows each close command.
+        [Test]
+        public void VectorPath_NewlineAfterClose_FlattensEveryRing()
+        {
+            var rings = HudVectorCanvas.Flatten("M0 0 L4 0 L4 4 Z\nM8 8 L9 8 L9 9 Z\n");
+
+            Assert.That(rings.Count, Is.EqualTo(2));
+        }
     }
 }
