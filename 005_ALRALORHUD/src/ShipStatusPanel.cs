@@ -202,7 +202,8 @@ namespace ALRALOR.HUD
                 {
                     if (visual != null) visual.SetActive(!f2);
                 }
-                targetText.gameObject.SetActive(f2);
+                if (targetText.gameObject != gameObject) targetText.gameObject.SetActive(f2);
+                else targetText.enabled = f2;
                 if (!f2)
                 {
                     if (temperatureView != null) temperatureView.Hide();
