@@ -202,6 +202,10 @@ namespace ALRALOR.HUD
             if (!enabled)
             {
                 HideFlight();
+                Rect leftRect = core.PaintedControlRect(TouchSide.Left);
+                Rect rightRect = core.PaintedControlRect(TouchSide.Right);
+                ALRALOR.Input.TouchInputHub.PublishRightPaintedControlRect(
+                    rightRect.x > leftRect.x ? rightRect : leftRect);
                 return;
             }
             float s = core.PresentationScale;
