@@ -70,9 +70,9 @@ namespace ALRALOR.HUD
         {
             if (tap == null) return;
             tap.enabled = available;
-            if (available) return;
             var graphic = tap.GetComponent<Graphic>();
-            if (graphic != null) graphic.raycastTarget = false;
+            if (graphic != null) graphic.raycastTarget = available;
+            if (available) return;
             if (feedback != null) feedback.Clear();
         }
 

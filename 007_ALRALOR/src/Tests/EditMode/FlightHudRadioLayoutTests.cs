@@ -1,5 +1,6 @@
 using System.Reflection;
 using ALRALOR.HUD;
+using ALRALOR.Tuner;
 using UnityEngine;
 using UnityEngine.UIElements;
 
@@ -42,6 +43,25 @@ namespace ALRALOR.Tests.EditMode
             var rings = HudVectorCanvas.Flatten("M0 0 L4 0 L4 4 Z\nM8 8 L9 8 L9 9 Z\n");
 
             Assert.That(rings.Count, Is.EqualTo(2));
+        }
+
+        // A comms broadcast hides the station arrows; back on the station they take taps again.
+        [Test]
+        public void TunerBackFromComms_StationArrowsTakeTaps()
+        {
+            EngineHost.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+            EngineHost.Boot(typeof(EngineHost).Assembly);
+            var panel = new GameObject("TunerPanel", typeof(RectTransform));
+            var tuner = panel.AddComponent<U2TunerPanelController>();
+            tuner.InstallHud22();
+            TunerDisplayState State(TunerPanelContext context) => new(TunerChannelState.Radio, "", "", "", 0f, false, 0f, false,
+                panel: new TunerPanelContent(context, "", "", "", ""));
+            tuner.Internal_Render(State(TunerPanelContext.Dispatcher));
+            tuner.Internal_Render(State(TunerPanelContext.Music));
+            bool raycast = tuner.Internal_PrevTap.GetComponent<UnityEngine.UI.Image>().raycastTarget;
+            UnityEngine.Object.DestroyImmediate(panel);
+
+            Assert.That(raycast, Is.True);
         }
     }
 }
