@@ -188,7 +188,7 @@ public sealed class SkyV7UnityQueue
             catch (System.Exception error)
             {
                 entry.Job.SetFailed("Poll ticket=" + entry.Ticket + ": " + error.GetType().Name + ": " + error.Message);
-                continue;
+                completion = SkyV7GpuCompletion.Failed;
             }
             if (completion == SkyV7GpuCompletion.Pending) continue;
             if (completion == SkyV7GpuCompletion.Failed)
