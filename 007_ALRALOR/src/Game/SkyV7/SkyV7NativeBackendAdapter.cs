@@ -893,7 +893,7 @@ public sealed class SkyV7NativeBackendAdapter :
             return;
         }
 
-        ready[found.Work.Cell] = false;
+        if (generations[found.Work.Cell] == found.Work.Generation) { ready[found.Work.Cell] = false; }
         found.Work.Cancel();
         found.Forget = true;
         Pump();
