@@ -92,13 +92,14 @@ namespace ALRALOR.Network.F2
             // Every display field is reset before the Ready check, so NotF2, NoReadout and a
             // failed decode all show the same blank texts and never keep values from an earlier
             // readout.
-            FuelText = EnergyText = "—"; FuelLabel = "FUEL"; PowerText = "";
+            FuelText = EnergyText = "—"; FuelLabel = "FUEL";
             FuelLow = EnergyLow = false; FuelFraction = EnergyFraction = 0;
             FuelReserves = Array.Empty<F2FuelReserve>();
             ElectricPropulsion = false;
             // The gauge is built even without a readout, so its band layout stays visible with a
             // "— K" label.
             Temperature = F2TemperatureGaugeModel.Build(descriptor, Readout?.TemperatureK);
+            RefreshPower(flight);
             if (State != F2ReadoutState.Ready) return true;
 
             // Resources sharing an id are merged by summing mass and capacity; for example two 500
@@ -130,7 +131,6 @@ namespace ALRALOR.Network.F2
             EnergyText = Readout.ChargeJ >= 3.6e9 ? PositiveQuantity(Readout.ChargeJ / 3.6e9, .1, "MWh")
                 : PositiveQuantity(Readout.ChargeJ / 3.6e6, .1, "kWh");
             EnergyLow = EnergyFraction <= config.EnergyLow + 1e-7;
-            RefreshPower(flight);
             return true;
         }
 
