@@ -51,7 +51,7 @@ public static class GovernorBufferBankV03
     }
     public static double Temperature(BufferBankProfileV03 p, double energy)
     {
-        Validate(p); GovernorConservationV03.Finite(energy, "buffer energy"); if (energy > p.capacityJ.value) throw new ArgumentOutOfRangeException("buffer overflow");
+        Validate(p); GovernorConservationV03.Finite(energy, "buffer energy"); if (energy < 0) throw new ArgumentOutOfRangeException("buffer underflow"); if (energy > p.capacityJ.value) throw new ArgumentOutOfRangeException("buffer overflow");
         var m = p.temperatureByEnergy;
         // Linear interpolation between neighbouring map points; for example points (0 J, 300 K)
         // and (100 J, 400 K) give 350 K at 50 J.
