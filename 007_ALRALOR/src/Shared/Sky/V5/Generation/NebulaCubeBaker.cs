@@ -197,7 +197,7 @@ public static class NebulaCubeBaker
                                 negativeDust[c] * dustAbsorption[c] + dustEmission[c];
                     split.Lines[pixelIndex + c] = light;
                     split.Continuum[pixelIndex + c] = sky;
-                    skyLuminance += (double)background_[c] * (double)dustAbsorption[c] * SkySpectral.Lum[c];
+                    skyLuminance += (double)background_[c] * (double)skyAbsorption[c] * (double)dustAbsorption[c] * SkySpectral.Lum[c];
                     totalLuminance += sky * SkySpectral.Lum[c];
                 }
                 if (galaxyNear) { skyLuminance += galaxyLuminance; totalLuminance += galaxyLuminance; }
