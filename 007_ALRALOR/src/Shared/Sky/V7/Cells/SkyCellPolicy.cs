@@ -667,6 +667,8 @@ namespace ALRALOR.Shared.Sky.V7.Cells
                 throw new ArgumentException("из сектора " + arrived.Sector + " нет Ворот обратно в " + previous.Sector);
             }
             this._arrivedFrom = previous.Sector;
+            this._replaceCurrent = false;
+            this._replacement = -1;
             // With N≥3 the slot is found by sector; GateViewReady above ensures it exists and is
             // not current.
             this._current = this._cells.Length == 2 ? 1 - this._current : this.FindSector(arrived.Sector);

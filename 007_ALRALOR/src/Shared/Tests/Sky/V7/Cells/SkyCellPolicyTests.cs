@@ -178,6 +178,20 @@ public sealed class SkyCellPolicyTests {
         Assert.That(calls,Is.EqualTo(new[]{victim}),"Unchosen Ready sets must keep their stable materials and pins.");
     }
     /// <summary>
+    /// A pass confirmed while the current cell's replacement is still building must not let that
+    /// late build switch Current back to the old sector.
+    /// </summary>
+    [Test] public void ResidentCells_PassDuringCurrentReplacement_KeepsArrivedSectorCurrent(){
+        var p=ResidentPolicy(4);
+        p.EnterGame(Crossroads);FinishAll(p,p.TakeCommands());
+        p.ReplaceCurrent();
+        var replacement=p.TakeCommands();
+        int target=new[]{2,3,4}.First(p.GateViewReady);
+        Assert.That(p.ConfirmPass(Leaf(target)),Is.True);
+        FinishAll(p,replacement);
+        Assert.That(p.Current.Sector,Is.EqualTo(target));
+    }
+    /// <summary>
     /// A hold names a slot index together with its sector and generation, so a token taken for an
     /// earlier identity of a slot does not match a later one.
     /// </summary>
