@@ -324,7 +324,7 @@ public static class SkyV7InputValidator
         }
         // Ids are compared ordinally, so case differs. Only the first object with a matching id is
         // used.
-        var archetype = celestialObjects.FirstOrDefault(o => string.Equals(o.Id, primaryId, StringComparison.Ordinal));
+        var archetype = celestialObjects.FirstOrDefault(o => o != null && string.Equals(o.Id, primaryId, StringComparison.Ordinal));
         // The primary must exist and be a star, neutron star or black hole; its temperature must
         // be positive only when numbers are checked.
         if (archetype == null || archetype.Archetype is not (CelestialArchetype.MainSequenceStar or CelestialArchetype.GiantStar
