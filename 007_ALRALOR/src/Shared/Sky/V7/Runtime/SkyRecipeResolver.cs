@@ -21,6 +21,7 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
         readonly Dictionary<SkyV7InputHash, SkyResolvedSky> _cache = new Dictionary<SkyV7InputHash, SkyResolvedSky>();
         readonly HashSet<SkyV7InputHash> _rejected = new HashSet<SkyV7InputHash>();
         readonly Dictionary<int, SkyResolvedSky> _planned = new Dictionary<int, SkyResolvedSky>();
+        int _mismatches;
 
         public SkyRecipeResolver(ISkyInputSource source)
         {
@@ -28,7 +29,7 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
             _variants = new SkyVariantSet(LookKeyOf);
         }
 
-        public int Rejected { get { return _rejected.Count; } }
+        public int Rejected { get { return _rejected.Count + _mismatches; } }
         public int Cached { get { return _cache.Count; } }
 
         /// <summary>Offline/debug resolve; runtime generation is unavailable.</summary>
@@ -53,7 +54,8 @@ namespace ALRALOR.Shared.Sky.V7.Runtime
                 // Never trust a foreign or network indication by itself; the payload recomputes the hash.
                 if (SkyV7InputHash.Of(input) != hash)
                 {
-                    _rejected.Add(hash);
+                    _mismatches++;
+                    sky = null;
                     return false;
                 }
                 // Only SkyContractValidationException marks a hash rejected; any other exception

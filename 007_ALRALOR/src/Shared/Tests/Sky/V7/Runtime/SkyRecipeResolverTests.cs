@@ -74,6 +74,18 @@ public sealed class SkyRecipeResolverTests
     }
 
     [Test]
+    public void MismatchedPayload_DoesNotBlockTheIndicatedHashForItsOwnInput()
+    {
+        // Sector 3 wrongly indicates bridgeport's fingerprint; sector 4 carries bridgeport itself.
+        var bridgeport = FakeSkyInputSource.Load("bridgeport");
+        var source = new FakeSkyInputSource().SetRaw(3, FakeSkyInputSource.Load("tianya").Item1, bridgeport.Hash).Set(4, "bridgeport");
+        var resolver = new SkyRecipeResolver(source);
+        Assert.That(resolver.TryResolve(3, out _), Is.False);
+        Assert.That(resolver.TryResolve(4, out var sky), Is.True);
+        Assert.That(sky!.Hash, Is.EqualTo(bridgeport.Hash));
+    }
+
+    [Test]
     public void Enter_CurrentFirst_ThenNeighborsByDistance_VariantsByLookKey()
     {
         var resolver = new SkyRecipeResolver(FakeSkyInputSource.WithNachalo());
