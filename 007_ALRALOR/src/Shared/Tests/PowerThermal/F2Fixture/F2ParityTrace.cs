@@ -387,9 +387,10 @@ public static class F2ParityTrace
                         worst = $"{f.Name}@{e.tick} = {value.ToString("0.###", CultureInfo.InvariantCulture)} ulp";
                     }
                 }
-                // A field fails when its difference exceeds ulps float32 epsilons of its scale; a
-                // zero scale means only an exact match passes, since the bound is then zero.
-                if (System.Math.Abs(x - y) > ulps * Float32Epsilon * scale)
+                // A field fails when its difference exceeds ulps float32 epsilons of its scale or is
+                // not a number; a zero scale means only an exact match passes, since the bound is
+                // then zero.
+                if (!x.Equals(y) && !(System.Math.Abs(x - y) <= ulps * Float32Epsilon * scale))
                     errors.Add($"tick {e.tick} {f.Name}: {N(x)} != {N(y)} (bound {N(ulps * Float32Epsilon * scale)})");
             }
         }
