@@ -126,7 +126,7 @@ public sealed class ShipServiceTransactionTests
             c.ContractsCompletedTotal,
             Active = c.Fleet!.ActiveShipInstanceId,
             Ctrl = c.Fleet.ControlVersion,
-            Ships = c.Fleet.Ships.Select(s => (s.ShipInstanceId, s.Health, F2Json: s.F2!.CanonicalJson())),
+            Ships = c.Fleet.Ships.Select(s => new { s.ShipInstanceId, s.Health, F2Json = s.F2!.CanonicalJson() }),
             Ledger = c.Fleet.ServiceLedger is null
                 ? null
                 : System.Text.Json.JsonSerializer.Serialize(c.Fleet.ServiceLedger),
