@@ -118,7 +118,7 @@ public static class LookdevReference
 	{
 		for (var d = new DirectoryInfo(TestContext.CurrentContext.TestDirectory); d is not null; d = d.Parent)
 		{
-			var c = Path.Combine(d.FullName, "src", "shared", "Tests", "Fixtures", "Sky", "V5", "Generation");
+			var c = Path.Combine(d.FullName, "src", "Shared", "Tests", "Fixtures", "Sky", "V5", "Generation");
 			// The manifest file marks the fixture directory, so the walk upward from the test
 			// output stops at the first ancestor whose src tree has one.
 			if (File.Exists(Path.Combine(c, "reference-manifest.json"))) return c;
