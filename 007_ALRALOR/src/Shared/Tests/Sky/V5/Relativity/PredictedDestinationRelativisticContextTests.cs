@@ -153,7 +153,7 @@ public sealed class PredictedDestinationRelativisticContextTests
             var candidate = Path.Combine(
                 directory.FullName,
                 "src",
-                "shared",
+                "Shared",
                 "Tests",
                 "Fixtures",
                 "sky-v5-relativity",
