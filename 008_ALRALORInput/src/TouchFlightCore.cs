@@ -321,10 +321,10 @@ namespace ALRALOR.Input
 
         private void BeginCameraTouch(int touchId, Vector2 position)
         {
+            // A third camera finger is not tracked; it only cancels any pending tap.
+            if (cameraTouches.Count >= 2) { InvalidateTapCandidates(); return; }
             cameraTouches.Add(touchId);
             cameraPoints[touchId] = position;
-            // Only a third camera finger falls through to the pinch code, restarting it from
-            // finger 0 and the newest finger.
             if (cameraTouches.Count == 1)
             {
                 CameraOrbit.Begin(position);
@@ -351,6 +351,7 @@ namespace ALRALOR.Input
 
         private void EndCameraTouch(int touchId)
         {
+            if (!cameraTouches.Contains(touchId)) return;
             // Read before removal, since the count decides whether orbit ends or resumes.
             bool pinched = cameraTouches.Count == 2;
             cameraTouches.Remove(touchId);

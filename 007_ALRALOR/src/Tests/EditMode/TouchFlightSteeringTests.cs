@@ -38,5 +38,20 @@ namespace ALRALOR.Tests.EditMode
             // Half the strip's travel: past the 0.08 dead zone, on the 1.2 curve.
             Assert.That(frame.YawFraction, Is.EqualTo(-(float)System.Math.Pow((0.5 - 0.08) / 0.92, 1.2)).Within(1e-5f));
         }
+
+        // A third camera finger joins a pinch and lifts again; when the second lifts too, the last finger orbits.
+        [Test]
+        public void ThirdCameraFingerLifted_LastFingerLeftOrbits()
+        {
+            var core = new TouchFlightCore(new TouchLayoutData(), new Vector2(1920f, 1080f));
+            var context = new TouchBeginContext(false, false, false);
+            core.BeginTouch(1, new Vector2(800f, 500f), context);
+            core.BeginTouch(2, new Vector2(1100f, 500f), context);
+            core.BeginTouch(3, new Vector2(950f, 800f), context);
+            core.EndTouch(3);
+            core.EndTouch(2);
+
+            Assert.That(core.CameraOrbit.Active && !core.CameraOrbit.Paused, Is.True);
+        }
     }
 }
