@@ -91,8 +91,11 @@ public sealed class DispatcherSource : ITunerSource
         }
         // The speaker's own volume is saved before mute or voice volume overwrite it, so Stop can
         // hand the source back unchanged.
-        savedSourceVolume = output.volume;
-        hasSavedSourceVolume = true;
+        if (!hasSavedSourceVolume)
+        {
+            savedSourceVolume = output.volume;
+            hasSavedSourceVolume = true;
+        }
         active = true;
         output.loop = false;
         output.clip = pendingClip;
