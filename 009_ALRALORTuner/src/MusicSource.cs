@@ -172,6 +172,7 @@ namespace ALRALOR.Tuner
         {
             if (output != null) output.Stop();
             savedTime = 0f;
+            if (loadOp != null) { AbortLoad(); SetSignal(RadioSignalState.Idle); }
         }
 
         /// <summary>«Переключить трек» с кнопки: следующий трек по ротации с начала.</summary>
