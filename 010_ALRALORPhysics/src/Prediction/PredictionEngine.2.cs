@@ -651,8 +651,7 @@ namespace ALRALOR.Physics.Prediction
             float preReconcileErrorM = 0f;
             if (!_isInitialized)
             {
-                _renderedState = serverState;
-                _renderIdleContinues = false;
+                StartRenderedContinuation(serverState, 0, hasTimeAnchor: false, continueIdle: false);
                 _inputOnlyState = serverState;
                 ReconstructMomentum(ref _inputOnlyState);
             }
