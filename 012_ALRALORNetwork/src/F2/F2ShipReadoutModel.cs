@@ -76,14 +76,14 @@ namespace ALRALOR.Network.F2
             // last good readout.
             if (Readout != null) appliedAt = clock();
             State = !hasF2 ? F2ReadoutState.Legacy : Readout == null ? F2ReadoutState.Waiting : F2ReadoutState.Ready;
-            // Every derived field is reset before the early return, so a non-Ready state never
-            // shows values from an earlier readout.
-            FuelText = EnergyText = "—"; FuelLabel = "FUEL"; PowerText = ""; FuelLow = EnergyLow = false; FuelFraction = EnergyFraction = 0;
+            // Every derived field is reset before the early return (power text by RefreshPower), so
+            // a non-Ready state never shows values from an earlier readout.
+            FuelText = EnergyText = "—"; FuelLabel = "FUEL"; FuelLow = EnergyLow = false; FuelFraction = EnergyFraction = 0;
             FuelReserves = Array.Empty<F2FuelReserve>(); ElectricPropulsion = false;
             // The gauge is rebuilt even without a readout; a null temperature yields the "— K"
             // label.
             Temperature = F2TemperatureGaugeModel.Build(descriptor, (double?)Readout?.TemperatureK);
-            if (State != F2ReadoutState.Ready) return true;
+            if (State != F2ReadoutState.Ready) { RefreshPower(flight); return true; }
             // Resources sharing an id (ordinal comparison) are merged into one reserve with summed
             // mass and capacity; two tanks of one id with 100 and 50 kg show as a single 150 kg
             // reserve.
