@@ -433,6 +433,7 @@ namespace ALRALOR.Network.Personal
             attempt++;
             launchAttempt = attempt;
             launchCancellation = new CancellationTokenSource();
+            activeSceneHandoff = null;
             token = launchCancellation.Token;
             FailureMessage = string.Empty;
             PersonalNewGameOffered = false;
