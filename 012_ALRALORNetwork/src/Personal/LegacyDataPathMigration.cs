@@ -100,9 +100,23 @@ namespace ALRALOR.Network.Personal
                         var companyRoot = System.IO.Path.GetDirectoryName(normalizedCurrent);
                         // A current root at the file-system root has no parent, which gives no
                         // candidate.
-                        return string.IsNullOrEmpty(companyRoot)
-                            ? Array.Empty<string>()
-                            : new[] { System.IO.Path.Combine(companyRoot, LegacyProductName) };
+                        if (string.IsNullOrEmpty(companyRoot))
+                        {
+                            return Array.Empty<string>();
+                        }
+
+                        var candidates = new List<string>();
+                        var companiesRoot = System.IO.Path.GetDirectoryName(companyRoot);
+                        if (!string.IsNullOrEmpty(companiesRoot))
+                        {
+                            candidates.Add(System.IO.Path.Combine(
+                                companiesRoot,
+                                LegacyCompanyName,
+                                LegacyProductName));
+                        }
+
+                        candidates.Add(System.IO.Path.Combine(companyRoot, LegacyProductName));
+                        return candidates;
                     }
 
                 case LegacyDataPlatform.MacOS:
