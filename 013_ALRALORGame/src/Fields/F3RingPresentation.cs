@@ -131,6 +131,7 @@ namespace ALRALOR.Game.Fields
                     int layer = LayerMask.NameToLayer("Landmark");
                     if (layer < 0) throw new InvalidOperationException("Не найден слой Landmark");
                     if (assets == null) assets = F3RingVisualAssets.Load();
+                    AcquireDepth();
                     var holder = new GameObject("F3_ActiveRing") { hideFlags = HideFlags.DontSave };
                     holder.transform.SetParent(transform, false);
                     renderer = holder.AddComponent<PlasmaRiverVisualRenderer>();
