@@ -79,12 +79,17 @@ public sealed class PlayerPathJournalBinder : MonoBehaviour
 
         // A bound bootstrap is only re-checked every SearchIntervalSec; with no bootstrap
         // (title screen, editor) it is searched for every frame.
-        if (Time.realtimeSinceStartupAsDouble < nextSearchAt && bootstrap != null)
+        if (Time.realtimeSinceStartupAsDouble < nextSearchAt)
         {
+            if (bootstrap == null)
+            {
+                EnsureBootstrapBound();
+            }
+
             return;
         }
 
-        // Scheduled before binding so a failed search is retried on the interval, not every frame.
+        // Scheduled before binding so a bound bootstrap is re-checked on the interval, not every frame.
         nextSearchAt = Time.realtimeSinceStartupAsDouble + SearchIntervalSec;
         EnsureBootstrapBound();
     }
