@@ -246,9 +246,10 @@ namespace ALRALOR.Game.SkyV7
                         // A single entry larger than the whole quota can never fit.
                         if (finalBytes > limit) throw new IOException("Cache quota exhausted");
                         Directory.CreateDirectory(root);
-                        // A partial file not owned by this session is an orphan from an
-                        // interrupted write. It is recorded as a failure and then deleted.
-                        foreach (var partial in new DirectoryInfo(root).GetFiles("*.partial").Where(f=>!Session.Writing.Contains(f.FullName)))
+                        // A partial file not begun by any cache instance in this process is an
+                        // orphan from an interrupted write. It is recorded as a failure and then
+                        // deleted.
+                        foreach (var partial in new DirectoryInfo(root).GetFiles("*.partial").Where(f=>!Session.Writing.Contains(f.FullName) && !LiveWrites.Contains(f.FullName)))
                         { Session.Fail(new InvalidDataException("Orphaned cache write"), "orphan-cleanup", partial.Name.Split('.')[0]); File.Delete(partial.FullName); }
                         var partials = new DirectoryInfo(root).GetFiles("*.partial");
                         var entries = new DirectoryInfo(root).GetFiles("*.sky").OrderBy(f=>f.LastAccessTimeUtc).ThenBy(f=>f.Name).ToArray();
@@ -268,6 +269,7 @@ namespace ALRALOR.Game.SkyV7
                         var pathInner = Path.Combine(root, key + "." + Guid.NewGuid().ToString("N") + ".partial");
                         var writer = new SkyV7DiskWriter(pathInner, Path.Combine(root, key + ".sky"), key, size, payload, Session);
                         Session.Writing.Add(pathInner);
+                        LiveWrites.Add(pathInner);
                         return writer;
                     }
                 }
@@ -286,6 +288,7 @@ namespace ALRALOR.Game.SkyV7
         /// </summary>
         internal static readonly object Files = new object();
         internal static readonly Dictionary<string, int> Readers = new Dictionary<string, int>();
+        internal static readonly HashSet<string> LiveWrites = new HashSet<string>();
     }
 
     /// <summary>

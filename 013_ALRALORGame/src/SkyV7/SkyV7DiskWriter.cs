@@ -106,6 +106,7 @@ namespace ALRALOR.Game.SkyV7
                     {
                         if (File.Exists(final)) File.Replace(temporary, final, null);
                         else File.Move(temporary, final);
+                        SkyV7DiskCache.LiveWrites.Remove(temporary);
                     }
                     Session.Writing.Remove(temporary);
                     Session.Known.TryAdd(final, 0);
@@ -141,6 +142,7 @@ namespace ALRALOR.Game.SkyV7
                 }
                 SkyV7DiskCache.Cleanup(temporary, Session);
                 Session.Writing.Remove(temporary);
+                lock (SkyV7DiskCache.Files) SkyV7DiskCache.LiveWrites.Remove(temporary);
             }
         });
         /// <summary>

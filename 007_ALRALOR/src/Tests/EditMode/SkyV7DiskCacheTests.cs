@@ -462,6 +462,16 @@ namespace ALRALOR.Tests.EditMode
             Assert.That(cache.Session.Disabled,Is.False); Assert.That(cache.Session.WriteAttempts,Is.EqualTo(1));
         }
 
+        [Test] public async Task SecondSessionOnSameRootKeepsTheOtherSessionsLiveWrite()
+        {
+            var first=new SkyV7DiskCache(root); string key=SkyV7DiskCache.Key("a");
+            var writer=await first.BeginWriteAsync(key,8); await writer.AppendAsync(Pixels(8));
+            // A write begun by another session's cache is live, not an orphan of an interrupted write.
+            await Write(new SkyV7DiskCache(root),SkyV7DiskCache.Key("b"));
+            await writer.CommitAsync(); await writer.CloseAsync();
+            var reader=await first.ReadAsync(key,8); Assert.That(reader,Is.Not.Null); await reader.CloseAsync();
+        }
+
         [Test] public async Task ReadFailureRevokesAnAlreadyOpenedWriterBeforeItWritesAgain()
         {
             var session=new SkyV7CacheSession(op=>{ if(op=="read") throw new UnauthorizedAccessException(); });
