@@ -79,6 +79,11 @@ namespace ALRALOR.Game.SkyV7
                     // the last knot the lerp factor exceeds 1 and Color.Lerp clamps it to the end
                     // knot.
                     var d = (index - Size / 2) * 0.09375;
+                    if (profile.Knots.Count == 1)
+                    {
+                        colors[index] = ToColor(profile.Knots[0]);
+                        continue;
+                    }
                     while (upper < profile.Knots.Count - 1 && profile.Knots[upper].Log2D < d) upper++;
                     var lower = profile.Knots[upper - 1];
                     var next = profile.Knots[upper];
