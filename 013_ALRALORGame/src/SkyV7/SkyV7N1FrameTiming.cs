@@ -77,6 +77,8 @@ namespace ALRALOR.Game.SkyV7 {
             OwnedGpuMs = 0d;
             PortableDeltaMs = 0d;
             InvalidWorkSamples = 0;
+            ValidWorkSamples = 0;
+            OverBudgetSamples = 0;
             SelectedPriceMs = 0d;
             PortableOverBudgetSamples = 0;
             SinglePortionOverBudget = false;
