@@ -435,7 +435,7 @@ namespace ALRALOR.Game.SkyV7
         public void CancelJob(int job)
         {
             if (!jobs.TryGetValue(job, out var state)) return;
-            ready[state.Work.Cell] = false;
+            if (generations[state.Work.Cell] == state.Work.Generation) ready[state.Work.Cell] = false;
             state.Work.Cancel();
             state.Forget = true;
             Pump();

@@ -698,6 +698,28 @@ namespace ALRALOR.Tests.EditMode
         }
 
         [Test]
+        public void CancellingSupersededJobKeepsNewerCompletedGenerationReady()
+        {
+            var device = new Device();
+            var adapter = new SkyV7NativeBackendAdapter(device, () => 0d);
+            var old = Start(adapter);
+            adapter.BeginFrame(4, 4d);
+            adapter.StepJob(old);
+            device.Done = true;
+            adapter.BeginFrame(5, 4d);
+            Assert.That(adapter.StepJob(old), Is.EqualTo(SkyJobState.Ready));
+            // Pending device work keeps the finished job tracked while generation 8 takes the cell.
+            device.WarmPending = true;
+            adapter.FinishJob(old);
+            var next = adapter.StartJob("key", 0, 8, 4d, 0d);
+            adapter.BeginFrame(6, 4d);
+            adapter.StepJob(next);
+            Assert.That(adapter.StepJob(next), Is.EqualTo(SkyJobState.Ready));
+            adapter.CancelJob(old);
+            Assert.That(adapter.IsReady(0, 8), Is.True);
+        }
+
+        [Test]
         public void ClosingWarmEngineWaitsForItsGpuSubmission()
         {
             var device = new Device();
