@@ -149,7 +149,7 @@ namespace ALRALOR.Game.SkyV7
             {
                 SkyV7GpuCompletion state;
                 try { state = p.Job.Commands.Poll(p.Ticket); }
-                catch (Exception ex) { p.Job.SetFailed("Poll ticket=" + p.Ticket + ": " + ex.GetType().Name + ": " + ex.Message); continue; }
+                catch (Exception ex) { p.Job.SetFailed("Poll ticket=" + p.Ticket + ": " + ex.GetType().Name + ": " + ex.Message); state = SkyV7GpuCompletion.Failed; }
                 if (state != SkyV7GpuCompletion.Pending)
                 {
                     if (state == SkyV7GpuCompletion.Failed) p.Job.SetFailed("GPU completion failed, ticket=" + p.Ticket);

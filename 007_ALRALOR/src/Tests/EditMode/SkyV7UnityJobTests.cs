@@ -364,6 +364,23 @@ namespace ALRALOR.Tests.EditMode
         }
 
         [Test]
+        public void PollException_RetiresTicketAndReleasesOwnership()
+        {
+            SkyV7UnityQueue queue = new SkyV7UnityQueue(budget, 2, 2);
+            Commands source = new Commands(1, 1) { ThrowOnPoll = true };
+            SkyV7UnityJob job = queue.Start(source, 0, 1);
+            budget.BeginFrame(0, 4);
+            job.Step();
+            queue.Pump();
+            job.Finish();
+            // A throwing poll fails the job with its own reason and still retires the ticket.
+            Assert.That(job.FailureReason, Does.StartWith("Poll ticket=1: InvalidOperationException"));
+            Assert.That(source.Retired, Is.EqualTo(1));
+            Assert.That(queue.PendingCount, Is.Zero);
+            Assert.That(queue.Start(new Commands(1, 1), 0, 2), Is.Not.Null);
+        }
+
+        [Test]
         public void RejectedSubmission_DoesNotAdvanceCursorOrConsumeCredit()
         {
             SkyV7UnityQueue queue = new SkyV7UnityQueue(budget, 2, 2);
@@ -634,6 +651,7 @@ namespace ALRALOR.Tests.EditMode
             public bool Error;
             public bool Reject;
             public bool ThrowOnSubmit;
+            public bool ThrowOnPoll;
 
             public Commands(int count, double cost)
             {
@@ -664,6 +682,7 @@ namespace ALRALOR.Tests.EditMode
 
             public virtual SkyV7GpuCompletion Poll(long ticket)
             {
+                if (ThrowOnPoll) throw new InvalidOperationException("Poll failed");
                 if (ticket > Completed) return SkyV7GpuCompletion.Pending;
                 return Error ? SkyV7GpuCompletion.Failed
                     : SkyV7GpuCompletion.Complete;
