@@ -240,7 +240,7 @@ public sealed partial class SkyV7UnityBackend : ISkyV7CalibrationRetiree, ISkyV7
     int ox = x / tileSize * tileSize, oy = y / tileSize * tileSize,
       px = x % tileSize, py = y % tileSize;
     try {
-      readable = Target("SkyV8 trace readback", 8,
+      readable = Target("SkyV8 trace readback", tileSize,
         GraphicsFormat.R32G32B32A32_SFloat, TextureDimension.Tex2D, false);
       for (int i = 0; i < 4; i++) {
         trace[i] = Target("SkyV8 trace tap " + i, tileSize,
@@ -252,8 +252,8 @@ public sealed partial class SkyV7UnityBackend : ISkyV7CalibrationRetiree, ISkyV7
       void Copy(string pass) {
         // Each copy flushes the queued commands and blocks on readback. Every trace row therefore
         // reflects the GPU state at that point in the sequence.
-        commands.CopyTexture(readable, 0, 0, ox, oy, tileSize, tileSize,
-          trace[0], 0, 0, 0, 0);
+        commands.CopyTexture(trace[0], 0, 0, 0, 0, tileSize, tileSize,
+          readable, 0, 0, 0, 0);
         Graphics.ExecuteCommandBuffer(commands);
         commands.Clear();
         AsyncGPUReadbackRequest readback = AsyncGPUReadback.Request(readable);
@@ -360,18 +360,21 @@ public sealed partial class SkyV7UnityBackend : ISkyV7CalibrationRetiree, ISkyV7
             SkyV8WrapTrace.Bit(part.Pass == "GAL", part.Shape, radial));
           commands.SetGlobalVector("uRtWrap", new Vector4(0.1f, 0.2f, 0.3f, 1));
           commands.SetGlobalTexture("uTraceDepth", tiles[3]);
-          commands.SetGlobalTexture("uTraceGHigh", new RenderTexture(
+          RenderTexture gHigh = new RenderTexture(
             8 * part.Shape.Width,
             8 * part.Shape.Height,
-            0, tiles[3].graphicsFormat));
-          commands.SetGlobalTexture("uTraceCsfSum", new RenderTexture(
+            0, tiles[3].graphicsFormat);
+          RenderTexture csfSum = new RenderTexture(
             8 * part.Shape.Width,
             8 * part.Shape.Height,
-            0, tiles[3].graphicsFormat));
-          commands.SetGlobalTexture("uTraceCsfMax", new RenderTexture(
+            0, tiles[3].graphicsFormat);
+          RenderTexture csfMax = new RenderTexture(
             8 * part.Shape.Width,
             8 * part.Shape.Height,
-            0, tiles[3].graphicsFormat));
+            0, tiles[3].graphicsFormat);
+          commands.SetGlobalTexture("uTraceGHigh", gHigh);
+          commands.SetGlobalTexture("uTraceCsfSum", csfSum);
+          commands.SetGlobalTexture("uTraceCsfMax", csfMax);
           for (int i = 0; i < 4; i++)
             if (persistent)
               commands.SetGlobalTexture("uTraceState" + i,
@@ -391,6 +394,9 @@ public sealed partial class SkyV7UnityBackend : ISkyV7CalibrationRetiree, ISkyV7
           Color32 c = (Color)readback.GetData<Vector4>()[0];
           file.WriteLine("PARITY\t" + part.Pass + "\t" + part.Part + "\t" +
             part.First + "\t" + tap + "\t" + c.a);
+          gHigh.Release(); UnityEngine.Object.Destroy(gHigh);
+          csfSum.Release(); UnityEngine.Object.Destroy(csfSum);
+          csfMax.Release(); UnityEngine.Object.Destroy(csfMax);
         }
       }
     } finally {
