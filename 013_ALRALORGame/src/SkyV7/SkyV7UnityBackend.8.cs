@@ -45,7 +45,7 @@ namespace ALRALOR.Game.SkyV7
                             // cover callback was supplied; without one the same errors fall
                             // through and mark the packet faulted.
                             if (cover != null && (error is SkyV7CoveredRenderRevokedException || error is SkyV7RenderFrameMissedException))
-                            { packet.DiscardedBeforeIssue = packet.GpuDone = slot.TelemetryRead = true; engine.ResolveNativePricePacket(false); revoked(); return; }
+                            { packet.DiscardedBeforeIssue = packet.GpuDone = slot.TelemetryRead = true; engine.ResolveNativePricePacket(false); revoked?.Invoke(); return; }
                             packet.Fault = slot.Failed = true;
                             // A missed frame never runs on the GPU, so it is completed at once
                             // with no pending readbacks; any other error counts as executed so
