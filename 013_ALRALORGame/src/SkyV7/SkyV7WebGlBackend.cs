@@ -72,7 +72,7 @@ namespace ALRALOR.Game.SkyV7
 
         /// <summary>Browser requests are irrelevant to release behaviour and ignored when the build constant is false.</summary>
         public static bool IsRequested(bool developmentBuild, string environmentValue, string browserQuery)
-            => true;
+            => DemoBuild && developmentBuild;
 
         /// <summary>Returns true only for the development page validation flag value 1.</summary>
         public static bool IsCacheRequested(string browserQuery)
