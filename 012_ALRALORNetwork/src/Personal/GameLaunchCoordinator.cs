@@ -695,7 +695,7 @@ namespace ALRALOR.Network.Personal
                 DontDestroyOnLoad(gameObject);
             }
 
-            if (ReferenceEquals(networkConfig, null))
+            if (networkConfig == null)
             {
                 networkConfig = Resources.Load<NetworkConfig>("NetworkConfig");
             }
