@@ -122,6 +122,7 @@ namespace ALRALOR.Game.SkyV7
         /// </summary>
         internal static readonly object Files = new object();
         internal static readonly Dictionary<string, int> Readers = new Dictionary<string, int>();
+        internal static readonly HashSet<string> LiveWrites = new HashSet<string>();
         public SkyV7CacheSession Session { get; }
         public SkyV7DiskCache(string root, long? limit = null, SkyV7CacheSession session = null)
         {
@@ -255,9 +256,9 @@ namespace ALRALOR.Game.SkyV7
                     { var quota = Limit; if (c > quota) throw new IOException("Cache quota exhausted");
                         Directory.CreateDirectory(root);
                         var orphans = new DirectoryInfo(root).GetFiles("*.partial");
-                        // Partials that no write in progress owns are left from interrupted writes
-                        // and are deleted, each counted as a failure.
-                        foreach (var f in orphans.Where(f => !Session.Writing.Contains(f.FullName)))
+                        // Partials that no write in progress in this process owns are left from
+                        // interrupted writes and are deleted, each counted as a failure.
+                        foreach (var f in orphans.Where(f => !Session.Writing.Contains(f.FullName) && !LiveWrites.Contains(f.FullName)))
                         {
                             Session.Fail(new InvalidDataException("Orphaned cache write"), "orphan-cleanup", f.Name.Split('.')[0]);
                             File.Delete(f.FullName);
@@ -278,6 +279,7 @@ namespace ALRALOR.Game.SkyV7
                         var path = Path.Combine(root, key + "." + Guid.NewGuid().ToString("N") + ".partial");
                         var writer = new SkyV7DiskWriter(path, Path.Combine(root, key + ".sky"), key, size, p, Session);
                         Session.Writing.Add(path);
+                        LiveWrites.Add(path);
                         return writer; } }
                 catch (Exception e) { Session.Fail(e, "begin-write", key); return null; } }
             });
