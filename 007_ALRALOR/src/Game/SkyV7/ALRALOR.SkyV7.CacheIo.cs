@@ -61,13 +61,13 @@ public sealed class SkyV7DiskWriter : IDisposable
             // The digest is flushed to disk before the rename so the final file is complete when
             // it appears; the move runs under the shared Files lock so other writers of the same
             // key are serialized.
-            stream.Position = 84; stream.Write(hash.Hash!, 0, 32); stream.Flush(true); stream.Dispose(); hash.Dispose(); closed = true; lock (SkyV7DiskCache.Files) { if (File.Exists(final)) File.Replace(temporary, final, null); else File.Move(temporary, final); } Session.Writing.Remove(temporary); Session.Known.TryAdd(final, 0); Session.Validated.Remove(final); } catch (Exception exception) { Session.Fail(exception, "commit", Path.GetFileNameWithoutExtension(final)); throw; } } });
+            stream.Position = 84; stream.Write(hash.Hash!, 0, 32); stream.Flush(true); stream.Dispose(); hash.Dispose(); closed = true; lock (SkyV7DiskCache.Files) { if (File.Exists(final)) File.Replace(temporary, final, null); else File.Move(temporary, final); SkyV7DiskCache.LiveWrites.Remove(temporary); } Session.Writing.Remove(temporary); Session.Known.TryAdd(final, 0); Session.Validated.Remove(final); } catch (Exception exception) { Session.Fail(exception, "commit", Path.GetFileNameWithoutExtension(final)); throw; } } });
 
     /// <summary>
     /// Safe to call after a commit: the closed flag skips a second dispose, and cleanup then finds
     /// no temporary file left to remove.
     /// </summary>
-    public Task CloseAsync() => Task.Run(() => { lock (Session.Gate) { if (!closed) { closed = true; try { stream.Dispose(); } catch (Exception exception) { Session.Fail(exception, "close-writer", Path.GetFileNameWithoutExtension(final)); } hash.Dispose(); } SkyV7DiskCache.Cleanup(temporary, Session); Session.Writing.Remove(temporary); } });
+    public Task CloseAsync() => Task.Run(() => { lock (Session.Gate) { if (!closed) { closed = true; try { stream.Dispose(); } catch (Exception exception) { Session.Fail(exception, "close-writer", Path.GetFileNameWithoutExtension(final)); } hash.Dispose(); } SkyV7DiskCache.Cleanup(temporary, Session); Session.Writing.Remove(temporary); lock (SkyV7DiskCache.Files) SkyV7DiskCache.LiveWrites.Remove(temporary); } });
 
     /// <summary>
     /// Fire-and-forget: Dispose does not wait for the close task to finish.
