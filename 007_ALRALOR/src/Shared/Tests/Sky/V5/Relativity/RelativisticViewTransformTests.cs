@@ -196,7 +196,7 @@ public sealed class RelativisticViewTransformTests
         // exists. It throws if the root is reached without finding it.
         for (var directory = new DirectoryInfo(TestContext.CurrentContext.TestDirectory); directory != null; directory = directory.Parent)
         {
-            var path = Path.Combine(directory.FullName, "src", "shared", "Tests", "Fixtures", "sky-v5-relativity", "relativistic-golden-v1.csv");
+            var path = Path.Combine(directory.FullName, "src", "Shared", "Tests", "Fixtures", "sky-v5-relativity", "relativistic-golden-v1.csv");
             if (File.Exists(path)) return path;
         }
         throw new DirectoryNotFoundException("Sky v5 relativity fixture was not found.");
