@@ -9,7 +9,7 @@ using ALRALOR.Shared.PowerThermal.Flight;
 namespace ALRALOR.Shared.Tests.Network;
 
 /// <summary>
-/// F3/A1: machine-produced bytes receipt.
+/// Machine-produced bytes receipt.
 /// </summary>
 public sealed partial class F2TrafficBudgetTests
 {

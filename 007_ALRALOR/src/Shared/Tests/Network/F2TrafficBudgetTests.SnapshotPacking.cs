@@ -18,7 +18,7 @@ using ALRALOR.Shared.PowerThermal.Flight;
 namespace ALRALOR.Shared.Tests.Network
 {
     /// <summary>
-    /// Один объектный слой F3/S3: полный идентификатор мира, ownership истинного корабля,
+    /// Один объектный слой: полный идентификатор мира, ownership истинного корабля,
     /// абсолютные шесть полей, выбор корпуса и единый трафик без строгих скоростей.
     /// </summary>
     public sealed partial class F2TrafficBudgetTests
