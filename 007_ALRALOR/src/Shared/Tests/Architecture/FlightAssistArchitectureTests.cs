@@ -8,11 +8,11 @@ namespace ALRALOR.Shared.Tests.Architecture
     /// <summary>
     /// Архитектурный тест гарантии R1 (И-05 Force-First): FlightAssistSystem
     /// не имеет права писать в physics state (Velocity / Momentum / Transform)
-    /// напрямую. Это закрывает U2-239 — FA-обход, который 3+ года маскировал
+    /// напрямую. Это закрывает FA-обход, который 3+ года маскировал
     /// расхождение моделей столкновений между сервером и клиентом.
     ///
     /// Подход: статический анализ через Source Reading. Решение про форму
-    /// теста зафиксировано Codex'ом (см. issue U2-d3x/«Architecture Tests» на U2-239).
+    /// теста зафиксировано Codex'ом.
     ///
     /// Source Reading зеркалит существующий паттерн Force-First contract enforcement
     /// (см. Force_Production_Sites_Route_Through_Force_First_Apply_Gateway)
@@ -56,7 +56,7 @@ namespace ALRALOR.Shared.Tests.Architecture
         /// И-05 Force-First: FA выдаёт команды через ReplaceControlState (cmd to engines),
         /// НЕ через кинематические инварианты (Velocity/Momentum/Transform).
         /// Любая прямая запись в эти поля в FlightAssist — это обход, маскирующий
-        /// server/client model mismatch (U2-239). Гарантия R1.
+        /// server/client model mismatch. Гарантия R1.
         /// </summary>
         [Test]
         [Description("FA не должна вызывать ReplaceVelocity (прямой обход двигателей).")]
