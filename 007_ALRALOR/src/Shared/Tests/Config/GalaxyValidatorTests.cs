@@ -38,7 +38,7 @@ namespace ALRALOR.Shared.Tests.Config
             };
         }
 
-        // U2-dyxk: a paired gate that does not present back-to-back by rotation is invalid,
+        // A paired gate that does not present back-to-back by rotation is invalid,
         // and the diagnostic must name the pair rule.
         [Test]
         public void LinkingDeadEnd210_AgainstGate0_FailsPairAngleRule()
