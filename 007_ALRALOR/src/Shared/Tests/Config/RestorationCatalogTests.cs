@@ -14,7 +14,7 @@ using static ALRALOR.Shared.Tests.Helpers.RestorationTestData;
 namespace ALRALOR.Shared.Tests.Config;
 
 /// <summary>
-/// Резолв привязки объектов восстановления к диегетическим объектам мира (U2-l37dh, GD §3, §6.6, AC:40/42).
+/// Резолв привязки объектов восстановления к диегетическим объектам мира (GD §3, §6.6, AC:40/42).
 /// </summary>
 [TestFixture]
 public class RestorationCatalogTests
