@@ -9,14 +9,14 @@ using ALRALOR.Shared.Config;
 namespace ALRALOR.Shared.Tests.Config
 {
     /// <summary>
-    /// U2-pja2t.8 — контент глубоких выходов new-mirror — РАЗРУШЕНЫ (ADR-0076 поправка). По решению
+    /// Контент глубоких выходов new-mirror — РАЗРУШЕНЫ (ADR-0076 поправка). По решению
     /// оператора 2026-08-27 (GD-документ &quot;Разрушенные ворота — единый визуал&quot;, §5) глубокий исход
     /// каждого из трёх new-mirror Ворот — `wrecked`, НЕ `locked`: балка разрушена навсегда; на объекте
     /// остались туша и алая вывеска «РАЗРУШЕНО», поверх которой начинается читаемый пульс destroyed.
     ///
     /// Пин СТАТИЧЕСКИХ ДАННЫХ (не рантайм-пакетов — их форма пинится по `subscribedGateIds` в server-repo
     /// AuthorityPolicyTests; deep exit и так не в подписке, потому что неconnectable):
-    ///   - `DestinationSectorIdOrNull == 0` во всех трёх — сосед отсутствует; U2-pja2t.9 усиливает это:
+    ///   - `DestinationSectorIdOrNull == 0` во всех трёх — сосед отсутствует; более того,
     ///     wrecked-ворота не проецируют `portalReferences` и не перезаписывают стабильную связь;
     ///   - `IsActive == false` — инвариант сервера operational ⟺ isActive;
     ///   - статус на ДВУХ осях: `Condition == wrecked` (юнити балку уже рисует) И английский
@@ -107,7 +107,7 @@ namespace ALRALOR.Shared.Tests.Config
                 $"{fileName} jp2: единый английский описательный статус глубокого выхода (GD-документ §5).");
 
             // Родная локаль не заменяется английским статусом: мигрировать интерфейс на английский —
-            // отдельная задача U2-pja2t.21, конкретный выигравший язык которой заранее неизвестен.
+            // отдельная задача, конкретный выигравший язык которой заранее неизвестен.
             foreach (string locale in new[] { "ru", "zh" })
             {
                 Assert.That(jp.SignTextByLocale.ContainsKey(locale), Is.True,
@@ -168,7 +168,7 @@ namespace ALRALOR.Shared.Tests.Config
             // переводе Ворот new-mirror в `wrecked` у оранжевого пульса есть непустой
             // `DestinationSectorIdOrNull` (нужен для opacity=0). ТОЧНЫЙ pin значения цели движению не
             // дают: клиент читает составное условие из `portalReferences[]`, а не из статического
-            // `DestinationSectorIdOrNull` — см. AC 3 scope-audit'а U2-pja2t.9.
+            // `DestinationSectorIdOrNull`.
             JumpPointData jp = LoadJumpPoint(PerekrestokFileName, jumpPointId);
 
             Assert.That(jp.DestinationSectorIdOrNull, Is.EqualTo(expectedDestinationSectorId),
