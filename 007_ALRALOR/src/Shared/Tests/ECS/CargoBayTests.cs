@@ -6,7 +6,7 @@ using ALRALOR.Shared.ECS.Components;
 namespace ALRALOR.Shared.Tests.ECS
 {
     /// <summary>
-    /// Sprint 2 W1 T1-06: ECS Components for Cargo (v0.7.5 §2.7.5).
+    /// ECS Components for Cargo (v0.7.5 §2.7.5).
     /// </summary>
     [TestFixture]
     public class CargoBayTests
