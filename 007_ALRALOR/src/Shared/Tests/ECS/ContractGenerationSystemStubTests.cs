@@ -13,20 +13,20 @@ namespace ALRALOR.Shared.Tests.ECS
     public class ContractGenerationSystemStubTests
     {
         // Время события в этом тестовом контуре (мс). Точное значение для проверок
-        // GeneratedAtMs/LastRefreshAtMs; on-wire таймстампы теперь ResolvedPhysicsTime (RFC3339) — E4-s3 / U2-mg5o.
+        // GeneratedAtMs/LastRefreshAtMs; on-wire таймстампы теперь ResolvedPhysicsTime (RFC3339).
         private const double ServerNowMs = 1000.0;
 
         private GameContext _context = null!;
         private ContractGenerationSystemStub _stub = null!;
 
-        // Станция Перекрёстка адресом секторной сетки (U2-5bei): (1,1) Аврора, (1,2) ЦУС-88, (1,3) ProfitShare.
+        // Станция Перекрёстка адресом секторной сетки: (1,1) Аврора, (1,2) ЦУС-88, (1,3) ProfitShare.
         private static ALRALOR.Shared.ECS.Components.StationAddress P(int stationId) => SectorAddressTestFixture.Perekrestok(stationId);
 
         [SetUp]
         public void Setup()
         {
             _context = new GameContext();
-            // Мост секторной сетки (U2-5bei): станции тестового сидовского сектора 1 — дефолтный якорь.
+            // Мост секторной сетки: станции тестового сидовского сектора 1 — дефолтный якорь.
             var sectorAddressResolver = SectorAddressTestFixture.WithSector(_context, sectorId: 1);
             // The default catalog is loaded from config on every setup, so the rewards expected in
             // these tests follow that catalog.
@@ -119,10 +119,10 @@ namespace ALRALOR.Shared.Tests.ECS
             Assert.That(entity.hasAvailableContracts, Is.True);
             Assert.That(entity.availableContracts.Station, Is.EqualTo(P(1)));
             Assert.That(entity.availableContracts.GeneratedAtMs, Is.EqualTo(ServerNowMs));
-            // dirty-marker выдачи пула (U2-dkc и filtered view): свежий пул — новый снимок
+            // dirty-marker выдачи пула (filtered view): свежий пул — новый снимок
             Assert.That(entity.hasIsPlayerSessionDirty, Is.True);
             var cards = entity.availableContracts.Cards;
-            // Контракты-доставки Sheet 1 (баланс экономики; пересчёт бюджета маршрутов — U2-e45q).
+            // Контракты-доставки Sheet 1 (баланс экономики).
             Assert.That(cards.Count, Is.EqualTo(3));
             // i-я карточка Перекрёстка — i-я от Авроры: офсет 0.
             AssertRegularCard(cards[0], cargo: "iron_ore", origin: 1, dest: 2, reward: 180, deadlineS: 1 * 600.0 + 1.0);
@@ -259,7 +259,7 @@ namespace ALRALOR.Shared.Tests.ECS
             _stub.GenerateForStation(entity, stationId, ServerNowMs);
 
             var cards = entity.availableContracts.Cards;
-            // ≥1 карточка на станцию (stub-минимум; полный min-3 §6.1 отложен — U2-s4vw).
+            // ≥1 карточка на станцию (stub-минимум; полный min-3 §6.1 отложен).
             Assert.That(cards.Count, Is.GreaterThanOrEqualTo(1),
                 "≥1 карточка на станцию (stub-минимум; полный min-3 §6.1 отложен — U2-s4vw)");
 
