@@ -43,7 +43,7 @@ namespace ALRALOR.Shared.Tests.ECS
         private const double DockingMs = 2000.0;
         private const double UndockingMs = 2000.0;
 
-        // ---- §22.1 #129, #130, #131, #132: исходная ориентация для путевого целевого маркера.
+        // ---- §22.1: исходная ориентация для путевого целевого маркера.
 
         [Test]
         public void NavigationBearing_IsSampledAtExit_WithoutMovingExitPointOrVelocity()
@@ -243,7 +243,7 @@ namespace ALRALOR.Shared.Tests.ECS
             _proximity = new StationProximitySystem(_context);
             _sink = new RecordingClientErrorSink();
             var cardsResolver = new SectorAddressResolver(_context);
-            // WP-0075: карточки приходят из каталога контрактов.
+            // Карточки приходят из каталога контрактов.
             _docking = new DockingSystem(
                 _context,
                 new AvailableContractsLifecycleSystem(
@@ -352,7 +352,7 @@ namespace ALRALOR.Shared.Tests.ECS
         [Test]
         public void AcceptedDieselPony_CollisionSystemUsesConfiguredRadiusAtFormerStrizhBoundary()
         {
-            // Контракт: CollisionSystem читает CollisionRadius_m из конфигурации Diesel Pony (WP-0056);
+            // Контракт: CollisionSystem читает CollisionRadius_m из конфигурации Diesel Pony;
             // корабль снаружи бывшей оболочки Стрижа, но внутри оболочки Pony получает толчок от станции.
             var station = GetStation(AuroraId);
             var pony = ShipCatalogTestData.CanonStrizh();
@@ -924,7 +924,7 @@ namespace ALRALOR.Shared.Tests.ECS
             Assert.That(player.hasCollisionStun, Is.False, "стан на docked не навешивается");
         }
 
-        // ---- §4.2 T4: ввод, утёкший во время Undocking, обнуляется при выходе в полёт (урок U2-239)
+        // ---- §4.2 T4: ввод, утёкший во время Undocking, обнуляется при выходе в полёт
         [Test]
         public void Tick_UndockingComplete_ClearsLeakedInput_ShipDoesNotAccelerate()
         {
@@ -1000,7 +1000,7 @@ namespace ALRALOR.Shared.Tests.ECS
             Assert.That(player.transform2D.Rotation, Is.EqualTo(headingAtAbort));
         }
 
-        // ---- §5 радиальная мягкая стена: запертый корабль заморожен, как и у квадратной (WP-0065, U2-222)
+        // ---- §5 радиальная мягкая стена: запертый корабль заморожен, как и у квадратной
         [Test]
         public void RadialSoftWall_LockedShipInActivationBand_VelocityAndMomentumUnchanged()
         {
@@ -1021,7 +1021,7 @@ namespace ALRALOR.Shared.Tests.ECS
                 "momentum замороженного корабля не меняется");
         }
 
-        // ---- §5 тороидальный wrap: запертый корабль не телепортируется за край (WP-0065, U2-222)
+        // ---- §5 тороидальный wrap: запертый корабль не телепортируется за край
         [Test]
         public void ToroidalWrap_LockedShipBeyondHalfExtent_PositionUnchanged()
         {
@@ -1040,7 +1040,7 @@ namespace ALRALOR.Shared.Tests.ECS
             Assert.That(player.transform2D.Position.Y, Is.EqualTo(0f));
         }
 
-        // ---- §5 OnClientDisconnected чистит PendingDockRequest клиента (U2-221)
+        // ---- §5 OnClientDisconnected чистит PendingDockRequest клиента
         [Test]
         public void OnClientDisconnected_ClearsPendingDockRequest_TickDoesNotReplay()
         {
