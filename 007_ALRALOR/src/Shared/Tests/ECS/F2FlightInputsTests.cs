@@ -7,7 +7,7 @@ using ALRALOR.Shared.PowerThermal.Flight;
 namespace ALRALOR.Shared.Tests.ECS;
 
 /// Unit-тесты ядра F-2: построения, вынесенные из Host.Systems.F2FlightSystem («Игра»,
-/// раскладка v2.6, wave 9), — восстановление импульса (.claudeignore §11.1, П3/П13 [PHYS-ECS-20]) и
+/// раскладка v2.6), — восстановление импульса (.claudeignore §11.1, П3/П13) и
 /// триплет управления пилота (П29). Восстановление импульса воспроизводится ИСТОРИЧЕСКОЙ формулой
 /// поштучно (как в F2RigidBodySystemTests.cs) — чтобы выразительно кодированная ветка дала те же
 /// биты, что и была в системе. Бит-эквивалентные тесты фазы (F2RigidBodySystem/F2FlightSystem на
@@ -58,9 +58,9 @@ public sealed class F2FlightInputsTests
     /// Comparing raw bits instead of float values keeps -0f distinct from 0f and catches any
     /// rounding difference that == would hide.
     /// </summary>
-    private static int Bits(float f) => BitConverter.SingleToInt32Bits(f); // [USC-3][PHYS-ECS-20]
+    private static int Bits(float f) => BitConverter.SingleToInt32Bits(f);
 
-    /// Побитовое равенство (.claudeignore §11.1; PHYS-ECS-20): ветка восстановления выразительная,
+    /// Побитовое равенство (.claudeignore §11.1): ветка восстановления выразительная,
     /// но целевой результат совпадает со старой системной веткой с точностью до бита.
     private static void AssertBitEqual(ShipKinematicState a, ShipKinematicState b, string what)
     {
@@ -85,17 +85,17 @@ public sealed class F2FlightInputsTests
     [Test]
     public void MomentumReconstructionMatchesFormerSystem()
     {
-        // «Игра», раскладка v2.6, wave 9: ветка восстановления из вектора в чистом ядре — побитово та же
+        // «Игра», раскладка v2.6: ветка восстановления из вектора в чистом ядре — побитово та же
         // формула, что была поштучно в F2RigidBodySystem (.claudeignore §11.1, П3/П13; тот же приём,
-        // что в F2RigidBodySystemTests.cs/Host.Tests.RingAirTests для wave 4): оба порога (1e-6) и обе
+        // что в F2RigidBodySystemTests.cs/Host.Tests.RingAirTests): оба порога (1e-6) и обе
         // лишённые смысла ветки (импульс уже есть / угловая скорость ниже порога), нулевые скорости.
         foreach ((string what2, Vector2 pLin, float pL, Vector2 vel, float w2) in new[]
         {
-            ("импульс пуст, скорость есть — восстановление", Vector2.Zero, 0f, new Vector2(120f, -40f), 0.3f), // [PHYS-ECS-20]: ветка восстановления
+            ("импульс пуст, скорость есть — восстановление", Vector2.Zero, 0f, new Vector2(120f, -40f), 0.3f), // ветка восстановления
             ("импульс есть — без восстановления", new Vector2(500000f, 10000f), 2000f, new Vector2(120f, -40f), 0.3f),
             ("скорость ниже порога", Vector2.Zero, 0f, new Vector2(0.0001f, 0f), 1e-7f),     // игнор: |v|² < 1e-6
             ("около c′ — гамма", Vector2.Zero, 0f, new Vector2(2900f, 100f), -0.8f),         // β→1^: импульс = v·γ·m (h11 §4)
-            ("отрицательный ноль", new Vector2(-0f, 0f), -0f, new Vector2(-0f, 0f), -0f),     // знаковый 0f: сравнение по битам корректно [USC-3]
+            ("отрицательный ноль", new Vector2(-0f, 0f), -0f, new Vector2(-0f, 0f), -0f),     // знаковый 0f: сравнение по битам корректно
         })
         {
             ShipKinematicState old = Former(new Vector2(10f, -3f), 1.25f, pLin, pL, -1, vel, w2, 41000f, 950000f);
