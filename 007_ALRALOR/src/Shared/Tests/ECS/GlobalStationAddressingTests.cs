@@ -363,7 +363,7 @@ public class GlobalStationAddressingTests
     }
 
     /// <summary>
-    /// Edge-3 acceptance: Bridgeport (4,1) has no offers until U2-a63a. Generation at a
+    /// Edge-3 acceptance: Bridgeport (4,1) has no offers. Generation at a
     /// sector-4 origin must succeed, and the board must stay EMPTY — nothing falls back to
     /// Aurora (Universe Contract Slice decision 3: no virtual offers).
     /// </summary>
@@ -433,8 +433,8 @@ public class GlobalStationAddressingTests
     }
 
     /// <summary>
-    /// Non-regression of the «FTUE: dock ≠ delivery» fix (Universe Contract Slice decision 4,
-    /// U2-e2c7): the delivery branch compares the FULL destination ADDRESS to the dock
+    /// Non-regression of the «FTUE: dock ≠ delivery» fix (Universe Contract Slice decision 4):
+    /// the delivery branch compares the FULL destination ADDRESS to the dock
     /// address — docking at station №2 of sector 3 with an active contract to station №2
     /// of sector 1 is not a delivery, so the pool is preserved.
     /// </summary>
