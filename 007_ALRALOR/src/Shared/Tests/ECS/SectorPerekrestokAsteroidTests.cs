@@ -175,7 +175,7 @@ namespace ALRALOR.Shared.Tests.ECS
         [Test]
         public void GameWorld_SectorPerekrestok_AllAsteroidsAreStatic()
         {
-            // Root-cause fix (U2-a273): MaxSpeed=0 → ни один астероид не дрейфует,
+            // Root-cause fix: MaxSpeed=0 → ни один астероид не дрейфует,
             // spawn-safety — инвариант сгенерированного поля, не случайность сида.
             const float eps = 0.0001f;
             var world = new GameWorld(WorldContentTestData.LoadPerekrestok());
