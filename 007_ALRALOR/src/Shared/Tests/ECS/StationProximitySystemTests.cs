@@ -16,7 +16,7 @@ namespace ALRALOR.Shared.Tests.ECS;
 [TestFixture]
 public class StationProximitySystemTests
 {
-    // U2-dg0hf: hardcoded Perekrestok coords заменены на runtime-загрузку prototype-content для parity
+    // Hardcoded Perekrestok coords заменены на runtime-загрузку prototype-content для parity
     // real StationStore. Выявила product-bug: hardcoded Tiangong (17700,23950) — вне dock-zone
     // (prefab 17500,24000 r=500); runtime (17500,24000) корректно ⊂ dock-zone.
     private static readonly Vector2 Aurora = PerekrestokStations.Aurora;
@@ -76,7 +76,7 @@ public class StationProximitySystemTests
         // security geometry the server flow would give, instead of hand-built components.
         lifecycle.OnConnectionAccepted(entity, "Test Pilot", PlayerSessionTestFixture.CreateStrizhConfig());
         // Тесты настраивают FTUE-состояние напрямую через Add/Remove
-        // (директива U2-yvq: реальный переход — только F7-декларация/void dock-first).
+        // (реальный переход — только F7-декларация/void dock-first).
         if (!ftue && entity.hasIsInFtue)
             entity.RemoveIsInFtue();
         // Очищаем pending-eventы lifecycle'а — каждый тест проверяет
@@ -96,8 +96,8 @@ public class StationProximitySystemTests
             (stationId < 0 || e.StationId == stationId));
 
     /// <summary>
-    /// U2-5p2: Reason DockNotReady-события для станции. Проверяет ровно одно
-    /// DockNotReady-событие с указанным stationId (dedup по U2-fi02).
+    /// Reason DockNotReady-события для станции. Проверяет ровно одно
+    /// DockNotReady-событие с указанным stationId (dedup).
     /// </summary>
     private static string DockNotReadyReason(GameEntity p, int stationId)
     {
@@ -120,10 +120,10 @@ public class StationProximitySystemTests
     [Test]
     public void StationProximitySystem_Matcher_ExcludesStationAndAsteroid()
     {
-        // Test B из U2-ydb: matcher НЕ включает станцию/астероид в player-query
+        // Matcher НЕ включает станцию/астероид в player-query
         // — у них нет StationProximityComponent → 0 событий независимо.
         //
-        // U2-tk4a (ADR-0022): контейнеры stations/sectors выкинуты из тестового
+        // ADR-0022: контейнеры stations/sectors выкинуты из тестового
         // стенда. Аврора создаётся через stationConfigLoader (как в production
         // и в Phase 2 integration), event'ы эмитятся напрямую на player-entity.
         var player = CreatePlayer(Aurora + new Vector2(0, 20000), Vector2.Zero);
@@ -289,7 +289,7 @@ public class StationProximitySystemTests
     [Test]
     public void DockZoneEnterFast_ThenExit_EmitsNotReady_WithDistinctReasons()
     {
-        // U2-5p2 / U2-z756: вход в zone на скорости → DockNotReady(speed_too_high) (раньше молчал — bug U2-z756);
+        // Вход в zone на скорости → DockNotReady(speed_too_high) (раньше молчал);
         // выход из zone → DockNotReady(not_in_dock_zone) — отдельный reason, чтобы dock-hint гасло не речью «снизьте скорость».
         var p = CreatePlayer(Aurora + new Vector2(0, 4000), new Vector2(10, 0), ftue: false);
         _system.Execute();
@@ -320,7 +320,7 @@ public class StationProximitySystemTests
     [Test]
     public void DockZoneEnterSlow_EmitsReady_NoFalseNotReady()
     {
-        // U2-z756: контр-регрессия — вход в zone медленно → DockReady и НИКАКОГО ложного DockNotReady.
+        // Контр-регрессия — вход в zone медленно → DockReady и НИКАКОГО ложного DockNotReady.
         var p = CreatePlayer(Aurora + new Vector2(0, 4000), new Vector2(2, 0), ftue: false);
         _system.Execute();
         Clear(p);
@@ -337,7 +337,7 @@ public class StationProximitySystemTests
     [Test]
     public void DockZoneEnter_SpeedExactlyAtThreshold_IsReady()
     {
-        // U2-z756: граничный случай контракта ReadyByVelocity — порог инклюзивный ('<='), проверяем
+        // Граничный случай контракта ReadyByVelocity — порог инклюзивный ('<='), проверяем
         // РЕАЛЬНЫЙ порог Авроры (prefab-константа DockSpeedThreshold_mps), не хардкод: vel == threshold → Ready.
         float threshold = AuroraDockSpeedThreshold();
         var p = CreatePlayer(Aurora + new Vector2(0, 4000), new Vector2(threshold, 0), ftue: false);
@@ -355,7 +355,7 @@ public class StationProximitySystemTests
     [Test]
     public void DockZoneEnter_ZeroSpeed_IsReady()
     {
-        // U2-z756: нулевая скорость на входе → Ready.
+        // Нулевая скорость на входе → Ready.
         var p = CreatePlayer(Aurora + new Vector2(0, 4000), Vector2.Zero, ftue: false);
         _system.Execute();
         Clear(p);
@@ -372,7 +372,7 @@ public class StationProximitySystemTests
     [Test]
     public void DockZoneEnterFast_ThenSlowDownInZone_UpgradesToReady()
     {
-        // U2-z756 (ключевое): fast → ИНСАЙД → почти-стоп. Level-signal на ВХОДЕ (NotReady) не ломает
+        // Ключевое: fast → ИНСАЙД → почти-стоп. Level-signal на ВХОДЕ (NotReady) не ломает
         // edge-логику UpdateDockReadyState — торможение внутри зоны даёт DockReady (upgrade), без ложного NotReady.
         var p = CreatePlayer(Aurora + new Vector2(0, 4000), new Vector2(10, 0), ftue: false);
         _system.Execute();
@@ -395,7 +395,7 @@ public class StationProximitySystemTests
             "без ложного повторного NotReady");
     }
 
-    /// <summary>U2-z756: реальный DockSpeedThreshold_mps Авроры из prefab-загрузки (не хардкод) — граничный тест
+    /// <summary>Реальный DockSpeedThreshold_mps Авроры из prefab-загрузки (не хардкод) — граничный тест
     /// проверяет ровно настроенную конструкторскую границу ReadyByVelocity (≤).</summary>
     private float AuroraDockSpeedThreshold()
     {
