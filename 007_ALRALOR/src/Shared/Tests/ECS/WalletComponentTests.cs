@@ -5,7 +5,7 @@ using ALRALOR.Shared.ECS.Components;
 namespace ALRALOR.Shared.Tests.ECS;
 
 /// <summary>
-/// U2-ehm (ADR-0050): warden WalletComponent — defaults + AssertValid local invariants.
+/// ADR-0050: warden WalletComponent — defaults + AssertValid local invariants.
 /// Persist round-trip / apply-loop / events covered в Network-side integration tests.
 /// </summary>
 [TestFixture]
