@@ -11,11 +11,11 @@ using ALRALOR.Shared.PowerThermal.Flight;
 namespace ALRALOR.Shared.Tests.Network
 {
     /// <summary>
-    /// ADR-0010 / L1 §5 (#U2-a20): клиент обязан слать <c>version == ProtocolVersion.Current</c>,
+    /// ADR-0010 / L1 §5: клиент обязан слать <c>version == ProtocolVersion.Current</c>,
     /// сервер сверяет его со СВОИМ каноном. Версия и сопутствующие константы протокола живут в двух местах:
     /// канон <c>src/shared/Network/ProtocolVersion.cs</c> и клиентское зеркало
     /// <c>src/clients/unity/Assets/_Project/Scripts/Network/ClientProtocol.cs</c> — зеркало необходимо,
-    /// пока канон лежит в исключённом для Unity каталоге (структурное решение — bd U2-20d7).
+    /// пока канон лежит в исключённом для Unity каталоге.
     /// Зеркалить руками без проверки нельзя: этот гейт сверяет обе стороны автоматически.
     /// </summary>
     [TestFixture]
@@ -45,7 +45,7 @@ namespace ALRALOR.Shared.Tests.Network
             @"public\s+const\s+uint\s+Version\s*=\s*(\d+)\s*;",
             RegexOptions.Compiled);
 
-        // Предел надёжного кадра (#U2-d69b): клиентская константа обязана совпадать
+        // Предел надёжного кадра: клиентская константа обязана совпадать
         // с F2WireLimits.MaxReliableMessageBytes.
         private static readonly Regex ClientMaxReliableMessageBytesDecl = new Regex(
             @"public\s+const\s+int\s+MaxReliableMessageBytes\s*=\s*(\d+)\s*;",
