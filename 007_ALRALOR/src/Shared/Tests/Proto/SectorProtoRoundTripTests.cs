@@ -80,7 +80,7 @@ namespace ALRALOR.Shared.Tests.Proto
                 VisualProfile = "aurora_profile_v1",
                 ShipConfigRef = "station_aurora_v1",
                 CommunicationZoneRadiusM = 5_000f,
-                DockSpeedThresholdMps = 5f, // FIX-14 S1 — пороги скорости, шагом перенесённые из Unity Inspector
+                DockSpeedThresholdMps = 5f, // Пороги скорости, шагом перенесённые из Unity Inspector
             };
             // Map entries go in by indexer, which overwrites a key already present. The separate
             // NameByLocale test uses Add, which throws on a duplicate key.
@@ -113,7 +113,7 @@ namespace ALRALOR.Shared.Tests.Proto
         }
 
         /// <summary>
-        ///     FIX-14 S1 — пороги дока (comm-зона + скорость) переживают protobuf round-trip. Поля живут
+        ///     Пороги дока (comm-зона + скорость) переживают protobuf round-trip. Поля живут
         ///     протоконтракту со старших номеров (тег 10/11) и заполняются сервером из SectorConfig.SO,
         ///     а затем перекладываются в runtime-модель
         ///     <c>Station.Create</c> (вариант B). Если свойство потеряется —
@@ -140,7 +140,7 @@ namespace ALRALOR.Shared.Tests.Proto
         }
 
         /// <summary>
-        ///     FIX-14 S1 — неустановленные пороги дока парсятся в proto3 default (0), что сервер
+        ///     Неустановленные пороги дока парсятся в proto3 default (0), что сервер
         ///     расценивает как «значение не пришло» и применяет fail-fast дефолт
         ///     (<c>Station.DefaultComm/DockThreshold</c>).
         /// </summary>
