@@ -27,7 +27,7 @@ using ALRALOR.Shared.Tests.PowerThermal;
 namespace ALRALOR.Shared.Tests.Server
 {
     using F2Fixture = ALRALOR.Shared.Tests.PowerThermal.F2Fixture;
-    // ALRALOR-enpca.6.6–6.8 (ADR-0041): жизненный цикл экземпляра корабля на игровом
+    // ADR-0041: жизненный цикл экземпляра корабля на игровом
     // сервере — засев поколения при входе, маршруты переноса, переключение,
     // отключение, повторный вход. Подключение настоящее (протокол
     // CONNECTION_REQUEST), захват — настоящий захват Personal, адаптер работает
