@@ -10,7 +10,7 @@ using ALRALOR.Shared.Proto;
 namespace ALRALOR.Shared.Tests.Server;
 
 /// <summary>
-/// U2-1sjz: MessageProcessor имеет ограниченный inbound-канал для lossy-сообщений
+/// MessageProcessor имеет ограниченный inbound-канал для lossy-сообщений
 /// (Move/PlayerInput/RestartGame). Поведение полное: при cap'е дропаются
 /// только lossy; disconnect от accepted-клиента пробивается в обход cap'а
 /// и продолжает выдаваться консьюмеру. Эти тесты покрывают публичный
@@ -109,7 +109,7 @@ public class MessageProcessorInboundQueueTests
     [Test]
     public async Task InboundQueue_FullLossy_DisconnectStillDelivered()
     {
-        // Bypass-канал (U2-oudg): при полной lossy-полосе disconnect от accepted-клиента
+        // Bypass-канал: при полной lossy-полосе disconnect от accepted-клиента
         // всё равно доезжает до консьюмера. Lossy-сообщения сверх cap'а дропаются.
         var processor = CreateProcessor(inboundQueueCapacity: 2);
         var endpoint = new IPEndPoint(IPAddress.Parse("127.0.0.1"), 34569);
