@@ -11,7 +11,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 namespace ALRALOR.Shared.Tests.Server;
 
 /// <summary>
-/// Регрессия issue #204: явный disconnect должен СРАЗУ удалять соединение и
+/// Регрессия: явный disconnect должен СРАЗУ удалять соединение и
 /// освобождать его отображаемое имя, а не ждать heartbeat-timeout.
 ///
 /// Эти тесты процессорные: реальный <see cref="UdpServer"/> (не запущен — только очередь),
