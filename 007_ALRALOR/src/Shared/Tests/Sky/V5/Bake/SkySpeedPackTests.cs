@@ -434,7 +434,7 @@ namespace ALRALOR.Shared.Tests.Sky.V5.Bake
             }, new StringWriter(), stderr), Is.EqualTo(1));
         }
 
-        // ----- Sizes (plan step 5, §5.4).
+        // ----- Sizes.
 
         /// <summary>GpuBytes of the three family formats, full mip chain included, and RGB half — which only
         /// an <c>rgb16f</c> EXR would store in three — going to the RGBA half the GPU runs it as, eight bytes
