@@ -15,7 +15,7 @@ using System.Net;
 namespace ALRALOR.Shared.Tests.Server;
 
 /// <summary>
-/// Phase 3-B: серверная маршрутизация по секторам — мост от Phase 3-A (ADR-0008 / ADR-0009):
+/// Серверная маршрутизация по секторам (ADR-0008 / ADR-0009):
 /// вход/резолв EntityId идут через ConnectionControlContext.SectorId, спавн — в StartSectorId
 /// (Q4), входящие запросы приземляются в мир сектора соединения, снапшот-поток изолирован
 /// по комнатам (ADR-0009 Q2), отключение чистит entity в своём мире.
