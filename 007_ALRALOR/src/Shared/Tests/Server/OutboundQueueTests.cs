@@ -310,7 +310,7 @@ namespace ALRALOR.Shared.Tests.Server
             public void Open() => _gate.TrySetResult();
         }
 
-        // DoD: ЯДРО лечения блокировки #3. Sender намертво блокирован на send —
+        // ЯДРО лечения блокировки. Sender намертво блокирован на send —
         // enqueue всё равно НЕбоблокирующий (не wall-clock: счётчик
         // синхронозации через Entered, не Thread.Sleep).
         [Test]
@@ -425,7 +425,7 @@ namespace ALRALOR.Shared.Tests.Server
             await Task.WhenAny(q.SenderTask, Task.Delay(2000));
         }
 
-        // Серверная правка #2: типизированный OutboundKind + SessionSnapshot.
+        // Типизированный OutboundKind + SessionSnapshot.
         // session-snapshot НЕ вытесняется чужим world-snapshot-флудом
         // (раньше исключался как "control" через ConnectionControlPayload).
         [Test]
