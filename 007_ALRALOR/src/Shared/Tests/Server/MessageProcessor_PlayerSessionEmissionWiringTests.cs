@@ -355,7 +355,7 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
     }
 
     /// <summary>
-    /// Finding #1 — production resync-on-reconnect path end-to-end. После retry-handshake
+    /// Production resync-on-reconnect path end-to-end. После retry-handshake
     /// (preserved entity) + BroadcastPresence, originating entity эмиттит
     /// StationProximity.StateSnapshot для КАЖДОЙ станции текущего сектора через mutable
     /// PendingEvents buffer. OnPresenceResynced в PlayerSessionProducer дренирует буфер
@@ -420,7 +420,7 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
         // Очищаем буфер — изолируем события последующего reconnect-цикла.
         entity.stationProximity.PendingEvents.Clear();
 
-        // RESYNC-CAPABLE path (finding #1 закрыт): retry-handshake (canRetryEstablishedSession
+        // RESYNC-CAPABLE path: retry-handshake (canRetryEstablishedSession
         // via TransportEstablishedSessionInput → OnEntityRestored) → prewarm ре-эмиттит
         // StationProximity в RenderState (как BuildInitialRenderState) + PresenceSystem
         // broadcast для станций сектора. PresenceSystem UNCONDITIONAL эмиттит StateSnapshot
@@ -436,7 +436,7 @@ public class MessageProcessor_PlayerSessionEmissionWiringTests
             "finding #1: preserved entity сохранила StationProximity после reconnect");
         int snapshotEvents = entityAfter.stationProximity.PendingEvents.FindAll(
             e => e.EventType == ALRALOR.Shared.ECS.Components.StationProximityEventType.StateSnapshot).Count;
-        // Strict equality (finding #3): по ОДНОМУ StateSnapshot на каждую станцию сектора —
+        // Strict equality: по ОДНОМУ StateSnapshot на каждую станцию сектора —
         // равенство доказывает «один снимок на станцию», а не только ненулевой факт.
         Assert.That(snapshotEvents, Is.EqualTo(stationCount),
             "finding #1: reconnect через production-путь эмиттит unconditional StateSnapshot для "
