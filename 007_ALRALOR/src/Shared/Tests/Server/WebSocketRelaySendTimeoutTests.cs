@@ -179,7 +179,7 @@ namespace ALRALOR.Shared.Tests.Server
         }
 
         /// <summary>
-        /// P2-4 корректность пути #1: после возврата из SendAsync по таймауту замок освобождается, и
+        /// Корректность пути #1: после возврата из SendAsync по таймауту замок освобождается, и
         /// следующий send на том же endpoint работает, а НЕ висит на WaitAsync.
         /// </summary>
         [Test]
