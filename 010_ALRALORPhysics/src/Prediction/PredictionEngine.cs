@@ -102,7 +102,7 @@ namespace ALRALOR.Physics.Prediction
         }
 
         /// <summary>
-        /// Optional render vclock (§5.8). With a non-null <paramref name="renderClock"/> (e.g.
+        /// Optional render vclock. With a non-null <paramref name="renderClock"/> (e.g.
         /// <c>NetworkedClockSource.CurrentServerTimeMs</c>, whose time advances continuously under
         /// the rate-based server clock) the render vtime is sampled from it. With no clock the
         /// realtime clock drives the default path.
@@ -359,7 +359,7 @@ namespace ALRALOR.Physics.Prediction
             // The sequence range is checked first and throws for an out-of-range value. The
             // schedule check after it returns the unchanged state instead of throwing.
             SimulationTickRange.RequireAbsolute(frame.Sequence);
-            // (§11.3) An already-represented or outside-schedule unlabelled input is inert.
+            // An already-represented or outside-schedule unlabelled input is inert.
             if (!CanApplySequence(frame.Sequence))
             {
                 return _predictedState;
@@ -583,7 +583,7 @@ namespace ALRALOR.Physics.Prediction
         }
 
         /// <summary>
-        /// Test-injectable render vclock (§7.5). When unset, the render clock or
+        /// Test-injectable render vclock. When unset, the render clock or
         /// <see cref="NowMs"/> (realtime) is sampled; a unit test overrides this to make
         /// <see cref="GetVisualState()"/> deterministic without any timing wait.
         /// </summary>
@@ -605,7 +605,7 @@ namespace ALRALOR.Physics.Prediction
         {
             SimulationTickRange.RequireWorld(snapshotTick);
             SimulationTickRange.RequireAbsolute(lastProcessedSequence);
-            // (§11.4) Older world snapshots are ignored wholesale before their acknowledgement
+            // Older world snapshots are ignored wholesale before their acknowledgement
             // can touch the buffer, age residents, or move the render target.
             if (snapshotTick != 0 && _f2SnapshotTick != 0 &&
                 snapshotTick <= _f2SnapshotTick)
@@ -632,7 +632,7 @@ namespace ALRALOR.Physics.Prediction
                 }
             }
 
-            // A seamless handover changes mass while preserved inputs remain (§15A).
+            // A seamless handover changes mass while preserved inputs remain.
             RefreshMassRepresentation();
 
             // Snapshots that are not newer than the last accepted one are dropped here, after the
@@ -670,7 +670,7 @@ namespace ALRALOR.Physics.Prediction
             _predictedState = serverState;
             ReconstructMomentum(ref _predictedState, fromSnapshot: true);
             // A turn direction belongs to the local player's seat, never to the telemetry
-            // stream; re-anchor it on every epoch (§10.5.2), server or replacement.
+            // stream; re-anchor it on every epoch, server or replacement.
             _predictedState.TurnDir = YawControlLaw.NormalizeTurnDir(_physicsConfig.TurnDirAnchor);
             _isInitialized = true;
             _lastReconcileServerTimestampMs = serverTimestampMs;
@@ -812,9 +812,9 @@ namespace ALRALOR.Physics.Prediction
                 _f2Schedule.BaseTick < MaxWorldTick;
         }
 
-        /// <summary>The exact cached server tick of a labelled sequence (§11.2). Zero is
+        /// <summary>The exact cached server tick of a labelled sequence. Zero is
         /// "schedule unavailable". Schedule-less sequences age one tick from the last
-        /// represented tick (§13.3). O(1), no allocation.</summary>
+        /// represented tick. O(1), no allocation.</summary>
         public ulong F2FrameTick(ulong sequence)
         {
             SimulationTickRange.RequireAbsolute(sequence);
