@@ -93,7 +93,7 @@ public bool IsVisibleTo(Camera camera){
 }
  public PlasmaRiverDRenderPass CreateInvocation(Camera camera,int width,int height,PlasmaRiverDCapabilities capabilities){
   if(body==null||!visible||!isActiveAndEnabled||camera==null)return null;var projection=camera.projectionMatrix;
-  // Orthographic cameras, off-center projections and parent-space placement all count as needing
+  // Orthographic cameras, oblique projections and parent-space placement all count as needing
   // the perspective-frustum path.
   bool perspectiveFrustum=UseParentCoordinates||camera.orthographic||Math.Abs(projection[2,0])>.000001f||Math.Abs(projection[2,1])>.000001f;
   LastRenderDecision=PlasmaRiverDRenderPolicy.Select(capabilities,perspectiveFrustum,width,height,SystemInfo.maxTextureSize,DiagnosticRenderOverride);
