@@ -67,8 +67,8 @@ namespace ALRALOR.Network.F2
                     result.Modules[i] = F2PanelCodec.Decode(modules, at, module.Id,
                         module.Bands?.RestartColdK ?? 0, module.Bands?.RestartHotK ?? 0);
                     uint packed = modules[at + 7];
-                    // The fifth panel byte and the module's three diagnostic bytes are packed
-                    // little-end-first into one 32-bit word, panel byte lowest.
+                    // Module byte 7 (the eighth, after the seven panel bytes) and the module's three
+                    // diagnostic bytes are packed little-end-first into one 32-bit word, byte 7 lowest.
                     for (int d = 0; d < 3; d++) packed |= (uint)p.ModuleDiagnostics[i * 3 + d] << (8 * (d + 1));
                     result.Diagnostics[i] = F2HudCodec.Unpack(packed);
                 }
