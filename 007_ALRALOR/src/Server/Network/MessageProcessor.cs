@@ -1653,10 +1653,10 @@ namespace ALRALOR.Server.Network
                     // Outside the personal profile, the project and inspect commands are refused.
                     // SelectTarget is the one exception, and only for contract or none targets.
                     if (!_isPersonalProfile
-                        && Sprint6ProfileGatedMessages.Contains(message.MessageCase)
+                        && PersonalProfileGatedMessages.Contains(message.MessageCase)
                         && !IsOpenOutsidePersonalProfile(message))
                     {
-                        RejectSprint6MessageOutsidePersonalProfile(message.MessageCase, endpoint);
+                        RejectMessageOutsidePersonalProfile(message.MessageCase, endpoint);
                         return;
                     }
                     // Insurance, ship service and sky preparation each check the control context
@@ -1780,7 +1780,7 @@ namespace ALRALOR.Server.Network
             return kind == TargetKindProto.TargetKindContract || kind == TargetKindProto.TargetKindNone;
         }
 
-        private static readonly HashSet<ClientMessageProto.MessageOneofCase> Sprint6ProfileGatedMessages = new()
+        private static readonly HashSet<ClientMessageProto.MessageOneofCase> PersonalProfileGatedMessages = new()
         {
             ClientMessageProto.MessageOneofCase.SetCurrentProject,
             ClientMessageProto.MessageOneofCase.ContributeToProject,
@@ -1790,14 +1790,14 @@ namespace ALRALOR.Server.Network
         };
 
         // Диагностический счётчик отказов.
-        private const long Sprint6ProfileRejectionLogEvery = 1000;
-        private long _sprint6ProfileRejections;
+        private const long ProfileGateRejectionLogEvery = 1000;
+        private long _profileGateRejections;
 
-        private void RejectSprint6MessageOutsidePersonalProfile(
+        private void RejectMessageOutsidePersonalProfile(
             ClientMessageProto.MessageOneofCase messageCase, IPEndPoint endpoint)
         {
-            var rejections = Interlocked.Increment(ref _sprint6ProfileRejections);
-            if (rejections % Sprint6ProfileRejectionLogEvery != 1) return;
+            var rejections = Interlocked.Increment(ref _profileGateRejections);
+            if (rejections % ProfileGateRejectionLogEvery != 1) return;
             var clientId = _connectionManager.GetClient(endpoint)?.ClientId ?? 0;
             _logger.LogWarning(
                 "Команда спринта 6 отклонена (профиль не personal): тег={MessageCase}, clientId={ClientId}, всего отказов={N}",
