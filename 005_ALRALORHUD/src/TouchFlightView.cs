@@ -48,10 +48,10 @@ namespace ALRALOR.HUD
         /// The printed LOOK / TURN name is tall enough for its descenders: clipping the rect at this
         /// height shaved the bottom of the "L".
         private const float LabelHeight = 30f;
-        private readonly Button3 brake;
-        private readonly Button3 fa;
-        private readonly Button3 action;
-        private readonly Button3 swap;
+        private readonly BoxedKey brake;
+        private readonly BoxedKey fa;
+        private readonly BoxedKey action;
+        private readonly BoxedKey swap;
         private readonly TextMeshProUGUI passport;
         private readonly TextMeshProUGUI message;
         private bool faExpected = true;
@@ -97,10 +97,10 @@ namespace ALRALOR.HUD
             commandLine = Graphic("ThrustCommand", null);
             yawAmount = Label("TurnAmount", TextAlignmentOptions.Left);
             inputLabel = Label("InputLabel", TextAlignmentOptions.Center);
-            brake = new Button3(this, "BRAKE");
-            fa = new Button3(this, "FA");
-            action = new Button3(this, "ACTION");
-            swap = new Button3(this, "SWAP");
+            brake = new BoxedKey(this, "BRAKE");
+            fa = new BoxedKey(this, "FA");
+            action = new BoxedKey(this, "ACTION");
+            swap = new BoxedKey(this, "SWAP");
             passport = Label("Passport", TextAlignmentOptions.Top);
             message = Label("Message", TextAlignmentOptions.Center);
             HideFlight();
@@ -652,7 +652,7 @@ namespace ALRALOR.HUD
 
         /// A boxed key: panel fill, hairline border and a centred bold mono label; the BRAKE box fills
         /// amber while held.
-        private sealed class Button3
+        private sealed class BoxedKey
         {
             private readonly TouchFlightView view;
             private readonly RectTransform rect;
@@ -661,7 +661,7 @@ namespace ALRALOR.HUD
             private readonly ObjectInteractionHudBorder border;
             private readonly bool isBrake;
 
-            public Button3(TouchFlightView view, string name)
+            public BoxedKey(TouchFlightView view, string name)
             {
                 this.view = view;
                 rect = view.Graphic(name, null);
