@@ -35,7 +35,7 @@ namespace ALRALOR.Shared.Config
     }
 
     /// <summary>
-    /// Resolves the asteroid area of a sector (v0.4 #152): either the legacy cluster list or the
+    /// Resolves the asteroid area of a sector: either the legacy cluster list or the
     /// canonical populations over resource-area fields, never both. Every refusal is an
     /// ArgumentException thrown before anything is generated.
     /// </summary>

@@ -8,7 +8,7 @@ using ALRALOR.Shared.Restoration;
 namespace ALRALOR.Shared.Config;
 
 /// <summary>
-/// Industry-sector v0.3 #146: validates loaded <see cref="LocationConfig"/>
+/// Validates loaded <see cref="LocationConfig"/>
 /// per
 /// <c>docs5/features/industry-sector/industry-sector-spec.md</c> §2.9.
 ///
@@ -23,7 +23,7 @@ namespace ALRALOR.Shared.Config;
 /// <para>Checked: finite &amp; in-range numbers (startup sanity); localization
 /// sections are non-empty where §3.8/§3.10/§3.11 require actual text; station
 /// Ids and zone ZoneIds are unique within the sector; every station lies inside
-/// the world bounds; the sector's AsteroidArea config (v0.4 #152) resolves.</para>
+/// the world bounds; the sector's AsteroidArea config resolves.</para>
 /// </summary>
 public static class SectorConfigValidator
 {
@@ -54,8 +54,8 @@ public static class SectorConfigValidator
     }
 
     /// <summary>
-    /// Validates a sector config — can the config be LOADED. v0.3 #163:
-    /// runtime density state (the decay sink's anomaly count carried in the
+    /// Validates a sector config — can the config be LOADED.
+    /// Runtime density state (the decay sink's anomaly count carried in the
     /// save) may legitimately exceed <c>cluster.Count</c> and drains
     /// organically, so count INEQUALITIES are not validator errors.
     /// </summary>
@@ -66,7 +66,7 @@ public static class SectorConfigValidator
     }
 
     /// <summary>
-    /// v0.4 #152: STRUCTURE-only validation for server boot. Everything but
+    /// STRUCTURE-only validation for server boot. Everything but
     /// the numbers — those are owned by the
     /// <c>economy-sim</c> calculator, applied on top of the loaded config at
     /// boot; an econ-formula change must never invalidate (and thereby
@@ -107,7 +107,7 @@ public static class SectorConfigValidator
         // step below still runs.
         ValidateSector(config, result);
 
-        // v0.4 #152: the sector's asteroid area config (a0 #7: one AsteroidArea
+        // The sector's asteroid area config (one AsteroidArea
         // per fixed zone). Resolving it throws on structural problems
         // (missing/unknown ZoneId/OverlayMode); the NUMBER
         // constraints (count, radii) live in the economy-sim calculator and
@@ -255,7 +255,7 @@ public static class SectorConfigValidator
         var sector = config.Sector;
         if (sector == null)
         {
-            // Industry-sector v0.2 #141: every sector config must now carry the
+            // Every sector config must now carry the
             // sector section (the named use case in §2.2).
             Fail(result, "sector node is required (a sector config must carry the sector section).");
             // Nothing below can run without the sector node.
@@ -294,9 +294,9 @@ public static class SectorConfigValidator
     /// </summary>
     private static void ValidateRestorationObjects(SectorConfigData sector, ValidationResult result)
     {
-        // v3.15 #VALIDATOR. industry-sector-spec §6.13: the derelict project
+        // industry-sector-spec §6.13: the derelict project
         // board is spawned from THIS list at galaxy boot, so its invariants are
-        // enforced where the #179 contract enforces every other config list —
+        // enforced here, as every other config list's are —
         // not only in the derelict-project-server test fixture. A sector with no
         // restoration targets is valid (OSS ships none).
         if (sector.RestorationObjects == null)

@@ -4,7 +4,7 @@ using ALRALOR.Shared.PowerThermal;
 namespace ALRALOR.Shared.Config;
 
 /// <summary>
-/// Resolved v=0.3 #161 per-sector power/thermal environment: base governor
+/// Resolved per-sector power/thermal environment: base governor
 /// temperatures + the field layer, validated and ready to replace the
 /// server's default
 /// <see cref="U2.Shared.Fields.FieldRegistry"/>. A null
