@@ -108,7 +108,7 @@ namespace ALRALOR.UI
         public UiRootPlan CurrentPlan => UiRootResolver.Resolve(BuildRequest());
 
         // Диагностическое чтение проводки binder-а: обвязка UIDocument-меню не берёт
-        // вторую подписку на session-стор — она спрашивает switcher-а (TASK 49 шаг 2).
+        // вторую подписку на session-стор — она спрашивает switcher-а.
         public bool IsWiredToSession => binder.IsWired;
 
         /// <summary>Меняет фазу сцены и пересчитывает корни.</summary>
@@ -357,9 +357,9 @@ namespace ALRALOR.UI
             EnsureChildScreenSourceWired();
             EnsureWorkspaceCloseSourceWired();
 
-            // Дефект 2: открытое пространство без корабля — вход только из World. Легитимно
+            // Открытое пространство без корабля — вход только из World. Легитимно
             // сбрасывается только здесь или в OpenSpaceOpen-сеттере; к этому моменту локация
-            // должна быть известна (Plan 35 шаг 2), иначе ложный World стартовым снепшотом
+            // должна быть известна, иначе ложный World стартовым снепшотом
             // обошёл бы обязательное первое чтение.
             if (!FleetPreparationHeld && openSpaceOpen && (phase != UiShellPhase.InGame || session?.HasReceivedSnapshot != true ||
                 session.LocationState != LocationState.InFlight))
@@ -375,7 +375,7 @@ namespace ALRALOR.UI
             SetActiveIfChanged(stationShellRoot, plan.StationShellActive);
             SetActiveIfChanged(flightHudRoot, plan.FlightHudActive);
 
-            // Live-обновление плана без пересборки корня (Plan 35 шаг 5): потребитель плана
+            // Live-обновление плана без пересборки корня: потребитель плана
             // ищется и в неактивных потомках корня.
             NotifyConsumer(menuRoot, plan);
             // The consumer is searched with inactive children included, so a root just hidden

@@ -3,7 +3,7 @@ using System;
 namespace ALRALOR.Input
 {
 	/// <summary>
-	/// The per axis response used by Slice 1 touch.
+	/// The per axis response used by touch flight.
 	/// Dead zone, exponential curve, output in [0, 1].
 	/// </summary>
 	public static class TouchAxisResponse

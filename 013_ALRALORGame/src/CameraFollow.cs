@@ -150,8 +150,7 @@ namespace ALRALOR.Game
                 zoomDistanceMax,
                 orbitReturnTime, 1f);
 
-            // Sprint 3 PR-3 iter 9 fix для blocker M2.4 subjective gate:
-            // если target не задан в Inspector (SerializeField null), пытаемся
+            // Если target не задан в Inspector (SerializeField null), пытаемся
             // найти GameObject по fallbackTargetName. Без этого CameraFollow
             // тихо no-op'ит forever — условие «target == null» в LateUpdate
             // просто пропускает update, камера статична, gate невозможен.

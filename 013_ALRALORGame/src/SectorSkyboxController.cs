@@ -1384,7 +1384,7 @@ namespace ALRALOR.Game
         }
 
         /// <summary>
-        /// Светило мира, если назначено (И6.6): меняется вместе со скайбоксом — при установке
+        /// Светило мира, если назначено: меняется вместе со скайбоксом — при установке
         /// сектора и при раннем свопе латча, откатывается вместе с ним. null — светила нет
         /// (тест или минимальная сцена).
         /// </summary>
@@ -1742,7 +1742,7 @@ namespace ALRALOR.Game
             return false;
         }
 
-        // ---- Светило мира (И6.6) ----
+        // ---- Светило мира ----
 
         private void ApplyStar(SectorSkySet set)
         {
@@ -1790,7 +1790,7 @@ namespace ALRALOR.Game
         }
 
         /// <summary>
-        /// Аренда бандла неба сектора (И6.6): пока она жива, бандл не выгружают.
+        /// Аренда бандла неба сектора: пока она жива, бандл не выгружают.
         /// </summary>
         public IDisposable AcquireSectorSkyLease(int sectorId)
         {
@@ -1867,7 +1867,7 @@ namespace ALRALOR.Game
             else Debug.LogWarning(message, this);
         }
 
-        // ---- Жизненный цикл И6.4: трансляция событий во владельца доставки ----
+        // ---- Жизненный цикл: трансляция событий во владельца доставки ----
 
         private SkyStreamingConfig ResolveStreamingConfig()
         {
@@ -1969,7 +1969,7 @@ namespace ALRALOR.Game
 
         /// <summary>
         /// Окно раннего поиска соседей сектора: как только ворота сектора известны,
-        /// их небеса запрашиваются заранее (И6.4).
+        /// их небеса запрашиваются заранее.
         /// </summary>
         private void BeginEarlyScan(int sectorId)
         {

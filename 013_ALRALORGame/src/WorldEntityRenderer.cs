@@ -7,7 +7,7 @@ using ALRALOR.Network.World;
 namespace ALRALOR.Game
 {
     /// <summary>
-    /// Тонкий рендер сетевых объектов мира (Фаза 3a): оркестрирует компонуемый <see cref="WorldEntityViewSet"/>
+    /// Тонкий рендер сетевых объектов мира: оркестрирует компонуемый <see cref="WorldEntityViewSet"/>
     /// поверх уже сглаженного интерполятором <see cref="RemoteEntityState"/>, удерживая последнее известное
     /// состояние сущности, пока для неё нет свежего сэмпла.
     /// </summary>

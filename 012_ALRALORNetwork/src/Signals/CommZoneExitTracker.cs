@@ -133,7 +133,7 @@ namespace ALRALOR.Network.Signals
             this.NearestM = float.PositiveInfinity;
         }
 
-        /// Plan 0.33.E EC-30-02: true for an object-dock id (0xF000_0000+,
+        /// True for an object-dock id (0xF000_0000+,
         /// DistanceMeasurement.cs). The module-state apply must route it past
         /// the station debounce — the object lands immediately, the debounce
         /// governs only the station case.

@@ -7,7 +7,7 @@ namespace ALRALOR.Network.Station
     using ALRALOR.Shared.ECS.Components;
 
     /// The hub's contracts button and the contracts screen share one delivery
-    /// gate (plan 0.26.8 EC-26-08-12): a pending delivery is counted only where
+    /// gate: a pending delivery is counted only where
     /// ContractDeliveryGate allows it at the current address, so the button never
     /// signals a delivery the contracts screen would not offer there.
     public readonly struct StationHubInput
@@ -149,8 +149,8 @@ namespace ALRALOR.Network.Station
 
             // The button signals "there is a delivery RIGHT HERE", through the exact
             // gate the contracts screen applies per row: same build expression, so
-            // nothing differing from what the screen then draws is ever signaled
-            // (plan 0.26.8 EC-26-08-12). Off-station the address match stands.
+            // nothing differing from what the screen then draws is ever signaled.
+            // Off-station the address match stands.
             var deliveryHere = input.HasActiveContract
                 && ContractDeliveryGate.CanDeliverAt(input.CurrentAddress, input.ActiveDestination);
             // At most one contract is active, so the button count is only ever 0 or 1.

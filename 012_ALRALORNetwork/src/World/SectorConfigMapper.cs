@@ -8,7 +8,7 @@ using UnityEngine;
 namespace ALRALOR.Network.World
 {
     /// <summary>
-    /// Pure SectorConfigProto → view-store adapter (план P2). Шлюза / unit-тестов Unity-сцена не
+    /// Pure SectorConfigProto → view-store adapter. Шлюза / unit-тестов Unity-сцена не
     /// нужна: on-wire proto → юнит-free view-типы store. RU locale name
     /// предпочитается — Unity-фронт нативно ru.
     /// </summary>

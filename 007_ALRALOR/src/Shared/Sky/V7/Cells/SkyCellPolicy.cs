@@ -183,7 +183,7 @@ namespace ALRALOR.Shared.Sky.V7.Cells
             get { return this.HoldsFor(this.Destination.Index); }
         }
 
-        /// <summary>v7 Фаза 1: причины удержания одного слота.</summary>
+        /// <summary>Причины удержания одного слота.</summary>
         public SkyCellHold HoldsFor(int cell)
         {
             if (cell < 0 || cell >= this._cells.Length)
@@ -471,7 +471,7 @@ namespace ALRALOR.Shared.Sky.V7.Cells
             }
         }
 
-        /// <summary>v7 Фаза 1: явная пересборка резидента. false — слот удержан,
+        /// <summary>Явная пересборка резидента. false — слот удержан,
         /// запрещён к замене или ещё строится; StartBuild снимает все токены
         /// со слота.</summary>
         public bool RefreshResident(int cell)
