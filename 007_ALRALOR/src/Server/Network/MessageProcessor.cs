@@ -1490,7 +1490,7 @@ namespace ALRALOR.Server.Network
             if (connection == null)
             {
                 _logger.LogWarning("SectorPreview dropped: connection not found for clientId={ClientId}",
-                    (object)clientId);
+                    clientId);
                 return;
             }
             _server.SendAsync(bytes, connection.Endpoint);
@@ -1540,7 +1540,7 @@ namespace ALRALOR.Server.Network
                     if (connection == null)
                     {
                         _logger.LogWarning("PlayerSessionSnapshot dropped: connection not found for clientId={ClientId}",
-                            (object)clientId);
+                            clientId);
                         return;
                     }
                     _server.SendAsync(bytes, connection.Endpoint, OutboundKind.SessionSnapshot, reliable: true);
@@ -1556,7 +1556,7 @@ namespace ALRALOR.Server.Network
                     if (connection == null)
                     {
                         _logger.LogWarning("StationProximityEvent dropped: connection not found for clientId={ClientId}",
-                            (object)clientId);
+                            clientId);
                         return Task.CompletedTask;
                     }
                     _server.SendAsync(bytes, connection.Endpoint);
@@ -1696,15 +1696,15 @@ namespace ALRALOR.Server.Network
                             ALRALOR.Shared.Network.ClientConnection? client = _connectionManager.GetClient(endpoint);
                             if (client == null || !client.IsAccepted)
                             {
-                                _logger.LogWarning("RestartGame from unaccepted client: {Endpoint}", (object)endpoint);
+                                _logger.LogWarning("RestartGame from unaccepted client: {Endpoint}", endpoint);
                                 break;
                             }
                             if (!_allowRestart)
                             {
-                                _logger.LogWarning("RestartGame rejected (U2_ALLOW_RESTART disabled): {Endpoint}", (object)endpoint);
+                                _logger.LogWarning("RestartGame rejected (U2_ALLOW_RESTART disabled): {Endpoint}", endpoint);
                                 break;
                             }
-                            _logger.LogInformation("World regeneration requested by {Endpoint}", (object)endpoint);
+                            _logger.LogInformation("World regeneration requested by {Endpoint}", endpoint);
                             ResolveWorld(client).RegenerateWorld();
                             break;
 
@@ -1761,13 +1761,13 @@ namespace ALRALOR.Server.Network
                             break;
 
                         default:
-                            _logger.LogWarning("Unknown message type from {Endpoint}", (object)endpoint);
+                            _logger.LogWarning("Unknown message type from {Endpoint}", endpoint);
                             break;
                     }
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError((Exception?)ex, "Error processing message from {Endpoint}", (object)endpoint);
+                    _logger.LogError(ex, "Error processing message from {Endpoint}", endpoint);
                 }
             });
             return Task.CompletedTask;
@@ -1857,7 +1857,7 @@ namespace ALRALOR.Server.Network
                 }
                 catch (Exception ex)
                 {
-                    _logger.LogError((Exception?)ex, "Error processing disconnect for {Endpoint}", (object)endpoint);
+                    _logger.LogError(ex, "Error processing disconnect for {Endpoint}", endpoint);
                 }
                 return Task.CompletedTask;
             });
@@ -1909,7 +1909,7 @@ namespace ALRALOR.Server.Network
             var connection = _connectionManager.GetClient(endpoint);
             if (connection == null || !connection.IsAccepted)
             {
-                _logger.LogWarning("Input from unaccepted client: {Endpoint}", (object)endpoint);
+                _logger.LogWarning("Input from unaccepted client: {Endpoint}", endpoint);
                 return;
             }
 
@@ -1918,7 +1918,7 @@ namespace ALRALOR.Server.Network
             if (input.ClientId != connection.ClientId)
             {
                 _logger.LogWarning("Client ID mismatch: expected {Expected}, got {Actual}",
-                    (object)connection.ClientId, (object)input.ClientId);
+                    connection.ClientId, input.ClientId);
                 return;
             }
 
@@ -1939,7 +1939,7 @@ namespace ALRALOR.Server.Network
             if (entity == null)
             {
                 _logger.LogWarning("Entity {EntityId} (creationIndex={CreationIndex}) not found for input",
-                    connection.EntityId, (object)creationIndex);
+                    connection.EntityId, creationIndex);
                 return;
             }
 
@@ -2000,7 +2000,7 @@ namespace ALRALOR.Server.Network
             if (!connection.EntityId.HasValue)
             {
                 _logger.LogWarning("Cannot send acceptance for ClientId={ClientId}: missing EntityId",
-                    (object)connection.ClientId);
+                    connection.ClientId);
                 return;
             }
 
@@ -2101,7 +2101,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out var connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("AcceptContract from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("AcceptContract from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2117,7 +2117,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out var connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("AbandonContract from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("AbandonContract from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2142,7 +2142,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out var connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("DeliverContract from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("DeliverContract from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2158,7 +2158,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out var connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("DockRequest from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("DockRequest from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2173,7 +2173,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out var connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("UndockRequest from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("UndockRequest from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2198,7 +2198,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("SelectTarget from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("SelectTarget from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2256,7 +2256,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out var connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("SetCurrentProject from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("SetCurrentProject from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2299,7 +2299,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out var connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("ContributeToProject from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("ContributeToProject from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2377,7 +2377,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out var connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("LaunchProject from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("LaunchProject from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2500,7 +2500,7 @@ namespace ALRALOR.Server.Network
             var entity = ResolvePlayerEntity(endpoint, out var connection);
             if (entity == null || connection == null)
             {
-                _logger.LogWarning("InspectObject from unresolved endpoint {Endpoint}", (object)endpoint);
+                _logger.LogWarning("InspectObject from unresolved endpoint {Endpoint}", endpoint);
                 return;
             }
             connection.UpdateLastSeen();
@@ -2632,7 +2632,7 @@ namespace ALRALOR.Server.Network
                 if (systems == null)
                 {
                     _logger.LogWarning("Contract requests dropped: connection not found for clientId={ClientId} ({Count} pending)",
-                        (object)kv.Key, queue.Count);
+                        kv.Key, queue.Count);
                     queue.Clear();
                     continue;
                 }
@@ -2678,7 +2678,7 @@ namespace ALRALOR.Server.Network
         {
             if (!playerEntity.hasPlayerOwned)
             {
-                _logger.LogWarning("ClientError dropped: entity has no PlayerOwned (reason={Reason})", (object)reason);
+                _logger.LogWarning("ClientError dropped: entity has no PlayerOwned (reason={Reason})", reason);
                 return;
             }
             // PlayerOwned holds the client id.
@@ -2687,7 +2687,7 @@ namespace ALRALOR.Server.Network
             if (connection == null)
             {
                 _logger.LogWarning("ClientError dropped: connection not found for clientId={ClientId} (reason={Reason})",
-                    (object)clientId, (object)reason);
+                    clientId, reason);
                 return;
             }
             var envelope = new ServerMessageProto
@@ -2702,7 +2702,7 @@ namespace ALRALOR.Server.Network
             var data = envelope.ToByteArray();
             _server.SendAsync(data, connection.Endpoint);
             _logger.LogInformation("Sent ClientError to clientId={ClientId}: reason={Reason}, requestKind={Kind}",
-                (object)clientId, reason, requestKind);
+                clientId, reason, requestKind);
         }
     }
 }
