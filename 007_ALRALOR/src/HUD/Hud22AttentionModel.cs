@@ -35,8 +35,7 @@ public sealed class Hud22AttentionModel
     }
     public string? Visible(double now)
     {
-        var text = persistent ?? (now < stageUntil ? stage : now < feedbackUntil ? feedback : null);
-        return text;
+        return persistent ?? (now < stageUntil ? stage : now < feedbackUntil ? feedback : null);
     }
     public void ClearStages()
     {

@@ -457,8 +457,7 @@ namespace ALRALOR.Shared.Personal
 
             // Example: 71 becomes 80, 70 stays 70 and 0 stays 0; the checked arithmetic throws
             // near long.MaxValue.
-            long r = checked((credits + 9L) / 10L * 10L);
-            return r;
+            return checked((credits + 9L) / 10L * 10L);
         }
 
         // Канонический состав для digest и отладки.

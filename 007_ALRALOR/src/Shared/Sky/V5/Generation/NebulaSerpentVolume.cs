@@ -73,8 +73,7 @@ internal static class SerpentDerivation
 
         // The stored amplitude is an absolute offset: a fraction of 2*HalfLength, for example -0.1
         // * 3.2 = -0.32.
-        var serpent = new SerpentShape(streakSheet, halfLength, bendAmplitude * 2.0 * halfLength, bendHalfWaves, curlTurns, curlRadius);
-        return serpent;
+        return new SerpentShape(streakSheet, halfLength, bendAmplitude * 2.0 * halfLength, bendHalfWaves, curlTurns, curlRadius);
     }
 }
 

@@ -139,8 +139,7 @@ namespace ALRALOR.Shared.Sky.V5.Generation
                 {
                     // Ties are broken by index, so the ranking, and with it the tile, is
                     // deterministic.
-                    int c = keys[p] != keys[q] ? keys[p].CompareTo(keys[q]) : p.CompareTo(q);
-                    return c;
+                    return keys[p] != keys[q] ? keys[p].CompareTo(keys[q]) : p.CompareTo(q);
                 });
                 // Ranks map to evenly spaced values (rank + 0.5) / n. With n = 16384, the lowest
                 // is 0.5/16384, the mean is exactly 0.5 and the histogram is flat.
