@@ -402,10 +402,10 @@ public sealed class SkyV8WorkRegulator
     }
     private readonly System.Collections.Generic.SortedDictionary<int, Frame> pending =
         new System.Collections.Generic.SortedDictionary<int, Frame>();
-    private readonly double[] recentPrices = new double[30];
+    private readonly double[] recentPrices = new double[HeadroomWindowFrames];
     private int frameWorkCount, frameWorkAt, nextHeadroomGrowthFrame;
     private double frameWorkSum;
-    private readonly double[] frameWorkTimes = new double[30];
+    private readonly double[] frameWorkTimes = new double[HeadroomWindowFrames];
     private double refreshIntervalMs;
     private int priceCount, priceAt;
     private int lastIssued = -1, lastGrowthReadFrame = -1, latestReadFrame = -1, epoch;

@@ -151,7 +151,7 @@ internal sealed class SkyV7WarmRecipeNativeStore(string root, Action<string> dia
          {
             int separator = line.IndexOf(' ');
             // Any bad line or a 33rd record rejects the whole file rather than keeping part of it.
-            if (separator <= 0 || separator > 78 || line.Length - separator - 1 > 90_756 || values.Count >= 32)
+            if (separator <= 0 || separator > 78 || line.Length - separator - 1 > SkyV7WarmRecipeStore.MaxEncodedRecord || values.Count >= SkyV7WarmRecipeStore.MaxRecords)
                throw new InvalidDataException("record-format");
             values[line[..separator]] = line[(separator + 1)..];
          }

@@ -112,7 +112,7 @@ namespace ALRALOR.Network.F2
             LastSnapshotTick = System.Math.Max(LastSnapshotTick, tick);
             // Only the last 32 snapshot ticks are remembered, so a companion for an older tick is
             // no longer applied at once.
-            if (acceptedTicks.Count == 32) acceptedTicks.Dequeue();
+            if (acceptedTicks.Count == AcceptedTickMemory) acceptedTicks.Dequeue();
             acceptedTicks.Enqueue(tick);
             var result = Apply(tick, snapshot.OwnerF2Flight, snapshot.OwnerF2Readout);
             // The loop runs backwards so RemoveAt does not skip entries; buffered companions more

@@ -378,7 +378,7 @@ public sealed class WebSocketRelay : IDisposable
     public (int StatusCode, string Body) BuildHealthResponse()
     {
         if (_staleProvider?.Invoke() == true) return (503, "STALE");
-        if (_allocator.IsExhausted) return (503, "NO_CONNECTION_IDS");
+        if (_allocator.IsExhausted) return (ConnectionIdExhaustedStatus, "NO_CONNECTION_IDS");
         if (_stopReasonProvider?.Invoke() is { Length: > 0 } reason) return (200, reason);
         return (200, "OK");
     }
