@@ -6,6 +6,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ALRALOR.Shared.Sky.V7.Delivery;
 using ALRALOR.Shared.Sky.V7.Contracts;
+using ALRALOR.Shared.Sky.V7.Identity;
 
 namespace ALRALOR.Game.SkyV7
 {
@@ -137,8 +138,8 @@ namespace ALRALOR.Game.SkyV7
             {
                 if(reader.ReadString()!=galaxy)return false;
                 int sector=reader.ReadInt32();string recipe=reader.ReadString();string catalog=reader.ReadString();
-                // Reads exactly 32 hash bytes, relying on MaxRecords also being 32.
-                int schema=reader.ReadInt32();byte[] hash=reader.ReadBytes(MaxRecords);int length=reader.ReadInt32();
+                // Reads exactly the 32 hash bytes.
+                int schema=reader.ReadInt32();byte[] hash=reader.ReadBytes(SkyV7InputHash.ByteLength);int length=reader.ReadInt32();
                 // The declared payload length must match the bytes remaining, so trailing or
                 // truncated data is rejected.
                 if(catalog.Length==0||catalog.Length>256||length<=0||length>65536||length!=reader.BaseStream.Length-reader.BaseStream.Position)return false;

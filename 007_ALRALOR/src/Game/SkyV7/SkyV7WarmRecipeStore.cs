@@ -8,6 +8,7 @@ using System.Text;
 using System.Threading.Tasks;
 using ALRALOR.Shared.Sky.V7.Contracts;
 using ALRALOR.Shared.Sky.V7.Delivery;
+using ALRALOR.Shared.Sky.V7.Identity;
 
 internal sealed class SkyV7WarmRecipeStore
 {
@@ -70,7 +71,7 @@ internal sealed class SkyV7WarmRecipeStore
          string revision = reader.ReadString();
          string recipe = reader.ReadString();
          int count = reader.ReadInt32();
-         byte[] hash = reader.ReadBytes(32);
+         byte[] hash = reader.ReadBytes(SkyV7InputHash.ByteLength);
          int length = reader.ReadInt32();
          // The payload length must exactly equal the bytes left, so truncated or padded records
          // fail.
