@@ -54,13 +54,13 @@ public static class GovernorModesV03
     /// </summary>
     public static ThermalFactorV03 ThermalFactor(GovernorProfileV03 p, string mode, ModuleProfileV03 m, double t)
     {
-        var tmp = m.temperatures;
-        if (t < tmp.workLowK.value) { return new ThermalFactorV03 { factor = Math.Clamp((t - tmp.criticalLowK.value) / (tmp.workLowK.value - tmp.criticalLowK.value), 0, 1), reason = "cold-derating" }; }
-        if (t > tmp.workHighK.value)
+        var bands = m.temperatures;
+        if (t < bands.workLowK.value) { return new ThermalFactorV03 { factor = Math.Clamp((t - bands.criticalLowK.value) / (bands.workLowK.value - bands.criticalLowK.value), 0, 1), reason = "cold-derating" }; }
+        if (t > bands.workHighK.value)
         {
             // Military ships in Combat skip hot derating and report "idle" at full factor.
             if (mode == "Combat" && p.ship.@class == "Military") { return new ThermalFactorV03 { factor = 1, reason = "idle" }; }
-            return new ThermalFactorV03 { factor = Math.Clamp((tmp.criticalHighK.value - t) / (tmp.criticalHighK.value - tmp.workHighK.value), 0, 1), reason = "hot-derating" };
+            return new ThermalFactorV03 { factor = Math.Clamp((bands.criticalHighK.value - t) / (bands.criticalHighK.value - bands.workHighK.value), 0, 1), reason = "hot-derating" };
         }
         return new ThermalFactorV03 { factor = 1, reason = "idle" };
     }
