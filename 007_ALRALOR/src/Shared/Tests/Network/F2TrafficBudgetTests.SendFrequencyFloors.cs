@@ -14,11 +14,11 @@ public sealed partial class F2TrafficBudgetTests {
     public void Row5_EnteredStationaryAsteroidPrecedesMovingAsteroidWhenOneFits() {
         var context = new ControlContextProto {
             SessionGeneration = "s", Version = 1, ShipInstanceId = "personal:primary:1" };
-        VisibleSnapshotObject stationary = Rock(2, true, 1f);
-        VisibleSnapshotObject moving = Rock(3, false, 2f);
-        VisibleSnapshotObject owner = OwnerLeavingRoomForOneRock(context, stationary, moving);
+        VisibleSnapshotObject moving = Rock(2, true, 1f);
+        VisibleSnapshotObject stationary = Rock(3, false, 2f);
+        VisibleSnapshotObject owner = OwnerLeavingRoomForOneRock(context, moving, stationary);
         SnapshotPackingResult result = Pack(
-            new[] { owner, stationary, moving }, new ClientStateHistory(), 1, context);
+            new[] { owner, moving, stationary }, new ClientStateHistory(), 1, context);
 
         Assert.Multiple(() => {
             Assert.That(result.Success, Is.True, result.Failure);

@@ -155,8 +155,8 @@ namespace ALRALOR.Shared.Tests.Sky.V7.Runtime
             wires[1] = SkyV7InputSourceTests.Wire(2, "bridgeport");
             source.AcceptDemoInputs("s", 3, wires);
             driver.Synchronize(topology, prepareDemo: true);
-            // Right after the change, three cells stay ready and the changed one is pending; the
-            // test expects the pending count to report 2.
+            // Right after the change, three cells stay ready and the changed one, sector 2, is the
+            // first pending sector.
             Assert.That(driver.Prepared.DemoReadyCount(out var pending), Is.EqualTo(3));
             Assert.That(pending, Is.EqualTo(2));
             for (var i = 0; i < 500; i++)
