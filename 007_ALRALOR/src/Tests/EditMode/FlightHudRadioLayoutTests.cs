@@ -36,6 +36,20 @@ namespace ALRALOR.Tests.EditMode
             Assert.That(next.x, Is.GreaterThan(previous.x));
         }
 
+        // A stale module row shows its output tag, so the stale marker can be seen.
+        [Test]
+        public void ModuleRow_Stale_ShowsStaleTag()
+        {
+            EngineHost.ResourcesPath = Path.Combine(AppContext.BaseDirectory, "Resources");
+            EngineHost.Boot(typeof(EngineHost).Assembly);
+            var module = new ModuleDiagnosticsController(Resources.Load<VisualTreeAsset>("UI/Hud22/Hud22Module"), _ => { });
+            module.Render(new Hud22ModuleRow { Id = "m", Name = "ENGINE", OutputTag = "OUTPUT", OutputText = "80%", IsStale = true }, 0, 2);
+            var tag = module.Root.Q<Label>("output-tag");
+
+            Assert.That(tag.text, Is.EqualTo("OUTPUT · STALE"));
+            Assert.That(tag.resolvedStyle.visibility, Is.EqualTo(Visibility.Visible));
+        }
+
         // Multi-line SVG path data: a newline follows each close command.
         [Test]
         public void VectorPath_NewlineAfterClose_FlattensEveryRing()
