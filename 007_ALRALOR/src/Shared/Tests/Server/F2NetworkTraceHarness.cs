@@ -199,6 +199,10 @@ namespace ALRALOR.Shared.Tests.Server
                         // count in lossyDown, so that counter includes dropped ones.
                         if ((o.BurstTicks > 0 && currentTick >= o.BurstAtTick && currentTick < o.BurstAtTick + o.BurstTicks) || (o.DownLossShare > 0 && loss.NextDouble() < o.DownLossShare)) continue;
                     }
+                    // OrderedDown keeps lossy arrivals monotonic before the fixed offsets below: a
+                    // jittered early arrival is pushed back to the previous one, so reordering only
+                    // comes from those offsets.
+                    if (lossy && o.OrderedDown) { arrival = Math.Max(arrival, lastLossyArrival); lastLossyArrival = arrival; }
                     if (copy.WorldSnapshot != null)
                     {
                         worldSnapshots++; copy.WorldSnapshot.TimestampMs = ServerEpochMs + (ulong)Math.Round(serverNowMs);
@@ -212,10 +216,6 @@ namespace ALRALOR.Shared.Tests.Server
                     // Anything landing inside the reconnect window is lost, including reliable
                     // messages.
                     if (arrival >= offlineFrom && arrival < offlineUntil) continue;
-                    // OrderedDown keeps lossy arrivals monotonic: a jittered early arrival is
-                    // pushed back to the previous one, so reordering only comes from the fixed
-                    // offsets.
-                    if (lossy && o.OrderedDown) { arrival = Math.Max(arrival, lastLossyArrival); lastLossyArrival = arrival; }
                     if (copy.ControlContext != null && copy.ControlContext.Version > 0)
                     {
                         if (AdvancesControlContext(copy)) arrivedContexts.Add((arrival, copy.ControlContext.Clone()));

@@ -815,5 +815,20 @@ namespace ALRALOR.Shared.Tests.Server
                 "дубли — каждый 20-й снимок (5 %)");
             Assert.That(reorder, Is.GreaterThanOrEqualTo(sent / 20));
         }
+
+        /// <summary>
+        /// With OrderedDown and no jitter, the fixed reorder offset still puts a late snapshot
+        /// after the next one.
+        /// </summary>
+        [Test]
+        public async Task OrderedDownKeepsFixedReorderOffsets()
+        {
+            var ticks = (await F2NetworkTraceHarness.Record(new F2NetworkTraceHarness.Options { Name = "ordered-reorder", OrderedDown = true, ReorderShare = 0.05 })).events
+                .Where(e => e.kind == "server")
+                .Select(e => ServerMessageProto.Parser.ParseFrom(Convert.FromBase64String(e.b64)))
+                .Where(m => m.WorldSnapshot != null)
+                .Select(m => m.WorldSnapshot!.Tick).ToList();
+            Assert.That(ticks.Zip(ticks.Skip(1), (a, b) => b < a ? 1 : 0).Sum(), Is.GreaterThanOrEqualTo(ticks.Count / 20));
+        }
     }
 }
