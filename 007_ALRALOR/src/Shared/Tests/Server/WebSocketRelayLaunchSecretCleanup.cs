@@ -62,9 +62,9 @@ internal sealed class WebSocketRelayLaunchSecretCleanup
 
         async Task<bool> Run(string phase, Func<Task> operation)
         {
+            if (deadline.IsCancellationRequested) throw Timeout(phase);
             try
             {
-                if (deadline.IsCancellationRequested) throw Timeout(phase);
                 var worker = Task.Run(() =>
                 {
                     deadline.ThrowIfCancellationRequested();

@@ -236,6 +236,17 @@ public class WebSocketRelayLaunchSecretCleanupTests
     }
 
     [Test]
+    public void DeadlineAlreadyCancelled_FailsWithTimeoutAndStartsNoStep()
+    {
+        var calls=0;
+        var cleanup=new WebSocketRelayLaunchSecretCleanup(new[]{Relay("relay",
+            dispose:()=>calls++)},()=>calls++);
+
+        Assert.ThrowsAsync<TimeoutException>(()=>cleanup.RunAsync(new CancellationToken(true)));
+        Assert.That(calls,Is.Zero);
+    }
+
+    [Test]
     public void MultipleCleanupErrors_AllPreservedAndOtherGroupsReleased()
     {
         var otherDisposed=false;
