@@ -70,13 +70,6 @@ namespace ALRALOR.Shared.ECS.Systems
 
         public void Execute()
         {
-            // With all three settings at zero or below, the whole pass does nothing. Note that the
-            // angular threshold is not part of this test.
-            if (_linearDamping <= 0f && _angularDamping <= 0f && _minVelocityThresholdSq <= 0f)
-            {
-                return; // No damping configured, skip entirely.
-            }
-
             var asteroids = _context.GetEntities(
                 GameMatcher.AllOf(
                     GameMatcher.Asteroid,

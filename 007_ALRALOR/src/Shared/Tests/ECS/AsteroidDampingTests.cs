@@ -130,6 +130,24 @@ public class AsteroidDampingTests
     }
 
     /// <summary>
+    /// With zero damping and zero velocity threshold the asteroid still moves, and the angular
+    /// threshold alone still snaps a slow spin to zero.
+    /// </summary>
+    [Test]
+    public void AsteroidDamping_ZeroDampingStillIntegratesAndAppliesAngularThreshold()
+    {
+        var asteroid = AsteroidFactory.CreateAsteroid(_context, Vector2.Zero, new Vector2(100f, 0f), 10f, 2500f);
+        asteroid.ReplaceVelocity(new Vector2(100f, 0f), 0.005f);
+        var config = AsteroidTestProfiles.StressTest();
+        config.MinAngularThreshold_radps = 0.01f;
+
+        new AsteroidDampingSystem(_context, 1.0f, config).Execute();
+
+        Assert.That(asteroid.transform2D.Position.X, Is.EqualTo(100f).Within(0.001f));
+        Assert.That(asteroid.velocity.Angular, Is.EqualTo(0f));
+    }
+
+    /// <summary>
     /// Проверяет что угловой damping действительно замедляет вращение.
     /// </summary>
     [Test]
