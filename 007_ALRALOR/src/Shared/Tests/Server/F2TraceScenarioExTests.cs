@@ -797,11 +797,7 @@ namespace ALRALOR.Shared.Tests.Server
         [TestCase("rtt500rd")]
         public async Task ReorderAndDuplicateSnapshotsPresent(string name)
         {
-            var ticks = (await F2NetworkTraceHarness.Record(Scenario(name))).events
-                .Where(e => e.kind == "server")
-                .Select(e => ServerMessageProto.Parser.ParseFrom(Convert.FromBase64String(e.b64)))
-                .Where(m => m.WorldSnapshot != null)
-                .Select(m => m.WorldSnapshot!.Tick).ToList();
+            var ticks = await SnapshotTicks(Scenario(name));
             // Duplicates are counted as extra copies of the same tick. Sent snapshots are the
             // distinct ones.
             var dupes = ticks.Count - ticks.Distinct().Count();
@@ -823,12 +819,16 @@ namespace ALRALOR.Shared.Tests.Server
         [Test]
         public async Task OrderedDownKeepsFixedReorderOffsets()
         {
-            var ticks = (await F2NetworkTraceHarness.Record(new F2NetworkTraceHarness.Options { Name = "ordered-reorder", OrderedDown = true, ReorderShare = 0.05 })).events
+            var ticks = await SnapshotTicks(new F2NetworkTraceHarness.Options { Name = "ordered-reorder", OrderedDown = true, ReorderShare = 0.05 });
+            Assert.That(ticks.Zip(ticks.Skip(1), (a, b) => b < a ? 1 : 0).Sum(), Is.GreaterThanOrEqualTo(ticks.Count / 20));
+        }
+
+        // Ticks of the world snapshots in the order the client received them.
+        static async Task<List<ulong>> SnapshotTicks(F2NetworkTraceHarness.Options options) =>
+            (await F2NetworkTraceHarness.Record(options)).events
                 .Where(e => e.kind == "server")
                 .Select(e => ServerMessageProto.Parser.ParseFrom(Convert.FromBase64String(e.b64)))
                 .Where(m => m.WorldSnapshot != null)
                 .Select(m => m.WorldSnapshot!.Tick).ToList();
-            Assert.That(ticks.Zip(ticks.Skip(1), (a, b) => b < a ? 1 : 0).Sum(), Is.GreaterThanOrEqualTo(ticks.Count / 20));
-        }
     }
 }
